@@ -1,0 +1,14 @@
+namespace Soldevel.BackEnd.Infrastructures.AppSettings
+{
+    /// <summary>
+    /// Bound from configuration; string properties stay null when their keys are missing, and the
+    /// expiry is counted in minutes.
+    /// </summary>
+    public class JwtSettings
+    {
+        public string Secret { get; set; }
+        public string Issuer { get; set; }
+        public string Audience { get; set; }
+        public double ExpiryMinutes { get; set; }
+    }
+}

@@ -1,0 +1,33 @@
+using Lada.Framework.Data.Enums;
+
+namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Orders
+{
+    /// <summary>
+    /// Short row for order lists.
+    /// </summary>
+    public class OrderListItem : BaseItem<int>
+    {
+        public string? Code { get; set; }
+        public OrderStatus Status { get; set; }
+        public string StatusStr => Status.GetDescription();
+        public OrderPhysicalStatus PhysicalStatus { get; set; }
+        public string PhysicalStatusStr => PhysicalStatus.GetDescription();
+        public string? StatusContent { get; set; }
+        public OrderDirection OrderDirection { get; set; }
+        public string OrderDirectionStr => OrderDirection.GetDescription();
+
+        public int PicId { get; set; }
+        public string? PicUserName { get; set; }
+        public string? Note { get; set; }
+
+        public int CustomerId { get; set; }
+        /// <summary>
+        /// These name fields are typed int, so the names themselves cannot be held here.
+        /// </summary>
+        public int CustomerFullName { get; set; }
+        public int CustomerUserName { get; set; }
+        public int SaleId { get; set; }
+        public int SaleFullName { get; set; }
+        public int SaleUserName { get; set; }
+    }
+}

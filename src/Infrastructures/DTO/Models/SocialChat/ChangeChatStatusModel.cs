@@ -1,0 +1,16 @@
+using System.ComponentModel.DataAnnotations;
+using Fenlelix.Framework.Data.Enums;
+
+namespace Soldevel.BackEnd.Infrastructures.DTO.Models.SocialChat;
+
+/// <summary>
+/// Sets a conversation's status.
+/// </summary>
+public class ChangeChatStatusModel
+{
+    [Required]
+    public int ConversationId { get; set; }
+
+    [Required]
+    public ChatConversationStatus Status { get; set; }
+}

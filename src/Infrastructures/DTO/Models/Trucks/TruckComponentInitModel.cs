@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+using Fenlelix.Framework.DTO;
+
+namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Trucks;
+
+/// <summary>
+/// Creates components for several types on one truck in a single request.
+/// </summary>
+public class TruckComponentInitModel : BaseModel<int>
+{
+    public int TruckId { get; set; }
+
+    /// <summary>
+    /// One component per listed type id; may be null if the client omits it.
+    /// </summary>
+    public List<int> ComponentTypeIds { get; set; }
+
+    public DateTimeOffset? InstalledDate { get; set; }
+
+    public int? InstalledOdo { get; set; }
+
+    /// <summary>
+    /// 1 = Manual (default).
+    /// </summary>
+    public int Source { get; set; } = 1;
+}

@@ -1,0 +1,9 @@
+using Fenlelix.Framework.Data.Enums;
+using Fenlelix.Framework.DTO;
+
+namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Trucks;
+
+public class TruckSpecAttributeModel : BaseModel<int>
+{
+    public string Name { get; set; }
+}

@@ -1,0 +1,46 @@
+using System;
+using AutoMapper;
+using Lada.Framework.Data.Domains.Orders;
+using Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
+using Lada.Framework.Infrastructures.Helpers;
+
+namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
+{
+    /// <summary>
+    /// پروفایل AutoMapper برای ماژول مالی - تبدیل موجودیت Order به مدل‌های گزارشات
+    /// </summary>
+    public class FinanceMappingProfile : Profile
+    {
+        /// <summary>
+        /// Builds the Order to TransferPaymentBillExportOrderItem map used for transfer-payment
+        /// bill export rows. Every member reads through OrderFin and checks it for null, so an
+        /// order without financial data still maps: amounts become 0, descriptive names become an
+        /// empty string, and IsTransferPayment becomes false. BroughtFee comes from TransferFee,
+        /// ProviderFee from SourceFee and ConfirmationResult from ReconciliationAmount, so renaming
+        /// either side needs the matching MapFrom changed. Stage and payment-type names are enum
+        /// descriptions from EnumHelper.GetDescription, each cast to Enum first. PaymentTypeValue
+        /// holds CollectAmount, not a payment-type code. Members not listed here fall back to
+        /// AutoMapper's name-based matching.
+        /// </summary>
+        public FinanceMappingProfile()
+        {
+            // توضیحات: نگاشت‌های گزارش حواله بانکی
+
+            // نگاشت موجودیت Order به TransferPaymentBillExportOrderItem
+            CreateMap<Order, TransferPaymentBillExportOrderItem>()
+                .ForMember(destination => destination.FeeDiscount, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.Discount : 0.0M))
+                .ForMember(destination => destination.FeeTotal, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.TotalFee : 0.0M))
+                .ForMember(destination => destination.PaymentTypeName, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.PayFeeType) : ""))
+                .ForMember(destination => destination.PaymentTypeValue, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.CollectAmount : 0.0M))
+                .ForMember(destination => destination.IsTransferPayment, option => option.MapFrom(src => src.OrderFin != null && src.OrderFin.PayFeeType == Lada.Dto.Sources.PaymentType.TransferPayment))
+                .ForMember(destination => destination.StageName, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.CodStage) : ""))
+                .ForMember(destination => destination.BroughtFee, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.TransferFee : 0.0M))
+                .ForMember(destination => destination.BroughtFeeStage, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.TransferFeeStage) : ""))
+                .ForMember(destination => destination.ProviderFee, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.SourceFee : 0.0M))
+                .ForMember(destination => destination.ProviderFeeStage, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.SourceFeeStage) : ""))
+                .ForMember(destination => destination.DestinationFee, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.DestFee : 0.0M))
+                .ForMember(destination => destination.DestinationFeeStage, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.DestFeeStage) : ""))
+                .ForMember(destination => destination.ConfirmationResult, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.ReconciliationAmount : 0.0M));
+        }
+    }
+}

@@ -1,0 +1,38 @@
+using AutoMapper;
+using Soldevel.BackEnd.Data.Entities;
+using Soldevel.BackEnd.Data.Entities.Finance;
+using Soldevel.BackEnd.Infrastructures.DTO.Users;
+using Lada.Framework.Data.Enums;
+using Soldevel.BackEnd.Infrastructures.DTO.Finance;
+
+namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles;
+
+public partial class FinanceMappingProfile : Profile
+{
+    /// <summary>
+    /// Maps a ledger category to its Vietnamese UI label; any value outside the five listed
+    /// categories yields an empty string rather than throwing.
+    /// </summary>
+    private static string GetAccountCategoryName(AccountCategory cat) => cat switch
+    {
+        AccountCategory.Asset => "Tài sản",
+        AccountCategory.Liability => "Nợ phải trả",
+        AccountCategory.Equity => "Vốn chủ sở hữu",
+        AccountCategory.Revenue => "Doanh thu",
+        AccountCategory.Expense => "Chi phí",
+        _ => ""
+    };
+    /// <summary>
+    /// A null status shows as the new-expense label; unlisted enum values fall back to the enum's
+    /// own name.
+    /// </summary>
+    private static string GetExpenseStatusDisplay(ExpenseStatus? status) => status switch
+    {
+        null => "Tạo mới",
+        ExpenseStatus.PendingApproval => "Chờ duyệt",
+        ExpenseStatus.Approved => "Đã duyệt",
+        ExpenseStatus.Rejected => "Đã từ chối",
+        ExpenseStatus.Paid => "Đã thanh toán",
+        _ => status.ToString()
+    };
+}

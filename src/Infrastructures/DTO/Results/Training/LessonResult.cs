@@ -1,0 +1,11 @@
+using Lada.Framework.DTO;
+
+namespace Soldevel.BackEnd.Infrastructures.DTO.Results.Training
+{
+    /// <summary>
+    /// Keyed result holding the int id of a lesson.
+    /// </summary>
+    public class LessonResult : BaseResultWithKey<int>
+    {
+    }
+}

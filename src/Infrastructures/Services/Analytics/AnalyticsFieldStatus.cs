@@ -1,0 +1,11 @@
+namespace Soldevel.BackEnd.Infrastructures.Services.Analytics;
+
+/// <summary>
+/// How reliable an analytics field's value is: available, estimated or partial.
+/// </summary>
+public enum AnalyticsFieldStatus
+{
+    Available = 0,
+    Estimated = 1,
+    Partial = 2
+}

@@ -1,0 +1,24 @@
+using Fenlelix.Framework.Data.Domains.Analytics;
+using Fenlelix.Framework.Data.Mappings.DbContexts;
+using Microsoft.EntityFrameworkCore;
+
+namespace Soldevel.BackEnd.Infrastructures.Services.Analytics;
+
+/// <summary>Ghi một dòng <c>analytics.load_run</c> cho lần nạp/upsert.</summary>
+public static class AnalyticsLoadRunRecorder
+{
+    /// <summary>Mở run `running` và trả về Id của run.</summary>
+    public static async Task<long> StartAsync(FenlelixDbContext context, string topic, CancellationToken cancellationToken)
+    {
+        // Status starts as "running"; this method only opens the run and returns its Id for the
+        // caller to close later.
+        var run = new AnalyticsLoadRun { Topic = topic, StartedAt = DateTimeOffset.Now, Status = "running" };
+        context.AnalyticsLoadRuns.Add(run);
+        await context.SaveChangesAsync(cancellationToken);
+        // Entity giữ nguyên sau save — detach để SaveChanges sau không gửi update run cũ.
+        context.Entry(run).State = EntityState.Detached;
+        // The Id is read after SaveChangesAsync, so it holds the database-generated key rather
+        // than the default zero.
+        return run.Id;
+    }
+}

@@ -1,0 +1,11 @@
+using Soldevel.BackEnd.Infrastructures.Mcp;
+
+namespace Soldevel.BackEnd.Infrastructures.Services.Analytics;
+
+/// <summary>
+/// Records a completed MCP tool call for analytics.
+/// </summary>
+public interface IAnalyticsCallLogWriter
+{
+    Task WriteAsync(McpToolCompletion completion);
+}

@@ -1,0 +1,11 @@
+using Soldevel.BackEnd.Infrastructures.Analytics;
+
+namespace Soldevel.BackEnd.Infrastructures.Services.Analytics;
+
+/// <summary>
+/// Reads the price tables used in analytics.
+/// </summary>
+public interface IAnalyticsPriceTableReader
+{
+    Task<AnalyticsPriceTables> ReadAsync(CancellationToken cancellationToken);
+}

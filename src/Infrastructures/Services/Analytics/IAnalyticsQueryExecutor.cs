@@ -1,0 +1,11 @@
+using Soldevel.BackEnd.Infrastructures.Analytics;
+
+namespace Soldevel.BackEnd.Infrastructures.Services.Analytics;
+
+/// <summary>
+/// Runs a prepared query plan against the analytics store.
+/// </summary>
+public interface IAnalyticsQueryExecutor
+{
+    Task<AnalyticsQueryResult> ExecuteAsync(AnalyticsQueryPlan plan, CancellationToken cancellationToken);
+}

@@ -1,0 +1,31 @@
+using Fenlelix.Framework.Infrastructures.Services;
+
+namespace Soldevel.BackEnd.Infrastructures.Services
+{
+    /// <summary>
+    /// Adapter để BackEnd services tương thích với Framework service
+    /// </summary>
+    public class BackendAppConfigServiceAdapter : IAppConfigService
+    {
+        private readonly Fenlelix.Framework.Infrastructures.Services.IAppConfigService _frameworkService;
+
+        public BackendAppConfigServiceAdapter(Fenlelix.Framework.Infrastructures.Services.IAppConfigService frameworkService)
+        {
+            _frameworkService = frameworkService;
+        }
+
+        /// <summary>
+        /// Forwards unchanged; caching and loading behaviour come entirely from the framework
+        /// service.
+        /// </summary>
+        public async Task<string?> GetConfigValueAsync(string key)
+        {
+            return await _frameworkService.GetConfigValueAsync(key);
+        }
+
+        public async Task LoadConfigsToCacheAsync()
+        {
+            await _frameworkService.LoadConfigsToCacheAsync();
+        }
+    }
+}

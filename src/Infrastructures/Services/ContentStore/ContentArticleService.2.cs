@@ -1,0 +1,92 @@
+using Soldevel.BackEnd.Infrastructures.DTO.Inputs.ContentStore;
+using Soldevel.BackEnd.Infrastructures.DTO.Items.ContentStore;
+using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
+using Soldevel.BackEnd.Infrastructures.Services.Specializeds;
+using Soldevel.BackEnd.Infrastructures.Services.Specializeds.ContentStorage;
+using Lada.Framework.Data;
+using Lada.Framework.Data.Domains.ContentStore;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.DTO.SmartTable;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json;
+
+namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore;
+
+public partial class ContentArticleService : IContentArticleService
+{
+    #region Search
+
+    public async Task<SmartTableResult<ContentArticleItem>> Search(SmartTableParam param)
+    {
+        // Split query loads Topic and Images in separate SQL statements, so article rows are not
+        // repeated once per image.
+        var predicate = _articleRepo.Query().AsNoTracking()
+            .Include(a => a.Topic)
+            .Include(a => a.Images)
+            .AsSplitQuery();
+
+        if (param?.Search?.PredicateObject != null)
+        {
+            dynamic obj = param.Search.PredicateObject;
+            if (obj.Keyword != null)
+            {
+                // A keyword that is empty or only whitespace after trimming adds no filter.
+                var keyword = ((string?)obj.Keyword ?? string.Empty).Trim().ToLower();
+                if (keyword.Length > 0)
+                {
+                    predicate = predicate.Where(a =>
+                        a.Title.ToLower().Contains(keyword) ||
+                        a.Slug.Contains(keyword) ||
+                        a.TopicCode.ToLower().Contains(keyword));
+                }
+            }
+            if (obj.Status != null)
+            {
+                var status = (ContentArticleStatus)obj.Status!;
+                predicate = predicate.Where(a => a.Status == status);
+            }
+            if (obj.CategoryL2 != null)
+            {
+                // The input is uppercased before an exact equality match against CategoryL2.
+                string categoryL2 = ((string?)obj.CategoryL2 ?? string.Empty).Trim().ToUpper();
+                if (categoryL2.Length > 0)
+                {
+                    predicate = predicate.Where(a => a.CategoryL2 == categoryL2);
+                }
+            }
+            if (obj.PageType != null)
+            {
+                var pageType = (ContentPageType)obj.PageType!;
+                predicate = predicate.Where(a => a.PageType == pageType);
+            }
+            if (obj.WeekNo != null)
+            {
+                int weekNo = (int)obj.WeekNo!;
+                // Once a week is given, articles with no Topic are excluded.
+                predicate = predicate.Where(a => a.Topic != null && a.Topic.WeekNo == weekNo);
+            }
+            if (obj.DraftedBy != null)
+            {
+                // DraftedBy is only trimmed, not case-folded, so the match is exact.
+                string draftedBy = ((string?)obj.DraftedBy ?? string.Empty).Trim();
+                if (draftedBy.Length > 0)
+                {
+                    predicate = predicate.Where(a => a.DraftedBy == draftedBy);
+                }
+            }
+        }
+
+        // A null param skips every filter above and still returns a default page.
+        param = param ?? new SmartTableParam();
+        if (param.Sort == null || string.IsNullOrWhiteSpace(param.Sort.Predicate))
+        {
+            // When the caller gives no sort column, results come newest-updated first. This writes
+            // into the caller's param object, so the default is visible to them afterwards.
+            param.Sort = new Sort { Predicate = "UpdatedTime", Reverse = true };
+        }
+        var result = await predicate.ToSmartTableResultAsync(param, a => a.ToItem());
+        return result;
+    }
+
+    #endregion
+}

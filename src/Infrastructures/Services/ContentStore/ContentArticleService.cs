@@ -1,0 +1,730 @@
+using System.Text;
+using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.Cms;
+using Lada.Framework.Data.Domains.ContentStore;
+using Lada.Framework.Data.Repositories;
+using Soldevel.BackEnd.Infrastructures.DTO.Items.ContentStore;
+using Soldevel.BackEnd.Infrastructures.DTO.Models.ContentStore;
+using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.Extensions.Logging;
+
+namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore;
+
+#region Content article service
+
+/// <summary>
+/// Nghiệp vụ soạn bài viết mới (1 topic): CreateDraft + đọc chi tiết bài (GetById/GetByTopicCode).
+/// Kiểm tra/gợi ý slug ở CẢ ContentArticle.Slug lẫn UrlRecord.Slug.
+/// </summary>
+public partial class ContentArticleService : IContentArticleService
+{
+    #region Hằng số
+
+    // Giới hạn độ dài cột — dùng chung cho form-validator (ValidateForm) và Truncate
+    private const int SlugMaxLength = 200;
+    private const int TitleMaxLength = 200;
+    private const int MetaDescriptionMaxLength = 320;
+    private const int PrimaryKeywordMaxLength = 300;
+    private const int CtaMaxLength = 1000;
+    private const int DraftedByMaxLength = 100;
+
+    private const int AltTitleMaxLength = 500;
+    private const int ImageH2KeyMaxLength = 200;
+    private const int ImageCaptionAltMaxLength = 500;
+    private const int ImageNoneReasonMaxLength = 500;
+    private const int ImageStyleBaseVersionMaxLength = 50;
+    private const int ImageFrameCodeMaxLength = 4;
+    private const int ImageAssetUrlMaxLength = 500;
+    private const int ImageLaneMaxLength = 1;
+
+    private const int SlugSuggestionTries = 20;
+
+    private const string FormatHtml = "html";
+    private const string FormatMarkdown = "markdown";
+
+    private const string TopicCodeUniqueIndex = "UX_ContentArticle_TopicCode";
+    private const string SlugUniqueIndex = "UX_ContentArticle_Slug";
+
+    #endregion Hằng số
+
+    #region Khai báo dependencies
+
+    private readonly IRepository<ContentArticle> _articleRepo;
+
+    private readonly IRepository<ContentTopic> _topicRepo;
+
+    private readonly IRepository<ContentImage> _imageRepo;
+
+    private readonly IRepository<ContentArticleVersion> _versionRepo;
+
+    private readonly IRepository<ContentAuthor> _authorRepo;
+
+    private readonly IRepository<ContentAuditLog> _auditRepo;
+
+    private readonly IRepository<UrlRecord> _urlRecordRepo;
+
+    private readonly IContentGateService _gate;
+
+    private readonly ISelfScoreValidator _scoreValidator;
+
+    private readonly IImageSpecValidator _imageValidator;
+
+    private readonly IMarkdownRenderer _renderer;
+
+    private readonly IPublishPreconditionChecker _publishChecker;
+
+    private readonly IContentImageKitService _imageKit;
+
+    private readonly ILogger<ContentArticleService> _logger;
+
+    #endregion Khai báo dependencies
+
+    #region Constructor (DI)
+
+    public ContentArticleService(
+        IRepository<ContentArticle> articleRepo,
+        IRepository<ContentTopic> topicRepo,
+        IRepository<ContentImage> imageRepo,
+        IRepository<ContentArticleVersion> versionRepo,
+        IRepository<ContentAuthor> authorRepo,
+        IRepository<ContentAuditLog> auditRepo,
+        IRepository<UrlRecord> urlRecordRepo,
+        IContentGateService gate,
+        ISelfScoreValidator scoreValidator,
+        IImageSpecValidator imageValidator,
+        IMarkdownRenderer renderer,
+        IPublishPreconditionChecker publishChecker,
+        IContentImageKitService imageKit,
+        ILogger<ContentArticleService> logger)
+    {
+        _imageKit = imageKit;
+        _articleRepo = articleRepo;
+        _topicRepo = topicRepo;
+        _imageRepo = imageRepo;
+        _versionRepo = versionRepo;
+        _authorRepo = authorRepo;
+        _auditRepo = auditRepo;
+        _urlRecordRepo = urlRecordRepo;
+        _gate = gate;
+        _scoreValidator = scoreValidator;
+        _imageValidator = imageValidator;
+        _renderer = renderer;
+        _publishChecker = publishChecker;
+        _logger = logger;
+    }
+
+    #endregion Constructor (DI)
+
+    #region CreateDraft
+
+    /// <inheritdoc />
+    public async Task<ContentStoreResult<ContentArticleCreateResultModel>> CreateDraft(
+        ContentArticleModel model, ContentActor actor)
+    {
+        #region Validate input + Unicode normalize (NFC)
+
+        // Lỗi validation → trả VALIDATION_ERROR với Details (không throw)
+        model = NormalizeUnicode(model);
+        var validation = ValidateForm(model);
+        if (!validation.Ok)
+        {
+            return ContentStoreResult<ContentArticleCreateResultModel>.Fail(
+                validation.ErrorCode ?? "VALIDATION_ERROR",
+                validation.Message ?? "Soạn bài payload sai",
+                validation.Details);
+        }
+
+        #endregion Validate input + Unicode normalize (NFC)
+
+        #region Gate: ImageSpecValidator + ScorePassGate
+
+        // This check runs after ValidateForm, so DraftedBy is known to be non-blank here. The
+        // comparison is ordinal and untrimmed: "alice " does not match "alice". The stored value,
+        // however, is trimmed later.
+        if (!model.DraftedBy.Equals(actor.Name, StringComparison.Ordinal))
+        {
+            return Fail(ContentStoreResultCode.VALIDATION_ERROR,
+                $"DraftedBy phải khớp người tạo (API-controlled): \"{model.DraftedBy}\" ≠ \"{actor.Name}\" (CONTENT_ROUTINE_ACTOR chỉ được dùng cho nhân sự cố định)");
+        }
+
+        // The image and self-score gates apply only to actors the gate service flags. Other actors
+        // skip both checks, and the result reports which path was taken through GateEnforced.
+        if (_gate.RequiresFacebookPageValidation(actor))
+        {
+            ContentValidationError? gate = _imageValidator.ValidateAll(model.Images, model.Footer);
+            if (gate != null)
+            {
+                return Fail(ContentStoreResultCode.VALIDATION_ERROR, gate.Message, gate.Extra);
+            }
+
+            // The image gate runs before the score gate, so only the first failure is reported. A
+            // draft that fails both checks shows just the image error.
+            gate = _scoreValidator.ValidatePassGate(model.SelfScore);
+            if (gate != null)
+            {
+                return Fail(ContentStoreResultCode.VALIDATION_ERROR, gate.Message, gate.Extra);
+            }
+        }
+
+        #endregion Gate: ImageSpecValidator + ScorePassGate
+
+        #region Resolve topic + authors + dates
+
+        string topicCode = model.TopicCode.Trim();
+        // The slug is not lowercased. The SlugRegex match already forces lowercase, while
+        // SuggestSlug compares case-insensitively.
+        string slug = model.Slug;
+
+        // The topic code is trimmed here and used for the lookup, the duplicate check and the
+        // stored value. The slug is used as given, and ValidateForm's pattern already rules out
+        // surrounding spaces.
+        ContentTopic? topic = await _topicRepo.Query().FirstOrDefaultAsync(t => t.Code == topicCode);
+        if (topic == null)
+        {
+            return Fail(ContentStoreResultCode.TOPIC_NOT_FOUND,
+                $"TopicCode {topicCode} chưa có trong bảng ContentTopic — seed 152 topic trước khi soạn bài");
+        }
+
+        // AuthorId/CheckerId (nếu có) phải tồn tại trong ContentAuthor
+        if (!string.IsNullOrWhiteSpace(model.AuthorId))
+        {
+            ContentAuthor? authorById = await _authorRepo.Query().FirstOrDefaultAsync(a => a.Id == model.AuthorId);
+            if (authorById == null)
+            {
+                return Fail(ContentStoreResultCode.AUTHOR_NOT_FOUND, $"Không tìm thấy ContentAuthor id={model.AuthorId}");
+            }
+        }
+
+        if (!string.IsNullOrWhiteSpace(model.CheckerId))
+        {
+            ContentAuthor? checkerById = await _authorRepo.Query().FirstOrDefaultAsync(a => a.Id == model.CheckerId);
+            if (checkerById == null)
+            {
+                return Fail(ContentStoreResultCode.AUTHOR_NOT_FOUND,
+                    $"Không tìm thấy ContentAuthor (checker) id={model.CheckerId}");
+            }
+        }
+
+        ContentArticleStatus newStatus = ParseStatus(model.Status, ContentArticleStatus.Draft);
+        // An explicit PublishedAt always wins. Without one, only a Published status gets the
+        // current UTC time, and any other status keeps null. For example, Status="Published" with
+        // no date is stored as published now.
+        DateTime? publishedAt = model.PublishedAt ?? (newStatus == ContentArticleStatus.Published ? DateTime.UtcNow : (DateTime?)null);
+
+        #endregion Resolve topic + authors + dates
+
+        #region TX — khởi tạo ExecutionStrategy + transaction
+
+        IExecutionStrategy strategy = _articleRepo.CreateExecutionStrategy();
+
+        // Retrying strategies such as SqlServerRetryingExecutionStrategy reject user-opened
+        // transactions, so the transaction is opened inside the lambda. On a transient failure the
+        // whole body reruns, including the duplicate checks and inserts. Any state the lambda
+        // captures must therefore be safe to reuse across attempts.
+        return await strategy.ExecuteAsync(async () =>
+        {
+            await using IDbContextTransaction transaction = await OpenTransactionInStrategy();
+
+            #region Kiểm tra trùng BÊN TRONG transaction
+
+            // Topic đã có bài → không tạo bài mới đè lên
+            IQueryable<ContentArticle> topicTakenQuery = _articleRepo.Query()
+                .Where(a => a.TopicCode == topicCode);
+
+            // Any article on the topic blocks creation, whatever its status, even Archived or
+            // Rejected. Only the failure code and the message differ between Published and other
+            // statuses. The unique index TopicCodeUniqueIndex guards the same rule if two requests
+            // pass this check at once.
+            ContentArticle? anyExisting = await topicTakenQuery.FirstOrDefaultAsync();
+
+            if (anyExisting != null)
+            {
+                string wireCode = anyExisting.Status == ContentArticleStatus.Published
+                    ? ContentStoreResultCode.TOPIC_ALREADY_PUBLISHED
+                    : ContentStoreResultCode.NEW_TOPIC_LWP_EXISTS;
+
+                string message = anyExisting.Status == ContentArticleStatus.Published
+                    ? $"Topic {topicCode} đã Published — cần bài viết mới khác slug, không ghi đè"
+                    : $"Topic {topicCode} đang có bài viết ở trạng thái {anyExisting.Status}; để viết lại hãy Archive/Reject bản cũ";
+
+                return Fail(wireCode, message,
+                    new Dictionary<string, object> { ["existingArticleId"] = anyExisting.Id });
+            }
+
+            // This slug check only looks at the URL-record side. Duplicate slugs on ContentArticle
+            // itself are left to the index SlugUniqueIndex. An inactive URL record still blocks
+            // the slug, and its IsActive value is returned in the extra data so the caller can
+            // tell the two cases apart.
+            ContentUrlRecord? freshLwpUrlRecord = await ContentUrlRecordQuery()
+                .FirstOrDefaultAsync(u => u.Slug == slug);
+
+            if (freshLwpUrlRecord != null)
+            {
+                Dictionary<string, object> extra = new Dictionary<string, object>
+                {
+                    ["existingId"] = freshLwpUrlRecord.Id,
+                    ["conflictType"] = freshLwpUrlRecord.ContentType.ToString(),
+                    ["conflictActive"] = freshLwpUrlRecord.IsActive
+                };
+
+                string detail = freshLwpUrlRecord.IsActive ? "đang active" : "đã deactivate";
+
+                return Fail(FormatNiche(ContentStoreResultCode.NEW_TOPIC_CONFLICT),
+                    $"Slug {slug} đã tồn tại trong quản lý URL (type={freshLwpUrlRecord.ContentType}, {detail})",
+                    extra);
+            }
+
+            #endregion Kiểm tra trùng BÊN TRONG transaction
+
+            #region Insert bài + ảnh + version v1 + audit log
+
+            var article = new ContentArticle
+            {
+                TopicCode = topicCode,
+                Slug = slug,
+                Title = model.Title.Trim(),
+                AltTitlesJson = ContentStoreJson.Serialize(model.AltTitles),
+                MetaDescription = Truncate(model.MetaDescription.Trim(), MetaDescriptionMaxLength),
+                SearchIntent = model.SearchIntent!.Value,
+                PrimaryKeyword = model.PrimaryKeyword.Trim(),
+                SecondaryKeywordsJson = ContentStoreJson.Serialize(model.SecondaryKeywords),
+                Cta = Truncate(model.Cta?.Trim(), CtaMaxLength),
+                BriefJson = ContentStoreJson.Serialize(model.Brief),
+                BodyFormat = string.IsNullOrWhiteSpace(model.BodyFormat) ? FormatHtml : model.BodyFormat!.Trim(),
+                BodyMarkdown = model.BodyMarkdown,
+                FaqJson = ContentStoreJson.Serialize(model.Faq),
+                FooterJson = ContentStoreJson.Serialize(model.Footer),
+                SelfScoreJson = ContentStoreJson.Serialize(model.SelfScore),
+                DraftedBy = Truncate(model.DraftedBy.Trim(), DraftedByMaxLength),
+                DraftedAt = DateTime.UtcNow,
+                AuthorId = string.IsNullOrWhiteSpace(model.AuthorId) ? null : model.AuthorId!.Trim(),
+                AuthorName = string.IsNullOrWhiteSpace(model.AuthorName) ? (string?)null : model.AuthorName!.Trim(),
+                CheckerId = string.IsNullOrWhiteSpace(model.CheckerId) ? null : model.CheckerId!.Trim(),
+                CheckerName = string.IsNullOrWhiteSpace(model.CheckerName) ? (string?)null : model.CheckerName!.Trim(),
+                Status = newStatus,
+                ApprovedAt = null,
+                PublishedAt = publishedAt,
+                IsActive = false
+            };
+
+            // The generated id is needed before the images are built, because each ContentImage
+            // carries the article id. Inserting the images first would leave them without a parent
+            // key.
+            long articleId = await _articleRepo.InsertGetIdAsync(article);
+
+            List<ContentImage> images = BuildImages(model.Images, articleId);
+
+            await _imageRepo.InsertAsync(images);
+
+            // Images are attached after they are inserted so that the version snapshot and the
+            // audit JSON below include them. If this assignment moves after SnapshotVersion,
+            // version v1 is recorded without images.
+            article.Images = images;
+
+            ContentArticleVersion version = await SnapshotVersion(
+                article,
+                new Dictionary<string, object?> { ["action"] = "create" },
+                actor);
+
+            await WriteAudit(articleId.ToString(), ContentAuditLogAction.Create, null, ContentStoreJson.Serialize(article), versionNo: null, actor, "soạn bài mới " + article.Slug);
+
+            _logger.LogWarning("[ContentArticleService] Created draft article={ArticleId} topic={TopicCode} slug={Slug} by {Actor}",
+                article.Id, article.TopicCode, article.Slug, actor.Name);
+
+            #endregion Insert bài + ảnh + version v1 + audit log
+
+            #region Commit + kết quả
+
+            // The commit comes last, after the version and audit rows are written. A failure
+            // anywhere earlier rolls everything back when the transaction is disposed, so the
+            // article, images, version and audit are never partly saved.
+            await transaction.CommitAsync();
+
+            return ContentStoreResult<ContentArticleCreateResultModel>.Success(new ContentArticleCreateResultModel
+            {
+                ArticleId = article.Id,
+                TopicCode = article.TopicCode,
+                Slug = article.Slug,
+                Status = article.Status.ToString(),
+                VersionNo = version.VersionNo,
+                ImageCount = images.Count,
+                GateEnforced = _gate.RequiresFacebookPageValidation(actor),
+                SelfScorePassed = model.SelfScore?.Pass == true
+            }, "Tạo bản nháp bài viết thành công");
+
+            #endregion Commit + kết quả
+        });
+
+        #endregion TX — khởi tạo ExecutionStrategy + transaction
+    }
+
+    #endregion CreateDraft
+
+    #region Unicode normalize (NFC)
+
+    // Chuẩn hoá NFC toàn bộ chuỗi trong model qua vòng serialize/deserialize JSON
+    private static T NormalizeUnicode<T>(T model) where T : class
+    {
+        string json = ContentStoreJson.Serialize(model);
+        // If the serialized JSON is already NFC, the original instance is returned unchanged and
+        // no copy is made. Callers must not rely on getting a new object back.
+        if (string.IsNullOrEmpty(json) || json.IsNormalized(NormalizationForm.FormC))
+        {
+            return model;
+        }
+
+        try
+        {
+            // Normalize throws ArgumentException on invalid code points such as lone surrogates.
+            // In that case, or when deserialization gives null, the model falls back to its
+            // un-normalized form instead of failing the request.
+            T? normalized = ContentStoreJson.Deserialize<T>(json.Normalize(NormalizationForm.FormC));
+            return normalized ?? model;
+        }
+        catch (ArgumentException)
+        {
+            return model;
+        }
+    }
+
+    #endregion Unicode normalize (NFC)
+
+    #region ValidateForm
+
+    /// <inheritdoc />
+    public ContentStoreValidationResult CheckForm(ContentArticleModel model)
+    {
+        return ValidateForm(model);
+    }
+
+    // Thứ tự: required → pattern → length/count
+    private static ContentStoreValidationResult ValidateForm(ContentArticleModel model)
+    {
+        var result = new ContentStoreValidationResult();
+
+        if (string.IsNullOrWhiteSpace(model.TopicCode))
+        {
+            result.AddError("VALIDATION_ERROR", "REQUIRED", "TopicCode", "Thiếu TopicCode", null, null);
+        }
+        else if (!ContentTopicCode.IsValid(model.TopicCode.Trim()))
+        {
+            result.AddError("VALIDATION_ERROR", "FORMAT", "TopicCode", "TopicCode phải có dạng W2-01 (^W[0-9]{1,2}-[0-9]{2}$)", null, null);
+        }
+
+        if (string.IsNullOrWhiteSpace(model.Slug))
+        {
+            result.AddError("VALIDATION_ERROR", "REQUIRED", "Slug", "Thiếu Slug", null, null);
+        }
+        else
+        {
+            if (!SlugRegex.IsMatch(model.Slug))
+            {
+                result.AddError("VALIDATION_ERROR", "FORMAT", "Slug", "Slug chỉ gồm a-z, 0-9 và dấu gạch ngang giữa các cụm (^[a-z0-9]+(-[a-z0-9]+)*$)", null, null);
+            }
+
+            CheckMaxLength(result, "Slug", model.Slug, SlugMaxLength);
+        }
+
+        if (string.IsNullOrWhiteSpace(model.Title))
+        {
+            result.AddError("VALIDATION_ERROR", "REQUIRED", "Title", "Thiếu Title", null, null);
+        }
+        else
+        {
+            CheckMaxLength(result, "Title", model.Title.Trim(), TitleMaxLength);
+        }
+
+        List<string> altTitles = model.AltTitles ?? new List<string>();
+        // Exactly two non-blank alternate titles are required. Three titles, or two with one
+        // blank, fail with the same COUNT error. The length loop below still checks every entry
+        // whatever the count.
+        if (altTitles.Count != 2 || altTitles.Any(string.IsNullOrWhiteSpace))
+        {
+            result.AddError("VALIDATION_ERROR", "COUNT", "AltTitles",
+                $"AltTitles phải có đúng 2 tiêu đề thay thế không rỗng, hiện có {altTitles.Count}", null, null);
+        }
+
+        for (int index = 0; index < altTitles.Count; index++)
+        {
+            CheckMaxLength(result, $"AltTitles[{index}]", altTitles[index], AltTitleMaxLength);
+        }
+
+        if (string.IsNullOrWhiteSpace(model.MetaDescription))
+        {
+            result.AddError("VALIDATION_ERROR", "REQUIRED", "MetaDescription", "Thiếu MetaDescription", null, null);
+        }
+        else
+        {
+            CheckMaxLength(result, "MetaDescription", model.MetaDescription.Trim(), MetaDescriptionMaxLength);
+        }
+
+        if (!model.SearchIntent.HasValue)
+        {
+            result.AddError("VALIDATION_ERROR", "REQUIRED", "SearchIntent", "Thiếu SearchIntent", null, null);
+        }
+
+        if (string.IsNullOrWhiteSpace(model.PrimaryKeyword))
+        {
+            result.AddError("VALIDATION_ERROR", "REQUIRED", "PrimaryKeyword", "Thiếu PrimaryKeyword", null, null);
+        }
+        else
+        {
+            CheckMaxLength(result, "PrimaryKeyword", model.PrimaryKeyword.Trim(), PrimaryKeywordMaxLength);
+        }
+
+        // Cta is optional and checked untrimmed, so trailing spaces count toward the
+        // 1000-character limit. The stored value is trimmed.
+        CheckMaxLength(result, "Cta", model.Cta, CtaMaxLength);
+
+        if (model.Brief == null)
+        {
+            result.AddError("VALIDATION_ERROR", "REQUIRED", "Brief", "Thiếu phần (a) Brief", null, null);
+        }
+        else
+        {
+            if (string.IsNullOrWhiteSpace(model.Brief.PillarLink))
+            {
+                result.AddError("VALIDATION_ERROR", "REQUIRED", "Brief.PillarLink", "Brief thiếu PillarLink (link trang trụ)", null, null);
+            }
+
+            // Blank entries do not count toward the minimum. For example, ["a", "", "b"] counts as
+            // 2 and passes, while ["a", " "] counts as 1 and fails.
+            int lateralCount = (model.Brief.LateralLinks ?? new List<string>()).Count(l => !string.IsNullOrWhiteSpace(l));
+            if (lateralCount < 2)
+            {
+                result.AddError("VALIDATION_ERROR", "COUNT", "Brief.LateralLinks",
+                    $"Brief cần ít nhất 2 LateralLinks, hiện có {lateralCount}", null, null);
+            }
+        }
+
+        if (string.IsNullOrWhiteSpace(model.BodyMarkdown))
+        {
+            result.AddError("VALIDATION_ERROR", "REQUIRED", "BodyMarkdown", "Thiếu thân bài BodyMarkdown", null, null);
+        }
+
+        if (model.Images == null || model.Images.Count == 0)
+        {
+            result.AddError("VALIDATION_ERROR", "COUNT", "Images", "Bộ ảnh phải có ít nhất 1 dòng (ảnh đại diện)", null, null);
+        }
+        else if (model.Images.Any(i => i == null))
+        {
+            result.AddError("VALIDATION_ERROR", "FORMAT", "Images", "Bộ ảnh có dòng null", null, null);
+        }
+        else
+        {
+            for (int index = 0; index < model.Images.Count; index++)
+            {
+                ValidateImageLengths(result, model.Images[index], index);
+            }
+        }
+
+        if (model.SelfScore == null)
+        {
+            result.AddError("VALIDATION_ERROR", "REQUIRED", "SelfScore", "Thiếu phần (d) phiếu tự chấm SelfScore", null, null);
+        }
+
+        if (string.IsNullOrWhiteSpace(model.DraftedBy))
+        {
+            result.AddError("VALIDATION_ERROR", "REQUIRED", "DraftedBy", "Thiếu DraftedBy (\"claude-routine\" hoặc tên người)", null, null);
+        }
+        else
+        {
+            CheckMaxLength(result, "DraftedBy", model.DraftedBy.Trim(), DraftedByMaxLength);
+        }
+
+        return result;
+    }
+
+    private static void ValidateImageLengths(ContentStoreValidationResult v, ContentImageModel img, int index)
+    {
+        string prefix = $"Images[{index}]";
+        CheckMaxLength(v, prefix + ".H2Key", img.H2Key, ImageH2KeyMaxLength);
+        CheckMaxLength(v, prefix + ".CaptionAlt", img.CaptionAlt, ImageCaptionAltMaxLength);
+        CheckMaxLength(v, prefix + ".NoneReason", img.NoneReason, ImageNoneReasonMaxLength);
+        CheckMaxLength(v, prefix + ".StyleBaseVersion", img.StyleBaseVersion, ImageStyleBaseVersionMaxLength);
+        // FrameCode and Lane are trimmed before their length is checked, so padding does not count
+        // against the 4 and 1 character limits. The other image fields are checked untrimmed.
+        CheckMaxLength(v, prefix + ".FrameCode", img.FrameCode?.Trim(), ImageFrameCodeMaxLength);
+        CheckMaxLength(v, prefix + ".Lane", img.Lane?.Trim(), ImageLaneMaxLength);
+    }
+
+    private static void CheckMaxLength(ContentStoreValidationResult v, string field, string? value, int max)
+    {
+        if (value != null && value.Length > max)
+        {
+            v.AddError("VALIDATION_ERROR", "MAX_LENGTH", field, $"{field} dài {value.Length}, tối đa {max} ký tự", null, null);
+        }
+    }
+
+    /// <summary>
+    /// This is a silent cut with no error, used only when saving. ValidateForm has already rejected
+    /// over-long input for the same limits, so the cut is a backstop.
+    /// </summary>
+    private static string Truncate(string? value, int max)
+    {
+        if (string.IsNullOrEmpty(value))
+        {
+            return string.Empty;
+        }
+
+        if (value.Length > max)
+        {
+            return value.Substring(0, max);
+        }
+
+        return value;
+    }
+
+    #endregion ValidateForm
+
+    #region Slug
+
+    // Slug đã dùng ở ContentArticle.Slug hoặc UrlRecord.Slug
+    private async Task<bool> IsSlugTaken(string slug)
+    {
+        bool articleTaken = await _articleRepo.Query().AnyAsync(a => a.Slug == slug);
+        if (articleTaken)
+        {
+            return true;
+        }
+
+        // QueryAll is used here, while the article lookup uses Query. Whatever Query filters out
+        // of articles is still counted as taken on the URL side.
+        return await _urlRecordRepo.QueryAll().AnyAsync(u => u.Slug == slug);
+    }
+
+    // Gợi ý slug-2 … slug-(SlugSuggestionTries+1) đầu tiên còn trống ở cả 2 bảng
+    private async Task<string?> SuggestSlug(string slug)
+    {
+        // Candidates run from slug-2 to slug-21 (Range(2, 20)). If all 20 are taken, the result is
+        // null and no suggestion is offered.
+        List<string> candidates = Enumerable.Range(2, SlugSuggestionTries)
+            .Select(i => $"{slug}-{i}")
+            .ToList();
+
+        // Taken slugs are matched without regard to case, so a stored "Foo-2" also blocks the
+        // candidate "foo-2".
+        var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+        taken.UnionWith(await _articleRepo.Query()
+            .Where(a => candidates.Contains(a.Slug))
+            .Select(a => a.Slug)
+            .ToListAsync());
+
+        taken.UnionWith(await _urlRecordRepo.QueryAll()
+            .Where(u => candidates.Contains(u.Slug))
+            .Select(u => u.Slug)
+            .ToListAsync());
+
+        return candidates.FirstOrDefault(c => !taken.Contains(c));
+    }
+
+    #endregion Slug
+
+    private static ContentStoreResult<ContentArticleCreateResultModel> Fail(
+        string code, string message, Dictionary<string, object>? extra = null)
+    {
+        return ContentStoreResult<ContentArticleCreateResultModel>.Fail(code, message, null, extra);
+    }
+
+    #region Đọc chi tiết
+
+    /// <inheritdoc />
+    public async Task<ContentArticleDetailModel?> GetById(int id)
+    {
+        ContentArticle? article = await DetailQuery().FirstOrDefaultAsync(a => a.Id == id);
+        if (article == null)
+        {
+            return null;
+        }
+
+        ContentImageKitSnapshot? kit = await _imageKit.GetSnapshot();
+        return BuildDetail(article, kit);
+    }
+
+    /// <inheritdoc />
+    public async Task<ContentArticleDetailModel?> GetByTopicCode(string topicCode)
+    {
+        if (string.IsNullOrWhiteSpace(topicCode))
+        {
+            return null;
+        }
+
+        string code = topicCode.Trim();
+        ContentArticle? article = await DetailQuery().FirstOrDefaultAsync(a => a.TopicCode == code);
+        if (article == null)
+        {
+            return null;
+        }
+
+        ContentImageKitSnapshot? kit = await _imageKit.GetSnapshot();
+        return BuildDetail(article, kit);
+    }
+
+    private IQueryable<ContentArticle> DetailQuery()
+    {
+        // The query is read-only with no tracking. AsSplitQuery loads each Include in its own
+        // round trip, which avoids the row multiplication from joining Images with the other
+        // includes.
+        return _articleRepo.Query()
+            .AsNoTracking()
+            .Include(a => a.Topic)
+            .Include(a => a.Author)
+            .Include(a => a.Checker)
+            .Include(a => a.Images)
+            .AsSplitQuery();
+    }
+
+    // Ghép model chi tiết: giải JSON các phần cấu trúc + prompt đầy đủ/khung cho từng ảnh
+    private static ContentArticleDetailModel BuildDetail(ContentArticle article, ContentImageKitSnapshot? kit)
+    {
+        ContentArticleDetailModel detail = article.ToDetailModel();
+        detail.AltTitles = ContentStoreJson.DeserializeStringList(article.AltTitlesJson);
+        detail.SecondaryKeywords = ContentStoreJson.DeserializeStringList(article.SecondaryKeywordsJson);
+        detail.Brief = ContentStoreJson.Deserialize<ContentArticleBriefModel>(article.BriefJson);
+        detail.Faq = ContentStoreJson.Deserialize<List<ContentFaqModel>>(article.FaqJson) ?? new List<ContentFaqModel>();
+        detail.Footer = ContentStoreJson.Deserialize<ContentArticleFooterModel>(article.FooterJson);
+        detail.SelfScore = ContentStoreJson.Deserialize<ContentSelfScoreModel>(article.SelfScoreJson);
+        // Soft-deleted images are dropped here in memory, after loading, and the rest are ordered
+        // by OrderNo for display.
+        detail.Images = (article.Images ?? new List<ContentImage>())
+            .Where(i => !i.IsDeleted)
+            .OrderBy(i => i.OrderNo)
+            .Select(i => i.ToItem())
+            .ToList();
+
+        // When no image-kit snapshot exists, an empty one is used, so prompts are still composed
+        // without style bases and no frame details are filled in.
+        kit ??= new ContentImageKitSnapshot();
+
+        foreach (ContentImageItem image in detail.Images)
+        {
+            ContentPromptComposer.ComposeResult composed = ContentPromptComposer.Compose(
+                image.PromptEn, image.Lane, image.StyleBaseVersion, image.DoNotExtra, kit.StyleBases);
+            image.FullPromptEn = composed.FullPrompt;
+            image.StyleBaseMissing = composed.StyleBaseMissing;
+            image.StyleBaseCodeUsed = composed.StyleBaseCode;
+
+            // Frame codes are matched without regard to case. If no frame matches, the image's
+            // frame fields keep whatever ToItem set.
+            ContentImageFrameItem? frame = kit.Frames.FirstOrDefault(
+                f => string.Equals(f.Code, image.FrameCode, StringComparison.OrdinalIgnoreCase));
+            if (frame != null)
+            {
+                image.FrameName = frame.Name;
+                image.FrameDescription = frame.Description;
+                image.FrameTemplateUrl = frame.TemplateUrl;
+                image.FrameIsManual = frame.IsManual;
+            }
+        }
+
+        detail.ImageReferences = kit.References ?? new List<ContentImageReferenceItem>();
+        return detail;
+    }
+
+    #endregion Đọc chi tiết
+}
+
+#endregion Content article service

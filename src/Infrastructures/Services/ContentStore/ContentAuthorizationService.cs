@@ -1,0 +1,8 @@
+using Fenlelix.Framework.DTO.Results.Auth;
+using Soldevel.BackEnd.Infrastructures.DTO.Constants;
+using Soldevel.BackEnd.Infrastructures.DTO.Models.ContentStore;
+using Soldevel.BackEnd.Infrastructures.Mcp;
+
+namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
+{
+}

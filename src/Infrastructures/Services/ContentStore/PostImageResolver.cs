@@ -1,0 +1,3 @@
+namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
+{
+}

@@ -1,0 +1,297 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
+using Fenlelix.Framework.Data.Domains.Network;
+using Fenlelix.Framework.Data.Enums;
+using Fenlelix.Framework.Data.Mappings.DbContexts;
+using Fenlelix.Framework.Data.Repositories;
+using Fenlelix.Framework.Infrastructures.Helpers;
+using Fenlelix.Framework.Infrastructures.Services;
+using Fenlelix.Framework.Infrastructures.Services.Network;
+using Microsoft.EntityFrameworkCore;
+
+namespace Soldevel.BackEnd.Infrastructures.Services.Network
+{
+    public partial class FranchisePortalAccessCodeService : IFranchisePortalAccessCodeService
+    {
+        private static readonly Regex PhoneRegex = new(@"^0\d{9,10}$", RegexOptions.Compiled);
+        private static readonly Regex ProvinceCodeRegex = new(@"^[0-9A-Za-z]{1,16}$", RegexOptions.Compiled);
+
+        public async Task<List<FranchisePortalAccessHistoryItem>> GetHistoryAsync(int id, FranchisePortalActor actor)
+        {
+            // The code must be visible to this actor; a code outside the actor's scope returns
+            // null the same way as a code that does not exist.
+            System.Linq.IQueryable<FranchisePortalAccessCode> scoped = await ScopedAsync(actor);
+            if (!await scoped.AnyAsync(x => x.Id == id))
+            {
+                return null;
+            }
+
+            // History is newest first with id breaking ties on equal timestamps, and is limited to
+            // the latest 500 rows.
+            List<FranchisePortalAccessHistory> rows = await _historyRepository.Query().AsNoTracking()
+                .Where(h => h.AccessCodeId == id)
+                .OrderByDescending(h => h.CreatedTime).ThenByDescending(h => h.Id)
+                .Take(500).ToListAsync();
+            return rows.Select(ToHistoryItem).ToList();
+        }
+
+        public async Task<FranchisePortalEventsItem> GetEventsAsync(int id, int pageIndex, int pageSize,
+            FranchisePortalActor actor)
+        {
+            System.Linq.IQueryable<FranchisePortalAccessCode> scoped = await ScopedAsync(actor);
+            if (!await scoped.AnyAsync(x => x.Id == id))
+            {
+                return null;
+            }
+
+            // A pageSize of zero or less falls back to 20, and a larger one is capped at
+            // MaxPageSize; pageIndex below 1 is treated as page 1. For example, page 3 of size 20
+            // skips 40 rows.
+            int size = pageSize > 0 ? Math.Min(pageSize, MaxPageSize) : 20;
+            int index = Math.Max(1, pageIndex);
+            System.Linq.IQueryable<FranchisePortalEvent> events = _dbContext.FranchisePortalEvents.AsNoTracking();
+            // Total count and page rows both come from the same timeline query, so TotalRecord
+            // matches what paging walks through.
+            System.Linq.IQueryable<FranchisePortalEvent> timeline =
+                FranchisePortalEventQueries.Timeline(events, id);
+            int total = await timeline.CountAsync();
+            List<FranchisePortalEvent> rows = await timeline
+                .Skip((index - 1) * size).Take(size).ToListAsync();
+
+            List<FranchisePortalSectionTotalRow> totals = await FranchisePortalEventQueries
+                .SectionTotals(events, id)
+                .ToListAsync();
+            // Titles are fetched for sections seen on this page and in the totals together, so one
+            // query serves both lists; it is skipped when neither has a section.
+            List<int> sectionIds = rows.Where(r => r.SectionId != null).Select(r => r.SectionId.Value)
+                .Concat(totals.Select(t => t.SectionId)).Distinct().ToList();
+            List<FranchisePortalSection> sections = sectionIds.Count == 0
+                ? new List<FranchisePortalSection>()
+                : await _sectionRepository.QueryAll().AsNoTracking()
+                    .Where(s => sectionIds.Contains(s.Id)).ToListAsync();
+            Dictionary<int, string> titles = sections.ToDictionary(s => s.Id, s => s.Title);
+            Dictionary<int, int> orders = sections.ToDictionary(s => s.Id, s => s.SortOrder);
+            return new FranchisePortalEventsItem
+            {
+                Items = rows.Select(e =>
+                {
+                    return new FranchisePortalEventItem
+                    {
+                        Id = e.Id,
+                        VisitId = e.VisitId,
+                        SectionId = e.SectionId,
+                        SectionTitle = e.SectionId is int sid ? titles.GetValueOrDefault(sid) : null,
+                        EventType = e.EventType,
+                        EventTypeName = EnumHelper.GetDescription(e.EventType),
+                        Detail = e.Detail,
+                        DurationSec = e.DurationSec,
+                        At = e.At,
+                    };
+                }).ToList(),
+                TotalRecord = total,
+                PageIndex = index,
+                PageSize = size,
+                SectionTotals = totals
+                    .OrderBy(t => orders.GetValueOrDefault(t.SectionId, int.MaxValue))
+                    .ThenBy(t => t.SectionId)
+                    .Select(t => new FranchisePortalSectionTotalItem
+                    {
+                        SectionId = t.SectionId,
+                        SectionTitle = titles.GetValueOrDefault(t.SectionId),
+                        DurationSec = t.DurationSec,
+                        OpenCount = t.OpenCount,
+                    }).ToList(),
+            };
+        }
+
+        private static FranchisePortalAccessCodeCreateResult CreateFailed(string message)
+        {
+            return new FranchisePortalAccessCodeCreateResult { Result = Fenlelix.Framework.DTO.Result.Failed, Message = message };
+        }
+
+        /// <summary>
+        /// Returns the plain code only after its hash is seen to be unused, trying up to five fresh
+        /// codes; null means all five hashes were already taken.
+        /// </summary>
+        private async Task<string> NewCodeAsync()
+        {
+            for (int attempt = 0; attempt < 5; attempt++)
+            {
+                string code = FranchisePortalAccessRules.GenerateCode();
+                string hash = _codeHasher.Hash(code);
+                if (!await _repository.QueryAll().AnyAsync(x => x.CodeHash == hash))
+                {
+                    return code;
+                }
+            }
+
+            return null;
+        }
+
+        private async Task<int> CodeDaysAsync()
+        {
+            string raw = await _appConfigService.GetConfigValueAsync(CodeDaysConfigKey);
+            // A missing, unparsable or out-of-range setting (below 1 or above MaxCodeDays) falls
+            // back to seven days.
+            return int.TryParse(raw, out int days) && days >= 1 && days <= MaxCodeDays ? days : 7;
+        }
+
+        /// <summary>
+        /// Returns either a comma-joined value or an error, never both; an empty or null list gives
+        /// (null, null), meaning no province restriction rather than an error.
+        /// </summary>
+        private static (string value, string error) NormalizeProvinceCodes(System.Collections.Generic.IEnumerable<string> codes)
+        {
+            // Blank entries are dropped and duplicates differing only in case are merged, keeping
+            // the first spelling seen; for example " HN", "hn", "" becomes "HN".
+            var normalized = (codes ?? System.Linq.Enumerable.Empty<string>())
+                .Select(code => (code ?? string.Empty).Trim())
+                .Where(code => code.Length > 0)
+                .Distinct(System.StringComparer.OrdinalIgnoreCase)
+                .ToList();
+
+            if (normalized.Count == 0)
+            {
+                return (null, null);
+            }
+
+            // The count limit and the per-code pattern are checked before joining, and the joined
+            // length is checked after, since many short codes can still exceed the column limit.
+            if (normalized.Count > MaxProvinceCodes
+                || normalized.Any(code => !ProvinceCodeRegex.IsMatch(code)))
+            {
+                return (null, "Danh sách tỉnh không hợp lệ.");
+            }
+
+            string csv = string.Join(',', normalized);
+            return csv.Length <= MaxProvinceCodesLength
+                ? (csv, null)
+                : (null, "Danh sách tỉnh quá dài.");
+        }
+
+        /// <summary>
+        /// The save and its history row are written in one transaction: a false result or an
+        /// exception rolls back both, so history is never left without its change or the reverse.
+        /// </summary>
+        private async Task<bool> SaveWithHistoryAsync(
+            System.Func<Task<bool>> save,
+            System.Func<FranchisePortalAccessHistory> buildHistory)
+        {
+            using var transaction = _repository.BeginTransaction();
+            try
+            {
+                bool ok = await save();
+                if (!ok)
+                {
+                    transaction.Rollback();
+                    return false;
+                }
+
+                // buildHistory runs only after a successful save, so it can read values the save
+                // produced.
+                await _historyRepository.InsertAsync(buildHistory());
+                transaction.Commit();
+                return true;
+            }
+            catch
+            {
+                transaction.Rollback();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Creator and updater are set to the same actor and time because a history row is written
+        /// once.
+        /// </summary>
+        private static FranchisePortalAccessHistory History(
+            int accessCodeId,
+            FranchisePortalAccessHistoryAction action,
+            FranchisePortalActor actor,
+            DateTimeOffset at,
+            System.Collections.Generic.IReadOnlyCollection<string> detail = null)
+        {
+            return new FranchisePortalAccessHistory
+            {
+                AccessCodeId = accessCodeId,
+                Action = action,
+                Detail = detail != null && detail.Count > 0 ? string.Join('\n', detail) : null,
+                CreatedTime = at,
+                UpdatedTime = at,
+                CreatedBy = actor.UserId,
+                CreatedByUserName = actor.UserName,
+                UpdatedBy = actor.UserId,
+                UpdatedByUserName = actor.UserName,
+            };
+        }
+
+        private static FranchisePortalAccessHistoryItem ToHistoryItem(FranchisePortalAccessHistory x)
+        {
+            return new FranchisePortalAccessHistoryItem
+            {
+                Id = x.Id,
+                Action = x.Action,
+                ActionName = EnumHelper.GetDescription(x.Action),
+                Detail = x.Detail,
+                ByUserId = x.CreatedBy,
+                ByUserName = x.CreatedByUserName,
+                At = x.CreatedTime,
+            };
+        }
+
+        private sealed record PriceSummary(string State, string Label, string ProvinceName);
+
+        private static T Fill<T>(
+            T item,
+            FranchisePortalAccessCode x,
+            DateTimeOffset now,
+            int unlockedCount,
+            int activeSectionCount)
+            where T : FranchisePortalAccessCodeItem
+        {
+            string state = FranchisePortalAccessCodeStates.Of(x, now);
+            item.Id = x.Id;
+            item.CodePrefix = x.CodePrefix;
+            item.FranchiseLeadId = x.FranchiseLeadId;
+            item.FranchiseLeadCode = x.FranchiseLeadId is int lead
+                ? FranchiseLeadOptions.FormatRegistrationCode(lead)
+                : null;
+            item.CustomerName = x.CustomerName;
+            item.CustomerPhone = x.CustomerPhone;
+            item.State = state;
+            // The state must be a key of Labels, otherwise this indexer throws.
+            item.StateName = FranchisePortalAccessCodeStates.Labels[state];
+            item.ExpiresAt = x.ExpiresAt;
+            item.RevokedAt = x.RevokedAt;
+            item.RevokedByUserName = x.RevokedByUserName;
+            item.RevokedReason = x.RevokedReason;
+            item.ProvinceCodes = FranchisePortalAccessRules.ProvinceCodeList(x.ProvinceCodes).ToList();
+            item.Note = x.Note;
+            item.LastAccessAt = x.LastAccessAt;
+            item.AccessCount = x.AccessCount;
+            item.QuestionCount = x.QuestionCount;
+            item.UnlockedCount = unlockedCount;
+            item.ActiveSectionCount = activeSectionCount;
+            item.CreatedTime = x.CreatedTime;
+            item.CreatedByUserName = x.CreatedByUserName;
+            return item;
+        }
+
+        private static string FormatTime(DateTimeOffset value)
+        {
+            // Times are shown at a fixed UTC+7 offset regardless of the value's own offset.
+            return value.ToOffset(TimeSpan.FromHours(7)).ToString("dd/MM/yyyy HH:mm");
+        }
+
+        private static string TrimToNull(string value)
+        {
+            // Whitespace-only input becomes null so blank fields are stored as absent rather than
+            // as empty strings.
+            return string.IsNullOrWhiteSpace(value) ? (string)null : value.Trim();
+        }
+    }
+}

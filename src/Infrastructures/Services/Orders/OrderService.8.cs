@@ -1,0 +1,5 @@
+namespace Soldevel.BackEnd.Infrastructures.Services.Orders;
+
+public partial class OrderService : IOrderService
+{
+}

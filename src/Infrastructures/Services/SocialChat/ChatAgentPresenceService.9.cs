@@ -1,0 +1,5 @@
+namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat;
+
+public partial class ChatAgentPresenceService : IChatAgentPresenceService
+{
+}

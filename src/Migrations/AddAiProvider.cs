@@ -1,0 +1,16 @@
+using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Soldevel.BackEnd.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(LadaDbContext))]
+    [Migration("20260627092754_AddAiProvider")]
+    public partial class AddAiProvider : Migration
+    {
+
+    }
+}

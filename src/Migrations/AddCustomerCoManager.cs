@@ -1,0 +1,14 @@
+using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+#nullable disable
+
+namespace Soldevel.BackEnd.Migrations
+{
+    public partial class AddCustomerCoManager : Migration
+    {
+    }
+}

@@ -1,0 +1,9 @@
+#nullable disable
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Soldevel.BackEnd.Migrations
+{
+    public partial class AddDepositUserIdToExpense : Migration
+    {
+    }
+}

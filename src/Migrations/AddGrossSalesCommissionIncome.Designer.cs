@@ -1,0 +1,16 @@
+using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+#nullable disable
+
+namespace Soldevel.BackEnd.Migrations
+{
+    [DbContext(typeof(LadaDbContext))]
+    [Migration("20260504071710_AddGrossSalesCommissionIncome")]
+    public partial class AddGrossSalesCommissionIncome : Migration
+    {
+    }
+}

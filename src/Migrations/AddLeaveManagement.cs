@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Soldevel.BackEnd.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddLeaveManagement : Migration
+    {
+    }
+}

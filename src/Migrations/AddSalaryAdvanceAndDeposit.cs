@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Metadata;
+
+#nullable disable
+
+namespace Soldevel.BackEnd.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddSalaryAdvanceAndDeposit : Migration
+    {
+    }
+}

@@ -1,0 +1,17 @@
+#nullable disable
+
+using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Soldevel.BackEnd.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(LadaDbContext))]
+    [Migration("20260720134110_AddSyncOutboxEnvelopeV1")]
+    public partial class AddSyncOutboxEnvelopeV1 : Migration
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+#nullable disable
+
+namespace Soldevel.BackEnd.Migrations
+{
+    [DbContext(typeof(LadaDbContext))]
+    [Migration("20260529053137_AddUserTrack")]
+    public partial class AddUserTrack : Migration { }
+}

@@ -1,0 +1,15 @@
+using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Soldevel.BackEnd.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(LadaDbContext))]
+    [Migration("20260714032258_RenameAllowedRolesToAllowedPermissions")]
+    public partial class RenameAllowedRolesToAllowedPermissions : Migration
+    {
+    }
+}
