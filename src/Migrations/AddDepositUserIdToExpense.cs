@@ -1,5 +1,5 @@
 using System;
-using Fenlelix.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Soldevel.BackEnd.Migrations
 {
-    [DbContext(typeof(FenlelixDbContext))]
+    [DbContext(typeof(LadaDbContext))]
     [Migration("20260808015330_AddDepositUserIdToExpense")]
     public partial class AddDepositUserIdToExpense : Migration
     {

@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Soldevel.BackEnd.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(FenlelixDbContext))]
+    [DbContext(typeof(LadaDbContext))]
     [Migration("20260711085744_AddFuelCardQrCode")]
     public partial class AddFuelCardQrCode : Migration
     {

@@ -1,14 +1,14 @@
 #nullable disable
 
 using System;
-using Fenlelix.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Soldevel.BackEnd.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(FenlelixDbContext))]
+    [DbContext(typeof(LadaDbContext))]
     [Migration("20260715082143_KnowledgeDocMetadataApproval")]
     public partial class KnowledgeDocMetadataApproval : Migration
     {

@@ -2,13 +2,13 @@ using System.Security.Claims;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Cms;
 using Soldevel.BackEnd.Infrastructures.Services.Cms;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Data.Enums;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Cms;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.DTO;
 
 namespace Soldevel.BackEnd.Controllers.Cms
 {

@@ -5,7 +5,7 @@ using Soldevel.BackEnd.Infrastructures.Mcp;
 using Soldevel.BackEnd.Infrastructures.Mcp.Auth;
 using Soldevel.BackEnd.Infrastructures.Networking;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
-using Fenlelix.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Domains.Identity;
 using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;

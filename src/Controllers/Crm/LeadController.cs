@@ -1,5 +1,5 @@
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Crm;
 using Soldevel.BackEnd.Infrastructures.Services.Crm;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
@@ -52,13 +52,13 @@ namespace Soldevel.BackEnd.Controllers.Crm
         [Authorize(Roles = "Lead.AssignManager")]
         public async Task<IActionResult> AssignManager([FromBody] LeadStatusModel model)
         {
-            var result = new Fenlelix.Framework.DTO.BaseResult();
+            var result = new Lada.Framework.DTO.BaseResult();
             var currentUser = UserHelper.GetCurrentUser(User);
             // Claiming a lead writes the caller as owner, so an unresolved id or empty user name
             // stops here before anything is saved.
             if (currentUser.UserId <= 0 || string.IsNullOrEmpty(currentUser.UserName))
             {
-                result.Result = Fenlelix.Framework.DTO.Result.Error;
+                result.Result = Lada.Framework.DTO.Result.Error;
                 result.Message = "Không xác định được người dùng";
                 return Ok(result);
             }
@@ -69,7 +69,7 @@ namespace Soldevel.BackEnd.Controllers.Crm
             model.PicUserName = currentUser.UserName;
             model.UpdatedBy = currentUser.UserId;
             model.UpdatedByUserName = currentUser.UserName;
-            model.LeadStatus = Fenlelix.Framework.Data.Enums.LeadStatus.Qualified;
+            model.LeadStatus = Lada.Framework.Data.Enums.LeadStatus.Qualified;
 
             result = await _leadService.UpdateLeadStatus(model);
             return Ok(result);

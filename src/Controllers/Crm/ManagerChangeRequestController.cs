@@ -1,5 +1,5 @@
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Crm;
 using Soldevel.BackEnd.Infrastructures.Services.Crm;
 using Microsoft.AspNetCore.Authorization;

@@ -1,5 +1,5 @@
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Crm;
 using Soldevel.BackEnd.Infrastructures.Services.Crm;
 using Microsoft.AspNetCore.Authorization;
@@ -56,7 +56,7 @@ namespace Soldevel.BackEnd.Controllers.Crm
             // keeping the same reply shape as a service failure.
             if (!ModelState.IsValid)
             {
-                result.Result = Fenlelix.Framework.DTO.Result.Error;
+                result.Result = Lada.Framework.DTO.Result.Error;
                 result.Message = "Yêu cầu không hợp lệ";
                 return Ok(result);
             }
@@ -66,7 +66,7 @@ namespace Soldevel.BackEnd.Controllers.Crm
             // which receives the model alone.
             if (currentUser == null)
             {
-                result.Result = Fenlelix.Framework.DTO.Result.Error;
+                result.Result = Lada.Framework.DTO.Result.Error;
                 result.Message = "Không xác định được người dùng";
                 return Ok(result);
             }
@@ -85,15 +85,15 @@ namespace Soldevel.BackEnd.Controllers.Crm
 
         [HttpPut("SetAsDefault")]
         [Authorize(Roles = "VatInfo.SetAsDefault")]
-        public async Task<ActionResult<Fenlelix.Framework.DTO.BaseResult>> SetAsDefault(int id)
+        public async Task<ActionResult<Lada.Framework.DTO.BaseResult>> SetAsDefault(int id)
         {
-            var result = new Fenlelix.Framework.DTO.BaseResult();
+            var result = new Lada.Framework.DTO.BaseResult();
             var currentUser = UserHelper.GetCurrentUser(User);
             // Unlike CreateOrUpdate, the resolved user is handed to the service together with the
             // id.
             if (currentUser == null)
             {
-                result.Result = Fenlelix.Framework.DTO.Result.Error;
+                result.Result = Lada.Framework.DTO.Result.Error;
                 result.Message = "Không xác định được người dùng";
                 return Ok(result);
             }

@@ -1,8 +1,8 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
 using Soldevel.BackEnd.Infrastructures.Services.Finances;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.UnitOfWork;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.UnitOfWork;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

@@ -1,8 +1,8 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;
 using Soldevel.BackEnd.Infrastructures.Services.Finance;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

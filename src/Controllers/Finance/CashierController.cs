@@ -1,10 +1,10 @@
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.UnitOfWork;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.UnitOfWork;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Soldevel.BackEnd.Infrastructures.Services.Finances;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Controllers.Finance
 {

@@ -1,5 +1,5 @@
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Soldevel.BackEnd.Infrastructures.Services.Finances;

@@ -4,8 +4,8 @@ using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Finance;
 using Soldevel.BackEnd.Infrastructures.Services.Finance;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
@@ -186,7 +186,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
             try
             {
                 // Lấy thông tin người dùng hiện tại
-                var currentUser = Fenlelix.Framework.Infrastructures.Helpers.UserHelper.GetCurrentUser(User);
+                var currentUser = Lada.Framework.Infrastructures.Helpers.UserHelper.GetCurrentUser(User);
                 if (currentUser == null)
                     return Unauthorized("Không xác định được người dùng");
 
@@ -212,7 +212,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
                 var result = await _excelService.ExportCustomerReconciliationSlipsAsync(currentUser.UserId, model);
                 
                 // Nếu có FilePath nhưng chưa có DownloadUrl, tự động tạo
-                if (result.Result == Fenlelix.Framework.DTO.Result.SUCCESS && 
+                if (result.Result == Lada.Framework.DTO.Result.SUCCESS && 
                     string.IsNullOrEmpty(result.DownloadUrl) && 
                     !string.IsNullOrEmpty(result.FilePath))
                 {
@@ -225,7 +225,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
                 
                 // A non-success result from the export service is returned as 400 with the full
                 // result object, not as 500.
-                if (result.Result == Fenlelix.Framework.DTO.Result.SUCCESS)
+                if (result.Result == Lada.Framework.DTO.Result.SUCCESS)
                     return Ok(result);
                 else
                     return BadRequest(result);
@@ -234,7 +234,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
             {
                 return StatusCode(500, new CustomerReconciliationSlipExcelExportResult
                 {
-                    Result = Fenlelix.Framework.DTO.Result.FAIL,
+                    Result = Lada.Framework.DTO.Result.FAIL,
                     Message = $"Lỗi hệ thống: {ex.Message}"
                 });
             }
@@ -254,7 +254,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
                     return BadRequest("ID phiếu đối soát không hợp lệ");
 
                 // Lấy thông tin người dùng hiện tại
-                var currentUser = Fenlelix.Framework.Infrastructures.Helpers.UserHelper.GetCurrentUser(User);
+                var currentUser = Lada.Framework.Infrastructures.Helpers.UserHelper.GetCurrentUser(User);
                 if (currentUser == null)
                     return Unauthorized("Không xác định được người dùng");
 
@@ -280,13 +280,13 @@ namespace Soldevel.BackEnd.Controllers.Finance
                     return NotFound("Không tìm thấy phiếu đối soát");
 
                 // Rejected slips cannot be exported; every other status can.
-                if (slipResult.Slip.Status == Fenlelix.Framework.Data.Domains.Finance.CustomerReconciliationSlipStatus.Rejected)
+                if (slipResult.Slip.Status == Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlipStatus.Rejected)
                     return BadRequest("Không thể xuất Excel cho phiếu đối soát đã bị từ chối");
 
                 var result = await _excelService.ExportCustomerReconciliationSlipDetailAsync(slipId, model);
                 
                 // Nếu có FilePath nhưng chưa có DownloadUrl, tự động tạo
-                if (result.Result == Fenlelix.Framework.DTO.Result.SUCCESS && 
+                if (result.Result == Lada.Framework.DTO.Result.SUCCESS && 
                     string.IsNullOrEmpty(result.DownloadUrl) && 
                     !string.IsNullOrEmpty(result.FilePath))
                 {
@@ -294,7 +294,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
                     result.DownloadUrl = $"/api/FinanceExcelExport/Download/{fileName}";
                 }
                 
-                if (result.Result == Fenlelix.Framework.DTO.Result.SUCCESS)
+                if (result.Result == Lada.Framework.DTO.Result.SUCCESS)
                     return Ok(result);
                 else
                     return BadRequest(result);
@@ -303,7 +303,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
             {
                 return StatusCode(500, new CustomerReconciliationSlipExcelExportResult
                 {
-                    Result = Fenlelix.Framework.DTO.Result.FAIL,
+                    Result = Lada.Framework.DTO.Result.FAIL,
                     Message = $"Lỗi hệ thống: {ex.Message}"
                 });
             }
@@ -324,7 +324,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
                     return BadRequest("ID khách hàng không hợp lệ");
 
                 // Lấy thông tin người dùng hiện tại
-                var currentUser = Fenlelix.Framework.Infrastructures.Helpers.UserHelper.GetCurrentUser(User);
+                var currentUser = Lada.Framework.Infrastructures.Helpers.UserHelper.GetCurrentUser(User);
                 if (currentUser == null)
                     return Unauthorized("Không xác định được người dùng");
 
@@ -344,7 +344,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
                 var result = await _excelService.ExportReconciliableOrdersAsync(customerId, currentUser.UserId, model);
                 
                 // Nếu có FilePath nhưng chưa có DownloadUrl, tự động tạo
-                if (result.Result == Fenlelix.Framework.DTO.Result.SUCCESS && 
+                if (result.Result == Lada.Framework.DTO.Result.SUCCESS && 
                     string.IsNullOrEmpty(result.DownloadUrl) && 
                     !string.IsNullOrEmpty(result.FilePath))
                 {
@@ -352,7 +352,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
                     result.DownloadUrl = $"/api/FinanceExcelExport/Download/{fileName}";
                 }
                 
-                if (result.Result == Fenlelix.Framework.DTO.Result.SUCCESS)
+                if (result.Result == Lada.Framework.DTO.Result.SUCCESS)
                     return Ok(result);
                 else
                     return BadRequest(result);
@@ -361,7 +361,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
             {
                 return StatusCode(500, new CustomerReconciliationSlipExcelExportResult
                 {
-                    Result = Fenlelix.Framework.DTO.Result.FAIL,
+                    Result = Lada.Framework.DTO.Result.FAIL,
                     Message = $"Lỗi hệ thống: {ex.Message}"
                 });
             }

@@ -1,6 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.FuelCards;
 using Soldevel.BackEnd.Infrastructures.Services.FuelCards;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
@@ -40,7 +40,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         /// </summary>
         [HttpPost("Search")]
         [Authorize(Roles = "FuelCard.Search")]
-        public async Task<IActionResult> Search([FromBody] Fenlelix.Framework.DTO.SmartTable.SmartTableParam param)
+        public async Task<IActionResult> Search([FromBody] Lada.Framework.DTO.SmartTable.SmartTableParam param)
         {
             try
             {
@@ -247,7 +247,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
                 // This endpoint and ExportRefillsExcel map a non-success result to 400. Most other
                 // actions return 200 with the service result whatever it holds, so callers must
                 // read the Result field themselves.
-                if (result.Result == Fenlelix.Framework.DTO.Result.Success)
+                if (result.Result == Lada.Framework.DTO.Result.Success)
                 {
                     return Ok(result);
                 }
@@ -262,7 +262,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
                 // client can read Result and Message without a special case for crashes.
                 return StatusCode(500, new Soldevel.BackEnd.Infrastructures.DTO.Results.FuelCards.FuelCardTransactionImportResult
                 {
-                    Result = Fenlelix.Framework.DTO.Result.Error,
+                    Result = Lada.Framework.DTO.Result.Error,
                     Message = $"Lỗi hệ thống: {ex.Message}"
                 });
             }
@@ -273,7 +273,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         /// </summary>
         [HttpPost("SearchTransactions")]
         [Authorize(Roles = "FuelCard.SearchTransactions")]
-        public async Task<IActionResult> SearchTransactions([FromBody] Fenlelix.Framework.DTO.SmartTable.SmartTableParam param, [FromQuery] int? fuelCardId = null)
+        public async Task<IActionResult> SearchTransactions([FromBody] Lada.Framework.DTO.SmartTable.SmartTableParam param, [FromQuery] int? fuelCardId = null)
         {
             try
             {
@@ -441,7 +441,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
 
         [HttpPost("SearchRefills")]
         [Authorize(Roles = "FuelCard.SearchRefills")]
-        public async Task<IActionResult> SearchRefills([FromBody] Fenlelix.Framework.DTO.SmartTable.SmartTableParam param)
+        public async Task<IActionResult> SearchRefills([FromBody] Lada.Framework.DTO.SmartTable.SmartTableParam param)
         {
             try
             {
@@ -610,14 +610,14 @@ namespace Soldevel.BackEnd.Controllers.Finance
 
         [HttpPost("ExportRefillsExcel")]
         [Authorize(Roles = "FuelCard.ExportExcel")]
-        public async Task<IActionResult> ExportRefillsExcel([FromBody] Fenlelix.Framework.DTO.SmartTable.SmartTableParam param)
+        public async Task<IActionResult> ExportRefillsExcel([FromBody] Lada.Framework.DTO.SmartTable.SmartTableParam param)
         {
             try
             {
                 var result = await _fuelRefillExcelService.ExportFuelRefillsAsync(param);
 
                 // Set download URL if file was created
-                if (result.Result == Fenlelix.Framework.DTO.Result.Success && string.IsNullOrEmpty(result.DownloadUrl) && !string.IsNullOrEmpty(result.FilePath))
+                if (result.Result == Lada.Framework.DTO.Result.Success && string.IsNullOrEmpty(result.DownloadUrl) && !string.IsNullOrEmpty(result.FilePath))
                 {
                     var fileName = System.IO.Path.GetFileName(result.FilePath);
                     // This route points to a separate export controller. Renaming that controller
@@ -625,7 +625,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
                     result.DownloadUrl = $"/api/FuelCardExcelExport/Download/{fileName}";
                 }
 
-                if (result.Result == Fenlelix.Framework.DTO.Result.Success)
+                if (result.Result == Lada.Framework.DTO.Result.Success)
                 {
                     return Ok(result);
                 }
@@ -638,7 +638,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
             {
                 return StatusCode(500, new Soldevel.BackEnd.Infrastructures.DTO.Results.FuelCards.FuelRefillExcelExportResult
                 {
-                    Result = Fenlelix.Framework.DTO.Result.Error,
+                    Result = Lada.Framework.DTO.Result.Error,
                     Message = $"Lỗi hệ thống: {ex.Message}"
                 });
             }

@@ -1,11 +1,11 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Hr;
 using Soldevel.BackEnd.Infrastructures.Services.Hr;
-using Fenlelix.Framework.Data.Domains.Hr;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Hr;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -33,7 +33,7 @@ namespace Soldevel.BackEnd.Controllers.Hr
 
         [HttpPost("Search")]
         [Authorize(Roles = "DriverEvaluation.Search")]
-        public async Task<IActionResult> Search([FromBody] SmartTableParam param, [FromServices] IUserRepository<Fenlelix.Framework.Data.Domains.Identity.User> userRepo)
+        public async Task<IActionResult> Search([FromBody] SmartTableParam param, [FromServices] IUserRepository<Lada.Framework.Data.Domains.Identity.User> userRepo)
         {
             // User is included so the keyword filter and the name columns can read UserName and
             // FullName.

@@ -1,9 +1,9 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Hr;
 using Soldevel.BackEnd.Infrastructures.Services.Hr;
-using Fenlelix.Framework.Data.Domains.Hr;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Hr;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;

@@ -3,8 +3,8 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.InternalNews;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.InternalNews;
 using Soldevel.BackEnd.Infrastructures.Services.InternalNews;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -105,7 +105,7 @@ namespace Soldevel.BackEnd.Controllers.InternalNews
             // Result is not Success; any other non-success becomes 400.
             if (result.IsForbidden)
                 return StatusCode(StatusCodes.Status403Forbidden, result);
-            return result.Result == Fenlelix.Framework.DTO.Result.Success
+            return result.Result == Lada.Framework.DTO.Result.Success
                 ? (ActionResult<InternalNewsRecipientCountResult>)Ok(result)
                 : BadRequest(result);
         }
@@ -192,7 +192,7 @@ namespace Soldevel.BackEnd.Controllers.InternalNews
         {
             if (result.IsNotFound) return NotFound(result);
             if (result.IsForbidden) return StatusCode(StatusCodes.Status403Forbidden, result);
-            return result.Result == Fenlelix.Framework.DTO.Result.Success ? Ok(result) : BadRequest(result);
+            return result.Result == Lada.Framework.DTO.Result.Success ? Ok(result) : BadRequest(result);
         }
 
         /// <summary>

@@ -1,8 +1,8 @@
 using System.Security.Claims;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.InternalNews;
 using Soldevel.BackEnd.Infrastructures.Services.InternalNews;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
@@ -90,7 +90,7 @@ namespace Soldevel.BackEnd.Controllers.InternalNews
         private ActionResult<InternalNewsResult> ToAction(InternalNewsResult result)
         {
             if (result.IsNotFound) return NotFound(result);
-            return result.Result == Fenlelix.Framework.DTO.Result.Success ? Ok(result) : BadRequest(result);
+            return result.Result == Lada.Framework.DTO.Result.Success ? Ok(result) : BadRequest(result);
         }
     }
 }

@@ -1,9 +1,9 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 using Soldevel.BackEnd.Infrastructures.Services.Network;
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
@@ -249,7 +249,7 @@ public class FranchiseWalletController : ControllerBase
     /// <summary>لیست برداشت‌ها (فیلتر نماینده/وضعیت)</summary>
     [HttpGet("withdrawals")]
     [Authorize(Roles = "FranchiseWallet.View,FranchiseWallet.Withdraw,FranchiseWallet.Manage,FranchiseWallet.Approve,FranchiseWallet.Treasury")]
-    public async Task<IActionResult> Withdrawals([FromQuery] int? agencyId, [FromQuery] Fenlelix.Framework.Data.Domains.Network.FranchiseWithdrawalStatus? status)
+    public async Task<IActionResult> Withdrawals([FromQuery] int? agencyId, [FromQuery] Lada.Framework.Data.Domains.Network.FranchiseWithdrawalStatus? status)
     {
         var result = await _withdrawals.ListAsync(agencyId, status, Actor());
         return FromResult(result);
@@ -325,8 +325,8 @@ public class FranchiseWalletController : ControllerBase
         // here.
         return result.Result switch
         {
-            Fenlelix.Framework.DTO.Result.Success => Ok(result),
-            Fenlelix.Framework.DTO.Result.Error => StatusCode(StatusCodes.Status500InternalServerError, result),
+            Lada.Framework.DTO.Result.Success => Ok(result),
+            Lada.Framework.DTO.Result.Error => StatusCode(StatusCodes.Status500InternalServerError, result),
             _ => BadRequest(result)
         };
     }

@@ -1,9 +1,9 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Categories;
 using Soldevel.BackEnd.Infrastructures.Services.Categories;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

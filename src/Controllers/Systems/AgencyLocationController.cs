@@ -1,8 +1,8 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Categories;
 using Soldevel.BackEnd.Infrastructures.Services.Categories;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,5 +1,5 @@
 using Soldevel.BackEnd.Infrastructures.Caching;
-using Fenlelix.Framework.Infrastructures.Services;
+using Lada.Framework.Infrastructures.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

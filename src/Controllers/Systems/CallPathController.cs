@@ -1,5 +1,5 @@
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Settings;
 using Soldevel.BackEnd.Infrastructures.Services.Settings;
 using Microsoft.AspNetCore.Authorization;
@@ -38,7 +38,7 @@ namespace Soldevel.BackEnd.Controllers.Systems
         [Authorize(Roles = "Founder")]
         public async Task<IActionResult> CreateOrUpdate([FromBody] CallPathModel callPathModel)
         {
-            var result = new Fenlelix.Framework.DTO.BaseResult();
+            var result = new Lada.Framework.DTO.BaseResult();
 
             if (!ModelState.IsValid)
             {
@@ -51,7 +51,7 @@ namespace Soldevel.BackEnd.Controllers.Systems
 
             if (callPathModel.UpdatedBy <= 0 || string.IsNullOrEmpty(callPathModel.UpdatedByUserName))
             {
-                result.Result = Fenlelix.Framework.DTO.Result.Error;
+                result.Result = Lada.Framework.DTO.Result.Error;
                 result.Message = $"Không xác định được người dùng {currentUser.UserId} - {currentUser.UserName} ";
                 return Ok(result);
             }
@@ -72,7 +72,7 @@ namespace Soldevel.BackEnd.Controllers.Systems
         [Authorize(Roles = "Founder")]
         public async Task<IActionResult> CopyToVersion([FromBody] Soldevel.BackEnd.Infrastructures.DTO.Models.Settings.CopyCallPathRequest request)
         {
-            var result = new Fenlelix.Framework.DTO.BaseResult();
+            var result = new Lada.Framework.DTO.BaseResult();
             
             if (!ModelState.IsValid)
             {
@@ -82,7 +82,7 @@ namespace Soldevel.BackEnd.Controllers.Systems
             var currentUser = UserHelper.GetCurrentUser(User);
             if (currentUser.UserId <= 0 || string.IsNullOrEmpty(currentUser.UserName))
             {
-                result.Result = Fenlelix.Framework.DTO.Result.Error;
+                result.Result = Lada.Framework.DTO.Result.Error;
                 result.Message = $"Không xác định được người dùng {currentUser.UserId} - {currentUser.UserName}";
                 return Ok(result);
             }

@@ -1,5 +1,5 @@
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Settings;
 using Soldevel.BackEnd.Infrastructures.Services.Settings;
 using Microsoft.AspNetCore.Authorization;
@@ -38,7 +38,7 @@ namespace Soldevel.BackEnd.Controllers.Systems
         [Authorize(Roles = "Founder")]
         public async Task<IActionResult> CreateOrUpdate([FromBody] CallPathVersionModel model)
         {
-            var result = new Fenlelix.Framework.DTO.BaseResult();
+            var result = new Lada.Framework.DTO.BaseResult();
 
             if (!ModelState.IsValid)
                 return BadRequest(ModelState);
@@ -49,7 +49,7 @@ namespace Soldevel.BackEnd.Controllers.Systems
 
             if (model.UpdatedBy <= 0 || string.IsNullOrEmpty(model.UpdatedByUserName))
             {
-                result.Result = Fenlelix.Framework.DTO.Result.Error;
+                result.Result = Lada.Framework.DTO.Result.Error;
                 result.Message = $"Không xác định được người dùng {currentUser.UserId} - {currentUser.UserName} ";
                 return Ok(result);
             }

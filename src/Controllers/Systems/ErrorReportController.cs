@@ -1,8 +1,8 @@
 using System.Linq;
 using System.Threading.Tasks;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.ErrorReports;
 using Soldevel.BackEnd.Infrastructures.Services.ErrorReports;
 using Microsoft.AspNetCore.Authorization;

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Hangfire;
-using Fenlelix.Framework.Infrastructures.Services;
+using Lada.Framework.Infrastructures.Services;
 using Soldevel.BackEnd.Infrastructures.Services.Categories;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

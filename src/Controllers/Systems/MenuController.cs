@@ -2,11 +2,11 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.Categories;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Categories;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Categories;
 using Soldevel.BackEnd.Infrastructures.Services.Categories;
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

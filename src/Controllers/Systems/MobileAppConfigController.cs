@@ -1,8 +1,8 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.AppConfig;
 using Soldevel.BackEnd.Infrastructures.Services.Settings;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

@@ -1,6 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Training;
 using Soldevel.BackEnd.Infrastructures.Services.Training;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

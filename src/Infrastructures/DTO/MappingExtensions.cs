@@ -1,10 +1,10 @@
-using Fenlelix.Framework.Configurations;
+using Lada.Framework.Configurations;
 using AutoMapper;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Enums;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Hr;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
@@ -14,7 +14,7 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.FuelCards;
 using Soldevel.BackEnd.Infrastructures.DTO.Code.DriverApp;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Rewards;
 using Soldevel.BackEnd.Infrastructures.DTO.Code.TrainingSystem;
-using Entity = Fenlelix.Framework.Data.Domains.Training;
+using Entity = Lada.Framework.Data.Domains.Training;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO
 {
@@ -56,60 +56,60 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region Categories
         #region Location
-        public static Models.Categories.LocationModel ToModel(this Fenlelix.Framework.Data.Domains.Categories.Location entity)
+        public static Models.Categories.LocationModel ToModel(this Lada.Framework.Data.Domains.Categories.Location entity)
         {
             return Profiles.CategoriesMappingExtensions.ToModel(entity);
         }
 
-        public static Items.Categories.LocationItem ToItem(this Fenlelix.Framework.Data.Domains.Categories.Location entity)
+        public static Items.Categories.LocationItem ToItem(this Lada.Framework.Data.Domains.Categories.Location entity)
         {
             return Profiles.CategoriesMappingExtensions.ToItem(entity);
         }
 
-        public static Items.Categories.SugLocationItem ToSugItem(this Fenlelix.Framework.Data.Domains.Categories.Location entity)
+        public static Items.Categories.SugLocationItem ToSugItem(this Lada.Framework.Data.Domains.Categories.Location entity)
         {
             return Profiles.CategoriesMappingExtensions.ToSugItem(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Categories.Location ToEntity(this Models.Categories.LocationModel model)
+        public static Lada.Framework.Data.Domains.Categories.Location ToEntity(this Models.Categories.LocationModel model)
         {
             return Profiles.CategoriesMappingExtensions.ToEntity(model);
         }
         #endregion
 
         #region Menu
-        public static Models.Categories.MenuModel ToModel(this Fenlelix.Framework.Data.Domains.Categories.Menu entity)
+        public static Models.Categories.MenuModel ToModel(this Lada.Framework.Data.Domains.Categories.Menu entity)
         {
             return Profiles.CategoriesMappingExtensions.ToModel(entity);
         }
 
-        public static Items.Categories.MenuItem ToItem(this Fenlelix.Framework.Data.Domains.Categories.Menu entity)
+        public static Items.Categories.MenuItem ToItem(this Lada.Framework.Data.Domains.Categories.Menu entity)
         {
             return Profiles.CategoriesMappingExtensions.ToItem(entity);
         }
-        public static Items.Categories.MenuTreeItem ToTreeItem(this Fenlelix.Framework.Data.Domains.Categories.Menu entity)
+        public static Items.Categories.MenuTreeItem ToTreeItem(this Lada.Framework.Data.Domains.Categories.Menu entity)
         {
             return Profiles.CategoriesMappingExtensions.ToTreeItem(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Categories.Menu ToEntity(this Models.Categories.MenuModel model)
+        public static Lada.Framework.Data.Domains.Categories.Menu ToEntity(this Models.Categories.MenuModel model)
         {
             return Profiles.CategoriesMappingExtensions.ToEntity(model);
         }
         #endregion
 
         #region Route
-        public static Models.Finances.RouteModel ToModel(this Fenlelix.Framework.Data.Domains.Finance.Quotations.Route entity)
+        public static Models.Finances.RouteModel ToModel(this Lada.Framework.Data.Domains.Finance.Quotations.Route entity)
         {
             return Profiles.CategoriesMappingExtensions.ToModel(entity);
         }
 
-        public static Items.Finances.RouteItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.Quotations.Route entity)
+        public static Items.Finances.RouteItem ToItem(this Lada.Framework.Data.Domains.Finance.Quotations.Route entity)
         {
             return Profiles.CategoriesMappingExtensions.ToItem(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Finance.Quotations.Route ToEntity(this Models.Finances.RouteModel model)
+        public static Lada.Framework.Data.Domains.Finance.Quotations.Route ToEntity(this Models.Finances.RouteModel model)
         {
             return Profiles.CategoriesMappingExtensions.ToEntity(model);
         }
@@ -118,17 +118,17 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region EndPoints
 
-        public static Models.Categories.EndPointsModel ToModel(this Fenlelix.Framework.Data.Domains.Categories.EndPoints entity)
+        public static Models.Categories.EndPointsModel ToModel(this Lada.Framework.Data.Domains.Categories.EndPoints entity)
         {
             return Profiles.CategoriesMappingExtensions.ToModel(entity);
         }
 
-        public static Items.Categories.EndPointsItem ToItem(this Fenlelix.Framework.Data.Domains.Categories.EndPoints entity)
+        public static Items.Categories.EndPointsItem ToItem(this Lada.Framework.Data.Domains.Categories.EndPoints entity)
         {
             return Profiles.CategoriesMappingExtensions.ToItem(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Categories.EndPoints ToEntity(this Models.Categories.EndPointsModel model)
+        public static Lada.Framework.Data.Domains.Categories.EndPoints ToEntity(this Models.Categories.EndPointsModel model)
         {
             return Profiles.CategoriesMappingExtensions.ToEntity(model);
         }
@@ -138,12 +138,12 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         #endregion
         #region Finances
         #region Expense
-        public static Items.Finances.ExpenseItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.Expense entity)
+        public static Items.Finances.ExpenseItem ToItem(this Lada.Framework.Data.Domains.Finance.Expense entity)
         {
             return Profiles.FinanceMappingExtensions.ToItem(entity);
         }
 
-        public static Models.Finances.ExpenseModel ToModel(this Fenlelix.Framework.Data.Domains.Finance.Expense entity)
+        public static Models.Finances.ExpenseModel ToModel(this Lada.Framework.Data.Domains.Finance.Expense entity)
         {
             return Profiles.FinanceMappingExtensions.ToModel(entity);
         }
@@ -152,7 +152,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region BankAccount
 
-        public static Items.Finances.BankAccountItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.BankAccount entity)
+        public static Items.Finances.BankAccountItem ToItem(this Lada.Framework.Data.Domains.Finance.BankAccount entity)
         {
             return Profiles.FinanceMappingExtensions.ToItem(entity);
         }
@@ -161,7 +161,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region BankTransaction
 
-        public static Items.Finances.BankTransactionItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.BankTransaction entity)
+        public static Items.Finances.BankTransactionItem ToItem(this Lada.Framework.Data.Domains.Finance.BankTransaction entity)
         {
             return Profiles.FinanceMappingExtensions.ToItem(entity);
         }
@@ -170,7 +170,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region BankStatementImport
 
-        public static Items.Finances.BankStatementImportItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.BankStatementImport entity)
+        public static Items.Finances.BankStatementImportItem ToItem(this Lada.Framework.Data.Domains.Finance.BankStatementImport entity)
         {
             return Profiles.FinanceMappingExtensions.ToItem(entity);
         }
@@ -179,89 +179,89 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region VatInvoice
 
-        public static Items.Finance.VatInvoiceItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.VatInvoice entity)
+        public static Items.Finance.VatInvoiceItem ToItem(this Lada.Framework.Data.Domains.Finance.VatInvoice entity)
         {
             // VatInvoice has no dedicated profile helper here and maps directly through
             // AutoMapper.
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.VatInvoice, Items.Finance.VatInvoiceItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Finance.VatInvoice, Items.Finance.VatInvoiceItem>();
         }
 
-        public static Fenlelix.Framework.Data.Domains.Finance.VatInvoice ToEntity(this Models.Finance.VatInvoiceModel model)
+        public static Lada.Framework.Data.Domains.Finance.VatInvoice ToEntity(this Models.Finance.VatInvoiceModel model)
         {
-            return model.MapTo<Models.Finance.VatInvoiceModel, Fenlelix.Framework.Data.Domains.Finance.VatInvoice>();
+            return model.MapTo<Models.Finance.VatInvoiceModel, Lada.Framework.Data.Domains.Finance.VatInvoice>();
         }
 
         #endregion
         #endregion
         #region CRM
         #region Agency
-        public static Models.Categories.AgencyModel ToModel(this Fenlelix.Framework.Data.Domains.Categories.Agency entity)
+        public static Models.Categories.AgencyModel ToModel(this Lada.Framework.Data.Domains.Categories.Agency entity)
         {
             return Profiles.CrmMappingExtensions.ToModel(entity);
         }
 
-        public static Items.Categories.AgencyItem ToItem(this Fenlelix.Framework.Data.Domains.Categories.Agency entity)
+        public static Items.Categories.AgencyItem ToItem(this Lada.Framework.Data.Domains.Categories.Agency entity)
         {
             return Profiles.CrmMappingExtensions.ToItem(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Categories.Agency ToEntity(this Models.Categories.AgencyModel model)
+        public static Lada.Framework.Data.Domains.Categories.Agency ToEntity(this Models.Categories.AgencyModel model)
         {
             return Profiles.CrmMappingExtensions.ToEntity(model);
         }
 
-        public static List<Items.Categories.AgencyItem> ToItem(this List<Fenlelix.Framework.Data.Domains.Categories.Agency> entity)
+        public static List<Items.Categories.AgencyItem> ToItem(this List<Lada.Framework.Data.Domains.Categories.Agency> entity)
         {
             return Profiles.CrmMappingExtensions.ToItem(entity);
         }
         #endregion
         #region Customer
-        public static Models.Crm.CustomerModel ToModel(this Fenlelix.Framework.Data.Domains.Crm.Customer entity)
+        public static Models.Crm.CustomerModel ToModel(this Lada.Framework.Data.Domains.Crm.Customer entity)
         {
             return Profiles.CrmMappingExtensions.ToModel(entity);
         }
 
-        public static Items.Crm.CustomerItem ToItem(this Fenlelix.Framework.Data.Domains.Crm.Customer entity)
+        public static Items.Crm.CustomerItem ToItem(this Lada.Framework.Data.Domains.Crm.Customer entity)
         {
             return Profiles.CrmMappingExtensions.ToItem(entity);
         }
 
-        public static Items.Crm.CustomerSugItem ToSugItem(this Fenlelix.Framework.Data.Domains.Crm.Customer entity)
+        public static Items.Crm.CustomerSugItem ToSugItem(this Lada.Framework.Data.Domains.Crm.Customer entity)
         {
             return Profiles.CrmMappingExtensions.ToSugItem(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Crm.Customer ToEntity(this Models.Crm.CustomerModel model)
+        public static Lada.Framework.Data.Domains.Crm.Customer ToEntity(this Models.Crm.CustomerModel model)
         {
             return Profiles.CrmMappingExtensions.ToEntity(model);
         }
         #endregion
         #region CustomerAddress
-        public static Models.Crm.CustomerAddressModel ToModel(this Fenlelix.Framework.Data.Domains.Crm.CustomerAddress entity)
+        public static Models.Crm.CustomerAddressModel ToModel(this Lada.Framework.Data.Domains.Crm.CustomerAddress entity)
         {
             return Profiles.CrmMappingExtensions.ToModel(entity);
         }
 
-        public static Items.Crm.CustomerAddressItem ToItem(this Fenlelix.Framework.Data.Domains.Crm.CustomerAddress entity)
+        public static Items.Crm.CustomerAddressItem ToItem(this Lada.Framework.Data.Domains.Crm.CustomerAddress entity)
         {
             return Profiles.CrmMappingExtensions.ToItem(entity);
         }
-        public static Fenlelix.Framework.Data.Domains.Crm.CustomerAddress ToEntity(this Models.Crm.CustomerAddressModel model)
+        public static Lada.Framework.Data.Domains.Crm.CustomerAddress ToEntity(this Models.Crm.CustomerAddressModel model)
         {
             return Profiles.CrmMappingExtensions.ToEntity(model);
         }
         #endregion
         #region Lead
-        public static Fenlelix.Framework.Data.Domains.Crm.Lead ToEntity(this Models.Crm.LeadModel model)
+        public static Lada.Framework.Data.Domains.Crm.Lead ToEntity(this Models.Crm.LeadModel model)
         {
             return Profiles.CrmMappingExtensions.ToEntity(model);
         }
-        public static Items.Crm.LeadItem ToItem(this Fenlelix.Framework.Data.Domains.Crm.Lead model)
+        public static Items.Crm.LeadItem ToItem(this Lada.Framework.Data.Domains.Crm.Lead model)
         {
             return Profiles.CrmMappingExtensions.ToItem(model);
         }
 
-        public static Models.Crm.LeadStatusModel ToStatusModel(this Fenlelix.Framework.Data.Domains.Crm.Lead model)
+        public static Models.Crm.LeadStatusModel ToStatusModel(this Lada.Framework.Data.Domains.Crm.Lead model)
         {
             return Profiles.CrmMappingExtensions.ToStatusModel(model);
         }
@@ -271,31 +271,31 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         #region Identity
         #region User
         #region ToItem
-        public static Items.Identity.UserOptionItem ToOptionItem(this Fenlelix.Framework.Data.Domains.Identity.User entity)
+        public static Items.Identity.UserOptionItem ToOptionItem(this Lada.Framework.Data.Domains.Identity.User entity)
         {
             return Profiles.IdentityMappingExtensions.ToOptionItem(entity);
         }
 
-        public static Items.Identity.StaffItem ToStaffItem(this Fenlelix.Framework.Data.Domains.Identity.User entity)
+        public static Items.Identity.StaffItem ToStaffItem(this Lada.Framework.Data.Domains.Identity.User entity)
         {
             return Profiles.IdentityMappingExtensions.ToStaffItem(entity);
         }
 
-        public static Models.Users.StaffModel ToStaffModel(this Fenlelix.Framework.Data.Domains.Identity.User entity)
+        public static Models.Users.StaffModel ToStaffModel(this Lada.Framework.Data.Domains.Identity.User entity)
         {
             return Profiles.IdentityMappingExtensions.ToStaffModel(entity);
         }
         #endregion
 
         #region RoleItem
-        public static Items.Identity.RoleItem ToItem(this Fenlelix.Framework.Data.Domains.Identity.Role entity)
+        public static Items.Identity.RoleItem ToItem(this Lada.Framework.Data.Domains.Identity.Role entity)
         {
             return Profiles.IdentityMappingExtensions.ToItem(entity);
         }
         #endregion
 
         #region Role
-        public static Models.Itentity.RoleModel ToModel(this Fenlelix.Framework.Data.Domains.Identity.Role entity)
+        public static Models.Itentity.RoleModel ToModel(this Lada.Framework.Data.Domains.Identity.Role entity)
         {
             return Profiles.IdentityMappingExtensions.ToModel(entity);
         }
@@ -305,58 +305,58 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region Orders
         #region OrderAddress
-        public static Fenlelix.Framework.Data.Domains.Orders.OrderAddress ToEntity(this Models.Orders.OrderAddressModel entity)
+        public static Lada.Framework.Data.Domains.Orders.OrderAddress ToEntity(this Models.Orders.OrderAddressModel entity)
         {
             return Profiles.OrdersMappingExtensions.ToEntity(entity);
         }
 
-        public static Models.Orders.OrderAddressModel ToModel(this Fenlelix.Framework.Data.Domains.Orders.OrderAddress entity)
+        public static Models.Orders.OrderAddressModel ToModel(this Lada.Framework.Data.Domains.Orders.OrderAddress entity)
         {
             return Profiles.OrdersMappingExtensions.ToModel(entity);
         }
 
-        public static Models.Orders.Shared.UpdateOrderAddressModel ToUpdateModel(this Fenlelix.Framework.Data.Domains.Orders.OrderAddress entity)
+        public static Models.Orders.Shared.UpdateOrderAddressModel ToUpdateModel(this Lada.Framework.Data.Domains.Orders.OrderAddress entity)
         {
             return Profiles.OrdersMappingExtensions.ToUpdateModel(entity);
         }
 
-        public static Items.Orders.OrderAddressItem ToItem(this Fenlelix.Framework.Data.Domains.Orders.OrderAddress entity)
+        public static Items.Orders.OrderAddressItem ToItem(this Lada.Framework.Data.Domains.Orders.OrderAddress entity)
         {
             return Profiles.OrdersMappingExtensions.ToItem(entity);
         }
-        public static List<Items.Orders.OrderAddressItem> ToItem(this List<Fenlelix.Framework.Data.Domains.Orders.OrderAddress> entity)
+        public static List<Items.Orders.OrderAddressItem> ToItem(this List<Lada.Framework.Data.Domains.Orders.OrderAddress> entity)
         {
             return Profiles.OrdersMappingExtensions.ToItem(entity);
         }
         #endregion
 
         #region OrderPackage
-        public static Fenlelix.Framework.Data.Domains.Orders.OrderPackage ToEntity(this Models.Orders.OrderPackageModel entity)
+        public static Lada.Framework.Data.Domains.Orders.OrderPackage ToEntity(this Models.Orders.OrderPackageModel entity)
         {
             return Profiles.OrdersMappingExtensions.ToEntity(entity);
         }
 
-        public static Models.Orders.OrderPackageModel ToModel(this Fenlelix.Framework.Data.Domains.Orders.OrderPackage entity)
+        public static Models.Orders.OrderPackageModel ToModel(this Lada.Framework.Data.Domains.Orders.OrderPackage entity)
         {
             return Profiles.OrdersMappingExtensions.ToModel(entity);
         }
 
-        public static Items.Orders.OrderPackageItem ToItem(this Fenlelix.Framework.Data.Domains.Orders.OrderPackage entity)
+        public static Items.Orders.OrderPackageItem ToItem(this Lada.Framework.Data.Domains.Orders.OrderPackage entity)
         {
             return Profiles.OrdersMappingExtensions.ToItem(entity);
         }
 
-        public static Items.Orders.OrderPackageResponseItem ToResponseItem(this Fenlelix.Framework.Data.Domains.Orders.OrderPackage entity)
+        public static Items.Orders.OrderPackageResponseItem ToResponseItem(this Lada.Framework.Data.Domains.Orders.OrderPackage entity)
         {
             return Profiles.OrdersMappingExtensions.ToResponseItem(entity);
         }
 
-        public static List<Items.Orders.OrderPackageItem> ToItem(this List<Fenlelix.Framework.Data.Domains.Orders.OrderPackage> entity)
+        public static List<Items.Orders.OrderPackageItem> ToItem(this List<Lada.Framework.Data.Domains.Orders.OrderPackage> entity)
         {
             return Profiles.OrdersMappingExtensions.ToItem(entity);
         }
 
-        public static List<Items.Orders.OrderPackageResponseItem> ToResponseItem(this List<Fenlelix.Framework.Data.Domains.Orders.OrderPackage> entity)
+        public static List<Items.Orders.OrderPackageResponseItem> ToResponseItem(this List<Lada.Framework.Data.Domains.Orders.OrderPackage> entity)
         {
             return Profiles.OrdersMappingExtensions.ToResponseItem(entity);
         }
@@ -364,17 +364,17 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region OrderTrack
 
-        public static Fenlelix.Framework.Data.Domains.Orders.OrderTrack ToEntity(this Models.Orders.OrderTrackModel entity)
+        public static Lada.Framework.Data.Domains.Orders.OrderTrack ToEntity(this Models.Orders.OrderTrackModel entity)
         {
             return Profiles.OrdersMappingExtensions.ToEntity(entity);
         }
 
-        public static Items.Orders.OrderTrackItem ToItem(this Fenlelix.Framework.Data.Domains.Orders.OrderTrack entity)
+        public static Items.Orders.OrderTrackItem ToItem(this Lada.Framework.Data.Domains.Orders.OrderTrack entity)
         {
             return Profiles.OrdersMappingExtensions.ToItem(entity);
         }
 
-        public static List<Items.Orders.OrderTrackItem> ToItem(this List<Fenlelix.Framework.Data.Domains.Orders.OrderTrack> entity)
+        public static List<Items.Orders.OrderTrackItem> ToItem(this List<Lada.Framework.Data.Domains.Orders.OrderTrack> entity)
         {
             return Profiles.OrdersMappingExtensions.ToItem(entity);
         }
@@ -383,7 +383,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region OrderTimeTrack
 
-        public static Fenlelix.Framework.Data.Domains.Orders.OrderTimeTrack ToEntity(this Models.Orders.OrderTimeTrackModel entity)
+        public static Lada.Framework.Data.Domains.Orders.OrderTimeTrack ToEntity(this Models.Orders.OrderTimeTrackModel entity)
         {
             return Profiles.OrdersMappingExtensions.ToEntity(entity);
         }
@@ -392,17 +392,17 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region OrderFin
 
-        public static Fenlelix.Framework.Data.Domains.Orders.OrderFin ToEntity(this Models.Orders.OrderFinModel entity)
+        public static Lada.Framework.Data.Domains.Orders.OrderFin ToEntity(this Models.Orders.OrderFinModel entity)
         {
             return Profiles.OrdersMappingExtensions.ToEntity(entity);
         }
 
-        public static Items.Orders.OrderFinItem ToItem(this Fenlelix.Framework.Data.Domains.Orders.OrderFin entity)
+        public static Items.Orders.OrderFinItem ToItem(this Lada.Framework.Data.Domains.Orders.OrderFin entity)
         {
             return Profiles.OrdersMappingExtensions.ToItem(entity);
         }
 
-        public static Models.Orders.Shared.UpdateOrderFinModel ToUpdateModel(this Fenlelix.Framework.Data.Domains.Orders.OrderFin entity)
+        public static Models.Orders.Shared.UpdateOrderFinModel ToUpdateModel(this Lada.Framework.Data.Domains.Orders.OrderFin entity)
         {
             return Profiles.OrdersMappingExtensions.ToUpdateModel(entity);
         }
@@ -411,22 +411,22 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region OrderOps
 
-        public static Fenlelix.Framework.Data.Domains.Orders.OrderOps ToEntity(this Models.Orders.OrderOpsModel entity)
+        public static Lada.Framework.Data.Domains.Orders.OrderOps ToEntity(this Models.Orders.OrderOpsModel entity)
         {
             return Profiles.OrdersMappingExtensions.ToEntity(entity);
         }
 
-        public static Items.Orders.OrderOpsItem ToItem(this Fenlelix.Framework.Data.Domains.Orders.OrderOps entity)
+        public static Items.Orders.OrderOpsItem ToItem(this Lada.Framework.Data.Domains.Orders.OrderOps entity)
         {
             return Profiles.OrdersMappingExtensions.ToItem(entity);
         }
 
-        public static Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Operations.OpsOrderItem ToOpsOrderItem(this Fenlelix.Framework.Data.Domains.Orders.OrderOps entity)
+        public static Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Operations.OpsOrderItem ToOpsOrderItem(this Lada.Framework.Data.Domains.Orders.OrderOps entity)
         {
             return Profiles.OrdersMappingExtensions.ToOpsOrderItem(entity);
         }
 
-        public static Soldevel.BackEnd.Infrastructures.DTO.Items.DriverApp.DriverOrderHistoryItem ToDriverOrderHistoryItem(this Fenlelix.Framework.Data.Domains.Orders.OrderOps entity)
+        public static Soldevel.BackEnd.Infrastructures.DTO.Items.DriverApp.DriverOrderHistoryItem ToDriverOrderHistoryItem(this Lada.Framework.Data.Domains.Orders.OrderOps entity)
         {
             return Profiles.OrdersMappingExtensions.ToDriverOrderHistoryItem(entity);
         }
@@ -435,38 +435,38 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region Order
 
-        public static Models.Orders.OrderModel ToModel(this Fenlelix.Framework.Data.Domains.Orders.Order entity)
+        public static Models.Orders.OrderModel ToModel(this Lada.Framework.Data.Domains.Orders.Order entity)
         {
             // Order mappings go straight through AutoMapper. Nested parts come across only as far
             // as the configured Order maps and the loaded navigation properties allow.
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Orders.Order, Models.Orders.OrderModel>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Orders.Order, Models.Orders.OrderModel>();
         }
-        public static Fenlelix.Framework.Data.Domains.Orders.Order ToEntity(this Models.Orders.OrderModel entity)
+        public static Lada.Framework.Data.Domains.Orders.Order ToEntity(this Models.Orders.OrderModel entity)
         {
-            return entity.MapTo<Models.Orders.OrderModel, Fenlelix.Framework.Data.Domains.Orders.Order>();
-        }
-
-        public static Items.Orders.OrderItem ToItem(this Fenlelix.Framework.Data.Domains.Orders.Order entity)
-        {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Orders.Order, Items.Orders.OrderItem>();
+            return entity.MapTo<Models.Orders.OrderModel, Lada.Framework.Data.Domains.Orders.Order>();
         }
 
-        public static Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Operations.OpsOrderItem ToOpsItem(this Fenlelix.Framework.Data.Domains.Orders.Order entity)
+        public static Items.Orders.OrderItem ToItem(this Lada.Framework.Data.Domains.Orders.Order entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Orders.Order, Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Operations.OpsOrderItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Orders.Order, Items.Orders.OrderItem>();
         }
 
-        public static Models.Orders.Detail.OrderDetailModel ToDetailModel(this Fenlelix.Framework.Data.Domains.Orders.Order entity)
+        public static Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Operations.OpsOrderItem ToOpsItem(this Lada.Framework.Data.Domains.Orders.Order entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Orders.Order, Models.Orders.Detail.OrderDetailModel>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Orders.Order, Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Operations.OpsOrderItem>();
+        }
+
+        public static Models.Orders.Detail.OrderDetailModel ToDetailModel(this Lada.Framework.Data.Domains.Orders.Order entity)
+        {
+            return entity.MapTo<Lada.Framework.Data.Domains.Orders.Order, Models.Orders.Detail.OrderDetailModel>();
         }
 
         #endregion
 
         #region PriceDetail
-        public static Models.Finances.PriceDetailModel ToPriceDetailModel(this Fenlelix.Framework.Data.Domains.Finance.Quotations.Price entity)
+        public static Models.Finances.PriceDetailModel ToPriceDetailModel(this Lada.Framework.Data.Domains.Finance.Quotations.Price entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.Quotations.Price, Models.Finances.PriceDetailModel>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Finance.Quotations.Price, Models.Finances.PriceDetailModel>();
         }
         #endregion
         #endregion
@@ -478,9 +478,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">Wallet entity</param>
         /// <returns>WalletItem</returns>
-        public static Items.Finances.WalletItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.Wallets.Wallet entity)
+        public static Items.Finances.WalletItem ToItem(this Lada.Framework.Data.Domains.Finance.Wallets.Wallet entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.Wallets.Wallet, Items.Finances.WalletItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Finance.Wallets.Wallet, Items.Finances.WalletItem>();
         }
 
         /// <summary>
@@ -488,9 +488,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">Wallet entity</param>
         /// <returns>WalletDetailModel</returns>
-        public static Models.Finances.WalletDetailModel ToModel(this Fenlelix.Framework.Data.Domains.Finance.Wallets.Wallet entity)
+        public static Models.Finances.WalletDetailModel ToModel(this Lada.Framework.Data.Domains.Finance.Wallets.Wallet entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.Wallets.Wallet, Models.Finances.WalletDetailModel>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Finance.Wallets.Wallet, Models.Finances.WalletDetailModel>();
         }
 
         #endregion
@@ -502,9 +502,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">Transaction entity</param>
         /// <returns>TransactionItem</returns>
-        public static Items.Finances.TransactionItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.Wallets.Transaction entity)
+        public static Items.Finances.TransactionItem ToItem(this Lada.Framework.Data.Domains.Finance.Wallets.Transaction entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.Wallets.Transaction, Items.Finances.TransactionItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Finance.Wallets.Transaction, Items.Finances.TransactionItem>();
         }
 
         #endregion
@@ -518,9 +518,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckModel</param>
         /// <returns>Truck entity</returns>
-        public static Fenlelix.Framework.Data.Domains.Trucks.Truck ToEntity(this Models.Trucks.TruckModel entity)
+        public static Lada.Framework.Data.Domains.Trucks.Truck ToEntity(this Models.Trucks.TruckModel entity)
         {
-            return entity.MapTo<Models.Trucks.TruckModel, Fenlelix.Framework.Data.Domains.Trucks.Truck>();
+            return entity.MapTo<Models.Trucks.TruckModel, Lada.Framework.Data.Domains.Trucks.Truck>();
         }
 
         /// <summary>
@@ -528,9 +528,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">Truck entity</param>
         /// <returns>TruckModel</returns>
-        public static TruckModel ToModel(this Fenlelix.Framework.Data.Domains.Trucks.Truck entity)
+        public static TruckModel ToModel(this Lada.Framework.Data.Domains.Trucks.Truck entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Trucks.Truck, TruckModel>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Trucks.Truck, TruckModel>();
         }
 
         /// <summary>
@@ -538,9 +538,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">Truck entity</param>
         /// <returns>TruckItem</returns>
-        public static Items.Trucks.TruckItem ToItem(this Fenlelix.Framework.Data.Domains.Trucks.Truck entity)
+        public static Items.Trucks.TruckItem ToItem(this Lada.Framework.Data.Domains.Trucks.Truck entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Trucks.Truck, Items.Trucks.TruckItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Trucks.Truck, Items.Trucks.TruckItem>();
         }
 
         /// <summary>
@@ -548,10 +548,10 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">List of Truck entities</param>
         /// <returns>List of TruckItem</returns>
-        public static List<Items.Trucks.TruckItem> ToItem(this List<Fenlelix.Framework.Data.Domains.Trucks.Truck> entity)
+        public static List<Items.Trucks.TruckItem> ToItem(this List<Lada.Framework.Data.Domains.Trucks.Truck> entity)
         {
             // List overloads map the whole list in one call and keep the element order.
-            return entity.MapTo<List<Fenlelix.Framework.Data.Domains.Trucks.Truck>, List<Items.Trucks.TruckItem>>();
+            return entity.MapTo<List<Lada.Framework.Data.Domains.Trucks.Truck>, List<Items.Trucks.TruckItem>>();
         }
 
         #endregion
@@ -563,9 +563,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckActivityModel</param>
         /// <returns>TruckActivity entity</returns>
-        public static Fenlelix.Framework.Data.Domains.Trucks.TruckActivity ToEntity(this Models.Trucks.TruckActivityModel entity)
+        public static Lada.Framework.Data.Domains.Trucks.TruckActivity ToEntity(this Models.Trucks.TruckActivityModel entity)
         {
-            return entity.MapTo<Models.Trucks.TruckActivityModel, Fenlelix.Framework.Data.Domains.Trucks.TruckActivity>();
+            return entity.MapTo<Models.Trucks.TruckActivityModel, Lada.Framework.Data.Domains.Trucks.TruckActivity>();
         }
 
         /// <summary>
@@ -573,9 +573,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckActivity entity</param>
         /// <returns>TruckActivityItem</returns>
-        public static Items.Trucks.TruckActivityItem ToItem(this Fenlelix.Framework.Data.Domains.Trucks.TruckActivity entity)
+        public static Items.Trucks.TruckActivityItem ToItem(this Lada.Framework.Data.Domains.Trucks.TruckActivity entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Trucks.TruckActivity, Items.Trucks.TruckActivityItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Trucks.TruckActivity, Items.Trucks.TruckActivityItem>();
         }
 
         /// <summary>
@@ -583,9 +583,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">List of TruckActivity entities</param>
         /// <returns>List of TruckActivityItem</returns>
-        public static List<Items.Trucks.TruckActivityItem> ToItem(this List<Fenlelix.Framework.Data.Domains.Trucks.TruckActivity> entity)
+        public static List<Items.Trucks.TruckActivityItem> ToItem(this List<Lada.Framework.Data.Domains.Trucks.TruckActivity> entity)
         {
-            return entity.MapTo<List<Fenlelix.Framework.Data.Domains.Trucks.TruckActivity>, List<Items.Trucks.TruckActivityItem>>();
+            return entity.MapTo<List<Lada.Framework.Data.Domains.Trucks.TruckActivity>, List<Items.Trucks.TruckActivityItem>>();
         }
 
         #endregion
@@ -597,9 +597,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckAsset entity</param>
         /// <returns>TruckAssetItem</returns>
-        public static Items.Trucks.TruckAssetItem ToItem(this Fenlelix.Framework.Data.Domains.Trucks.TruckAsset entity)
+        public static Items.Trucks.TruckAssetItem ToItem(this Lada.Framework.Data.Domains.Trucks.TruckAsset entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Trucks.TruckAsset, Items.Trucks.TruckAssetItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Trucks.TruckAsset, Items.Trucks.TruckAssetItem>();
         }
 
         /// <summary>
@@ -607,14 +607,14 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">List of TruckAsset entities</param>
         /// <returns>List of TruckAssetItem</returns>
-        public static List<Items.Trucks.TruckAssetItem> ToItem(this List<Fenlelix.Framework.Data.Domains.Trucks.TruckAsset> entity)
+        public static List<Items.Trucks.TruckAssetItem> ToItem(this List<Lada.Framework.Data.Domains.Trucks.TruckAsset> entity)
         {
-            return entity.MapTo<List<Fenlelix.Framework.Data.Domains.Trucks.TruckAsset>, List<Items.Trucks.TruckAssetItem>>();
+            return entity.MapTo<List<Lada.Framework.Data.Domains.Trucks.TruckAsset>, List<Items.Trucks.TruckAssetItem>>();
         }
 
-        public static Fenlelix.Framework.Data.Domains.Trucks.TruckAsset ToEntity(this Models.Trucks.TruckAssetModel model)
+        public static Lada.Framework.Data.Domains.Trucks.TruckAsset ToEntity(this Models.Trucks.TruckAssetModel model)
         {
-            return model.MapTo<Models.Trucks.TruckAssetModel, Fenlelix.Framework.Data.Domains.Trucks.TruckAsset>();
+            return model.MapTo<Models.Trucks.TruckAssetModel, Lada.Framework.Data.Domains.Trucks.TruckAsset>();
         }
 
         #endregion
@@ -626,9 +626,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckSpecAttributeModel</param>
         /// <returns>TruckSpecAttribute entity</returns>
-        public static Fenlelix.Framework.Data.Domains.Trucks.TruckSpecAttribute ToEntity(this Models.Trucks.TruckSpecAttributeModel entity)
+        public static Lada.Framework.Data.Domains.Trucks.TruckSpecAttribute ToEntity(this Models.Trucks.TruckSpecAttributeModel entity)
         {
-            return entity.MapTo<Models.Trucks.TruckSpecAttributeModel, Fenlelix.Framework.Data.Domains.Trucks.TruckSpecAttribute>();
+            return entity.MapTo<Models.Trucks.TruckSpecAttributeModel, Lada.Framework.Data.Domains.Trucks.TruckSpecAttribute>();
         }
 
         /// <summary>
@@ -636,9 +636,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckSpecAttribute entity</param>
         /// <returns>TruckSpecAttributeItem</returns>
-        public static Items.Trucks.TruckSpecAttributeItem ToItem(this Fenlelix.Framework.Data.Domains.Trucks.TruckSpecAttribute entity)
+        public static Items.Trucks.TruckSpecAttributeItem ToItem(this Lada.Framework.Data.Domains.Trucks.TruckSpecAttribute entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Trucks.TruckSpecAttribute, Items.Trucks.TruckSpecAttributeItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Trucks.TruckSpecAttribute, Items.Trucks.TruckSpecAttributeItem>();
         }
 
         /// <summary>
@@ -646,9 +646,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">List of TruckSpecAttribute entities</param>
         /// <returns>List of TruckSpecAttributeItem</returns>
-        public static List<Items.Trucks.TruckSpecAttributeItem> ToItem(this List<Fenlelix.Framework.Data.Domains.Trucks.TruckSpecAttribute> entity)
+        public static List<Items.Trucks.TruckSpecAttributeItem> ToItem(this List<Lada.Framework.Data.Domains.Trucks.TruckSpecAttribute> entity)
         {
-            return entity.MapTo<List<Fenlelix.Framework.Data.Domains.Trucks.TruckSpecAttribute>, List<Items.Trucks.TruckSpecAttributeItem>>();
+            return entity.MapTo<List<Lada.Framework.Data.Domains.Trucks.TruckSpecAttribute>, List<Items.Trucks.TruckSpecAttributeItem>>();
         }
 
         #endregion
@@ -660,9 +660,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">GarageModel</param>
         /// <returns>Garage entity</returns>
-        public static Fenlelix.Framework.Data.Domains.Trucks.Garage ToEntity(this Models.Trucks.GarageModel entity)
+        public static Lada.Framework.Data.Domains.Trucks.Garage ToEntity(this Models.Trucks.GarageModel entity)
         {
-            return entity.MapTo<Models.Trucks.GarageModel, Fenlelix.Framework.Data.Domains.Trucks.Garage>();
+            return entity.MapTo<Models.Trucks.GarageModel, Lada.Framework.Data.Domains.Trucks.Garage>();
         }
 
         /// <summary>
@@ -670,9 +670,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">Garage entity</param>
         /// <returns>GarageItem</returns>
-        public static Items.Trucks.GarageItem ToItem(this Fenlelix.Framework.Data.Domains.Trucks.Garage entity)
+        public static Items.Trucks.GarageItem ToItem(this Lada.Framework.Data.Domains.Trucks.Garage entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Trucks.Garage, Items.Trucks.GarageItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Trucks.Garage, Items.Trucks.GarageItem>();
         }
 
         /// <summary>
@@ -680,9 +680,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">List of Garage entities</param>
         /// <returns>List of GarageItem</returns>
-        public static List<Items.Trucks.GarageItem> ToItem(this List<Fenlelix.Framework.Data.Domains.Trucks.Garage> entity)
+        public static List<Items.Trucks.GarageItem> ToItem(this List<Lada.Framework.Data.Domains.Trucks.Garage> entity)
         {
-            return entity.MapTo<List<Fenlelix.Framework.Data.Domains.Trucks.Garage>, List<Items.Trucks.GarageItem>>();
+            return entity.MapTo<List<Lada.Framework.Data.Domains.Trucks.Garage>, List<Items.Trucks.GarageItem>>();
         }
 
         #endregion
@@ -694,9 +694,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckComponentTypeModel</param>
         /// <returns>TruckComponentType entity</returns>
-        public static Fenlelix.Framework.Data.Domains.Trucks.TruckComponentType ToEntity(this Models.Trucks.TruckComponentTypeModel entity)
+        public static Lada.Framework.Data.Domains.Trucks.TruckComponentType ToEntity(this Models.Trucks.TruckComponentTypeModel entity)
         {
-            return entity.MapTo<Models.Trucks.TruckComponentTypeModel, Fenlelix.Framework.Data.Domains.Trucks.TruckComponentType>();
+            return entity.MapTo<Models.Trucks.TruckComponentTypeModel, Lada.Framework.Data.Domains.Trucks.TruckComponentType>();
         }
 
         /// <summary>
@@ -704,9 +704,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckComponentType entity</param>
         /// <returns>TruckComponentTypeItem</returns>
-        public static Items.Trucks.TruckComponentTypeItem ToItem(this Fenlelix.Framework.Data.Domains.Trucks.TruckComponentType entity)
+        public static Items.Trucks.TruckComponentTypeItem ToItem(this Lada.Framework.Data.Domains.Trucks.TruckComponentType entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Trucks.TruckComponentType, Items.Trucks.TruckComponentTypeItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Trucks.TruckComponentType, Items.Trucks.TruckComponentTypeItem>();
         }
 
         /// <summary>
@@ -714,9 +714,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">List of TruckComponentType entities</param>
         /// <returns>List of TruckComponentTypeItem</returns>
-        public static List<Items.Trucks.TruckComponentTypeItem> ToItem(this List<Fenlelix.Framework.Data.Domains.Trucks.TruckComponentType> entity)
+        public static List<Items.Trucks.TruckComponentTypeItem> ToItem(this List<Lada.Framework.Data.Domains.Trucks.TruckComponentType> entity)
         {
-            return entity.MapTo<List<Fenlelix.Framework.Data.Domains.Trucks.TruckComponentType>, List<Items.Trucks.TruckComponentTypeItem>>();
+            return entity.MapTo<List<Lada.Framework.Data.Domains.Trucks.TruckComponentType>, List<Items.Trucks.TruckComponentTypeItem>>();
         }
 
         #endregion
@@ -728,9 +728,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckMaintAttributeModel</param>
         /// <returns>TruckMaintAttribute entity</returns>
-        public static Fenlelix.Framework.Data.Domains.Trucks.TruckMaintAttribute ToEntity(this Models.Trucks.TruckMaintAttributeModel entity)
+        public static Lada.Framework.Data.Domains.Trucks.TruckMaintAttribute ToEntity(this Models.Trucks.TruckMaintAttributeModel entity)
         {
-            return entity.MapTo<Models.Trucks.TruckMaintAttributeModel, Fenlelix.Framework.Data.Domains.Trucks.TruckMaintAttribute>();
+            return entity.MapTo<Models.Trucks.TruckMaintAttributeModel, Lada.Framework.Data.Domains.Trucks.TruckMaintAttribute>();
         }
 
         /// <summary>
@@ -738,9 +738,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckMaintAttribute entity</param>
         /// <returns>TruckMaintAttributeItem</returns>
-        public static Items.Trucks.TruckMaintAttributeItem ToItem(this Fenlelix.Framework.Data.Domains.Trucks.TruckMaintAttribute entity)
+        public static Items.Trucks.TruckMaintAttributeItem ToItem(this Lada.Framework.Data.Domains.Trucks.TruckMaintAttribute entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Trucks.TruckMaintAttribute, Items.Trucks.TruckMaintAttributeItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Trucks.TruckMaintAttribute, Items.Trucks.TruckMaintAttributeItem>();
         }
 
         /// <summary>
@@ -748,9 +748,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">List of TruckMaintAttribute entities</param>
         /// <returns>List of TruckMaintAttributeItem</returns>
-        public static List<Items.Trucks.TruckMaintAttributeItem> ToItem(this List<Fenlelix.Framework.Data.Domains.Trucks.TruckMaintAttribute> entity)
+        public static List<Items.Trucks.TruckMaintAttributeItem> ToItem(this List<Lada.Framework.Data.Domains.Trucks.TruckMaintAttribute> entity)
         {
-            return entity.MapTo<List<Fenlelix.Framework.Data.Domains.Trucks.TruckMaintAttribute>, List<Items.Trucks.TruckMaintAttributeItem>>();
+            return entity.MapTo<List<Lada.Framework.Data.Domains.Trucks.TruckMaintAttribute>, List<Items.Trucks.TruckMaintAttributeItem>>();
         }
 
         #endregion
@@ -762,9 +762,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckMaintLinkModel</param>
         /// <returns>TruckMaintLink entity</returns>
-        public static Fenlelix.Framework.Data.Domains.Trucks.TruckMaintLink ToEntity(this Models.Trucks.TruckMaintLinkModel entity)
+        public static Lada.Framework.Data.Domains.Trucks.TruckMaintLink ToEntity(this Models.Trucks.TruckMaintLinkModel entity)
         {
-            return entity.MapTo<Models.Trucks.TruckMaintLinkModel, Fenlelix.Framework.Data.Domains.Trucks.TruckMaintLink>();
+            return entity.MapTo<Models.Trucks.TruckMaintLinkModel, Lada.Framework.Data.Domains.Trucks.TruckMaintLink>();
         }
 
         /// <summary>
@@ -772,9 +772,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckMaintLink entity</param>
         /// <returns>TruckMaintLinkItem</returns>
-        public static Items.Trucks.TruckMaintLinkItem ToItem(this Fenlelix.Framework.Data.Domains.Trucks.TruckMaintLink entity)
+        public static Items.Trucks.TruckMaintLinkItem ToItem(this Lada.Framework.Data.Domains.Trucks.TruckMaintLink entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Trucks.TruckMaintLink, Items.Trucks.TruckMaintLinkItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Trucks.TruckMaintLink, Items.Trucks.TruckMaintLinkItem>();
         }
 
         /// <summary>
@@ -782,9 +782,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">List of TruckMaintLink entities</param>
         /// <returns>List of TruckMaintLinkItem</returns>
-        public static List<Items.Trucks.TruckMaintLinkItem> ToItem(this List<Fenlelix.Framework.Data.Domains.Trucks.TruckMaintLink> entity)
+        public static List<Items.Trucks.TruckMaintLinkItem> ToItem(this List<Lada.Framework.Data.Domains.Trucks.TruckMaintLink> entity)
         {
-            return entity.MapTo<List<Fenlelix.Framework.Data.Domains.Trucks.TruckMaintLink>, List<Items.Trucks.TruckMaintLinkItem>>();
+            return entity.MapTo<List<Lada.Framework.Data.Domains.Trucks.TruckMaintLink>, List<Items.Trucks.TruckMaintLinkItem>>();
         }
 
         #endregion
@@ -796,9 +796,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckMaintenanceModel</param>
         /// <returns>TruckMaintenance entity</returns>
-        public static Fenlelix.Framework.Data.Domains.Trucks.TruckMaintenance ToEntity(this Models.Trucks.TruckMaintenanceModel entity)
+        public static Lada.Framework.Data.Domains.Trucks.TruckMaintenance ToEntity(this Models.Trucks.TruckMaintenanceModel entity)
         {
-            return entity.MapTo<Models.Trucks.TruckMaintenanceModel, Fenlelix.Framework.Data.Domains.Trucks.TruckMaintenance>();
+            return entity.MapTo<Models.Trucks.TruckMaintenanceModel, Lada.Framework.Data.Domains.Trucks.TruckMaintenance>();
         }
 
         /// <summary>
@@ -806,9 +806,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckMaintenance entity</param>
         /// <returns>TruckMaintenanceItem</returns>
-        public static Items.Trucks.TruckMaintenanceItem ToItem(this Fenlelix.Framework.Data.Domains.Trucks.TruckMaintenance entity)
+        public static Items.Trucks.TruckMaintenanceItem ToItem(this Lada.Framework.Data.Domains.Trucks.TruckMaintenance entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Trucks.TruckMaintenance, Items.Trucks.TruckMaintenanceItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Trucks.TruckMaintenance, Items.Trucks.TruckMaintenanceItem>();
         }
 
         /// <summary>
@@ -816,9 +816,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">List of TruckMaintenance entities</param>
         /// <returns>List of TruckMaintenanceItem</returns>
-        public static List<Items.Trucks.TruckMaintenanceItem> ToItem(this List<Fenlelix.Framework.Data.Domains.Trucks.TruckMaintenance> entity)
+        public static List<Items.Trucks.TruckMaintenanceItem> ToItem(this List<Lada.Framework.Data.Domains.Trucks.TruckMaintenance> entity)
         {
-            return entity.MapTo<List<Fenlelix.Framework.Data.Domains.Trucks.TruckMaintenance>, List<Items.Trucks.TruckMaintenanceItem>>();
+            return entity.MapTo<List<Lada.Framework.Data.Domains.Trucks.TruckMaintenance>, List<Items.Trucks.TruckMaintenanceItem>>();
         }
 
         #endregion
@@ -830,9 +830,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckSpecificationModel</param>
         /// <returns>TruckSpecification entity</returns>
-        public static Fenlelix.Framework.Data.Domains.Trucks.TruckSpecification ToEntity(this Models.Trucks.TruckSpecificationModel entity)
+        public static Lada.Framework.Data.Domains.Trucks.TruckSpecification ToEntity(this Models.Trucks.TruckSpecificationModel entity)
         {
-            return entity.MapTo<Models.Trucks.TruckSpecificationModel, Fenlelix.Framework.Data.Domains.Trucks.TruckSpecification>();
+            return entity.MapTo<Models.Trucks.TruckSpecificationModel, Lada.Framework.Data.Domains.Trucks.TruckSpecification>();
         }
 
         /// <summary>
@@ -840,9 +840,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">TruckSpecification entity</param>
         /// <returns>TruckSpecificationItem</returns>
-        public static Items.Trucks.TruckSpecificationItem ToItem(this Fenlelix.Framework.Data.Domains.Trucks.TruckSpecification entity)
+        public static Items.Trucks.TruckSpecificationItem ToItem(this Lada.Framework.Data.Domains.Trucks.TruckSpecification entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Trucks.TruckSpecification, Items.Trucks.TruckSpecificationItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Trucks.TruckSpecification, Items.Trucks.TruckSpecificationItem>();
         }
 
         /// <summary>
@@ -850,9 +850,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">List of TruckSpecification entities</param>
         /// <returns>List of TruckSpecificationItem</returns>
-        public static List<Items.Trucks.TruckSpecificationItem> ToItem(this List<Fenlelix.Framework.Data.Domains.Trucks.TruckSpecification> entity)
+        public static List<Items.Trucks.TruckSpecificationItem> ToItem(this List<Lada.Framework.Data.Domains.Trucks.TruckSpecification> entity)
         {
-            return entity.MapTo<List<Fenlelix.Framework.Data.Domains.Trucks.TruckSpecification>, List<Items.Trucks.TruckSpecificationItem>>();
+            return entity.MapTo<List<Lada.Framework.Data.Domains.Trucks.TruckSpecification>, List<Items.Trucks.TruckSpecificationItem>>();
         }
 
         #endregion
@@ -863,26 +863,26 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region Category
 
-        public static CategoryModel ToModel(this Fenlelix.Framework.Data.Domains.Cms.Category entity)
+        public static CategoryModel ToModel(this Lada.Framework.Data.Domains.Cms.Category entity)
         {
             return Profiles.CmsMappingExtensions.ToModel(entity);
         }
 
-        public static Items.Cms.CategoryItem ToItem(this Fenlelix.Framework.Data.Domains.Cms.Category entity)
+        public static Items.Cms.CategoryItem ToItem(this Lada.Framework.Data.Domains.Cms.Category entity)
         {
             return Profiles.CmsMappingExtensions.ToItem(entity);
         }
-        public static Items.Cms.CategoryTreeItem ToTreeItem(this Fenlelix.Framework.Data.Domains.Cms.Category entity)
+        public static Items.Cms.CategoryTreeItem ToTreeItem(this Lada.Framework.Data.Domains.Cms.Category entity)
         {
             return Profiles.CmsMappingExtensions.ToTreeItem(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Cms.Category ToEntity(this CategoryModel model)
+        public static Lada.Framework.Data.Domains.Cms.Category ToEntity(this CategoryModel model)
         {
             return Profiles.CmsMappingExtensions.ToEntity(model);
         }
 
-        public static PostCategoryModel ToPostCategoryModel(this Fenlelix.Framework.Data.Domains.Cms.Category model)
+        public static PostCategoryModel ToPostCategoryModel(this Lada.Framework.Data.Domains.Cms.Category model)
         {
             return Profiles.CmsMappingExtensions.ToPostCategoryModel(model);
         }
@@ -890,27 +890,27 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region Tag
 
-        public static Items.Cms.TagItem ToItem(this Fenlelix.Framework.Data.Domains.Cms.Tag entity)
+        public static Items.Cms.TagItem ToItem(this Lada.Framework.Data.Domains.Cms.Tag entity)
         {
             return Profiles.CmsMappingExtensions.ToItem(entity);
         }
 
-        public static PostTagModel ToPostTagModel(this Fenlelix.Framework.Data.Domains.Cms.Tag model)
+        public static PostTagModel ToPostTagModel(this Lada.Framework.Data.Domains.Cms.Tag model)
         {
             return Profiles.CmsMappingExtensions.ToPostTagModel(model);
         }
 
-        public static ProductTagModel ToProductTagModel(this Fenlelix.Framework.Data.Domains.Cms.Tag entity)
+        public static ProductTagModel ToProductTagModel(this Lada.Framework.Data.Domains.Cms.Tag entity)
         {
             return Profiles.CmsMappingExtensions.ToProductTagModel(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Cms.Tag ToEntity(this Models.Cms.PostTagModel model)
+        public static Lada.Framework.Data.Domains.Cms.Tag ToEntity(this Models.Cms.PostTagModel model)
         {
             return Profiles.CmsMappingExtensions.ToEntity(model);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Cms.Tag ToEntity(this Models.Cms.ProductTagModel model)
+        public static Lada.Framework.Data.Domains.Cms.Tag ToEntity(this Models.Cms.ProductTagModel model)
         {
             return Profiles.CmsMappingExtensions.ToEntity(model);
         }
@@ -918,17 +918,17 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region URLRecord
 
-        public static UrlRecordModel ToModel(this Fenlelix.Framework.Data.Domains.Cms.UrlRecord entity)
+        public static UrlRecordModel ToModel(this Lada.Framework.Data.Domains.Cms.UrlRecord entity)
         {
             return Profiles.CmsMappingExtensions.ToModel(entity);
         }
 
-        public static Items.Cms.UrlRecordItem ToItem(this Fenlelix.Framework.Data.Domains.Cms.UrlRecord entity)
+        public static Items.Cms.UrlRecordItem ToItem(this Lada.Framework.Data.Domains.Cms.UrlRecord entity)
         {
             return Profiles.CmsMappingExtensions.ToItem(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Cms.UrlRecord ToEntity(this UrlRecordModel model)
+        public static Lada.Framework.Data.Domains.Cms.UrlRecord ToEntity(this UrlRecordModel model)
         {
             return Profiles.CmsMappingExtensions.ToEntity(model);
         }
@@ -936,17 +936,17 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region Post
 
-        public static Items.Cms.PostItem ToItem(this Fenlelix.Framework.Data.Domains.Cms.Post entity)
+        public static Items.Cms.PostItem ToItem(this Lada.Framework.Data.Domains.Cms.Post entity)
         {
             return Profiles.CmsMappingExtensions.ToItem(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Cms.Post ToEntity(this Models.Cms.PostModel model)
+        public static Lada.Framework.Data.Domains.Cms.Post ToEntity(this Models.Cms.PostModel model)
         {
             return Profiles.CmsMappingExtensions.ToEntity(model);
         }
 
-        public static PostModel ToModel(this Fenlelix.Framework.Data.Domains.Cms.Post model)
+        public static PostModel ToModel(this Lada.Framework.Data.Domains.Cms.Post model)
         {
             return Profiles.CmsMappingExtensions.ToModel(model);
         }
@@ -959,26 +959,26 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// Copies one Post onto another existing Post through the same-type map, so dest is changed
         /// in place. Which members are copied depends on the Post-to-Post map in the profile.
         /// </summary>
-        public static Fenlelix.Framework.Data.Domains.Cms.Post ToPost(this Fenlelix.Framework.Data.Domains.Cms.Post source, Fenlelix.Framework.Data.Domains.Cms.Post dest)
+        public static Lada.Framework.Data.Domains.Cms.Post ToPost(this Lada.Framework.Data.Domains.Cms.Post source, Lada.Framework.Data.Domains.Cms.Post dest)
         {
-            return source.MapTo<Fenlelix.Framework.Data.Domains.Cms.Post, Fenlelix.Framework.Data.Domains.Cms.Post>(dest);
+            return source.MapTo<Lada.Framework.Data.Domains.Cms.Post, Lada.Framework.Data.Domains.Cms.Post>(dest);
         }
 
         #endregion
 
         #region Product
 
-        public static Items.Cms.ProductItem ToItem(this Fenlelix.Framework.Data.Domains.Cms.Product entity)
+        public static Items.Cms.ProductItem ToItem(this Lada.Framework.Data.Domains.Cms.Product entity)
         {
             return Profiles.CmsMappingExtensions.ToItem(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Cms.Product ToEntity(this Models.Cms.ProductModel model)
+        public static Lada.Framework.Data.Domains.Cms.Product ToEntity(this Models.Cms.ProductModel model)
         {
             return Profiles.CmsMappingExtensions.ToEntity(model);
         }
 
-        public static ProductModel ToModel(this Fenlelix.Framework.Data.Domains.Cms.Product model)
+        public static ProductModel ToModel(this Lada.Framework.Data.Domains.Cms.Product model)
         {
             return Profiles.CmsMappingExtensions.ToModel(model);
         }
@@ -990,26 +990,26 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// <summary>
         /// In-place Product-to-Product copy onto dest, with the same rule as the Post copy.
         /// </summary>
-        public static Fenlelix.Framework.Data.Domains.Cms.Product ToProduct(this Fenlelix.Framework.Data.Domains.Cms.Product source, Fenlelix.Framework.Data.Domains.Cms.Product dest)
+        public static Lada.Framework.Data.Domains.Cms.Product ToProduct(this Lada.Framework.Data.Domains.Cms.Product source, Lada.Framework.Data.Domains.Cms.Product dest)
         {
-            return source.MapTo<Fenlelix.Framework.Data.Domains.Cms.Product, Fenlelix.Framework.Data.Domains.Cms.Product>(dest);
+            return source.MapTo<Lada.Framework.Data.Domains.Cms.Product, Lada.Framework.Data.Domains.Cms.Product>(dest);
         }
 
         #endregion
 
         #region Topic
 
-        public static Items.Cms.TopicItem ToItem(this Fenlelix.Framework.Data.Domains.Cms.Topic entity)
+        public static Items.Cms.TopicItem ToItem(this Lada.Framework.Data.Domains.Cms.Topic entity)
         {
             return Profiles.CmsMappingExtensions.ToItem(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Cms.Topic ToEntity(this Models.Cms.TopicModel model)
+        public static Lada.Framework.Data.Domains.Cms.Topic ToEntity(this Models.Cms.TopicModel model)
         {
             return Profiles.CmsMappingExtensions.ToEntity(model);
         }
 
-        public static TopicModel ToModel(this Fenlelix.Framework.Data.Domains.Cms.Topic model)
+        public static TopicModel ToModel(this Lada.Framework.Data.Domains.Cms.Topic model)
         {
             return Profiles.CmsMappingExtensions.ToModel(model);
         }
@@ -1021,9 +1021,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// <summary>
         /// In-place Topic-to-Topic copy onto dest, with the same rule as the Post copy.
         /// </summary>
-        public static Fenlelix.Framework.Data.Domains.Cms.Topic ToTopic(this Fenlelix.Framework.Data.Domains.Cms.Topic source, Fenlelix.Framework.Data.Domains.Cms.Topic dest)
+        public static Lada.Framework.Data.Domains.Cms.Topic ToTopic(this Lada.Framework.Data.Domains.Cms.Topic source, Lada.Framework.Data.Domains.Cms.Topic dest)
         {
-            return source.MapTo<Fenlelix.Framework.Data.Domains.Cms.Topic, Fenlelix.Framework.Data.Domains.Cms.Topic>(dest);
+            return source.MapTo<Lada.Framework.Data.Domains.Cms.Topic, Lada.Framework.Data.Domains.Cms.Topic>(dest);
         }
 
         #endregion
@@ -1036,7 +1036,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// <summary>
         /// Convert Order entity to DriverFinOrderModel for driver cash deposit features
         /// </summary>
-        public static Models.DriverApp.DriverFinOrderModel ToDriverFinOrderModel(this Fenlelix.Framework.Data.Domains.Orders.Order entity, int userId)
+        public static Models.DriverApp.DriverFinOrderModel ToDriverFinOrderModel(this Lada.Framework.Data.Domains.Orders.Order entity, int userId)
         {
             // Driver cash-deposit model. Each amount is counted only when userId is the current
             // cashier for that fee, and is otherwise 0. A null OrderFin makes all three amounts 0.
@@ -1065,14 +1065,14 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// for different users. When OrderFin is null, each `OrderFin?.X == userId` comparison is
         /// false, so all amounts are 0 and the role, status and contact strings are empty.
         /// </summary>
-        public static Items.DriverApp.DriverFinOrderItem ToDriverFinOrderItem(this Fenlelix.Framework.Data.Domains.Orders.Order entity, int userId)
+        public static Items.DriverApp.DriverFinOrderItem ToDriverFinOrderItem(this Lada.Framework.Data.Domains.Orders.Order entity, int userId)
         {
             // Get Source and Destination addresses
-            var sourceAddress = entity.Addresses?.FirstOrDefault(a => a.AddressType == Fenlelix.Framework.Data.Enums.AddressType.Source);
+            var sourceAddress = entity.Addresses?.FirstOrDefault(a => a.AddressType == Lada.Framework.Data.Enums.AddressType.Source);
             // FirstOrDefault takes the first address of each type. With a null Addresses
             // collection both stay null, and every address-derived field below falls back to an
             // empty string or 0.
-            var destAddress = entity.Addresses?.FirstOrDefault(a => a.AddressType == Fenlelix.Framework.Data.Enums.AddressType.Destination);
+            var destAddress = entity.Addresses?.FirstOrDefault(a => a.AddressType == Lada.Framework.Data.Enums.AddressType.Destination);
 
             // Hiển thị nhiều cashier role khi cùng user xử lý
             var cashierRoles = new List<string>();
@@ -1275,17 +1275,17 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region JobPost
 
-        public static JobPostModel ToModel(this Fenlelix.Framework.Data.Domains.Hr.JobPost entity)
+        public static JobPostModel ToModel(this Lada.Framework.Data.Domains.Hr.JobPost entity)
         {
             return Profiles.HrMappingExtensions.ToModel(entity);
         }
 
-        public static Items.Hr.JobPostItem ToItem(this Fenlelix.Framework.Data.Domains.Hr.JobPost entity)
+        public static Items.Hr.JobPostItem ToItem(this Lada.Framework.Data.Domains.Hr.JobPost entity)
         {
             return Profiles.HrMappingExtensions.ToItem(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Hr.JobPost ToEntity(this JobPostModel model)
+        public static Lada.Framework.Data.Domains.Hr.JobPost ToEntity(this JobPostModel model)
         {
             return Profiles.HrMappingExtensions.ToEntity(model);
         }
@@ -1295,22 +1295,22 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region Candidate
 
-        public static CandidateModel ToModel(this Fenlelix.Framework.Data.Domains.Hr.Candidate entity)
+        public static CandidateModel ToModel(this Lada.Framework.Data.Domains.Hr.Candidate entity)
         {
             return Profiles.HrMappingExtensions.ToModel(entity);
         }
 
-        public static CandidateReviewModel ToReviewModel(this Fenlelix.Framework.Data.Domains.Hr.Candidate entity)
+        public static CandidateReviewModel ToReviewModel(this Lada.Framework.Data.Domains.Hr.Candidate entity)
         {
             return Profiles.HrMappingExtensions.ToReviewModel(entity);
         }
 
-        public static Items.Hr.CandidateItem ToItem(this Fenlelix.Framework.Data.Domains.Hr.Candidate entity)
+        public static Items.Hr.CandidateItem ToItem(this Lada.Framework.Data.Domains.Hr.Candidate entity)
         {
             return Profiles.HrMappingExtensions.ToItem(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Hr.Candidate ToEntity(this CandidateModel model)
+        public static Lada.Framework.Data.Domains.Hr.Candidate ToEntity(this CandidateModel model)
         {
             return Profiles.HrMappingExtensions.ToEntity(model);
         }
@@ -1324,7 +1324,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">Attendance entity</param>
         /// <returns>AttendanceItem</returns>
-        public static Items.Hr.AttendanceItem ToItem(this Fenlelix.Framework.Data.Domains.Hr.Attendance entity)
+        public static Items.Hr.AttendanceItem ToItem(this Lada.Framework.Data.Domains.Hr.Attendance entity)
         {
             return Profiles.HrMappingExtensions.ToItem(entity);
         }
@@ -1336,8 +1336,8 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// <param name="unifiedMediaService">UnifiedMediaService for getting media URLs</param>
         /// <returns>AttendanceItem with media URLs</returns>
         public static async Task<Items.Hr.AttendanceItem> ToItemWithMedia(
-            this Fenlelix.Framework.Data.Domains.Hr.Attendance entity,
-            Fenlelix.Framework.Infrastructures.Services.IUnifiedMediaService unifiedMediaService)
+            this Lada.Framework.Data.Domains.Hr.Attendance entity,
+            Lada.Framework.Infrastructures.Services.IUnifiedMediaService unifiedMediaService)
         {
             // Asynchronous because media URLs come from the media service. Callers must await it,
             // unlike the plain ToItem.
@@ -1356,9 +1356,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">ScriptConfig entity</param>
         /// <returns>ScriptConfigModel</returns>
-        public static Models.Cms.ScriptConfigModel ToModel(this Fenlelix.Framework.Data.Domains.Cms.ScriptConfig entity)
+        public static Models.Cms.ScriptConfigModel ToModel(this Lada.Framework.Data.Domains.Cms.ScriptConfig entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Cms.ScriptConfig, Models.Cms.ScriptConfigModel>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Cms.ScriptConfig, Models.Cms.ScriptConfigModel>();
         }
 
         /// <summary>
@@ -1366,9 +1366,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">ScriptConfig entity</param>
         /// <returns>ScriptConfigItem</returns>
-        public static Items.Cms.ScriptConfigItem ToItem(this Fenlelix.Framework.Data.Domains.Cms.ScriptConfig entity)
+        public static Items.Cms.ScriptConfigItem ToItem(this Lada.Framework.Data.Domains.Cms.ScriptConfig entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Cms.ScriptConfig, Items.Cms.ScriptConfigItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Cms.ScriptConfig, Items.Cms.ScriptConfigItem>();
         }
 
         /// <summary>
@@ -1376,9 +1376,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="model">ScriptConfigModel</param>
         /// <returns>ScriptConfig entity</returns>
-        public static Fenlelix.Framework.Data.Domains.Cms.ScriptConfig ToEntity(this Models.Cms.ScriptConfigModel model)
+        public static Lada.Framework.Data.Domains.Cms.ScriptConfig ToEntity(this Models.Cms.ScriptConfigModel model)
         {
-            return model.MapTo<Models.Cms.ScriptConfigModel, Fenlelix.Framework.Data.Domains.Cms.ScriptConfig>();
+            return model.MapTo<Models.Cms.ScriptConfigModel, Lada.Framework.Data.Domains.Cms.ScriptConfig>();
         }
 
         #endregion
@@ -1387,22 +1387,22 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region CallPath
 
-        public static CallPathModel ToModel(this Fenlelix.Framework.Data.Domains.Settings.CallPath entity)
+        public static CallPathModel ToModel(this Lada.Framework.Data.Domains.Settings.CallPath entity)
         {
             return Profiles.CallPathMappingExtensions.ToModel(entity);
         }
 
-        public static Items.Settings.CallPathItem ToItem(this Fenlelix.Framework.Data.Domains.Settings.CallPath entity)
+        public static Items.Settings.CallPathItem ToItem(this Lada.Framework.Data.Domains.Settings.CallPath entity)
         {
             return Profiles.CallPathMappingExtensions.ToItem(entity);
         }
 
-        public static Items.Settings.CallPathGetAllItem ToGetAllItem(this Fenlelix.Framework.Data.Domains.Settings.CallPath entity)
+        public static Items.Settings.CallPathGetAllItem ToGetAllItem(this Lada.Framework.Data.Domains.Settings.CallPath entity)
         {
             return Profiles.CallPathMappingExtensions.ToGetAllItem(entity);
         }
 
-        public static Fenlelix.Framework.Data.Domains.Settings.CallPath ToEntity(this CallPathModel model)
+        public static Lada.Framework.Data.Domains.Settings.CallPath ToEntity(this CallPathModel model)
         {
             return Profiles.CallPathMappingExtensions.ToEntity(model);
         }
@@ -1416,7 +1416,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
         /// </summary>
         /// <param name="entity">FuelRefill entity</param>
         /// <returns>FuelRefillItem</returns>
-        public static FuelRefillItem ToItem(this Fenlelix.Framework.Data.Domains.Trucks.FuelRefill entity)
+        public static FuelRefillItem ToItem(this Lada.Framework.Data.Domains.Trucks.FuelRefill entity)
         {
             // Hand-written mapping rather than AutoMapper. A new entity field therefore does not
             // appear in the item until it is added here.
@@ -1464,28 +1464,28 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
         #region RewardPenaltyTicket
 
-        public static Items.Rewards.RewardPenaltyTicketItem ToItem(this Fenlelix.Framework.Data.Domains.Rewards.RewardPenaltyTicket entity)
+        public static Items.Rewards.RewardPenaltyTicketItem ToItem(this Lada.Framework.Data.Domains.Rewards.RewardPenaltyTicket entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Rewards.RewardPenaltyTicket, Items.Rewards.RewardPenaltyTicketItem>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Rewards.RewardPenaltyTicket, Items.Rewards.RewardPenaltyTicketItem>();
         }
 
         /// <summary>
         /// Maps from an item type back to the entity. Only members that the item carries and that
         /// the map configures reach the entity.
         /// </summary>
-        public static Fenlelix.Framework.Data.Domains.Rewards.RewardPenaltyTicket ToEntity(this Items.Rewards.RewardPenaltyTicketItem item)
+        public static Lada.Framework.Data.Domains.Rewards.RewardPenaltyTicket ToEntity(this Items.Rewards.RewardPenaltyTicketItem item)
         {
-            return item.MapTo<Items.Rewards.RewardPenaltyTicketItem, Fenlelix.Framework.Data.Domains.Rewards.RewardPenaltyTicket>();
+            return item.MapTo<Items.Rewards.RewardPenaltyTicketItem, Lada.Framework.Data.Domains.Rewards.RewardPenaltyTicket>();
         }
 
-        public static RewardPenaltyTicketModel ToModel(this Fenlelix.Framework.Data.Domains.Rewards.RewardPenaltyTicket entity)
+        public static RewardPenaltyTicketModel ToModel(this Lada.Framework.Data.Domains.Rewards.RewardPenaltyTicket entity)
         {
-            return entity.MapTo<Fenlelix.Framework.Data.Domains.Rewards.RewardPenaltyTicket, RewardPenaltyTicketModel>();
+            return entity.MapTo<Lada.Framework.Data.Domains.Rewards.RewardPenaltyTicket, RewardPenaltyTicketModel>();
         }
 
-        public static Fenlelix.Framework.Data.Domains.Rewards.RewardPenaltyTicket ToEntity(this RewardPenaltyTicketModel model)
+        public static Lada.Framework.Data.Domains.Rewards.RewardPenaltyTicket ToEntity(this RewardPenaltyTicketModel model)
         {
-            return model.MapTo<RewardPenaltyTicketModel, Fenlelix.Framework.Data.Domains.Rewards.RewardPenaltyTicket>();
+            return model.MapTo<RewardPenaltyTicketModel, Lada.Framework.Data.Domains.Rewards.RewardPenaltyTicket>();
         }
 
         #endregion

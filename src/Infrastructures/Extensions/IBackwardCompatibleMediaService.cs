@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.Http;
-using Fenlelix.Framework.DTO.Results.Media;
+using Lada.Framework.DTO.Results.Media;
 
 namespace Soldevel.BackEnd.Infrastructures.Extensions
 {

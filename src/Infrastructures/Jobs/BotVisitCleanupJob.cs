@@ -1,10 +1,10 @@
-using Fenlelix.Framework.Data.Domains.SearchEngines;
+using Lada.Framework.Data.Domains.SearchEngines;
 using Microsoft.EntityFrameworkCore;
 using Soldevel.BackEnd.Infrastructures.Services.SearchEngines;
 using Microsoft.Extensions.Logging;
-using Fenlelix.Framework.Data.Mappings.DbContexts;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Infrastructures.Jobs;
 
@@ -13,12 +13,12 @@ namespace Soldevel.BackEnd.Infrastructures.Jobs;
 /// </summary>
 public class BotVisitCleanupJob
 {
-    private readonly FenlelixDbContext _context;
+    private readonly LadaDbContext _context;
     private readonly ISearchSettingsReader _settingsReader;
     private readonly ILogger<BotVisitCleanupJob> _logger;
 
     public BotVisitCleanupJob(
-        FenlelixDbContext context,
+        LadaDbContext context,
         ISearchSettingsReader settingsReader,
         ILogger<BotVisitCleanupJob> logger)
     {

@@ -1,5 +1,5 @@
-using Fenlelix.Framework.Data.Domains.SocialChat;
-using Fenlelix.Framework.Data.Repositories;
+using Lada.Framework.Data.Domains.SocialChat;
+using Lada.Framework.Data.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

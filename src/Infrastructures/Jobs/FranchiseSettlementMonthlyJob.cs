@@ -1,5 +1,5 @@
 using Hangfire;
-using Fenlelix.Framework.Infrastructures.Services.Network;
+using Lada.Framework.Infrastructures.Services.Network;
 using Soldevel.BackEnd.Infrastructures.Services.Network;
 using Microsoft.Extensions.Logging;
 

@@ -1,10 +1,10 @@
 using Hangfire;
 using Soldevel.BackEnd.Infrastructures.Services.SearchEngines;
-using Fenlelix.Framework.Data.Domains.SearchEngines;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Mappings.DbContexts;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.SearchEngines;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -40,14 +40,14 @@ public class SearchSitemapSubmitJob
     /// <summary>Số URL tối đa ghi vào tóm tắt dữ liệu thô trên Admin.</summary>
     private const int MaxUrlsInSummary = 50;
 
-    private readonly FenlelixDbContext _context;
+    private readonly LadaDbContext _context;
     private readonly ISearchConsoleClient _client;
     private readonly ISearchSettingsReader _settingsReader;
     private readonly ISearchApiLogger _apiLogger;
     private readonly ILogger<SearchSitemapSubmitJob> _logger;
 
     /// <summary>Khởi tạo job nộp sitemap lên Google Search Console.</summary>
-    public SearchSitemapSubmitJob(FenlelixDbContext context, ISearchConsoleClient client, ISearchSettingsReader settingsReader, ISearchApiLogger apiLogger, ILogger<SearchSitemapSubmitJob> logger)
+    public SearchSitemapSubmitJob(LadaDbContext context, ISearchConsoleClient client, ISearchSettingsReader settingsReader, ISearchApiLogger apiLogger, ILogger<SearchSitemapSubmitJob> logger)
     {
         _context = context;
         _client = client;

@@ -5,7 +5,7 @@ using Soldevel.BackEnd.Infrastructures.Mcp.Auth;
 using Soldevel.BackEnd.Infrastructures.Mcp.Middleware;
 using Soldevel.BackEnd.Infrastructures.Mcp.Tools;
 using Soldevel.BackEnd.Infrastructures.Services.Analytics;
-using Fenlelix.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authorization;
@@ -108,7 +108,7 @@ public static class McpRegister
             .AddCore(options =>
             {
                 options.UseEntityFrameworkCore()
-                    .UseDbContext<FenlelixDbContext>();
+                    .UseDbContext<LadaDbContext>();
                 // The EF Core application entity's manager is swapped for McpApplicationManager,
                 // so OpenIddict's application lookups go through it.
                 options.ReplaceApplicationManager<OpenIddictEntityFrameworkCoreApplication, McpApplicationManager>();

@@ -1,6 +1,6 @@
 using System.Security.Cryptography;
-using Fenlelix.Framework.DTO.Results.Auth;
-using Fenlelix.Framework.Services.AuthService.OAuth;
+using Lada.Framework.DTO.Results.Auth;
+using Lada.Framework.Services.AuthService.OAuth;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.ContentStore;
 using Soldevel.BackEnd.Infrastructures.Mcp.Analytics;
 

@@ -11,7 +11,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services
         /// <summary>
         /// Tìm kiếm cấu hình theo SmartTable.
         /// </summary>
-        Task<Fenlelix.Framework.DTO.SmartTable.SmartTableResult<Soldevel.BackEnd.Infrastructures.DTO.Items.AppConfig.AppConfigItem>> Search(Fenlelix.Framework.DTO.SmartTable.SmartTableParam param);
+        Task<Lada.Framework.DTO.SmartTable.SmartTableResult<Soldevel.BackEnd.Infrastructures.DTO.Items.AppConfig.AppConfigItem>> Search(Lada.Framework.DTO.SmartTable.SmartTableParam param);
 
         /// <summary>
         /// Tạo mới hoặc cập nhật giá trị cấu hình.
@@ -26,12 +26,12 @@ namespace Soldevel.BackEnd.Infrastructures.Services
         /// <summary>
         /// Xoá một cấu hình theo Id.
         /// </summary>
-        Task<Fenlelix.Framework.DTO.BaseResult> Delete(int id);
+        Task<Lada.Framework.DTO.BaseResult> Delete(int id);
 
         /// <summary>
         /// Tải lại danh sách cấu hình từ CSDL vào cache để cập nhật ngay sau khi admin sửa dòng CSDL thủ công.
         /// </summary>
-        Task<Fenlelix.Framework.DTO.BaseResult> ReloadCache();
+        Task<Lada.Framework.DTO.BaseResult> ReloadCache();
     }
 
     /// <summary>

@@ -1,5 +1,5 @@
-using Fenlelix.Framework.Data.Domains;
-using Fenlelix.Framework.Data.Repositories;
+using Lada.Framework.Data.Domains;
+using Lada.Framework.Data.Repositories;
 using Soldevel.BackEnd.Infrastructures.Caching;
 using Microsoft.EntityFrameworkCore;
 

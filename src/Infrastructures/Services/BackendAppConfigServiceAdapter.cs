@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Infrastructures.Services;
+using Lada.Framework.Infrastructures.Services;
 
 namespace Soldevel.BackEnd.Infrastructures.Services
 {
@@ -7,9 +7,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services
     /// </summary>
     public class BackendAppConfigServiceAdapter : IAppConfigService
     {
-        private readonly Fenlelix.Framework.Infrastructures.Services.IAppConfigService _frameworkService;
+        private readonly Lada.Framework.Infrastructures.Services.IAppConfigService _frameworkService;
 
-        public BackendAppConfigServiceAdapter(Fenlelix.Framework.Infrastructures.Services.IAppConfigService frameworkService)
+        public BackendAppConfigServiceAdapter(Lada.Framework.Infrastructures.Services.IAppConfigService frameworkService)
         {
             _frameworkService = frameworkService;
         }

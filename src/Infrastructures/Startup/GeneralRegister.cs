@@ -8,7 +8,7 @@ using Soldevel.BackEnd.Infrastructures.Hubs;
 using Soldevel.BackEnd.Infrastructures.Jobs;
 using Soldevel.BackEnd.Infrastructures.Mcp;
 using Soldevel.BackEnd.Infrastructures.Middleware;
-using Fenlelix.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
@@ -47,7 +47,7 @@ public static class GeneralRegister
                 "Thiếu chuỗi kết nối 'ConnectionStrings:FenlelixConnection'. Hãy tạo appsettings.json (tham khảo appsettings.example.json) hoặc đặt biến môi trường ConnectionStrings__FenlelixConnection."
             );
         }
-        services.AddDbContext<FenlelixDbContext>(options => options.UseSqlServer(connectionString,
+        services.AddDbContext<LadaDbContext>(options => options.UseSqlServer(connectionString,
             b => b.MigrationsAssembly("Soldevel.BackEnd")),
             ServiceLifetime.Scoped,
             ServiceLifetime.Scoped);

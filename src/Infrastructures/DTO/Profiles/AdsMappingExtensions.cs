@@ -1,5 +1,5 @@
 using AutoMapper;
-using Fenlelix.Framework.Data.Domains.Ads;
+using Lada.Framework.Data.Domains.Ads;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Ads;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles

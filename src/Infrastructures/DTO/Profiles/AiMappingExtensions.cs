@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Domains.AI;
+using Lada.Framework.Data.Domains.AI;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.AI;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles

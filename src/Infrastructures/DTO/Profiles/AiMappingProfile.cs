@@ -1,5 +1,5 @@
 using AutoMapper;
-using Fenlelix.Framework.Data.Domains.AI;
+using Lada.Framework.Data.Domains.AI;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.AI;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.AI;
 
@@ -46,7 +46,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
         // [VN] Tạo chuỗi mask từ apiKey
         // [EN] Build the masked key string
         // [JA] API キーからマスク文字列を作る
-        private static string MaskApiKey(string? apiKey) => Fenlelix.Framework.Infrastructures.Services.Ai.AiProviderKeys.Describe(apiKey);
+        private static string MaskApiKey(string? apiKey) => Lada.Framework.Infrastructures.Services.Ai.AiProviderKeys.Describe(apiKey);
 
         // [VN] Đếm số model trong cache catalog
         // [EN] Count models in the cached catalog

@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Domains;
+using Lada.Framework.Data.Domains;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.AppConfig;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.AppConfig;
 

@@ -1,5 +1,5 @@
-using Fenlelix.Framework.Data.Domains.Finance;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;

@@ -5,11 +5,11 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Identity;
-using Fenlelix.Framework.Data.Domains.Finance;
-using Fenlelix.Framework.Data.Domains.Finance.Wallets;
-using Fenlelix.Framework.Data.Domains.Identity;
-using Fenlelix.Framework.Data.Domains.Orders;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Domains.Finance.Wallets;
+using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Domains.Orders;
+using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
 {
@@ -297,11 +297,11 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
             // codes.
             CreateMap<Order, ReconciliableOrderItem>().ForMember(
                 x => x.CodStageName,
-                x => x.MapFrom(y => Fenlelix.Framework.Data.Enums.OrderFinEnum.GetOrderCodStageDisplayName(y.CodStage)));
+                x => x.MapFrom(y => Lada.Framework.Data.Enums.OrderFinEnum.GetOrderCodStageDisplayName(y.CodStage)));
 
             CreateMap<Order, ReconciliableOrderItem>().ForMember(
                 x => x.StatusName,
-                x => x.MapFrom(y => Fenlelix.Framework.Data.Enums.OrderStatusEnum.GetOrderStatusDisplayName(y.Status)));
+                x => x.MapFrom(y => Lada.Framework.Data.Enums.OrderStatusEnum.GetOrderStatusDisplayName(y.Status)));
 
             // The first actual load time is preferred. The expected time is used only when the
             // helper returns null. DeliverTime below follows the same rule.

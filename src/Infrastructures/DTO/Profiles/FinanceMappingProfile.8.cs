@@ -1,7 +1,7 @@
 #region [+ Using - Start +]
 using AutoMapper;
-using Fenlelix.Framework.Data.Domains.Finance;
-using Fenlelix.Framework.Data.Domains.Finance.Wallets;
+using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Domains.Finance.Wallets;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;
@@ -124,21 +124,21 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// ExpenseCategoryItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.ExpenseCategory</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.ExpenseCategory</param>
     /// <returns>ExpenseCategoryItem</returns>
-    public static ExpenseCategoryItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.ExpenseCategory entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.ExpenseCategory, ExpenseCategoryItem>();
+    public static ExpenseCategoryItem ToItem(this Lada.Framework.Data.Domains.Finance.ExpenseCategory entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.ExpenseCategory, ExpenseCategoryItem>();
     /// <summary>
     /// ExpenseCategoryModel
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.ExpenseCategory</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.ExpenseCategory</param>
     /// <returns>ExpenseCategoryModel</returns>
-    public static ExpenseCategoryModel ToModel(this Fenlelix.Framework.Data.Domains.Finance.ExpenseCategory entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.ExpenseCategory, ExpenseCategoryModel>();
+    public static ExpenseCategoryModel ToModel(this Lada.Framework.Data.Domains.Finance.ExpenseCategory entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.ExpenseCategory, ExpenseCategoryModel>();
     /// <summary>
     /// ExpenseCategory
     /// </summary>
     /// <param name="model">ExpenseCategoryModel</param>
     /// <returns>ExpenseCategory</returns>
-    public static Fenlelix.Framework.Data.Domains.Finance.ExpenseCategory ToEntity(this ExpenseCategoryModel model) => model.MapTo<ExpenseCategoryModel, Fenlelix.Framework.Data.Domains.Finance.ExpenseCategory>();
+    public static Lada.Framework.Data.Domains.Finance.ExpenseCategory ToEntity(this ExpenseCategoryModel model) => model.MapTo<ExpenseCategoryModel, Lada.Framework.Data.Domains.Finance.ExpenseCategory>();
     #endregion
 
     #region [+ Common +]
@@ -153,21 +153,21 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// ExpenseItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.Expense</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.Expense</param>
     /// <returns>ExpenseItem</returns>
-    public static ExpenseItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.Expense entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.Expense, ExpenseItem>();
+    public static ExpenseItem ToItem(this Lada.Framework.Data.Domains.Finance.Expense entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.Expense, ExpenseItem>();
     /// <summary>
     /// ExpenseModel
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.Expense</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.Expense</param>
     /// <returns>ExpenseModel</returns>
-    public static ExpenseModel ToModel(this Fenlelix.Framework.Data.Domains.Finance.Expense entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.Expense, ExpenseModel>();
+    public static ExpenseModel ToModel(this Lada.Framework.Data.Domains.Finance.Expense entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.Expense, ExpenseModel>();
     /// <summary>
     /// Expense
     /// </summary>
     /// <param name="model">ExpenseModel</param>
     /// <returns>Expense</returns>
-    public static Fenlelix.Framework.Data.Domains.Finance.Expense ToEntity(this ExpenseModel model) => model.MapTo<ExpenseModel, Fenlelix.Framework.Data.Domains.Finance.Expense>();
+    public static Lada.Framework.Data.Domains.Finance.Expense ToEntity(this ExpenseModel model) => model.MapTo<ExpenseModel, Lada.Framework.Data.Domains.Finance.Expense>();
     #endregion
 
     #region [+ Common +]
@@ -182,15 +182,15 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// ExpenseHistoryItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.ExpenseHistory</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.ExpenseHistory</param>
     /// <returns>ExpenseHistoryItem</returns>
-    public static ExpenseHistoryItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.ExpenseHistory entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.ExpenseHistory, ExpenseHistoryItem>();
+    public static ExpenseHistoryItem ToItem(this Lada.Framework.Data.Domains.Finance.ExpenseHistory entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.ExpenseHistory, ExpenseHistoryItem>();
     /// <summary>
     /// ExpenseHistoryModel
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.ExpenseHistory</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.ExpenseHistory</param>
     /// <returns>ExpenseHistoryModel</returns>
-    public static ExpenseHistoryModel ToModel(this Fenlelix.Framework.Data.Domains.Finance.ExpenseHistory entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.ExpenseHistory, ExpenseHistoryModel>();
+    public static ExpenseHistoryModel ToModel(this Lada.Framework.Data.Domains.Finance.ExpenseHistory entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.ExpenseHistory, ExpenseHistoryModel>();
     #endregion
     #endregion
 
@@ -199,21 +199,21 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// IncomeCategoryItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.IncomeCategory</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.IncomeCategory</param>
     /// <returns>IncomeCategoryItem</returns>
-    public static IncomeCategoryItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.IncomeCategory entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.IncomeCategory, IncomeCategoryItem>();
+    public static IncomeCategoryItem ToItem(this Lada.Framework.Data.Domains.Finance.IncomeCategory entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.IncomeCategory, IncomeCategoryItem>();
     /// <summary>
     /// IncomeCategoryModel
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.IncomeCategory</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.IncomeCategory</param>
     /// <returns>IncomeCategoryModel</returns>
-    public static IncomeCategoryModel ToModel(this Fenlelix.Framework.Data.Domains.Finance.IncomeCategory entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.IncomeCategory, IncomeCategoryModel>();
+    public static IncomeCategoryModel ToModel(this Lada.Framework.Data.Domains.Finance.IncomeCategory entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.IncomeCategory, IncomeCategoryModel>();
     /// <summary>
     /// IncomeCategory
     /// </summary>
     /// <param name="model">IncomeCategoryModel</param>
     /// <returns>IncomeCategory</returns>
-    public static Fenlelix.Framework.Data.Domains.Finance.IncomeCategory ToEntity(this IncomeCategoryModel model) => model.MapTo<IncomeCategoryModel, Fenlelix.Framework.Data.Domains.Finance.IncomeCategory>();
+    public static Lada.Framework.Data.Domains.Finance.IncomeCategory ToEntity(this IncomeCategoryModel model) => model.MapTo<IncomeCategoryModel, Lada.Framework.Data.Domains.Finance.IncomeCategory>();
     #endregion
 
     #region [+ Common +]
@@ -228,21 +228,21 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// IncomeItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.Income</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.Income</param>
     /// <returns>IncomeItem</returns>
-    public static IncomeItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.Income entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.Income, IncomeItem>();
+    public static IncomeItem ToItem(this Lada.Framework.Data.Domains.Finance.Income entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.Income, IncomeItem>();
     /// <summary>
     /// IncomeModel
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.Income</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.Income</param>
     /// <returns>IncomeModel</returns>
-    public static IncomeModel ToModel(this Fenlelix.Framework.Data.Domains.Finance.Income entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.Income, IncomeModel>();
+    public static IncomeModel ToModel(this Lada.Framework.Data.Domains.Finance.Income entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.Income, IncomeModel>();
     /// <summary>
     /// Income
     /// </summary>
     /// <param name="model">IncomeModel</param>
     /// <returns>Income</returns>
-    public static Fenlelix.Framework.Data.Domains.Finance.Income ToEntity(this IncomeModel model) => model.MapTo<IncomeModel, Fenlelix.Framework.Data.Domains.Finance.Income>();
+    public static Lada.Framework.Data.Domains.Finance.Income ToEntity(this IncomeModel model) => model.MapTo<IncomeModel, Lada.Framework.Data.Domains.Finance.Income>();
     #endregion
 
     #region [+ Common +]
@@ -257,15 +257,15 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// IncomeHistoryItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.IncomeHistory</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.IncomeHistory</param>
     /// <returns>IncomeHistoryItem</returns>
-    public static IncomeHistoryItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.IncomeHistory entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.IncomeHistory, IncomeHistoryItem>();
+    public static IncomeHistoryItem ToItem(this Lada.Framework.Data.Domains.Finance.IncomeHistory entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.IncomeHistory, IncomeHistoryItem>();
     /// <summary>
     /// IncomeHistoryModel
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.IncomeHistory</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.IncomeHistory</param>
     /// <returns>IncomeHistoryModel</returns>
-    public static IncomeHistoryModel ToModel(this Fenlelix.Framework.Data.Domains.Finance.IncomeHistory entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.IncomeHistory, IncomeHistoryModel>();
+    public static IncomeHistoryModel ToModel(this Lada.Framework.Data.Domains.Finance.IncomeHistory entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.IncomeHistory, IncomeHistoryModel>();
     #endregion
     #endregion
 
@@ -274,9 +274,9 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// TransactionItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.Wallets.Transaction</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.Wallets.Transaction</param>
     /// <returns>TransactionItem</returns>
-    public static TransactionItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.Wallets.Transaction entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.Wallets.Transaction, TransactionItem>();
+    public static TransactionItem ToItem(this Lada.Framework.Data.Domains.Finance.Wallets.Transaction entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.Wallets.Transaction, TransactionItem>();
     #endregion
     #endregion
 
@@ -285,9 +285,9 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// BankAccountItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.BankAccount</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.BankAccount</param>
     /// <returns>BankAccountItem</returns>
-    public static BankAccountItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.BankAccount entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.BankAccount, BankAccountItem>();
+    public static BankAccountItem ToItem(this Lada.Framework.Data.Domains.Finance.BankAccount entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.BankAccount, BankAccountItem>();
     #endregion
     #endregion
 
@@ -296,9 +296,9 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// BankTransactionItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.BankTransaction</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.BankTransaction</param>
     /// <returns>BankTransactionItem</returns>
-    public static BankTransactionItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.BankTransaction entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.BankTransaction, BankTransactionItem>();
+    public static BankTransactionItem ToItem(this Lada.Framework.Data.Domains.Finance.BankTransaction entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.BankTransaction, BankTransactionItem>();
     #endregion
     #endregion
 
@@ -307,9 +307,9 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// BankStatementImportItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.BankStatementImport</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.BankStatementImport</param>
     /// <returns>BankStatementImportItem</returns>
-    public static BankStatementImportItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.BankStatementImport entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.BankStatementImport, BankStatementImportItem>();
+    public static BankStatementImportItem ToItem(this Lada.Framework.Data.Domains.Finance.BankStatementImport entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.BankStatementImport, BankStatementImportItem>();
     #endregion
     #endregion
 
@@ -318,9 +318,9 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// TransactionOrderItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.Wallets.TransactionOrder</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.Wallets.TransactionOrder</param>
     /// <returns>TransactionOrderItem</returns>
-    public static TransactionOrderItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.Wallets.TransactionOrder entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.Wallets.TransactionOrder, TransactionOrderItem>();
+    public static TransactionOrderItem ToItem(this Lada.Framework.Data.Domains.Finance.Wallets.TransactionOrder entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.Wallets.TransactionOrder, TransactionOrderItem>();
     #endregion
 
     #region [+ Common +]
@@ -335,15 +335,15 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// ReconciliationItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.Reconciliation</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.Reconciliation</param>
     /// <returns>ReconciliationItem</returns>
-    public static ReconciliationItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.Reconciliation entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.Reconciliation, ReconciliationItem>();
+    public static ReconciliationItem ToItem(this Lada.Framework.Data.Domains.Finance.Reconciliation entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.Reconciliation, ReconciliationItem>();
     /// <summary>
     /// ReconciliationDetailModel
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.Reconciliation</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.Reconciliation</param>
     /// <returns>ReconciliationDetailModel</returns>
-    public static ReconciliationDetailModel ToDetailModel(this Fenlelix.Framework.Data.Domains.Finance.Reconciliation entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.Reconciliation, ReconciliationDetailModel>();
+    public static ReconciliationDetailModel ToDetailModel(this Lada.Framework.Data.Domains.Finance.Reconciliation entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.Reconciliation, ReconciliationDetailModel>();
     #endregion
 
     #region [+ Common +]
@@ -358,9 +358,9 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// ReconciliationOrderItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.ReconciliationOrder</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.ReconciliationOrder</param>
     /// <returns>ReconciliationOrderItem</returns>
-    public static ReconciliationOrderItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.ReconciliationOrder entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.ReconciliationOrder, ReconciliationOrderItem>();
+    public static ReconciliationOrderItem ToItem(this Lada.Framework.Data.Domains.Finance.ReconciliationOrder entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.ReconciliationOrder, ReconciliationOrderItem>();
     #endregion
     #endregion
 
@@ -369,15 +369,15 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// TransferPaymentBillItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.TransferPaymentBill</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.TransferPaymentBill</param>
     /// <returns>TransferPaymentBillItem</returns>
-    public static TransferPaymentBillItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.TransferPaymentBill entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.TransferPaymentBill, TransferPaymentBillItem>();
+    public static TransferPaymentBillItem ToItem(this Lada.Framework.Data.Domains.Finance.TransferPaymentBill entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.TransferPaymentBill, TransferPaymentBillItem>();
     /// <summary>
     /// TransferPaymentBillDetailModel
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.TransferPaymentBill</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.TransferPaymentBill</param>
     /// <returns>TransferPaymentBillDetailModel</returns>
-    public static TransferPaymentBillDetailModel ToDetailModel(this Fenlelix.Framework.Data.Domains.Finance.TransferPaymentBill entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.TransferPaymentBill, TransferPaymentBillDetailModel>();
+    public static TransferPaymentBillDetailModel ToDetailModel(this Lada.Framework.Data.Domains.Finance.TransferPaymentBill entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.TransferPaymentBill, TransferPaymentBillDetailModel>();
     #endregion
 
     #region [+ Common +]
@@ -392,13 +392,13 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// TransferPaymentBillOrderItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.TransferPaymentBillOrder</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.TransferPaymentBillOrder</param>
     /// <returns>TransferPaymentBillOrderItem</returns>
-    public static TransferPaymentBillOrderItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.TransferPaymentBillOrder entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.TransferPaymentBillOrder, TransferPaymentBillOrderItem>();
+    public static TransferPaymentBillOrderItem ToItem(this Lada.Framework.Data.Domains.Finance.TransferPaymentBillOrder entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.TransferPaymentBillOrder, TransferPaymentBillOrderItem>();
     /// <summary>
     /// Convert CreateTransferPaymentBillModel to TransferPaymentBill entity
     /// </summary>
-    public static Fenlelix.Framework.Data.Domains.Finance.TransferPaymentBill ToEntity(this CreateTransferPaymentBillModel model) => model.MapTo<CreateTransferPaymentBillModel, Fenlelix.Framework.Data.Domains.Finance.TransferPaymentBill>();
+    public static Lada.Framework.Data.Domains.Finance.TransferPaymentBill ToEntity(this CreateTransferPaymentBillModel model) => model.MapTo<CreateTransferPaymentBillModel, Lada.Framework.Data.Domains.Finance.TransferPaymentBill>();
     #endregion
 
     #region [+ Common +]
@@ -413,21 +413,21 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// UserBankAccountItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.UserBankAccount</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.UserBankAccount</param>
     /// <returns>UserBankAccountItem</returns>
-    public static UserBankAccountItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.UserBankAccount entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.UserBankAccount, UserBankAccountItem>();
+    public static UserBankAccountItem ToItem(this Lada.Framework.Data.Domains.Finance.UserBankAccount entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.UserBankAccount, UserBankAccountItem>();
     /// <summary>
     /// UserBankAccountModel
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.UserBankAccount</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.UserBankAccount</param>
     /// <returns>UserBankAccountModel</returns>
-    public static UserBankAccountModel ToModel(this Fenlelix.Framework.Data.Domains.Finance.UserBankAccount entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.UserBankAccount, UserBankAccountModel>();
+    public static UserBankAccountModel ToModel(this Lada.Framework.Data.Domains.Finance.UserBankAccount entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.UserBankAccount, UserBankAccountModel>();
     /// <summary>
     /// UserBankAccount
     /// </summary>
     /// <param name="model">UserBankAccountModel</param>
     /// <returns>UserBankAccount</returns>
-    public static Fenlelix.Framework.Data.Domains.Finance.UserBankAccount ToEntity(this UserBankAccountModel model) => model.MapTo<UserBankAccountModel, Fenlelix.Framework.Data.Domains.Finance.UserBankAccount>();
+    public static Lada.Framework.Data.Domains.Finance.UserBankAccount ToEntity(this UserBankAccountModel model) => model.MapTo<UserBankAccountModel, Lada.Framework.Data.Domains.Finance.UserBankAccount>();
     #endregion
 
     #region [+ Common +]
@@ -442,9 +442,9 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// TaxInvoiceItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.TaxInvoice</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.TaxInvoice</param>
     /// <returns>TaxInvoiceItem</returns>
-    public static TaxInvoiceItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.TaxInvoice entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.TaxInvoice, TaxInvoiceItem>();
+    public static TaxInvoiceItem ToItem(this Lada.Framework.Data.Domains.Finance.TaxInvoice entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.TaxInvoice, TaxInvoiceItem>();
     #endregion
     #endregion
     #region [+ FuelCardStatement +]
@@ -452,21 +452,21 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// FuelCardStatementItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.FuelCardStatement</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.FuelCardStatement</param>
     /// <returns>FuelCardStatementItem</returns>
-    public static FuelCardStatementItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.FuelCardStatement entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.FuelCardStatement, FuelCardStatementItem>();
+    public static FuelCardStatementItem ToItem(this Lada.Framework.Data.Domains.Finance.FuelCardStatement entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.FuelCardStatement, FuelCardStatementItem>();
     /// <summary>
     /// FuelCardStatementModel
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.FuelCardStatement</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.FuelCardStatement</param>
     /// <returns>FuelCardStatementModel</returns>
-    public static FuelCardStatementModel ToModel(this Fenlelix.Framework.Data.Domains.Finance.FuelCardStatement entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.FuelCardStatement, FuelCardStatementModel>();
+    public static FuelCardStatementModel ToModel(this Lada.Framework.Data.Domains.Finance.FuelCardStatement entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.FuelCardStatement, FuelCardStatementModel>();
     /// <summary>
     /// FuelCardStatement
     /// </summary>
     /// <param name="model">FuelCardStatementModel</param>
     /// <returns>FuelCardStatement</returns>
-    public static Fenlelix.Framework.Data.Domains.Finance.FuelCardStatement ToEntity(this FuelCardStatementModel model) => model.MapTo<FuelCardStatementModel, Fenlelix.Framework.Data.Domains.Finance.FuelCardStatement>();
+    public static Lada.Framework.Data.Domains.Finance.FuelCardStatement ToEntity(this FuelCardStatementModel model) => model.MapTo<FuelCardStatementModel, Lada.Framework.Data.Domains.Finance.FuelCardStatement>();
     #endregion
 
     #region [+ Common +]
@@ -481,21 +481,21 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// VehicleLoanItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.VehicleLoan</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.VehicleLoan</param>
     /// <returns>VehicleLoanItem</returns>
-    public static VehicleLoanItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.VehicleLoan entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.VehicleLoan, VehicleLoanItem>();
+    public static VehicleLoanItem ToItem(this Lada.Framework.Data.Domains.Finance.VehicleLoan entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.VehicleLoan, VehicleLoanItem>();
     /// <summary>
     /// VehicleLoanModel
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.VehicleLoan</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.VehicleLoan</param>
     /// <returns>VehicleLoanModel</returns>
-    public static VehicleLoanModel ToModel(this Fenlelix.Framework.Data.Domains.Finance.VehicleLoan entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.VehicleLoan, VehicleLoanModel>();
+    public static VehicleLoanModel ToModel(this Lada.Framework.Data.Domains.Finance.VehicleLoan entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.VehicleLoan, VehicleLoanModel>();
     /// <summary>
     /// VehicleLoan
     /// </summary>
     /// <param name="model">VehicleLoanModel</param>
     /// <returns>VehicleLoan</returns>
-    public static Fenlelix.Framework.Data.Domains.Finance.VehicleLoan ToEntity(this VehicleLoanModel model) => model.MapTo<VehicleLoanModel, Fenlelix.Framework.Data.Domains.Finance.VehicleLoan>();
+    public static Lada.Framework.Data.Domains.Finance.VehicleLoan ToEntity(this VehicleLoanModel model) => model.MapTo<VehicleLoanModel, Lada.Framework.Data.Domains.Finance.VehicleLoan>();
     #endregion
 
     #region [+ Common +]
@@ -513,9 +513,9 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// LoanRepaymentScheduleItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.LoanRepaymentSchedule</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.LoanRepaymentSchedule</param>
     /// <returns>LoanRepaymentScheduleItem</returns>
-    public static LoanRepaymentScheduleItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.LoanRepaymentSchedule entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.LoanRepaymentSchedule, LoanRepaymentScheduleItem>();
+    public static LoanRepaymentScheduleItem ToItem(this Lada.Framework.Data.Domains.Finance.LoanRepaymentSchedule entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.LoanRepaymentSchedule, LoanRepaymentScheduleItem>();
     #endregion
     #endregion
 
@@ -524,21 +524,21 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// LoanInterestPeriodItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.LoanInterestPeriod</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.LoanInterestPeriod</param>
     /// <returns>LoanInterestPeriodItem</returns>
-    public static LoanInterestPeriodItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.LoanInterestPeriod entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.LoanInterestPeriod, LoanInterestPeriodItem>();
+    public static LoanInterestPeriodItem ToItem(this Lada.Framework.Data.Domains.Finance.LoanInterestPeriod entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.LoanInterestPeriod, LoanInterestPeriodItem>();
     /// <summary>
     /// LoanInterestPeriodModel
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.LoanInterestPeriod</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.LoanInterestPeriod</param>
     /// <returns>LoanInterestPeriodModel</returns>
-    public static LoanInterestPeriodModel ToModel(this Fenlelix.Framework.Data.Domains.Finance.LoanInterestPeriod entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.LoanInterestPeriod, LoanInterestPeriodModel>();
+    public static LoanInterestPeriodModel ToModel(this Lada.Framework.Data.Domains.Finance.LoanInterestPeriod entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.LoanInterestPeriod, LoanInterestPeriodModel>();
     /// <summary>
     /// LoanInterestPeriod
     /// </summary>
     /// <param name="model">LoanInterestPeriodModel</param>
     /// <returns>LoanInterestPeriod</returns>
-    public static Fenlelix.Framework.Data.Domains.Finance.LoanInterestPeriod ToEntity(this LoanInterestPeriodModel model) => model.MapTo<LoanInterestPeriodModel, Fenlelix.Framework.Data.Domains.Finance.LoanInterestPeriod>();
+    public static Lada.Framework.Data.Domains.Finance.LoanInterestPeriod ToEntity(this LoanInterestPeriodModel model) => model.MapTo<LoanInterestPeriodModel, Lada.Framework.Data.Domains.Finance.LoanInterestPeriod>();
     #endregion
 
     #region [+ Common +]
@@ -552,9 +552,9 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// LoanSettlementItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.LoanSettlement</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.LoanSettlement</param>
     /// <returns>LoanSettlementItem</returns>
-    public static LoanSettlementItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.LoanSettlement entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.LoanSettlement, LoanSettlementItem>();
+    public static LoanSettlementItem ToItem(this Lada.Framework.Data.Domains.Finance.LoanSettlement entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.LoanSettlement, LoanSettlementItem>();
     #endregion
     #endregion
 
@@ -563,9 +563,9 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// LoanSettlementFeeItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.LoanSettlementFee</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.LoanSettlementFee</param>
     /// <returns>LoanSettlementFeeItem</returns>
-    public static LoanSettlementFeeItem ToItem(this Fenlelix.Framework.Data.Domains.Finance.LoanSettlementFee entity) => entity.MapTo<Fenlelix.Framework.Data.Domains.Finance.LoanSettlementFee, LoanSettlementFeeItem>();
+    public static LoanSettlementFeeItem ToItem(this Lada.Framework.Data.Domains.Finance.LoanSettlementFee entity) => entity.MapTo<Lada.Framework.Data.Domains.Finance.LoanSettlementFee, LoanSettlementFeeItem>();
     #endregion
 
     #region [+ Common +]
@@ -579,7 +579,7 @@ public static class FinanceMappingExtensions
     /// <summary>
     /// ChartOfAccountItem
     /// </summary>
-    /// <param name="entity">Fenlelix.Framework.Data.Domains.Finance.ChartOfAccount</param>
+    /// <param name="entity">Lada.Framework.Data.Domains.Finance.ChartOfAccount</param>
     /// <returns>ChartOfAccountItem</returns>
     public static ChartOfAccountItem ToItem(this ChartOfAccount entity) => entity.MapTo<ChartOfAccount, ChartOfAccountItem>();
     /// <summary>

@@ -2,10 +2,10 @@ using AutoMapper;
 using Soldevel.BackEnd.Infrastructures.DTO.Filters.Hr;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Hr;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Hr;
-using Fenlelix.Framework.Data.Domains.Hr;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Infrastructures.Extensions;
-using Fenlelix.Framework.Infrastructures.Services;
+using Lada.Framework.Data.Domains.Hr;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Infrastructures.Extensions;
+using Lada.Framework.Infrastructures.Services;
 namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 
 /// <summary>

@@ -1,6 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Kpi;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Kpi;
-using Fenlelix.Framework.Data.Domains.Kpi;
+using Lada.Framework.Data.Domains.Kpi;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
 {

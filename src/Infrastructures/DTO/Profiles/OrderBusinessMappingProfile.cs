@@ -1,7 +1,7 @@
 using AutoMapper;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.OrderBusiness;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.OrderBusiness;
-using Fenlelix.Framework.Data.Domains.OrderBusiness;
+using Lada.Framework.Data.Domains.OrderBusiness;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
 {

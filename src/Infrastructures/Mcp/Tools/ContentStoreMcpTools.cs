@@ -1,10 +1,10 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.ContentStore;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.ContentStore;
 using Soldevel.BackEnd.Infrastructures.Services.ContentStore;
-using Fenlelix.Framework.Data.Domains.ContentStore;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.Data.Domains.ContentStore;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO.SmartTable;
 using Microsoft.EntityFrameworkCore;
 using ModelContextProtocol.Server;
 using Newtonsoft.Json.Linq;

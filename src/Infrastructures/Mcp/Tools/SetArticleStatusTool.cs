@@ -1,7 +1,7 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.ContentStore;
 using Soldevel.BackEnd.Infrastructures.Services.ContentStore;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Infrastructures.Mcp.Tools;
 

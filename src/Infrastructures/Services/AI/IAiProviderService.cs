@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Domains.AI;
+using Lada.Framework.Data.Domains.AI;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.AI
 {
@@ -10,7 +10,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.AI
         /// <summary>
         /// Tìm kiếm có phân trang cho SmartTable
         /// </summary>
-        Task<Fenlelix.Framework.DTO.SmartTable.SmartTableResult<Soldevel.BackEnd.Infrastructures.DTO.Items.AI.AiProviderItem>> SearchAsync(Fenlelix.Framework.DTO.SmartTable.SmartTableParam param);
+        Task<Lada.Framework.DTO.SmartTable.SmartTableResult<Soldevel.BackEnd.Infrastructures.DTO.Items.AI.AiProviderItem>> SearchAsync(Lada.Framework.DTO.SmartTable.SmartTableParam param);
 
         /// <summary>
         /// Lấy Provider theo ID

@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Domains.AI;
+using Lada.Framework.Data.Domains.AI;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.AI
 {

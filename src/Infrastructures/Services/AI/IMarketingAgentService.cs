@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Domains.AI;
+using Lada.Framework.Data.Domains.AI;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.AI
 {
@@ -38,7 +38,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.AI
         /// <summary>
         /// Tìm kiếm và lọc MarketingContent có phân trang cho giao diện SmartTable.
         /// </summary>
-        Task<Fenlelix.Framework.DTO.SmartTable.SmartTableResult<Soldevel.BackEnd.Infrastructures.DTO.Items.AI.MarketingContentItem>> SearchAsync(Fenlelix.Framework.DTO.SmartTable.SmartTableParam param);
+        Task<Lada.Framework.DTO.SmartTable.SmartTableResult<Soldevel.BackEnd.Infrastructures.DTO.Items.AI.MarketingContentItem>> SearchAsync(Lada.Framework.DTO.SmartTable.SmartTableParam param);
 
         /// <summary>
         /// Lấy tất cả nội dung đang chờ phê duyệt (Pending Review)

@@ -1,5 +1,5 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.AI;
-using Fenlelix.Framework.Data.Domains.AI;
+using Lada.Framework.Data.Domains.AI;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.AI
 {
@@ -11,7 +11,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.AI
         /// <summary>
         /// Tìm kiếm có phân trang cho SmartTable
         /// </summary>
-        Task<Fenlelix.Framework.DTO.SmartTable.SmartTableResult<Soldevel.BackEnd.Infrastructures.DTO.Items.AI.PromptTemplateItem>> SearchAsync(Fenlelix.Framework.DTO.SmartTable.SmartTableParam param);
+        Task<Lada.Framework.DTO.SmartTable.SmartTableResult<Soldevel.BackEnd.Infrastructures.DTO.Items.AI.PromptTemplateItem>> SearchAsync(Lada.Framework.DTO.SmartTable.SmartTableParam param);
 
         /// <summary>
         /// Lấy Template theo ID

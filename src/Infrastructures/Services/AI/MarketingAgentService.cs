@@ -1,7 +1,7 @@
-using Fenlelix.Framework.Data.Domains.AI;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.Data.Domains.AI;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.AI;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 using Microsoft.EntityFrameworkCore;

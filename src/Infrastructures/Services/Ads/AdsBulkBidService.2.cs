@@ -1,6 +1,6 @@
-using Fenlelix.Framework.Data.Domains.Ads;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Services.AdService.Platforms;
+using Lada.Framework.Data.Domains.Ads;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Services.AdService.Platforms;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Ads;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Ads

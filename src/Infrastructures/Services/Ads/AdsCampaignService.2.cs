@@ -1,7 +1,7 @@
-using Fenlelix.Framework.Data.Domains.Ads;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.BaseItems;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.Data.Domains.Ads;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.BaseItems;
+using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Ads;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Ads;
 

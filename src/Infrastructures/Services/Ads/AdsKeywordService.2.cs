@@ -1,9 +1,9 @@
-using Fenlelix.Framework.Data.Domains.Ads;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.BaseItems;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Services.AdService.Platforms;
+using Lada.Framework.Data.Domains.Ads;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.BaseItems;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Services.AdService.Platforms;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Ads;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Ads;
 

@@ -1,8 +1,8 @@
-using Fenlelix.Framework.Data.Domains.Ads;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.BaseItems;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Domains.Ads;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.BaseItems;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Data.Enums;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Ads;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Ads;
 using Soldevel.BackEnd.Infrastructures.Services.Ads.Adapters;

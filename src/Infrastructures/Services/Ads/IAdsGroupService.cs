@@ -1,5 +1,5 @@
-using Fenlelix.Framework.DTO.BaseItems;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.DTO.BaseItems;
+using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Ads;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Ads

@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Enums;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Ads;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Ads;

@@ -1,4 +1,4 @@
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Ads;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Ads;

@@ -1,7 +1,7 @@
 using Dapper;
 using Soldevel.BackEnd.Infrastructures.AppSettings;
 using Soldevel.BackEnd.Infrastructures.Mcp;
-using Fenlelix.Framework.Data.Domains.Analytics;
+using Lada.Framework.Data.Domains.Analytics;
 using Microsoft.Data.SqlClient;
 using System.Text.Json;
 

@@ -1,5 +1,5 @@
-using Fenlelix.Framework.Data.Domains.Analytics;
-using Fenlelix.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.Data.Domains.Analytics;
+using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Analytics;
@@ -8,7 +8,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Analytics;
 public static class AnalyticsLoadRunRecorder
 {
     /// <summary>Mở run `running` và trả về Id của run.</summary>
-    public static async Task<long> StartAsync(FenlelixDbContext context, string topic, CancellationToken cancellationToken)
+    public static async Task<long> StartAsync(LadaDbContext context, string topic, CancellationToken cancellationToken)
     {
         // Status starts as "running"; this method only opens the run and returns its Id for the
         // caller to close later.

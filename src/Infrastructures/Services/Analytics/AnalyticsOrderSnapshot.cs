@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Analytics;
@@ -15,7 +15,7 @@ public sealed record AnalyticsOrderSnapshot(
     /// ToDictionaryAsync throw.
     /// </summary>
     public static async Task<Dictionary<int, AnalyticsOrderSnapshot>> ReadAllAsync(
-        FenlelixDbContext context,
+        LadaDbContext context,
         CancellationToken cancellationToken)
     {
         // AsNoTracking keeps this read-only bulk load out of the change tracker, so a later

@@ -1,6 +1,6 @@
-using Fenlelix.Framework.Data.Domains.Catalog;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.Data.Domains.Catalog;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Analytics;

@@ -1,12 +1,12 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
-using Fenlelix.Framework.Data.Domains.Analytics;
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.Data.Domains.Orders;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Mappings.DbContexts;
-using Fenlelix.Framework.Infrastructures.Services;
+using Lada.Framework.Data.Domains.Analytics;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.Orders;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.Infrastructures.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -36,12 +36,12 @@ public sealed class AnalyticsStopFactBuilder : IAnalyticsStopFactBuilder
 
     public const int OrderBatchSize = 1000;
 
-    private readonly FenlelixDbContext _context;
+    private readonly LadaDbContext _context;
     private readonly IAppConfigService _appConfig;
     private readonly ILogger<AnalyticsStopFactBuilder> _logger;
 
     public AnalyticsStopFactBuilder(
-        FenlelixDbContext context,
+        LadaDbContext context,
         IAppConfigService appConfig,
         ILogger<AnalyticsStopFactBuilder> logger)
     {

@@ -3,8 +3,8 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Business;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.DriverApp;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Business;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Business;
 
@@ -15,18 +15,18 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business;
 public interface IDeployService
 {
     Task<List<DeployLocationItem>> GetDeployLocations(
-        List<Fenlelix.Framework.Data.Enums.OrderStatus> statuses,
-        Fenlelix.Framework.Data.Enums.OrderPhysicalStatus physicalStatus,
-        Fenlelix.Framework.Data.Enums.AddressType addressType);
+        List<Lada.Framework.Data.Enums.OrderStatus> statuses,
+        Lada.Framework.Data.Enums.OrderPhysicalStatus physicalStatus,
+        Lada.Framework.Data.Enums.AddressType addressType);
 
     /// <summary>
     /// This overload takes several physical statuses and an optional agency; the first takes a
     /// single physical status and no agency.
     /// </summary>
     Task<List<DeployLocationItem>> GetDeployLocations(
-        List<Fenlelix.Framework.Data.Enums.OrderStatus> statuses,
-        List<Fenlelix.Framework.Data.Enums.OrderPhysicalStatus> physicalStatuses,
-        Fenlelix.Framework.Data.Enums.AddressType addressType,
+        List<Lada.Framework.Data.Enums.OrderStatus> statuses,
+        List<Lada.Framework.Data.Enums.OrderPhysicalStatus> physicalStatuses,
+        Lada.Framework.Data.Enums.AddressType addressType,
         int? agencyId);
 
     Task<SmartTableResult<OrderItem>> GetDeployOrders(SmartTableParam param);
@@ -57,12 +57,12 @@ public interface IDeployService
     /// <summary>
     /// These overloads pick the kind of dispatch by DeployType instead of using a method per kind.
     /// </summary>
-    Task<List<DeployLocationItem>> GetDeployLocations(Fenlelix.Framework.Data.Enums.DeployType deployType, int agencyId);
+    Task<List<DeployLocationItem>> GetDeployLocations(Lada.Framework.Data.Enums.DeployType deployType, int agencyId);
     /// <summary>
     /// Takes both one agency id and an optional list of agency ids.
     /// </summary>
-    Task<SmartTableResult<OrderItem>> GetDeployOrders(Fenlelix.Framework.Data.Enums.DeployType deployType, SmartTableParam param, int agencyId, List<int>? agencyIds);
-    Task<AssignResult> Assign(Fenlelix.Framework.Data.Enums.DeployType deployType, AssignModel model);
+    Task<SmartTableResult<OrderItem>> GetDeployOrders(Lada.Framework.Data.Enums.DeployType deployType, SmartTableParam param, int agencyId, List<int>? agencyIds);
+    Task<AssignResult> Assign(Lada.Framework.Data.Enums.DeployType deployType, AssignModel model);
     /// <summary>
     /// Marks orders for return; returnAgencyId is optional.
     /// </summary>

@@ -1,7 +1,7 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Operations;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Business.Operations;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Orders;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.DTO.SmartTable;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Business;
 

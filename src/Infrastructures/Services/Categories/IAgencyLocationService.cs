@@ -1,4 +1,4 @@
-using Fenlelix.Framework.DTO;
+using Lada.Framework.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Categories;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Categories;
 

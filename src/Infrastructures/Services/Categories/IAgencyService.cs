@@ -1,6 +1,6 @@
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Categories;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Categories;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Categories;

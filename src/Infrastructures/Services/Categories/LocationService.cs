@@ -1,8 +1,8 @@
 using System.Net.Http;
 using Soldevel.BackEnd.Infrastructures.AppSettings;
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.Infrastructures.Services;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.Infrastructures.Services;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -13,7 +13,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
         private readonly IRepository<Location> _locationRepository;
         private readonly IRepository<EndPoints> _endPointsRepository;
         private readonly IGoogleMapService _googleMapService;
-        private readonly IRepository<Fenlelix.Framework.Data.Domains.GoogleMap.PlaceAutocomplete.PlacePrediction> _placePredictionRepository;
+        private readonly IRepository<Lada.Framework.Data.Domains.GoogleMap.PlaceAutocomplete.PlacePrediction> _placePredictionRepository;
         private readonly ILogger<LocationService> _logger;
         private readonly string _apiKey;
         /// <summary>
@@ -31,7 +31,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
         /// Partial class: this constructor only stores dependencies, and the service members use
         /// them.
         /// </summary>
-        public LocationService(IOptions<AppSetting> options, HttpClient httpClient, IRepository<Location> locationRepository, ILogger<LocationService> logger, IGoogleMapService googleMapService, IRepository<Fenlelix.Framework.Data.Domains.GoogleMap.PlaceAutocomplete.PlacePrediction> placePredictionRepository, IRepository<EndPoints> endPointsRepository)
+        public LocationService(IOptions<AppSetting> options, HttpClient httpClient, IRepository<Location> locationRepository, ILogger<LocationService> logger, IGoogleMapService googleMapService, IRepository<Lada.Framework.Data.Domains.GoogleMap.PlaceAutocomplete.PlacePrediction> placePredictionRepository, IRepository<EndPoints> endPointsRepository)
         {
             _locationRepository = locationRepository;
             _logger = logger;

@@ -4,22 +4,22 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
 using Microsoft.EntityFrameworkCore;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.Data.Domains;
-using Fenlelix.Framework.Data.Domains.Cms;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.Data.Domains;
+using Lada.Framework.Data.Domains.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Cms;
-using Fenlelix.Framework.Data.Domains.BaseEntities;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.DTO.SmartTable;
 using System.Linq.Expressions;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures.Services;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Services;
+using Lada.Framework.Infrastructures.Helpers;
 using AutoMapper;
-using Fenlelix.Framework.Extensions;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Extensions;
+using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Cms
 {

@@ -1,6 +1,6 @@
-using Fenlelix.Framework.Data.Domains.Cms;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.Data.Domains.Cms;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Cms

@@ -1,5 +1,5 @@
 using System;
-using Fenlelix.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.BaseEntities;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
 {

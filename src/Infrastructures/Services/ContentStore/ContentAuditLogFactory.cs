@@ -1,5 +1,5 @@
 using System;
-using Fenlelix.Framework.Data.Domains.ContentStore;
+using Lada.Framework.Data.Domains.ContentStore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
 {

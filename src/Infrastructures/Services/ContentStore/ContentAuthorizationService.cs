@@ -1,4 +1,4 @@
-using Fenlelix.Framework.DTO.Results.Auth;
+using Lada.Framework.DTO.Results.Auth;
 using Soldevel.BackEnd.Infrastructures.DTO.Constants;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.ContentStore;
 using Soldevel.BackEnd.Infrastructures.Mcp;

@@ -1,12 +1,12 @@
 using Soldevel.BackEnd.Infrastructures.AppSettings;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.ContentStore;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
-using Fenlelix.Framework.Data.Domains.Cms;
-using Fenlelix.Framework.Data.Domains.ContentStore;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.Infrastructures.Services;
+using Lada.Framework.Data.Domains.Cms;
+using Lada.Framework.Data.Domains.ContentStore;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -14,9 +14,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ContentArticleStatus = Fenlelix.Framework.Data.Enums.ContentArticleStatus;
-using PostStatus = Fenlelix.Framework.Data.Domains.Cms.PostStatus;
-using PostVisibility = Fenlelix.Framework.Data.Domains.Cms.PostVisibility;
+using ContentArticleStatus = Lada.Framework.Data.Enums.ContentArticleStatus;
+using PostStatus = Lada.Framework.Data.Domains.Cms.PostStatus;
+using PostVisibility = Lada.Framework.Data.Domains.Cms.PostVisibility;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
 {
@@ -47,7 +47,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
         private readonly IRepository<Post> _postRepo;
         private readonly IRepository<UrlRecord> _urlRecordRepo;
         private readonly IRepository<PostCategory> _postCategoryRepo;
-        private readonly IRepository<Fenlelix.Framework.Data.Domains.Cms.Category> _categoryRepo;
+        private readonly IRepository<Lada.Framework.Data.Domains.Cms.Category> _categoryRepo;
         private readonly IRepository<Tag> _tagRepo;
         private readonly IRepository<PostTag> _postTagRepo;
         private readonly IContentArticleService _articleService;
@@ -61,7 +61,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
         public ContentPublishService(
             IRepository<ContentArticle> articleRepo, IRepository<ContentAuditLog> auditRepo,
             IRepository<Post> postRepo, IRepository<UrlRecord> urlRecordRepo,
-            IRepository<PostCategory> postCategoryRepo, IRepository<Fenlelix.Framework.Data.Domains.Cms.Category> categoryRepo,
+            IRepository<PostCategory> postCategoryRepo, IRepository<Lada.Framework.Data.Domains.Cms.Category> categoryRepo,
             IRepository<Tag> tagRepo, IRepository<PostTag> postTagRepo,
             IContentArticleService articleService, IMarkdownRenderer renderer, IContentHtmlSanitizer sanitizer,
             IAppConfigService appConfig, IUserRoleResolver roles,
@@ -335,7 +335,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
                 ValidFrom = now,
                 ContentAuthorId = article.AuthorId,
                 ContentCheckerId = article.CheckerId,
-                Faqs = faqHopLe.Select(f => Stamped(new Fenlelix.Framework.Data.Domains.Cms.Faq
+                Faqs = faqHopLe.Select(f => Stamped(new Lada.Framework.Data.Domains.Cms.Faq
                 {
                     Name = Cut(f.Q, FaqQuestionMax),
                     AcceptedAnswer = Cut(f.A, FaqAnswerMax),
@@ -669,7 +669,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
                 .Trim(), out var macDinh);
 
             return await _categoryRepo.Query()
-                .Where(c => c.ContentType == Fenlelix.Framework.Data.Enums.PostType.Article)
+                .Where(c => c.ContentType == Lada.Framework.Data.Enums.PostType.Article)
                 .OrderBy(c => c.DisplayOrder).ThenBy(c => c.Name)
                 .Select(c => new ContentPublishCategoryItem
                 {
@@ -721,7 +721,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
         /// CategoryL2 code (trimmed, upper-cased), then the AppConfig default. The source string
         /// records which step was used.
         /// </summary>
-        private async Task<(Fenlelix.Framework.Data.Domains.Cms.Category category, string source, (string code, string message)? error)> ResolveCategory(
+        private async Task<(Lada.Framework.Data.Domains.Cms.Category category, string source, (string code, string message)? error)> ResolveCategory(
             int? tuBai, string maNhanhNoiDung)
         {
             var id = tuBai ?? 0;
@@ -816,7 +816,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
         /// </summary>
         private async Task<string> SlugTagChuaDung(string ten)
         {
-            var goc = Cut(Fenlelix.Framework.Infrastructures.Helpers.StringHelper.NormalizeUrl(ten), UrlRecordSlugMax);
+            var goc = Cut(Lada.Framework.Infrastructures.Helpers.StringHelper.NormalizeUrl(ten), UrlRecordSlugMax);
             if (goc.Length == 0) goc = "tag";
 
             var slug = goc;
@@ -834,7 +834,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
         {
             var ketQua = text ?? string.Empty;
             if (seoLength > 0)
-                ketQua = Fenlelix.Framework.Infrastructures.Helpers.StringHelper.CutWordByLength(ketQua, seoLength);
+                ketQua = Lada.Framework.Infrastructures.Helpers.StringHelper.CutWordByLength(ketQua, seoLength);
             return Cut(ketQua, columnMax);
         }
 
@@ -849,7 +849,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
         }
 
         private static T Stamped<T>(T entity, ContentActor actor, DateTimeOffset now)
-            where T : Fenlelix.Framework.Data.Domains.BaseEntities.BaseEntity
+            where T : Lada.Framework.Data.Domains.BaseEntities.BaseEntity
         {
             ContentActorExtensions.Stamp(entity, actor, now);
             return entity;

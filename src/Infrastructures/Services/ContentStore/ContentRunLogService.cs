@@ -1,5 +1,5 @@
-using Fenlelix.Framework.Data.Domains.ContentStore;
-using Fenlelix.Framework.Data.Repositories;
+using Lada.Framework.Data.Domains.ContentStore;
+using Lada.Framework.Data.Repositories;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.ContentStore;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.ContentStore;
 using Microsoft.EntityFrameworkCore;

@@ -1,8 +1,8 @@
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.Data.Domains.Cms;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.Cms;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.ContentStore;
 using Microsoft.EntityFrameworkCore;
 

@@ -28,7 +28,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
             // NFKC first folds compatibility forms (full-width letters, ligatures) so the later
             // steps see ordinary characters.
             var nfkc = text.Normalize(NormalizationForm.FormKC);
-            var unsigned = Fenlelix.Framework.Infrastructures.Helpers.StringHelper.Unsigned(nfkc).ToLowerInvariant();
+            var unsigned = Lada.Framework.Infrastructures.Helpers.StringHelper.Unsigned(nfkc).ToLowerInvariant();
             return CollapseWhitespace(unsigned);
         }
 

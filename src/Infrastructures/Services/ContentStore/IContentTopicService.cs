@@ -1,6 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.ContentStore;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.ContentStore;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.DTO.SmartTable;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore;
 

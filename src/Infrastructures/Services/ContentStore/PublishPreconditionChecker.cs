@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.ContentStore;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
 {

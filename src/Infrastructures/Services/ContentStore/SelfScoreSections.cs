@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
 {

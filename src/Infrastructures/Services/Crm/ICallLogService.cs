@@ -3,9 +3,9 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.Crm;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Crm;
 
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Crm;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Data.Domains.Crm;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Data.Domains.Crm;
+using Lada.Framework.DTO;
 namespace Soldevel.BackEnd.Infrastructures.Services.Crm
 {
     public interface ICallLogService

@@ -1,6 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Crm;
 
-using Fenlelix.Framework.Infrastructures;
+using Lada.Framework.Infrastructures;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Crm
 {

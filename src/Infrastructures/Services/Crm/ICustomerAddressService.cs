@@ -3,10 +3,10 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.Crm;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Crm;
 
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Crm;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Infrastructures;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Infrastructures;
+using Lada.Framework.DTO;
 namespace Soldevel.BackEnd.Infrastructures.Services.Crm
 {
     public interface ICustomerAddressService

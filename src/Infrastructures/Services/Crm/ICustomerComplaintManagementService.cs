@@ -1,8 +1,8 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Crm;
 
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Crm;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.DTO;
 namespace Soldevel.BackEnd.Infrastructures.Services.Crm
 {
     public interface ICustomerComplaintManagementService

@@ -1,14 +1,14 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Crm;
 
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures;
 
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Crm;
-using Fenlelix.Framework.Data.Domains.Crm;
+using Lada.Framework.Data.Domains.Crm;
 
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Crm;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Users;
-using Soldevel.BackEnd.Infrastructures.DTO.Items.Identity;using Fenlelix.Framework.DTO;using Fenlelix.Framework.Data.Enums;
+using Soldevel.BackEnd.Infrastructures.DTO.Items.Identity;using Lada.Framework.DTO;using Lada.Framework.Data.Enums;
 namespace Soldevel.BackEnd.Infrastructures.Services.Crm
 {
     public interface ICustomerService

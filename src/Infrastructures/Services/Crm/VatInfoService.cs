@@ -3,15 +3,15 @@ using Soldevel.BackEnd.Infrastructures.DTO.Models.Crm;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Crm;
 
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.Infrastructures;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures;
 using Microsoft.EntityFrameworkCore;
-using Fenlelix.Framework.Core;
-using CrmCustomer = Fenlelix.Framework.Data.Domains.Crm.Customer;
-using CrmVatInfo = Fenlelix.Framework.Data.Domains.Crm.VatInfo;
+using Lada.Framework.Core;
+using CrmCustomer = Lada.Framework.Data.Domains.Crm.Customer;
+using CrmVatInfo = Lada.Framework.Data.Domains.Crm.VatInfo;
 
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Crm

@@ -2,10 +2,10 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Fenlelix.Framework.Data.Domains.Dashboards;
-using Fenlelix.Framework.Data.Domains.Identity;
-using Fenlelix.Framework.Data.Mappings.DbContexts;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.Data.Domains.Dashboards;
+using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.DTO;
 using Soldevel.BackEnd.Infrastructures.Caching;
 using Soldevel.BackEnd.Infrastructures.DTO.Dashboards;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
@@ -21,14 +21,14 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Dashboards
         private static readonly int[] AllowedWidths = [3, 4, 6, 8, 12];
         private static readonly TimeSpan DataCacheTtl = TimeSpan.FromSeconds(60);
 
-        private readonly FenlelixDbContext _dbContext;
+        private readonly LadaDbContext _dbContext;
         private readonly IUserRoleResolver _roleResolver;
         private readonly ICacheService _cacheService;
         private readonly Dictionary<string, IWidgetDataProvider> _providers;
         private readonly ILogger<DashboardService> _logger;
 
         public DashboardService(
-            FenlelixDbContext dbContext,
+            LadaDbContext dbContext,
             IUserRoleResolver roleResolver,
             ICacheService cacheService,
             IEnumerable<IWidgetDataProvider> providers,
@@ -471,7 +471,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Dashboards
                 instance.Zone = zone;
         }
 
-        private static void Stamp(Fenlelix.Framework.Data.Domains.BaseEntities.BaseEntity entity, int userId, string userName, bool isNew)
+        private static void Stamp(Lada.Framework.Data.Domains.BaseEntities.BaseEntity entity, int userId, string userName, bool isNew)
         {
             if (isNew)
             {

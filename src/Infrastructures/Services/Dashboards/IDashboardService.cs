@@ -1,5 +1,5 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Dashboards;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.DTO;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Dashboards
 {

@@ -1,6 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Dashboards;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Dashboards
 {

@@ -2,8 +2,8 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Operations;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.DriverApp;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.DriverApp;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Orders;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.DriverApp
 {

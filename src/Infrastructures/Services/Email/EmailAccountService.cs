@@ -2,14 +2,14 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.Email;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Email;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Email;
-using Fenlelix.Framework.Data.Domains.Email;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.Infrastructures.Services;
+using Lada.Framework.Data.Domains.Email;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Services;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Email

@@ -3,9 +3,9 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.Email;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Email;
 
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Email;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures;
 namespace Soldevel.BackEnd.Infrastructures.Services.Email
 {
     public interface IEmailAccountService

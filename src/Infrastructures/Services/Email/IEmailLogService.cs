@@ -1,6 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Email;
 
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.DTO.SmartTable;
 namespace Soldevel.BackEnd.Infrastructures.Services.Email
 {
     public interface IEmailLogService

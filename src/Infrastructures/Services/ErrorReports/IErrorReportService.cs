@@ -3,11 +3,11 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.ErrorReports;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.ErrorReports;
 
 using Soldevel.BackEnd.Infrastructures.DTO.Results.ErrorReports;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Domains.ErrorReports;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Domains.ErrorReports;
 namespace Soldevel.BackEnd.Infrastructures.Services.ErrorReports
 {
     public interface IErrorReportService

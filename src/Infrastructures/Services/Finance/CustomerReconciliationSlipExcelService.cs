@@ -1,7 +1,7 @@
 using Microsoft.EntityFrameworkCore;
-using Fenlelix.Framework.Data.Domains.Finance;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.Infrastructures.Services;
+using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.Infrastructures.Services;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;
@@ -16,8 +16,8 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
 {
     private readonly IRepository<CustomerReconciliationSlip> _slipRepository;
     private readonly IRepository<CustomerReconciliationSlipDetail> _detailRepository;
-    private readonly IRepository<Fenlelix.Framework.Data.Domains.Crm.Customer> _customerRepository;
-    private readonly IRepository<Fenlelix.Framework.Data.Domains.Orders.Order> _orderRepository;
+    private readonly IRepository<Lada.Framework.Data.Domains.Crm.Customer> _customerRepository;
+    private readonly IRepository<Lada.Framework.Data.Domains.Orders.Order> _orderRepository;
     private readonly IExcelFileService _excelFileService;
     private readonly ICustomerReconciliationSlipService _customerReconciliationSlipService;
     private readonly IReconciliationVisibilityResolver _visibilityResolver;
@@ -25,8 +25,8 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
     public CustomerReconciliationSlipExcelService(
         IRepository<CustomerReconciliationSlip> slipRepository,
         IRepository<CustomerReconciliationSlipDetail> detailRepository,
-        IRepository<Fenlelix.Framework.Data.Domains.Crm.Customer> customerRepository,
-        IRepository<Fenlelix.Framework.Data.Domains.Orders.Order> orderRepository,
+        IRepository<Lada.Framework.Data.Domains.Crm.Customer> customerRepository,
+        IRepository<Lada.Framework.Data.Domains.Orders.Order> orderRepository,
         IExcelFileService excelFileService,
         ICustomerReconciliationSlipService customerReconciliationSlipService,
         IReconciliationVisibilityResolver visibilityResolver)
@@ -52,7 +52,7 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
             var validationErrors = model.Validate();
             if (validationErrors.Any())
             {
-                result.Result = Fenlelix.Framework.DTO.Result.Validate;
+                result.Result = Lada.Framework.DTO.Result.Validate;
                 result.Message = string.Join("; ", validationErrors);
                 return result;
             }
@@ -71,14 +71,14 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
                 "customer-reconciliation-slips",
                 model.FolderPath);
 
-            if (saveResult.Result == Fenlelix.Framework.DTO.Result.Success)
+            if (saveResult.Result == Lada.Framework.DTO.Result.Success)
             {
                 result.FilePath = saveResult.FilePath;
                 result.FileName = saveResult.SavedFileName;
                 result.DownloadUrl = saveResult.FileUrl;
                 result.FileSize = saveResult.FileSize;
                 result.TotalRecords = slips.Count;
-                result.Result = Fenlelix.Framework.DTO.Result.Success;
+                result.Result = Lada.Framework.DTO.Result.Success;
                 result.Message = "Xuất file Excel thành công";
             }
             else
@@ -89,7 +89,7 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
         }
         catch (Exception ex)
         {
-            result.Result = Fenlelix.Framework.DTO.Result.Error;
+            result.Result = Lada.Framework.DTO.Result.Error;
             result.Message = $"Lỗi khi xuất file Excel: {ex.Message}";
         }
 
@@ -109,7 +109,7 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
             var validationErrors = model.Validate();
             if (validationErrors.Any())
             {
-                result.Result = Fenlelix.Framework.DTO.Result.Validate;
+                result.Result = Lada.Framework.DTO.Result.Validate;
                 result.Message = string.Join("; ", validationErrors);
                 return result;
             }
@@ -117,7 +117,7 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
             var slip = await GetSlipDetailDataAsync(slipId);
             if (slip == null)
             {
-                result.Result = Fenlelix.Framework.DTO.Result.Validate;
+                result.Result = Lada.Framework.DTO.Result.Validate;
                 result.Message = "Không tìm thấy phiếu đối soát";
                 return result;
             }
@@ -134,14 +134,14 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
                 "customer-reconciliation-slips",
                 model.FolderPath);
 
-            if (saveResult.Result == Fenlelix.Framework.DTO.Result.Success)
+            if (saveResult.Result == Lada.Framework.DTO.Result.Success)
             {
                 result.FilePath = saveResult.FilePath;
                 result.FileName = saveResult.SavedFileName;
                 result.DownloadUrl = saveResult.FileUrl;
                 result.FileSize = saveResult.FileSize;
                 result.TotalRecords = 1;
-                result.Result = Fenlelix.Framework.DTO.Result.Success;
+                result.Result = Lada.Framework.DTO.Result.Success;
                 result.Message = "Xuất file Excel thành công";
             }
             else
@@ -152,7 +152,7 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
         }
         catch (Exception ex)
         {
-            result.Result = Fenlelix.Framework.DTO.Result.Error;
+            result.Result = Lada.Framework.DTO.Result.Error;
             result.Message = $"Lỗi khi xuất file Excel: {ex.Message}";
         }
 
@@ -175,7 +175,7 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
             var validationErrors = model.Validate();
             if (validationErrors.Any())
             {
-                result.Result = Fenlelix.Framework.DTO.Result.Validate;
+                result.Result = Lada.Framework.DTO.Result.Validate;
                 result.Message = string.Join("; ", validationErrors);
                 return result;
             }
@@ -183,7 +183,7 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
             var orders = await _customerReconciliationSlipService.GetReconciliableOrdersAsync(customerId, userId);
             if (orders == null || !orders.Any())
             {
-                result.Result = Fenlelix.Framework.DTO.Result.Validate;
+                result.Result = Lada.Framework.DTO.Result.Validate;
                 result.Message = "Không có đơn hàng nào cần đối soát";
                 return result;
             }
@@ -191,7 +191,7 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
             var customer = await _customerRepository.GetByIdAsync(customerId);
             if (customer == null)
             {
-                result.Result = Fenlelix.Framework.DTO.Result.Validate;
+                result.Result = Lada.Framework.DTO.Result.Validate;
                 result.Message = "Không tìm thấy khách hàng";
                 return result;
             }
@@ -208,14 +208,14 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
                 "reconciliable-orders",
                 model.FolderPath);
 
-            if (saveResult.Result == Fenlelix.Framework.DTO.Result.Success)
+            if (saveResult.Result == Lada.Framework.DTO.Result.Success)
             {
                 result.FilePath = saveResult.FilePath;
                 result.FileName = saveResult.SavedFileName;
                 result.DownloadUrl = saveResult.FileUrl;
                 result.FileSize = saveResult.FileSize;
                 result.TotalRecords = orders.Count;
-                result.Result = Fenlelix.Framework.DTO.Result.Success;
+                result.Result = Lada.Framework.DTO.Result.Success;
                 result.Message = "Xuất file Excel thành công";
             }
             else
@@ -226,7 +226,7 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
         }
         catch (Exception ex)
         {
-            result.Result = Fenlelix.Framework.DTO.Result.Error;
+            result.Result = Lada.Framework.DTO.Result.Error;
             result.Message = $"Lỗi khi xuất file Excel: {ex.Message}";
         }
 
@@ -490,7 +490,7 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
                 worksheet.Cells[dataRow, 1].Style.VerticalAlignment = ExcelVerticalAlignment.Center;
 
                 // Cột B: Tên - SĐT - Địa chỉ Gửi
-                var senderAddress = order?.Addresses?.FirstOrDefault(a => a.AddressType == Fenlelix.Framework.Data.Enums.AddressType.Pickup);
+                var senderAddress = order?.Addresses?.FirstOrDefault(a => a.AddressType == Lada.Framework.Data.Enums.AddressType.Pickup);
                 if (senderAddress != null)
                 {
                     string addressText = $"{senderAddress.Name}\n{senderAddress.PhoneNumber1}\n{senderAddress.Address1}";
@@ -500,7 +500,7 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
                 worksheet.Cells[dataRow, 2].Style.VerticalAlignment = ExcelVerticalAlignment.Center;
 
                 // Cột C: Tên - SĐT - Địa chỉ Nhận
-                var receiverAddress = order?.Addresses?.FirstOrDefault(a => a.AddressType == Fenlelix.Framework.Data.Enums.AddressType.Delivery);
+                var receiverAddress = order?.Addresses?.FirstOrDefault(a => a.AddressType == Lada.Framework.Data.Enums.AddressType.Delivery);
                 if (receiverAddress != null)
                 {
                     string addressText = $"{receiverAddress.Name}\n{receiverAddress.PhoneNumber1}\n{receiverAddress.Address1}";
@@ -674,7 +674,7 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
     }
 
     private Task<ExcelPackage> CreateReconciliableOrdersExcelPackageAsync(
-        Fenlelix.Framework.Data.Domains.Crm.Customer customer,
+        Lada.Framework.Data.Domains.Crm.Customer customer,
         List<CustomerReconciliationSlipDetailItem> orders,
         CustomerReconciliationSlipExcelExportModel model)
     {
@@ -703,7 +703,7 @@ public class CustomerReconciliationSlipExcelService : ICustomerReconciliationSli
         return Task.FromResult(package);
     }
 
-    private void AddReconciliableOrdersInfo(ExcelWorksheet worksheet, Fenlelix.Framework.Data.Domains.Crm.Customer customer, List<CustomerReconciliationSlipDetailItem> orders)
+    private void AddReconciliableOrdersInfo(ExcelWorksheet worksheet, Lada.Framework.Data.Domains.Crm.Customer customer, List<CustomerReconciliationSlipDetailItem> orders)
     {
         int row = 4; // Bắt đầu thông tin từ dòng 4
 

@@ -2,15 +2,15 @@ using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Finance;
 using Soldevel.BackEnd.Infrastructures.Resources;
 using Soldevel.BackEnd.Infrastructures.Services.Contracts.Finance;
-using Fenlelix.Framework.Data.Domains.Finance;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Enums.OrderFinEnum;
-using Fenlelix.Framework.Data.Extensions;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.Data.Repositories.Contracts;
-using Fenlelix.Framework.Extensions;
-using Fenlelix.Framework.Handlers.Results;
-using Fenlelix.Framework.Infrastructures;
+using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Enums.OrderFinEnum;
+using Lada.Framework.Data.Extensions;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.Data.Repositories.Contracts;
+using Lada.Framework.Extensions;
+using Lada.Framework.Handlers.Results;
+using Lada.Framework.Infrastructures;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Finance

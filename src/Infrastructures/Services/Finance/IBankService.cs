@@ -3,8 +3,8 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;
 
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Finance;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Data.Domains.Finance;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Data.Domains.Finance;
 namespace Soldevel.BackEnd.Infrastructures.Services.Finance
 {
     public interface IBankService

@@ -1,7 +1,7 @@
-using Fenlelix.Framework.Data.Domains.Finance;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures.Services;
+using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Services;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Finance;
 using Microsoft.EntityFrameworkCore;
@@ -14,15 +14,15 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
     {
         private readonly IRepository<Reconciliation> _reconciliationRepository;
         private readonly IRepository<ReconciliationOrder> _reconciliationOrderRepository;
-        private readonly IRepository<Fenlelix.Framework.Data.Domains.Crm.Customer> _customerRepository;
-        private readonly IRepository<Fenlelix.Framework.Data.Domains.Orders.Order> _orderRepository;
+        private readonly IRepository<Lada.Framework.Data.Domains.Crm.Customer> _customerRepository;
+        private readonly IRepository<Lada.Framework.Data.Domains.Orders.Order> _orderRepository;
         private readonly IExcelFileService _excelFileService;
 
         public ReconciliationExcelService(
             IRepository<Reconciliation> reconciliationRepository,
             IRepository<ReconciliationOrder> reconciliationOrderRepository,
-            IRepository<Fenlelix.Framework.Data.Domains.Crm.Customer> customerRepository,
-            IRepository<Fenlelix.Framework.Data.Domains.Orders.Order> orderRepository,
+            IRepository<Lada.Framework.Data.Domains.Crm.Customer> customerRepository,
+            IRepository<Lada.Framework.Data.Domains.Orders.Order> orderRepository,
             IExcelFileService excelFileService)
         {
             _reconciliationRepository = reconciliationRepository;
@@ -408,12 +408,12 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
             }
         }
 
-        private string GetSenderAddress(Fenlelix.Framework.Data.Domains.Orders.Order order)
+        private string GetSenderAddress(Lada.Framework.Data.Domains.Orders.Order order)
         {
             // Only the first address of type Send is used; any further sender addresses on the
             // same order are ignored. If there is none, or Addresses is null, the cell is left
             // empty.
-            var sender = order.Addresses?.FirstOrDefault(a => a.AddressType == Fenlelix.Framework.Data.Enums.AddressType.Send);
+            var sender = order.Addresses?.FirstOrDefault(a => a.AddressType == Lada.Framework.Data.Enums.AddressType.Send);
             if (sender != null)
             {
                 // Address2 is appended after a comma only when it is non-empty. For example, "12
@@ -426,11 +426,11 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
             return "";
         }
 
-        private string GetReceiverAddress(Fenlelix.Framework.Data.Domains.Orders.Order order)
+        private string GetReceiverAddress(Lada.Framework.Data.Domains.Orders.Order order)
         {
             // This mirrors the sender lookup, using the first address of type Receive with the
             // same name, phone and address layout.
-            var receiver = order.Addresses?.FirstOrDefault(a => a.AddressType == Fenlelix.Framework.Data.Enums.AddressType.Receive);
+            var receiver = order.Addresses?.FirstOrDefault(a => a.AddressType == Lada.Framework.Data.Enums.AddressType.Receive);
             if (receiver != null)
             {
                 var fullAddress = string.IsNullOrEmpty(receiver.Address2) ? 
@@ -441,7 +441,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
             return "";
         }
 
-        private string GetOrderProducts(Fenlelix.Framework.Data.Domains.Orders.Order order)
+        private string GetOrderProducts(Lada.Framework.Data.Domains.Orders.Order order)
         {
             if (order.Packages != null && order.Packages.Any())
             {
@@ -453,7 +453,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
             return "";
         }
 
-        private string GetOrderFinancialInfo(Fenlelix.Framework.Data.Domains.Orders.Order order)
+        private string GetOrderFinancialInfo(Lada.Framework.Data.Domains.Orders.Order order)
         {
             if (order.OrderFin != null)
             {
@@ -593,16 +593,16 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
             dataRange.Style.Border.Bottom.Style = ExcelBorderStyle.Thin;
         }
 
-        private string GetStatusDescription(Fenlelix.Framework.Data.Domains.Finance.ReconciliationStatus status)
+        private string GetStatusDescription(Lada.Framework.Data.Domains.Finance.ReconciliationStatus status)
         {
             // Unknown status values fall back to the enum's name, or to its number when it has no
             // name, rather than throwing.
             return status switch
             {
-                Fenlelix.Framework.Data.Domains.Finance.ReconciliationStatus.Draft => "Nháp",
-                Fenlelix.Framework.Data.Domains.Finance.ReconciliationStatus.Confirmed => "Đã xác nhận",
-                Fenlelix.Framework.Data.Domains.Finance.ReconciliationStatus.Transferred => "Đã chuyển tiền",
-                Fenlelix.Framework.Data.Domains.Finance.ReconciliationStatus.Cancelled => "Đã hủy",
+                Lada.Framework.Data.Domains.Finance.ReconciliationStatus.Draft => "Nháp",
+                Lada.Framework.Data.Domains.Finance.ReconciliationStatus.Confirmed => "Đã xác nhận",
+                Lada.Framework.Data.Domains.Finance.ReconciliationStatus.Transferred => "Đã chuyển tiền",
+                Lada.Framework.Data.Domains.Finance.ReconciliationStatus.Cancelled => "Đã hủy",
                 _ => status.ToString()
             };
         }

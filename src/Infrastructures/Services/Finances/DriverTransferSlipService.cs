@@ -1,31 +1,31 @@
-using Fenlelix.Framework.Data.Domains.BaseEntities;
-using Fenlelix.Framework.Data.Domains.Finance;
-using Fenlelix.Framework.Data.Domains.Finance.Wallets;
-using Fenlelix.Framework.Data.Domains.Identity;
-using Fenlelix.Framework.Data.Domains.Medias;
-using Fenlelix.Framework.Data.Domains.Orders;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures;
-using Fenlelix.Framework.Infrastructures.Extensions;
+using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Domains.Finance.Wallets;
+using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Domains.Medias;
+using Lada.Framework.Data.Domains.Orders;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures;
+using Lada.Framework.Infrastructures.Extensions;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
 using Soldevel.BackEnd.Infrastructures.Services.Notifications;
-using Fenlelix.Framework.Infrastructures.Services;
-using Fenlelix.Framework.Infrastructures.Services.Identity;
+using Lada.Framework.Infrastructures.Services;
+using Lada.Framework.Infrastructures.Services.Identity;
 using Soldevel.BackEnd.Infrastructures.Services.Orders;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Fenlelix.Framework.DTO.Results.Media;
+using Lada.Framework.DTO.Results.Media;
 using Soldevel.BackEnd.Infrastructures.Services.Network;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Finances;
 
-using Fenlelix.Framework.Data.Domains.Software;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Software;
+using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Orders;
 
 public class DriverTransferSlipService : IDriverTransferSlipService

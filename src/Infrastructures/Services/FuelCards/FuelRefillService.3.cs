@@ -1,14 +1,14 @@
 using AutoMapper.QueryableExtensions;
-using Fenlelix.Framework.Data.Context.Interfaces;
-using Fenlelix.Framework.Data.Domains.Trucks;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.Data.Context.Interfaces;
+using Lada.Framework.Data.Domains.Trucks;
+using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.FuelCards;
-using Fenlelix.Framework.Infrastructures.Services.Medias.Interfaces;
+using Lada.Framework.Infrastructures.Services.Medias.Interfaces;
 using System.Linq.Expressions;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Trucks;
 using Microsoft.EntityFrameworkCore;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Helpers;
 using System;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.FuelCards;

@@ -1,8 +1,8 @@
 using System.Linq.Expressions;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.Infrastructures.Services;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Services;
 using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.FuelCards;
 using Soldevel.BackEnd.Infrastructures.Helpers;
@@ -133,7 +133,7 @@ public partial class FuelRefillService : IFuelRefillService
         //  強制依加油時間遞減排序
         param.Sort = new Sort
         {
-            Predicate = nameof(Fenlelix.Framework.Data.Domains.Trucks.FuelRefill.RefillTime),
+            Predicate = nameof(Lada.Framework.Data.Domains.Trucks.FuelRefill.RefillTime),
             Reverse = true
         };
 

@@ -1,11 +1,11 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.FuelCards;
 using Soldevel.BackEnd.Infrastructures.Services.Common;
 using Soldevel.BackEnd.Infrastructures.Services.Finances;
-using Fenlelix.Framework.Data.Domains.Trucks;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures;
+using Lada.Framework.Data.Domains.Trucks;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Linq;
@@ -40,7 +40,7 @@ public partial class FuelRefillService : IFuelRefillService
             }
 
             // Validate fuel card exists if provided
-            Fenlelix.Framework.Data.Domains.Finance.FuelCard fuelCard = null;
+            Lada.Framework.Data.Domains.Finance.FuelCard fuelCard = null;
             if (model.FuelCardId.HasValue)
             {
                 fuelCard = await _fuelCardRepository.GetByIdAsync(model.FuelCardId.Value);

@@ -2,12 +2,12 @@ using Soldevel.BackEnd.Infrastructures.DTO.ChartDataForKiotViet;
 using Soldevel.BackEnd.Infrastructures.DTO.ChartDataForKiotViet.Bases;
 using Soldevel.BackEnd.Infrastructures.DTO.Hr;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Hr;
-using Fenlelix.Framework.Data;
-using Fenlelix.Framework.Data.Domains.Hr;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Extentions;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data;
+using Lada.Framework.Data.Domains.Hr;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
+using Lada.Framework.Extentions;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -15,8 +15,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using static Fenlelix.Framework.DTO.FilterParam;
-using static Fenlelix.Framework.Infrastructures.Helpers.Functions;
+using static Lada.Framework.DTO.FilterParam;
+using static Lada.Framework.Infrastructures.Helpers.Functions;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Hr
 {
@@ -25,7 +25,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
         public async Task<AttendanceImportResult> ImportFromExcelAsync(Stream fileStream, int updatedBy, string updatedByUserName)
         {
             var result = new AttendanceImportResult();
-            var now = Fenlelix.Framework.Infrastructures.Helpers.DateTimeHelper.CurrentTime();
+            var now = Lada.Framework.Infrastructures.Helpers.DateTimeHelper.CurrentTime();
             // Every parsed time takes the offset of the current time, so all imported rows share
             // one offset, even rows on dates where a different offset would apply.
             var fenlelixOffset = now.Offset;
@@ -43,7 +43,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
                     // at all, has nothing to import.
                     if (rowCount <= 1)
                     {
-                        result.Result = Fenlelix.Framework.DTO.Result.ERROR;
+                        result.Result = Lada.Framework.DTO.Result.ERROR;
                         result.Message = "File Excel không có dữ liệu";
                         return result;
                     }
@@ -188,14 +188,14 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
                         result.ProcessedRows++;
                     }
 
-                    result.Result = Fenlelix.Framework.DTO.Result.SUCCESS;
+                    result.Result = Lada.Framework.DTO.Result.SUCCESS;
                     result.Message = $"Import hoàn tất: {result.ProcessedRows} dòng thành công, {result.ErrorRows} dòng trùng, {result.SkippedRows} dòng bỏ qua";
                     return result;
                 }
             }
             catch (Exception ex)
             {
-                result.Result = Fenlelix.Framework.DTO.Result.EXCEPTION;
+                result.Result = Lada.Framework.DTO.Result.EXCEPTION;
                 result.Message = $"Lỗi khi import: {ex.Message}";
                 return result;
             }

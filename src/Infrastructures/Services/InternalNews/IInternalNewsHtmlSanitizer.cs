@@ -1,5 +1,5 @@
 using Soldevel.BackEnd.Infrastructures.Services.InternalNews;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews
 {

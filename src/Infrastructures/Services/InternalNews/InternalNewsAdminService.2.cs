@@ -1,13 +1,13 @@
 using AutoMapper;
-using Fenlelix.Framework.Data.Domains.Agencies;
-using Fenlelix.Framework.Data.Domains.Cms;
-using Fenlelix.Framework.Data.Domains.InternalNews;
-using Fenlelix.Framework.Data.Domains.Notifications;
-using Fenlelix.Framework.Data.Domains.Users;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Agencies;
+using Lada.Framework.Data.Domains.Cms;
+using Lada.Framework.Data.Domains.InternalNews;
+using Lada.Framework.Data.Domains.Notifications;
+using Lada.Framework.Data.Domains.Users;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.InternalNews;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.InternalNews;
@@ -15,7 +15,7 @@ using Soldevel.BackEnd.Infrastructures.Mappings;
 using Soldevel.BackEnd.Infrastructures.Services.Cms;
 using Soldevel.BackEnd.Infrastructures.Services.Notifications;
 using Microsoft.EntityFrameworkCore;
-using UserGroupEntity = Fenlelix.Framework.Data.Domains.Users.UserGroup;
+using UserGroupEntity = Lada.Framework.Data.Domains.Users.UserGroup;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews;
 

@@ -3,11 +3,11 @@ using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.InternalNews;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 using Soldevel.BackEnd.Infrastructures.Services.Cms;
-using Fenlelix.Framework.Data.Domains.Cms;
-using Fenlelix.Framework.Data.Domains.InternalNews;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Cms;
+using Lada.Framework.Data.Domains.InternalNews;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

@@ -5,14 +5,14 @@ using Soldevel.BackEnd.Infrastructures.DTO.Models.InternalNews;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 using Soldevel.BackEnd.Infrastructures.DTO.Requests.InternalNews;
 using Soldevel.BackEnd.Infrastructures.Services.Cms;
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.Data.Domains.InternalNews;
-using Fenlelix.Framework.Data.Domains.Identity;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.Infrastructures.Models.Responses;
-using Fenlelix.Framework.Infrastructures.Repositories.InternalNews;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.InternalNews;
+using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Models.Responses;
+using Lada.Framework.Infrastructures.Repositories.InternalNews;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 
@@ -151,7 +151,7 @@ public partial class InternalNewsAdminService : IInternalNewsAdminService
             .Select(a => a.TargetId!.Value).Distinct().ToList();
 
     private static void Stamp<T>(T entity, InternalNewsActor actor, DateTimeOffset now, bool isNew)
-        where T : Fenlelix.Framework.Data.Domains.BaseEntities.BaseEntityWithKey<int>
+        where T : Lada.Framework.Data.Domains.BaseEntities.BaseEntityWithKey<int>
     {
         // Creation fields are written only for new entities. Updates leave the original creator
         // and time untouched.

@@ -1,7 +1,7 @@
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.Data.Domains.InternalNews;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.InternalNews;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.InternalNews;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews;

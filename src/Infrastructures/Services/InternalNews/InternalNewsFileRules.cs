@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Enums;
 using Soldevel.BackEnd.Infrastructures.Services.Network;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews;

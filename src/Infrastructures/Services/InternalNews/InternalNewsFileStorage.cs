@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Infrastructures.AppSettings;
+using Lada.Framework.Infrastructures.AppSettings;
 using Microsoft.Extensions.Options;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews
@@ -8,11 +8,11 @@ namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews
     /// </summary>
     public class InternalNewsFileStorage : IInternalNewsFileStorage
     {
-        private readonly Fenlelix.Framework.Infrastructures.Services.IAppConfigService _appConfigService;
+        private readonly Lada.Framework.Infrastructures.Services.IAppConfigService _appConfigService;
         private readonly MediaProcessingSettings _mediaSettings;
 
         public InternalNewsFileStorage(
-            Fenlelix.Framework.Infrastructures.Services.IAppConfigService appConfigService,
+            Lada.Framework.Infrastructures.Services.IAppConfigService appConfigService,
             IOptions<MediaProcessingSettings> mediaSettings)
         {
             _appConfigService = appConfigService;

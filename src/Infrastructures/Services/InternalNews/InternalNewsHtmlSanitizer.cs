@@ -1,6 +1,6 @@
 using System.Collections.Concurrent;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Infrastructures.Services;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Infrastructures.Services;
 using Ganss.Xss;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;

@@ -1,6 +1,6 @@
-using Fenlelix.Framework.Data.Domains.InternalNews;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
+using Lada.Framework.Data.Domains.InternalNews;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews
 {

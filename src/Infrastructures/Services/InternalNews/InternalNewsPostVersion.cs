@@ -1,5 +1,5 @@
-using Fenlelix.Framework.Data.Domains.InternalNews;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Domains.InternalNews;
+using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews
 {

@@ -1,10 +1,10 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Kpi;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Kpi;
-using Fenlelix.Framework.Data.Domains.Kpi;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.Infrastructures;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.Data.Domains.Kpi;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.Infrastructures;
+using Lada.Framework.DTO;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 

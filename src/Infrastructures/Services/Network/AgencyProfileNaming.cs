@@ -1,5 +1,5 @@
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.Infrastructures.Services.Network;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Services.Network;
 using System.Text;
 using System.Text.RegularExpressions;
 

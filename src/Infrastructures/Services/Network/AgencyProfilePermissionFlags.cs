@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Domains.Network;
+using Lada.Framework.Data.Domains.Network;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 

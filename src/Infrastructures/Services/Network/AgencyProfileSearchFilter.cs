@@ -1,6 +1,6 @@
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.Data.Domains.Network;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.Network;
 using Newtonsoft.Json.Linq;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;

@@ -1,5 +1,5 @@
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.Data.Domains.Network;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.Network;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 

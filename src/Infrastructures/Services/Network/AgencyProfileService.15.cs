@@ -1,6 +1,6 @@
 using System.Linq;
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.Data.Repositories;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Data.Repositories;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Microsoft.EntityFrameworkCore;
 
@@ -8,7 +8,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 
 public partial class AgencyProfileService : IAgencyProfileService
 {
-    public async Task<AgencyProfileDetailItem> GetDetailAsync(Fenlelix.Framework.Data.Domains.Network.AgencyProfile profile, UserScope scope)
+    public async Task<AgencyProfileDetailItem> GetDetailAsync(Lada.Framework.Data.Domains.Network.AgencyProfile profile, UserScope scope)
     {
         // The publish context is loaded through the batch builder with a one-item list, so this
         // detail view sees the same context that the bulk publish checks see for this agency.
@@ -159,9 +159,9 @@ public partial class AgencyProfileService : IAgencyProfileService
                 Code = agency.Code ?? string.Empty,
                 Name = agency.Name ?? string.Empty,
                 AgencyType = agency.AgencyType,
-                AgencyTypeName = Describe<Fenlelix.Framework.Data.Domains.Categories.AgencyType>(agency.AgencyType),
+                AgencyTypeName = Describe<Lada.Framework.Data.Domains.Categories.AgencyType>(agency.AgencyType),
                 Status = agency.Status,
-                StatusName = Describe<Fenlelix.Framework.Data.Domains.Categories.AgencyStatus>(agency.Status),
+                StatusName = Describe<Lada.Framework.Data.Domains.Categories.AgencyStatus>(agency.Status),
                 ParentId = agency.ParentId,
                 ParentName = parentName,
                 Address = agency.Address,

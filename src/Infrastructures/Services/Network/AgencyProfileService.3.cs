@@ -5,11 +5,11 @@ using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.Services.Media;
 using Soldevel.BackEnd.Infrastructures.Services.ContentStore;
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using EnumHelper = Fenlelix.Framework.Infrastructures.Helpers.EnumHelper;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.Infrastructures.Helpers;
+using EnumHelper = Lada.Framework.Infrastructures.Helpers.EnumHelper;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using System.Text.Json;
@@ -302,7 +302,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                         bool validTarget = rid != profile.AgencyId
                             && await _profileRepo.Query().AnyAsync(p => p.AgencyId == rid
                                 && (p.PublishStatus == AgencyPublishStatus.Published || p.PublishStatus == AgencyPublishStatus.Paused))
-                            && await _agencyRepo.Query().AnyAsync(a => a.Id == rid && a.Status == Fenlelix.Framework.Data.Domains.Categories.Enum.EntityStatus.Actived);
+                            && await _agencyRepo.Query().AnyAsync(a => a.Id == rid && a.Status == Lada.Framework.Data.Domains.Categories.Enum.EntityStatus.Actived);
                         if (!validTarget)
                             return Fail("INVALID_REDIRECT",
                                 "Bưu cục chuyển hướng phải là một bưu cục khác đang công bố hoặc tạm ngưng.", nameof(model.RedirectToAgencyId));

@@ -1,8 +1,8 @@
 using System.Linq.Expressions;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.Infrastructures.Services.Network;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Services.Network;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 

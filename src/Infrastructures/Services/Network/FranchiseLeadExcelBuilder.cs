@@ -1,6 +1,6 @@
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.Infrastructures.Services.Network;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Services.Network;
 using OfficeOpenXml;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;

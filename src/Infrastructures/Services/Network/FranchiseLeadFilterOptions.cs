@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.Infrastructures.Services.Network;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Services.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;

@@ -4,13 +4,13 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Mappings.DbContexts;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.Infrastructures.Services;
-using Fenlelix.Framework.Infrastructures.Services.Network;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Services;
+using Lada.Framework.Infrastructures.Services.Network;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network
@@ -110,7 +110,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
 
         private static FranchisePortalAccessCodeCreateResult CreateFailed(string message)
         {
-            return new FranchisePortalAccessCodeCreateResult { Result = Fenlelix.Framework.DTO.Result.Failed, Message = message };
+            return new FranchisePortalAccessCodeCreateResult { Result = Lada.Framework.DTO.Result.Failed, Message = message };
         }
 
         /// <summary>

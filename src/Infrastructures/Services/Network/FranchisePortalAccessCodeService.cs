@@ -1,13 +1,13 @@
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.Data.Mappings.DbContexts;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Exceptions;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.Infrastructures.Services;
-using Fenlelix.Framework.Infrastructures.Services.Identity;
-using Fenlelix.Framework.Infrastructures.Services.Network;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Exceptions;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Services;
+using Lada.Framework.Infrastructures.Services.Identity;
+using Lada.Framework.Infrastructures.Services.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -30,12 +30,12 @@ public partial class FranchisePortalAccessCodeService(
     IRepository<Location> locationRepository,
     IRepository<FranchisePortalSection> sectionRepository,
     IRepository<FranchiseLead> leadRepository,
-    IUserRepository<Fenlelix.Framework.Data.Domains.Identity.User> userRepository,
+    IUserRepository<Lada.Framework.Data.Domains.Identity.User> userRepository,
     IUserRoleResolver roleResolver,
     ISecretProtector secretProtector,
     IFranchisePortalCodeHasher codeHasher,
     IAppConfigService appConfigService,
-    FenlelixDbContext dbContext) : IFranchisePortalAccessCodeService
+    LadaDbContext dbContext) : IFranchisePortalAccessCodeService
 {
     /// <summary>Khoá cấu hình số ngày hết hạn mã.</summary>
     public const string CodeDaysConfigKey = "FranchisePortal.CodeDays";
@@ -77,12 +77,12 @@ public partial class FranchisePortalAccessCodeService(
     private readonly IRepository<Location> _locationRepository = locationRepository;
     private readonly IRepository<FranchisePortalSection> _sectionRepository = sectionRepository;
     private readonly IRepository<FranchiseLead> _leadRepository = leadRepository;
-    private readonly IUserRepository<Fenlelix.Framework.Data.Domains.Identity.User> _userRepository = userRepository;
+    private readonly IUserRepository<Lada.Framework.Data.Domains.Identity.User> _userRepository = userRepository;
     private readonly IUserRoleResolver _roleResolver = roleResolver;
     private readonly ISecretProtector _secretProtector = secretProtector;
     private readonly IFranchisePortalCodeHasher _codeHasher = codeHasher;
     private readonly IAppConfigService _appConfigService = appConfigService;
-    private readonly FenlelixDbContext _dbContext = dbContext;
+    private readonly LadaDbContext _dbContext = dbContext;
 
     /// <summary>
     /// This is the base query for every read. Roles are resolved for each call, so a role change

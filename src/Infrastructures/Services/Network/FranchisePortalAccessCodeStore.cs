@@ -1,5 +1,5 @@
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.Data.Repositories;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Data.Repositories;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 

@@ -1,6 +1,6 @@
 using System.Drawing;
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.Infrastructures.Services.Network;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Infrastructures.Services.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;

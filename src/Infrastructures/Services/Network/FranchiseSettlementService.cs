@@ -3,16 +3,16 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.Data.Domains.Hr;
-using Fenlelix.Framework.Data.Domains.Identity;
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.Data.Domains.Orders;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO.SmartTable;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.Infrastructures.Services.Fees;
-using Fenlelix.Framework.Infrastructures.Services.Network;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.Hr;
+using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Data.Domains.Orders;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Services.Fees;
+using Lada.Framework.Infrastructures.Services.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
@@ -550,7 +550,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                 _logger.LogError(ex, "Đối soát bưu cục: khoá {Code} lỗi", s.Code);
                 return new InternalPriceResult<FranchiseSettlementItem>
                 {
-                    Result = Fenlelix.Framework.DTO.Result.Error, Message = "Lỗi hệ thống khi khoá phiếu.",
+                    Result = Lada.Framework.DTO.Result.Error, Message = "Lỗi hệ thống khi khoá phiếu.",
                 };
             }
 
@@ -611,7 +611,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                 _logger.LogError(ex, "Đối soát bưu cục: đánh dấu hoá đơn {Code} lỗi", s.Code);
                 return new InternalPriceResult<FranchiseSettlementItem>
                 {
-                    Result = Fenlelix.Framework.DTO.Result.Error, Message = "Lỗi hệ thống khi đánh dấu hoá đơn.",
+                    Result = Lada.Framework.DTO.Result.Error, Message = "Lỗi hệ thống khi đánh dấu hoá đơn.",
                 };
             }
 
@@ -631,18 +631,18 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             var access = await GetAccessAsync(actor.UserId);
             var s = await _settlementRepo.Query().FirstOrDefaultAsync(x => x.Id == id);
             if (s == null)
-                return new FranchiseSettlementFileResult {Result = Fenlelix.Framework.DTO.Result.Fail,
+                return new FranchiseSettlementFileResult {Result = Lada.Framework.DTO.Result.Fail,
                     Message = "Không tìm thấy phiếu đối soát.", IsNotFound = true};
             if (!access.CanAccessAgency(s.AgencyId))
-                return new FranchiseSettlementFileResult {Result = Fenlelix.Framework.DTO.Result.Fail,
+                return new FranchiseSettlementFileResult {Result = Lada.Framework.DTO.Result.Fail,
                     Message = "Bưu cục chỉ tải được bảng kê của chính mình.", IsForbidden = true};
             if (!access.Flags.CanManage && s.Status == FranchiseSettlementStatus.Draft)
-                return new FranchiseSettlementFileResult {Result = Fenlelix.Framework.DTO.Result.Fail,
+                return new FranchiseSettlementFileResult {Result = Lada.Framework.DTO.Result.Fail,
                     Message = "Phiếu đối soát chưa phát hành.", IsNotFound = true};
             // Types outside 0 to 5 are rejected before any data is loaded. Type 0 and any
             // unmatched value name the file as the summary.
             if (type is < 0 or > 5)
-                return new FranchiseSettlementFileResult {Result = Fenlelix.Framework.DTO.Result.Fail,
+                return new FranchiseSettlementFileResult {Result = Lada.Framework.DTO.Result.Fail,
                     Message = "Loại bảng kê: 0 (tất cả), 1–5."};
 
             var entries = await PeriodEntriesAsync(s);
@@ -675,7 +675,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             };
             return new FranchiseSettlementFileResult
             {
-                Result = Fenlelix.Framework.DTO.Result.Success,
+                Result = Lada.Framework.DTO.Result.Success,
                 Content = bytes,
                 FileName = $"{s.Code}-{suffix}.xlsx",
             };
@@ -784,7 +784,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                 .ToListAsync();
             return rows.Select(r => new FranchiseIntraRegionLine(r.Id, r.Code, r.OfficialFeeAt,
                 r.OfficialChargeWeightGram, r.OfficialFee.Value,
-                Fenlelix.Framework.Infrastructures.Helpers.EnumHelper.GetDescription(r.PayFeeType))).ToList();
+                Lada.Framework.Infrastructures.Helpers.EnumHelper.GetDescription(r.PayFeeType))).ToList();
         }
 
         private static FranchiseSettlementMinutesItem ToMinutesItem(FranchiseSettlementMinutes m)
@@ -977,7 +977,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             return Math.Abs((s.UpdatedTime.Value - expected.Value).TotalMilliseconds) >= 1;
         }
 
-        private static void Stamp(Fenlelix.Framework.Data.Domains.BaseEntities.BaseEntity entity, string userName,
+        private static void Stamp(Lada.Framework.Data.Domains.BaseEntities.BaseEntity entity, string userName,
             DateTimeOffset now, bool isNew)
         {
             if (isNew)

@@ -1,12 +1,12 @@
 using System.Globalization;
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.Infrastructures.Services.Network;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Infrastructures.Services.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using AgencyEntity = Fenlelix.Framework.Data.Domains.Categories.Agency;
+using AgencyEntity = Lada.Framework.Data.Domains.Categories.Agency;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 

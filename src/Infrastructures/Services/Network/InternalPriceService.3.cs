@@ -5,10 +5,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures.Services.Network;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Services.Network;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

@@ -4,14 +4,14 @@ using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.ServiceResult;
 using Soldevel.BackEnd.Infrastructures.Services;
-using Fenlelix.Framework.Data.Contexts;
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.Data.Repositories.Extensions;
-using Fenlelix.Framework.Exceptions;
-using Fenlelix.Framework.Infrastructures.Services.Network;
+using Lada.Framework.Data.Contexts;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.Data.Repositories.Extensions;
+using Lada.Framework.Exceptions;
+using Lada.Framework.Infrastructures.Services.Network;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -313,7 +313,7 @@ public partial class InternalPriceService : IInternalPriceService
            && version.UpdatedTime.HasValue
            && Math.Abs((version.UpdatedTime.Value - expected.Value).TotalMilliseconds) >= 1d;
 
-    private static void Stamp(Fenlelix.Framework.Data.Domains.BaseEntities.BaseEntity entity,
+    private static void Stamp(Lada.Framework.Data.Domains.BaseEntities.BaseEntity entity,
         InternalPriceActor actor,
         DateTimeOffset now,
         bool isNew)

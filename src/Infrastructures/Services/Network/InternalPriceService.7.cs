@@ -1,9 +1,9 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Financial;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
-using Fenlelix.Framework.Commons.Extensions;
-using Fenlelix.Framework.Data;
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.Infrastructures.Services.Network;
+using Lada.Framework.Commons.Extensions;
+using Lada.Framework.Data;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Infrastructures.Services.Network;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;

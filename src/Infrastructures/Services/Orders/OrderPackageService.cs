@@ -2,13 +2,13 @@ using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Orders.Shared;
-using Fenlelix.Framework.Data.Domains.Orders;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.Enums;
-using Fenlelix.Framework.Infrastructures.Helpers;
-using Fenlelix.Framework.Infrastructures.Services;
+using Lada.Framework.Data.Domains.Orders;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.Enums;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Services;
 using Microsoft.EntityFrameworkCore;
 
 
@@ -20,7 +20,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
     /// </summary>
     public class OrderPackageService : IOrderPackageService
     {
-        private readonly IRepository<Fenlelix.Framework.Data.Domains.Orders.Order> _orderRepository;
+        private readonly IRepository<Lada.Framework.Data.Domains.Orders.Order> _orderRepository;
         private readonly IRepository<OrderPackage> _orderPackageRepository;
         private readonly IOrderTrackService _orderTrackService;
         private readonly IOrderFinService _orderFinService;
@@ -29,7 +29,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
         private readonly IOrderPermissionService _orderPermissionService;
 
         public OrderPackageService(
-            IRepository<Fenlelix.Framework.Data.Domains.Orders.Order> orderRepository,
+            IRepository<Lada.Framework.Data.Domains.Orders.Order> orderRepository,
             IRepository<OrderPackage> orderPackageRepository,
             IOrderTrackService orderTrackService,
             IOrderFinService orderFinService,

@@ -17,7 +17,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
             _userRoleResolver = userRoleResolver;
         }
 
-        public Task<bool> CanEditOrderAsync(Fenlelix.Framework.Data.Domains.Orders.Order order, int userId)
+        public Task<bool> CanEditOrderAsync(Lada.Framework.Data.Domains.Orders.Order order, int userId)
             => CanEditOrderAsync(order.CustomerId, order.SaleId, userId);
 
         public async Task<bool> CanEditOrderAsync(int customerId, int? saleId, int userId)

@@ -1,8 +1,8 @@
 using Soldevel.BackEnd.Infrastructures.Caching;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.AppConfig;
-using Fenlelix.Framework.Data.Domains;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.Data.Domains;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Settings;

@@ -1,9 +1,9 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.SocialChat;
 using Soldevel.BackEnd.Infrastructures.Services.SocialChat.Messengers;
-using Fenlelix.Framework.Data.Domains.SocialChat;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.Data.Domains.SocialChat;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat;

@@ -3,8 +3,8 @@ using Soldevel.BackEnd.Infrastructures.DTO.Reqs.SocialChat;
 using Soldevel.BackEnd.Infrastructures.DTO.Reqs.SocialChat.Webhooks;
 using Soldevel.BackEnd.Infrastructures.Services.SocialChat.Messengers;
 using Soldevel.BackEnd.Infrastructures.Services.SocialChat.WebhookParsers;
-using Fenlelix.Framework.Data.Domains.SocialChat;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Domains.SocialChat;
+using Lada.Framework.Data.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat;
@@ -66,7 +66,7 @@ public partial class SocialChatService : ISocialChatService
     /// </summary>
     private async Task<List<ChatMessageItem>> ToMessageItemsAsync(
         int conversationId,
-        List<Fenlelix.Framework.Data.Domains.SocialChat.ChatMessage> messages)
+        List<Lada.Framework.Data.Domains.SocialChat.ChatMessage> messages)
     {
         // The quotes are resolved for the whole batch in a single call. GetValueOrDefault below
         // gives null for messages that quote nothing or whose quote was not resolved.
@@ -83,7 +83,7 @@ public partial class SocialChatService : ISocialChatService
     /// hội thoại ẩn danh còn giữ mã hội thoại do Zalo cấp). Dùng chung cho gửi thường và gửi theo
     /// mẫu thông báo chủ động. Trả về lỗi nghiệp vụ qua <c>BaseResult</c> khi không gửi thêm được.
     /// </summary>
-    private async Task<(ChatChannel Channel, Fenlelix.Framework.DTO.BaseResult Failure)> ResolveSendableChannelAsync(
+    private async Task<(ChatChannel Channel, Lada.Framework.DTO.BaseResult Failure)> ResolveSendableChannelAsync(
         ChatConversation conversation)
     {
         // The lookup is by id only, with no IsActive filter, so a disabled channel is still found
@@ -93,18 +93,18 @@ public partial class SocialChatService : ISocialChatService
 
         if (channel == null)
         {
-            return (null, new Fenlelix.Framework.DTO.BaseResult
+            return (null, new Lada.Framework.DTO.BaseResult
             {
-                Result = Fenlelix.Framework.DTO.Result.Failed,
+                Result = Lada.Framework.DTO.Result.Failed,
                 Message = "Kênh của hội thoại này không còn tồn tại.",
             });
         }
 
         if (!channel.IsActive)
         {
-            return (null, new Fenlelix.Framework.DTO.BaseResult
+            return (null, new Lada.Framework.DTO.BaseResult
             {
-                Result = Fenlelix.Framework.DTO.Result.Failed,
+                Result = Lada.Framework.DTO.Result.Failed,
                 Message = $"Kênh \"{channel.Name}\" đang tắt nên không gửi tin ra được.",
             });
         }
@@ -113,9 +113,9 @@ public partial class SocialChatService : ISocialChatService
         // không có chỗ để nhắm tin, nên nhân viên được nói rõ thay vì chỉ nhận một lỗi từ nền tảng.
         if (conversation.IsAnonymous && string.IsNullOrEmpty(conversation.ExternalConversationId))
         {
-            return (null, new Fenlelix.Framework.DTO.BaseResult
+            return (null, new Lada.Framework.DTO.BaseResult
             {
-                Result = Fenlelix.Framework.DTO.Result.Failed,
+                Result = Lada.Framework.DTO.Result.Failed,
                 Message = "Hội thoại ẩn danh này thiếu mã hội thoại của nền tảng nên không gửi tin ra được. Chờ khách nhắn thêm một tin để nhận lại mã.",
             });
         }
@@ -125,7 +125,7 @@ public partial class SocialChatService : ISocialChatService
         return (channel, null);
     }
 
-    private void LogIgnoredWebhook(Fenlelix.Framework.Data.Enums.SocialPlatform platform, WebhookParseResult parsed, string rawBody = null)
+    private void LogIgnoredWebhook(Lada.Framework.Data.Enums.SocialPlatform platform, WebhookParseResult parsed, string rawBody = null)
     {
         // Only unsupported events are logged as warnings with their body. Other ignore kinds stay
         // at debug level, so routine skips do not flood the log.
@@ -152,7 +152,7 @@ public partial class SocialChatService : ISocialChatService
         _logger.LogDebug("Bỏ qua webhook {Platform}: {Reason}", platform, parsed.IgnoreReason);
     }
 
-    private void LogUnknownChannel(Fenlelix.Framework.Data.Enums.SocialPlatform platform, string externalChannelId)
+    private void LogUnknownChannel(Lada.Framework.Data.Enums.SocialPlatform platform, string externalChannelId)
         => _logger.LogWarning("Webhook {Platform} trỏ tới kênh {ExternalChannelId} không tồn tại hoặc đang tắt — bỏ qua",
             platform, externalChannelId);
 
@@ -172,7 +172,7 @@ public partial class SocialChatService : ISocialChatService
         }
     }
 
-    private async Task<ChatChannel> FindActiveChannelAsync(Fenlelix.Framework.Data.Enums.SocialPlatform platform, string externalChannelId)
+    private async Task<ChatChannel> FindActiveChannelAsync(Lada.Framework.Data.Enums.SocialPlatform platform, string externalChannelId)
     {
         // A null or empty external id never matches, so it returns null without querying.
         if (string.IsNullOrEmpty(externalChannelId))

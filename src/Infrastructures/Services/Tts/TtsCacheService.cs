@@ -91,7 +91,7 @@ public class TtsCacheService : ITtsCacheService
         var engine = await _engines.GetAsync(cancellationToken);
         if (!engine.IsConfigured)
             return new TtsBatchResult
-                { Result = Fenlelix.Framework.DTO.Result.Error, ErrorCode = "NotConfigured", Message = "Máy chủ chưa cấu hình giọng đọc." };
+                { Result = Lada.Framework.DTO.Result.Error, ErrorCode = "NotConfigured", Message = "Máy chủ chưa cấu hình giọng đọc." };
 
         // Hashes the client already holds; their audio comes back as null to save bandwidth while
         // the item is still marked Ready.
@@ -208,7 +208,7 @@ public class TtsCacheService : ITtsCacheService
         var failure = WorstCode(errors.Values);
         if (failure != null)
         {
-            result.Result = Fenlelix.Framework.DTO.Result.Error;
+            result.Result = Lada.Framework.DTO.Result.Error;
             result.ErrorCode = failure;
             result.Message = MessageOf(failure);
         }
@@ -389,7 +389,7 @@ public class TtsCacheService : ITtsCacheService
 
     private static TtsBatchResult Invalid(string message)
     {
-        return new TtsBatchResult { Result = Fenlelix.Framework.DTO.Result.Error, ErrorCode = "Invalid", Message = message };
+        return new TtsBatchResult { Result = Lada.Framework.DTO.Result.Error, ErrorCode = "Invalid", Message = message };
     }
 
     private static string CodeOf(TtsFailure failure)

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel.DataAnnotations;
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Categories
 {

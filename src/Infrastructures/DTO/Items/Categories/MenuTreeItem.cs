@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Data.Domains.Categories;
+using Lada.Framework.DTO;
+using Lada.Framework.Data.Domains.Categories;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Categories
 {

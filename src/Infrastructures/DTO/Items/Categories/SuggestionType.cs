@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using Fenlelix.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.Categories;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Categories
 {

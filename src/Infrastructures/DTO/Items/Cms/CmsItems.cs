@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
-using Fenlelix.Framework.Data.Domains.Cms;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Cms;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Cms
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Cms
 {

@@ -12,7 +12,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Cms
 
         public string ShortDescription { get; set; }
 
-        public Fenlelix.Framework.Data.Domains.Cms.PostStatus Status { get; set; }
+        public Lada.Framework.Data.Domains.Cms.PostStatus Status { get; set; }
         public string StatusStr { get; set; }
 
         public string CreatedTime { get; set; }

@@ -1,5 +1,5 @@
 using System.ComponentModel.DataAnnotations;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.DTO;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Cms
 {

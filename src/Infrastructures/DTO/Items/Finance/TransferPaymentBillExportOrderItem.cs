@@ -1,5 +1,5 @@
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
 

@@ -1,6 +1,6 @@
-using Fenlelix.Framework.Data.Domains.Finance;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
 

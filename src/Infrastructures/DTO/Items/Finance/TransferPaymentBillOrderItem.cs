@@ -1,6 +1,6 @@
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
 

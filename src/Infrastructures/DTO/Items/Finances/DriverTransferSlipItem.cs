@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Domains.Finance;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
 

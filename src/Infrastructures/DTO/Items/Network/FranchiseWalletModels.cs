@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Fenlelix.Framework.Data.Domains.Network;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.DTO.SmartTable;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 

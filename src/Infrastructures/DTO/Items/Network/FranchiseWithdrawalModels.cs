@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Fenlelix.Framework.Data.Domains.Network;
+using Lada.Framework.Data.Domains.Network;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 

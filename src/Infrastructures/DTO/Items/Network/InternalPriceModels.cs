@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 
-using Fenlelix.Framework.DTO;
+using Lada.Framework.DTO;
 
 /// <summary>Kết quả thao tác bảng giá nội bộ — dùng lại cho cả hai module.</summary>
 public class InternalPriceResult<T> : BaseResult

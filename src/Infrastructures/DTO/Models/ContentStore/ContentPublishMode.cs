@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.ContentStore
 {

@@ -1,6 +1,6 @@
 using System.ComponentModel.DataAnnotations;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.DTO;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
 

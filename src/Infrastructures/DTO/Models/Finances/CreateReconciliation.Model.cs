@@ -1,5 +1,5 @@
 using System.ComponentModel.DataAnnotations;
-using Fenlelix.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Domains.Finance;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
 

@@ -1,5 +1,5 @@
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.DTO;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
 

@@ -1,4 +1,4 @@
-using Fenlelix.Framework.DTO;
+using Lada.Framework.DTO;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
 

@@ -1,6 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Crm;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
-using Fenlelix.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Domains.Finance;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
 

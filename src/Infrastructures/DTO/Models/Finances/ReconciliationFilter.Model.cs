@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Domains.Finance;
 using System;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;

@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Enums;
 using Microsoft.AspNetCore.Http;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Hr;

@@ -1,7 +1,7 @@
 using System.ComponentModel.DataAnnotations;
-using Fenlelix.Framework.Data.Domains.Hr;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Hr;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.AspNetCore.Http;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Hr;

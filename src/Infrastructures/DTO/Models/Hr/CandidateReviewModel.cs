@@ -1,5 +1,5 @@
-using Fenlelix.Framework.Data.Domains.Hr;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Data.Domains.Hr;
+using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Hr;
 

@@ -1,5 +1,5 @@
 using System.ComponentModel.DataAnnotations;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Enums;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.InternalNews;

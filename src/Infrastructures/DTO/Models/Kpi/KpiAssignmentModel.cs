@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Kpi;
 

@@ -1,5 +1,5 @@
-using Fenlelix.Framework.Data.Enums;
-using OrderFinEnum = Fenlelix.Framework.Data.Enums.OrderFinEnum;
+using Lada.Framework.Data.Enums;
+using OrderFinEnum = Lada.Framework.Data.Enums.OrderFinEnum;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Monitor;
 

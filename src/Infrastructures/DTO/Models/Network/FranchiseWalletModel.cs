@@ -1,4 +1,4 @@
-using Fenlelix.Framework.Data.Domains.Network; // WalletEntryType
+using Lada.Framework.Data.Domains.Network; // WalletEntryType
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 

@@ -1,5 +1,5 @@
 using System.ComponentModel.DataAnnotations;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.SocialChat;
 

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.DTO;
 using Microsoft.AspNetCore.Http;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Trucks

@@ -1,4 +1,4 @@
-using Fenlelix.Framework.DTO;
+using Lada.Framework.DTO;
 using Microsoft.AspNetCore.Http;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.DTO;
 using Microsoft.AspNetCore.Http;
 using System.ComponentModel.DataAnnotations;
 

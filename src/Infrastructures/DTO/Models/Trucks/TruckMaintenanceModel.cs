@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Http;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.DTO;
 using System.ComponentModel.DataAnnotations;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Trucks;

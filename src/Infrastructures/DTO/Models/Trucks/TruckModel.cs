@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Enums;
 using Microsoft.AspNetCore.Http;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.DTO;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Trucks
 {

@@ -1,5 +1,5 @@
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.DTO;
+using Lada.Framework.Data.Enums;
 using System.ComponentModel.DataAnnotations;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Trucks;

@@ -1,5 +1,5 @@
-using Fenlelix.Framework.Data.Domains.Ads;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Domains.Ads;
+using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Ads.Adapters;
 

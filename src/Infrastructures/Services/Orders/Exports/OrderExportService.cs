@@ -1,7 +1,7 @@
 using System.Diagnostics;
-using Fenlelix.Framework.Data.Domains.Orders;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.Data.Domains.Orders;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;

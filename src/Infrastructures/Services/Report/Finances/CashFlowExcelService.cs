@@ -1,6 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.Infrastructures.Services;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Services;
 using OfficeOpenXml;
 using OfficeOpenXml.Drawing;
 using System;

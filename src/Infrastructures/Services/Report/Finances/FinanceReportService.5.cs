@@ -1,16 +1,16 @@
 using AutoMapper;
 using Dapper;
 using Soldevel.BackEnd.Infrastructures.ResponseResult.Pagings;
-using Fenlelix.Framework.Data.Domains.Finance.Wallets;
+using Lada.Framework.Data.Domains.Finance.Wallets;
 using Hangfire.Logging;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
-using Fenlelix.Framework.Data;
-using Fenlelix.Framework.Data.Domains.Finance;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data;
+using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Enums;
 using Soldevel.BackEnd.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.Helpers.Pagings;
 using Soldevel.BackEnd.Infrastructures.Services.Report.Finances;
-using Fenlelix.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.EntityFrameworkCore;
 using System.Data;
 

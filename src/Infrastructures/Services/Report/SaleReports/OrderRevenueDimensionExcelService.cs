@@ -1,9 +1,9 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Reports.Items.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Reports.Results;
-using Fenlelix.Framework.Data.Domains.Identity;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Report.SaleReports;

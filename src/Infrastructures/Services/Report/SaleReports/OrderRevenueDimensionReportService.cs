@@ -5,11 +5,11 @@ using Soldevel.BackEnd.Infrastructures.DTO.Reports.Results;
 using Soldevel.BackEnd.Infrastructures.Services.Categories;
 using Soldevel.BackEnd.Infrastructures.Services.Finance;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
-using Fenlelix.Framework.Data.Domains.Categories;
-using Fenlelix.Framework.Data.Domains.Identity;
-using Fenlelix.Framework.Data.Repositories;
-using Fenlelix.Framework.DTO;
-using Fenlelix.Framework.DTO.SmartTable;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Report.SaleReports;

@@ -1,6 +1,6 @@
-using Fenlelix.Framework.Data.Domains.SocialChat;
-using Fenlelix.Framework.Data.Enums;
-using Fenlelix.Framework.Data.Repositories;
+using Lada.Framework.Data.Domains.SocialChat;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
 
 using Microsoft.EntityFrameworkCore;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using Fenlelix.Framework.Data.Domains.Orders;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Domains.Orders;
+using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Deploy
 {

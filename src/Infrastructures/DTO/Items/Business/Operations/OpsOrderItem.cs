@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using Fenlelix.Framework.DTO;
+using Lada.Framework.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Orders;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Operations
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Fenlelix.Framework.Data.Enums;
+using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Warehouse
 {
@@ -14,9 +14,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Warehouse
         public string? Code { get; set; }
         public string? Note { get; set; }
         public OrderStatus Status { get; set; }
-        public string StatusStr => Fenlelix.Framework.Infrastructures.Helpers.EnumHelper.GetDescription(Status);
+        public string StatusStr => Lada.Framework.Infrastructures.Helpers.EnumHelper.GetDescription(Status);
         public OrderPhysicalStatus PhysicalStatus { get; set; }
-        public string PhysicalStatusStr => Fenlelix.Framework.Infrastructures.Helpers.EnumHelper.GetDescription(PhysicalStatus);
+        public string PhysicalStatusStr => Lada.Framework.Infrastructures.Helpers.EnumHelper.GetDescription(PhysicalStatus);
         public string? StatusContent { get; set; }
         public string? OrderDirection { get; set; }
         public int PicId { get; set; }
@@ -82,7 +82,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Warehouse
         public string? DistrictName { get; set; }
         public string? WardName { get; set; }
         public AddressType AddressType { get; set; }
-        public string AddressTypeStr => Fenlelix.Framework.Infrastructures.Helpers.EnumHelper.GetDescription(AddressType);
+        public string AddressTypeStr => Lada.Framework.Infrastructures.Helpers.EnumHelper.GetDescription(AddressType);
         /// <summary>
         /// Blank parts are skipped before joining, so an address with no ward gives, for example,
         /// "12 Main St, District 1, City" with no empty gap.

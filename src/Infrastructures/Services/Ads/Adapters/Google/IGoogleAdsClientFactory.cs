@@ -1,5 +1,5 @@
 using Google.Ads.GoogleAds.Lib;
-using Fenlelix.Framework.Data.Domains.Ads;
+using Lada.Framework.Data.Domains.Ads;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Ads.Adapters.Google;
 

@@ -1,0 +1,7 @@
+namespace Soldevel.BackEnd.Tests;
+
+public class SmokeTests
+{
+    [Fact]
+    public void ProgramTypeIsThere() => Assert.NotNull(typeof(Program).Assembly);
+}
