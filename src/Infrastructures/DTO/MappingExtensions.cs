@@ -1,4 +1,3 @@
-using Lada.Framework.Configurations;
 using AutoMapper;
 using System;
 using System.Collections.Generic;
@@ -21,39 +20,8 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
     /// <summary>
     /// Model Extensions for maping models
     /// </summary>
-    public static class MappingExtensions
+    public static partial class MappingExtensions
     {
-        public static MapperConfiguration MapperConfiguration;
-
-        /// <summary>
-        /// AutoMapper private to call from an instance
-        /// </summary>
-        /// <typeparam name="TSource">Source model</typeparam>
-        /// <typeparam name="TDestination">Destination model</typeparam>
-        /// <param name="source">Source instance</param>
-        /// <returns></returns>
-        public static TDestination MapTo<TSource, TDestination>(this TSource source)
-        {
-            // Every MapTo call goes through the single shared AutoMapperConfig.Mapper. A type pair
-            // with no map configured there throws at run time, not at compile time.
-            return AutoMapperConfig.Mapper.Map<TSource, TDestination>(source);
-        }
-
-        /// <summary>
-        /// AutoMapper private to call from an instance
-        /// </summary>
-        /// <typeparam name="TSource">Source model</typeparam>
-        /// <typeparam name="TDestination">Destination model</typeparam>
-        /// <param name="source">Source instance</param>
-        /// <param name="destination">Destination instance</param>
-        /// <returns></returns>
-        public static TDestination MapTo<TSource, TDestination>(this TSource source, TDestination destination)
-        {
-            // Maps onto an existing destination instance and returns it. Used for in-place
-            // updates, so members the profile maps overwrite the values already on destination.
-            return AutoMapperConfig.Mapper.Map<TSource, TDestination>(source, destination);
-        }
-
         #region Categories
         #region Location
         public static Models.Categories.LocationModel ToModel(this Lada.Framework.Data.Domains.Categories.Location entity)
