@@ -1,0 +1,181 @@
+using System.Linq.Expressions;
+using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+
+namespace Lada.Framework.Data.Repositories;
+
+/// <inheritdoc cref="IRepository{T}"/>
+public class Repository<T> : IRepository<T> where T : class
+{
+    protected readonly LadaDbContext _context;
+    protected readonly DbSet<T> _dbSet;
+
+    public Repository(LadaDbContext context)
+    {
+        _context = context;
+        _dbSet = context.Set<T>();
+    }
+
+    public LadaDbContext Context => _context;
+    public DbSet<T> Collection => _dbSet;
+    public IUnitOfWork UnitOfWork => _context;
+
+    public virtual IQueryable<T> Query()
+    {
+        var notDeleted = SoftDelete<T>.NotDeleted;
+        return notDeleted == null ? _dbSet : _dbSet.Where(notDeleted);
+    }
+
+    public virtual IQueryable<T> QueryAll() => _dbSet;
+
+    public virtual async Task<T?> GetByIdAsync(object? id)
+    {
+        if (id == null) return null;
+        return await _dbSet.FindAsync(ConvertKey(id));
+    }
+
+    public virtual T? GetById(object? id) => id == null ? null : _dbSet.Find(ConvertKey(id));
+
+    public virtual Task<List<T>> GetAll() => Query().ToListAsync();
+
+    public virtual Task<T?> FirstOrDefaultAsync(Expression<Func<T, bool>> predicate)
+        => Query().FirstOrDefaultAsync(predicate);
+
+    public virtual async Task<int> InsertAsync(T entity)
+    {
+        ArgumentNullException.ThrowIfNull(entity);
+        await _dbSet.AddAsync(entity);
+        return await _context.SaveChangesAsync();
+    }
+
+    public virtual async Task<int> InsertAsync(IEnumerable<T> entities)
+    {
+        var list = entities.ToList();
+        if (list.Count == 0) return 0;
+        await _dbSet.AddRangeAsync(list);
+        return await _context.SaveChangesAsync();
+    }
+
+    public virtual Task<int> InsertManyAsync(IEnumerable<T> entities) => InsertAsync(entities);
+
+    public virtual async Task<long> InsertGetIdAsync(T entity)
+    {
+        await InsertAsync(entity);
+        var key = _context.Entry(entity).Metadata.FindPrimaryKey()
+            ?? throw new InvalidOperationException($"{typeof(T).Name} has no primary key.");
+        var value = _context.Entry(entity).Property(key.Properties[0].Name).CurrentValue;
+        return Convert.ToInt64(value);
+    }
+
+    public virtual Task<int> UpdateAsync(T entity)
+    {
+        ArgumentNullException.ThrowIfNull(entity);
+        _dbSet.Update(entity);
+        return _context.SaveChangesAsync();
+    }
+
+    public virtual Task<int> UpdateAsync(IEnumerable<T> entities)
+    {
+        var list = entities.ToList();
+        if (list.Count == 0) return Task.FromResult(0);
+        _dbSet.UpdateRange(list);
+        return _context.SaveChangesAsync();
+    }
+
+    public virtual Task<int> UpdateManyAsync(IEnumerable<T> entities) => UpdateAsync(entities);
+
+    public virtual Task<int> DeleteAsync(T entity)
+    {
+        ArgumentNullException.ThrowIfNull(entity);
+        MarkDeleted(entity);
+        return _context.SaveChangesAsync();
+    }
+
+    public virtual Task<int> DeleteAsync(IEnumerable<T> entities)
+    {
+        var list = entities.ToList();
+        if (list.Count == 0) return Task.FromResult(0);
+        foreach (var entity in list) MarkDeleted(entity);
+        return _context.SaveChangesAsync();
+    }
+
+    public virtual Task<int> DeleteManyAsync(IEnumerable<T> entities) => DeleteAsync(entities);
+
+    public virtual Task<int> RemoveAsync(T entity)
+    {
+        ArgumentNullException.ThrowIfNull(entity);
+        _dbSet.Remove(entity);
+        return _context.SaveChangesAsync();
+    }
+
+    public virtual Task<int> RemoveAsync(IEnumerable<T> entities)
+    {
+        var list = entities.ToList();
+        if (list.Count == 0) return Task.FromResult(0);
+        _dbSet.RemoveRange(list);
+        return _context.SaveChangesAsync();
+    }
+
+    public virtual Task<int> SaveAsync(T entity)
+    {
+        ArgumentNullException.ThrowIfNull(entity);
+        // Update tracks an entity whose generated key is unset as Added, one with a key as Modified.
+        _dbSet.Update(entity);
+        return _context.SaveChangesAsync();
+    }
+
+    public virtual async ValueTask AddAsync(T entity, CancellationToken cancellationToken = default)
+        => await _dbSet.AddAsync(entity, cancellationToken);
+
+    public virtual void Add(T entity) => _dbSet.Add(entity);
+
+    public virtual void Update(T entity) => _dbSet.Update(entity);
+
+    public virtual void Delete(T entity) => MarkDeleted(entity);
+
+    public virtual Task<int> SaveChangesAsync(CancellationToken cancellationToken = default)
+        => _context.SaveChangesAsync(cancellationToken);
+
+    public virtual IDbContextTransaction BeginTransaction()
+    {
+        var current = _context.Database.CurrentTransaction;
+        return current != null ? new JoinedTransaction(_context.Database, current) : _context.Database.BeginTransaction();
+    }
+
+    public virtual async Task<IDbContextTransaction> BeginTransactionAsync(CancellationToken cancellationToken = default)
+    {
+        var current = _context.Database.CurrentTransaction;
+        return current != null
+            ? new JoinedTransaction(_context.Database, current)
+            : await _context.Database.BeginTransactionAsync(cancellationToken);
+    }
+
+    public virtual IExecutionStrategy CreateExecutionStrategy() => _context.Database.CreateExecutionStrategy();
+
+    public virtual BatchUpdateQuery<T> BatchUpdateQuery() => new(Query());
+
+    /// <summary>Soft-deletes where the entity has an IsDeleted flag, removes the row otherwise.</summary>
+    protected void MarkDeleted(T entity)
+    {
+        if (SoftDelete<T>.Flag is { } flag)
+        {
+            flag.SetValue(entity, true);
+            _dbSet.Update(entity);
+        }
+        else
+        {
+            _dbSet.Remove(entity);
+        }
+    }
+
+    /// <summary>Brings a key given as another numeric type (a long for an int key) to the key's type.</summary>
+    private object ConvertKey(object id)
+    {
+        var keyType = _context.Model.FindEntityType(typeof(T))?.FindPrimaryKey()?.Properties[0].ClrType;
+        if (keyType == null || keyType.IsInstanceOfType(id)) return id;
+        var target = Nullable.GetUnderlyingType(keyType) ?? keyType;
+        if (target == typeof(Guid)) return id is string s ? Guid.Parse(s) : id;
+        return id is IConvertible ? Convert.ChangeType(id, target) : id;
+    }
+}
