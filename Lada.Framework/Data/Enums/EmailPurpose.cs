@@ -1,0 +1,12 @@
+using System.ComponentModel;
+
+namespace Lada.Framework.Data.Enums;
+
+/// <summary>Why an e-mail was sent, as recorded in EmailLog.</summary>
+public enum EmailPurpose
+{
+    [Description("Khác")]
+    Other = 0,
+    [Description("Gửi thử")]
+    TestSend = 1,
+}
