@@ -28,7 +28,9 @@ public enum UserType
     FreelanceStaff = 9,
     [Description("Nhân viên")]
     Staff = 10,
+    [Description("Nhân viên")]
     InternalUser = Staff,
+    [Description("Nhân viên")]
     Employee = Staff,
     [Description("Nhân viên đại lý")]
     AgencyUser = 11,
