@@ -6,5 +6,7 @@ namespace Lada.Framework.Data.Domains.Identity;
 public class Permission : BaseEntityWithKey<int>
 {
     public string? Name { get; set; }
+    public string? Description { get; set; }
+    public bool IsActive { get; set; }
     public virtual ICollection<PermissionRole> PermissionRoles { get; set; } = new List<PermissionRole>();
 }

@@ -1,6 +1,7 @@
 using Dapper;
 using Lada.Framework.Data.Domains.Hr;
 using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.Enums;
@@ -174,7 +175,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
           return null;
       // Only users whose UserType is Employee are accepted. Any other user type, and any id with
       // no matching user, gets the error message back and the candidate is left unchanged.
-      var userExists = await _userRepository.Query().AnyAsync(u => u.Id == recruiterId.Value && u.UserType == Lada.Framework.Data.Domains.Identity.UserType.Employee);
+      var userExists = await _userRepository.Query().AnyAsync(u => u.Id == recruiterId.Value && u.UserType == Lada.Framework.Data.Enums.UserType.Employee);
       if (!userExists)
           return "Người phụ trách tuyển phải là một nhân viên đang hoạt động";
       candidate.RecruiterId = recruiterId.Value;

@@ -2,6 +2,7 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.Hr;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO.SmartTable;
 using Microsoft.EntityFrameworkCore;

@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.SocialChat;
