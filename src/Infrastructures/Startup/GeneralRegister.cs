@@ -4,6 +4,7 @@ using Dapper;
 using Hangfire;
 using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.Authorization;
+using Soldevel.BackEnd.Infrastructures.Database;
 using Soldevel.BackEnd.Infrastructures.Hubs;
 using Soldevel.BackEnd.Infrastructures.Jobs;
 using Soldevel.BackEnd.Infrastructures.Mcp;
@@ -47,13 +48,13 @@ public static class GeneralRegister
                 "Thiếu chuỗi kết nối 'ConnectionStrings:FenlelixConnection'. Hãy tạo appsettings.json (tham khảo appsettings.example.json) hoặc đặt biến môi trường ConnectionStrings__FenlelixConnection."
             );
         }
-        services.AddDbContext<LadaDbContext>(options => options.UseSqlServer(connectionString,
-            b => b.MigrationsAssembly("Soldevel.BackEnd")),
+        // DatabaseProvider "PostgreSql" picks the PostgreSQL stand-in; absent, SQL Server as before.
+        services.AddDbContext<LadaDbContext>(options => options.UseConfiguredDatabase(Configuration, connectionString),
             ServiceLifetime.Scoped,
             ServiceLifetime.Scoped);
         // Transient: each resolution gets a new SqlConnection that the consumer opens and
         // disposes.
-        services.AddTransient<IDbConnection>((sp) => new global::Microsoft.Data.SqlClient.SqlConnection(connectionString));
+        services.AddTransient<IDbConnection>((sp) => DatabaseProvider.CreateConnection(Configuration, connectionString));
         // Đăng ký MemoryCache mặc định
         services.AddMemoryCache();
 
@@ -104,7 +105,7 @@ public static class GeneralRegister
         });
 
         // Cấu hình Hangfire sử dụng SqlServer
-        services.AddHangfire(x => x.UseSqlServerStorage(Configuration.GetConnectionString("FenlelixConnection")));
+        services.AddHangfire(x => x.UseConfiguredStorage(Configuration, Configuration.GetConnectionString("FenlelixConnection")));
         // Cấu hình Hangfire Server
         services.AddHangfireServer();
 

@@ -10,5 +10,4 @@ public partial class LadaDbContext
     public DbSet<PermissionRole> PermissionRoles { get; set; }
     public DbSet<RefreshToken> RefreshTokens { get; set; }
     public DbSet<UserPreference> UserPreferences { get; set; }
-    public DbSet<UserTrack> UserTracks { get; set; }
 }

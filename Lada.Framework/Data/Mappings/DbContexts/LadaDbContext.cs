@@ -25,4 +25,30 @@ public partial class LadaDbContext
         modelBuilder.UseOpenIddict();
         modelBuilder.ApplyConfigurationsFromAssembly(typeof(LadaDbContext).Assembly);
     }
+
+    public bool HasActiveTransaction => Database.CurrentTransaction != null;
+
+    public async Task<T> ExecuteTransactionAsync<T>(Func<CancellationToken, Task<T>> work,
+        CancellationToken cancellationToken = default)
+    {
+        if (HasActiveTransaction) return await work(cancellationToken);
+
+        // A retrying execution strategy (SQL Server's) only accepts a transaction opened inside
+        // the retried block, so the whole unit runs there.
+        var strategy = Database.CreateExecutionStrategy();
+        return await strategy.ExecuteAsync(async ct =>
+        {
+            await using var transaction = await Database.BeginTransactionAsync(ct);
+            var result = await work(ct);
+            await transaction.CommitAsync(ct);
+            return result;
+        }, cancellationToken);
+    }
+
+    public Task ExecuteTransactionAsync(Func<CancellationToken, Task> work, CancellationToken cancellationToken = default)
+        => ExecuteTransactionAsync(async ct =>
+        {
+            await work(ct);
+            return true;
+        }, cancellationToken);
 }
