@@ -7,13 +7,11 @@ using Lada.Framework.Data.Repositories;
 
 using Soldevel.BackEnd.Infrastructures.DTO.Items.AppConfig;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.AppConfig;
-using Soldevel.BackEnd.Infrastructures.DTO.Params;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.AppConfig;
 using Lada.Framework.DTO;
 using Microsoft.EntityFrameworkCore;
 using Lada.Framework.Infrastructures.Services;
-using Lada.Framework.Infrastructures.Services.Network;
 using Lada.Framework.Infrastructures.Helpers;
 
 using Lada.Framework.DTO.SmartTable;

@@ -108,7 +108,7 @@ public class EmailLogService : IEmailLogService
         }
 
         int total = await query.CountAsync();
-        int success = await query.CountAsync(x => x.Status == EmailLogStatus.Success);
+        int success = await query.CountAsync(x => x.Status == EmailSendStatus.Sent);
         // Every status other than Success is counted as failed. For example, 10 logs with 7
         // successes report 3 failed.
         int failed = total - success;

@@ -12,7 +12,6 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.Settings;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Settings;
 using Lada.Framework.Data.Domains.BaseEntities;
 using Microsoft.EntityFrameworkCore;
-using Lada.Framework.DTO.Enums;
 using Newtonsoft.Json.Linq;
 using Lada.Framework.Infrastructures.Helpers;
 

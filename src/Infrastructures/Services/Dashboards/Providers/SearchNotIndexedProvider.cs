@@ -1,4 +1,3 @@
-using Soldevel.BackEnd.Infrastructures.DTO.Items.Dashboards.Widgets;
 using Soldevel.BackEnd.Infrastructures.Services.Dashboards;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Mappings.DbContexts;

@@ -1,4 +1,3 @@
-using Soldevel.BackEnd.Infrastructures.DTO.Items.Dashboards.Widgets;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Trucks;
 using Soldevel.BackEnd.Infrastructures.Services.Dashboards;
 using Soldevel.BackEnd.Infrastructures.Services.Trucks;

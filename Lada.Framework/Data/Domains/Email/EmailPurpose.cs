@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace Lada.Framework.Data.Enums;
+namespace Lada.Framework.Data.Domains.Email;
 
 /// <summary>Why an e-mail was sent, as recorded in EmailLog.</summary>
 public enum EmailPurpose

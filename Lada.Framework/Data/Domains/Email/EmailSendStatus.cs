@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace Lada.Framework.Data.Enums;
+namespace Lada.Framework.Data.Domains.Email;
 
 /// <summary>Outcome of one send written to EmailLog.</summary>
 public enum EmailSendStatus
