@@ -82,7 +82,7 @@ public class NotificationAdminController : ControllerBase
             {
                 // Both sides are lowered so the match ignores case, independent of the database
                 // collation. A null or empty keyword adds no filter.
-                var kw = pred[searchKeywordKey]?.ToString()?.ToLower();
+                string kw = pred[searchKeywordKey]?.ToString()?.ToLower();
                 if (!string.IsNullOrEmpty(kw))
                 {
                     query = query.Where(c => c.SystemName.ToLower().Contains(kw) ||
@@ -94,7 +94,7 @@ public class NotificationAdminController : ControllerBase
 
             if (pred.ContainsKey("GroupName"))
             {
-                var groupName = pred["GroupName"]?.ToString();
+                string groupName = pred["GroupName"]?.ToString();
                 if (!string.IsNullOrEmpty(groupName))
                 {
                     query = query.Where(c => c.GroupName == groupName);
@@ -105,7 +105,7 @@ public class NotificationAdminController : ControllerBase
             // leaves the active filter off rather than failing the request.
             if (pred.ContainsKey("IsActive"))
             {
-                var isActiveStr = pred["IsActive"]?.ToString();
+                string isActiveStr = pred["IsActive"]?.ToString();
                 if (bool.TryParse(isActiveStr, out var isActive))
                 {
                     query = query.Where(c => c.IsActive == isActive);

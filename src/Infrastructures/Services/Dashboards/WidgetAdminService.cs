@@ -27,7 +27,7 @@ public class WidgetAdminService : IWidgetAdminService
             .Where(w => !w.IsDeleted);
 
         // Filter nhanh theo globalSearch
-        var keyword = param?.Search?.PredicateObject?["globalSearch"]?.ToString();
+        string keyword = param?.Search?.PredicateObject?["globalSearch"]?.ToString();
         if (!string.IsNullOrWhiteSpace(keyword))
         {
             query = query.Where(w =>
