@@ -1,0 +1,15 @@
+using Lada.Framework.Data.Domains.BaseEntities;
+
+namespace Lada.Framework.Data.Domains.Trucks;
+
+/// <summary>
+/// Tên gọi khác của loại phụ tùng, để khớp dòng phiếu bảo dưỡng.
+/// </summary>
+public class TruckComponentTypeAlias : BaseEntityWithKey<int>
+{
+    public int ComponentTypeId { get; set; }
+    public string? Alias { get; set; }
+    public string? NormalizedAlias { get; set; }
+    public int Source { get; set; }
+    public virtual TruckComponentType? ComponentType { get; set; }
+}

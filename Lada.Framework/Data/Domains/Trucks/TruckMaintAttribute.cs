@@ -1,0 +1,11 @@
+using Lada.Framework.Data.Domains.BaseEntities;
+
+namespace Lada.Framework.Data.Domains.Trucks;
+
+/// <summary>
+/// Danh mục hạng mục bảo dưỡng.
+/// </summary>
+public class TruckMaintAttribute : BaseEntityWithKey<int>
+{
+    public string? Name { get; set; }
+}
