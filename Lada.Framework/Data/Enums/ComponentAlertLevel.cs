@@ -3,18 +3,16 @@ using System.ComponentModel;
 namespace Lada.Framework.Data.Enums;
 
 /// <summary>
-/// Mức cảnh báo của phụ tùng.
+/// Mức cảnh báo của phụ tùng; không có mức (null) là bình thường.
 /// </summary>
 public enum ComponentAlertLevel
 {
-    [Description("Chưa xác định")]
-    Unknown = 0,
-    [Description("Bình thường")]
-    Ok = 1,
     [Description("Sắp đến hạn")]
-    DueSoon = 2,
+    DueSoon = 1,
     [Description("Quá hạn")]
-    Overdue = 3,
-    [Description("Odo chưa cập nhật")]
-    StaleOdo = 4
+    Overdue = 2,
+    [Description("ODO xe chưa cập nhật")]
+    StaleOdo = 3,
+    [Description("ODO xe chưa cập nhật")]
+    Unknown = StaleOdo
 }

@@ -7,14 +7,16 @@ namespace Lada.Framework.Data.Enums;
 /// </summary>
 public enum MaintenanceActionType
 {
-    [Description("Kiểm tra")]
-    Inspect = 1,
     [Description("Thay mới")]
-    Replace = 2,
-    [Description("Lắp mới")]
-    Install = 3,
-    [Description("Sửa chữa")]
-    Repair = 4,
+    Replace = 1,
     [Description("Đảo vị trí")]
-    Rotate = 5
+    Rotate = 2,
+    [Description("Sửa chữa")]
+    Repair = 3,
+    [Description("Kiểm tra")]
+    Inspect = 4,
+    [Description("Lắp mới")]
+    Install = 5,
+    [Description("Thay mới")]
+    ComponentAction = Replace
 }

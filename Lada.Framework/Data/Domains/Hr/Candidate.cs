@@ -27,4 +27,5 @@ public class Candidate : BaseEntityWithKey<int>
     public long CvFileSize { get; set; }
     public DateTimeOffset? CvUploadedTime { get; set; }
     public virtual JobPost? Job { get; set; }
+    public string? CvFileUrl { get; set; }
 }

@@ -23,4 +23,6 @@ public class JobPost : BaseEntityWithKey<int>
     public JobStatus JobStatus { get; set; }
     public virtual ICollection<Candidate> Candidates { get; set; } = new List<Candidate>();
     public virtual ICollection<JobPostTag> JobPostTags { get; set; } = new List<JobPostTag>();
+    /// <summary>Ảnh chia sẻ mạng xã hội (Open Graph).</summary>
+    public string? OgImage { get; set; }
 }

@@ -20,4 +20,9 @@ public class LeaveRequest : BaseEntityWithKey<Guid>
     public int? ManagerId { get; set; }
     public virtual User? User { get; set; }
     public virtual LeaveType? LeaveType { get; set; }
+    public string? ManagerNote { get; set; }
+    public DateTimeOffset? ManagerActionAt { get; set; }
+    public int? HrApproverUserId { get; set; }
+    public string? HrNote { get; set; }
+    public DateTimeOffset? HrActionAt { get; set; }
 }

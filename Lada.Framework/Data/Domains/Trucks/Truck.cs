@@ -26,4 +26,6 @@ public class Truck : BaseEntityWithKey<int>
     public decimal FuelQuotaPer100Km { get; set; }
     /// <summary>Odo ở lần đổ dầu gần nhất; null trước lần đầu.</summary>
     public int? LastRefillOdo { get; set; }
+    /// <summary>Mốc odo (km) ghi nhận trên hồ sơ xe; lần đổ dầu đầu tiên tính từ mốc này.</summary>
+    public int? CurrentOdoKm { get; set; }
 }

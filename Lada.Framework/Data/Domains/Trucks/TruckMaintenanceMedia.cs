@@ -1,3 +1,4 @@
+using Lada.Framework.Data.Domains.Medias;
 using Lada.Framework.Data.Domains.BaseEntities;
 using Lada.Framework.Data.Enums;
 
@@ -13,4 +14,5 @@ public class TruckMaintenanceMedia : BaseEntityWithKey<int>
     public TruckMaintenanceMediaType MediaType { get; set; }
     public int DisplayOrder { get; set; }
     public virtual TruckMaintenance? TruckMaintenance { get; set; }
+    public virtual Media? Media { get; set; }
 }

@@ -36,7 +36,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
                 join truck in _truckRepository.Query()
                     on component.TruckId equals truck.Id
                 join componentType in _componentTypeRepository.Query()
-                    on component.TruckComponentTypeId equals componentType.Id
+                    on component.ComponentTypeId equals componentType.Id
                 select new
                 {
                     alert.Id,

@@ -1,0 +1,15 @@
+namespace Lada.Framework.DTO.Results.Media;
+
+/// <summary>
+/// Outcome of storing an uploaded image or file: where it now lies (SystemPath, below the media
+/// root), the URL it is served at, and the stored image size.
+/// </summary>
+public class MediaProcessResult : BaseResult
+{
+    public string? SystemPath { get; set; }
+    public string? Url { get; set; }
+    public string? FileName { get; set; }
+    public Guid? MediaId { get; set; }
+    public int Width { get; set; }
+    public int Height { get; set; }
+}

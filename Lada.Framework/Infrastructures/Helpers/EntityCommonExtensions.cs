@@ -1,0 +1,42 @@
+using Lada.Framework.Data.Domains.BaseEntities;
+
+namespace Lada.Framework.Infrastructures.Helpers;
+
+/// <summary>
+/// Stamps the audit fields of an entity before it is saved. A row not stamped yet (no CreatedTime)
+/// also gets its creator and creation time; every call sets the updater and the update time.
+/// The same instance is returned, so calls can be chained.
+/// </summary>
+public static class EntityCommonExtensions
+{
+    public static T UpdateCommonInt<T>(this T entity, int userId = 0, string? userName = null)
+        where T : BaseEntityWithKey<int>
+    {
+        Stamp(entity, userId, userName);
+        return entity;
+    }
+
+    /// <summary>Also gives a new row a fresh Guid when it has none.</summary>
+    public static T UpdateCommonGuid<T>(this T entity, int userId = 0, string? userName = null)
+        where T : BaseEntityWithKey<Guid>
+    {
+        if (entity.Id == Guid.Empty)
+            entity.Id = Guid.NewGuid();
+        Stamp(entity, userId, userName);
+        return entity;
+    }
+
+    private static void Stamp(BaseEntity entity, int userId, string? userName)
+    {
+        var now = DateTimeHelper.CurrentTime();
+        if (entity.CreatedTime == default)
+        {
+            entity.CreatedTime = now;
+            entity.CreatedBy = userId;
+            entity.CreatedByUserName = userName;
+        }
+        entity.UpdatedTime = now;
+        entity.UpdatedBy = userId;
+        entity.UpdatedByUserName = userName;
+    }
+}

@@ -1,0 +1,10 @@
+namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Hr;
+
+/// <summary>
+/// Số kíp làm thêm của một nhân viên trong một ngày.
+/// </summary>
+public class AttendanceDetailItem
+{
+    public DateTime Day { get; set; }
+    public double Hours { get; set; }
+}

@@ -1,0 +1,12 @@
+namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Hr;
+
+/// <summary>
+/// Ngày nghỉ lễ.
+/// </summary>
+public class HolidayItem
+{
+    public Guid Id { get; set; }
+    public string? Name { get; set; }
+    public DateTimeOffset Date { get; set; }
+    public int Year { get; set; }
+}

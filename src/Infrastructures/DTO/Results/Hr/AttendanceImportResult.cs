@@ -1,0 +1,5 @@
+namespace Soldevel.BackEnd.Infrastructures.DTO.Results.Hr;
+
+public class AttendanceImportResult
+{
+}
