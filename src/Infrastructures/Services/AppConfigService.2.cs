@@ -37,7 +37,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services
     /// <summary>
     /// Service áp dụng cấu hình trên tiến trình API: nạp vào cache ứng dụng và đọc giá trị cho các service khác dùng.
     /// </summary>
-    public interface IAppConfigService
+    public interface IAppConfigService : Lada.Framework.Infrastructures.Services.IAppConfigService
     {
         /// <summary>
         /// Lấy giá trị cấu hình bằng khóa, có lỗi nếu không tìm thấy.

@@ -1,5 +1,6 @@
 using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Repositories;
+using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.Caching;
 using Microsoft.EntityFrameworkCore;
 
@@ -60,5 +61,51 @@ namespace Soldevel.BackEnd.Infrastructures.Services
                 _cacheService.Set(cacheKey, config.Value, CacheKeys.TTL.AppConfig);
             }
         }
+
+        /// <summary>
+        /// The stored value, or defaultValue when the key is missing or blank.
+        /// </summary>
+        public async Task<string> GetConfigValueAsync(string key, string defaultValue)
+        {
+            var value = await GetConfigValueAsync(key);
+            return string.IsNullOrWhiteSpace(value) ? defaultValue : value;
+        }
+
+        /// <summary>
+        /// Creates or updates the row of the key and writes the new value to the cache; false when
+        /// the write fails.
+        /// </summary>
+        public async Task<bool> SetConfigValueAsync(string key, string value)
+        {
+            if (string.IsNullOrWhiteSpace(key)) return false;
+            try
+            {
+                var config = await _appConfigRepository.Query().FirstOrDefaultAsync(c => c.Key == key);
+                if (config == null)
+                {
+                    config = new AppConfig { Key = key, Value = value, Description = string.Empty };
+                    await _appConfigRepository.InsertAsync(config.UpdateCommonInt());
+                }
+                else
+                {
+                    config.Value = value;
+                    await _appConfigRepository.UpdateAsync(config.UpdateCommonInt());
+                }
+                _cacheService.Set($"AppConfig:{key}", value, CacheKeys.TTL.AppConfig);
+                return true;
+            }
+            catch
+            {
+                _cacheService.Remove($"AppConfig:{key}");
+                return false;
+            }
+        }
+
+        public void InvalidateConfig(string key) => _cacheService.Remove($"AppConfig:{key}");
+
+        /// <summary>
+        /// Drops every cached setting; the next reads go to the database.
+        /// </summary>
+        public void InvalidateAll() => _cacheService.RemoveByPrefix("AppConfig:");
     }
 }

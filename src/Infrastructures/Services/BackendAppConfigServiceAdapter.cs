@@ -27,5 +27,15 @@ namespace Soldevel.BackEnd.Infrastructures.Services
         {
             await _frameworkService.LoadConfigsToCacheAsync();
         }
+
+        public Task<string> GetConfigValueAsync(string key, string defaultValue)
+            => _frameworkService.GetConfigValueAsync(key, defaultValue);
+
+        public Task<bool> SetConfigValueAsync(string key, string value)
+            => _frameworkService.SetConfigValueAsync(key, value);
+
+        public void InvalidateConfig(string key) => _frameworkService.InvalidateConfig(key);
+
+        public void InvalidateAll() => _frameworkService.InvalidateAll();
     }
 }

@@ -3,6 +3,7 @@ using Soldevel.BackEnd.Infrastructures.DTO.Models.Itentity;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Identity;
 using Soldevel.BackEnd.Infrastructures.Extensions;
 using Lada.Framework.Data.Repositories;
+using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.DTO;

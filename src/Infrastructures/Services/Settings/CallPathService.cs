@@ -204,7 +204,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Settings
                     // Keyword search - tìm trong Name, RelativePath, Description, và CallPathVersion fields
                     if (predicate["Keyword"] != null)
                     {
-                        var keyword = predicate["Keyword"]?.ToString()?.Trim()?.ToLower() ?? string.Empty;
+                        string keyword = predicate["Keyword"]?.ToString()?.Trim()?.ToLower() ?? string.Empty;
                         if (!string.IsNullOrEmpty(keyword))
                         {
                             // The keyword is lowered once, and Name, RelativePath and Description
@@ -227,7 +227,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Settings
                     // Filter by CallPathVersion.Version
                     if (predicate["Version"] != null)
                     {
-                        var version = predicate["Version"]?.ToString()?.Trim() ?? string.Empty;
+                        string version = predicate["Version"]?.ToString()?.Trim() ?? string.Empty;
                         if (!string.IsNullOrEmpty(version))
                         {
                             // Version and Build are matched exactly after trimming the input,
@@ -239,7 +239,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Settings
                     // Filter by CallPathVersion.Build
                     if (predicate["Build"] != null)
                     {
-                        var build = predicate["Build"]?.ToString()?.Trim() ?? string.Empty;
+                        string build = predicate["Build"]?.ToString()?.Trim() ?? string.Empty;
                         if (!string.IsNullOrEmpty(build))
                         {
                             query = query.Where(x => x.CallPathVersion != null && x.CallPathVersion.Build == build);
@@ -249,9 +249,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Settings
                     // Filter by CreatedStart/CreatedEnd (CreatedTime from BaseEntity)
                     if (predicate["CreatedStart"] != null && predicate["CreatedEnd"] != null)
                     {
-                        if (DateTimeOffset.TryParse(predicate["CreatedStart"]?.ToString(), out var createdStart))
+                        if (DateTimeOffset.TryParse(predicate["CreatedStart"]?.ToString(), out DateTimeOffset createdStart))
                         {
-                            if (DateTimeOffset.TryParse(predicate["CreatedEnd"]?.ToString(), out var createdEnd))
+                            if (DateTimeOffset.TryParse(predicate["CreatedEnd"]?.ToString(), out DateTimeOffset createdEnd))
                             {
                                 // Both bounds are converted to local time before widening to whole
                                 // days. For example, a start and end on the same day give a range

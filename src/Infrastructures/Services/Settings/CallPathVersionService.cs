@@ -1,6 +1,7 @@
 using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Settings;
 using Lada.Framework.Data.Repositories;
+using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Settings;

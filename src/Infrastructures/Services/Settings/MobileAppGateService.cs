@@ -2,6 +2,7 @@ using Soldevel.BackEnd.Infrastructures.Caching;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.AppConfig;
 using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Repositories;
+using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.DTO;
 using Microsoft.EntityFrameworkCore;
 
