@@ -6,7 +6,7 @@ namespace Lada.Framework.DTO;
 public class BaseItem<TKey>
 {
     public TKey Id { get; set; }
-    public DateTimeOffset CreatedTime { get; set; }
+    public DateTimeOffset? CreatedTime { get; set; }
     public int CreatedBy { get; set; }
     public string CreatedByUserName { get; set; }
     public DateTimeOffset? UpdatedTime { get; set; }
