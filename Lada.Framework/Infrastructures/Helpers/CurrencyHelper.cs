@@ -2,30 +2,32 @@ using System.Globalization;
 
 namespace Lada.Framework.Infrastructures.Helpers;
 
-/// <summary>
-/// Money as the messages show it: whole đồng with dot thousands separators, e.g. "1.250.000 đ".
-/// </summary>
+/// <summary>Amounts in Vietnamese đồng for messages and labels: "1.250.000 đ".</summary>
 public static class CurrencyHelper
 {
-    private static readonly CultureInfo Vietnamese = CultureInfo.GetCultureInfo("vi-VN");
+    private static readonly NumberFormatInfo VndFormat = new()
+    {
+        NumberGroupSeparator = ".",
+        NumberDecimalSeparator = ",",
+        NegativeSign = "-",
+    };
 
+    /// <summary>Rounded to whole đồng, grouped by thousands with '.', followed by " đ".</summary>
     public static string FormatCurrency(decimal amount)
-    {
-        return amount.ToString("#,##0", Vietnamese) + " đ";
-    }
+        => Math.Round(amount, 0, MidpointRounding.AwayFromZero).ToString("#,##0", VndFormat) + " đ";
 
-    public static string FormatCurrency(decimal? amount)
-    {
-        return FormatCurrency(amount ?? 0m);
-    }
+    /// <summary>A null amount is shown as 0 đ.</summary>
+    public static string FormatCurrency(decimal? amount) => FormatCurrency(amount ?? 0m);
 
-    public static string FormatCurrency(double amount)
-    {
-        return FormatCurrency((decimal)amount);
-    }
+    public static string FormatCurrency(double amount) => FormatCurrency((decimal)amount);
 
-    public static string FormatCurrency(long amount)
-    {
-        return FormatCurrency((decimal)amount);
-    }
+    public static string FormatCurrency(double? amount) => FormatCurrency((decimal)(amount ?? 0d));
+
+    public static string FormatCurrency(long amount) => FormatCurrency((decimal)amount);
+
+    public static string FormatCurrency(long? amount) => FormatCurrency((decimal)(amount ?? 0L));
+
+    public static string FormatCurrency(int amount) => FormatCurrency((decimal)amount);
+
+    public static string FormatCurrency(int? amount) => FormatCurrency((decimal)(amount ?? 0));
 }

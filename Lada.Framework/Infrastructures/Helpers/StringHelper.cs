@@ -4,79 +4,59 @@ using System.Text.RegularExpressions;
 
 namespace Lada.Framework.Infrastructures.Helpers;
 
-/// <summary>
-/// Text helpers for Vietnamese: accent removal, URL slugs, and cutting at a word boundary.
-/// </summary>
+/// <summary>Vietnamese text without diacritics, URL slugs and word-boundary cuts.</summary>
 public static class StringHelper
 {
-    private static readonly Regex NonSlugChars = new Regex("[^a-z0-9]+", RegexOptions.Compiled);
+    private static readonly Regex NonSlugChars = new("[^a-z0-9]+", RegexOptions.Compiled);
 
-    /// <summary>
-    /// Removes Vietnamese accents ("Bưu Cục Đà Nẵng" → "Buu Cuc Da Nang"); case is kept.
-    /// </summary>
+    /// <summary>Removes Vietnamese diacritics ("Đường Láng" gives "Duong Lang"), keeping case and every other character.</summary>
     public static string ConvertToUnsign(string text)
     {
         if (string.IsNullOrEmpty(text))
-        {
             return text ?? string.Empty;
-        }
+
         var decomposed = text.Normalize(NormalizationForm.FormD);
-        var builder = new StringBuilder(decomposed.Length);
+        var sb = new StringBuilder(decomposed.Length);
         foreach (var c in decomposed)
         {
             if (CharUnicodeInfo.GetUnicodeCategory(c) == UnicodeCategory.NonSpacingMark)
-            {
                 continue;
-            }
-            builder.Append(c switch
-            {
-                'đ' => 'd',
-                'Đ' => 'D',
-                _ => c
-            });
+            sb.Append(c switch { 'đ' => 'd', 'Đ' => 'D', _ => c });
         }
-        return builder.ToString().Normalize(NormalizationForm.FormC);
+        return sb.ToString().Normalize(NormalizationForm.FormC);
     }
 
     /// <summary>Same as <see cref="ConvertToUnsign"/>.</summary>
-    public static string Unsigned(string text)
-    {
-        return ConvertToUnsign(text);
-    }
+    public static string Unsigned(string text) => ConvertToUnsign(text);
 
     /// <summary>
-    /// A URL slug: accents removed, lower case, every run of characters outside a-z and 0-9 made
-    /// one '-', no '-' at either end ("Hải Phòng 2" → "hai-phong-2").
+    /// A URL slug: without diacritics, lower case, every run of other characters one '-', no '-'
+    /// at either end ("Giao hàng nhanh!" gives "giao-hang-nhanh").
     /// </summary>
     public static string NormalizeUrl(string text)
     {
         if (string.IsNullOrWhiteSpace(text))
-        {
             return string.Empty;
-        }
-        var unsigned = ConvertToUnsign(text.Trim()).ToLowerInvariant();
-        return NonSlugChars.Replace(unsigned, "-").Trim('-');
+
+        var slug = NonSlugChars.Replace(ConvertToUnsign(text).ToLowerInvariant(), "-");
+        return slug.Trim('-');
     }
 
     /// <summary>
-    /// The text cut to at most maxLength characters, at the last space within the limit when
-    /// there is one, so no word is split. Shorter text, or a limit of zero or less (none set),
-    /// gives the text as it is.
+    /// Cuts the text to at most <paramref name="length"/> characters, at the last space when there
+    /// is one, so no word is split; shorter text comes back as it is.
     /// </summary>
-    public static string CutWordByLength(string text, int maxLength)
+    public static string CutWordByLength(string text, int length)
     {
-        if (string.IsNullOrEmpty(text) || maxLength <= 0 || text.Length <= maxLength)
-        {
+        if (string.IsNullOrEmpty(text) || length <= 0 || text.Length <= length)
             return text ?? string.Empty;
-        }
-        var cut = text.Substring(0, maxLength);
-        if (!char.IsWhiteSpace(text[maxLength]))
+
+        var cut = text.Substring(0, length);
+        if (!char.IsWhiteSpace(text[length]))
         {
             var lastSpace = cut.LastIndexOf(' ');
             if (lastSpace > 0)
-            {
                 cut = cut.Substring(0, lastSpace);
-            }
         }
         return cut.TrimEnd();
     }
