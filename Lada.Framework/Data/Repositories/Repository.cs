@@ -71,7 +71,7 @@ public class Repository<T> : IRepository<T> where T : class
     public virtual Task<int> UpdateAsync(T entity)
     {
         ArgumentNullException.ThrowIfNull(entity);
-        _dbSet.Update(entity);
+        MarkModified(entity);
         return _context.SaveChangesAsync();
     }
 
@@ -79,7 +79,7 @@ public class Repository<T> : IRepository<T> where T : class
     {
         var list = entities.ToList();
         if (list.Count == 0) return Task.FromResult(0);
-        _dbSet.UpdateRange(list);
+        foreach (var entity in list) MarkModified(entity);
         return _context.SaveChangesAsync();
     }
 
@@ -130,7 +130,7 @@ public class Repository<T> : IRepository<T> where T : class
 
     public virtual void Add(T entity) => _dbSet.Add(entity);
 
-    public virtual void Update(T entity) => _dbSet.Update(entity);
+    public virtual void Update(T entity) => MarkModified(entity);
 
     public virtual void Delete(T entity) => MarkDeleted(entity);
 
@@ -155,13 +155,27 @@ public class Repository<T> : IRepository<T> where T : class
 
     public virtual BatchUpdateQuery<T> BatchUpdateQuery() => new(Query());
 
+    /// <summary>
+    /// The row is written whether or not a value changed, so an update reports it. A tracked entity
+    /// is marked alone (changes to its loaded children are found as usual); a detached one is
+    /// attached with its graph, new children (no key yet) being inserted.
+    /// </summary>
+    protected void MarkModified(T entity)
+    {
+        var entry = _context.Entry(entity);
+        if (entry.State == EntityState.Detached)
+            _dbSet.Update(entity);
+        else if (entry.State != EntityState.Added)
+            entry.State = EntityState.Modified;
+    }
+
     /// <summary>Soft-deletes where the entity has an IsDeleted flag, removes the row otherwise.</summary>
     protected void MarkDeleted(T entity)
     {
         if (SoftDelete<T>.Flag is { } flag)
         {
             flag.SetValue(entity, true);
-            _dbSet.Update(entity);
+            MarkModified(entity);
         }
         else
         {
