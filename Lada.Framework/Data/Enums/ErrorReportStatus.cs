@@ -7,6 +7,7 @@ public enum ErrorReportStatus
 {
     [Description("Mới")]
     New = 0,
+    [Description("Mới")]
     Pending = New,
     [Description("Đang xử lý")]
     InProgress = 1,
