@@ -4,30 +4,28 @@ using System.Reflection;
 
 namespace Lada.Framework.Infrastructures.Helpers;
 
-/// <summary>
-/// Display texts of enum values: the [Description] (or [Display(Name)]) of the member, else its
-/// name.
-/// </summary>
+/// <summary>Display text of enum values, for lists and labels.</summary>
 public static class EnumHelper
 {
+    /// <summary>
+    /// The value's [Description], else its [Display(Name)], else its name. A null value gives "";
+    /// a number with no member (e.g. a combination) gives the number's text.
+    /// </summary>
     public static string GetDescription(this Enum value)
     {
         if (value == null)
-        {
             return string.Empty;
-        }
-        var name = value.ToString();
+
+        var name = Enum.GetName(value.GetType(), value);
+        if (name == null)
+            return value.ToString();
+
         var field = value.GetType().GetField(name, BindingFlags.Public | BindingFlags.Static);
-        if (field == null)
-        {
-            return name;
-        }
-        var description = field.GetCustomAttribute<DescriptionAttribute>()?.Description;
+        var description = field?.GetCustomAttribute<DescriptionAttribute>()?.Description;
         if (!string.IsNullOrEmpty(description))
-        {
             return description;
-        }
-        var display = field.GetCustomAttribute<DisplayAttribute>()?.GetName();
+
+        var display = field?.GetCustomAttribute<DisplayAttribute>()?.GetName();
         return string.IsNullOrEmpty(display) ? name : display;
     }
 }
