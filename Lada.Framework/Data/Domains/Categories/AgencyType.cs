@@ -54,4 +54,8 @@ public enum AgencyType
     KyGuiNhuongQuyen = Franchise,
     Kinhdoanh = BanKinhDoanh,
     TM = RegionalAgency,
+    Region = RegionalAgency,
+    Companycontrol = Branch,
+    Agency = Franchise,
+    ДилерскийЦентр = Franchise,
 }

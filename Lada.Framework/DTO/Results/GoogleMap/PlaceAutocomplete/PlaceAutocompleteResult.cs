@@ -1,0 +1,17 @@
+namespace Lada.Framework.DTO.Results.GoogleMap.PlaceAutocomplete;
+
+/// <summary>
+/// Address suggestions for a typed text; PlaceDetail turns a chosen PlaceId into location ids.
+/// </summary>
+public class PlaceAutocompleteResult : BaseResult
+{
+    public List<PlacePredictionItem> Predictions { get; set; } = new();
+}
+
+public class PlacePredictionItem
+{
+    public string PlaceId { get; set; } = "";
+    public string Description { get; set; } = "";
+    public string? MainText { get; set; }
+    public string? SecondaryText { get; set; }
+}
