@@ -14,28 +14,3 @@ public class GoogleMapsApiResponse
     [JsonProperty("routes")]
     public DirectionsRoute[] Routes { get; set; } = Array.Empty<DirectionsRoute>();
 }
-
-public class DirectionsRoute
-{
-    [JsonProperty("legs")]
-    public DirectionsLeg[] Legs { get; set; } = Array.Empty<DirectionsLeg>();
-}
-
-public class DirectionsLeg
-{
-    [JsonProperty("distance")]
-    public DirectionsValue Distance { get; set; } = new();
-
-    [JsonProperty("duration")]
-    public DirectionsValue Duration { get; set; } = new();
-}
-
-/// <summary>Value in metres (or seconds for a duration) and its display text.</summary>
-public class DirectionsValue
-{
-    [JsonProperty("value")]
-    public int Value { get; set; }
-
-    [JsonProperty("text")]
-    public string? Text { get; set; }
-}

@@ -7,11 +7,3 @@ public class PlaceAutocompleteResult : BaseResult
 {
     public List<PlacePredictionItem> Predictions { get; set; } = new();
 }
-
-public class PlacePredictionItem
-{
-    public string PlaceId { get; set; } = "";
-    public string Description { get; set; } = "";
-    public string? MainText { get; set; }
-    public string? SecondaryText { get; set; }
-}

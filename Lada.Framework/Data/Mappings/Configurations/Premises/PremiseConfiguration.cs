@@ -23,32 +23,3 @@ public class PremiseConfiguration : IEntityTypeConfiguration<Premise>
         builder.HasMany(x => x.PremiseMedias).WithOne(x => x.Premise).HasForeignKey(x => x.PremiseId);
     }
 }
-
-public class PremiseFinancialConfiguration : IEntityTypeConfiguration<PremiseFinancial>
-{
-    public void Configure(EntityTypeBuilder<PremiseFinancial> builder)
-    {
-        builder.Property(x => x.AskingRent).HasPrecision(18, 2);
-        builder.Property(x => x.NegotiatedRent).HasPrecision(18, 2);
-    }
-}
-
-public class PremiseScoreConfiguration : IEntityTypeConfiguration<PremiseScore>
-{
-    public void Configure(EntityTypeBuilder<PremiseScore> builder)
-    {
-        builder.Property(x => x.NumericValue).HasPrecision(18, 4);
-        builder.HasOne(x => x.Criteria).WithMany().HasForeignKey(x => x.CriteriaId).OnDelete(DeleteBehavior.Restrict);
-        builder.HasOne(x => x.SelectedOption).WithMany().HasForeignKey(x => x.SelectedOptionId).OnDelete(DeleteBehavior.Restrict);
-    }
-}
-
-public class PremiseScoringOptionConfiguration : IEntityTypeConfiguration<PremiseScoringOption>
-{
-    public void Configure(EntityTypeBuilder<PremiseScoringOption> builder)
-    {
-        builder.Property(x => x.MinValue).HasPrecision(18, 4);
-        builder.Property(x => x.MaxValue).HasPrecision(18, 4);
-        builder.HasOne(x => x.Criteria).WithMany(x => x.Options).HasForeignKey(x => x.CriteriaId);
-    }
-}
