@@ -1,0 +1,7 @@
+using Lada.Framework.Data.Domains.BaseEntities;
+
+namespace Lada.Framework.Data.Domains.Network;
+
+public class AgencyProfile : BaseEntityWithKey<int>
+{
+}

@@ -1,0 +1,5 @@
+namespace Lada.Framework.Data.Domains.Network;
+
+public enum FranchiseReturnFeeDebtStatus
+{
+}
