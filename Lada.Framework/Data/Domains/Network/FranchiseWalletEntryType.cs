@@ -1,5 +1,7 @@
 namespace Lada.Framework.Data.Domains.Network;
 
-public enum FranchiseWalletEntryType
+/// <summary>The wallet entry types under the name the return-fee debt book uses.</summary>
+public static class FranchiseWalletEntryType
 {
+    public const WalletEntryType ReturnFeeDebt = WalletEntryType.ReturnFeeDebt;
 }

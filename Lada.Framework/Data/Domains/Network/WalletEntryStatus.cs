@@ -1,5 +1,47 @@
+using System.ComponentModel;
+
 namespace Lada.Framework.Data.Domains.Network;
 
+/// <summary>Trạng thái một bút toán ví nhượng quyền.</summary>
 public enum WalletEntryStatus
 {
+    [Description("Nháp")]
+    Draft = 0,
+    [Description("Chờ xử lý")]
+    Pending = 1,
+    [Description("Tạm tính")]
+    Provisional = 2,
+    [Description("Đã xác nhận")]
+    Confirmed = 3,
+    [Description("Đã ghi sổ")]
+    Posted = 4,
+    [Description("Chờ duyệt")]
+    PendingApproval = 5,
+    [Description("Chờ điều chỉnh")]
+    PendingAdjustment = 6,
+    [Description("Đã điều chỉnh")]
+    Adjusted = 7,
+    [Description("Đã quyết toán")]
+    Settled = 8,
+    [Description("Đã rút")]
+    Withdrawn = 9,
+    [Description("Đã đối soát")]
+    Reconciled = 10,
+    [Description("Đã xuất hoá đơn")]
+    Invoiced = 11,
+    [Description("Đã huỷ")]
+    Cancelled = 12,
+    [Description("Vô hiệu")]
+    Voided = 13,
+    [Description("Đã đảo")]
+    Reversed = 14,
+    [Description("Bị thay thế")]
+    Superseded = 15,
+    [Description("Thu hồi")]
+    Reclaimed = 16,
+    [Description("Chỉ ghi sổ")]
+    LedgeredOnly = 17,
+
+    /// <summary>A top-up applied to the wallet is posted.</summary>
+    Applied = Posted
 }

@@ -34,7 +34,6 @@ public partial class LadaDbContext
     public DbSet<FranchisePortalVisit> FranchisePortalVisits { get; set; }
     public DbSet<FranchisePriceLine> FranchisePriceLines { get; set; }
     public DbSet<FranchisePriceVersion> FranchisePriceVersions { get; set; }
-    public DbSet<FranchiseReturnFeeDebt> FranchiseReturnFeeDebts { get; set; }
     public DbSet<FranchiseSettlement> FranchiseSettlements { get; set; }
     public DbSet<FranchiseSettlementTotal> FranchiseSettlementTotals { get; set; }
     public DbSet<FranchiseTierVolume> FranchiseTierVolumes { get; set; }
