@@ -16,7 +16,6 @@ public partial class LadaDbContext
     public DbSet<AgencyRoute> AgencyRoutes { get; set; }
     public DbSet<AgencySlugHistory> AgencySlugHistories { get; set; }
     public DbSet<AgencyStaffDisplay> AgencyStaffDisplays { get; set; }
-    public DbSet<AgencyTag> AgencyTags { get; set; }
     public DbSet<AgencyWebEvent> AgencyWebEvents { get; set; }
     public DbSet<AgencyWebEventDaily> AgencyWebEventDailies { get; set; }
     public DbSet<FranchiseBusinessPlanSetting> FranchiseBusinessPlanSettings { get; set; }

@@ -1,7 +1,0 @@
-using Lada.Framework.Data.Domains.BaseEntities;
-
-namespace Lada.Framework.Data.Domains.Network;
-
-public class AgencyTag : BaseEntityWithKey<int>
-{
-}
