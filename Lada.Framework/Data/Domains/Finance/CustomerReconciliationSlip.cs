@@ -1,0 +1,34 @@
+using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Enums;
+
+namespace Lada.Framework.Data.Domains.Finance;
+
+/// <summary>
+/// A customer's reconciliation slip: the COD and fees of a set of orders netted into one payout or collection.
+/// </summary>
+public class CustomerReconciliationSlip : BaseEntityWithKey<int>
+{
+    public string Code { get; set; }
+    public int CustomerId { get; set; }
+    public CustomerReconciliationSlipType Type { get; set; }
+    public CustomerReconciliationSlipStatus Status { get; set; }
+    public int OrderCount { get; set; }
+    public decimal TotalCodAmount { get; set; }
+    public decimal TotalFeeAmount { get; set; }
+    public decimal ReturnFeeDebtOffsetAmount { get; set; }
+    public decimal FinalAmount { get; set; }
+    public string? BankCode { get; set; }
+    public string? BankName { get; set; }
+    public string? BankAccountNumber { get; set; }
+    public string? BankAccountHolderName { get; set; }
+    public string? BankBranchName { get; set; }
+    public string? BankBranchAddress { get; set; }
+    public string? InternalNote { get; set; }
+    public string? ProofImageUrl { get; set; }
+    public Guid? MediaId { get; set; }
+    public Guid? TransactionId { get; set; }
+    public int? TaxInvoiceId { get; set; }
+    public TaxInvoice TaxInvoice { get; set; }
+    public DateTimeOffset? CompletedTime { get; set; }
+    public ICollection<CustomerReconciliationSlipDetail> Details { get; set; }
+}

@@ -1,0 +1,12 @@
+using Lada.Framework.Data.Domains.BaseEntities;
+
+namespace Lada.Framework.Data.Domains.Finance.Quotations;
+
+/// <summary>
+/// A route of the price lists.
+/// </summary>
+public class Route : BaseEntityWithKey<int>
+{
+    public string Name { get; set; }
+    public int DisplayOrder { get; set; }
+}

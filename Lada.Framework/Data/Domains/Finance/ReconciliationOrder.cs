@@ -1,0 +1,25 @@
+using Lada.Framework.Data.Domains.BaseEntities;
+
+namespace Lada.Framework.Data.Domains.Finance;
+
+/// <summary>
+/// One order of a reconciliation.
+/// </summary>
+public class ReconciliationOrder : BaseEntityWithKey<int>
+{
+    public int ReconciliationId { get; set; }
+    public Reconciliation Reconciliation { get; set; }
+    public int OrderId { get; set; }
+    public string OrderCode { get; set; }
+    public string? PartnerCode { get; set; }
+    public string? ReceiverName { get; set; }
+    public string? ReceiverPhone { get; set; }
+    public string? DeliveryAddress { get; set; }
+    public decimal ChargeWeight { get; set; }
+    public decimal ShippingFee { get; set; }
+    public decimal CodAmount { get; set; }
+    public decimal FeeAmount { get; set; }
+    public decimal NetAmount { get; set; }
+    public DateTimeOffset? DeliveredDate { get; set; }
+    public DateTimeOffset? CodCollectedDate { get; set; }
+}

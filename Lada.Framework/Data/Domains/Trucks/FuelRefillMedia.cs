@@ -1,0 +1,15 @@
+using Lada.Framework.Data.Domains.BaseEntities;
+
+namespace Lada.Framework.Data.Domains.Trucks;
+
+/// <summary>
+/// A photo of a refuelling (receipt, pump, odometer).
+/// </summary>
+public class FuelRefillMedia : BaseEntityWithKey<int>
+{
+    public int FuelRefillId { get; set; }
+    public FuelRefill FuelRefill { get; set; }
+    public Guid MediaId { get; set; }
+    public int MediaType { get; set; }
+    public int DisplayOrder { get; set; }
+}

@@ -1,0 +1,14 @@
+namespace Lada.Framework.Data.Enums;
+
+/// <summary>
+/// Status of a fuel card statement.
+/// </summary>
+public enum FuelCardStatementStatus
+{
+    Unpaid = 0,
+    ReadyToSubmit = 1,
+    Submitted = 2,
+    Returned = 3,
+    PartiallyPaid = 4,
+    Paid = 5,
+}
