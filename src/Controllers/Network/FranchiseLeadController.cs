@@ -37,7 +37,7 @@ public class FranchiseLeadController : ControllerBase
     [HttpGet("nav-permissions")]
     public async Task<IActionResult> GetNavPermissions()
     {
-        string userId = UserHelper.GetCurrentUser(User).UserId;
+        int userId = UserHelper.GetCurrentUser(User).UserId;
         List<string> roles = await _roleResolver.GetRolesAsync(userId);
         FranchiseLeadNavFlags flags = FranchiseLeadNavPermissions.Resolve(roles);
         return Ok(new

@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations.Schema;
 using Lada.Framework.Data.Domains.BaseEntities;
 
 namespace Lada.Framework.Data.Domains.Network;
@@ -35,4 +36,21 @@ public class FranchisePortalAccessCode : BaseEntityWithKey<int>
     public DateTimeOffset? LastAccessAt { get; set; }
     public int AccessCount { get; set; }
     public int QuestionCount { get; set; }
+
+    // Names the access-code store writes with; they read and write the columns above.
+    [NotMapped]
+    public bool Revoked
+    {
+        get => Status == FranchisePortalAccessCodeStatus.Revoked;
+        set => Status = value ? FranchisePortalAccessCodeStatus.Revoked : FranchisePortalAccessCodeStatus.Active;
+    }
+
+    [NotMapped]
+    public string? RevocationReason { get => RevokedReason; set => RevokedReason = value; }
+
+    [NotMapped]
+    public DateTimeOffset? UpdatedAt { get => UpdatedTime; set => UpdatedTime = value; }
+
+    [NotMapped]
+    public string? UpdatedOnBehalfOf { get => UpdatedByUserName; set => UpdatedByUserName = value; }
 }

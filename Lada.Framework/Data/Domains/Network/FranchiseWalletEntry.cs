@@ -63,9 +63,20 @@ public class FranchiseWalletEntry : BaseEntityWithKey<long>
     public FranchiseReturnFeeDebtStatus? DebtStatus { get; set; }
     public int? DebtSlipId { get; set; }
     public int? DebtOffsetOrderId { get; set; }
+    public DateTimeOffset? DebtReservedAt { get; set; }
+
+    /// <summary>Debt total booked for the slip when the line was reserved for it.</summary>
+    public decimal? DebtBookedTotalAtReserve { get; set; }
     public DateTimeOffset? DebtClosedAt { get; set; }
+
+    /// <summary>How a closed debt was settled (a <see cref="FranchiseReturnFeeDebtResolution"/> name).</summary>
+    public string? DebtResolution { get; set; }
     public string? DebtClosedByUserName { get; set; }
     public string? DebtNote { get; set; }
+
+    /// <summary>Amount under the name the wallet list uses.</summary>
+    [NotMapped]
+    public decimal TotalAmount { get => Amount; set => Amount = value; }
 
     /// <summary>EventAt under the name the wallet search uses.</summary>
     [NotMapped]
