@@ -1,3 +1,6 @@
+using System.Globalization;
+using Newtonsoft.Json.Linq;
+
 namespace Lada.Framework.Infrastructures.Helpers;
 
 /// <summary>
@@ -30,5 +33,38 @@ public static class DateTimeHelper
     public static DateTime EndOfDay(DateTime value)
     {
         return value.Date.AddDays(1).AddTicks(-1);
+    }
+
+    /// <summary>
+    /// For a filter value read dynamically from a SmartTable predicate (a JSON value, a string or
+    /// a date), which no typed overload takes at run time.
+    /// </summary>
+    public static DateTimeOffset StartOfDay(object value)
+    {
+        return StartOfDay(ToDateTimeOffset(value));
+    }
+
+    /// <inheritdoc cref="StartOfDay(object)"/>
+    public static DateTimeOffset EndOfDay(object value)
+    {
+        return EndOfDay(ToDateTimeOffset(value));
+    }
+
+    private static DateTimeOffset ToDateTimeOffset(object value)
+    {
+        if (value is JValue json)
+        {
+            value = json.Value;
+        }
+        return value switch
+        {
+            DateTimeOffset offset => offset,
+            DateTime dateTime => new DateTimeOffset(dateTime.Kind == DateTimeKind.Unspecified
+                ? DateTime.SpecifyKind(dateTime, DateTimeKind.Local)
+                : dateTime),
+            string text => DateTimeOffset.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal),
+            null => throw new ArgumentNullException(nameof(value)),
+            _ => throw new ArgumentException($"Not a date: {value}", nameof(value))
+        };
     }
 }
