@@ -10,9 +10,7 @@ using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Settings;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Trucks;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.FuelCards;
-using Soldevel.BackEnd.Infrastructures.DTO.Code.DriverApp;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Rewards;
-using Soldevel.BackEnd.Infrastructures.DTO.Code.TrainingSystem;
 using Entity = Lada.Framework.Data.Domains.Training;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO
