@@ -12,4 +12,6 @@ public class MediaProcessResult : BaseResult
     public Guid? MediaId { get; set; }
     public int Width { get; set; }
     public int Height { get; set; }
+    /// <summary>Size in bytes of the stored file.</summary>
+    public long FileSize { get; set; }
 }
