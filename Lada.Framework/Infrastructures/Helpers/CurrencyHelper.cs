@@ -13,11 +13,11 @@ public static class CurrencyHelper
     };
 
     /// <summary>Rounded to whole đồng, grouped by thousands with '.', followed by " đ".</summary>
-    public static string FormatCurrency(decimal amount)
+    public static string FormatCurrency(this decimal amount)
         => Math.Round(amount, 0, MidpointRounding.AwayFromZero).ToString("#,##0", VndFormat) + " đ";
 
     /// <summary>A null amount is shown as 0 đ.</summary>
-    public static string FormatCurrency(decimal? amount) => FormatCurrency(amount ?? 0m);
+    public static string FormatCurrency(this decimal? amount) => FormatCurrency(amount ?? 0m);
 
     public static string FormatCurrency(double amount) => FormatCurrency((decimal)amount);
 

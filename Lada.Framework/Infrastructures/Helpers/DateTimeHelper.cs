@@ -14,23 +14,23 @@ public static class DateTimeHelper
     }
 
     /// <summary>Midnight at the start of the value's day, in the value's own offset.</summary>
-    public static DateTimeOffset StartOfDay(DateTimeOffset value)
+    public static DateTimeOffset StartOfDay(this DateTimeOffset value)
     {
         return new DateTimeOffset(value.Date, value.Offset);
     }
 
     /// <summary>The last tick of the value's day, in the value's own offset.</summary>
-    public static DateTimeOffset EndOfDay(DateTimeOffset value)
+    public static DateTimeOffset EndOfDay(this DateTimeOffset value)
     {
         return StartOfDay(value).AddDays(1).AddTicks(-1);
     }
 
-    public static DateTime StartOfDay(DateTime value)
+    public static DateTime StartOfDay(this DateTime value)
     {
         return value.Date;
     }
 
-    public static DateTime EndOfDay(DateTime value)
+    public static DateTime EndOfDay(this DateTime value)
     {
         return value.Date.AddDays(1).AddTicks(-1);
     }

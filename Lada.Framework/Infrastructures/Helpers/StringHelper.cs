@@ -10,7 +10,7 @@ public static class StringHelper
     private static readonly Regex NonSlugChars = new("[^a-z0-9]+", RegexOptions.Compiled);
 
     /// <summary>Removes Vietnamese diacritics ("Đường Láng" gives "Duong Lang"), keeping case and every other character.</summary>
-    public static string ConvertToUnsign(string text)
+    public static string ConvertToUnsign(this string text)
     {
         if (string.IsNullOrEmpty(text))
             return text ?? string.Empty;
@@ -27,13 +27,13 @@ public static class StringHelper
     }
 
     /// <summary>Same as <see cref="ConvertToUnsign"/>.</summary>
-    public static string Unsigned(string text) => ConvertToUnsign(text);
+    public static string Unsigned(this string text) => ConvertToUnsign(text);
 
     /// <summary>
     /// A URL slug: without diacritics, lower case, every run of other characters one '-', no '-'
     /// at either end ("Giao hàng nhanh!" gives "giao-hang-nhanh").
     /// </summary>
-    public static string NormalizeUrl(string text)
+    public static string NormalizeUrl(this string text)
     {
         if (string.IsNullOrWhiteSpace(text))
             return string.Empty;
