@@ -77,10 +77,14 @@ public static class SmartTableExtensions
         return new SmartTableQueryResult<T>
         {
             Data = data,
-            TotalRecord = total,
-            NumberOfPages = paging.NumberOfPages,
-            From = paging.From,
-            To = paging.To
+            Items = new SmartTableResult<T>
+            {
+                TotalRecord = total,
+                NumberOfPages = paging.NumberOfPages,
+                From = paging.From,
+                To = paging.To,
+                LastPage = paging.NumberOfPages
+            }
         };
     }
 
