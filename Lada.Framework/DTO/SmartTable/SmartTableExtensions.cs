@@ -112,10 +112,25 @@ public static class SmartTableExtensions
             body = Expression.Property(body, property);
         }
 
-        var keySelector = Expression.Lambda(body, parameter);
-        var method = sort.Reverse ? nameof(Queryable.OrderByDescending) : nameof(Queryable.OrderBy);
-        var call = Expression.Call(typeof(Queryable), method, new[] { typeof(T), body.Type },
-            query.Expression, Expression.Quote(keySelector));
+        var ordered = OrderBy(query, parameter, body, sort.Reverse, first: true);
+
+        // Rows that tie on the sort key keep one order between requests when the row has an Id,
+        // so no row moves from one page to the next.
+        var id = typeof(T).GetProperty("Id", BindingFlags.Public | BindingFlags.Instance | BindingFlags.FlattenHierarchy);
+        if (id != null && !ReferenceEquals(body, parameter) && !(body is MemberExpression member && member.Member == id))
+        {
+            ordered = OrderBy(ordered, parameter, Expression.Property(parameter, id), sort.Reverse, first: false);
+        }
+        return ordered;
+    }
+
+    private static IQueryable<T> OrderBy<T>(IQueryable<T> query, ParameterExpression parameter, Expression key, bool descending, bool first)
+    {
+        var method = first
+            ? descending ? nameof(Queryable.OrderByDescending) : nameof(Queryable.OrderBy)
+            : descending ? nameof(Queryable.ThenByDescending) : nameof(Queryable.ThenBy);
+        var call = Expression.Call(typeof(Queryable), method, new[] { typeof(T), key.Type },
+            query.Expression, Expression.Quote(Expression.Lambda(key, parameter)));
         return query.Provider.CreateQuery<T>(call);
     }
 
