@@ -53,7 +53,8 @@ public interface IRepository<T> where T : class
     /// <summary>Inserts a new entity (default key) or updates a stored one, and saves.</summary>
     Task<int> SaveAsync(T entity);
 
-    ValueTask AddAsync(T entity, CancellationToken cancellationToken = default);
+    /// <summary>Stages the entity for insertion; SaveChangesAsync (or the next saving call) writes it.</summary>
+    Task AddAsync(T entity, CancellationToken cancellationToken = default);
     void Add(T entity);
     void Update(T entity);
     void Delete(T entity);

@@ -125,7 +125,7 @@ public class Repository<T> : IRepository<T> where T : class
         return _context.SaveChangesAsync();
     }
 
-    public virtual async ValueTask AddAsync(T entity, CancellationToken cancellationToken = default)
+    public virtual async Task AddAsync(T entity, CancellationToken cancellationToken = default)
         => await _dbSet.AddAsync(entity, cancellationToken);
 
     public virtual void Add(T entity) => _dbSet.Add(entity);
