@@ -156,17 +156,14 @@ public class Repository<T> : IRepository<T> where T : class
     public virtual BatchUpdateQuery<T> BatchUpdateQuery() => new(Query());
 
     /// <summary>
-    /// The row is written whether or not a value changed, so an update reports it. A tracked entity
-    /// is marked alone (changes to its loaded children are found as usual); a detached one is
-    /// attached with its graph, new children (no key yet) being inserted.
+    /// A tracked entity is saved through change detection, so an update that changed nothing
+    /// writes no row and reports 0; a detached one (loaded AsNoTracking or built by the caller) is
+    /// attached as modified with its graph, new children (no key yet) being inserted.
     /// </summary>
     protected void MarkModified(T entity)
     {
-        var entry = _context.Entry(entity);
-        if (entry.State == EntityState.Detached)
+        if (_context.Entry(entity).State == EntityState.Detached)
             _dbSet.Update(entity);
-        else if (entry.State != EntityState.Added)
-            entry.State = EntityState.Modified;
     }
 
     /// <summary>Soft-deletes where the entity has an IsDeleted flag, removes the row otherwise.</summary>
