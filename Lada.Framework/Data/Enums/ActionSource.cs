@@ -11,7 +11,9 @@ public enum ActionSource
     Manual = 1,
     [Description("Quản trị")]
     Admin = 2,
+    [Description("Quản trị")]
     FromAdmin = Admin,
+    [Description("Quản trị")]
     AdminSite = Admin,
     [Description("Dịch vụ quản trị")]
     AdminService = 3,
@@ -19,10 +21,13 @@ public enum ActionSource
     BE = 4,
     [Description("Web")]
     Web = 5,
+    [Description("Web")]
     WEB = Web,
+    [Description("Web")]
     Webapp = Web,
     [Description("Ứng dụng")]
     App = 6,
+    [Description("Ứng dụng")]
     FromApp = App,
     [Description("Web nhân viên")]
     BackOfficeStaffWeb = 7,

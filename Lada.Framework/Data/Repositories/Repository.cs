@@ -71,7 +71,7 @@ public class Repository<T> : IRepository<T> where T : class
     public virtual Task<int> UpdateAsync(T entity)
     {
         ArgumentNullException.ThrowIfNull(entity);
-        _dbSet.Update(entity);
+        MarkModified(entity);
         return _context.SaveChangesAsync();
     }
 
@@ -79,7 +79,7 @@ public class Repository<T> : IRepository<T> where T : class
     {
         var list = entities.ToList();
         if (list.Count == 0) return Task.FromResult(0);
-        _dbSet.UpdateRange(list);
+        foreach (var entity in list) MarkModified(entity);
         return _context.SaveChangesAsync();
     }
 
@@ -125,12 +125,12 @@ public class Repository<T> : IRepository<T> where T : class
         return _context.SaveChangesAsync();
     }
 
-    public virtual async ValueTask AddAsync(T entity, CancellationToken cancellationToken = default)
+    public virtual async Task AddAsync(T entity, CancellationToken cancellationToken = default)
         => await _dbSet.AddAsync(entity, cancellationToken);
 
     public virtual void Add(T entity) => _dbSet.Add(entity);
 
-    public virtual void Update(T entity) => _dbSet.Update(entity);
+    public virtual void Update(T entity) => MarkModified(entity);
 
     public virtual void Delete(T entity) => MarkDeleted(entity);
 
@@ -155,13 +155,24 @@ public class Repository<T> : IRepository<T> where T : class
 
     public virtual BatchUpdateQuery<T> BatchUpdateQuery() => new(Query());
 
+    /// <summary>
+    /// A tracked entity is saved through change detection, so an update that changed nothing
+    /// writes no row and reports 0; a detached one (loaded AsNoTracking or built by the caller) is
+    /// attached as modified with its graph, new children (no key yet) being inserted.
+    /// </summary>
+    protected void MarkModified(T entity)
+    {
+        if (_context.Entry(entity).State == EntityState.Detached)
+            _dbSet.Update(entity);
+    }
+
     /// <summary>Soft-deletes where the entity has an IsDeleted flag, removes the row otherwise.</summary>
     protected void MarkDeleted(T entity)
     {
         if (SoftDelete<T>.Flag is { } flag)
         {
             flag.SetValue(entity, true);
-            _dbSet.Update(entity);
+            MarkModified(entity);
         }
         else
         {
