@@ -7,8 +7,8 @@ namespace Lada.Framework.Data.Repositories;
 
 /// <summary>
 /// Generic data access over <see cref="LadaDbContext"/>. The *Async write methods save at once and
-/// return the number of rows written; Add/Update/AddAsync only stage a change for
-/// <see cref="SaveChangesAsync"/>.
+/// return the number of rows written (an update of a tracked entity that changed nothing writes 0);
+/// Add, AddAsync, Update and Delete only stage a change for <see cref="SaveChangesAsync"/>.
 /// </summary>
 public interface IRepository<T> where T : class
 {
@@ -26,6 +26,7 @@ public interface IRepository<T> where T : class
     /// <summary>Every row, those marked deleted included.</summary>
     IQueryable<T> QueryAll();
 
+    /// <summary>The row with this key, soft-deleted or not; null for a null or unknown key.</summary>
     Task<T?> GetByIdAsync(object? id);
     T? GetById(object? id);
     Task<List<T>> GetAll();
