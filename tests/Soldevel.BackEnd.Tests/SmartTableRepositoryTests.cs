@@ -1,6 +1,7 @@
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO.SmartTable;
+using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Tests;
 
@@ -70,5 +71,25 @@ public class SmartTableRepositoryTests(PostgresDatabase database)
         Assert.Empty(page.Items);
         Assert.Equal(6, page.TotalRecord);
         Assert.Equal((0, 0), (page.From, page.To));
+    }
+
+    [Fact]
+    public async Task SmartTableSearch_pages_by_the_tables_offset_only_when_paging_is_on()
+    {
+        var (repository, tag) = await SeedAsync();
+        var query = repository.Query().Where(p => p.Description == tag);
+        SmartTableParam Request(bool paging) => new()
+        {
+            Search = new Search { IsEnablePaging = paging },
+            Sort = new Sort { Predicate = "Name" },
+            Pagination = new Pagination { Start = 2, Number = 2 }
+        };
+
+        var paged = query.SmartTableSearch(Request(true));
+        var unpaged = query.SmartTableSearch(Request(false));
+
+        Assert.Equal(new[] { "d", "e" }, await paged.Data.Select(p => p.Name).ToListAsync());
+        Assert.Equal((6, 3, 3, 4), (paged.TotalRecord, paged.NumberOfPages, paged.From, paged.To));
+        Assert.Equal(6, await unpaged.Data.CountAsync());
     }
 }
