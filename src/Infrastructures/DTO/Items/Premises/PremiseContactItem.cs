@@ -1,0 +1,14 @@
+using Lada.Framework.Data.Enums;
+
+namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Premises
+{
+    public class PremiseContactItem
+    {
+        public int Id { get; set; }
+        public int PremiseId { get; set; }
+        public string FullName { get; set; } = string.Empty;
+        public string PhoneNumber { get; set; } = string.Empty;
+        public PremiseContactRole Role { get; set; }
+        public string? Note { get; set; }
+    }
+}
