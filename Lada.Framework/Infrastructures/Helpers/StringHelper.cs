@@ -60,4 +60,19 @@ public static class StringHelper
         }
         return cut.TrimEnd();
     }
+
+    /// <summary>
+    /// Drops one leading and one trailing comma of a comma-wrapped list (",Admin,Sale," gives
+    /// "Admin,Sale"), the way role lists are stored.
+    /// </summary>
+    public static string RemoveFirstLastComma(this string text)
+    {
+        if (string.IsNullOrEmpty(text))
+            return text ?? string.Empty;
+        if (text.StartsWith(','))
+            text = text.Substring(1);
+        if (text.EndsWith(','))
+            text = text.Substring(0, text.Length - 1);
+        return text;
+    }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Lada.Framework.Data.Domains.Monitor;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Monitor;

@@ -1,4 +1,3 @@
-using Lada.Framework.DTO.Base;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Data.Domains.Orders;
@@ -7,15 +6,12 @@ using Lada.Framework.Data.Domains.Medias;
 using Newtonsoft.Json.Linq;
 using Microsoft.EntityFrameworkCore;
 using Soldevel.BackEnd.Infrastructures.DTO;
-using Soldevel.BackEnd.Infrastructures.DTO.AiAssistant;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Categories;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Identity;
 using Lada.Framework.Data;
 using Soldevel.BackEnd.Infrastructures.DTO.Filters.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Medias;
-using Soldevel.BackEnd.Infrastructures.DTO.Request.Properties;
-using Soldevel.BackEnd.Infrastructures.DTO.Response_v2;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Business;
 

@@ -1,6 +1,4 @@
 using Dapper;
-using Soldevel.BackEnd.Infrastructures.Contracts.Business;
-using Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Agency;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Deploy;
 using System;
 using System.Collections.Generic;

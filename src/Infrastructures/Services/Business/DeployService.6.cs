@@ -12,7 +12,6 @@ using Soldevel.BackEnd.Infrastructures.DTO.Results.Business;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
 using Soldevel.BackEnd.Infrastructures.Services.Orders;
 using Lada.Framework.DTO.SmartTable;
-using Lada.Framework.Data.Builder;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Domains.Orders;

@@ -1,7 +1,6 @@
 using Lada.Framework.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Business;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Business;
-using Soldevel.BackEnd.Infrastructures.Services.Business.DeployService.Interface;
 using Soldevel.BackEnd.Infrastructures.Services.Network;
 using System;
 using System.Collections.Generic;

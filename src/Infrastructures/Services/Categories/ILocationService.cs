@@ -6,7 +6,6 @@ using Lada.Framework.Infrastructures;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Categories;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Categories;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Categories;
-using Soldevel.BackEnd.Infrastructures.DTO.Results.Others;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Categories
 {

@@ -1,24 +1,15 @@
 using Microsoft.EntityFrameworkCore;
-using Soldevel.BackEnd.Infrastructures.IServices.Categories;
-using Soldevel.BackEnd.Infrastructures.TranslateData;
-using Lada.Framework.Constants.Search.Categories;
 using Lada.Framework.Data.Domains.Categories;
-using Lada.Framework.Data.EF;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO.SmartTable;
-using Lada.Framework.Infrastructures.Extensions.Types;
 using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.Infrastructures.Services;
-using Lada.Framework.Infrastructures.Utilities;
-using Lada.Framework.OperationResultType;
-using Lada.Framework.TranslateData;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Categories;
-using Soldevel.BackEnd.Infrastructures.DTO.Views.Categories;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Categories
 {

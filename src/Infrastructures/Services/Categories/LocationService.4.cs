@@ -1,6 +1,5 @@
 using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Categories;
-using Lada.Framework.Data.Domains.EntityMap;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.Results.GoogleMap;

@@ -1,7 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Premises;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Premises;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
-using Soldevel.BackEnd.Infrastructures.Interfaces.Premises;
 using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Premises;
 using Lada.Framework.Data.Repositories;

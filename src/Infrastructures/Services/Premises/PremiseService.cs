@@ -7,7 +7,6 @@ using Lada.Framework.Data.Domains.Medias;
 using Lada.Framework.Data.Domains.Premises;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
-using Lada.Framework.Data.Services;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures.Helpers;

@@ -1,4 +1,3 @@
-using Soldevel.BackEnd.Infrastructures.DTO.Models.Medias;
 using Lada.Framework.DTO;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Models.OrderBusiness;
