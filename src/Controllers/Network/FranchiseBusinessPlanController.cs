@@ -40,7 +40,7 @@ public class FranchiseBusinessPlanController : ControllerBase
     [HttpGet("nav-permissions")]
     public async Task<IActionResult> GetNavPermissions()
     {
-        string userId = UserHelper.GetCurrentUser(User).UserId;
+        int userId = UserHelper.GetCurrentUser(User).UserId;
         List<string> roles = await _roleResolver.GetRolesAsync(userId);
         // This uses the plan resolver, which shares the tier flags type, so the plan and tier
         // rules can differ while the payload shape stays the same.

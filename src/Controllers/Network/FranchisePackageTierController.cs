@@ -39,7 +39,7 @@ public class FranchisePackageTierController : ControllerBase
     [HttpGet("nav-permissions")]
     public async Task<IActionResult> GetNavPermissions()
     {
-        string userId = UserHelper.GetCurrentUser(User).UserId;
+        int userId = UserHelper.GetCurrentUser(User).UserId;
         List<string> roles = await _roleResolver.GetRolesAsync(userId);
         FranchisePackageTierNavFlags flags = FranchisePriceNavPermissions.ResolveTier(roles);
         return Ok(new { canView = flags.CanView, canManage = flags.CanManage });

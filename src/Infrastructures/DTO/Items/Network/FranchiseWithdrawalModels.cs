@@ -92,33 +92,3 @@ public class FranchiseDepositItem
     /// <summary>Chỉ có khi đã xác nhận.</summary>
     public decimal? BalanceAfter { get; set; }
 }
-
-/// <summary>Một khoản phí hoàn nhà mạng còn nợ.</summary>
-public class FranchiseReturnFeeDebtItem
-{
-    /// <summary>
-    /// A debt is identified by its ledger entry, so EntryId is a long key rather than an int id.
-    /// </summary>
-    public long EntryId { get; set; }
-    public int AgencyId { get; set; }
-    public string AgencyName { get; set; }
-    public int? OrderId { get; set; }
-    public string OrderCode { get; set; }
-    public int? CustomerId { get; set; }
-    public string CustomerName { get; set; }
-    public decimal Amount { get; set; }
-    public FranchiseReturnFeeDebtStatus Status { get; set; }
-    public string StatusName { get; set; } = string.Empty;
-    public DateTimeOffset EventAt { get; set; }
-    public string Basis { get; set; }
-    /// <summary>
-    /// SlipId, SlipCode and OffsetOrderId reference what closed the debt. ClosedAt and
-    /// ClosedByUserName record when and by whom.
-    /// </summary>
-    public int? SlipId { get; set; }
-    public string SlipCode { get; set; }
-    public int? OffsetOrderId { get; set; }
-    public DateTimeOffset? ClosedAt { get; set; }
-    public string ClosedByUserName { get; set; }
-    public string Note { get; set; }
-}

@@ -55,12 +55,3 @@ public class FranchiseDepositCreateModel
     /// <summary>Mã tham chiếu giao dịch ngân hàng.</summary>
     public string BankRef { get; set; } = string.Empty;
 }
-
-/// <summary>Tất toán công nợ phí hoàn.</summary>
-public class FranchiseReturnFeeDebtSettleModel
-{
-    /// <summary>
-    /// Note recorded when the return fee debt is settled; defaults to empty.
-    /// </summary>
-    public string Note { get; set; } = string.Empty;
-}
