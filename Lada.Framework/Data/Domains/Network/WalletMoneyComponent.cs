@@ -16,5 +16,7 @@ public enum WalletMoneyComponent
     [Description("Phí chuyển")]
     TransferFee = 4,
     [Description("Không rõ")]
-    Unknown = 5
+    Unknown = 5,
+    [Description("Số tiền")]
+    Amount = 6
 }
