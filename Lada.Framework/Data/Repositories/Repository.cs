@@ -62,10 +62,10 @@ public class Repository<T> : IRepository<T> where T : class
     public virtual async Task<long> InsertGetIdAsync(T entity)
     {
         await InsertAsync(entity);
-        var key = _context.Entry(entity).Metadata.FindPrimaryKey()
+        var entry = _context.Entry(entity);
+        var key = entry.Metadata.FindPrimaryKey()
             ?? throw new InvalidOperationException($"{typeof(T).Name} has no primary key.");
-        var value = _context.Entry(entity).Property(key.Properties[0].Name).CurrentValue;
-        return Convert.ToInt64(value);
+        return Convert.ToInt64(entry.Property(key.Properties[0].Name).CurrentValue);
     }
 
     public virtual Task<int> UpdateAsync(T entity)
