@@ -258,7 +258,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
 
             // Build query lazily - will be executed once with ToListAsync
             var query = _locationRepository.Query()
-                    .Where(l => l.Level == level && (l.Type == EntityType.Public || l.Type == EntityType.Both));
+                    .Where(l => l.Level == level);
 
             if (levelType.HasValue)
             {

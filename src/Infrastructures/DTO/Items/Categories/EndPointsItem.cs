@@ -20,6 +20,8 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Categories
         /// </summary>
         public int Distance { get; set; }
         public string? DistanceText { get; set; }
+        public string? CreatedTimeDisplay { get; set; }
+        public string? UpdatedTimeDisplay { get; set; }
 
         public int LevelType { get; set; }
     }
