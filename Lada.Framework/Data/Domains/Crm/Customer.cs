@@ -1,0 +1,18 @@
+using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.Identity;
+
+namespace Lada.Framework.Data.Domains.Crm;
+
+/// <summary>
+/// A customer (sender) of orders, optionally linked to a login account (UserId). Holds only what
+/// the order side reads; the CRM part adds the rest.
+/// </summary>
+public class Customer : BaseEntityWithKey<int>
+{
+    public string? FullName { get; set; }
+    public string? UserName { get; set; }
+    public string? PhoneNumber { get; set; }
+    public bool UseCustomPriceList { get; set; }
+    public int? UserId { get; set; }
+    public virtual User? User { get; set; }
+}

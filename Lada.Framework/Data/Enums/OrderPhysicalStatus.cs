@@ -1,0 +1,54 @@
+using System.ComponentModel;
+
+namespace Lada.Framework.Data.Enums;
+
+/// <summary>
+/// Trạng thái vật lý của kiện hàng (OrderOps.PhysicalStatus): where the goods physically are.
+/// WaitingForPickup and WaitPickUp are aliases of WaitingToPickup.
+/// </summary>
+public enum OrderPhysicalStatus
+{
+    [Description("Chưa xác định")] Unspecified = 0,
+    [Description("Mới")] New = 1,
+    [Description("Chờ lấy hàng")] WaitingToPickup = 2,
+    WaitingForPickup = WaitingToPickup,
+    WaitPickUp = WaitingToPickup,
+    [Description("Đang lấy hàng")] PickingUp = 3,
+    [Description("Đã lấy hàng")] PickedUp = 4,
+    [Description("Lấy thành công")] SuccessPickup = 5,
+    [Description("Lấy hàng thất bại")] PickupFail = 6,
+    [Description("Huỷ lấy hàng")] PickupCancel = 7,
+    [Description("Tồn kho")] Inventory = 8,
+    [Description("Nhập hub")] HubInbound = 9,
+    [Description("Trung chuyển tại hub")] InTransitAtHub = 10,
+    [Description("Xuất kho")] OutWarehouse = 11,
+    [Description("Đã đến")] Arrived = 12,
+    [Description("Đang giao")] Delivering = 13,
+    [Description("Giao thành công")] SuccessDeliver = 14,
+    [Description("Giao thất bại")] DeliveredFail = 15,
+    [Description("Đang hoàn")] Returning = 16,
+    [Description("Chờ hoàn")] ReturnPending = 17,
+    [Description("Hoàn thất bại")] ReturnFail = 18,
+    [Description("Huỷ")] Cancel = 19,
+    [Description("Chờ xử lý")] Pending = 20,
+    [Description("Đã tạo")] Created = 21,
+    [Description("Đang cập nhật")] Updating = 22,
+    [Description("Đã giải phóng")] Released = 23,
+    [Description("Giải phóng chuyến")] ReleaseJob = 24,
+    [Description("Xuất nội bộ bưu cục")] OfficeInternalOut = 25,
+    [Description("Giữ hàng do sự cố")] FailedLogisticHold = 26,
+    [Description("Chưa phân giao")] DeliveryNotAssigned = 27,
+    [Description("Đã phân giao")] DeliveryAssigned = 28,
+    [Description("Bưu cục đã nhận")] BranchReceipttedOrder = 29,
+    [Description("Đặt chỗ")] Booking = 30,
+    [Description("Chờ phân công")] WaitingAssign = 31,
+    [Description("Chờ giao")] WaitDelivery = 32,
+    [Description("Đã quét")] Scanned = 33,
+    [Description("Nhận tại điểm gửi")] SOURCE_CHECK_IN = 34,
+    [Description("Tính cước điểm đến")] DEST_CHARGING = 35,
+    [Description("Đang chuẩn bị")] Preparing = 36,
+    [Description("Đang giữ")] HoldingIn = 37,
+    [Description("Hoàn tất")] Finished = 38,
+    [Description("Đã phân tài xế")] AssignToDriving = 39,
+    [Description("Đã duyệt")] Approved = 40,
+}
