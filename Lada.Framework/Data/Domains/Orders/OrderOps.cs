@@ -20,6 +20,9 @@ public class OrderOps : BaseEntityWithKey<int>
     /// <summary>Người phụ trách hiện tại</summary>
     public int PicId { get; set; }
     public string? PicUserName { get; set; }
+    /// <summary>Người phụ trách trước đó</summary>
+    public int LastPicId { get; set; }
+    public string? LastPicUserName { get; set; }
     public string? PickupNote { get; set; }
     public string? DeliveryNote { get; set; }
     /// <summary>Thứ tự hiển thị trong chuyến</summary>
