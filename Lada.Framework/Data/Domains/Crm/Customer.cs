@@ -12,7 +12,10 @@ public class Customer : BaseEntityWithKey<int>
     public string? FullName { get; set; }
     public string? UserName { get; set; }
     public string? PhoneNumber { get; set; }
+    /// <summary>true = priced from its own price list rather than the default customer's</summary>
     public bool UseCustomPriceList { get; set; }
+    /// <summary>The default customer owns the public price list.</summary>
+    public bool IsDefaultCustomer { get; set; }
     public int? UserId { get; set; }
     public virtual User? User { get; set; }
 }

@@ -38,10 +38,25 @@ public class OrderFin : BaseEntityWithKey<int>
     public decimal ReturnFee { get; set; }
     public decimal VatFee { get; set; }
     public int? VatInfoId { get; set; }
-    /// <summary>Tổng cước (stored when the fees are calculated)</summary>
-    public decimal TotalFee { get; set; }
-    public decimal TotalFeeBeforeVat { get; set; }
-    public decimal TotalFeeAfterVat { get; set; }
+    /// <summary>
+    /// Tổng cước, always worked out from the parts (prices include VAT). It is also a column, so
+    /// queries can filter on it; the value set is ignored.
+    /// </summary>
+    public decimal TotalFee
+    {
+        get => Fee + GoodsAttributeFee + CodFee + PickupSubFee + DeliverySubFee + InsuranceFee - Discount;
+        set { }
+    }
+    public decimal TotalFeeAfterVat
+    {
+        get => TotalFee;
+        set { }
+    }
+    public decimal TotalFeeBeforeVat
+    {
+        get => TotalFee - VatFee;
+        set { }
+    }
     public decimal ReconciliationAmount { get; set; }
 
     /// <summary>Cước thu ở đầu gửi</summary>

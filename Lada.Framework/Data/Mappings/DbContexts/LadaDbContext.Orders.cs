@@ -1,3 +1,4 @@
+using Lada.Framework.Data.Domains.Finance.Quotations;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Domains.Promotions;
 using Lada.Framework.Data.Domains.Rewards;
@@ -19,6 +20,7 @@ public partial class LadaDbContext
     public DbSet<OrderTimeTrack> OrderTimeTracks { get; set; }
     public DbSet<OrderGoodsAttribute> OrderGoodsAttributes { get; set; }
     public DbSet<OrderFeeLine> OrderFeeLines { get; set; }
+    public DbSet<FeeConfig> FeeConfigs { get; set; }
 
     public DbSet<AutoPenaltyConfig> AutoPenaltyConfigs { get; set; }
     public DbSet<AutoPenaltyLevel> AutoPenaltyLevels { get; set; }

@@ -9,4 +9,7 @@ public class Route : BaseEntityWithKey<int>
 {
     public string Name { get; set; }
     public int DisplayOrder { get; set; }
+    /// <summary>Distance band of the route in metres: DistanceMin exclusive, DistanceMax inclusive.</summary>
+    public int? DistanceMin { get; set; }
+    public int? DistanceMax { get; set; }
 }
