@@ -111,6 +111,17 @@ public static class OrderFinEnum
     }
 
     /// <summary>
+    /// Which fee a cashier collects for an order.
+    /// </summary>
+    public enum CollectMoneyType
+    {
+        [Description("Cước đầu gửi")] SOURCE_FEE = 1,
+        [Description("Cước đầu nhận")] DEST_FEE = 2,
+        [Description("Cước chuyển khoản")] TRANSFER_FEE = 3,
+        [Description("Thu hộ")] COD = 4,
+    }
+
+    /// <summary>
     /// The Vietnamese label of a COD stage (its Description), or its name when it has none.
     /// </summary>
     public static string GetOrderCodStageDisplayName(OrderCodStage stage)

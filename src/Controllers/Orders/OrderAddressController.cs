@@ -1,7 +1,6 @@
 using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Orders.Shared;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Orders;
-using Soldevel.BackEnd.Infrastructures.Services.Crm.Common;
 using Soldevel.BackEnd.Infrastructures.Services.Orders;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

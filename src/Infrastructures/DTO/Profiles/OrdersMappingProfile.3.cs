@@ -2,7 +2,6 @@ using AutoMapper;
 using Lada.Framework.Data.Domains.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Operations;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Orders;
-using Soldevel.BackEnd.Infrastructures.DTO.Items.Support;
 using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles;
@@ -12,7 +11,7 @@ public partial class OrdersMappingProfile : Profile
     /// <summary>
     /// AutoMapper builds these maps once when the profile is registered.
     /// </summary>
-    public OrdersMappingProfile()
+    private void MapFinanceStageTitles()
     {
         // Both fee stage titles come from GetDescription on the stage value instead of the raw
         // stage, so the back office shows readable text.

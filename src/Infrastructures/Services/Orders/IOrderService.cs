@@ -1,5 +1,4 @@
 using Lada.Framework.DTO;
-using Lada.Framework.DTO.Filter;
 using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Filters.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Orders;

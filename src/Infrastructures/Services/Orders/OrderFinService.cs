@@ -14,7 +14,6 @@ using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.Models;
 using Lada.Framework.DTO.Results;
-using Lada.Framework.Exceptions;
 using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.Infrastructures.Services;
 using Microsoft.EntityFrameworkCore;
@@ -23,6 +22,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;
+using static Lada.Framework.Data.Enums.OrderFinEnum;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Orders
 {

@@ -1,10 +1,7 @@
 using System.Data;
 using Dapper;
-using Soldevel.BackEnd.Infrastructures.DTO.Items.Agencies;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Medias;
-using Soldevel.BackEnd.Infrastructures.DTO.Items.Reports;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Orders.Detail;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.Orders.Summary;
 using Soldevel.BackEnd.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.Services.Categories;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
@@ -12,7 +9,6 @@ using Lada.Framework.Data.Domains.Medias;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
-using Lada.Framework.Exceptions;
 using Lada.Framework.Infrastructures.Services;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,29 +1,15 @@
 using AutoMapper;
-using Soldevel.BackEnd.Infrastructures.Provider.Medias.Imports;
-using Soldevel.BackEnd.Infrastructures.Provider.Notification;
-using Soldevel.BackEnd.Infrastructures.Services.Accounts;
-using Soldevel.BackEnd.Infrastructures.Services.Addresses;
 using Soldevel.BackEnd.Infrastructures.Services.Crm;
-using Soldevel.BackEnd.Infrastructures.Services.OpenApis.UrlHelpers;
-using Soldevel.BackEnd.Infrastructures.Services.OpenApis.UrlHelpers.Workers;
-using Soldevel.BackEnd.Infrastructures.Services.System;
 using Lada.Framework.Data;
 using Lada.Framework.Data.Domains.Medias;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Enums;
-using Lada.Framework.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO;
-using Soldevel.BackEnd.Infrastructures.DTO.Categories.Provinces;
-using Soldevel.BackEnd.Infrastructures.DTO.Categories.Wards;
-using Soldevel.BackEnd.Infrastructures.DTO.Filters.Medias;
 using Soldevel.BackEnd.Infrastructures.DTO.Filters.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Orders.Detail;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.Orders.Returns;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Orders;
-using Soldevel.BackEnd.Infrastructures.DTO.Services;
 using Soldevel.BackEnd.Infrastructures.Services.Categories;
-using Soldevel.BackEnd.Infrastructures.Services.Linq.Orders;
 using Microsoft.EntityFrameworkCore;
 using System;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Orders;
@@ -33,16 +19,9 @@ using System.Data;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using Soldevel.BackEnd.Infrastructures.DTO.Filters.Categories;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.Addresses;
-using Soldevel.BackEnd.Infrastructures.DTO.Filters.Crm;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
-using Soldevel.BackEnd.Infrastructures.Services.Linq.Crm;
-using Soldevel.BackEnd.Infrastructures.Services.Towers.Planners;
 using Microsoft.AspNetCore.Mvc;
-using Soldevel.BackEnd.Infrastructures.DTO.Filters.Shares;
 using OfficeOpenXml.Style;
-using Soldevel.BackEnd.Infrastructures.Services.Categories.Agencies;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Orders
 {

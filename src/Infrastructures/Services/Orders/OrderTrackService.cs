@@ -1,7 +1,5 @@
 using Soldevel.BackEnd.Infrastructures.DTO;
-using Soldevel.BackEnd.Infrastructures.DTO.Mappings.AutoMappingProfiles;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Orders;
-using Soldevel.BackEnd.Infrastructures.DTO.Results.Connections;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Orders;
 using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Orders;

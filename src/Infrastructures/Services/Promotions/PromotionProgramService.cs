@@ -1,17 +1,13 @@
 using AutoMapper;
 using Lada.Framework.Data;
-using Lada.Framework.Data.Domains.BookingDomains;
-using Lada.Framework.Data.Domains.DropDown;
 using Lada.Framework.Data.Domains.Promotions;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Promotions;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.BookingDomains;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Promotions;
 using Soldevel.BackEnd.Infrastructures.DTO.Results;
-using Soldevel.BackEnd.Utilities;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using System;

@@ -1,15 +1,9 @@
 using Lada.Framework.Data;
-using Lada.Framework.Data.Domains.BookingDomains;
-using Lada.Framework.Data.Domains.DropDown;
 using Lada.Framework.Data.Domains.Promotions;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.BookingDomains;
-using Soldevel.BackEnd.Infrastructures.Services.DropDown;
 using Soldevel.BackEnd.Infrastructures.Services.Promotions;
-using Soldevel.BackEnd.Infrastructures.Services.Services.DropDown;
-using Soldevel.BackEnd.Utilities;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,3 +1,4 @@
+using Lada.Framework.DTO;
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Orders
 {
     /// <summary>

@@ -1,4 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.Helpers;
+using Lada.Framework.DTO;
+using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Orders
 {

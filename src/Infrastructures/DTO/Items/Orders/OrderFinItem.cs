@@ -1,3 +1,5 @@
+using Lada.Framework.DTO;
+using Lada.Framework.Data.Enums;
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Orders
 {
     /// <summary>

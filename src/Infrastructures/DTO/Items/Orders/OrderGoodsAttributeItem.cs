@@ -1,3 +1,4 @@
+using Lada.Framework.Data.Enums;
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Orders
 {
     /// <summary>

@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.Orders;
+using Lada.Framework.DTO;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Orders
 {

@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using Lada.Framework.DTO.Enums;
+using Lada.Framework.DTO;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Orders;
 
