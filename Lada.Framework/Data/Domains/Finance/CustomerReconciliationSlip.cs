@@ -31,4 +31,9 @@ public class CustomerReconciliationSlip : BaseEntityWithKey<int>
     public TaxInvoice TaxInvoice { get; set; }
     public DateTimeOffset? CompletedTime { get; set; }
     public ICollection<CustomerReconciliationSlipDetail> Details { get; set; }
+    public string? ApprovedByUsername { get; set; }
+    public DateTimeOffset? ApprovedTime { get; set; }
+    public string? CompletedByUsername { get; set; }
+    public string? PaymentMethod { get; set; }
+    public string? TransactionCode { get; set; }
 }

@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.Medias;
 
 namespace Lada.Framework.Data.Domains.Finance;
 
@@ -21,4 +22,9 @@ public class DriverTransferSlip : BaseEntityWithKey<int>
     public string? Note { get; set; }
     public string? RejectReason { get; set; }
     public ICollection<DriverTransferSlipOrder> Orders { get; set; }
+    public int? ApprovedBy { get; set; }
+    public string? ApprovedByUsername { get; set; }
+    public DateTimeOffset? ApprovedDate { get; set; }
+    public Guid? TransactionId { get; set; }
+    public Media Media { get; set; }
 }

@@ -12,4 +12,7 @@ public class ExpenseCategory : BaseEntityWithKey<int>
     public int? ParentId { get; set; }
     public int DisplayOrder { get; set; }
     public int ApprovedBy { get; set; }
+    public string? Description { get; set; }
+    public string? AccountCode { get; set; }
+    public ExpenseCategory Parent { get; set; }
 }

@@ -23,4 +23,5 @@ public class FuelCard : BaseEntityWithKey<int>
     public User ResponsibleUser { get; set; }
     public string? Notes { get; set; }
     public ICollection<FuelCardTransaction> FuelCardTransactions { get; set; }
+    public int? StatementDay { get; set; }
 }

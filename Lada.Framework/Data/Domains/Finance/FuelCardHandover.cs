@@ -15,4 +15,6 @@ public class FuelCardHandover : BaseEntityWithKey<int>
     public int? ToUserId { get; set; }
     public FuelCardHandoverStatus Status { get; set; }
     public string? Notes { get; set; }
+    public DateTimeOffset? ConfirmedAt { get; set; }
+    public DateTimeOffset? ReturnedAt { get; set; }
 }

@@ -17,4 +17,5 @@ public class FuelCardHistory : BaseEntityWithKey<int>
     public User OldResponsibleUser { get; set; }
     public int? NewResponsibleUserId { get; set; }
     public string? Notes { get; set; }
+    public User NewResponsibleUser { get; set; }
 }

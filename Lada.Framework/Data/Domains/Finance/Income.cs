@@ -17,4 +17,6 @@ public class Income : BaseEntityWithKey<Guid>
     public int? ApprovedBy { get; set; }
     public int? DepositUserId { get; set; }
     public Guid? MediaId { get; set; }
+    public string? RejectReason { get; set; }
+    public Guid? TransactionId { get; set; }
 }

@@ -11,4 +11,6 @@ public class IncomeCategory : BaseEntityWithKey<int>
     public int? ParentId { get; set; }
     public int DisplayOrder { get; set; }
     public int ApprovedBy { get; set; }
+    public string? Description { get; set; }
+    public IncomeCategory Parent { get; set; }
 }

@@ -14,4 +14,6 @@ public class LoanSettlement : BaseEntityWithKey<int>
     public LoanSettlementStatus Status { get; set; }
     public string? Notes { get; set; }
     public ICollection<LoanSettlementFee> Fees { get; set; }
+    public decimal TotalSettlementAmount { get; set; }
+    public VehicleLoan VehicleLoan { get; set; }
 }

@@ -33,4 +33,5 @@ public class Reconciliation : BaseEntityWithKey<int>
     public string? TransferredByUsername { get; set; }
     public Guid? TransactionId { get; set; }
     public ICollection<ReconciliationOrder> Orders { get; set; }
+    public int? TransferredBy { get; set; }
 }

@@ -22,4 +22,5 @@ public class ReconciliationOrder : BaseEntityWithKey<int>
     public decimal NetAmount { get; set; }
     public DateTimeOffset? DeliveredDate { get; set; }
     public DateTimeOffset? CodCollectedDate { get; set; }
+    public string? Note { get; set; }
 }

@@ -24,4 +24,7 @@ public class VehicleLoan : BaseEntityWithKey<int>
     public ICollection<LoanRepaymentSchedule> RepaymentSchedules { get; set; }
     public ICollection<VehicleLoanTruck> Trucks { get; set; }
     public LoanSettlement Settlement { get; set; }
+    public decimal DownPayment { get; set; }
+    public string? Notes { get; set; }
+    public ICollection<VehicleLoanDocument> Documents { get; set; }
 }

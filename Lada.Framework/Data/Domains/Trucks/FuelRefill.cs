@@ -35,4 +35,5 @@ public class FuelRefill : BaseEntityWithKey<int>
     public bool IsPayrollLocked { get; set; }
     public int? LockedByPayrollId { get; set; }
     public ICollection<FuelRefillMedia> FuelRefillMedias { get; set; }
+    public Truck Truck { get; set; }
 }

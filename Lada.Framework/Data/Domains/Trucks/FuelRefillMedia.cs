@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.Medias;
 
 namespace Lada.Framework.Data.Domains.Trucks;
 
@@ -12,4 +13,5 @@ public class FuelRefillMedia : BaseEntityWithKey<int>
     public Guid MediaId { get; set; }
     public int MediaType { get; set; }
     public int DisplayOrder { get; set; }
+    public Media Media { get; set; }
 }

@@ -13,7 +13,7 @@ public class VehicleLoanConfiguration : IEntityTypeConfiguration<VehicleLoan>
     public void Configure(EntityTypeBuilder<VehicleLoan> builder)
     {
         builder.HasOne(x => x.Settlement)
-            .WithOne()
+            .WithOne(x => x.VehicleLoan)
             .HasForeignKey<LoanSettlement>(x => x.VehicleLoanId);
     }
 }
