@@ -5,6 +5,7 @@ using Lada.Framework.Data.Repositories;
 using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
+using Soldevel.BackEnd.Infrastructures.DTO.Items.Trucks;
 
 namespace Soldevel.BackEnd.Infrastructures.Jobs;
 

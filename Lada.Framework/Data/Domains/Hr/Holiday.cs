@@ -8,6 +8,6 @@ namespace Lada.Framework.Data.Domains.Hr;
 public class Holiday : BaseEntityWithKey<Guid>
 {
     public string? Name { get; set; }
-    public DateTimeOffset Date { get; set; }
+    public DateTime Date { get; set; }
     public int Year { get; set; }
 }

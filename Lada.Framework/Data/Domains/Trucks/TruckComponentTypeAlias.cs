@@ -1,3 +1,4 @@
+using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Domains.BaseEntities;
 
 namespace Lada.Framework.Data.Domains.Trucks;
@@ -10,6 +11,6 @@ public class TruckComponentTypeAlias : BaseEntityWithKey<int>
     public int ComponentTypeId { get; set; }
     public string? Alias { get; set; }
     public string? NormalizedAlias { get; set; }
-    public int Source { get; set; }
+    public ComponentTypeAliasSource Source { get; set; }
     public virtual TruckComponentType? ComponentType { get; set; }
 }

@@ -1,5 +1,4 @@
 using AutoMapper;
-using Soldevel.BackEnd.Infrastructures.DTO.Filters.Hr;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Hr;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Hr;
 using Lada.Framework.Data.Domains.Hr;

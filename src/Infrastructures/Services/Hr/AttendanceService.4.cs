@@ -1,7 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Export;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Hr;
 using Lada.Framework.DTO;
-using Lada.Framework.DTO.Collection;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Data.Domains.Hr;
 using Microsoft.EntityFrameworkCore;

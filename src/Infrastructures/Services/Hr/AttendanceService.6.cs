@@ -6,7 +6,6 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.Hr;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Hr;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Hr;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Media;
-using Soldevel.BackEnd.Infrastructures.Services.Media;
 using Lada.Framework.Data.Domains.Hr;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;

@@ -1,19 +1,12 @@
 using System.Linq.Expressions;
 using AutoMapper;
-using Soldevel.BackEnd.Caching;
-using Soldevel.BackEnd.Infrastructures.Queries;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Hr;
 using Soldevel.BackEnd.Infrastructures.Services.Notifications;
 using Soldevel.BackEnd.Infrastructures.Services.Email;
-using Soldevel.BackEnd.Infrastructures.Services.UnifiedMedias;
-using Soldevel.BackEnd.WebUtilities.ExternalServices.Telegram;
-using Lada.Framework.Core.Services;
 using Lada.Framework.Data.Domains.Hr;
 using Lada.Framework.Data.Enums;
-using Lada.Framework.Data.Repositories.Hr;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using Lada.Framework.Data.Repositories.Categories;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Hr
 {

@@ -3,7 +3,6 @@ using Soldevel.BackEnd.Infrastructures.DTO.Results.Hr;
 using Lada.Framework.Data.Domains.Common;
 using Lada.Framework.Data.Domains.Hr;
 using Lada.Framework.Data.Domains.Orders;
-using Lada.Framework.Services.Data;
 using OfficeOpenXml;
 using Microsoft.EntityFrameworkCore;
 

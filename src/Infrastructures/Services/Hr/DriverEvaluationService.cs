@@ -1,5 +1,4 @@
 using Lada.Framework.Data.Domains.Hr;
-using Lada.Framework.Data.Infrastructures.Extensions;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.Infrastructures.Helpers;

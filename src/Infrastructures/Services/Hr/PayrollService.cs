@@ -7,7 +7,6 @@ using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
-using Lada.Framework.Extensions;
 using Lada.Framework.Infrastructures;
 using Lada.Framework.Data.Enums;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Hr;

@@ -98,7 +98,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Kpi
             if (subjectKind == KpiSubjectKind.Employee)
             {
                 // Only accounts of type User are listed, even for a Founder.
-                var query = _userRepository.Query().Where(u => u.UserType == UserTypeEnum.User);
+                var query = _userRepository.Query().Where(u => u.UserType == UserType.User);
 
                 if (!founder)
                 {

@@ -116,8 +116,8 @@ public class KpiPeriodCloseService(
             // here.
             await audit.WriteAsync("Period.Reclose", nameof(KpiResult),
                 $"{model.SubjectKind}:{model.SubjectId}:{model.PeriodYear}-{model.PeriodMonth:00}",
-                before: null,
-                after: new { summary.ClosedCount, summary.UpdatedCount, summary.ErrorCount, summary.IsTrial },
+                oldValue: null,
+                newValue: new { summary.ClosedCount, summary.UpdatedCount, summary.ErrorCount, summary.IsTrial },
                 currentUser, "Chốt lại kỳ đã chốt");
         }
 
@@ -504,10 +504,10 @@ public class KpiPeriodCloseService(
         // assignment id so the entry stays traceable.
         await audit.WriteAsync("ManualValue.Save", nameof(KpiResult),
             existing.Id > 0 ? existing.Id.ToString() : $"assignment:{model.AssignmentId}",
-            before: oldManualValue.HasValue
+            oldValue: oldManualValue.HasValue
                 ? new { Value = oldManualValue, Reason = oldManualReason }
                 : null,
-            after: new { Value = existing.ManualValue, Reason = existing.ManualReason }, currentUser, null);
+            newValue: new { Value = existing.ManualValue, Reason = existing.ManualReason }, currentUser, null);
 
         return new BaseResult
         {

@@ -1,6 +1,7 @@
 using Lada.Framework.Data.Domains.Kpi;
 using Lada.Framework.Data.Repositories;
 using Microsoft.EntityFrameworkCore;
+using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Kpi;
 

@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Trucks;
-using Soldevel.BackEnd.Infrastructures.Services.Storages;
-using Lada.Framework.Data.Contexts;
 using Lada.Framework.Data.Domains.AI;
 using Lada.Framework.Data.Domains.Medias;
 using Lada.Framework.Data.Domains.Trucks;

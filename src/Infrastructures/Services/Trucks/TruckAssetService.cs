@@ -1,10 +1,8 @@
 using Soldevel.BackEnd.Infrastructures.DTO;
-using Soldevel.BackEnd.Infrastructures.DTO.Exceptions;
 using Soldevel.BackEnd.Infrastructures.DTO.Models;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Trucks;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Trucks;
 using Lada.Framework.Data.Domains;
-using Lada.Framework.Data.Domains.System;
 using Lada.Framework.Data.Domains.Trucks;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;

@@ -6,7 +6,6 @@ using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Trucks;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Trucks;
-using Soldevel.BackEnd.Infrastructures.Services.Interfaces.Trucks;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;

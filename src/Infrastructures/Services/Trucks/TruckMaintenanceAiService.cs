@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Lada.Framework.BaseSystems.SysModules.DynamicConfigs.Constants;
 using Lada.Framework.Data.Domains.Trucks;
 using Lada.Framework.Data.Enums;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Trucks;

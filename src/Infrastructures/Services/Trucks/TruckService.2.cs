@@ -19,16 +19,8 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Trucks;
 
-public class TruckService : ITruckService
+public partial class TruckService : ITruckService
 {
-    private readonly IRepository<Truck> _truckRepository;
-    private readonly IUserRepository<User> _userRepository;
-    private readonly IRepository<Media> _mediaRepository;
-    private readonly IRepository<TruckSpecAttribute> _truckSpecAttributeRepository;
-    private readonly IRepository<TruckSpecification> _truckSpecificationRepository;
-    private readonly IRepository<TruckMedia> _truckMediaRepository;
-    private readonly IUnifiedMediaService _unifiedMediaService;
-
     /// <summary>
     /// Syncs a truck's photos in two phases: existing rows are soft-deleted or reordered from
     /// ExistingMediaIds, then each uploaded file is stored and linked. If ExistingMediaIds is null

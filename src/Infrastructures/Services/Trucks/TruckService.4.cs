@@ -3,23 +3,15 @@ using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Trucks;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Trucks;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Trucks;
-using Soldevel.BackEnd.Infrastructures.Services.Media;
-using Lada.Framework.Caching;
 using Lada.Framework.Data.Domains;
-using Lada.Framework.Data.Domains.Agencies;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Identity;
-using Lada.Framework.Data.Domains.Media;
 using Lada.Framework.Data.Domains.Medias;
 using Lada.Framework.Data.Domains.Trucks;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures.Services;
-using Lada.Framework.Utils;
-using Lada.Framework.Utils.Constants;
-using Lada.Framework.Utils.Extensions;
-using Lada.Framework.Utils.Helpers;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
@@ -135,7 +127,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
             {
                 // The scope check comes before the lookup, so an out-of-scope maintenance id
                 // reports NotFound without revealing whether it has links.
-                if (!await IsMaintenanceInScopeAsync(param.TruckMaintenanceId, scope))
+                if (!await MaintenanceInScopeAsync(param.TruckMaintenanceId, scope))
                 {
                     result.Result = Result.NotFound;
                     result.Message = "Không tìm thấy thông tin nào";

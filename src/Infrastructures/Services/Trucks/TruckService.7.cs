@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks;
-using MelveTor.Data.Domains.Trucks;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Trucks;

@@ -1,14 +1,11 @@
 using System.Linq.Expressions;
 using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Trucks;
-using Soldevel.BackEnd.Infrastructures.DTO.Params.Trucks;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Domains.Trucks;
-using Lada.Framework.Data.Helpers;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO.SmartTable;
-using Lada.Framework.Infrastructures.Exceptions;
 using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.Infrastructures.Services;
 using Microsoft.EntityFrameworkCore;

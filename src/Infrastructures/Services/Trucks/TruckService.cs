@@ -303,5 +303,15 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
             }
             return result;
         }
+
+        // The interface names below are served by the pieces' implementations.
+        public Task<SmartTableResult<TruckItem>> Search(SmartTableParam param, List<int>? agencyIds = null)
+            => GetSmartTableAsync(param, agencyIds);
+
+        public async Task<BaseResult> GetTruckActivityHistory(int truckId)
+            => await GetTruckActivityHistoryAsync(truckId);
+
+        public Task<SmartTableResult<TruckMaintAttributeItem>> TruckMaintAttrSearch(SmartTableParam param)
+            => GetMaintAttributeSmartTableAsync(param);
     }
 }

@@ -1,6 +1,4 @@
 using System.Text.RegularExpressions;
-using Lada.Framework.Data.Contexts;
-using Lada.Framework.Data.Entities;
 using Lada.Framework.Data.Enums;
 using Microsoft.EntityFrameworkCore;
 namespace Soldevel.BackEnd.Infrastructures.Services.Trucks;

@@ -14,6 +14,8 @@ public class DepositTrackingItem
     public decimal DepositLimit { get; set; }
     public decimal DepositPaid { get; set; }
     public decimal DepositMonthly { get; set; }
+    /// <summary>Tiền đã nộp nhưng chưa được xác nhận.</summary>
+    public decimal DepositPending { get; set; }
     public decimal Remaining { get; set; }
     public DateTimeOffset? LastPaymentTime { get; set; }
     /// <summary>"Đủ", "Thiếu" hay "Chưa nộp".</summary>

@@ -7,6 +7,6 @@ public class HolidayItem
 {
     public Guid Id { get; set; }
     public string? Name { get; set; }
-    public DateTimeOffset Date { get; set; }
+    public DateTime Date { get; set; }
     public int Year { get; set; }
 }

@@ -12,7 +12,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Kpi.Providers
             _customerActivityService = customerActivityService;
         }
 
-        public string Code => KpiMetricCodes.SalesActiveCustomers;
+        public string Code => KpiSourceCodes.SalesActiveCustomers;
         public KpiSubjectKind AppliesTo => KpiSubjectKind.User;
         /// <summary>
         /// Point-in-time: the count is taken as of ToDate alone; FromDate is not used, so any

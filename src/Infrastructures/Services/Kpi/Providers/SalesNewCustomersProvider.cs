@@ -17,7 +17,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Kpi.Providers
             _customerRepository = customerRepository;
         }
 
-        public string Code => KpiMetricCodes.SalesNewCustomers;
+        public string Code => KpiSourceCodes.SalesNewCustomers;
         public KpiSubjectKind AppliesTo => KpiSubjectKind.User;
 
         public async Task<KpiActualResult> GetActualAsync(KpiActualContext context)

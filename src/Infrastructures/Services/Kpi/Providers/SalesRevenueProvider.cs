@@ -65,7 +65,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Kpi.Providers
     public class SalesRevenueProvider : SalesRevenueProviderBase
     {
         public SalesRevenueProvider(IDbConnection dbConnection) : base(dbConnection) { }
-        public override string Code => KpiMetricCodes.SalesRevenue;
+        public override string Code => KpiSourceCodes.SalesRevenue;
         protected override string SourceColumnName => nameof(OrderRevenueBySaleItem.TotalRevenue);
         protected override decimal ValueOf(OrderRevenueBySaleItem row) => row.TotalRevenue;
     }
@@ -73,7 +73,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Kpi.Providers
     public class SalesOrderCountProvider : SalesRevenueProviderBase
     {
         public SalesOrderCountProvider(IDbConnection dbConnection) : base(dbConnection) { }
-        public override string Code => KpiMetricCodes.SalesOrderCount;
+        public override string Code => KpiSourceCodes.SalesOrderCount;
         protected override string SourceColumnName => nameof(OrderRevenueBySaleItem.TotalOrders);
         /// <summary>
         /// TotalOrders is widened to decimal so both metrics share the same ValueOf signature and

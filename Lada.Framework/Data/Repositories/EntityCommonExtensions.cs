@@ -1,6 +1,7 @@
 using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Infrastructures.Helpers;
 
-namespace Lada.Framework.Infrastructures.Helpers;
+namespace Lada.Framework.Data.Repositories;
 
 /// <summary>
 /// Stamps the audit fields of an entity before it is saved. A row not stamped yet (no CreatedTime)
@@ -9,20 +10,20 @@ namespace Lada.Framework.Infrastructures.Helpers;
 /// </summary>
 public static class EntityCommonExtensions
 {
-    public static T UpdateCommonInt<T>(this T entity, int userId = 0, string? userName = null)
+    public static T UpdateCommonInt<T>(this T entity, int updatedBy = 0, string? updatedByUserName = null)
         where T : BaseEntityWithKey<int>
     {
-        Stamp(entity, userId, userName);
+        Stamp(entity, updatedBy, updatedByUserName);
         return entity;
     }
 
     /// <summary>Also gives a new row a fresh Guid when it has none.</summary>
-    public static T UpdateCommonGuid<T>(this T entity, int userId = 0, string? userName = null)
+    public static T UpdateCommonGuid<T>(this T entity, int updatedBy = 0, string? updatedByUserName = null)
         where T : BaseEntityWithKey<Guid>
     {
         if (entity.Id == Guid.Empty)
             entity.Id = Guid.NewGuid();
-        Stamp(entity, userId, userName);
+        Stamp(entity, updatedBy, updatedByUserName);
         return entity;
     }
 
