@@ -1,0 +1,11 @@
+using Lada.Framework.Data.Domains.Hr;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+
+namespace Lada.Framework.Data.Mappings.Configurations.Hr;
+
+// The migrations name this table in the singular.
+public class EmployeePayrollRecordConfiguration : IEntityTypeConfiguration<EmployeePayrollRecord>
+{
+    public void Configure(EntityTypeBuilder<EmployeePayrollRecord> builder) => builder.ToTable(nameof(EmployeePayrollRecord));
+}
