@@ -1,4 +1,4 @@
-namespace Lada.Framework.Data.Enums;
+namespace Lada.Framework.Data.Domains.Finance;
 
 /// <summary>
 /// What was done to a customer reconciliation slip.
