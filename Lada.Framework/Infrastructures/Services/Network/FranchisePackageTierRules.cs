@@ -16,7 +16,13 @@ public enum FranchisePackageTierFit
 }
 
 /// <summary>The tier a ward count falls in; Tier is the first tier when below it, the last when above it.</summary>
-public sealed record FranchisePackageTierMatch(FranchisePackageTierFit Fit, FranchisePackageTier? Tier, int WardCount);
+public sealed record FranchisePackageTierMatch(FranchisePackageTierFit Fit, FranchisePackageTier? Tier, int WardCount)
+{
+    /// <summary>Message for a count below the first tier; null otherwise.</summary>
+    public string? BelowMinimumText => Fit == FranchisePackageTierFit.BelowMin && Tier != null
+        ? $"Chưa đủ gói — cần tối thiểu {Tier.MinWards} phường, xã (đang có {WardCount})."
+        : null;
+}
 
 /// <summary>Quy tắc của bộ gói nhượng quyền theo số phường/xã.</summary>
 public static class FranchisePackageTierRules
@@ -25,7 +31,7 @@ public static class FranchisePackageTierRules
     public const int MaxWards = 60;
 
     /// <summary>Tiers by MinWards, then MaxWards, then Id.</summary>
-    public static IReadOnlyList<FranchisePackageTier> Ordered(IEnumerable<FranchisePackageTier> tiers) =>
+    public static List<FranchisePackageTier> Ordered(IEnumerable<FranchisePackageTier> tiers) =>
         tiers.OrderBy(t => t.MinWards).ThenBy(t => t.MaxWards).ThenBy(t => t.Id).ToList();
 
     public static FranchisePackageTierMatch TierFor(IEnumerable<FranchisePackageTier> tiers, int wardCount)
