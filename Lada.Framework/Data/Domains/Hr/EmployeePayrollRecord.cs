@@ -1,3 +1,4 @@
+using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Domains.BaseEntities;
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Enums;
@@ -49,4 +50,5 @@ public class EmployeePayrollRecord : BaseEntityWithKey<Guid>
     public string? RejectedReason { get; set; }
     public virtual User? User { get; set; }
     public virtual ICollection<SalaryOtherDeduction> OtherDeductions { get; set; } = new List<SalaryOtherDeduction>();
+    public virtual Expense? Expense { get; set; }
 }

@@ -14,8 +14,8 @@ public class EmployeeSalaryConfig : BaseEntityWithKey<Guid>
     public decimal BaseSalary { get; set; }
     public bool HasSocialInsurance { get; set; }
     public decimal SocialInsuranceAmount { get; set; }
-    public DateTimeOffset EffectiveFrom { get; set; }
-    public DateTimeOffset? EffectiveTo { get; set; }
+    public DateTime EffectiveFrom { get; set; }
+    public DateTime? EffectiveTo { get; set; }
     public Guid? DriverEvaluationId { get; set; }
     public int StandardShiftHours { get; set; }
     public decimal KipFactor { get; set; }

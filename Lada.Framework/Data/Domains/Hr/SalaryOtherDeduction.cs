@@ -1,3 +1,4 @@
+using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Domains.BaseEntities;
 
 namespace Lada.Framework.Data.Domains.Hr;
@@ -9,7 +10,7 @@ public class SalaryOtherDeduction : BaseEntityWithKey<Guid>
 {
     public Guid PayrollId { get; set; }
     public string? Name { get; set; }
-    public int DeductionType { get; set; }
+    public OtherDeductionType DeductionType { get; set; }
     public decimal Value { get; set; }
     public decimal Amount { get; set; }
     public virtual EmployeePayrollRecord? Payroll { get; set; }

@@ -17,6 +17,8 @@ public class User : IdentityUser<int>
     public int? AgencyId { get; set; }
     public int? PermissionId { get; set; }
     public virtual Permission? Permission { get; set; }
+    /// <summary>Quản lý trực tiếp (cây phân cấp dùng khi tính lương nhóm).</summary>
+    public int? ManagerId { get; set; }
     /// <summary>Code of the user on the attendance (time clock) machine.</summary>
     public string? AttendanceCode { get; set; }
     /// <summary>The user's extension on the call centre, matched against call logs.</summary>

@@ -33,7 +33,7 @@ public class FuelRefill : BaseEntityWithKey<int>
     public string? RejectReason { get; set; }
     public string? Notes { get; set; }
     public bool IsPayrollLocked { get; set; }
-    public int? LockedByPayrollId { get; set; }
+    public Guid? LockedByPayrollId { get; set; }
     public ICollection<FuelRefillMedia> FuelRefillMedias { get; set; }
     public Truck Truck { get; set; }
 }

@@ -1,3 +1,4 @@
+using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.BaseEntities;
 using Lada.Framework.Data.Enums;
 
@@ -28,4 +29,5 @@ public class Truck : BaseEntityWithKey<int>
     public int? LastRefillOdo { get; set; }
     /// <summary>Mốc odo (km) ghi nhận trên hồ sơ xe; lần đổ dầu đầu tiên tính từ mốc này.</summary>
     public int? CurrentOdoKm { get; set; }
+    public virtual Agency? Agency { get; set; }
 }

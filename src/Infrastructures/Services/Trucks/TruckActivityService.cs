@@ -14,7 +14,6 @@ using Microsoft.EntityFrameworkCore;
 using Lada.Framework.Infrastructures.Services;
 using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.DTO;
-using Lada.Framework.DTO.Options;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
 {

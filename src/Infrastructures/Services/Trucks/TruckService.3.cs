@@ -1,9 +1,9 @@
 using AutoMapper;
 using IdentityModel;
 using Lada.Framework.Data.Domains;
-using Lada.Framework.Data.Domains.Common;
 using Lada.Framework.Data.Domains.Trucks;
 using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.Results;
 using Soldevel.BackEnd.Infrastructures.DTO;
@@ -158,7 +158,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
                         }
                         else
                         {
-                            bool hasExistedMedia = await _truckMaintenanceMediaRepository.Query().AnyAsync(x => x.TruckMaintenanceId == entity.Id && x.MediaType == MediaType.Invoice);
+                            bool hasExistedMedia = await _truckMaintenanceMediaRepository.Query().AnyAsync(x => x.TruckMaintenanceId == entity.Id && x.MediaType == TruckMaintenanceMediaType.Invoice);
                             entity.HasInvoice = hasExistedMedia;
                         }
 
