@@ -3,7 +3,6 @@ using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.Infrastructures.Helpers;
-using Soldevel.BackEnd.Infrastructures.DTO.Filters;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Hr;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Hr;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;

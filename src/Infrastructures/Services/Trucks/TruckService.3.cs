@@ -7,7 +7,6 @@ using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.Results;
 using Soldevel.BackEnd.Infrastructures.DTO;
-using Soldevel.BackEnd.Infrastructures.DTO.Filters;
 using Soldevel.BackEnd.Infrastructures.DTO.Items;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Trucks;
 using Soldevel.BackEnd.Infrastructures.DTO.Models;
