@@ -28,7 +28,7 @@ public class PromotionBudgetAlertJob
         // Programs with BudgetTotal of 0 or less are filtered out here, so the percentage never
         // divides by zero.
         var activePrograms = await _programRepo.QueryAll()
-            .Where(p => p.Status == 2 && p.BudgetTotal > 0 && !p.IsDeleted)
+            .Where(p => (int)p.Status == 2 && p.BudgetTotal > 0 && !p.IsDeleted)
             .ToListAsync();
 
         foreach (var program in activePrograms)

@@ -124,9 +124,9 @@ public class PromotionCashbackJob
                 var result = await _walletService.CreditWallet(
                     customerId: customer.CustomerId,
                     amount: cashback,
-                    promotionProgramId: program.Id,
-                    referenceRuleId: null,
-                    cycleKey: period,
+                    programId: program.Id,
+                    orderId: null,
+                    period: period,
                     description: description);
 
                 // The returned result is not inspected, so this line is logged whether or not the

@@ -2,6 +2,7 @@ using AutoMapper;
 using Lada.Framework.Data.Domains.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Operations;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Orders;
+using Soldevel.BackEnd.Infrastructures.DTO.Items.Support;
 using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles;
@@ -11,7 +12,7 @@ public partial class OrdersMappingProfile : Profile
     /// <summary>
     /// AutoMapper builds these maps once when the profile is registered.
     /// </summary>
-    private void MapFinanceStageTitles()
+    public OrdersMappingProfile()
     {
         // Both fee stage titles come from GetDescription on the stage value instead of the raw
         // stage, so the back office shows readable text.

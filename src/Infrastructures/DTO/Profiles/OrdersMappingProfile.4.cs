@@ -1,6 +1,7 @@
 using AutoMapper;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.DriverApp;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Orders;
+using Soldevel.BackEnd.Infrastructures.DTO.ViewModels;
 using Lada.Framework.Infrastructures.Helpers;
 
 
@@ -12,7 +13,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
         /// The driver history map starts from OrderOps and reaches the order through its Order
         /// navigation, while the export map starts from Order and reaches OrderOps the other way.
         /// </summary>
-        private void MapDriverHistoryAndExport()
+        public OrdersMappingProfile()
         {
 
             #region Driver app order history

@@ -11,7 +11,7 @@ public partial class OrdersMappingProfile : Profile
     /// Registers the order export mapping; members not listed here map by AutoMapper's name
     /// convention.
     /// </summary>
-    private void MapExportStatuses()
+    public OrdersMappingProfile()
     {
         // Each detail record can be missing, so export rows fall back to empty text, zero amounts
         // or a null date instead of failing.

@@ -18,7 +18,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 /// agency or order with empty text or zero, so list and export cells are not null. Package maps out
 /// convert weights and sizes, except the plain list item, which keeps stored units.
 /// </summary>
-public partial class OrdersMappingProfile : Profile
+public class OrdersMappingProfile : Profile
 {
     /// <summary>
     /// Every map is registered here. AutoMapper resolves nested maps only after all maps are
@@ -256,9 +256,5 @@ public partial class OrdersMappingProfile : Profile
             .ForMember(dest => dest.UpdatedBy, opt => opt.MapFrom(src => src.UpdatedBy))
             .ForMember(dest => dest.UpdatedByUserName, opt => opt.MapFrom(src => src.UpdatedByUserName))
             .ForMember(dest => dest.UpdatedTime, opt => opt.MapFrom(src => src.UpdatedTime));
-
-        MapFinanceStageTitles();
-        MapDriverHistoryAndExport();
-        MapExportStatuses();
     }
 }

@@ -13,7 +13,7 @@ public sealed class AppConfigTtsEngineProvider(IServiceScopeFactory scopes, VieN
     {
         using var scope = scopes.CreateScope();
         var config = scope.ServiceProvider.GetService<IAppConfigService>();
-        var name = config == null ? string.Empty : await config.GetConfigValueAsync(TtsConfigKeys.Engine, string.Empty);
+        var name = config == null ? string.Empty : await config.GetConfigValueAsync(TtsConfigKeys.Engine);
         return (name ?? string.Empty).Trim().ToLowerInvariant() switch
         {
             "" or "vieneu" or "vieneucloud" => vieNeu,

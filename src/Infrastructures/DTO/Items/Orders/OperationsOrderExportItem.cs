@@ -1,4 +1,5 @@
 using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Orders
 {
     /// <summary>

@@ -1,5 +1,6 @@
 using Lada.Framework.Data.Enums;
 using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Orders
 {

@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using Lada.Framework.DTO.Enums;
 using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Orders;
 
