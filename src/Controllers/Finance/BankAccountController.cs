@@ -2,7 +2,6 @@ using Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
 using Soldevel.BackEnd.Infrastructures.Services.Finances;
 using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.DTO.SmartTable;
-using Lada.Framework.Infrastructures.UnitOfWork;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

@@ -1,5 +1,4 @@
 using Lada.Framework.DTO.SmartTable;
-using Lada.Framework.Infrastructures.UnitOfWork;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Soldevel.BackEnd.Infrastructures.Services.Finances;

@@ -1,7 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
 using Soldevel.BackEnd.Infrastructures.DTO.Reports.Results;
 using Lada.Framework.Data.Domains.Finance;
-using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.DTO.SmartTable;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -1,11 +1,9 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Soldevel.BackEnd.Infrastructures.Services.Finances;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.OrderImage;
 using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.Files;
 using Lada.Framework.DTO.SmartTable;
 
 namespace Soldevel.BackEnd.Controllers.Finance;

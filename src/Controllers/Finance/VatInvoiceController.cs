@@ -55,8 +55,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
             var result = await _vatInvoiceSyncService.SyncInvoicesFromAPI(
                 request.FromDate!, 
                 request.ToDate!, 
-                Taxtype: null,
-                InvoiceDirection: invoiceDirection
+                invoiceDirection: invoiceDirection
             );
             return Ok(result);
         }

@@ -8,7 +8,7 @@ namespace Lada.Framework.Data.Domains.Finance;
 /// </summary>
 public class FuelCardTransaction : BaseEntityWithKey<Guid>
 {
-    public int? FuelCardId { get; set; }
+    public int FuelCardId { get; set; }
     public FuelCard FuelCard { get; set; }
     public int? FuelCardStatementId { get; set; }
     public int? FuelRefillId { get; set; }

@@ -16,4 +16,5 @@ public class UserBankAccount : BaseEntityWithKey<int>
     public string AccountHolderName { get; set; }
     public bool IsDefault { get; set; }
     public string? Note { get; set; }
+    public ICollection<Expense> Expenses { get; set; }
 }

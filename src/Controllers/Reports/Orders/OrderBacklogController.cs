@@ -1,6 +1,5 @@
 using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.DTO.SmartTable;
-using Soldevel.BackEnd.Infrastructures.DTO.Reports.Filters;
 using Soldevel.BackEnd.Infrastructures.DTO.Reports.Results;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
 using Soldevel.BackEnd.Infrastructures.Services.Categories;

@@ -1,7 +1,5 @@
 using AutoMapper;
-using Soldevel.BackEnd.Infrastructures.DTO.Items.Financials;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
-using Soldevel.BackEnd.Infrastructures.DTO.Requests.Finances.Wallets;
 using Lada.Framework.Data.Domains.Finance.Wallets;
 using Lada.Framework.Infrastructures.Helpers;
 

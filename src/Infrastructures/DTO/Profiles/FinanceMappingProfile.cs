@@ -1,9 +1,5 @@
 using AutoMapper;
-using Soldevel.BackEnd.Data.Entities;
-using Soldevel.BackEnd.Data.Entities.Finance;
-using Soldevel.BackEnd.Infrastructures.DTO.Users;
 using Lada.Framework.Data.Enums;
-using Soldevel.BackEnd.Infrastructures.DTO.Finance;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 

@@ -1,15 +1,8 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Finance;
-using Soldevel.BackEnd.Infrastructures.Resources;
-using Soldevel.BackEnd.Infrastructures.Services.Contracts.Finance;
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Enums;
-using Lada.Framework.Data.Enums.OrderFinEnum;
-using Lada.Framework.Data.Extensions;
 using Lada.Framework.Data.Repositories;
-using Lada.Framework.Data.Repositories.Contracts;
-using Lada.Framework.Extensions;
-using Lada.Framework.Handlers.Results;
 using Lada.Framework.Infrastructures;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,22 +1,10 @@
-using Soldevel.BackEnd.Infrastructures.DTO.Enums.Domains.Finances;
-using Soldevel.BackEnd.Infrastructures.DTO.Filters.Domains.Finances;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
-using Soldevel.BackEnd.Infrastructures.DTO.Requests.Finances;
-using Soldevel.BackEnd.Infrastructures.DTO.Responses.Finances;
 using Soldevel.BackEnd.Infrastructures.Services.Finance;
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.DTO.SmartTable;
-using Lada.Framework.DTO.Responses;
-using Lada.Framework.Data.Domains.Sale;
-using Lada.Framework.Data.Migrations;
-using Lada.Framework.Infrastructures.BaseRepositories;
-using Lada.Framework.Infrastructures.BaseServices;
 using Lada.Framework.Infrastructures.Helpers;
-using Soldevel.BackEnd.Infrastructures.DTO.Responses.SmartTables.Finances;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 using AutoMapper;
-using Lada.Framework.Exceptions;
-using Lada.Framework.Data.Domains.Crm;
 using Lada.Framework.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -25,8 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Soldevel.BackEnd.Infrastructures.Services.Crm;
-using Lada.Framework.Data.Helpers;
-using Soldevel.BackEnd.Infrastructures.BackgroundJobs;
 using Hangfire;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Finances

@@ -1,7 +1,5 @@
 using Lada.Framework.Data;
 using Lada.Framework.Data.Domains.Finance;
-using Lada.Framework.Data.Domains.Orders;
-using Lada.Framework.Data.Domains.Logging;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;

@@ -1,19 +1,13 @@
-using Soldevel.BackEnd.Infrastructures.Attributes.Authorizations;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
-using Soldevel.BackEnd.Infrastructures.DTO.Queries;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Finances;
 using Google.Apis.Auth;
 using Lada.Framework.Data;
 using Lada.Framework.Data.Domains;
-using Lada.Framework.Data.Domains.Crm;
 using Lada.Framework.Data.Domains.Finance;
-using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
-using Lada.Framework.DTO.Common;
-using Lada.Framework.Services;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Finances

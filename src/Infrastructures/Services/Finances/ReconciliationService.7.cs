@@ -1,12 +1,8 @@
 using System.Linq.Expressions;
 using AutoMapper;
-using Soldevel.BackEnd.Exceptions;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
 using Soldevel.BackEnd.Infrastructures.Services.Finance;
-using Lada.Framework.Data.Domains.Enums;
 using Lada.Framework.Data.Domains.Finance;
-using Lada.Framework.Data.Domains.Orders;
-using Lada.Framework.Data.UnitOfWork;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.EntityFrameworkCore;

@@ -1,6 +1,5 @@
 using System;
 using Lada.Framework.Data.Domains;
-using Lada.Framework.Data.Domains.BaseEntities.Mappings;
 using Lada.Framework.Data.Domains.Finance.Quotations;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;

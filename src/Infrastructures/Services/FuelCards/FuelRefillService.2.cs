@@ -1,7 +1,3 @@
-using Soldevel.BackEnd.Infrastructures.AutoMapper;
-using Soldevel.BackEnd.Infrastructures.DTO.Mapper.FuelCards;
-using Soldevel.BackEnd.Infrastructures.DTO.Mapper.FuelCardTransactions;
-using Soldevel.BackEnd.Infrastructures.DTO.Mapper.PaymentRequests;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.FuelCards;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Trucks;
 using Lada.Framework.Data.Domains.Finance;
@@ -9,7 +5,6 @@ using Lada.Framework.Data.Domains.Trucks;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
-using Lada.Framework.Extensions;
 using Lada.Framework.Infrastructures;
 using Microsoft.EntityFrameworkCore;
 

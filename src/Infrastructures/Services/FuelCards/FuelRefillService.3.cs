@@ -1,10 +1,8 @@
 using AutoMapper.QueryableExtensions;
-using Lada.Framework.Data.Context.Interfaces;
 using Lada.Framework.Data.Domains.Trucks;
 using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.FuelCards;
-using Lada.Framework.Infrastructures.Services.Medias.Interfaces;
 using System.Linq.Expressions;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Trucks;
 using Microsoft.EntityFrameworkCore;

@@ -1,5 +1,4 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.FuelCards;
-using Soldevel.BackEnd.Infrastructures.Services.Common;
 using Soldevel.BackEnd.Infrastructures.Services.Finances;
 using Lada.Framework.Data.Domains.Trucks;
 using Lada.Framework.Data.Enums;

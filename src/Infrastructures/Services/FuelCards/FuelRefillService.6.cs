@@ -1,13 +1,10 @@
-using Soldevel.BackEnd.Infrastructures.DTO.Items.SystemSettings;
 using Lada.Framework.DTO;
-using Lada.Framework.Data.Domains.FuelCards;
 using Lada.Framework.Data.Domains.Trucks;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.Infrastructures;
 using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.FuelCards;
-using Soldevel.BackEnd.Infrastructures.Services.Tonngs.FuelCards;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 

@@ -3,9 +3,6 @@ using Lada.Framework.Base;
 using Lada.Framework.Data.Domains.Trucks;
 using Lada.Framework.Data.Enums;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.FuelCards;
-using Soldevel.BackEnd.Infrastructures.DTO.Requests.Filter;
-using Soldevel.BackEnd.Infrastructures.DTO.Response;
-using Soldevel.BackEnd.Infrastructures.Services.TruckActivity;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.FuelCards

@@ -1,8 +1,5 @@
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
-using Lada.Framework.Business.Services.Trucks;
-using Lada.Framework.Com.Requests.Trucks.FuelRefills;
-using Lada.Framework.Com.Responses.Trucks.FuelRefill;
 using Lada.Framework.Data.Domains.Trucks;
 using Lada.Framework.Data.Repositories;
 using Soldevel.BackEnd.Infrastructures.Hubs;

@@ -10,13 +10,9 @@ using Lada.Framework.Infrastructures;
 using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.Infrastructures.Services;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.FuelCards;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.Media;
 using Soldevel.BackEnd.Infrastructures.Hubs;
-using Soldevel.BackEnd.Infrastructures.Services.Attendances;
 using Soldevel.BackEnd.Infrastructures.Services.Finances;
-using Soldevel.BackEnd.Infrastructures.Services.Payrolls;
 using Soldevel.BackEnd.Infrastructures.Services.Trucks;
-using Soldevel.BackEnd.Infrastructures.Services.Users;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.FuelCards;

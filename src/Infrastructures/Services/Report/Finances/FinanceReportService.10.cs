@@ -1,8 +1,5 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Reports.Results;
 using Lada.Framework.Data.Domains.Finance;
-using Lada.Framework.Data.Domains.Orders;
-using Lada.Framework.Repository.Repository.Repositories.Implement;
-using Lada.Framework.Repository.UnitOfWork.Interfaces;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances

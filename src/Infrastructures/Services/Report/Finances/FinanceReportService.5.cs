@@ -1,6 +1,5 @@
 using AutoMapper;
 using Dapper;
-using Soldevel.BackEnd.Infrastructures.ResponseResult.Pagings;
 using Lada.Framework.Data.Domains.Finance.Wallets;
 using Hangfire.Logging;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
@@ -8,7 +7,6 @@ using Lada.Framework.Data;
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Enums;
 using Soldevel.BackEnd.Infrastructures.Helpers;
-using Soldevel.BackEnd.Infrastructures.Helpers.Pagings;
 using Soldevel.BackEnd.Infrastructures.Services.Report.Finances;
 using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.EntityFrameworkCore;

@@ -1,7 +1,5 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
-using Soldevel.BackEnd.Infrastructures.Helpers.Financial;
 using Lada.Framework.Data.Domains.Finance;
-using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.EntityFrameworkCore;

@@ -12,7 +12,6 @@ using OfficeOpenXml;
 using Soldevel.BackEnd.Infrastructures.DTO.Results;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
-using Lada.Framework.Models.Tables;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Report.FuelCards
 {

@@ -1,7 +1,6 @@
 using AutoMapper;
 using Dapper;
 using Lada.Framework.DTO;
-using Lada.Framework.DTO.Paging;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Reports.Items.Orders;
