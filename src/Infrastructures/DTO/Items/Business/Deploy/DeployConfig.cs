@@ -24,6 +24,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Deploy
         public OrderDirection? RequiredDirection { get; set; }
         public bool RequireMatchingReturnAgency { get; set; }
         public bool RequireMatchingDeliveryAgency { get; set; }
+        public bool UseAddressLevelPriorityOrderSort { get; set; }
     }
 
     /// <summary>
