@@ -313,7 +313,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
                                     packageGoods,
                                     model.UpdatedBy,
                                     model.UpdatedByUserName,
-                                    isApi: true);
+                                    removeExisting: true);
                             }
 
                             //Update Order Fin

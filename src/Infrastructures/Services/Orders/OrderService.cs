@@ -29,7 +29,7 @@ using Microsoft.EntityFrameworkCore;
 using System.Data;
 using Lada.Framework.Data.Domains.Identity;
 using Soldevel.BackEnd.Infrastructures.Services.Network;
-using Lada.Framework.Data.Enums.OrderFinEnum;
+using static Lada.Framework.Data.Enums.OrderFinEnum;
 using Microsoft.AspNetCore.SignalR;
 using Lada.Framework.Data.Domains.Network;
 
