@@ -25,6 +25,7 @@ public partial class LadaDbContext
     public DbSet<FranchisePackageTier> FranchisePackageTiers { get; set; }
     public DbSet<FranchisePortalAccessCode> FranchisePortalAccessCodes { get; set; }
     public DbSet<FranchisePortalAccessHistory> FranchisePortalAccessHistories { get; set; }
+    public DbSet<FranchisePortalAccessPriceItem> FranchisePortalAccessPriceItems { get; set; }
     public DbSet<FranchisePortalAccessSection> FranchisePortalAccessSections { get; set; }
     public DbSet<FranchisePortalChatMessage> FranchisePortalChatMessages { get; set; }
     public DbSet<FranchisePortalEvent> FranchisePortalEvents { get; set; }
