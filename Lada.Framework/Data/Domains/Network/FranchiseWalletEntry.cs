@@ -39,6 +39,9 @@ public class FranchiseWalletEntry : BaseEntityWithKey<long>
     public decimal? BaseAmount { get; set; }
     public bool BaseIsOfficial { get; set; }
 
+    /// <summary>How the order's fee was paid when the event happened.</summary>
+    public Lada.Framework.Data.Enums.OrderFinEnum.PayFeeType? PayFeeTypeAtEvent { get; set; }
+
     /// <summary>How the line was computed, in words.</summary>
     public string? Basis { get; set; }
     public string? Reason { get; set; }
