@@ -1,36 +1,19 @@
 using AutoMapper;
 using IdentityModel;
-using Lada.Framework.Data.Configurations.Database;
-using Lada.Framework.Data.Configurations.Database.Factory;
 using Lada.Framework.Data.Domains;
-using Lada.Framework.Data.Domains.Common;
-using Lada.Framework.Data.Domains.CustomerCare;
-using Lada.Framework.Data.Domains.Employees;
-using Lada.Framework.Data.Domains.Product;
-using Lada.Framework.Data.Domains.Sales;
 using Lada.Framework.Data.Domains.Trucks;
 using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
-using Lada.Framework.DTO.Models;
-using Lada.Framework.DTO.Requests;
 using Lada.Framework.DTO.Results;
 using Soldevel.BackEnd.Infrastructures.DTO;
-using Soldevel.BackEnd.Infrastructures.DTO.Filters;
-using Soldevel.BackEnd.Infrastructures.DTO.Filters.Common;
-using Soldevel.BackEnd.Infrastructures.DTO.Filters.Products;
 using Soldevel.BackEnd.Infrastructures.DTO.Items;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Trucks;
-using Soldevel.BackEnd.Infrastructures.DTO.Messages;
 using Soldevel.BackEnd.Infrastructures.DTO.Models;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.Common;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.Employees;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.Product;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Trucks;
 using Soldevel.BackEnd.Infrastructures.DTO.Results;
-using Soldevel.BackEnd.Infrastructures.DTO.Results.Employees;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Trucks;
 using Soldevel.BackEnd.Infrastructures.Helpers;
-using Soldevel.BackEnd.Infrastructures.Services.Products;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System;
@@ -174,7 +157,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
                         }
                         else
                         {
-                            bool hasExistedMedia = await _truckMaintenanceMediaRepository.Query().AnyAsync(x => x.TruckMaintenanceId == entity.Id && x.MediaType == MediaType.Invoice);
+                            bool hasExistedMedia = await _truckMaintenanceMediaRepository.Query().AnyAsync(x => x.TruckMaintenanceId == entity.Id && x.MediaType == TruckMaintenanceMediaType.Invoice);
                             entity.HasInvoice = hasExistedMedia;
                         }
 
