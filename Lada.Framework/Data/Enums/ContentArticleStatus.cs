@@ -1,0 +1,48 @@
+using System.ComponentModel;
+
+namespace Lada.Framework.Data.Enums;
+
+/// <summary>Trạng thái một bài viết trong kho nội dung. Draft..Posted là luồng chính (ContentArticleTransitions); các tên còn lại là của những đoạn mã cũ hơn vẫn dùng.</summary>
+public enum ContentArticleStatus
+{
+    [Description("Nháp")]
+    Draft = 0,
+    [Description("Đang rà soát")]
+    Reviewing = 1,
+    [Description("Đang chấm điểm")]
+    Scoring = 2,
+    [Description("Cần duyệt")]
+    NeedsApproval = 3,
+    [Description("Chờ duyệt")]
+    PendingApproval = 4,
+    [Description("Đồng ý đăng")]
+    AgreedToPost = 5,
+    [Description("Sẵn sàng đăng")]
+    ReadyToPost = 6,
+    [Description("Đã đăng")]
+    Posted = 7,
+    [Description("Từ chối")]
+    Rejected = 8,
+    [Description("Nháp (cũ)")]
+    DRAFT = 9,
+    [Description("Chờ xử lý")]
+    Pending = 10,
+    [Description("Đã duyệt")]
+    Approved = 11,
+    [Description("Đã xuất bản")]
+    Published = 12,
+    [Description("Trả lại")]
+    Returned = 13,
+    [Description("Đang sửa")]
+    Revising = 14,
+    [Description("Đã rút")]
+    Withdrawn = 15,
+    [Description("Cần số liệu")]
+    NeedsData = 16,
+    [Description("Tạm giữ")]
+    OnHold = 17,
+    [Description("Lưu trữ")]
+    Archived = 18,
+    [Description("Đã huỷ")]
+    Cancelled = 19,
+}
