@@ -1,0 +1,16 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Lada.Framework.Infrastructures.Services.TextExtraction;
+
+public static class TextExtractionServiceCollectionExtensions
+{
+    /// <summary>The document text extractor and the PDF page renderer, with settings from "TextExtractionSettings".</summary>
+    public static IServiceCollection AddDocumentTextExtraction(this IServiceCollection services, IConfiguration configuration)
+    {
+        services.Configure<TextExtractionSettings>(configuration.GetSection("TextExtractionSettings"));
+        services.AddSingleton<IDocumentTextExtractor, DocumentTextExtractor>();
+        services.AddSingleton<IPdfRenderer, DocnetPdfRenderer>();
+        return services;
+    }
+}
