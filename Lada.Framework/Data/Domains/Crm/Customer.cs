@@ -18,4 +18,12 @@ public class Customer : BaseEntityWithKey<int>
     public bool IsDefaultCustomer { get; set; }
     public int? UserId { get; set; }
     public virtual User? User { get; set; }
+    public string? Address { get; set; }
+    public string? Email { get; set; }
+    public string? ZaloContact { get; set; }
+    public string? FacebookContact { get; set; }
+    public CustomerStatus Status { get; set; }
+    /// <summary>Staff member (user id) in charge of the customer.</summary>
+    public int ManagerId { get; set; }
+    public virtual ICollection<CustomerCoManager> CoManagers { get; set; } = new List<CustomerCoManager>();
 }

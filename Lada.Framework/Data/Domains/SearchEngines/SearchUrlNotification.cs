@@ -1,0 +1,18 @@
+using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Enums;
+
+namespace Lada.Framework.Data.Domains.SearchEngines;
+
+/// <summary>
+/// A URL change queued to be told to a search engine (indexing API).
+/// </summary>
+public class SearchUrlNotification : BaseEntityWithKey<int>
+{
+    public SearchEngine Engine { get; set; }
+    public string? Url { get; set; }
+    public SearchNotificationType Type { get; set; }
+    public SearchNotificationStatus Status { get; set; }
+    public DateTimeOffset ScheduledAt { get; set; }
+    public DateTimeOffset? SentAt { get; set; }
+    public string? Error { get; set; }
+}

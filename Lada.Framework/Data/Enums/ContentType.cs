@@ -1,0 +1,10 @@
+namespace Lada.Framework.Data.Enums;
+
+/// <summary>What a CMS category files: posts, products (sản phẩm), articles or places.</summary>
+public enum ContentType
+{
+    Post = 1,
+    SanPham = 2,
+    Article = 3,
+    Location = 4
+}
