@@ -16,7 +16,7 @@ public class OrderPackage : BaseEntityWithKey<int>
     public string? Name { get; set; }
     public string? Picture { get; set; }
     public string? Note { get; set; }
-    public decimal Weight { get; set; }
+    public int Weight { get; set; }
     public int Length { get; set; }
     public int Width { get; set; }
     public int Height { get; set; }

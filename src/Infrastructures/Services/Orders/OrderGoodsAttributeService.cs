@@ -3,6 +3,7 @@ using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Domains.Settings;
 using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.Infrastructures.Services;
 using Microsoft.EntityFrameworkCore;

@@ -5,6 +5,7 @@ using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
