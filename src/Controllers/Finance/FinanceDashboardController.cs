@@ -180,8 +180,8 @@ public partial class FinanceDashboardController : ControllerBase
 
             // 當週已排程的貸款還款
             var loanRepayment = await _scheduleRepository.Query()
-                .Where(s => s.CalculatedDueDate >= weekStart && s.CalculatedDueDate < weekEnd)
-                .SumAsync(s => (decimal?)s.LoanRepaymentScheduleAmount) ?? 0m;
+                .Where(s => s.DueDate >= weekStart && s.DueDate < weekEnd)
+                .SumAsync(s => (decimal?)s.TotalAmount) ?? 0m;
 
             // Inflow is the same flat average every week, so only the scheduled repayment makes
             // one week differ from another.

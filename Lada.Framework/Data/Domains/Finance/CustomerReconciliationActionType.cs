@@ -12,4 +12,7 @@ public enum CustomerReconciliationActionType
     Rejected = 5,
     Completed = 6,
     Cancelled = 7,
+    ApproveSlip = Approved,
+    CompleteSlip = Completed,
+    UploadProof = 8,
 }

@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.Crm;
 using Lada.Framework.Data.Enums;
 
 namespace Lada.Framework.Data.Domains.Finance;
@@ -36,4 +37,6 @@ public class CustomerReconciliationSlip : BaseEntityWithKey<int>
     public string? CompletedByUsername { get; set; }
     public string? PaymentMethod { get; set; }
     public string? TransactionCode { get; set; }
+    public Customer Customer { get; set; }
+    public ICollection<CustomerReconciliationLog> Logs { get; set; }
 }

@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.Orders;
 
 namespace Lada.Framework.Data.Domains.Finance;
 
@@ -21,4 +22,5 @@ public class CustomerReconciliationSlipDetail : BaseEntityWithKey<int>
     public decimal AppliedFeeAmount { get; set; }
     public decimal ReturnFeeDebtOffsetAmount { get; set; }
     public decimal NetAmount { get; set; }
+    public Order Order { get; set; }
 }

@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.Orders;
 
 namespace Lada.Framework.Data.Domains.Finance;
 
@@ -14,4 +15,5 @@ public class DriverTransferSlipOrder : BaseEntityWithKey<int>
     public decimal CodAmount { get; set; }
     public decimal SourceFeeAmount { get; set; }
     public decimal DestFeeAmount { get; set; }
+    public Order Order { get; set; }
 }

@@ -23,5 +23,4 @@ public class LoanRepaymentSchedule : BaseEntityWithKey<int>
     public decimal? ActualInterestAmount { get; set; }
     public decimal? ActualInterestRate { get; set; }
     public string? Notes { get; set; }
-    public DateTimeOffset CalculatedDueDate { get; set; }
 }

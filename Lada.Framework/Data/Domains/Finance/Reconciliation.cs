@@ -1,4 +1,6 @@
 using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.Crm;
+using Lada.Framework.Data.Domains.Finance.Wallets;
 using Lada.Framework.Data.Enums;
 
 namespace Lada.Framework.Data.Domains.Finance;
@@ -34,4 +36,6 @@ public class Reconciliation : BaseEntityWithKey<int>
     public Guid? TransactionId { get; set; }
     public ICollection<ReconciliationOrder> Orders { get; set; }
     public int? TransferredBy { get; set; }
+    public Customer Customer { get; set; }
+    public Transaction Transaction { get; set; }
 }

@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.Orders;
 
 namespace Lada.Framework.Data.Domains.Finance;
 
@@ -23,4 +24,5 @@ public class ReconciliationOrder : BaseEntityWithKey<int>
     public DateTimeOffset? DeliveredDate { get; set; }
     public DateTimeOffset? CodCollectedDate { get; set; }
     public string? Note { get; set; }
+    public Order Order { get; set; }
 }

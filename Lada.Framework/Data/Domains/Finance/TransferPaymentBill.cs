@@ -1,5 +1,7 @@
 using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.Crm;
 using Lada.Framework.Data.Domains.Finance.Wallets;
+using Lada.Framework.Data.Domains.Medias;
 
 namespace Lada.Framework.Data.Domains.Finance;
 
@@ -22,4 +24,7 @@ public class TransferPaymentBill : BaseEntityWithKey<int>
     public string? ApprovedByUsername { get; set; }
     public DateTimeOffset? ApprovedDate { get; set; }
     public ICollection<TransferPaymentBillOrder> Orders { get; set; }
+    public Customer Customer { get; set; }
+    public int? ApprovedBy { get; set; }
+    public Media Media { get; set; }
 }

@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.Orders;
 
 namespace Lada.Framework.Data.Domains.Finance;
 
@@ -12,4 +13,5 @@ public class TransferPaymentBillOrder : BaseEntityWithKey<int>
     public int OrderId { get; set; }
     public string OrderCode { get; set; }
     public decimal TransferFeeAmount { get; set; }
+    public Order Order { get; set; }
 }

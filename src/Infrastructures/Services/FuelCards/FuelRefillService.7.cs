@@ -102,7 +102,7 @@ public partial class FuelRefillService : IFuelRefillService
         // link creation time.
         var photoItems = fuelRefill.FuelRefillMedias
             .Where(fm => !fm.IsDeleted)
-            .OrderBy(fm => fm.CreateTime)
+            .OrderBy(fm => fm.CreatedTime)
             .Select(fm => new TruckActivityMediaItem
             {
                 Id          = fm.Media.Id,

@@ -20,7 +20,7 @@ public partial class FuelRefillService
             .Include(x => x.Driver)
             .Include(x => x.FuelCard)
             .Where(x => x.TruckId == truckId && !x.IsDeleted)
-            .OrderBy(x => x.CreationDate)
+            .OrderBy(x => x.CreatedTime)
             .ToListAsync();
 
         var minResponse = await _appConfigService.GetConfigValueAsync(AppConfigKeys.FuelRefillMinQuotaUnitPrice);

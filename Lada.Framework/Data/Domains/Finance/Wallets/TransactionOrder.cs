@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.Orders;
 
 namespace Lada.Framework.Data.Domains.Finance.Wallets;
 
@@ -13,4 +14,5 @@ public class TransactionOrder : BaseEntityWithKey<int>
     public decimal CodAmount { get; set; }
     public decimal SourceFeeAmount { get; set; }
     public decimal DestFeeAmount { get; set; }
+    public Order Order { get; set; }
 }
