@@ -5,6 +5,7 @@ using Soldevel.BackEnd.Infrastructures.DTO.Models.Categories;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Finance.Quotations;
+using Route = Lada.Framework.Data.Domains.Finance.Quotations.Route;
 using Lada.Framework.Infrastructures.Helpers;
 using System;
 using System.Runtime.ConstrainedExecution;
@@ -24,7 +25,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
             CreateMap<Location, LocationItem>()
                 .ForMember(dest => dest.Type, opt => opt.MapFrom(src => src.Type.GetDescription()))
                 .ForMember(dest => dest.LevelType, opt => opt.MapFrom(src => (int)src.LevelType))
-                .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src => src.CreatedTime.HasValue ? src.CreatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""))
+                .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src => string.Format("{0:dd/MM/yyyy HH:mm}", src.CreatedTime)))
                 .ForMember(dest => dest.UpdatedTime, opt => opt.MapFrom(src => src.UpdatedTime.HasValue ? src.UpdatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""))
                 .ForMember(dest => dest.CreatedBy, opt => opt.MapFrom(src => src.CreatedByUserName))
                 .ForMember(dest => dest.UpdatedBy, opt => opt.MapFrom(src => src.UpdatedByUserName)); ;
@@ -34,7 +35,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
 
             #region Menu
             CreateMap<Menu, MenuItem>()
-                .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src => src.CreatedTime.HasValue ? src.CreatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""))
+                .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src => string.Format("{0:dd/MM/yyyy HH:mm}", src.CreatedTime)))
                 .ForMember(dest => dest.UpdatedTime, opt => opt.MapFrom(src => src.UpdatedTime.HasValue ? src.UpdatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""))
                 .ForMember(dest => dest.CreatedBy, opt => opt.MapFrom(src => src.CreatedByUserName))
                 .ForMember(dest => dest.UpdatedBy, opt => opt.MapFrom(src => src.UpdatedByUserName))
@@ -55,7 +56,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
             #region Route
             CreateMap<Route, RouteModel>();
             CreateMap<Route, RouteItem>()
-              .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src => src.CreatedTime.HasValue ? src.CreatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""))
+              .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src => string.Format("{0:dd/MM/yyyy HH:mm}", src.CreatedTime)))
               .ForMember(dest => dest.UpdatedTime, opt => opt.MapFrom(src => src.UpdatedTime.HasValue ? src.UpdatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""));
             CreateMap<RouteModel, Route>();
             #endregion
@@ -63,7 +64,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
             #region EndPoints
             CreateMap<EndPoints, EndPointsModel>();
             CreateMap<EndPoints, EndPointsItem>()
-              .ForMember(dest => dest.CreatedTimeDisplay, opt => opt.MapFrom(src => src.CreatedTime.HasValue ? src.CreatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""))
+              .ForMember(dest => dest.CreatedTimeDisplay, opt => opt.MapFrom(src => string.Format("{0:dd/MM/yyyy HH:mm}", src.CreatedTime)))
               .ForMember(dest => dest.UpdatedTimeDisplay, opt => opt.MapFrom(src => src.UpdatedTime.HasValue ? src.UpdatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""));
             CreateMap<EndPointsModel, EndPoints>();
             #endregion
