@@ -1,10 +1,8 @@
+using Lada.Framework.Data.Enums;
+using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
+
 namespace Soldevel.BackEnd.Infrastructures.DTO
 {
-    /// <summary>
-    /// The categories and agency wrappers of MappingExtensions, apart from the other domains' so
-    /// that the category services compile without waiting on every part. The agency ones map
-    /// directly, as the CRM shortcuts they stand for do.
-    /// </summary>
     public static partial class MappingExtensions
     {
         #region Categories
@@ -88,27 +86,6 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
 
 
         #endregion
-        #endregion
-        #region Agency
-        public static Models.Categories.AgencyModel ToModel(this Lada.Framework.Data.Domains.Categories.Agency entity)
-        {
-            return entity.MapTo<Lada.Framework.Data.Domains.Categories.Agency, Models.Categories.AgencyModel>();
-        }
-
-        public static Items.Categories.AgencyItem ToItem(this Lada.Framework.Data.Domains.Categories.Agency entity)
-        {
-            return entity.MapTo<Lada.Framework.Data.Domains.Categories.Agency, Items.Categories.AgencyItem>();
-        }
-
-        public static Lada.Framework.Data.Domains.Categories.Agency ToEntity(this Models.Categories.AgencyModel model)
-        {
-            return model.MapTo<Models.Categories.AgencyModel, Lada.Framework.Data.Domains.Categories.Agency>();
-        }
-
-        public static List<Items.Categories.AgencyItem> ToItem(this List<Lada.Framework.Data.Domains.Categories.Agency> entity)
-        {
-            return entity.MapTo<List<Lada.Framework.Data.Domains.Categories.Agency>, List<Items.Categories.AgencyItem>>();
-        }
         #endregion
     }
 }
