@@ -10,7 +10,7 @@ public class FuelCardHandover : BaseEntityWithKey<int>
 {
     public int FuelCardId { get; set; }
     public FuelCard FuelCard { get; set; }
-    public FuelCardActionType ActionType { get; set; }
+    public FuelCardHandoverAction ActionType { get; set; }
     public int? FromUserId { get; set; }
     public int? ToUserId { get; set; }
     public FuelCardHandoverStatus Status { get; set; }

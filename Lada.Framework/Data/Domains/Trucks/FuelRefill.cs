@@ -14,7 +14,7 @@ public class FuelRefill : BaseEntityWithKey<int>
     public int DriverId { get; set; }
     public User Driver { get; set; }
     public DateTimeOffset RefillTime { get; set; }
-    public int? PreviousOdo { get; set; }
+    public int PreviousOdo { get; set; }
     public int CurrentOdo { get; set; }
     public int DistanceKm { get; set; }
     public decimal FuelQuotaPer100Km { get; set; }

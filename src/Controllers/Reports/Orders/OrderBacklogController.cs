@@ -130,7 +130,7 @@ namespace Soldevel.BackEnd.Controllers.Reports.Orders
                 var agencyTok = obj["AgencyIds"];
                 if (agencyTok != null && agencyTok.Type == JTokenType.Array)
                 {
-                    var selected = agencyTok.ToObject<List<int>>();
+                    List<int> selected = agencyTok.ToObject<List<int>>();
                     var effective = selected?.Where(id => allowedIds.Contains(id)).ToList();
                     obj["AgencyIds"] = JArray.FromObject(effective != null && effective.Count > 0 ? effective : allowedIds);
                 }

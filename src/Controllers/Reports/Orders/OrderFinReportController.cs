@@ -1,5 +1,4 @@
 using Lada.Framework.Data.Enums;
-using Lada.Framework.Data.Models;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures;
 using Lada.Framework.Infrastructures.Helpers;

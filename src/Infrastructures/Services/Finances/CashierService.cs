@@ -14,7 +14,6 @@ using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures.Helpers;
-using Lada.Framework.Infrastructures.Services.Services;
 using Microsoft.EntityFrameworkCore;
 using System.Data;
 using System.Linq;

@@ -15,7 +15,6 @@ using Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
 using Soldevel.BackEnd.Infrastructures.Services.Notifications;
 using Lada.Framework.Infrastructures.Services;
-using Lada.Framework.Infrastructures.Services.Identity;
 using Soldevel.BackEnd.Infrastructures.Services.Orders;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -24,7 +23,6 @@ using Soldevel.BackEnd.Infrastructures.Services.Network;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Finances;
 
-using Lada.Framework.Data.Domains.Software;
 using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Orders;
 

@@ -1,5 +1,4 @@
 using Dapper;
-using Lada.Framework.Common.Helpers;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.DTO;
 using System;
