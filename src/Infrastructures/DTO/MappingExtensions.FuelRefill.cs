@@ -57,6 +57,14 @@ namespace Soldevel.BackEnd.Infrastructures.DTO
             };
         }
 
+        /// <summary>
+        /// Convert a list of FuelRefill entities to FuelRefillItems, in the list's order
+        /// </summary>
+        public static List<FuelRefillItem> ToItems(this List<Lada.Framework.Data.Domains.Trucks.FuelRefill> entities)
+        {
+            return entities.Select(x => x.ToItem()).ToList();
+        }
+
         #endregion
     }
 }

@@ -35,6 +35,7 @@ public partial class LadaDbContext
     public DbSet<FuelCardStatementImport> FuelCardStatementImports { get; set; }
     public DbSet<FuelCardTransaction> FuelCardTransactions { get; set; }
     public DbSet<Income> Income { get; set; }
+    public DbSet<IncomeHistory> IncomeHistories { get; set; }
     public DbSet<IncomeCategory> IncomeCategories { get; set; }
     public DbSet<LoanInterestPeriod> LoanInterestPeriods { get; set; }
     public DbSet<LoanRepaymentSchedule> LoanRepaymentSchedules { get; set; }

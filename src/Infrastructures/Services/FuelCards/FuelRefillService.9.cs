@@ -1,6 +1,7 @@
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using Lada.Framework.Data.Domains.Trucks;
+using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Soldevel.BackEnd.Infrastructures.Hubs;
 using Microsoft.AspNetCore.SignalR;
@@ -23,7 +24,7 @@ public partial class FuelRefillService : IFuelRefillService
     {
         // Lấy ODO của refill hiện tại cho xe (đã xác nhận hoặc chưa xác nhận)
         var lastRefill = await _fuelRefillRepository.Query()
-            .Where(x => x.TruckId == truckId && !x.IsDeleted && x.Status != 2 // Lấy cả đã xác nhận và chưa xác nhận
+            .Where(x => x.TruckId == truckId && !x.IsDeleted && x.Status != FuelRefillStatus.Rejected // Lấy cả đã xác nhận và chưa xác nhận
                        && x.Id != excludeRefillId // Loại trừ chính refill đang xét
                        && (x.RefillTime < refillTime || (x.RefillTime == refillTime && x.Id < excludeRefillId)))
             .OrderByDescending(x => x.RefillTime)
@@ -46,7 +47,7 @@ public partial class FuelRefillService : IFuelRefillService
 
         // Nếu không có refill, fallback về TruckActivity
         var lastActivity = await _truckActivityRepository.Query()
-            .Where(a => a.TruckId == truckId && !a.IsDeleted && a.ActionType == 1
+            .Where(a => a.TruckId == truckId && !a.IsDeleted && a.ActionType == ActionType.Received
                        && a.CurrentOdo != null && a.CreatedTime <= refillTime)
             .OrderByDescending(a => a.CreatedTime)
             .ThenByDescending(a => a.Id)
