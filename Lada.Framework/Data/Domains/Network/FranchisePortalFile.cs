@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Enums;
 
 namespace Lada.Framework.Data.Domains.Network;
 

@@ -1,3 +1,4 @@
+using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Domains.Network;
 using Lada.Framework.DTO;
 

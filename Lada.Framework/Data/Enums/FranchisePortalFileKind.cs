@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace Lada.Framework.Data.Domains.Network;
+namespace Lada.Framework.Data.Enums;
 
 public enum FranchisePortalFileKind
 {
