@@ -27,7 +27,7 @@ public class FranchiseSettlementMonthlyJob
         // With no user id and a fixed source tag, these runs are distinguishable from manual
         // generation. A re-run over the same period shows up as refreshed or skipped rather than
         // created.
-        var result = await _service.GenerateForPeriodAsync(period, userId: null, source: "franchise-settlement-monthly");
+        var result = await _service.GenerateForPeriodAsync(period, agencyId: null, actorUserName: "franchise-settlement-monthly");
         _logger.LogInformation("[FranchiseSettlementMonthlyJob] Kỳ {Period}: tạo {Created}, làm mới {Refreshed}, bỏ qua {Skipped}",
             period, result.Created, result.Refreshed, result.Skipped);
     }

@@ -56,3 +56,11 @@ public enum InternalPriceDisplayStatus
     Expired = 5,
     Cancelled = 6
 }
+
+/// <summary>How far one route/weight step of the internal tables is out of balance.</summary>
+public enum InternalPriceBalanceLevel
+{
+    Ok = 0,
+    Warning = 1,
+    Error = 2
+}

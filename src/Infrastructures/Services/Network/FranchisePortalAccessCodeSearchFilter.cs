@@ -1,12 +1,9 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Soldevel.BackEnd.Infrastructures.Services.CRM;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.DTO.Network;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures.Services.Network;
-using Lada.Framework.Infrastructures.Services.Repositories;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

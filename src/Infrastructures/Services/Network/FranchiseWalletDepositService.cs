@@ -1,4 +1,3 @@
-using Lada.Framework.Data.Contexts;
 using Lada.Framework.Data.Domains.BaseEntities;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Network;

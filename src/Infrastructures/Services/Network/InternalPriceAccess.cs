@@ -1,4 +1,3 @@
-using Soldevel.BackEnd.Modules.Admin.Users.Accounts.Sessions;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 

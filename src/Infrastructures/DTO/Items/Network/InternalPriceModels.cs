@@ -61,6 +61,14 @@ public class InternalPriceResult<T> : BaseResult
         // Errors and Warnings stay empty.
         return new InternalPriceResult<T> { Result = Result.Error, Message = message, IsNotFound = true };
     }
+
+    /// <summary>The request itself is not acceptable (missing or malformed input).</summary>
+    public static InternalPriceResult<T> BadRequest(string message) =>
+        new InternalPriceResult<T> { Result = Result.BadRequest, Message = message, Errors = new List<string> { message } };
+
+    /// <summary>The data changed under the caller (another session won the race); reload and retry.</summary>
+    public static InternalPriceResult<T> Conflict(string message) =>
+        new InternalPriceResult<T> { Result = Result.Conflict, Message = message, Errors = new List<string> { message } };
 }
 
 /// <summary>

@@ -1,4 +1,3 @@
-using Lada.Framework.Data.Domains.Masters;
 using Lada.Framework.Data.Domains.Network;
 using Microsoft.AspNetCore.Http;
 using System.ComponentModel.DataAnnotations;
