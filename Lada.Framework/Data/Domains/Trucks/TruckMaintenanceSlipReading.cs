@@ -22,6 +22,6 @@ public class TruckMaintenanceSlipReading : BaseEntityWithKey<int>
     public int RematchCount { get; set; }
     public int? InputTokens { get; set; }
     public int? OutputTokens { get; set; }
-    public int? DurationMs { get; set; }
+    public long DurationMs { get; set; }
     public string? ErrorMessage { get; set; }
 }
