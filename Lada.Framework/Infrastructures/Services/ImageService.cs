@@ -87,8 +87,17 @@ public class ImageService : IImageService
         var systemPath = MediaStorage.NewSystemPath(MediaStorage.FolderOf(imageType), extension);
         await _storage.WriteAsync(systemPath, stored);
 
+        // Cover images are what link previews show: their OG image is made at once.
+        string? ogImageUrl = null;
+        if (imageType is ImageType.PostThumb or ImageType.ProductThumb or ImageType.JobPostThumb)
+        {
+            var fullPath = await _storage.FullPathAsync(systemPath);
+            if (fullPath != null) ogImageUrl = await GenerateOgImageFromWebpAsync(fullPath);
+        }
+
         return new MediaProcessResult
         {
+            OgImageUrl = string.IsNullOrEmpty(ogImageUrl) ? null : ogImageUrl,
             Result = Result.Success,
             Message = "Upload thành công",
             SystemPath = systemPath,

@@ -1,11 +1,9 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
 using Soldevel.BackEnd.Infrastructures.Services.Cms;
-using Lada.Framework.Data.Domains.Common;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures;
 using Lada.Framework.Infrastructures.Helpers;
-using Lada.Framework.Services.SysOptions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

@@ -3,7 +3,6 @@ using Soldevel.BackEnd.Infrastructures.Services.Cms;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures;
 using Lada.Framework.Infrastructures.Helpers;
-using Lada.Framework.Services.SysUsers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

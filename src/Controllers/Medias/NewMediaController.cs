@@ -1,7 +1,5 @@
-using Soldevel.BackEnd.Attributes;
 using Lada.Framework.DTO;
 using Lada.Framework.Data.Enums;
-using Lada.Framework.Data.Enums.AppEnums;
 using Lada.Framework.Infrastructures.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

@@ -64,7 +64,7 @@ public class SearchApiLogCleanupJob
             // with no SentAt stay whatever their age, and they use the same cutoff as the call
             // log.
             var deletedNotifications = await _context.Set<SearchUrlNotification>()
-                .Where(x => x.Status != UrlNotificationStatus.NotSent && x.SentAt != null && x.SentAt < logThreshold)
+                .Where(x => x.Status != SearchNotificationStatus.Pending && x.SentAt != null && x.SentAt < logThreshold)
                 .ExecuteDeleteAsync();
 
             result.Message = $"Đã xoá {deletedLogs} dòng nhật ký lời gọi (quá {logRetentionDays} ngày), " +

@@ -8,6 +8,8 @@ public class MediaProcessResult : BaseResult
 {
     public string? SystemPath { get; set; }
     public string? Url { get; set; }
+    /// <summary>URL of the 1200x630 preview image made beside a cover (thumb) image; null for other uses.</summary>
+    public string? OgImageUrl { get; set; }
     public string? FileName { get; set; }
     public Guid? MediaId { get; set; }
     public int Width { get; set; }

@@ -5,4 +5,5 @@ public class UploadPictureResult : BaseResult
 {
     public Guid Id { get; set; }
     public string? Url { get; set; }
+    public string? OgImageUrl { get; set; }
 }

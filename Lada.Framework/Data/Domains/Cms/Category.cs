@@ -11,7 +11,7 @@ public class Category : BaseEntityWithKey<int>
     public string? Name { get; set; }
     public string? Description { get; set; }
     public int DisplayOrder { get; set; }
-    public int? ParentId { get; set; }
+    public int ParentId { get; set; }
     public int? UrlRecordId { get; set; }
     public bool IsFeatured { get; set; }
     public ContentType ContentType { get; set; }

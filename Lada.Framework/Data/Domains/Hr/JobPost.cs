@@ -25,4 +25,6 @@ public class JobPost : BaseEntityWithKey<int>
     public virtual ICollection<JobPostTag> JobPostTags { get; set; } = new List<JobPostTag>();
     /// <summary>Ảnh chia sẻ mạng xã hội (Open Graph).</summary>
     public string? OgImage { get; set; }
+    /// <summary>SEO address of the job post page.</summary>
+    public virtual Lada.Framework.Data.Domains.Cms.UrlRecord? UrlRecord { get; set; }
 }

@@ -14,7 +14,7 @@ public class BotVisitDaily : BaseEntityWithKey<int>
     public int Hits { get; set; }
     public int HitsOk { get; set; }
     public int HitsError { get; set; }
-    public int? LastStatusCode { get; set; }
+    public int LastStatusCode { get; set; }
     public DateTimeOffset? LastSeenAt { get; set; }
     public bool InSitemap { get; set; }
 }

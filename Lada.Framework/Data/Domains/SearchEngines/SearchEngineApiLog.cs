@@ -6,7 +6,7 @@ namespace Lada.Framework.Data.Domains.SearchEngines;
 /// <summary>
 /// One call to a search engine API, for quota and troubleshooting.
 /// </summary>
-public class SearchEngineApiLog : BaseEntityWithKey<int>
+public class SearchEngineApiLog : BaseEntityWithKey<Guid>
 {
     public SearchEngine Engine { get; set; }
     public string? Action { get; set; }

@@ -6,10 +6,10 @@ namespace Lada.Framework.Data.Domains.SearchEngines;
 /// <summary>
 /// Latest index inspection of a URL by a search engine.
 /// </summary>
-public class SearchIndexStatus : BaseEntityWithKey<int>
+public class SearchIndexStatus : BaseEntityWithKey<Guid>
 {
     public SearchEngine Engine { get; set; }
-    public int SearchUrlId { get; set; }
+    public Guid SearchUrlId { get; set; }
     public string? Verdict { get; set; }
     public string? CoverageState { get; set; }
     public string? IndexingState { get; set; }

@@ -6,10 +6,10 @@ namespace Lada.Framework.Data.Domains.SearchEngines;
 /// <summary>
 /// A change of a URL index state, kept for the trend.
 /// </summary>
-public class SearchIndexStatusHistory : BaseEntityWithKey<int>
+public class SearchIndexStatusHistory : BaseEntityWithKey<Guid>
 {
     public SearchEngine Engine { get; set; }
-    public int SearchUrlId { get; set; }
+    public Guid SearchUrlId { get; set; }
     public string? CoverageState { get; set; }
     public string? Verdict { get; set; }
     public DateTimeOffset? LastCrawlTime { get; set; }

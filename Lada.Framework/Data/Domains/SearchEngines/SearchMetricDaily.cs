@@ -6,7 +6,7 @@ namespace Lada.Framework.Data.Domains.SearchEngines;
 /// <summary>
 /// Search analytics of a day (clicks, impressions, position) at one level.
 /// </summary>
-public class SearchMetricDaily : BaseEntityWithKey<int>
+public class SearchMetricDaily : BaseEntityWithKey<Guid>
 {
     public SearchEngine Engine { get; set; }
     public SearchMetricLevel Level { get; set; }
@@ -19,5 +19,5 @@ public class SearchMetricDaily : BaseEntityWithKey<int>
     public long Clicks { get; set; }
     public long Impressions { get; set; }
     /// <summary>Average position times impressions, so positions can be summed and averaged again.</summary>
-    public double PositionWeighted { get; set; }
+    public decimal PositionWeighted { get; set; }
 }

@@ -6,7 +6,7 @@ namespace Lada.Framework.Data.Domains.SearchEngines;
 /// <summary>
 /// State of a sitemap as a search engine reports it.
 /// </summary>
-public class SearchSitemapStatus : BaseEntityWithKey<int>
+public class SearchSitemapStatus : BaseEntityWithKey<Guid>
 {
     public SearchEngine Engine { get; set; }
     public string? SitemapUrl { get; set; }

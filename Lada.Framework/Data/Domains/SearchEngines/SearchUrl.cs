@@ -6,7 +6,7 @@ namespace Lada.Framework.Data.Domains.SearchEngines;
 /// <summary>
 /// A public URL of the site as the sitemap lists it, the unit search-engine state is kept for.
 /// </summary>
-public class SearchUrl : BaseEntityWithKey<int>
+public class SearchUrl : BaseEntityWithKey<Guid>
 {
     public string? Url { get; set; }
     /// <summary>Path of the URL below the site root (lower case, no trailing slash); one live row a path.</summary>
@@ -16,7 +16,7 @@ public class SearchUrl : BaseEntityWithKey<int>
     public int? EntityId { get; set; }
     public int? UrlRecordId { get; set; }
     public DateTimeOffset? SitemapLastmod { get; set; }
-    public double? SitemapPriority { get; set; }
+    public decimal? SitemapPriority { get; set; }
     public bool InSitemap { get; set; }
     public DateTimeOffset FirstSeenAt { get; set; }
     public DateTimeOffset LastSeenAt { get; set; }

@@ -1,9 +1,7 @@
 using AutoMapper;
-using Lada.Framework.Data.Domains.Accounting;
 using Lada.Framework.Data.Domains.Crm;
 using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Crm;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.Authentication;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Crm;
 
 namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles

@@ -18,7 +18,6 @@ using Lada.Framework.DTO;
 using Lada.Framework.Infrastructures.Services;
 using Lada.Framework.Infrastructures.Helpers;
 using AutoMapper;
-using Lada.Framework.Extensions;
 using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Cms

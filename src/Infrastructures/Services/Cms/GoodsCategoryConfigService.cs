@@ -17,7 +17,6 @@ using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using static Lada.Framework.Infrastructures.Services.PriceAxisRule;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Cms;
 

@@ -1,3 +1,19 @@
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.Cms;
+using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
+using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
+using Lada.Framework.Infrastructures.Services;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
+using Soldevel.BackEnd.Infrastructures.AppSettings;
+using Soldevel.BackEnd.Infrastructures.DTO.Items.Cms;
+using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
+using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
+using Soldevel.BackEnd.Infrastructures.DTO.Results.Cms;
+
 namespace Soldevel.BackEnd.Infrastructures.Services.Cms;
 
 /// <summary>

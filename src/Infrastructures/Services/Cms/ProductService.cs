@@ -1,8 +1,6 @@
 using AutoMapper;
 using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Cms;
-using Lada.Framework.Data.Domains.Finance.AccountEntries;
-using Lada.Framework.Data.Domains.Finance.Invoices;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.Infrastructures.Helpers;
@@ -25,8 +23,6 @@ using Microsoft.EntityFrameworkCore.Storage;
 using static System.Net.Mime.MediaTypeNames;
 using System.Runtime.CompilerServices;
 using Lada.Framework.Data.Domains.Categories;
-using Soldevel.BackEnd.Infrastructures.Services.ContentStore;
-using Soldevel.BackEnd.Infrastructures.Services.Validation.Blocks;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Cms
 {

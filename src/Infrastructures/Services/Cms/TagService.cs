@@ -1,5 +1,6 @@
 using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Cms;
+using Lada.Framework.Data.Domains.Hr;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;

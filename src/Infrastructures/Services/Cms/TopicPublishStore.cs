@@ -34,6 +34,21 @@ public partial class TopicPublishStore : ITopicPublishStore
     }
 
     /// <summary>
+    /// Ghi snapshot xuất bản của topic.
+    /// </summary>
+    public async Task<bool> SavePublishedAsync(int topicId, string? publishedBlocksJson, DateTimeOffset publishedAt, int userId, string userName)
+    {
+        var topic = await _topicRepository.Query().FirstOrDefaultAsync(t => t.Id == topicId);
+        if (topic == null) return false;
+
+        topic.PublishedBlocksJson = publishedBlocksJson;
+        topic.PublishedAt = publishedAt;
+        topic.PublishedByUserName = userName;
+        topic.UpdateCommonInt(userId, userName);
+        return await _topicRepository.UpdateAsync(topic) > 0;
+    }
+
+    /// <summary>
     /// Xoá các link preview đã hết hạn của topic và tạo link preview mới.
     /// </summary>
     public async Task AddPreviewLinkAsync(int topicId, string tokenHash, DateTimeOffset expiresAt, DateTimeOffset now, int userId, string userName)

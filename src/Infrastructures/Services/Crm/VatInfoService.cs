@@ -9,7 +9,6 @@ using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.Infrastructures;
 using Microsoft.EntityFrameworkCore;
-using Lada.Framework.Core;
 using CrmCustomer = Lada.Framework.Data.Domains.Crm.Customer;
 using CrmVatInfo = Lada.Framework.Data.Domains.Crm.VatInfo;
 

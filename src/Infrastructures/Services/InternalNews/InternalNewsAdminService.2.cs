@@ -1,9 +1,7 @@
 using AutoMapper;
-using Lada.Framework.Data.Domains.Agencies;
 using Lada.Framework.Data.Domains.Cms;
 using Lada.Framework.Data.Domains.InternalNews;
 using Lada.Framework.Data.Domains.Notifications;
-using Lada.Framework.Data.Domains.Users;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
@@ -11,7 +9,6 @@ using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.InternalNews;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.InternalNews;
-using Soldevel.BackEnd.Infrastructures.Mappings;
 using Soldevel.BackEnd.Infrastructures.Services.Cms;
 using Soldevel.BackEnd.Infrastructures.Services.Notifications;
 using Microsoft.EntityFrameworkCore;

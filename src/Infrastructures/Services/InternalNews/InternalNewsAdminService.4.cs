@@ -3,7 +3,6 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.InternalNews;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.InternalNews;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
-using Soldevel.BackEnd.Infrastructures.DTO.Requests.InternalNews;
 using Soldevel.BackEnd.Infrastructures.Services.Cms;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.InternalNews;
@@ -11,8 +10,6 @@ using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.Infrastructures.Helpers;
-using Lada.Framework.Infrastructures.Models.Responses;
-using Lada.Framework.Infrastructures.Repositories.InternalNews;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 

@@ -1,11 +1,8 @@
 using AutoMapper;
-using Lada.Framework.Data.Contracts.InternalNews;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Domains.InternalNews;
 using Lada.Framework.Data.Enums;
-using Lada.Framework.Data.UnitOfWork.Contracts;
-using Soldevel.BackEnd.Commons.Services;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.InternalNews;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;

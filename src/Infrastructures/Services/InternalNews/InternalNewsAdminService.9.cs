@@ -1,10 +1,7 @@
 using Lada.Framework.Data.Domains.Categories;
-using Lada.Framework.Data.Domains.Content.Articles;
-using Lada.Framework.Data.Domains.Content.InternalNews;
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Enums;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.InternalNews;
-using Soldevel.BackEnd.Infrastructures.Services.Common;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews;

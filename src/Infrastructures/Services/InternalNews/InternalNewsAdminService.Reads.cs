@@ -1,4 +1,3 @@
-using Soldevel.BackEnd.Infrastructures.Constants;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.InternalNews;
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Enums;

@@ -1,5 +1,4 @@
 using System.Net;
-using Soldevel.BackEnd.Infrastructures.Services.SearchEngines.Models;
 using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.SearchEngines;

@@ -129,7 +129,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.SearchEngines
             // A limit of 0 or below becomes 1 and anything above 25000 becomes 25000; ParsePage
             // must get this clamped value, not the requested one, or the next-page check compares
             // against the wrong ceiling.
-            int rowLimit = Math.Clamp(request.RowLimit, 1, MaxRowLimit);
+            int rowLimit = Math.Clamp(request.RowLimit, 1, SearchAnalyticsRequest.MaxRowLimit);
 
             // The body is serialized once and reused by every retry; each attempt wraps it in
             // fresh content because a sent HttpRequestMessage cannot be sent again.

@@ -86,7 +86,7 @@ public class SearchNotificationOutbox : ISearchNotificationOutbox
         string? error = null;
         // This is the first check, on the caller's input alone. It sets path, which is later
         // appended to the base address.
-        if (!UrlRedirectHelper.TryNormalizeToUrl(input, ref path, ref error))
+        if (!UrlRedirectHelper.TryNormalizeToUrl(input, out path, out error))
         {
             return await SkipAsync(input, type, "URL không thuộc website này hoặc có hình dạng nguy hiểm: " + error, cancellationToken);
         }
@@ -101,7 +101,7 @@ public class SearchNotificationOutbox : ISearchNotificationOutbox
         string? normalizeError = null;
         // The combined address is normalised again, so a bad configured base is caught here, not
         // just a bad input.
-        if (!UrlRedirectHelper.TryNormalizeToUrl(baseUrl.TrimEnd('/') + path, ref normalizedPath, ref normalizeError))
+        if (!UrlRedirectHelper.TryNormalizeToUrl(baseUrl.TrimEnd('/') + path, out normalizedPath, out normalizeError))
         {
             return await SkipAsync(input, type, $"Địa chỉ dựng từ {BaseUrlConfigKey} không thuộc website này: " + normalizeError, cancellationToken);
         }

@@ -15,7 +15,7 @@ public class UrlRecordConfiguration : IEntityTypeConfiguration<UrlRecord>
         builder.HasOne(u => u.Topic).WithOne(t => t.UrlRecord).HasForeignKey<UrlRecord>(u => u.TopicId);
         builder.HasOne(u => u.Tag).WithOne(t => t.UrlRecord).HasForeignKey<UrlRecord>(u => u.TagId);
         builder.HasOne(u => u.Category).WithOne(c => c.UrlRecord).HasForeignKey<UrlRecord>(u => u.CategoryId);
-        builder.HasOne(u => u.JobPost).WithMany().HasForeignKey(u => u.JobPostId);
+        builder.HasOne(u => u.JobPost).WithOne(j => j.UrlRecord).HasForeignKey<UrlRecord>(u => u.JobPostId);
         builder.HasIndex(u => u.Slug);
     }
 }

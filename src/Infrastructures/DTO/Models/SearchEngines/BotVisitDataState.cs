@@ -11,6 +11,12 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Models.SearchEngines
         ChuaGhiLanNao = 0,
         DaGhi = 1,
         KhoangNayChuaCoSo = 2,
-        DangTat = 3
+        DangTat = 3,
+
+        // Names the bot visit service reads the same states by.
+        ChuaCoDuLieu = ChuaGhiLanNao,
+        CoSo = DaGhi,
+        TrongTheoBot = KhoangNayChuaCoSo,
+        TatCung = DangTat
     }
 }

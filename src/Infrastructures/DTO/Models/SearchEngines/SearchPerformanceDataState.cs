@@ -15,6 +15,10 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Models.SearchEngines
         KhoangNayChuaCoSo = 2,
 
         /// <summary>Lần lấy gần nhất đã thành công nhưng quá 3 ngày chưa có lần lấy mới thành công.</summary>
-        CuHonKyVong = 3
+        CuHonKyVong = 3,
+
+        // Names the performance service reads the same states by.
+        BinhThuong = DaKeo,
+        CoTheCu = CuHonKyVong
     }
 }
