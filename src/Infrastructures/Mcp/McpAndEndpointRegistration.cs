@@ -1,6 +1,4 @@
 using System.Security.Cryptography;
-using Lada.Framework.DTO.Results.Auth;
-using Lada.Framework.Services.AuthService.OAuth;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.ContentStore;
 using Soldevel.BackEnd.Infrastructures.Mcp.Analytics;
 

@@ -13,5 +13,6 @@ public class ContentAccessToken : BaseEntityWithKey<int>
     public DateTimeOffset? ExpiresAt { get; set; }
     public DateTimeOffset? LastUsedAt { get; set; }
     public DateTimeOffset? RevokedAt { get; set; }
-    public string? RevokedReason { get; set; }
+    public int? RevokedBy { get; set; }
+    public string? RevokeReason { get; set; }
 }

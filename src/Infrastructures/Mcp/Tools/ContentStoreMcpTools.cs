@@ -104,21 +104,6 @@ public sealed class UpdateTopicStatusTool()
     }
 }
 
-public sealed class GetArticleInput
-{
-    public int? ArticleId { get; set; }
-
-    public string? TopicCode { get; set; }
-
-    public string? Slug { get; set; }
-
-    public bool IncludeBody { get; set; } = true;
-
-    public bool IncludeImages { get; set; } = true;
-
-    public bool IncludeScore { get; set; } = true;
-}
-
 public sealed class ListArticlesInput
 {
     public ContentArticleStatus? Status { get; set; }

@@ -1,4 +1,3 @@
-using Lada.Framework.AutoMapper;
 using System.Diagnostics;
 using System.Linq.Expressions;
 using System.Net.Http.Headers;

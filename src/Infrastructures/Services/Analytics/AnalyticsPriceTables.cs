@@ -1,4 +1,3 @@
-using Lada.Framework.Data.Domains.Catalog;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.EntityFrameworkCore;

@@ -1,4 +1,3 @@
-using Soldevel.BackEnd.Infrastructures.Analytics;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Analytics;
 

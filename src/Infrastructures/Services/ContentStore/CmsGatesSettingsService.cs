@@ -1,6 +1,5 @@
 using Dapper;
 using Microsoft.Data.SqlClient;
-using Soldevel.BackEnd.Infrastructures.Data;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore;
 

@@ -1,8 +1,5 @@
-using Soldevel.BackEnd.Infrastructures.DTO.Inputs.ContentStore;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.ContentStore;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
-using Soldevel.BackEnd.Infrastructures.Services.Specializeds;
-using Soldevel.BackEnd.Infrastructures.Services.Specializeds.ContentStorage;
 using Lada.Framework.Data;
 using Lada.Framework.Data.Domains.ContentStore;
 using Lada.Framework.Data.Enums;

@@ -3,7 +3,6 @@ using Lada.Framework.Data.Domains.ContentStore;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.Infrastructures.Helpers;
-using Lada.Framework.Utilities.HTML;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Text;

@@ -1,4 +1,3 @@
-using Lada.Framework.Data.Contexts;
 using Lada.Framework.Data.Domains.ContentStore;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;

@@ -7,10 +7,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore;
 
 public partial class ContentArticleService : IContentArticleService
 {
-    private const int SlugSuggestionTries = 20;
-
-    private const int SlugMaxLength = 200;
-
     /// <summary>
     /// Checks article slugs first, then address records; only the first holder found is reported.
     /// An empty, over-long or badly formed slug returns unavailable with a message and no database

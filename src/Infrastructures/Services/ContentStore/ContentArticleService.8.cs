@@ -4,9 +4,7 @@ using System.Text.Json;
 using Dapper;
 using Lada.Framework.Data.Domains.ContentStore;
 using Lada.Framework.Data.Enums;
-using Lada.Framework.Data.Persistence.UnitOfWork;
 using Lada.Framework.Infrastructures.Helpers;
-using Lada.Framework.Services;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.ContentStore;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -17,7 +15,7 @@ public partial class ContentArticleService : IContentArticleService
     /// <summary>
     /// Gán người cho bài (AuthorId/CheckerId).
     /// </summary>
-    public async Task<ContentStoreResult<ContentArticleDetailModel>> SetPeople(ContentActor actor, ContentArticlePeopleModel model)
+    public async Task<ContentStoreResult<ContentArticleDetailModel>> SetPeople(ContentArticlePeopleModel model, ContentActor actor)
     {
         // A null actor becomes an empty one, so Touch and the audit entry always get an instance;
         // their fields then hold whatever the default constructor sets.

@@ -1,5 +1,3 @@
-using Lada.Framework.DTO.Results.Auth;
-using Soldevel.BackEnd.Infrastructures.DTO.Constants;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.ContentStore;
 using Soldevel.BackEnd.Infrastructures.Mcp;
 

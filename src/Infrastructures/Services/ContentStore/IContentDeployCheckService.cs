@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using Dapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;
-using Soldevel.BackEnd.Infrastructures.Data;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore;
 
