@@ -9,6 +9,7 @@ public class JobPost : BaseEntityWithKey<int>
 {
     public string? Title { get; set; }
     public int AgencyId { get; set; }
+    public string? Department { get; set; }
     public string? Position { get; set; }
     public decimal MinSalary { get; set; }
     public decimal MaxSalary { get; set; }
