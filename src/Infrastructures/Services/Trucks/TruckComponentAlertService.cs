@@ -55,8 +55,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
                     alert.ResolvedAt
                 };
 
-            if (scope.FilterByAgency)
-                query = query.Where(x => x.AgencyId != null && scope.AgencyIds.Contains(x.AgencyId.Value));
+            if (!scope.IsUnrestricted)
+                query = query.Where(x => x.AgencyId != null && scope.AgencyIds.Contains(x.AgencyId));
 
             // Các filter query thô từ SmartTableParam (lưu tạm kiểu `object`, cần parse đúng kiểu)
             var queries = param.Queries;
