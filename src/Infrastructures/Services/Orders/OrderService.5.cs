@@ -31,7 +31,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
 {
     public partial class OrderService : IOrderService
     {
-        public async Task<OrderExcelExportResult> ExportOrderToExcelAsync(
+        public async Task<OrderExcelExportResult> ExportOrdersAsync(
             OrderExcelExportModel model)
         {
 
