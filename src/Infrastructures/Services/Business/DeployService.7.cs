@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
-using Forums.Backend.Infrastructures.Constants;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
