@@ -16,4 +16,12 @@ public class VatInvoice : BaseEntityWithKey<int>
     public int Status { get; set; }
     public int InvoiceDirection { get; set; }
     public int InvoiceCheckResult { get; set; }
+    public int TemplateCode { get; set; }
+    public string? InvoiceSymbol { get; set; }
+    public decimal AmountBeforeTax { get; set; }
+    public decimal TaxAmount { get; set; }
+    public decimal TotalAmount { get; set; }
+    public string? Currency { get; set; }
+    public string? Note { get; set; }
+    public DateTimeOffset SyncTime { get; set; }
 }
