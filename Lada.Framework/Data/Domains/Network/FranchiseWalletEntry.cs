@@ -32,6 +32,7 @@ public class FranchiseWalletEntry : BaseEntityWithKey<long>
 
     public int? PriceVersionId { get; set; }
     public string? PriceVersionCode { get; set; }
+    public int? PriceCellId { get; set; }
     public int? RouteId { get; set; }
     public decimal? ChargeWeightGram { get; set; }
 
@@ -47,6 +48,7 @@ public class FranchiseWalletEntry : BaseEntityWithKey<long>
     public string? Reason { get; set; }
 
     public int? CounterpartyAgencyId { get; set; }
+    public int? CashierUserId { get; set; }
     public string? CashierUserName { get; set; }
     public int? CashierAgencyId { get; set; }
 
