@@ -1,5 +1,6 @@
 using Lada.Framework.Data.Domains.Cms;
 using Lada.Framework.Data.Domains.Finance.Quotations;
+using Route = Lada.Framework.Data.Domains.Finance.Quotations.Route;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;

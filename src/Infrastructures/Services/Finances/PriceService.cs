@@ -6,6 +6,7 @@ using Soldevel.BackEnd.Infrastructures.DTO.Results.Finances;
 using Lada.Framework.Data.Domains.Cms;
 using Lada.Framework.Data.Domains.Crm;
 using Lada.Framework.Data.Domains.Finance.Quotations;
+using Route = Lada.Framework.Data.Domains.Finance.Quotations.Route;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;

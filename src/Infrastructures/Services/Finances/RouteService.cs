@@ -1,6 +1,7 @@
 using System;
 using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Finance.Quotations;
+using Route = Lada.Framework.Data.Domains.Finance.Quotations.Route;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
