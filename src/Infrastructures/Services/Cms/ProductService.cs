@@ -9,6 +9,7 @@ using Soldevel.BackEnd.Infrastructures.AppSettings;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Cms;
+using Soldevel.BackEnd.Infrastructures.Services.ContentStore;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;

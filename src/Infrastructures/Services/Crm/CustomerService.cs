@@ -13,6 +13,7 @@ using Soldevel.BackEnd.Infrastructures.DTO.Models.Users;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Crm;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Users;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
+using Soldevel.BackEnd.Infrastructures.Services.SocialChat;
 using Microsoft.EntityFrameworkCore;
 using Lada.Framework.Infrastructures.Services;
 using OfficeOpenXml;
