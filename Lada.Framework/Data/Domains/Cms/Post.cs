@@ -23,9 +23,9 @@ public class Post : BaseEntityWithKey<int>
     public int? AgencyId { get; set; }
     public int? ContentAuthorId { get; set; }
     public int? ContentCheckerId { get; set; }
-    /// <summary>FAQ block as JSON.</summary>
-    public string? Faqs { get; set; }
     public virtual UrlRecord? UrlRecord { get; set; }
     public virtual ICollection<PostTag> PostTags { get; set; } = new List<PostTag>();
     public virtual ICollection<PostCategory> PostCategories { get; set; } = new List<PostCategory>();
+    /// <summary>Questions and answers shown under the post (FAQ rich result).</summary>
+    public virtual ICollection<Faq> Faqs { get; set; } = new List<Faq>();
 }

@@ -18,6 +18,7 @@ public partial class LadaDbContext
     public DbSet<Post> Posts { get; set; }
     public DbSet<PostTag> PostTags { get; set; }
     public DbSet<PostCategory> PostCategories { get; set; }
+    public DbSet<Faq> Faqs { get; set; }
     public DbSet<Product> Products { get; set; }
     public DbSet<ProductTag> ProductTags { get; set; }
     public DbSet<ProductCategory> ProductCategories { get; set; }

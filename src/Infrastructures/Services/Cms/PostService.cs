@@ -165,7 +165,7 @@ public class PostService : IPostService
         {
             return new PostResult
             {
-                Result = DTO.Result.Failed,
+                Result = Result.Failed,
                 Message = validationMessage,
             };
         }
@@ -249,7 +249,7 @@ public class PostService : IPostService
     {
         var result = new PostResult
         {
-            Result = DTO.Result.Success
+            Result = Result.Success
         };
 
         var postForUpdate = _postRepository.Query()
@@ -261,7 +261,7 @@ public class PostService : IPostService
         // field is changed.
         if (postForUpdate == null || model.Id <= 0)
         {
-            result.Result = DTO.Result.Failed;
+            result.Result = Result.Failed;
             result.Message = "Không tìm thấy bài viết yêu cầu!";
             return result;
         }
@@ -367,7 +367,7 @@ public class PostService : IPostService
         {
             // Any exception becomes an Error result carrying the full exception text; work already
             // saved before the failure is not rolled back here.
-            result.Result = DTO.Result.Error;
+            result.Result = Result.Error;
             result.Message = ex.ToString();
         }
 
@@ -493,7 +493,7 @@ public class PostService : IPostService
         }
         catch (Exception ex)
         {
-            result.Result = DTO.Result.Error;
+            result.Result = Result.Error;
             result.Message = ex.ToString();
             // On failure the id is reset to 0, so callers cannot mistake a partly created post for
             // a successful one.
@@ -526,7 +526,7 @@ public class PostService : IPostService
             var numRowsUpdate = await _postRepository.DeleteAsync(post);
             if (numRowsUpdate <= 0)
             {
-                result.Result = DTO.Result.Error;
+                result.Result = Result.Error;
                 result.Message = "Không thể xóa được";
             }
 
@@ -537,14 +537,14 @@ public class PostService : IPostService
                 var numUrlRowsUpdate = await _urlRecordRepository.DeleteAsync(urlItem);
                 if (numUrlRowsUpdate <= 0)
                 {
-                    result.Result = DTO.Result.Error;
+                    result.Result = Result.Error;
                     result.Message = "Không thể xóa urlrecord";
                 }
             }
         }
         else
         {
-            result.Result = DTO.Result.Failed;
+            result.Result = Result.Failed;
             result.Message = "Không tìm thấy bài viết yêu cầu";
         }
 
@@ -593,7 +593,7 @@ public class PostService : IPostService
         var result = new BaseResult();
         if (model.Id <= 0)
         {
-            result.Result = DTO.Result.Failed;
+            result.Result = Result.Failed;
             result.Message = "Yêu cầu không hợp lệ";
             return result;
         }
@@ -601,7 +601,7 @@ public class PostService : IPostService
         var post = await _postRepository.Query().FirstOrDefaultAsync(c => c.Id == model.Id);
         if (post == null || post.Id <= 0)
         {
-            result.Result = DTO.Result.Failed;
+            result.Result = Result.Failed;
             result.Message = "Không tìm thấy tin tuyển dụng yêu cầu";
             return result;
         }
@@ -609,7 +609,7 @@ public class PostService : IPostService
         // Setting the status a post already has is reported as Failed, and nothing is written.
         if (model.Status == post.Status)
         {
-            result.Result = DTO.Result.Failed;
+            result.Result = Result.Failed;
             result.Message = "Trạng thái tin đăng đang là: " + model.Status.GetDescription();
             return result;
         }
@@ -622,7 +622,7 @@ public class PostService : IPostService
             var numRowsUpdate = await _postRepository.UpdateAsync(post);
             if (numRowsUpdate <= 0)
             {
-                result.Result = DTO.Result.Error;
+                result.Result = Result.Error;
                 result.Message =
                     "Hệ thống không thể thực hiện yêu cầu lúc này, vui lòng thử lại sau!";
                 return result;
@@ -630,7 +630,7 @@ public class PostService : IPostService
         }
         catch (Exception ex)
         {
-            result.Result = DTO.Result.Error;
+            result.Result = Result.Error;
             result.Message = ex.ToString();
         }
 

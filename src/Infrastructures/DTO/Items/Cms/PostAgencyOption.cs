@@ -6,6 +6,7 @@ public class PostAgencyOption
     public int Id { get; set; }
     public string Code { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
-    public string DisplayName { get; set; } = string.Empty;
-    public string PublishStatus { get; set; } = string.Empty;
+    public string? DisplayName { get; set; }
+    /// <summary>Publish state of the agency's public profile; null when it has none.</summary>
+    public int? PublishStatus { get; set; }
 }

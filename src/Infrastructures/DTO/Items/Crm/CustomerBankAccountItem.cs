@@ -5,6 +5,7 @@ public class CustomerBankAccountItem
 {
     public int Id { get; set; }
     public int CustomerId { get; set; }
+    public string CustomerName { get; set; } = string.Empty;
     public string AccountNumber { get; set; } = string.Empty;
     public string AccountHolderName { get; set; } = string.Empty;
     public string BankCode { get; set; } = string.Empty;

@@ -5,6 +5,7 @@ public class VatInfoItem
 {
     public int Id { get; set; }
     public int CustomerId { get; set; }
+    public string CustomerName { get; set; } = string.Empty;
     public string CompanyName { get; set; } = string.Empty;
     public string TaxCode { get; set; } = string.Empty;
     public string Address { get; set; } = string.Empty;
