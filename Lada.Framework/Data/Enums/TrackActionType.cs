@@ -8,6 +8,8 @@ public enum TrackActionType
 {
     Create = 1,
     UPDATE = 2,
+    /// <summary>The name the analytics loader uses for <see cref="UPDATE"/> (a status update).</summary>
+    UpdateStatus = UPDATE,
     Cancel = 3,
     RemoveCancel = 4,
     Weight = 5,

@@ -22,10 +22,10 @@ public abstract class ContentStoreControllerBase : ControllerBase
         };
     }
 
-    protected IActionResult FromResult<T>(ContentStoreResult<T> r, int okStatus = StatusCodes.Status200OK)
+    protected IActionResult FromResult<T>(ContentStoreResult<T> r, int statusCode = StatusCodes.Status200OK)
     {
         if (r.Success)
-            return StatusCode(okStatus, r);
+            return StatusCode(statusCode, r);
 
         // On failure the same result object is still the body, and only the status comes from
         // ErrorCode.

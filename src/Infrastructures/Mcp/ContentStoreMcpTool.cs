@@ -168,6 +168,7 @@ public abstract class ContentStoreMcpTool<TInput> : McpServerTool
         outcome.Warnings,
         outcome.Extra,
         outcome.RowCount,
+        outcome.NextSteps,
         outcome.RequestId,
     };
 }

@@ -44,7 +44,7 @@ public static class McpPrincipal
             }
         }
 
-        foreach (var scope in OpenIddictExtensions.GetScopes(user))
+        foreach (var scope in OpenIddict.Abstractions.OpenIddictExtensions.GetScopes(user))
         {
             scopes.Add(scope);
         }
@@ -65,7 +65,7 @@ public static class McpPrincipal
         }
 
         // Only the first presenter is used when there are several.
-        var presenter = OpenIddictExtensions.GetPresenters(user).FirstOrDefault();
+        var presenter = OpenIddict.Abstractions.OpenIddictExtensions.GetPresenters(user).FirstOrDefault();
         if (!string.IsNullOrEmpty(presenter))
         {
             return "mcp:" + presenter;
@@ -87,7 +87,7 @@ public static class McpPrincipal
         // Audiences are gathered from both sources with trailing slashes removed, so they compare
         // the same way as the registry's normalized resources.
         var audiences = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var audience in OpenIddictExtensions.GetAudiences(user))
+        foreach (var audience in OpenIddict.Abstractions.OpenIddictExtensions.GetAudiences(user))
         {
             audiences.Add(audience.TrimEnd('/'));
         }

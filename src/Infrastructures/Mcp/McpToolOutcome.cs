@@ -34,13 +34,17 @@ public sealed class McpToolOutcome
     [JsonIgnore]
     public int? RowCount { get; set; }
 
+    /// <summary>Suggested follow-up calls for the assistant.</summary>
+    public List<string> NextSteps { get; init; } = [];
+
     public string? RequestId { get; set; }
 
     /// <summary>Thành công kèm dữ liệu.</summary>
     public static McpToolOutcome Ok(
         object? data,
         IEnumerable<string>? warnings = null,
-        string? message = null)
+        string? message = null,
+        IEnumerable<string>? nextSteps = null)
     {
         // Warnings are copied into the outcome's own list; null means none.
         var outcome = new McpToolOutcome

@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Domains.Categories;
 
 namespace Lada.Framework.Data.Domains.Analytics;
 
@@ -10,7 +11,7 @@ public class AnalyticsDimLocation
     public string Code { get; set; }
     public string Name { get; set; }
     public int Level { get; set; }
-    public int? LevelType { get; set; }
+    public LocationLevelType LevelType { get; set; }
     public int? ParentId { get; set; }
     public string? ProvinceCode { get; set; }
     public decimal Surcharge { get; set; }

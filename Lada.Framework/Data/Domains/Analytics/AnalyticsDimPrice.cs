@@ -1,3 +1,4 @@
+using Lada.Framework.Data.Enums;
 
 namespace Lada.Framework.Data.Domains.Analytics;
 
@@ -11,7 +12,7 @@ public class AnalyticsDimPrice
     public int? GoodsCategoryId { get; set; }
     public int? OptionId { get; set; }
     public string? OptionLabel { get; set; }
-    public int PriceType { get; set; }
+    public PriceType PriceType { get; set; }
     public decimal MinWeightKg { get; set; }
     public decimal MaxWeightKg { get; set; }
     public decimal StepWeightKg { get; set; }

@@ -7,7 +7,7 @@ public class AnalyticsDimVehicle
     public string VehicleCode { get; set; }
     public int? AgencyId { get; set; }
     public decimal? MaxPayloadKg { get; set; }
-    public string? PayloadBasis { get; set; }
+    public byte PayloadBasis { get; set; }
     public string? Model { get; set; }
     public bool IsActive { get; set; }
 }

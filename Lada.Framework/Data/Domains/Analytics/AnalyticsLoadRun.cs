@@ -1,15 +1,15 @@
-
 namespace Lada.Framework.Data.Domains.Analytics;
 
-/// <summary>Một lượt nạp dữ liệu phân tích: chủ đề, thời gian, trạng thái và số dòng.</summary>
+/// <summary>Một lượt nạp dữ liệu phân tích (analytics.LoadRun): chủ đề, thời gian, trạng thái, số dòng và ngày dữ liệu bắt đầu được phủ.</summary>
 public class AnalyticsLoadRun
 {
-    public int Id { get; set; }
+    public long Id { get; set; }
     public string Topic { get; set; }
     public DateTimeOffset StartedAt { get; set; }
     public DateTimeOffset? FinishedAt { get; set; }
     public string Status { get; set; }
-    public int? RowsLoaded { get; set; }
-    public int? RowsRemoved { get; set; }
+    public int? RowCount { get; set; }
     public string? Message { get; set; }
+    /// <summary>The first day the run (re)loaded; null when it did not say.</summary>
+    public DateOnly? CoverFrom { get; set; }
 }

@@ -26,11 +26,11 @@ public class AnalyticsShipmentFact
     public byte DestAgencyBasis { get; set; }
     public string? SenderProvinceCode { get; set; }
     public string? SenderWardCode { get; set; }
-    public int? SenderLevelType { get; set; }
+    public int SenderLevelType { get; set; }
     public bool? SenderIsRemote { get; set; }
     public string? ReceiverProvinceCode { get; set; }
     public string? ReceiverWardCode { get; set; }
-    public int? ReceiverLevelType { get; set; }
+    public int ReceiverLevelType { get; set; }
     public bool? ReceiverIsRemote { get; set; }
     public bool? IsIntraProvince { get; set; }
     public int PackageCount { get; set; }
@@ -45,7 +45,7 @@ public class AnalyticsShipmentFact
     public long CodFeeExVat { get; set; }
     public long InsuranceFeeExVat { get; set; }
     public long ReturnFeeExVat { get; set; }
-    public long RemoteSurchargeExVat { get; set; }
+    public long? RemoteSurchargeExVat { get; set; }
     public long DiscountExVat { get; set; }
     public long ActualFreightExVat { get; set; }
     public long ListFreightExVat { get; set; }

@@ -16,7 +16,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Analytics;
 ///  - Niêm yết v1 = cước trước giảm giá, chưa thuế, chưa thu hộ/bảo hiểm/hoàn. Đúng với khách lẻ; với khách có
 ///    bảng giá riêng thì thiếu phần chênh bảng giá riêng (AN-1).
 /// </summary>
-public static class AnalyticsCatalog
+public static partial class AnalyticsCatalog
 {
 	/// <summary>
 	/// Public topic codes used by the tools and compared ordinally. "trips" is accepted as an alias

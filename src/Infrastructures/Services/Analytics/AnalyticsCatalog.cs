@@ -20,7 +20,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Analytics {
 		/// Optional SQL expression used in place of Column when set.
 		/// </summary>
 		public string? Sql { get; init; }
-		public AnalyticsJoin? Join { get; init; }
+		public AnalyticsJoin Join { get; init; }
 		public bool IsPersonCode { get; init; }
 		public string? Lookup { get; init; }
 		/// <summary>

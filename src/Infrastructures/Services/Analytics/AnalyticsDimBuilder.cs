@@ -9,6 +9,7 @@ using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
+using Route = Lada.Framework.Data.Domains.Finance.Quotations.Route;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Analytics;
 

@@ -7,5 +7,7 @@ public enum AnalyticsFieldStatus
 {
     Available = 0,
     Estimated = 1,
-    Partial = 2
+    Partial = 2,
+    /// <summary>Another name of <see cref="Available"/>: the value is complete.</summary>
+    Full = Available
 }

@@ -21,4 +21,23 @@ public static class AnalyticsLoadRunRecorder
         // than the default zero.
         return run.Id;
     }
+
+    /// <summary>
+    /// Đóng run: trạng thái (success/failed), số dòng, thông điệp và ngày dữ liệu bắt đầu phủ.
+    /// Ghi thẳng vào bảng (không qua change tracker) nên không đụng các entity đang theo dõi.
+    /// </summary>
+    public static async Task FinishAsync(LadaDbContext context, long runId, string status, int rowCount,
+        string? summary = null, DateOnly? coverFrom = null, CancellationToken cancellationToken = default)
+    {
+        var message = summary is { Length: > 2000 } ? summary[..2000] : summary;
+        var finishedAt = DateTimeOffset.Now;
+        await context.AnalyticsLoadRuns
+            .Where(r => r.Id == runId)
+            .ExecuteUpdateAsync(setters => setters
+                .SetProperty(r => r.Status, status)
+                .SetProperty(r => r.FinishedAt, finishedAt)
+                .SetProperty(r => r.RowCount, rowCount)
+                .SetProperty(r => r.Message, message)
+                .SetProperty(r => r.CoverFrom, coverFrom), cancellationToken);
+    }
 }

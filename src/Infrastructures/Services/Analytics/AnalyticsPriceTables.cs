@@ -60,9 +60,9 @@ public sealed class AnalyticsPriceTables
     /// Every list starts empty rather than null, so consumers can loop over any table without a
     /// null check.
     /// </summary>
-    public IReadOnlyList<AnalyticsRouteRow> Routes { get; init; } = [];
-    public IReadOnlyList<AnalyticsPriceLineRow> Prices { get; init; } = [];
-    public IReadOnlyList<AnalyticsFeeConfigLineRow> FeeConfigs { get; init; } = [];
-    public IReadOnlyList<AnalyticsGoodsNameRow> GoodsCategories { get; init; } = [];
-    public IReadOnlyList<AnalyticsRemoteWardRow> RemoteWards { get; init; } = [];
+    public IReadOnlyList<AnalyticsRouteRow> Routes { get; set; } = [];
+    public IReadOnlyList<AnalyticsPriceLineRow> Prices { get; set; } = [];
+    public IReadOnlyList<AnalyticsFeeConfigLineRow> FeeConfigs { get; set; } = [];
+    public IReadOnlyList<AnalyticsGoodsNameRow> GoodsCategories { get; set; } = [];
+    public IReadOnlyList<AnalyticsRemoteWardRow> RemoteWards { get; set; } = [];
 }

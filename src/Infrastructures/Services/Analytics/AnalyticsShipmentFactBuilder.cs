@@ -1,3 +1,4 @@
+using OrderActionType = Lada.Framework.Data.Enums.TrackActionType;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Lada.Framework.Data.Domains.Analytics;

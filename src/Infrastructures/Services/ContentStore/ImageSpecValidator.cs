@@ -206,7 +206,7 @@ public class ImageSpecValidator : IImageSpecValidator
                     field + "." + nameof(ContentImageModel.PromptEn),
                     $"Prompt làn A (brand kit) chứa cụm \"{phrase}\" — làn A phải giữ nhận diện thương hiệu; bỏ cụm này hoặc chuyển Lane = \"B\"",
                     pos,
-                    contextQuote: ContentStoreText.ExcerptAround(img.PromptEn, hit, phrase.Length, 80));
+                    excerpt: ContentStoreText.ExcerptAround(img.PromptEn, hit, phrase.Length, 80));
             }
         }
 
@@ -246,7 +246,7 @@ public class ImageSpecValidator : IImageSpecValidator
                     $"{field}.{nameof(ContentImageModel.TextOnImage)}[{ti}].Text",
                     $"Chữ trên ảnh chứa số điện thoại \"{match.Value}\" — số in vào ảnh không sửa được khi đổi hotline, nên để trong thân bài",
                     pos,
-                    contextQuote: ContentStoreText.ExcerptAround(text, match.Index, match.Length, 80));
+                    excerpt: ContentStoreText.ExcerptAround(text, match.Index, match.Length, 80));
             }
         }
     }

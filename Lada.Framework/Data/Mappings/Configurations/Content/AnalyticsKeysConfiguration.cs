@@ -11,6 +11,7 @@ public class AnalyticsShipmentFactConfiguration : IEntityTypeConfiguration<Analy
 {
     public void Configure(EntityTypeBuilder<AnalyticsShipmentFact> builder)
     {
+        builder.ToTable("ShipmentFact", "analytics");
         builder.HasKey(x => x.OrderId);
         builder.Property(x => x.OrderId).ValueGeneratedNever();
         builder.Property(x => x.ActualWeightKg).HasPrecision(18, 3);
@@ -24,6 +25,7 @@ public class AnalyticsStopFactConfiguration : IEntityTypeConfiguration<Analytics
 {
     public void Configure(EntityTypeBuilder<AnalyticsStopFact> builder)
     {
+        builder.ToTable("StopFact", "analytics");
         builder.Property(x => x.WeightKg).HasPrecision(18, 3);
         builder.Property(x => x.MaxChargeWeightKg).HasPrecision(18, 3);
         builder.HasIndex(x => x.StopDate);
@@ -34,6 +36,7 @@ public class AnalyticsComplaintFactConfiguration : IEntityTypeConfiguration<Anal
 {
     public void Configure(EntityTypeBuilder<AnalyticsComplaintFact> builder)
     {
+        builder.ToTable("ComplaintFact", "analytics");
         builder.HasKey(x => x.ComplaintId);
         builder.Property(x => x.ComplaintId).ValueGeneratedNever();
         builder.Property(x => x.ResolveHours).HasPrecision(18, 2);
@@ -45,6 +48,7 @@ public class AnalyticsFuelFactConfiguration : IEntityTypeConfiguration<Analytics
 {
     public void Configure(EntityTypeBuilder<AnalyticsFuelFact> builder)
     {
+        builder.ToTable("FuelFact", "analytics");
         builder.HasKey(x => x.RefillId);
         builder.Property(x => x.RefillId).ValueGeneratedNever();
         builder.Property(x => x.Liters).HasPrecision(18, 3);
@@ -56,6 +60,7 @@ public class AnalyticsDimAgencyConfiguration : IEntityTypeConfiguration<Analytic
 {
     public void Configure(EntityTypeBuilder<AnalyticsDimAgency> builder)
     {
+        builder.ToTable("DimAgency", "analytics");
         builder.HasKey(x => x.AgencyId);
         builder.Property(x => x.AgencyId).ValueGeneratedNever();
     }
@@ -65,6 +70,7 @@ public class AnalyticsDimLocationConfiguration : IEntityTypeConfiguration<Analyt
 {
     public void Configure(EntityTypeBuilder<AnalyticsDimLocation> builder)
     {
+        builder.ToTable("DimLocation", "analytics");
         builder.HasKey(x => x.LocationId);
         builder.Property(x => x.LocationId).ValueGeneratedNever();
         builder.Property(x => x.Surcharge).HasPrecision(18, 2);
@@ -75,6 +81,7 @@ public class AnalyticsDimGoodsCategoryConfiguration : IEntityTypeConfiguration<A
 {
     public void Configure(EntityTypeBuilder<AnalyticsDimGoodsCategory> builder)
     {
+        builder.ToTable("DimGoodsCategory", "analytics");
         builder.HasKey(x => x.CategoryId);
         builder.Property(x => x.CategoryId).ValueGeneratedNever();
     }
@@ -84,6 +91,7 @@ public class AnalyticsDimVehicleConfiguration : IEntityTypeConfiguration<Analyti
 {
     public void Configure(EntityTypeBuilder<AnalyticsDimVehicle> builder)
     {
+        builder.ToTable("DimVehicle", "analytics");
         builder.HasKey(x => x.VehicleCode);
         builder.Property(x => x.MaxPayloadKg).HasPrecision(18, 3);
     }
@@ -93,6 +101,7 @@ public class AnalyticsDimRouteConfiguration : IEntityTypeConfiguration<Analytics
 {
     public void Configure(EntityTypeBuilder<AnalyticsDimRoute> builder)
     {
+        builder.ToTable("DimRoute", "analytics");
         builder.HasKey(x => x.RouteId);
         builder.Property(x => x.RouteId).ValueGeneratedNever();
         builder.Property(x => x.DistanceMinKm).HasPrecision(18, 3);
@@ -104,6 +113,7 @@ public class AnalyticsDimPriceConfiguration : IEntityTypeConfiguration<Analytics
 {
     public void Configure(EntityTypeBuilder<AnalyticsDimPrice> builder)
     {
+        builder.ToTable("DimPrice", "analytics");
         builder.HasKey(x => x.PriceId);
         builder.Property(x => x.PriceId).ValueGeneratedNever();
         builder.Property(x => x.MinWeightKg).HasPrecision(18, 3);
@@ -117,6 +127,7 @@ public class AnalyticsDimFeeConfigConfiguration : IEntityTypeConfiguration<Analy
 {
     public void Configure(EntityTypeBuilder<AnalyticsDimFeeConfig> builder)
     {
+        builder.ToTable("DimFeeConfig", "analytics");
         builder.HasKey(x => x.FeeConfigId);
         builder.Property(x => x.FeeConfigId).ValueGeneratedNever();
         builder.Property(x => x.Value).HasPrecision(18, 6);
@@ -127,6 +138,7 @@ public class AnalyticsProvinceCodeMapConfiguration : IEntityTypeConfiguration<An
 {
     public void Configure(EntityTypeBuilder<AnalyticsProvinceCodeMap> builder)
     {
+        builder.ToTable("ProvinceCodeMap", "analytics");
         builder.HasKey(x => x.OldCode);
     }
 }
@@ -136,5 +148,13 @@ public class AiCallLogConfiguration : IEntityTypeConfiguration<AiCallLog>
     public void Configure(EntityTypeBuilder<AiCallLog> builder)
     {
         builder.Property(x => x.EstimatedCost).HasPrecision(18, 6);
+    }
+}
+
+public class AnalyticsLoadRunConfiguration : IEntityTypeConfiguration<AnalyticsLoadRun>
+{
+    public void Configure(EntityTypeBuilder<AnalyticsLoadRun> builder)
+    {
+        builder.ToTable("LoadRun", "analytics");
     }
 }

@@ -14,7 +14,7 @@ public class MarketingContentItem
     public MarketingContentStatus Status { get; set; }
     public string? StatusStr { get; set; }
     public Guid? AiCallLogId { get; set; }
-    public int? ReviewedBy { get; set; }
+    public int? ReviewedByUserId { get; set; }
     public DateTimeOffset? ReviewedAt { get; set; }
     public string? ReviewNote { get; set; }
     public DateTimeOffset CreatedTime { get; set; }
