@@ -36,6 +36,7 @@ public partial class LadaDbContext
     public DbSet<AnalyticsStopFact> AnalyticsStopFacts { get; set; }
     public DbSet<AnalyticsComplaintFact> AnalyticsComplaintFacts { get; set; }
     public DbSet<AnalyticsFuelFact> AnalyticsFuelFacts { get; set; }
+    public DbSet<AnalyticsHubEventFact> AnalyticsHubEventFacts { get; set; }
     public DbSet<AnalyticsDimAgency> AnalyticsDimAgencies { get; set; }
     public DbSet<AnalyticsDimLocation> AnalyticsDimLocations { get; set; }
     public DbSet<AnalyticsDimGoodsCategory> AnalyticsDimGoodsCategories { get; set; }

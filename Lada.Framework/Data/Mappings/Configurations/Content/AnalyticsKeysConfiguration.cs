@@ -158,3 +158,14 @@ public class AnalyticsLoadRunConfiguration : IEntityTypeConfiguration<AnalyticsL
         builder.ToTable("LoadRun", "analytics");
     }
 }
+
+public class AnalyticsHubEventFactConfiguration : IEntityTypeConfiguration<AnalyticsHubEventFact>
+{
+    public void Configure(EntityTypeBuilder<AnalyticsHubEventFact> builder)
+    {
+        builder.ToTable("HubEventFact", "analytics");
+        builder.Property(x => x.ChargeWeightKg).HasPrecision(18, 3);
+        builder.Property(x => x.DwellHours).HasPrecision(18, 2);
+        builder.HasIndex(x => x.EventDate);
+    }
+}
