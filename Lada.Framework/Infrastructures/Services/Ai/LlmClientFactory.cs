@@ -10,6 +10,17 @@ public class LlmClientSettings
 
     /// <summary>The Anthropic API version header.</summary>
     public string AnthropicVersion { get; set; } = "2023-06-01";
+
+    /// <summary>Base addresses used when a provider row leaves BaseUrl empty.</summary>
+    public string AnthropicBaseUrl { get; set; } = LlmProviderTypes.AnthropicDefaultBaseUrl;
+    public string OpenAIBaseUrl { get; set; } = LlmProviderTypes.OpenAIDefaultBaseUrl;
+    public string GeminiBaseUrl { get; set; } = LlmProviderTypes.GeminiDefaultBaseUrl;
+
+    public string BaseUrlFor(string? providerType)
+    {
+        if (LlmProviderTypes.IsAnthropic(providerType)) return AnthropicBaseUrl;
+        return LlmProviderTypes.IsGemini(providerType) ? GeminiBaseUrl : OpenAIBaseUrl;
+    }
 }
 
 public class LlmClientFactory : ILlmClientFactory
@@ -28,6 +39,8 @@ public class LlmClientFactory : ILlmClientFactory
     public ILlmClient Create(LlmEndpoint endpoint)
     {
         ArgumentNullException.ThrowIfNull(endpoint);
+        if (string.IsNullOrWhiteSpace(endpoint.BaseUrl))
+            endpoint = endpoint.WithBaseUrl(_settings.BaseUrlFor(endpoint.ProviderType));
         if (LlmProviderTypes.IsAnthropic(endpoint.ProviderType))
             return new AnthropicLlmClient(_httpClientFactory.CreateClient(HttpClientName), endpoint, _settings);
         if (LlmProviderTypes.IsOpenAiFormat(endpoint.ProviderType))

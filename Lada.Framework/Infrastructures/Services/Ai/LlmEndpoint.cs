@@ -26,12 +26,16 @@ public sealed class LlmEndpoint
             ProviderId = provider.Id,
             ProviderName = provider.Name ?? string.Empty,
             ProviderType = provider.ProviderType,
-            BaseUrl = string.IsNullOrWhiteSpace(provider.BaseUrl)
-                ? LlmProviderTypes.DefaultBaseUrl(provider.ProviderType)
-                : provider.BaseUrl.Trim(),
+            // Empty means the provider's default, which the client factory takes from the settings.
+            BaseUrl = provider.BaseUrl?.Trim() ?? string.Empty,
             ApiKey = key,
         };
     }
+
+    public LlmEndpoint WithBaseUrl(string baseUrl) => new()
+    {
+        ProviderId = ProviderId, ProviderName = ProviderName, ProviderType = ProviderType, BaseUrl = baseUrl, ApiKey = ApiKey,
+    };
 
     public override string ToString() => $"{ProviderName} (#{ProviderId}, {ProviderType}, {BaseUrl})";
 }

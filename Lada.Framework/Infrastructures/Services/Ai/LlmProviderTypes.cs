@@ -30,6 +30,10 @@ public static class LlmProviderTypes
             || string.Equals(t, "Google", StringComparison.OrdinalIgnoreCase);
     }
 
+    public static bool IsGemini(string? providerType) =>
+        string.Equals(providerType?.Trim(), Gemini, StringComparison.OrdinalIgnoreCase)
+        || string.Equals(providerType?.Trim(), "Google", StringComparison.OrdinalIgnoreCase);
+
     public static bool IsSupported(string? providerType) => IsAnthropic(providerType) || IsOpenAiFormat(providerType);
 
     /// <summary>
@@ -48,9 +52,6 @@ public static class LlmProviderTypes
     public static string DefaultBaseUrl(string? providerType)
     {
         if (IsAnthropic(providerType)) return AnthropicDefaultBaseUrl;
-        if (string.Equals(providerType?.Trim(), Gemini, StringComparison.OrdinalIgnoreCase)
-            || string.Equals(providerType?.Trim(), "Google", StringComparison.OrdinalIgnoreCase))
-            return GeminiDefaultBaseUrl;
-        return OpenAIDefaultBaseUrl;
+        return IsGemini(providerType) ? GeminiDefaultBaseUrl : OpenAIDefaultBaseUrl;
     }
 }

@@ -10,6 +10,8 @@ public static class LlmServiceCollectionExtensions
     {
         if (configuration != null)
             services.Configure<LlmClientSettings>(configuration.GetSection("Llm"));
+        else
+            services.AddOptions<LlmClientSettings>().BindConfiguration("Llm");
         services.AddHttpClient(LlmClientFactory.HttpClientName, client => client.Timeout = Timeout.InfiniteTimeSpan);
         services.AddSingleton<ILlmClientFactory, LlmClientFactory>();
         return services;
