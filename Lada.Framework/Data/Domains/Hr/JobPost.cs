@@ -9,6 +9,7 @@ public class JobPost : BaseEntityWithKey<int>
 {
     public string? Title { get; set; }
     public int AgencyId { get; set; }
+    public string? Department { get; set; }
     public string? Position { get; set; }
     public decimal MinSalary { get; set; }
     public decimal MaxSalary { get; set; }
@@ -25,4 +26,6 @@ public class JobPost : BaseEntityWithKey<int>
     public virtual ICollection<JobPostTag> JobPostTags { get; set; } = new List<JobPostTag>();
     /// <summary>Ảnh chia sẻ mạng xã hội (Open Graph).</summary>
     public string? OgImage { get; set; }
+    /// <summary>SEO address of the job post page.</summary>
+    public virtual Lada.Framework.Data.Domains.Cms.UrlRecord? UrlRecord { get; set; }
 }
