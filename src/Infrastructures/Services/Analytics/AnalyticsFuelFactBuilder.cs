@@ -68,7 +68,7 @@ public sealed class AnalyticsFuelFactBuilder : IAnalyticsFuelFactBuilder
                     r.RefillTime,
                     r.ActualLiters,
                     r.Amount,
-                    r.PreviousOdo ?? 0,
+                    r.PreviousOdo,
                     r.CurrentOdo,
                     r.Status))
                 .ToListAsync(cancellationToken);
