@@ -1,0 +1,6 @@
+namespace Lada.Framework.Data.Enums;
+
+public enum ChatQualityDirection
+{
+    TuNgua = 1,
+}

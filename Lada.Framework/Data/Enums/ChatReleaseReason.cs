@@ -1,0 +1,18 @@
+namespace Lada.Framework.Data.Enums;
+
+public enum ChatReleaseReason
+{
+    AdminAlignment = 1,
+    AgentReply = 2,
+    Auto = 3,
+    ChamTienNapTimeout = 4,
+    CustomerRequest = 5,
+    Delegated = 6,
+    DiChuyen = 7,
+    NoTimeout = 8,
+    Overdue = 9,
+    RemovedFromChannel = 10,
+    ThuHoiThuCong = 11,
+    Transfer = 12,
+    Unassign = 13,
+}
