@@ -148,7 +148,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
             }
         }
 
-        private sealed record AssignItem(Order Order, OrderTrackModel Track, Action Apply);
+        private sealed record AssignItem(Order Order, OrderTrackModel Track, Action Apply)
+        {
+            public void ApplyChanges() => Apply();
+        }
 
         /// <summary>
         /// Its property names match the Id and Name columns selected in the query above.

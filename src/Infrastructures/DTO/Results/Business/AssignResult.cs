@@ -15,6 +15,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Results.Business
         /// </summary>
         public List<AssignOrderResult> Orders { get; set; } = new();
         public List<string>? UpdateMessages { get; set; }
+        public int UpdateSucceeded { get; set; }
     }
 
     /// <summary>
