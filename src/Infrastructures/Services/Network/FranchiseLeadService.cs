@@ -94,7 +94,7 @@ public class FranchiseLeadService : IFranchiseLeadService
 
         // A page size of 0, negative or missing falls back to 20; larger values are capped at 200.
         // Example: page 3 with size 20 starts at row 40 and shows From 41.
-        var pageSize = param?.Pagination?.PageSize is > 0 ? Math.Min(param.Pagination.PageSize!.Value, MaxPageSize) : DefaultPageSize;
+        var pageSize = param?.Pagination?.PageSize is > 0 ? Math.Min(param.Pagination.PageSize, MaxPageSize) : DefaultPageSize;
         var pageIndex = Math.Max(1, param?.Pagination?.PageIndex ?? 1);
         var start = (pageIndex - 1) * pageSize;
 
@@ -648,7 +648,7 @@ public class FranchiseLeadService : IFranchiseLeadService
 
         var changes = rows.ToLookup(
             x => x.FranchiseLeadId,
-            x => new FranchiseLeadStatusTimeline.Change(x.Id, x.CreatedTime!.Value, x.OldStatus, x.NewStatus!.Value));
+            x => new FranchiseLeadStatusTimeline.Change(x.Id, x.CreatedTime, x.OldStatus, x.NewStatus!.Value));
 
         return leads.Select(l => new FranchiseLeadTimelineItem
         {
