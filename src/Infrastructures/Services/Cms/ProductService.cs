@@ -1,8 +1,6 @@
 using AutoMapper;
 using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Cms;
-using Lada.Framework.Data.Domains.Finance.AccountEntries;
-using Lada.Framework.Data.Domains.Finance.Invoices;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.Infrastructures.Helpers;
@@ -11,6 +9,7 @@ using Soldevel.BackEnd.Infrastructures.AppSettings;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Cms;
+using Soldevel.BackEnd.Infrastructures.Services.ContentStore;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
@@ -25,8 +24,6 @@ using Microsoft.EntityFrameworkCore.Storage;
 using static System.Net.Mime.MediaTypeNames;
 using System.Runtime.CompilerServices;
 using Lada.Framework.Data.Domains.Categories;
-using Soldevel.BackEnd.Infrastructures.Services.ContentStore;
-using Soldevel.BackEnd.Infrastructures.Services.Validation.Blocks;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Cms
 {
