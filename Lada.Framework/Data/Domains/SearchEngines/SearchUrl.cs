@@ -22,4 +22,6 @@ public class SearchUrl : BaseEntityWithKey<Guid>
     public DateTimeOffset LastSeenAt { get; set; }
     /// <summary>When the URL left the sitemap.</summary>
     public DateTimeOffset? RemovedAt { get; set; }
+    /// <summary>The index inspections of this URL, one a search engine.</summary>
+    public virtual ICollection<SearchIndexStatus> IndexStatuses { get; set; } = new List<SearchIndexStatus>();
 }
