@@ -46,7 +46,7 @@ public static class StringHelper
     /// Cuts the text to at most <paramref name="length"/> characters, at the last space when there
     /// is one, so no word is split; shorter text comes back as it is.
     /// </summary>
-    public static string CutWordByLength(string text, int length)
+    public static string CutWordByLength(this string text, int length)
     {
         if (string.IsNullOrEmpty(text) || length <= 0 || text.Length <= length)
             return text ?? string.Empty;

@@ -24,6 +24,8 @@ public class Topic : BaseEntityWithKey<int>
     /// <summary>Blocks as last published (JSON); the draft lives in TopicBlocks.</summary>
     public string? PublishedBlocksJson { get; set; }
     public DateTimeOffset? PublishedAt { get; set; }
+    /// <summary>User id of who published the snapshot.</summary>
+    public int? PublishedBy { get; set; }
     public string? PublishedByUserName { get; set; }
     public virtual UrlRecord? UrlRecord { get; set; }
     public virtual ICollection<TopicBlock> TopicBlocks { get; set; } = new List<TopicBlock>();

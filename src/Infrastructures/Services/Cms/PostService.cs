@@ -9,6 +9,7 @@ using Lada.Framework.Infrastructures.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using Soldevel.BackEnd.Infrastructures.AppSettings;
+using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;

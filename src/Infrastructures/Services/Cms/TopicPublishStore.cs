@@ -43,6 +43,7 @@ public partial class TopicPublishStore : ITopicPublishStore
 
         topic.PublishedBlocksJson = publishedBlocksJson;
         topic.PublishedAt = publishedAt;
+        topic.PublishedBy = userId;
         topic.PublishedByUserName = userName;
         topic.UpdateCommonInt(userId, userName);
         return await _topicRepository.UpdateAsync(topic) > 0;
