@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Soldevel.BackEnd.Controllers.Hr
 {
@@ -38,7 +39,7 @@ namespace Soldevel.BackEnd.Controllers.Hr
             // level is returned.
             if (param.Search?.PredicateObject != null)
             {
-                var filter = param.Search.PredicateObject;
+                JObject filter = param.Search.PredicateObject;
                 if (filter.ContainsKey("globalSearch"))
                 {
                     // Matching is on LevelName only, lower-cased on both sides so it ignores case.

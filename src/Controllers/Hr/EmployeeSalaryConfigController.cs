@@ -49,7 +49,7 @@ public class EmployeeSalaryConfigController : ControllerBase
         // Filter theo Keyword (globalSearch hoặc Keyword)
         if (param.Search?.PredicateObject != null)
         {
-            var predicate = param.Search.PredicateObject;
+            JObject predicate = param.Search.PredicateObject;
 
             // Filter Keyword - tack tìm theo UserName hoặc FullName
             var keywordKey = predicate.ContainsKey("Keyword") ? "Keyword" :

@@ -6,7 +6,7 @@ namespace Lada.Framework.Data.Domains.BaseEntities;
 /// </summary>
 public abstract class BaseEntity
 {
-    public DateTimeOffset CreatedTime { get; set; }
+    public DateTimeOffset? CreatedTime { get; set; }
     public int CreatedBy { get; set; }
     public string? CreatedByUserName { get; set; }
     public DateTimeOffset? UpdatedTime { get; set; }

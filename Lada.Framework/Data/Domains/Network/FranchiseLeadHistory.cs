@@ -25,7 +25,7 @@ public class FranchiseLeadHistory : BaseEntityWithKey<int>
     public string? Change { get => Changes; set => Changes = value; }
 
     [NotMapped]
-    public DateTimeOffset CreatedAt { get => CreatedTime; set => CreatedTime = value; }
+    public DateTimeOffset CreatedAt { get => CreatedTime.GetValueOrDefault(); set => CreatedTime = value; }
 
     [NotMapped]
     public string? CreatedOnBehalfOf { get => CreatedByUserName; set => CreatedByUserName = value; }

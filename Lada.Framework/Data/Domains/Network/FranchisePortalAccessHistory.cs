@@ -31,8 +31,8 @@ public class FranchisePortalAccessHistory : BaseEntityWithKey<int>
     public string? PerformedByUserName { get => CreatedByUserName; set => CreatedByUserName = value; }
 
     [NotMapped]
-    public DateTimeOffset PerformedAt { get => CreatedTime; set => CreatedTime = value; }
+    public DateTimeOffset PerformedAt { get => CreatedTime.GetValueOrDefault(); set => CreatedTime = value; }
 
     [NotMapped]
-    public DateTimeOffset TransactionDate { get => CreatedTime; set => CreatedTime = value; }
+    public DateTimeOffset TransactionDate { get => CreatedTime.GetValueOrDefault(); set => CreatedTime = value; }
 }

@@ -44,5 +44,5 @@ public class FranchiseWallet : BaseEntityWithKey<int>
     public string? AddedUserName { get => CreatedByUserName; set => CreatedByUserName = value; }
 
     [NotMapped]
-    public DateTimeOffset AddedDate { get => CreatedTime; set => CreatedTime = value; }
+    public DateTimeOffset AddedDate { get => CreatedTime.GetValueOrDefault(); set => CreatedTime = value; }
 }

@@ -54,7 +54,7 @@ public class InternalPriceVersion : BaseEntityWithKey<int>
     public DateTime? ExpireDate { get => EffectiveTo; set => EffectiveTo = value; }
 
     [NotMapped]
-    public DateTimeOffset CreatedAt { get => CreatedTime; set => CreatedTime = value; }
+    public DateTimeOffset CreatedAt { get => CreatedTime.GetValueOrDefault(); set => CreatedTime = value; }
 
     [NotMapped]
     public DateTimeOffset? UpdatedAt { get => UpdatedTime; set => UpdatedTime = value; }

@@ -44,7 +44,7 @@ public sealed class AnalyticsComplaintFactBuilder : IAnalyticsComplaintFactBuild
 
             var complaints = await _context.Set<CustomerComplaint>().AsNoTracking()
                 .Where(c => !c.IsDeleted && c.CreatedTime >= since)
-                .Select(c => new ComplaintRow(c.Id, c.CreatedTime, c.ResolvedTime, c.ComplaintType, c.Status, c.OrderId))
+                .Select(c => new ComplaintRow(c.Id, c.CreatedTime.GetValueOrDefault(), c.ResolvedTime, c.ComplaintType, c.Status, c.OrderId))
                 .ToListAsync(cancellationToken);
 
             // The order snapshot is read only when some complaint points at a positive order id,

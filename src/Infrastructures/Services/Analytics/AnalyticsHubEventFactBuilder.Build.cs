@@ -75,7 +75,7 @@ public partial class AnalyticsHubEventFactBuilder : IAnalyticsHubEventFactBuilde
                 }
                 if (hub is not { } h || !hubs.Contains(h)) continue;
                 if (basis == 2) byActor++;
-                steps.Add(new Step(t.OrderId, h, basis, t.CreatedTime, t.TrackActionType));
+                steps.Add(new Step(t.OrderId, h, basis, t.CreatedTime.GetValueOrDefault(), t.TrackActionType));
             }
 
             var orders = await AnalyticsOrderSnapshot.ReadAllAsync(_context, cancellationToken);

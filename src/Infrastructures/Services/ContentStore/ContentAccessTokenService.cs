@@ -316,7 +316,7 @@ public class ContentAccessTokenService : IContentAccessTokenService
         RevokedBy = t.RevokedBy,
         RevokeReason = t.RevokeReason,
         IsActive = t.RevokedAt is null && (t.ExpiresAt is null || t.ExpiresAt.Value > now),
-        CreatedTime = t.CreatedTime,
+        CreatedTime = t.CreatedTime.GetValueOrDefault(),
         CreatedByUserName = t.CreatedByUserName
     };
 }

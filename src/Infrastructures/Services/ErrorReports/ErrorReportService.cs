@@ -179,7 +179,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ErrorReports
             BrowserInfo = er.BrowserInfo,
             DeviceInfo = er.DeviceInfo,
 
-            CreatedTime = er.CreatedTime,
+            CreatedTime = er.CreatedTime.GetValueOrDefault(),
             UpdatedTime = er.UpdatedTime,
             CreatedBy = er.CreatedBy,
             CreatedByUserName = er.CreatedByUserName,
@@ -197,7 +197,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ErrorReports
                 ContentType = erm.ContentType,
                 Description = erm.Description,
                 DisplayOrder = erm.DisplayOrder,
-                CreatedTime = erm.CreatedTime,
+                CreatedTime = erm.CreatedTime.GetValueOrDefault(),
                 UpdatedTime = erm.UpdatedTime
             }).OrderBy(m => m.DisplayOrder).ToList() ?? new List<ErrorReportMediaItem>()
         };

@@ -32,7 +32,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
 
             if (param.Search?.PredicateObject != null)
             {
-                var filters = param.Search.PredicateObject;
+                JObject filters = param.Search.PredicateObject;
 
                 if (filters.ContainsKey("globalSearch"))
                 {

@@ -305,7 +305,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
                 HrApproverName = r.HrApproverUserId.HasValue ? userLookup!.GetValueOrDefault(r.HrApproverUserId.Value) : null,
                 HrNote = r.HrNote,
                 HrActionAt = r.HrActionAt,
-                CreatedTime = r.CreatedTime
+                CreatedTime = r.CreatedTime.GetValueOrDefault()
             }).ToList();
         }
 
@@ -584,7 +584,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
             HrApproverUserId = r.HrApproverUserId,
             HrNote = r.HrNote,
             HrActionAt = r.HrActionAt,
-            CreatedTime = r.CreatedTime
+            CreatedTime = r.CreatedTime.GetValueOrDefault()
         };
     }
 }

@@ -15,6 +15,7 @@ using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json.Linq;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews;
 
@@ -94,7 +95,7 @@ public partial class InternalNewsAdminService : IInternalNewsAdminService
         // Publishers without CanPublishAll see only posts they authored.
         if (!scope.CanPublishAll) query = query.Where(p => p.AuthorId == scope.UserId);
 
-        var predicate = param?.Search?.PredicateObject;
+        JObject predicate = param?.Search?.PredicateObject;
         // Status and kind filters compare the integer value of the enum. An absent or unreadable
         // value adds no filter.
         if (ReadInt(predicate, "status") is { } status) query = query.Where(p => (int)p.Status == status);

@@ -54,7 +54,7 @@ public static class FranchiseLeadExcelBuilder
             ws.Cells[r, c++].Value = FranchiseLeadOptions.FormatRegistrationCode(x.Id);
             // Times are shifted to UTC+7 and stored without offset; 01:00Z becomes 08:00 the same
             // day. A null time leaves the cell empty.
-            ws.Cells[r, c].Value = x.CreatedTime.ToOffset(TimeSpan.FromHours(7)).DateTime;
+            ws.Cells[r, c].Value = x.CreatedTime.GetValueOrDefault().ToOffset(TimeSpan.FromHours(7)).DateTime;
             ws.Cells[r, c++].Style.Numberformat.Format = "dd/MM/yyyy HH:mm";
             ws.Cells[r, c++].Value = x.Channel.GetDescription();
             ws.Cells[r, c++].Value = x.FullName;

@@ -133,7 +133,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             if (!access.Flags.CanManage && !access.CanViewOwn)
                 return new SmartTableResult<FranchiseSettlementItem> {Items = new List<FranchiseSettlementItem>()};
 
-            var predicate = param?.Search?.PredicateObject;
+            JObject predicate = param?.Search?.PredicateObject;
             var query = _settlementRepo.Query();
             var agencyId = ReadInt(predicate, "agencyId");
             if (!access.Flags.CanManage)

@@ -12,6 +12,7 @@ using Lada.Framework.Infrastructures.Services.Network;
 using Lada.Framework.Infrastructures.Constants.Network;
 using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.DTO.SmartTable;
+using Newtonsoft.Json.Linq;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 
@@ -104,7 +105,7 @@ public partial class InternalPriceService : IInternalPriceService
             return Page(new List<InternalPriceVersionItem>(), pageIndex, pageSize);
         }
 
-        var filter = param?.Search?.PredicateObject;
+        JObject filter = param?.Search?.PredicateObject;
         var kind = ReadInt(filter, "kind");
         var status = ReadInt(filter, "status");
         var agencyId = ReadInt(filter, "agencyId");

@@ -9,6 +9,7 @@ using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 using Lada.Framework.Infrastructures;
 using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json.Linq;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Rewards;
 
@@ -44,7 +45,7 @@ public class RewardPenaltyService : IRewardPenaltyService
 
         if (param.Search?.PredicateObject != null)
         {
-            var obj = param.Search.PredicateObject;
+            JObject obj = param.Search.PredicateObject;
 
             if (obj.ContainsKey("globalSearch"))
             {
