@@ -2,20 +2,10 @@ using System.Linq.Expressions;
 using Hangfire;
 using Soldevel.BackEnd.Infrastructures.Services.Ads;
 using Soldevel.BackEnd.Infrastructures.Services.Analytics;
-using Soldevel.BackEnd.Infrastructures.Services.Attendance;
-using Soldevel.BackEnd.Infrastructures.Services.Chat;
 using Soldevel.BackEnd.Infrastructures.Services.ContentStore;
-
-using Soldevel.BackEnd.Infrastructures.Services.FranchiseReconcile;
-
-using Soldevel.BackEnd.Infrastructures.Services.Hcm;
 using Soldevel.BackEnd.Infrastructures.Services.InternalNews;
-using Soldevel.BackEnd.Infrastructures.Services.InternalPrice;
 using Soldevel.BackEnd.Infrastructures.Services.Kpi;
 using Soldevel.BackEnd.Infrastructures.Services.Network;
-using Soldevel.BackEnd.Infrastructures.Services.Search;
-using Soldevel.BackEnd.Infrastructures.Services.Search.Analytics;
-using Soldevel.BackEnd.Infrastructures.Services.Tax;
 using Soldevel.BackEnd.Infrastructures.Services.Finance;
 using Soldevel.BackEnd.Infrastructures.Services.Notifications;
 

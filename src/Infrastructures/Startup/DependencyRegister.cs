@@ -172,7 +172,7 @@ namespace Soldevel.BackEnd.Infrastructures.Startup
             services.AddTransient<ITruckComponentAlertService, TruckComponentAlertService>();
             services.AddTransient<ITruckMaintenanceNotifier, TruckMaintenanceNotifier>();
             services.AddTransient<ICustomerAddressService, CustomerAddressService>();
-            services.AddTransient<IPictureService, PictureService>();
+            services.AddTransient<IImageService, ImageService>();
             services.AddTransient<IUrlRecordService, UrlRecordService>();
             services.AddTransient<IUrlRedirectService, UrlRedirectService>();
             services.AddTransient<IPostService, PostService>();
