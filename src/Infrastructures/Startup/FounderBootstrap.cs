@@ -24,10 +24,13 @@ public static class FounderBootstrap
         var userManager = scope.ServiceProvider.GetRequiredService<UserManager<User>>();
         var roleManager = scope.ServiceProvider.GetRequiredService<RoleManager<Role>>();
 
-        var migrated = await migration.RunFullMigrationAsync();
-        if (!migrated.Success)
+        if (!await migration.IsMigrationCompletedAsync())
         {
-            return IdentityResult.Failed(new IdentityError { Description = migrated.Message });
+            var migrated = await migration.RunFullMigrationAsync();
+            if (!migrated.Success)
+            {
+                return IdentityResult.Failed(new IdentityError { Description = migrated.Message });
+            }
         }
 
         if (await roleManager.FindByNameAsync(FounderRole) == null)
