@@ -1,5 +1,5 @@
 // Stand-in for Google.Ads.GoogleAds.V25.Errors: the exception the library throws for API errors and the
-// failure details the adapter reads (first error's code).
+// failure details the adapter reads (first error's code and field location).
 using Google.Ads.GoogleAds;
 using Google.Protobuf.Collections;
 using Grpc.Core;
@@ -19,6 +19,22 @@ namespace Google.Ads.GoogleAds.V25.Errors
     {
         public ErrorCode ErrorCode { get; set; }
         public string Message { get; set; } = "";
+        public ErrorLocation Location { get; set; }
+    }
+
+    /// <summary>Where in the request the error points: the path of field names (and list indexes).</summary>
+    public class ErrorLocation : StandInMessage
+    {
+        public RepeatedField<Types.FieldPathElement> FieldPathElements { get; } = new();
+
+        public static class Types
+        {
+            public class FieldPathElement : StandInMessage
+            {
+                public string FieldName { get; set; } = "";
+                public int? Index { get; set; }
+            }
+        }
     }
 
     public class GoogleAdsFailure : StandInMessage

@@ -27,7 +27,10 @@ namespace Google.Ads.GoogleAds.V25.Common
 {
     public class KeywordInfo : StandInMessage
     {
-        public string Text { get; set; } = "";
+        private string _text;
+
+        public string Text { get => _text ?? ""; set => _text = value; }
+        public bool HasText => _text != null;
         public KeywordMatchTypeEnum.Types.KeywordMatchType MatchType { get; set; }
     }
 
@@ -44,7 +47,13 @@ namespace Google.Ads.GoogleAds.V25.Common
         public MinuteOfHourEnum.Types.MinuteOfHour EndMinute { get; set; }
     }
 
-    public class AdTextAsset : StandInMessage { public string Text { get; set; } = ""; }
+    public class AdTextAsset : StandInMessage
+    {
+        private string _text;
+
+        public string Text { get => _text ?? ""; set => _text = value; }
+        public bool HasText => _text != null;
+    }
 
     public class ResponsiveSearchAdInfo : StandInMessage
     {

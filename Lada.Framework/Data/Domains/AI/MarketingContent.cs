@@ -11,6 +11,7 @@ public class MarketingContent : BaseEntityWithKey<Guid>
     public string? MetaDescription { get; set; }
     public string? ContentType { get; set; }
     public string? Brief { get; set; }
+    public string? ImageUrl { get; set; }
     public string? PublishPlatform { get; set; }
     public MarketingContentStatus Status { get; set; }
     public Guid? AiCallLogId { get; set; }

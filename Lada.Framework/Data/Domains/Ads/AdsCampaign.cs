@@ -8,6 +8,8 @@ public class AdsCampaign : BaseEntityWithKey<Guid>
 {
     public int AdsAccountId { get; set; }
     public AdsAccount AdsAccount { get; set; }
+    /// <summary>Connection of the account, kept on the campaign so lists filter by it without a join.</summary>
+    public int AdsConnectionId { get; set; }
     public AdsPlatform Platform { get; set; }
     public string? ExternalId { get; set; }
     public string Name { get; set; }

@@ -14,4 +14,5 @@ public class AdsTargeting : BaseEntityWithKey<Guid>
     public int? AgeFrom { get; set; }
     public int? AgeTo { get; set; }
     public string? Gender { get; set; }
+    public string? PlatformPayloadJson { get; set; }
 }

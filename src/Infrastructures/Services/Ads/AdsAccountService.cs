@@ -1,5 +1,3 @@
-using Soldevel.BackEnd.Infrastructures.Constants.Ads;
-using Soldevel.BackEnd.Infrastructures.DTO.Filters.Ads;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Ads;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 using Soldevel.BackEnd.Infrastructures.Services.Ads.Adapters;

@@ -1,6 +1,5 @@
 using Lada.Framework.Data.Domains.Ads;
 using Lada.Framework.Data.Enums;
-using Lada.Framework.Services.AdService.Platforms;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Ads;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Ads

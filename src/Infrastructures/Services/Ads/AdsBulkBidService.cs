@@ -179,7 +179,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Ads
 
                 AdsBulkBidComputeResult compute = AdsBulkBidCalculator.Compute(target.OldBid, model.Operation, model.Value,
                     model.MinBid, model.MaxBid, target.CurrencyCode);
-                if (compute.SkipReason != AdsBidSkipReason.None)
+                if (compute.SkipReason != AdsBulkBidSkipReason.None)
                 {
                     row.Outcome = AdsBulkBidOutcome.Skipped;
                     row.Reason = AdsBulkBidCalculator.DescribeSkip(compute.SkipReason, isKeyword);

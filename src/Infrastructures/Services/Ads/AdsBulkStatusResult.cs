@@ -51,18 +51,4 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Ads
         /// </summary>
         public string? PlatformErrorCode { get; set; }
     }
-
-    /// <summary>
-    /// Per-campaign outcome: Success = platform transition OK; Skipped = no-op;
-    /// Failed = an operation or precondition error.
-    /// </summary>
-    public enum AdsBulkStatusOutcome
-    {
-        /// <summary>
-        /// Success is the zero value, so an item whose Outcome is never set counts as a success.
-        /// </summary>
-        Success,
-        Skipped,
-        Failed
-    }
 }

@@ -1,6 +1,5 @@
 using Lada.Framework.Data.Domains.Ads;
 using Lada.Framework.DTO;
-using Lada.Framework.DTO.BaseItems;
 using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Ads;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Ads;

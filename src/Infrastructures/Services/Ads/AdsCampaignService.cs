@@ -1,5 +1,4 @@
 using System.Globalization;
-using Lada.Framework.Data.Domains.Accounts;
 using Lada.Framework.Data.Domains.Ads;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;

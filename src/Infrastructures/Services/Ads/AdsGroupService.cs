@@ -262,7 +262,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Ads
 
             var ids = items.Select(x => x.Id).ToList();
             var metrics = await _metricRepository.Query()
-                .Where(x => x.Level == AdsHierarchyLevel.Item &&
+                .Where(x => x.Level == AdsMetricLevel.Item &&
                             ids.Contains(x.EntityId) &&
                             x.Date >= from &&
                             x.Date <= to &&
@@ -294,7 +294,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Ads
             // Only group-level rows are read here. Item-level rows for the same group are not
             // summed into this total.
             var metrics = await _metricRepository.Query()
-                .Where(x => x.Level == AdsHierarchyLevel.Group &&
+                .Where(x => x.Level == AdsMetricLevel.Group &&
                             x.EntityId == groupId &&
                             x.Date >= from &&
                             x.Date <= to &&

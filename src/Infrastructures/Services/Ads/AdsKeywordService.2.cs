@@ -1,9 +1,7 @@
 using Lada.Framework.Data.Domains.Ads;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.DTO;
-using Lada.Framework.DTO.BaseItems;
 using Lada.Framework.DTO.SmartTable;
-using Lada.Framework.Services.AdService.Platforms;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Ads;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Ads;
 

@@ -7,7 +7,6 @@ using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
-using Lada.Framework.DTO.SmartTable.Criteria;
 using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
@@ -402,7 +401,7 @@ public class AdsKeywordService : IAdsKeywordService
             // A null group id asks the adapter for the whole campaign, both campaign-level and
             // group-level rows.
             remote = await adapter.FetchKeywordsAsync(account.AdsConnection, account.ExternalId, campaign.ExternalId,
-                groupExternalId: null, cancellationToken);
+                externalGroupId: null, cancellationToken);
         }
         catch (Exception ex)
         {

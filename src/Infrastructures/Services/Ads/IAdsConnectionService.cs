@@ -1,7 +1,6 @@
 using Lada.Framework.Data.Domains.Ads;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.DTO;
-using Lada.Framework.DTO.BaseItems;
 using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Ads;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Ads;

@@ -1,6 +1,5 @@
 using Lada.Framework.Data.Domains.Ads;
 using Lada.Framework.DTO;
-using Lada.Framework.DTO.BaseItems;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Data.Enums;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Ads;

@@ -1,4 +1,3 @@
-using Lada.Framework.DTO.BaseItems;
 using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Ads;
 

@@ -12,7 +12,6 @@ using Google.Protobuf.WellKnownTypes;
 using Soldevel.BackEnd.Infrastructures.Helpers;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Infrastructures.Helpers;
-using Lada.Framework.Services.Ads.Helpers;
 using Microsoft.Extensions.Logging;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Ads.Adapters.Google
