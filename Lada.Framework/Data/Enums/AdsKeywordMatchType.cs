@@ -1,8 +1,13 @@
+using System.ComponentModel;
+
 namespace Lada.Framework.Data.Enums;
 
 public enum AdsKeywordMatchType
 {
+    [Description("Đối sánh rộng")]
     Broad = 1,
-    Exact = 2,
-    Phrase = 3,
+    [Description("Đối sánh cụm từ")]
+    Phrase = 2,
+    [Description("Đối sánh chính xác")]
+    Exact = 3,
 }
