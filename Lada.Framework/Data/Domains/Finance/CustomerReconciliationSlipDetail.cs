@@ -22,5 +22,8 @@ public class CustomerReconciliationSlipDetail : BaseEntityWithKey<int>
     public decimal AppliedFeeAmount { get; set; }
     public decimal ReturnFeeDebtOffsetAmount { get; set; }
     public decimal NetAmount { get; set; }
+    public DateTimeOffset? DeliveredDate { get; set; }
+    public DateTimeOffset? CodCollectedDate { get; set; }
+    public string? Note { get; set; }
     public Order Order { get; set; }
 }

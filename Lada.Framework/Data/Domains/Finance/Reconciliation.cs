@@ -37,5 +37,6 @@ public class Reconciliation : BaseEntityWithKey<int>
     public ICollection<ReconciliationOrder> Orders { get; set; }
     public int? TransferredBy { get; set; }
     public Customer Customer { get; set; }
+    public VatInfo? VatInfo { get; set; }
     public Transaction Transaction { get; set; }
 }

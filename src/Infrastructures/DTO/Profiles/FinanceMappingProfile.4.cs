@@ -15,37 +15,36 @@ public partial class FinanceMappingProfile : Profile
     /// <summary>
     /// AutoMapper registers these maps when the profile is constructed.
     /// </summary>
-    public FinanceMappingProfile() {
+    private void MapReconciliations() {
         #region reconciliation items
 
         // A missing customer maps to empty name and phone strings, not null. Status is sent as its
         // description text rather than the enum value.
-        CreateMap<Reconciliation, ReconciliationItem>()
+        CreateOrExtendMap<Reconciliation, ReconciliationItem>()
             .ForMember(dest => dest.CustomerName, opt => opt.MapFrom(src => src.Customer != null ? src.Customer.FullName : ""))
-            .ForMember(dest => dest.CustomerPhoneNumber, opt => opt.MapFrom(src => src.Customer != null ? src.Customer.PhoneNumber : ""))
-            .ForMember(dest => dest.Status, opt => opt.MapFrom(src => src.Status.GetDescription()));
+            .ForMember(dest => dest.CustomerPhone, opt => opt.MapFrom(src => src.Customer != null ? src.Customer.PhoneNumber : ""));
         #endregion
 
         #region transaction order
         // Only OrderFin is null-checked, so every TransactionOrder must carry its Order. Without
         // finance data the amounts become 0 and the fee type becomes Transfer. BillCode receives
         // the fee type's description text, or an empty string.
-        CreateMap<TransactionOrder, TransactionOrderItem>()
-            .ForMember(dest => dest.Weight, opt => opt.MapFrom(src => src.Order.OrderFin != null ? src.Order.OrderFin.ChargeWeight : 0))
-            .ForMember(dest => dest.Amount, opt => opt.MapFrom(src => src.Order.OrderFin != null ? src.Order.OrderFin.CollectAmount : 0))
-            .ForMember(dest => dest.Fee, opt => opt.MapFrom(src => src.Order.OrderFin != null ? src.Order.OrderFin.Fee : 0))
-            .ForMember(dest => dest.TotalFee, opt => opt.MapFrom(src => src.Order.OrderFin != null ? src.Order.OrderFin.TotalFee : 0))
+        CreateOrExtendMap<TransactionOrder, TransactionOrderItem>()
+            .ForMember(dest => dest.ChargeWeight, opt => opt.MapFrom(src => src.Order.OrderFin != null ? src.Order.OrderFin.ChargeWeight : 0))
+            .ForMember(dest => dest.OrderCodAmount, opt => opt.MapFrom(src => src.Order.OrderFin != null ? src.Order.OrderFin.CollectAmount : 0))
+            .ForMember(dest => dest.OrderFee, opt => opt.MapFrom(src => src.Order.OrderFin != null ? src.Order.OrderFin.Fee : 0))
+            .ForMember(dest => dest.OrderTotalFee, opt => opt.MapFrom(src => src.Order.OrderFin != null ? src.Order.OrderFin.TotalFee : 0))
             .ForMember(dest => dest.PayFeeType, opt => opt.MapFrom(src => src.Order.OrderFin != null ? src.Order.OrderFin.PayFeeType : PayFeeType.Transfer))
-            .ForMember(dest => dest.BillCode, opt => opt.MapFrom(src => src.Order.OrderFin != null ? src.Order.OrderFin.PayFeeType.GetDescription() : ""))
-            .ForMember(dest => dest.CreateTime, opt => opt.MapFrom(src => src.Order.CreatedTime))
-            .ForMember(dest => dest.UpdateTime, opt => opt.MapFrom(src => src.Order.UpdatedTime));
+            .ForMember(dest => dest.PayFeeTypeName, opt => opt.MapFrom(src => src.Order.OrderFin != null ? src.Order.OrderFin.PayFeeType.GetDescription() : ""))
+            .ForMember(dest => dest.OrderCreatedTime, opt => opt.MapFrom(src => src.Order.CreatedTime))
+            .ForMember(dest => dest.OrderUpdatedTime, opt => opt.MapFrom(src => src.Order.UpdatedTime));
         #endregion
 
         #region reconciliation detail model
 
         // The detail model builds a new CustomerItem with only Id, FullName, PhoneNumber and
         // Email. It is null when there is no customer, whereas the list item uses empty strings.
-        CreateMap<Reconciliation, ReconciliationDetailModel>()
+        CreateOrExtendMap<Reconciliation, ReconciliationDetailModel>()
             .ForMember(dest => dest.Customer, opt => opt.MapFrom(src =>  src.Customer != null ?
                     new Items.Crm.CustomerItem
                     {
@@ -54,7 +53,7 @@ public partial class FinanceMappingProfile : Profile
                         PhoneNumber = src.Customer.PhoneNumber,
                         Email = src.Customer.Email
                     } : null))
-            .ForMember(dest => dest.Status, opt => opt.MapFrom(src => src.Status.GetDescription()));
+            .ForMember(dest => dest.StatusStr, opt => opt.MapFrom(src => src.Status.GetDescription()));
 
         #endregion
     }

@@ -11,7 +11,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
     /// AutoMapper profile turning finance entities into API shapes; every navigation that may be
     /// absent is null-guarded so mapping never throws on missing links.
     /// </summary>
-    public class FinanceMappingProfile : Profile
+    public partial class FinanceMappingProfile : Profile
     {
 
         /// <summary>
@@ -20,21 +20,21 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
         /// branches of each conditional the same nullable type. DeliveredDate is ignored and must
         /// be filled by the caller.
         /// </summary>
-        public FinanceMappingProfile()
+        private void MapReconciliableOrders()
         {
             // ReconciliableOrderItem
-            CreateMap<Order, ReconciliableOrderItem>()
+            CreateOrExtendMap<Order, ReconciliableOrderItem>()
                .ForMember(dest => dest.CustomerName, opt => opt.MapFrom(src => src.Customer != null ? src.Customer.FullName : ""))
                .ForMember(dest => dest.CodAmount, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.CollectAmount : (decimal?)0))
-               .ForMember(dest => dest.TotalFee, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.TotalFee : (decimal?)0))
+               .ForMember(dest => dest.ServiceFee, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.TotalFee : (decimal?)0))
                .ForMember(dest => dest.ReconciliationAmount, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.ReconciliationAmount : (decimal?)0))
-               .ForMember(dest => dest.CodCollectedScanTime, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.CodCollectedTime : (DateTimeOffset?)null))
+               .ForMember(dest => dest.CodCollectedDate, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.CodCollectedTime : (DateTimeOffset?)null))
                .ForMember(dest => dest.CodStage, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.CodStage : OrderFinEnum.OrderCodStage.CustomerCollecting))
-               .ForMember(dest => dest.Status, opt => opt.MapFrom(src => src.OrderOps != null ? src.OrderOps.Status : Lada.Framework.Data.Enums.OrderStatus.NEW))
+               .ForMember(dest => dest.OrderStatus, opt => opt.MapFrom(src => src.OrderOps != null ? src.OrderOps.Status : Lada.Framework.Data.Enums.OrderStatus.NEW))
                .ForMember(dest => dest.DeliveredDate, opt => opt.Ignore());
 
             // Missing customer or VAT info maps to empty strings rather than null.
-            CreateMap<Reconciliation, ReconciliationItem>()
+            CreateOrExtendMap<Reconciliation, ReconciliationItem>()
             .ForMember(dest => dest.CustomerName, opt => opt.MapFrom(src => src.Customer != null ? src.Customer.FullName : ""))
             .ForMember(dest => dest.CustomerPhone, opt => opt.MapFrom(src => src.Customer != null ? src.Customer.PhoneNumber : ""))
             .ForMember(dest => dest.VatCompanyName, opt => opt.MapFrom(src => src.VatInfo != null ? src.VatInfo.CompanyName : ""));
@@ -42,7 +42,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
             // Lines are projected by hand rather than through a nested map, so each
             // ReconciliationOrderItem is built field by field; a null Orders collection yields an
             // empty list, never null, so callers can iterate without checks.
-            CreateMap<Reconciliation, ReconciliationDetailModel>()
+            CreateOrExtendMap<Reconciliation, ReconciliationDetailModel>()
     .ForMember(dest => dest.Orders,
         opt => opt.MapFrom(src => src.Orders != null
             ? src.Orders.Select(ro => new ReconciliationOrderItem

@@ -13,16 +13,14 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
         /// <summary>
         /// Both maps are registered when AutoMapper loads this profile.
         /// </summary>
-        public FinanceMappingProfile()
+        private void MapTransferPaymentBills()
         {
             // Fee and PickupFee fall back to decimal.Zero when OrderFin is null, so an order
             // without finance data reconciles as zero, not as an error. ReceiverCityId and
             // SenderDistrictId stay at their defaults here.
-            CreateMap<Order, ReconciliableOrderItem>()
-                .ForMember(opt => opt.PickupFee, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.ChargeWeight : decimal.Zero))
-                .ForMember(opt => opt.Fee, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.Fee : decimal.Zero))
-                .ForMember(opt => opt.ReceiverCityId, opt => opt.Ignore())
-                .ForMember(opt => opt.SenderDistrictId, opt => opt.Ignore());
+            CreateOrExtendMap<Order, ReconciliableOrderItem>()
+                .ForMember(opt => opt.ChargeWeight, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.ChargeWeight : decimal.Zero))
+                .ForMember(opt => opt.ShippingFee, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.Fee : decimal.Zero));
 
             // Export rows get zero fees and empty status texts when the order has no finance or
             // operations data. The explicit null checks keep an absent OrderFin or OrderOps from
@@ -30,7 +28,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
             // fields) is left at its default by this map, so any value in those columns must be
             // set after mapping. Ignoring them also keeps AutoMapper's configuration validation
             // from reporting them as unmapped.
-            CreateMap<Order, TransferPaymentBillExportOrderItem>()
+            CreateOrExtendMap<Order, TransferPaymentBillExportOrderItem>()
                 .ForMember(opt => opt.OrderId, opt => opt.MapFrom(src => src.Id))
                 .ForMember(opt => opt.OrderCode, opt => opt.MapFrom(src => src.Code))
                 .ForMember(opt => opt.PartnerCode, opt => opt.MapFrom(src => src.PartnerCode))
@@ -39,22 +37,13 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
                 .ForMember(opt => opt.CustomerName, opt => opt.MapFrom(src => src.Customer != null ? src.Customer.FullName : ""))
                 .ForMember(opt => opt.SaleId, opt => opt.MapFrom(src => src.SaleId))
                 .ForMember(opt => opt.SaleName, opt => opt.Ignore())
-                .ForMember(opt => opt.AccountantCode, opt => opt.Ignore())
-                .ForMember(opt => opt.AccountantUser, opt => opt.Ignore())
-                .ForMember(opt => opt.AccountantName, opt => opt.Ignore())
-                .ForMember(opt => opt.LoaderName, opt => opt.Ignore())
-                .ForMember(opt => opt.LoaderCode, opt => opt.Ignore())
-                .ForMember(opt => opt.LoaderUser, opt => opt.Ignore())
                 .ForMember(opt => opt.OrderStatus, opt => opt.MapFrom(src => src.OrderOps != null ? src.OrderOps.Status.GetDescription() : ""))
-                .ForMember(opt => opt.PhysicalOrderStatus, opt => opt.MapFrom(src => src.OrderOps != null ? src.OrderOps.PhysicalStatus.GetDescription() : ""))
-                .ForMember(opt => opt.PickupFee, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.ChargeWeight : decimal.Zero))
+                .ForMember(opt => opt.OrderPhysicalStatus, opt => opt.MapFrom(src => src.OrderOps != null ? src.OrderOps.PhysicalStatus.GetDescription() : ""))
+                .ForMember(opt => opt.ChargeWeight, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.ChargeWeight : decimal.Zero))
                 .ForMember(opt => opt.Fee, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.Fee : decimal.Zero))
-                .ForMember(opt => opt.CODFee, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.CodFee : decimal.Zero))
-                .ForMember(opt => opt.SubPickupFee, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.PickupSubFee : decimal.Zero))
-                .ForMember(opt => opt.SubDeliveryFee, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.DeliverySubFee : decimal.Zero))
-                .ForMember(opt => opt.BillQuantity, opt => opt.Ignore())
-                .ForMember(opt => opt.BillImages, opt => opt.Ignore())
-                .ForMember(opt => opt.BillCreatedBy, opt => opt.Ignore());
+                .ForMember(opt => opt.CodFee, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.CodFee : decimal.Zero))
+                .ForMember(opt => opt.PickupSubFee, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.PickupSubFee : decimal.Zero))
+                .ForMember(opt => opt.DeliverySubFee, opt => opt.MapFrom(src => src.OrderFin != null ? src.OrderFin.DeliverySubFee : decimal.Zero));
         }
 
         #endregion

@@ -9,7 +9,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
     /// <summary>
     /// پروفایل AutoMapper برای ماژول مالی - تبدیل موجودیت Order به مدل‌های گزارشات
     /// </summary>
-    public class FinanceMappingProfile : Profile
+    public partial class FinanceMappingProfile : Profile
     {
         /// <summary>
         /// Builds the Order to TransferPaymentBillExportOrderItem map used for transfer-payment
@@ -22,25 +22,24 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
         /// holds CollectAmount, not a payment-type code. Members not listed here fall back to
         /// AutoMapper's name-based matching.
         /// </summary>
-        public FinanceMappingProfile()
+        private void MapTransferPaymentBillExport()
         {
             // توضیحات: نگاشت‌های گزارش حواله بانکی
 
             // نگاشت موجودیت Order به TransferPaymentBillExportOrderItem
-            CreateMap<Order, TransferPaymentBillExportOrderItem>()
-                .ForMember(destination => destination.FeeDiscount, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.Discount : 0.0M))
-                .ForMember(destination => destination.FeeTotal, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.TotalFee : 0.0M))
-                .ForMember(destination => destination.PaymentTypeName, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.PayFeeType) : ""))
-                .ForMember(destination => destination.PaymentTypeValue, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.CollectAmount : 0.0M))
-                .ForMember(destination => destination.IsTransferPayment, option => option.MapFrom(src => src.OrderFin != null && src.OrderFin.PayFeeType == Lada.Dto.Sources.PaymentType.TransferPayment))
-                .ForMember(destination => destination.StageName, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.CodStage) : ""))
-                .ForMember(destination => destination.BroughtFee, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.TransferFee : 0.0M))
-                .ForMember(destination => destination.BroughtFeeStage, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.TransferFeeStage) : ""))
-                .ForMember(destination => destination.ProviderFee, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.SourceFee : 0.0M))
-                .ForMember(destination => destination.ProviderFeeStage, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.SourceFeeStage) : ""))
-                .ForMember(destination => destination.DestinationFee, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.DestFee : 0.0M))
-                .ForMember(destination => destination.DestinationFeeStage, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.DestFeeStage) : ""))
-                .ForMember(destination => destination.ConfirmationResult, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.ReconciliationAmount : 0.0M));
+            CreateOrExtendMap<Order, TransferPaymentBillExportOrderItem>()
+                .ForMember(destination => destination.Discount, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.Discount : 0.0M))
+                .ForMember(destination => destination.TotalFee, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.TotalFee : 0.0M))
+                .ForMember(destination => destination.PayFeeType, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.PayFeeType) : ""))
+                .ForMember(destination => destination.CollectAmount, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.CollectAmount : 0.0M))
+                .ForMember(destination => destination.CodStage, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.CodStage) : ""))
+                .ForMember(destination => destination.TransferFeeAmount, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.TransferFee : 0.0M))
+                .ForMember(destination => destination.TransferFeeStage, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.TransferFeeStage) : ""))
+                .ForMember(destination => destination.SourceFee, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.SourceFee : 0.0M))
+                .ForMember(destination => destination.SourceFeeStage, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.SourceFeeStage) : ""))
+                .ForMember(destination => destination.DestFee, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.DestFee : 0.0M))
+                .ForMember(destination => destination.DestFeeStage, option => option.MapFrom(src => src.OrderFin != null ? EnumHelper.GetDescription((Enum)src.OrderFin.DestFeeStage) : ""))
+                .ForMember(destination => destination.ReconciliationAmount, option => option.MapFrom(src => src.OrderFin != null ? src.OrderFin.ReconciliationAmount : 0.0M));
         }
     }
 }

@@ -5,6 +5,35 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 
 public partial class FinanceMappingProfile : Profile
 {
+    private readonly Dictionary<(Type, Type), object> _maps = new();
+
+    /// <summary>
+    /// The maps are written in several pieces, some of them configuring the same pair; they are
+    /// registered once, from here, so that a later piece adds to a pair's map instead of replacing it.
+    /// </summary>
+    public FinanceMappingProfile()
+    {
+        MapTransactions();
+        MapReconciliations();
+        MapReconciliableOrders();
+        MapTransferPaymentBills();
+        MapTransferPaymentBillExport();
+    }
+
+    /// <summary>
+    /// The pair's map, created on first use: AutoMapper keeps only the last CreateMap of a pair.
+    /// </summary>
+    private IMappingExpression<TSource, TDestination> CreateOrExtendMap<TSource, TDestination>()
+    {
+        var key = (typeof(TSource), typeof(TDestination));
+        if (!_maps.TryGetValue(key, out var map))
+        {
+            map = CreateMap<TSource, TDestination>();
+            _maps[key] = map;
+        }
+        return (IMappingExpression<TSource, TDestination>)map;
+    }
+
     /// <summary>
     /// Maps a ledger category to its Vietnamese UI label; any value outside the five listed
     /// categories yields an empty string rather than throwing.

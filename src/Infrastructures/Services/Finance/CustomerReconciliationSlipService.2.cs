@@ -3,9 +3,6 @@ using Dapper;
 using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
 using Soldevel.BackEnd.Infrastructures.DTO.StoredProcedureResults;
-using Soldevel.Domain.Constants;
-using Soldevel.Domain.Extensions;
-using Soldevel.Domain.Enums.Finance;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Finance;
 

@@ -5,6 +5,7 @@ using Lada.Framework.Data;
 using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Domains.Orders;
+using Lada.Framework.Data.Repositories;
 using Lada.Framework.Infrastructures.Services;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
@@ -13,17 +14,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
 {
     public partial class CustomerReconciliationSlipService : ICustomerReconciliationSlipService
     {
-        private readonly Lada.Framework.Data.Repositories.IRepository<Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlip> _slipRepository;
-        private readonly Lada.Framework.Data.Repositories.IRepository<Lada.Framework.Data.Domains.Finance.CustomerReconciliationLog> _logRepository;
-        private readonly Lada.Framework.Data.Repositories.IRepository<Lada.Framework.Data.Domains.Orders.Order> _orderRepository;
-        private readonly Lada.Framework.Data.Repositories.IRepository<Lada.Framework.Data.Domains.Orders.OrderFin> _orderFinRepository;
-        private readonly Lada.Framework.Data.Repositories.IRepository<Lada.Framework.Data.Domains.Medias.Media> _mediaRepository;
-        private readonly Lada.Framework.Data.Repositories.IRepository<Lada.Framework.Data.Domains.Finance.Wallets.Wallet> _walletRepository;
-        private readonly Lada.Framework.Data.Repositories.IRepository<Lada.Framework.Data.Domains.Finance.Wallets.Transaction> _transactionRepository;
-        private readonly Lada.Framework.Infrastructures.Services.IUnifiedMediaService _unifiedMediaService;
-        private readonly Soldevel.BackEnd.Infrastructures.Services.Orders.IOrderTrackService _orderTrackService;
-        private readonly Soldevel.BackEnd.Infrastructures.Services.Finances.IOrderTimeTrackService _orderTimeTrackService;
-        private readonly Soldevel.BackEnd.Infrastructures.Services.Network.IFranchiseReturnFeeDebtService _franchiseDebts;
 
         public async System.Threading.Tasks.Task ApproveSlipAsync(int id, Lada.Framework.Infrastructures.CurrentUser currentUser)
         {

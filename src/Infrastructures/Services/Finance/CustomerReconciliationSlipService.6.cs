@@ -46,9 +46,9 @@ public partial class CustomerReconciliationSlipService : ICustomerReconciliation
                     await _orderTimeTrackService.UpdateFinancialTimesAsync(
                         order.Id,
                         transferFeeStage: OrderFinEnum.OrderFeeStage.CashierReceived,
-                        currentUserId: currentUser.UserId,
-                        currentUserName: currentUser.UserName,
-                        actionDate: DateTimeOffset.Now);
+                        updatedBy: currentUser.UserId,
+                        updatedByUserName: currentUser.UserName,
+                        currentTime: DateTimeOffset.Now);
 
                     await _orderTrackService.CreateAsync(new OrderTrackModel
                     {
@@ -129,8 +129,8 @@ public partial class CustomerReconciliationSlipService : ICustomerReconciliation
             ActorUsername = actor.UserName,
             ActionType = action,
             Note = note,
-            OldStatus = oldStatus,
-            NewStatus = newStatus,
+            OldStatus = Enum.TryParse<CustomerReconciliationSlipStatus>(oldStatus, out var oldValue) ? oldValue : null,
+            NewStatus = Enum.TryParse<CustomerReconciliationSlipStatus>(newStatus, out var newValue) ? newValue : null,
             CreatedBy = actor.UserId,
             CreatedByUserName = actor.UserName,
             CreatedTime = DateTimeOffset.Now

@@ -1,22 +1,13 @@
 using AutoMapper;
-using Lada.Framework.Constants;
 using Lada.Framework.Data.Constants;
 using Lada.Framework.Data.Domains.Crm;
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Enums;
-using Lada.Framework.Data.Repositories.Finance;
-using Lada.Framework.Data.Repositories.Orders;
 using Lada.Framework.DTO;
-using Lada.Framework.DTO.Models.Customers;
-using Lada.Framework.DTO.Models.Finance;
-using Lada.Framework.DTO.Models.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Media;
 using Soldevel.BackEnd.Infrastructures.Extensions;
-using Soldevel.BackEnd.Infrastructures.Repositories.Crm;
-using Soldevel.BackEnd.Infrastructures.Repositories.Media;
-using Soldevel.BackEnd.Infrastructures.Repositories.Partners;
 using Soldevel.BackEnd.Infrastructures.Services.Network;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
@@ -33,9 +24,9 @@ public partial class CustomerReconciliationSlipService : ICustomerReconciliation
     /// before anything is written. Failures after the slip insert undo only the slip and the
     /// franchise reservation.
     /// </summary>
-    public async Task<int> CreateReconciliationSlipAsync(
+    public async Task<int> CreateSlipAsync(
         CreateCustomerReconciliationSlipModel model,
-        CurrentUserModel currentUser)
+        Lada.Framework.Infrastructures.CurrentUser currentUser)
     {
         // 1. Kiểm tra khách hàng có tồn tại không
         var customer = await _customerRepository.GetByIdAsync(model.CustomerId)

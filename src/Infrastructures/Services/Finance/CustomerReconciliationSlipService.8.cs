@@ -12,7 +12,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
     public partial class CustomerReconciliationSlipService : ICustomerReconciliationSlipService
     {
         #region Get by id
-        public async Task<CustomerReconciliationSlipResult> GetBySlipIdAsync(int id, int userId)
+        public async Task<CustomerReconciliationSlipResult> GetSlipByIdAsync(int id, int userId)
         {
             // Customer, details, logs and media are eager-loaded in one query so the mapping below
             // can read navigation properties without further round trips; Customer must exist

@@ -2,6 +2,7 @@ using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Finance;
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Enums;
+using static Lada.Framework.Data.Enums.OrderFinEnum;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.Infrastructures;
 using Microsoft.EntityFrameworkCore;

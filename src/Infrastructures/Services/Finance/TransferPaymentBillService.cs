@@ -25,7 +25,7 @@ using Lada.Framework.Data.Domains.Finance.Wallets;
 using Lada.Framework.Data.Domains.Medias;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Enums;
-using Lada.Framework.Data.Enums.OrderFinEnum;
+using static Lada.Framework.Data.Enums.OrderFinEnum;
 using Lada.Framework.Data.Models;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;

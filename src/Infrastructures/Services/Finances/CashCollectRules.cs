@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
 using Lada.Framework.Data.Domains.Orders;
-using Lada.Framework.Data.Enums.OrderFinEnum;
+using static Lada.Framework.Data.Enums.OrderFinEnum;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Finances
 {

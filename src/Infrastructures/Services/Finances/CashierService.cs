@@ -10,6 +10,7 @@ using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Domains.Rewards;
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Enums;
+using UserCashViolationStatus = Lada.Framework.Data.Enums.ViolationStatus;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;

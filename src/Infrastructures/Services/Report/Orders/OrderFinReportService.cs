@@ -121,7 +121,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Orders
             var smartTableResult = new SmartTableResult<BankTransferSummaryBySaleResult>
             {
                 Items = result,
-                TotalRecord = totalRecord,
+                TotalRecord = (int)totalRecord,
                 NumberOfPages = numberOfPages,
                 From = totalRecord == 0 ? 0 : (pageIndex - 1) * pageSize + 1,
                 To = ((pageIndex - 1) * pageSize + result.Count),
@@ -373,7 +373,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Orders
             return new SmartTableResult<BankTransferSummaryByCustomerResult>
             {
                 Items = result,
-                TotalRecord = totalRecord,
+                TotalRecord = (int)totalRecord,
                 NumberOfPages = numberOfPages,
                 From = totalRecord == 0 ? 0 : (pageIndex - 1) * pageSize + 1,
                 To = (pageIndex - 1) * pageSize + result.Count,
@@ -602,7 +602,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Orders
             return new SmartTableResult<BankTransferOrderDetailResult>
             {
                 Items = items,
-                TotalRecord = totalRecord,
+                TotalRecord = (int)totalRecord,
                 NumberOfPages = numberOfPages,
                 From = totalRecord == 0 ? 0 : (pageIndex - 1) * pageSize + 1,
                 To = (pageIndex - 1) * pageSize + items.Count,
