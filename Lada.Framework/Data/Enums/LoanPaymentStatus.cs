@@ -9,4 +9,5 @@ public enum LoanPaymentStatus
     Unpaid = 1,
     Paid = 2,
     Late = 3,
+    Overdue = Late,
 }

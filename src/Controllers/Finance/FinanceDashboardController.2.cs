@@ -1,6 +1,7 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
 using Soldevel.BackEnd.Infrastructures.DTO.Reports.Results;
 using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Enums;
 using Lada.Framework.DTO.SmartTable;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -71,7 +72,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
                     // The cast to a nullable decimal makes an empty week sum to null, which
                     // becomes 0. Each week runs two queries, 26 in total.
                     var expectedBankLoanPayment = await _scheduleRepository.Query()
-                        .Where(x => x.Status == LoanRepaymentStatus.Pending &&
+                        .Where(x => x.Status == LoanPaymentStatus.Pending &&
                                     x.DueDate >= weekStart &&
                                     x.DueDate < weekEnd)
                         .SumAsync(x => (decimal?)x.TotalAmount) ?? 0;

@@ -1,8 +1,6 @@
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
-using Soldevel.BackEnd.Services.Approvals;
-using Soldevel.BackEnd.Services.Finance.Receivables;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -29,7 +27,7 @@ public partial class FinanceDashboardController : ControllerBase
 
         // Active loans are loaded into memory so the count and both sums come from one query.
         var loans = await _loanRepository.Query()
-                                         .Where(x => x.Status == Lada.Framework.Data.Domains.Finance.VehicleLoanStatus.Active)
+                                         .Where(x => x.Status == Lada.Framework.Data.Enums.VehicleLoanStatus.Active)
                                          .ToListAsync();
 
         var activeLoanCount = loans.Count;
@@ -40,7 +38,7 @@ public partial class FinanceDashboardController : ControllerBase
         // Lists at most the ten earliest pending instalments due within 30 days; already past-due
         // pending rows are included because there is no lower date bound.
         var upcomingRepayments = await _scheduleRepository.Query()
-            .Where(x => x.Status == Lada.Framework.Data.Domains.Finance.ScheduleStatus.Pending
+            .Where(x => x.Status == Lada.Framework.Data.Enums.LoanPaymentStatus.Pending
                      && x.DueDate <= next30Days)
             .OrderBy(x => x.DueDate)
             .Take(10)
@@ -58,7 +56,7 @@ public partial class FinanceDashboardController : ControllerBase
             .ToListAsync();
 
         var overdueCount = await _scheduleRepository.Query()
-            .Where(x => x.Status == Lada.Framework.Data.Domains.Finance.ScheduleStatus.Overdue)
+            .Where(x => x.Status == Lada.Framework.Data.Enums.LoanPaymentStatus.Overdue)
             .CountAsync();
 
         // Month boundaries are taken in UTC, so a statement dated late on the last local day of a
@@ -66,17 +64,17 @@ public partial class FinanceDashboardController : ControllerBase
         var thisMonthStart = new DateTimeOffset(now.Year, now.Month, 1, 0, 0, 0, TimeSpan.Zero);
         var thisMonthFuel = await _fuelStatementRepository.Query()
             .Where(x => x.StatementDate >= thisMonthStart)
-            .SumAsync(x => x.TotalCharges) ?? 0;
+            .SumAsync(x => (decimal?)x.TotalCharges) ?? 0;
 
         var lastMonthStart = thisMonthStart.AddMonths(-1);
         var lastMonthFuel = await _fuelStatementRepository.Query()
             .Where(x => x.StatementDate >= lastMonthStart && x.StatementDate < thisMonthStart)
-            .SumAsync(x => x.TotalCharges) ?? 0;
+            .SumAsync(x => (decimal?)x.TotalCharges) ?? 0;
 
         // The cast lets the sum return null when nothing was paid this month, which then becomes
         // 0.
         var thisMonthRepayment = await _scheduleRepository.Query()
-            .Where(x => x.Status == Lada.Framework.Data.Domains.Finance.ScheduleStatus.Paid
+            .Where(x => x.Status == Lada.Framework.Data.Enums.LoanPaymentStatus.Paid
                      && x.ActualPaidDate.HasValue
                      && x.ActualPaidDate.Value >= thisMonthStart)
             .SumAsync(x => (decimal?)x.ActualPaidAmount) ?? 0;

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Soldevel.BackEnd.Controllers.Base;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
-using Soldevel.BackEnd.Infrastructures.Helpers.Operation;
 using Soldevel.BackEnd.Infrastructures.Services.Finance;
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Domains.Orders;
@@ -14,7 +13,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using AutoMapper;
-using static Soldevel.BackEnd.Infrastructures.Helpers.Security.RoleHelper;
 
 namespace Soldevel.BackEnd.Controllers.Finance;
 

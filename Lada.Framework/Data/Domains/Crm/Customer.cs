@@ -26,4 +26,5 @@ public class Customer : BaseEntityWithKey<int>
     /// <summary>Staff member (user id) in charge of the customer.</summary>
     public int ManagerId { get; set; }
     public virtual ICollection<CustomerCoManager> CoManagers { get; set; } = new List<CustomerCoManager>();
+    public virtual ICollection<VatInfo> VatInfos { get; set; } = new List<VatInfo>();
 }

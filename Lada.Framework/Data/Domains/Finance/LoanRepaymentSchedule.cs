@@ -9,6 +9,7 @@ namespace Lada.Framework.Data.Domains.Finance;
 public class LoanRepaymentSchedule : BaseEntityWithKey<int>
 {
     public int VehicleLoanId { get; set; }
+    public VehicleLoan VehicleLoan { get; set; }
     public int PeriodNumber { get; set; }
     public DateTimeOffset DueDate { get; set; }
     public decimal PrincipalAmount { get; set; }

@@ -47,6 +47,7 @@ public partial class LadaDbContext
     public DbSet<TransferPaymentBillOrder> TransferPaymentBillOrders { get; set; }
     public DbSet<UserBankAccount> UserBankAccounts { get; set; }
     public DbSet<VatInvoice> VatInvoices { get; set; }
+    public DbSet<VatInvoiceSyncLog> VatInvoiceSyncLogs { get; set; }
     public DbSet<VehicleLoan> VehicleLoans { get; set; }
     public DbSet<VehicleLoanDocument> VehicleLoanDocuments { get; set; }
     public DbSet<VehicleLoanTruck> VehicleLoanTrucks { get; set; }

@@ -9,14 +9,14 @@ using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.DTO;
-using Lada.Framework.Repository;
+using Lada.Framework.Data.Repositories;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Finances;
 
 public partial class ReconciliationService : IReconciliationService
 {
-    public async Task<ReconciliationResult> CreateAsync(CreateReconciliationModel model)
+    public async Task<ReconciliationResult> Create(CreateReconciliationModel model)
     {
         var result = new ReconciliationResult { Result = Lada.Framework.DTO.Result.Success };
 

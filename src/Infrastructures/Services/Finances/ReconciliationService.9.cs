@@ -2,22 +2,18 @@ using Lada.Framework.Data.Domains.Crm;
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Enums;
+using static Lada.Framework.Data.Enums.OrderFinEnum;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
-using Soldevel.BackEnd.Infrastructures.DTO.Params.Finances;
-using Soldevel.BackEnd.Infrastructures.Repositories.Crm;
 using Soldevel.BackEnd.Infrastructures.Services.Orders;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Finances;
 
-public partial class ReconciliationService(
-    IBaseRepository<Customer> _customerRepository,
-    IBaseRepository<Order> _orderRepository)
-    : IReconciliationService
+public partial class ReconciliationService : IReconciliationService
 {
     /// <summary>
     /// Returns a page of orders waiting for COD payment. It yields an empty result unless the
@@ -26,9 +22,9 @@ public partial class ReconciliationService(
     /// pages.
     /// </summary>
     public async Task<SmartTableResult<ReconciliableOrderItem>> GetReconciliableOrdersAsync(
-        ReconciliableOrderSearchParam param,
+        SmartTableParam param,
         ReconciliationType? reconciliationType,
-        Guid userId)
+        int userId)
     {
         // Base query: Only orders that are waiting for payment.
         var query = _orderRepository.Query()

@@ -2,13 +2,10 @@ using AutoMapper;
 using Lada.Framework.Data.Domains.Crm;
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Domains.Finance.Wallets;
-using Lada.Framework.Data.Domains.Identities;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Repositories;
-using Soldevel.BackEnd.Infrastructures.DTO.Commands.Finances;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
 using Lada.Framework.DTO.SmartTable;
-using Lada.Framework.DTO.Utility;
 using Soldevel.BackEnd.Infrastructures.Services.Finance;
 using Soldevel.BackEnd.Infrastructures.Services.Orders;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
@@ -87,15 +84,7 @@ public partial class ReconciliationService : IReconciliationService
         SmartTableParam param, 
         int userId)
     {
-        var param1 = param;
-        var userId1 = userId;
-        return await param1.ToSmartTableResultAsync(
-            _customerRepository.Query()
-                .Where(x => !x.IsDeleted)
-                .Where(x => x.OrderFins.Any(of => !of.IsDeleted)),
-            // filter
-            [
-            ]);
+        return await GetCustomerSummaryAsync(param, userId);
     }
 
     /// <summary>
@@ -106,15 +95,6 @@ public partial class ReconciliationService : IReconciliationService
         int userId,
         ReconciliationType? reconciliationType = null)
     {
-        var param1 = param;
-        var userId1 = userId;
-        var reconciliationType1 = reconciliationType;
-        return await param1.ToSmartTableResultAsync(
-            _orderRepository.Query()
-                .Where(x => x.Status != OrderStatus.Destroy && x.Status != OrderStatus.ReturnDestroy)
-                .Where(x => x.OrdersFin != null && !x.OrdersFin.IsPaid),
-            // filter
-            [
-            ]);
+        return await GetReconciliableOrdersAsync(param, reconciliationType, userId);
     }
 }

@@ -34,6 +34,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Reports.Results
     public class OrderRevenueCityOption
     {
         public int Id { get; set; }
+        public string? Code { get; set; }
         public string? Name { get; set; }
     }
 }

@@ -266,21 +266,21 @@ public partial class OrderRevenueDimensionReportService : IOrderRevenueDimension
          // empty.
          var navFlags = userId > 0
             ? RevenueReportNavPermissions.Resolve(await _roleResolver.GetRolesAsync(userId))
-            : RevenueReportNavFlags.None;
+            : new RevenueReportNavFlags(false, false, false, false, false);
 
          // Chỉ load các danh mục mà user được xem - tránh kéo toàn bộ hệ thống về rồi lọc ở FE.
-         result.Agencies = navFlags.CanViewAgencyDimension
-            ? await _agencyService.GetAgencyOptionsAsync()
+         result.Agencies = navFlags.CanViewByAgency
+            ? await GetAgencyOptionsAsync()
             : [];
 
          // Team options are built per user, so they also need a positive user id, not just the
          // permission flag.
-         if (navFlags.CanViewTeamDimension && userId > 0)
-            result.Teams = await BuildTeamManagerOptionsAsync(userId);
+         if (navFlags.CanViewByTeam && userId > 0)
+            result.Managers = await BuildTeamManagerOptionsAsync(userId);
          else
-            result.Teams = [];
+            result.Managers = [];
 
-         if (navFlags.CanViewWardDimension)
+         if (navFlags.CanViewByWard)
          {
             // Only top-level locations (ParentId 0) are listed as cities, ordered by display name.
             result.Cities = await _locationRepository.Query()
