@@ -23,6 +23,9 @@ public interface IRepository<T> where T : class
     /// <summary>Rows not marked deleted (for entities that have IsDeleted); every row otherwise.</summary>
     IQueryable<T> Query();
 
+    /// <summary>Rows not marked deleted that match the predicate.</summary>
+    IQueryable<T> Query(Expression<Func<T, bool>> predicate) => Query().Where(predicate);
+
     /// <summary>Every row, those marked deleted included.</summary>
     IQueryable<T> QueryAll();
 

@@ -3,6 +3,7 @@ using Soldevel.BackEnd.Infrastructures.Services.Hr;
 using Lada.Framework.Data.Domains.Hr;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
+using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures;
 using Lada.Framework.Infrastructures.Helpers;

@@ -1,28 +1,23 @@
-using Soldevel.BackEnd.Infrastructures.DTO.ChartDataForKiotViet;
-using Soldevel.BackEnd.Infrastructures.DTO.ChartDataForKiotViet.Bases;
-using Soldevel.BackEnd.Infrastructures.DTO.Hr;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Hr;
 using Lada.Framework.Data;
 using Lada.Framework.Data.Domains.Hr;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
-using Lada.Framework.Extentions;
 using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.EntityFrameworkCore;
+using OfficeOpenXml;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using static Lada.Framework.DTO.FilterParam;
-using static Lada.Framework.Infrastructures.Helpers.Functions;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Hr
 {
     public partial class AttendanceService : IAttendanceService
     {
-        public async Task<AttendanceImportResult> ImportFromExcelAsync(Stream fileStream, int updatedBy, string updatedByUserName)
+        public async Task<AttendanceImportResult> ImportFromExcelAsync(Stream fileStream, string fileName, int updatedBy, string updatedByUserName)
         {
             var result = new AttendanceImportResult();
             var now = Lada.Framework.Infrastructures.Helpers.DateTimeHelper.CurrentTime();

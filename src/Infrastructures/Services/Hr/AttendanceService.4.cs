@@ -4,6 +4,7 @@ using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Data.Domains.Hr;
 using Microsoft.EntityFrameworkCore;
+using OfficeOpenXml;
 using System;
 using System.IO;
 using System.Linq;

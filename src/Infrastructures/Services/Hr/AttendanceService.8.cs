@@ -12,7 +12,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
 {
     public partial class AttendanceService : IAttendanceService
     {
-        public async Task<AttendanceItem?> GetByIdAsync(Guid attendanceId)
+        private async Task<AttendanceItem?> GetAttendanceItemById(Guid attendanceId)
         {
             var attendance = await _attendanceRepository.Query()
                 .Include(a => a.User)
@@ -72,43 +72,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
             }
 
             return item;
-        }
-
-        private async Task<DateTimeOffset?> GetShiftDeadlineAsync(int userId, DateTimeOffset shiftStart, DateTimeOffset shiftEnd)
-        {
-            var userSetting = await _userSettingRepository.Query()
-                .FirstOrDefaultAsync(us => us.UserId == userId);
-
-            int? maxMinutesLate = null;
-
-            if (userSetting != null && userSetting.MaxMinutesLate.HasValue)
-            {
-                maxMinutesLate = userSetting.MaxMinutesLate.Value;
-            }
-            else
-            {
-                var companySetting = await _companySettingRepository.Query()
-                    .FirstOrDefaultAsync();
-
-                if (companySetting != null && companySetting.MaxMinutesLate.HasValue)
-                {
-                    maxMinutesLate = companySetting.MaxMinutesLate.Value;
-                }
-            }
-
-            if (maxMinutesLate == null)
-            {
-                Console.WriteLine($"[Attendance] Shift for User {userId}: Start: {shiftStart:yyyy-MM-dd HH:mm}, End: {shiftEnd:yyyy-MM-dd HH:mm}, Deadline: NULL, MaxMinutesLate: NULL");
-                return null;
-            }
-
-            var deadline = shiftStart.AddMinutes(maxMinutesLate.Value);
-
-            var effectiveDeadline = deadline > shiftEnd ? shiftEnd : deadline;
-
-            Console.WriteLine($"[Attendance] Shift for User {userId}: Start: {shiftStart:yyyy-MM-dd HH:mm}, End: {shiftEnd:yyyy-MM-dd HH:mm}, Deadline: {effectiveDeadline:yyyy-MM-dd HH:mm}, MaxMinutesLate: {maxMinutesLate.Value}");
-
-            return effectiveDeadline;
         }
     }
 }

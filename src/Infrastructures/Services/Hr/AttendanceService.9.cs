@@ -1,6 +1,5 @@
 using AutoMapper;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Hr;
-using Lada.Framework.Data.Domains.Common;
 using Lada.Framework.Data.Domains.Hr;
 using Lada.Framework.Data.Domains.Orders;
 using OfficeOpenXml;

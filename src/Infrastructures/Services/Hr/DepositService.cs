@@ -110,7 +110,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
                 .Where(e => e.DepositUserId == targetUserId
                     && e.ExpenseCategoryId == refundCategory.Id
                     && (e.Status == ExpenseStatus.Pending || e.Status == ExpenseStatus.Approved))
-                .SumAsync(e => e.Amount);
+                .SumAsync(e => (decimal?)e.Amount);
 
             // The sum is coalesced to zero, so a user with no open refund vouchers passes with a
             // total of 0.

@@ -6,5 +6,5 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Hr;
 public class AttendanceDetailItem
 {
     public DateTime Day { get; set; }
-    public double Hours { get; set; }
+    public decimal Hours { get; set; }
 }
