@@ -27,6 +27,23 @@ public static class EntityCommonExtensions
         return entity;
     }
 
+    /// <summary>
+    /// Stamps a row about to be inserted as created now by the given user (and updated by the same
+    /// user at the same time), whatever it held before.
+    /// </summary>
+    public static T UpdateCreation<T>(this T entity, int createdBy = 0, string? createdByUserName = null)
+        where T : BaseEntity
+    {
+        var now = DateTimeHelper.CurrentTime();
+        entity.CreatedTime = now;
+        entity.CreatedBy = createdBy;
+        entity.CreatedByUserName = createdByUserName;
+        entity.UpdatedTime = now;
+        entity.UpdatedBy = createdBy;
+        entity.UpdatedByUserName = createdByUserName;
+        return entity;
+    }
+
     private static void Stamp(BaseEntity entity, int userId, string? userName)
     {
         var now = DateTimeHelper.CurrentTime();

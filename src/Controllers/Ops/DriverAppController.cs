@@ -62,7 +62,7 @@ namespace Soldevel.BackEnd.Controllers.Ops
             {
                 // The account id comes from the signed-in identity and never from the request, so
                 // each driver only sees their own dashboard.
-                var result = await _driverAppService.GetDashboard(accountId: account.UserId);
+                var result = await _driverAppService.GetDashboard(userId: account.UserId);
                 return Ok(result);
             }
             catch (Exception)
@@ -98,7 +98,7 @@ namespace Soldevel.BackEnd.Controllers.Ops
             {
                 // The driver id is always taken from the token, not from the client, so one driver
                 // cannot ask for another's financial info.
-                var result = await _driverFinService.GetDriverFinancialInfo(driverId: account.UserId);
+                var result = await _driverFinService.GetDriverFinancialInfo(userId: account.UserId);
                 return Ok(result);
             }
             catch (Exception)
@@ -131,7 +131,7 @@ namespace Soldevel.BackEnd.Controllers.Ops
             {
                 // The table parameters are passed through unchanged. Scoping to the driver depends
                 // only on the driverId argument.
-                var result = await _driverFinService.Search(param: param, driverId: account.UserId);
+                var result = await _driverFinService.Search(param: param, userId: account.UserId);
                 return Ok(result);
             }
             catch (Exception)
@@ -168,7 +168,7 @@ namespace Soldevel.BackEnd.Controllers.Ops
             {
                 // Search is limited to orders for the signed-in driver's id. The caller cannot
                 // widen it through the param body.
-                var result = await _driverAppOrderService.Search(param: param, driverId: account.UserId);
+                var result = await _driverAppOrderService.Search(param: param, userId: account.UserId);
                 return Ok(result);
             }
             catch (Exception)
@@ -201,7 +201,7 @@ namespace Soldevel.BackEnd.Controllers.Ops
             {
                 // The driver id travels with the order id, so the service can limit the lookup to
                 // that driver's orders.
-                var result = await _driverAppOrderService.GetById(id: id, driverId: account.UserId);
+                var result = await _driverAppOrderService.GetById(id: id, userId: account.UserId);
                 return Ok(result);
             }
             catch (Exception)

@@ -25,6 +25,7 @@ public class OrderOps : BaseEntityWithKey<int>
     public string? LastPicUserName { get; set; }
     public string? PickupNote { get; set; }
     public string? DeliveryNote { get; set; }
+    public string? ReturnNote { get; set; }
     /// <summary>Thứ tự hiển thị trong chuyến</summary>
     public int DisplayOrder { get; set; }
 

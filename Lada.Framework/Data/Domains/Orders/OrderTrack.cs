@@ -25,4 +25,6 @@ public class OrderTrack : BaseEntityWithKey<Guid>
     public string? PhoneContact { get; set; }
     public string? DataBefore { get; set; }
     public string? DataAfter { get; set; }
+    /// <summary>Set on dispatch steps that hand the order to a transit office.</summary>
+    public TransitStatus TransitStatus { get; set; }
 }

@@ -402,7 +402,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
                     if (isFirstBatch)
                     {
                         result.Result = Result.Error;
-                        result.Message = $"Lỗi khi lưu lô {transit.EnumValue()} đầu tiên: {ex.Message}";
+                        result.Message = $"Lỗi khi lưu lô {(transit ? "trung chuyển" : "giao hàng")} đầu tiên: {ex.Message}";
                         return;
                     }
 
@@ -411,7 +411,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
                     // The batch number is i / batchSize + 1. For example, i = 200 gives batch 3.
                     // Later failures overwrite Message, so only the last failing batch is
                     // reported, while earlier and later batches still save.
-                    result.Message = $"Lỗi khi lưu lô {transit.EnumValue()} thứ {i / batchSize + 1}: {ex.Message}";
+                    result.Message = $"Lỗi khi lưu lô {(transit ? "trung chuyển" : "giao hàng")} thứ {i / batchSize + 1}: {ex.Message}";
                     continue;
                 }
             }

@@ -86,7 +86,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
             return result;
         }
 
-        public async Task<SmartTableResult<OrderItem>> GetDeployOrders(Lada.Framework.Data.Enums.DeployType deployType, Lada.Framework.DTO.SmartTable.SmartTableParam param, System.Collections.Generic.List<int> agencyIds, int agencyId)
+        public async Task<SmartTableResult<OrderItem>> GetDeployOrders(Lada.Framework.Data.Enums.DeployType deployType, Lada.Framework.DTO.SmartTable.SmartTableParam param, int agencyId, System.Collections.Generic.List<int> agencyIds)
         {
             var config = Soldevel.BackEnd.Infrastructures.DTO.Items.Business.Deploy.DeployConfigFactory.Get(deployType);
             // These keys overwrite any client-supplied values of the same name, so the dispatch

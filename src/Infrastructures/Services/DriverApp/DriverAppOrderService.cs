@@ -660,7 +660,7 @@ public class DriverAppOrderService : IDriverAppOrderService
             // Pickup-collect (thu hộ tại điểm nhận): check the amount the
             // driver collected at pickup before the order is updated.
             var collect = await _franchiseLedger.CheckCollectedAtPickupAsync(
-                model.Id, agencyId, model.CollectedAmount, enforce: true);
+                model.Id, agencyId, model.CollectedAmount, requireWhenPrompted: true);
             if (collect.Error != null)
             {
                 result.Result = Result.Fail;

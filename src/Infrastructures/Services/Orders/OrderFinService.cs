@@ -160,7 +160,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
                         model.GoodsAttributes,
                         model.UpdatedBy,
                         model.UpdatedByUserName,
-                        applyOrderCodPolicy: true);
+                        removeExisting: true);
 
                     orderFin.GoodsAttributeFee = pricing.AttributeFee;
 
@@ -690,7 +690,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
                             // Franchise mode: số tiền thu cước nguồn được chốt ở lần thu đầu tiên
                             // và dùng lại cho các lần thu sau.
                             var isFranchiseMode = _franchiseLedger != null
-                                && await _franchiseLedger.IsWalletInvolvedAsync(order.Id, branchId: 0);
+                                && await _franchiseLedger.IsWalletInvolvedAsync(order.Id, operatorAgencyId: 0);
                             // In franchise mode the first collection fixes the amount in
                             // SourceFeeCollectedAmount, and every later source collection reuses
                             // it even if TotalFee has changed since. Outside franchise mode the

@@ -220,7 +220,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
                                     existingPackage.Code = packageModel.Code;
                                     existingPackage.Name = packageModel.Name;
                                     existingPackage.Picture = packageModel.Picture;
-                                    existingPackage.Weight = weightInGram;
+                                    existingPackage.Weight = (int)weightInGram;
                                     existingPackage.Length = lengthInMillimeter;
                                     existingPackage.Width = widthInMillimeter;
                                     existingPackage.Height = heightInMillimeter;
@@ -262,7 +262,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
                                         Code = packageModel.Code,
                                         Name = packageModel.Name,
                                         Picture = packageModel.Picture,
-                                        Weight = weightInGram,
+                                        Weight = (int)weightInGram,
                                         Length = lengthInMillimeter,
                                         Width = widthInMillimeter,
                                         Height = heightInMillimeter,

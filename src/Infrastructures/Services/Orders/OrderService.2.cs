@@ -107,7 +107,7 @@ public partial class OrderService : IOrderService
 
             // Ward lookups are fetched once for the distinct ward ids, so the loop below matches
             // in memory instead of querying per address.
-            var fullAddresses = await _locationService.GetFullAddress(wardIds);
+            var fullAddresses = await _locationService.GetFullAddress(wardIds, 3);
             var coordLookup = await BuildAddressCoordLookupAsync(result.Addresses);
             var index = 1;
             foreach (var address in result.Addresses)
@@ -147,102 +147,6 @@ public partial class OrderService : IOrderService
         result.GoodsAttributes = await _orderGoodsAttributeService.GetByOrderIdAsync(order.Id);
 
         return result;
-    }
-
-    public async Task<OrderDetailWithUnitsModel> OrderDetailByCodeWithUnits(string code, CurrentUser currentUser)
-    {
-        if (string.IsNullOrEmpty(code))
-        {
-            return new OrderDetailWithUnitsModel()
-            {
-                General = new OrderDetailGeneralModel(),
-                Finance = new OrderDetailFinModel(),
-                OrderJobModel = new OrderJobModel(),
-                Driver = new DriverInformationModel(),
-                MediaItems = new List<MediaItem>()
-            };
-        }
-
-        var order =await _orderRepository.Query()
-            .Include(o => o.OrderOps)
-            .Include(o => o.Customer)
-            .ThenInclude(c => c.User)
-            .Include(o => o.OrderOps)
-            .Include(o => o.OrderFin)
-            .Include(o => o.Tracks)
-            .ThenInclude(t => t.Agency)
-            .Include(o => o.Packages)
-            .Include(o => o.Addresses)
-            .AsSplitQuery()
-            .Where(c => c.Code == code).FirstOrDefaultAsync();
-        
-        // Mapping and the permission check run before the null check below, so they receive a null
-        // order when the code does not exist.
-        var result = order.ToDetailModel();
-        result.Editable = await _orderPermissionService.CanEditOrderAsync(order, currentUser.UserId);
-        // The driver list is always returned empty from this method.
-        var editingDrivers = new List<DriverInformationModel>();
-        if (order == null)
-        {
-            return new OrderDetailWithUnitsModel()
-            {
-                OrderDetail = result,
-                OrderJobDriver = editingDrivers
-            };
-        }
-
-        // Tự động sắp xếp thứ tự Track của các đơn
-        if (result.Tracks != null && result.Tracks.Any())
-        {
-            result.Tracks = result.Tracks.OrderByDescending(t => t.CreatedTime).ToList();
-        }
-        
-        // Full địa chỉ
-        if (result.Addresses != null)
-        {
-            var wardIds = result.Addresses
-                .Where(a => a.WardId > 0)
-                .Select(a => a.WardId)
-                .Distinct()
-                .ToList();
-
-            var fullAddresses = await _locationService.GetFullAddress(wardIds);
-            var coordLookup = await BuildAddressCoordLookupAsync(result.Addresses);
-            var index = 1;
-            foreach (var address in result.Addresses)
-            {
-                if (address.WardId > 0)
-                {
-                    var fullAddress = fullAddresses.FirstOrDefault(f => f.Id == address.WardId);
-                    if (fullAddress != null && fullAddress.Id > 0)
-                    {
-                        address.FullAddress = address.Address1 + ", " +
-                             fullAddress.FullAddress;
-                        if (index == 1)// Gửi
-                        {
-                            result.General.RouteName += fullAddress.CityName;
-                        }
-                        else
-                        {
-                            result.General.RouteName += " - " + fullAddress.CityName;
-                        }
-
-                        index++;
-                    }
-                }
-                
-                OrderCoordHelper.FillAddressCoord(address, coordLookup);
-            }
-        }
-        result.MediaItems = await GetMediaByOrderIdOptimizedAsync(order.Id);
-        result.GoodsCategoryId = order.GoodsCategoryId;
-        result.GoodsAttributes = await _orderGoodsAttributeService.GetByOrderIdAsync(order.Id);
-        
-        return new OrderDetailWithUnitsModel()
-        {
-            OrderDetail = result,
-            OrderJobDriver = editingDrivers
-        };
     }
 
     #region Xử lý pickup đơn hàng. Tức tài xế bắt đầu chuyển từ điểm kế đến điểm mình đang pickup (A nếu B->A, B nếu A->B)

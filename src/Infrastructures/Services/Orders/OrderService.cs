@@ -1,4 +1,5 @@
 using AutoMapper;
+using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Filters;
 using Soldevel.BackEnd.Infrastructures.DTO.Filters.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Categories;

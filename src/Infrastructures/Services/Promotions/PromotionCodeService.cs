@@ -40,7 +40,7 @@ public class PromotionCodeService : IPromotionCodeService
 
         if (param.Search?.PredicateObject is not null)
         {
-            if (param.Search.PredicateObject.TryGetValue("search", out var searchToken) && searchToken is not null)
+            if (((Newtonsoft.Json.Linq.JObject)param.Search.PredicateObject).TryGetValue("search", out var searchToken) && searchToken is not null)
             {
                 // Both the stored code and the search text are lowercased, so the match ignores
                 // case. An empty value adds no filter.
@@ -51,7 +51,7 @@ public class PromotionCodeService : IPromotionCodeService
                 }
             }
 
-            if (param.Search.PredicateObject.TryGetValue("status", out var statusToken) && statusToken is not null)
+            if (((Newtonsoft.Json.Linq.JObject)param.Search.PredicateObject).TryGetValue("status", out var statusToken) && statusToken is not null)
             {
                 // A status that doesn't parse is skipped, so it does not filter anything.
                 // Enum.TryParse also accepts numeric strings.

@@ -40,8 +40,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Promotions
             var query = _repository.Query().Include(p => p.Codes).AsQueryable();
 
             // Search theo tên hoặc code
-            if (param.Search?.PredicateObject != null && 
-                param.Search.PredicateObject.TryGetValue("search", out var searchToken) && 
+            if (param.Search?.PredicateObject is not null && 
+                ((Newtonsoft.Json.Linq.JObject)param.Search.PredicateObject).TryGetValue("search", out var searchToken) && 
                 searchToken != null)
             {
                 // Both sides are lower-cased, so the text filter ignores case whatever collation
@@ -59,7 +59,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Promotions
             // Filter theo status
             if (param.Search?.PredicateObject != null)
             {
-                if (param.Search.PredicateObject.TryGetValue("status", out var statusToken) && statusToken != null)
+                if (((Newtonsoft.Json.Linq.JObject)param.Search.PredicateObject).TryGetValue("status", out var statusToken) && statusToken != null)
                 {
                     // A status or type value that does not parse is skipped and that filter is not
                     // applied, so the request does not fail.
@@ -69,7 +69,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Promotions
                     }
                 }
 
-                if (param.Search.PredicateObject.TryGetValue("promotionType", out var typeToken) && typeToken != null)
+                if (((Newtonsoft.Json.Linq.JObject)param.Search.PredicateObject).TryGetValue("promotionType", out var typeToken) && typeToken != null)
                 {
                     if (Enum.TryParse<PromotionType>(typeToken.ToString(), out var promotionType))
                     {

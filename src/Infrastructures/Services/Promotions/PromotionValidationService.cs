@@ -326,12 +326,12 @@ public class PromotionValidationService : IPromotionValidationService {
 
         // Lọc search
         if (param.Search?.PredicateObject is not null) {
-            if (param.Search.PredicateObject.TryGetValue("customerId", out var cid) && cid is not null) {
+            if (((Newtonsoft.Json.Linq.JObject)param.Search.PredicateObject).TryGetValue("customerId", out var cid) && cid is not null) {
                 if (int.TryParse(cid.ToString(), out var customerId))
                     query = query.Where(l => l.CustomerId == customerId);
             }
 
-            if (param.Search.PredicateObject.TryGetValue("usageStatus", out var usObj) && usObj is not null) {
+            if (((Newtonsoft.Json.Linq.JObject)param.Search.PredicateObject).TryGetValue("usageStatus", out var usObj) && usObj is not null) {
                 if (Enum.TryParse<PromotionUsageStatus>(usObj.ToString(), out var status))
                     query = query.Where(l => l.UsageStatus == status);
             }

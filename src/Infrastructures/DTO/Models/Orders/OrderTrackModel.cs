@@ -22,6 +22,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Orders
         public string PicUserName { get; set; } = string.Empty;
         public string DataBefore { get; set; } = string.Empty;
         public string DataAfter { get; set; } = string.Empty;
+        public TransitStatus TransitStatus { get; set; }
 
     }
 }

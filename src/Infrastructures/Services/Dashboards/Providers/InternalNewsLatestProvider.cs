@@ -50,7 +50,7 @@ public class InternalNewsLatestProvider : IWidgetDataProvider
             columns = new object[]
             {
                 new { field = nameof(DTO.Items.InternalNews.InternalNewsFeedItem.Title), displayName = "Bài", type = "text" },
-                new { field = nameof(DTO.Items.InternalNews.InternalNewsFeedItem.PostedAt), displayName = "Ngày đăng", type = "date" },
+                new { field = "PostedAt", displayName = "Ngày đăng", type = "date" },
             },
             rows = (feed.Items ?? Enumerable.Empty<DTO.Items.InternalNews.InternalNewsFeedItem>())
                 .Select(x => new

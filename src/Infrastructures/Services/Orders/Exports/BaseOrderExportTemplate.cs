@@ -98,7 +98,7 @@ public abstract class BaseOrderExportTemplate<TExportItem> : IOrderExportTemplat
         headerRange.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
         headerRange.Style.VerticalAlignment = ExcelVerticalAlignment.Center;
         // BorderAround draws only the outer edge of the range, not lines between cells.
-        headerRange.Style.Border.BorderAround(ExcelBorderStyle.Thin, true);
+        headerRange.Style.Border.BorderAround(ExcelBorderStyle.Thin);
     }
     
     /// <summary>
@@ -109,7 +109,7 @@ public abstract class BaseOrderExportTemplate<TExportItem> : IOrderExportTemplat
         dataRange.Style.Font.Name = "Times New Roman";
         dataRange.Style.Font.Size = 10;
         dataRange.Style.VerticalAlignment = ExcelVerticalAlignment.Center;
-        dataRange.Style.Border.BorderAround(ExcelBorderStyle.Thin, true);
+        dataRange.Style.Border.BorderAround(ExcelBorderStyle.Thin);
     }
     
     /// <summary>
