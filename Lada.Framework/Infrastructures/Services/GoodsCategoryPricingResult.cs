@@ -13,7 +13,10 @@ public class GoodsCategoryPricingResult
     public int? GoodsCategoryId { get; set; }
     public bool IsFixedPrice { get; set; }
     public bool IsRoutePriceList { get; set; }
-    /// <summary>Agreed weight in grams of the goods (0 when the category prices by weight).</summary>
+    /// <summary>
+    /// Agreed weight of the goods, as the chosen option holds it (kilograms, the unit order entry
+    /// takes before converting to grams); 0 when no chosen option has one.
+    /// </summary>
     public decimal ResolvedWeight { get; set; }
     /// <summary>Sum of the snapshots' prices.</summary>
     public decimal AttributeFee { get; set; }
