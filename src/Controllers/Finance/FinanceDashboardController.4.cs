@@ -21,6 +21,7 @@ public partial class FinanceDashboardController : ControllerBase
     /// Returns the finance dashboard summary.
     /// </summary>
     [HttpGet("summary")]
+    [Authorize(Roles = "FinanceDashboard.Summary")]
     public async Task<IActionResult> GetSummaryAsync()
     {
         var now = DateTimeOffset.UtcNow;

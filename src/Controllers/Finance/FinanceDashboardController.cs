@@ -77,24 +77,6 @@ public partial class FinanceDashboardController : ControllerBase
     // ========================================
 
     /// <summary>
-    /// 依角色取得摘要指標
-    /// </summary>
-    [HttpGet("Summary")]
-    [Authorize(Roles = "FinanceDashboard.Summary")]
-    public async Task<IActionResult> GetSummary()
-    {
-        // Loads every loan with no role filter. With no loans, all three figures are 0.
-        var loans = await _loanRepository.Query().ToListAsync();
-        var summary = new
-        {
-            totalLoans = loans.Count,
-            totalOutstandingPrincipal = loans.Sum(x => x.CurrentPrincipalBalance),
-            totalLoanAmount = loans.Sum(x => x.LoanAmount)
-        };
-        return this.JsonContent(summary);
-    }
-
-    /// <summary>
     /// 取得「財務健康總覽」指標（一頁角色 × 兩種財務模型）
     /// 包含：
     /// - 現金儲備緩衝（天）
