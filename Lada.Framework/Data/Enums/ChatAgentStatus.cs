@@ -1,25 +1,36 @@
 namespace Lada.Framework.Data.Enums;
 
+/// <summary>
+/// Tình trạng nhận khách của nhân viên chat. Các phần code gọi cùng một tình trạng bằng nhiều
+/// tên (Available/Active/Online/SanSang...), nên các tên đó là bí danh của cùng một giá trị.
+/// </summary>
 public enum ChatAgentStatus
 {
     Unknown = 0,
-    Active = 1,
-    Available = 2,
-    Away = 3,
-    Busy = 4,
-    Leave = 5,
-    LeftTheJob = 6,
-    Nghi = 7,
-    Offline = 8,
-    OnLeave = 9,
-    Online = 10,
-    OutOfWorkingHours = 11,
-    OutsideWorkingHours = 12,
-    PauseIncomingDisabled = 13,
-    Resigned = 14,
-    SanSang = 15,
-    StepAway = 16,
-    StoppedReceiving = 17,
-    Suspended = 18,
-    Working = 19,
+    /// <summary>Sẵn sàng nhận khách.</summary>
+    Available = 1,
+    /// <summary>Ra ngoài.</summary>
+    Away = 2,
+    Busy = 3,
+    /// <summary>Nghỉ (tự khai, tính theo ngày).</summary>
+    Offline = 4,
+    /// <summary>Vắng dài ngày theo lịch nghỉ.</summary>
+    OnLeave = 5,
+    /// <summary>Quản lý tạm ngưng chia khách.</summary>
+    StoppedReceiving = 6,
+    OutOfWorkingHours = 7,
+    /// <summary>Đã nghỉ việc.</summary>
+    Resigned = 8,
+
+    Active = Available,
+    Online = Available,
+    SanSang = Available,
+    Working = Available,
+    StepAway = Away,
+    Leave = Offline,
+    Nghi = Offline,
+    Suspended = StoppedReceiving,
+    PauseIncomingDisabled = StoppedReceiving,
+    OutsideWorkingHours = OutOfWorkingHours,
+    LeftTheJob = Resigned,
 }

@@ -2,10 +2,15 @@ namespace Lada.Framework.Data.Enums;
 
 public enum ChatConversationStatus
 {
-    Closed = 1,
-    New = 2,
-    PendingUser = 3,
-    Resolved = 4,
-    Responded = 5,
-    Unassigned = 6,
+    New = 1,
+    /// <summary>Đang chờ người nhận.</summary>
+    Unassigned = 2,
+    /// <summary>Nhân viên đã trả lời.</summary>
+    Responded = 3,
+    /// <summary>Chờ khách trả lời.</summary>
+    PendingUser = 4,
+    /// <summary>Đã xử lý xong, hội thoại đóng.</summary>
+    Closed = 5,
+
+    Resolved = Closed,
 }

@@ -2,10 +2,13 @@ namespace Lada.Framework.Data.Enums;
 
 public enum ChatDeliveryStatus
 {
-    Delivered = 1,
-    Failed = 2,
-    Recalled = 3,
-    Seen = 4,
-    Sent = 5,
-    Success = 6,
+    /// <summary>Nền tảng đã nhận tin.</summary>
+    Sent = 1,
+    Delivered = 2,
+    Seen = 3,
+    Failed = 4,
+    /// <summary>Tin đã bị thu hồi.</summary>
+    Recalled = 5,
+
+    Success = Sent,
 }

@@ -27,6 +27,7 @@ public class ChatConversation : BaseEntityWithKey<int>
     public DateTimeOffset? LastInboundAt { get; set; }
     public DateTimeOffset? WaitingSinceAt { get; set; }
     public DateTimeOffset? FirstResponseAt { get; set; }
+    public DateTimeOffset? LastStaffReplyAt { get; set; }
     public DateTimeOffset? SlaRemindedAt { get; set; }
     public int SlaBreachCount { get; set; }
     public DateTimeOffset? QueueAlertedAt { get; set; }

@@ -15,4 +15,8 @@ public class ChatQualityCriterion : BaseEntityWithKey<int>
     public decimal Weight { get; set; }
     public bool IsActive { get; set; }
     public int SortOrder { get; set; }
+    /// <summary>Màu hiển thị của tiêu chí.</summary>
+    public string? ColorCode { get; set; }
+    /// <summary>Tỉ trọng hiển thị của tiêu chí trong điểm tổng, theo phần trăm.</summary>
+    public decimal WeightPercent { get; set; }
 }

@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.BaseEntities;
+using System.ComponentModel.DataAnnotations.Schema;
 using Lada.Framework.Data.Enums;
 
 namespace Lada.Framework.Data.Domains.SocialChat;
@@ -14,4 +15,19 @@ public class ChatQualityScore : BaseEntityWithKey<int>
     public decimal NormalizedScore { get; set; }
     public DateTimeOffset WindowFrom { get; set; }
     public DateTimeOffset WindowTo { get; set; }
+
+    /// <summary>A stored 0 with Sample 0 means "no samples", so the readable score is null then.</summary>
+    [NotMapped]
+    public decimal? Score => Sample > 0 ? NormalizedScore : null;
+
+    [NotMapped]
+    public int SampleCount => Sample;
+
+    /// <summary>Without samples the day's value is only a placeholder.</summary>
+    [NotMapped]
+    public bool IsProvisional => Sample <= 0;
+
+    /// <summary>Scored at the floor: the raw value sits at or past the bad threshold.</summary>
+    [NotMapped]
+    public bool IsSlipping => Sample > 0 && NormalizedScore <= 0m;
 }

@@ -16,7 +16,8 @@ public enum ChatVisibilityLevel
     Self = 1,
     Team = 2,
     Channel = 3,
-    All = 4
+    All = 4,
+    Staff = 5
 }
 
 public interface IChatVisibilityResolver
@@ -211,34 +212,6 @@ public interface IChatScopeRevoker
     Task RevokeForStaffAsync(int staffId);
 
     Task RevokeAllAsync();
-}
-
-public interface IChatRealtimeNotifier
-{
-    Task ConversationUpdatedAsync(Lada.Framework.Data.Domains.SocialChat.ChatConversation conversation);
-
-    Task MessageReceivedAsync(Lada.Framework.Data.Domains.SocialChat.ChatConversation conversation, Lada.Framework.Data.Domains.SocialChat.ChatMessage message);
-
-    Task DeliveryUpdatedAsync(Lada.Framework.Data.Domains.SocialChat.ChatMessage message);
-
-    Task ScopeChangedAsync(int userId);
-
-    Task ChannelScopeChangedAsync(int chatChannelId);
-}
-
-public interface IChatConnectionRegistry
-{
-    void Track(int userId, string connectionId);
-
-    void Forget(string connectionId);
-
-    void TrackGroup(string connectionId, string group);
-
-    void ForgetGroup(string connectionId, string group);
-
-    IReadOnlyList<(string ConnectionId, IReadOnlyCollection<string> Groups)> ConnectionsOf(int userId);
-
-    IReadOnlyCollection<int> ConnectedUserIds();
 }
 
 public interface IChatQualitySettings

@@ -76,7 +76,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat
             return await _channelStaffRepository.Query()
                 .Where(s => s.StaffId == actorUserId
                     && s.IsActive && s.LeftAt == null
-                    && (s.ChannelRole == ChatStaffChannelRole.Quản_lý || s.ChannelRole == ChatStaffChannelRole.Leader))
+                    && (s.ChannelRole == ChatChannelRole.Supervisor || s.ChannelRole == ChatChannelRole.Leader))
                 .Select(s => s.ChatChannelId)
                 .Distinct()
                 .ToListAsync();

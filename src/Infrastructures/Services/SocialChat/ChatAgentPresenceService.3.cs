@@ -9,8 +9,6 @@ using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.SocialChat;
-using Soldevel.BackEnd.Infrastructures.DTO.Param;
-using Soldevel.BackEnd.Infrastructures.DTO.Result;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat

@@ -5,10 +5,8 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Threading.Tasks;
 using Dapper;
-using Lada.Framework.Data.Configurations.DataContext;
 using Lada.Framework.Data.Domains.SocialChat;
 using Lada.Framework.Data.Enums;
-using Lada.Framework.Data.Models;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.SocialChat;
@@ -71,18 +69,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat
                     UpdatedByUserName = presence.UpdatedByUserName
                 });
             }
-        }
-
-        public async Task<SmartTableResult<ChatPresenceDurationItem>> SearchPresenceDurationsAsync(
-            SmartTableParam param, int currentUserId)
-        {
-            // The staff area filter scopes the query to what currentUserId may see.
-            var sql = scopeService.ApplyStaffAreaFilter(SocialChatDataSqls.QueryChatPresenceDurations, currentUserId);
-            param.ExtraData ??= new Dictionary<string, object?>();
-            param.ExtraData.AddOrUpdate("WorkingHours", await GetWorkingHoursAsync(currentUserId));
-            param.ExtraData.AddOrUpdate("HasStaffLocation", HasColumn("ChatStaff", "ChatLocationId"));
-            param.ExtraData.AddOrUpdate("HoChiMinhTime", TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, ChatAgentAvailability.HoChiMinh));
-            return await _iConnectionManager.GetSmartTableResult<ChatPresenceDurationItem>(sql, param);
         }
     }
 }

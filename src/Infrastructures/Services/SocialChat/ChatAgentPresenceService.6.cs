@@ -2,11 +2,8 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.SocialChat;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Data.Domains.SocialChat;
 using Lada.Framework.Data.Enums;
-using Lada.Framework.Data.Enums.SocialChat;
 using Lada.Framework.Data.Repositories;
-using Lada.Framework.Data.Repositories.SocialChat;
 using Lada.Framework.Infrastructures.Helpers;
-using Lada.Framework.Infrastructures.Services.Base;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat;

@@ -1,7 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Models.SocialChat;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.SocialChat;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
-using Soldevel.BackEnd.Infrastructures.Services.Security;
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Domains.SocialChat;
 using Lada.Framework.Data.Enums;
@@ -31,6 +30,7 @@ public partial class ChatAgentPresenceService : IChatAgentPresenceService
     private readonly IRepository<ChatConversation> _conversationRepository;
     private readonly IRepository<ChatConversationAssignment> _assignmentRepository;
     private readonly IRepository<ChatChannelStaff> _channelStaffRepository;
+    private readonly IUserRepository<User> _userRepository;
     private readonly IUserRoleResolver _userRoleResolver;
     private readonly IChatAgentAvailabilityResolver _availabilityResolver;
     private readonly IChatPresenceSettings _settings;
@@ -49,6 +49,7 @@ public partial class ChatAgentPresenceService : IChatAgentPresenceService
         IRepository<ChatConversation> conversationRepository,
         IRepository<ChatConversationAssignment> assignmentRepository,
         IRepository<ChatChannelStaff> channelStaffRepository,
+        IUserRepository<User> userRepository,
         IUserRoleResolver userRoleResolver,
         IChatAgentAvailabilityResolver availabilityResolver,
         IChatPresenceSettings settings,
@@ -63,6 +64,7 @@ public partial class ChatAgentPresenceService : IChatAgentPresenceService
         _conversationRepository = conversationRepository;
         _assignmentRepository = assignmentRepository;
         _channelStaffRepository = channelStaffRepository;
+        _userRepository = userRepository;
         _userRoleResolver = userRoleResolver;
         _availabilityResolver = availabilityResolver;
         _settings = settings;

@@ -1,4 +1,3 @@
-using Soldevel.BackEnd.Infrastructures.Services.SocialChat.Interfaces;
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Domains.SocialChat;
 using Lada.Framework.Data.Enums;
@@ -153,7 +152,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat
                     id,
                     gioLam.TryGetValue(id, out var g) ? g.Hours : ChatWorkingHours.AlwaysOpen,
                     (IReadOnlyList<ChatPresenceSpan>)(nhatKyTheoNguoi.TryGetValue(id, out var nk) ? nk : new List<ChatPresenceSpan>()),
-                    excluded: !conLamViec.Contains(id)));
+                    IsResigned: !conLamViec.Contains(id)));
 
                 ketQua[chatChannelId] = ChatCoverage.Build(ungVien, from, to);
             }

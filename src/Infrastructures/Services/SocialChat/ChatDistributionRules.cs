@@ -1,4 +1,3 @@
-using Lada.Framework.Data.Entities;
 using Lada.Framework.Data.Enums;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat;

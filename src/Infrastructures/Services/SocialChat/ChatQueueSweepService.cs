@@ -135,7 +135,7 @@ public class ChatQueueSweepService : IChatQueueSweepService
     /// </summary>
     private IQueryable<ChatConversation> HangChoCua(List<int> kenh) => _conversationRepository.Query()
         .Where(c => c.AssignedStaffId == null
-                    && c.Status != ChatStatus.RESOLVED
+                    && c.Status != ChatConversationStatus.Resolved
                     && kenh.Contains(c.ChatChannelId));
 
     /// <summary>

@@ -1,10 +1,7 @@
 using Microsoft.Extensions.Logging;
 using Lada.Framework.Data.Domains.SocialChat;
 using Lada.Framework.Infrastructures.Services;
-using Lada.Framework.Utils;
 using Lada.Framework.Data.Repositories;
-using Soldevel.BackEnd.Infrastructures.Adapters.MockupTele.Queue;
-using Soldevel.BackEnd.Infrastructures.Adapters.SignalR;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat
 {

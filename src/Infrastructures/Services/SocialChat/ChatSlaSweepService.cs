@@ -305,8 +305,8 @@ public class ChatSlaSweepService : IChatSlaSweepService
             return false;
 
         await _notificationService.SendToUsersAsync(
-            eventCode: "CHAT_SLA_OVERDUE",
-            recipientUserIds: new List<int> { holderId },
+            systemName: "CHAT_SLA_OVERDUE",
+            userIds: new List<int> { holderId },
             data: new Dictionary<string, string>
             {
                 ["Type"] = "CHAT_SLA_OVERDUE",
@@ -406,8 +406,8 @@ public class ChatSlaSweepService : IChatSlaSweepService
             return;
 
         await _notificationService.SendToUsersAsync(
-            eventCode: "CHAT_SLA_RECLAIMED",
-            recipientUserIds: recipients,
+            systemName: "CHAT_SLA_RECLAIMED",
+            userIds: recipients,
             data: new Dictionary<string, string>
             {
                 ["Type"] = "CHAT_SLA_RECLAIMED",

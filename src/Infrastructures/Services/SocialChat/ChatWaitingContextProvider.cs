@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.SocialChat;
+using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,6 +1,6 @@
-using Soldevel.BackEnd.Common;
 using Lada.Framework.Data.Domains.SocialChat;
 using Lada.Framework.Data.Repositories;
+using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat;
 
@@ -10,8 +10,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat;
 public sealed class EfChatQuickReplyUsageRecorder : IChatQuickReplyUsageRecorder
 {
     /// <summary>
-    /// Holds the quick-reply repository only; this class records no usage by itself yet and exposes
-    /// no members beyond its constructor.
+    /// The count is bumped in the database itself, so two agents using one reply at once both
+    /// count.
     /// </summary>
     private readonly IRepository<ChatQuickReply> _quickReplyRepository;
 
@@ -19,4 +19,11 @@ public sealed class EfChatQuickReplyUsageRecorder : IChatQuickReplyUsageRecorder
     {
         _quickReplyRepository = quickReplyRepository;
     }
+
+    public Task RecordUseAsync(int quickReplyId, DateTimeOffset usedAt)
+        => _quickReplyRepository.Query()
+            .Where(q => q.Id == quickReplyId)
+            .ExecuteUpdateAsync(s => s
+                .SetProperty(q => q.UseCount, q => q.UseCount + 1)
+                .SetProperty(q => q.LastUsedAt, usedAt));
 }

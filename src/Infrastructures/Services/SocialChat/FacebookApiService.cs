@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using Soldevel.BackEnd.Infrastructures.Services.SocialChat.Messengers;
+using Soldevel.BackEnd.Infrastructures.Services.SocialChat.WebhookParsers;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat
 {

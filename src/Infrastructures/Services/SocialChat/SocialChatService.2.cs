@@ -15,7 +15,7 @@ public partial class SocialChatService : ISocialChatService
     public async Task<BaseResult> SendMessageAsync(SendChatMessageParam param, int userId, string userName)
     {
         // requireWrite makes a conversation the user can only read count as not found.
-        var conversation = await LoadConversationInScopeAsync(param.ConversationId, userId, requireWrite: true);
+        var conversation = await LoadConversationInScopeAsync(param.ConversationId, userId, forWrite: true);
         if (conversation == null)
             return new BaseResult
             {
@@ -56,7 +56,7 @@ public partial class SocialChatService : ISocialChatService
         // The quote is resolved before anything is saved, so an invalid quote leaves no message
         // row and no conversation change.
         var (quotedExternalMessageId, quoteError) =
-            await ResolveQuotedMessageAsync(param, conversation, messenger, recipient);
+            await ResolveReplyTargetAsync(param, conversation, messenger, recipient);
         if (quoteError != null)
             return quoteError;
 
@@ -171,7 +171,7 @@ public partial class SocialChatService : ISocialChatService
     public async Task<BaseResult> SendReactionAsync(int conversationId, int messageId, string emoji, int userId,
         string userName)
     {
-        var conversation = await LoadConversationInScopeAsync(conversationId, userId, requireWrite: true);
+        var conversation = await LoadConversationInScopeAsync(conversationId, userId, forWrite: true);
         if (conversation == null)
             return new BaseResult
             {

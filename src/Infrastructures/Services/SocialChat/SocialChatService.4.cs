@@ -2,15 +2,12 @@ using System.Linq.Expressions;
 
 using Soldevel.BackEnd.Infrastructures.DTO.Items.SocialChat;
 using Soldevel.BackEnd.Infrastructures.Services.SocialChat.Messengers;
-using Lada.Framework.Data.Domains.ChatAssignments;
 using Lada.Framework.Data.Domains.Crm;
 using Lada.Framework.Data.Domains.SocialChat;
 using Lada.Framework.Data.Enums;
-using Lada.Framework.Data.Extensions;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
-using Lada.Framework.Extensions;
 using Lada.Framework.Infrastructures.Extensions;
 
 using Microsoft.EntityFrameworkCore;
@@ -76,7 +73,7 @@ public partial class SocialChatService : ISocialChatService
     public async Task<BaseResult> MarkConversationReadAsync(int conversationId, int userId,
         string userName)
     {
-        var conversation = await LoadConversationInScopeAsync(conversationId, userId, writeAccess: true);
+        var conversation = await LoadConversationInScopeAsync(conversationId, userId, forWrite: true);
         if (conversation == null)
         {
             return new BaseResult { Result = Result.Failure, Message = "Không tìm thấy hội thoại." };
@@ -133,7 +130,7 @@ public partial class SocialChatService : ISocialChatService
     public async Task<BaseResult> LinkCustomerAsync(int conversationId, int customerId,
         bool writeContact, int userId, string userName)
     {
-        var conversation = await LoadConversationInScopeAsync(conversationId, userId, writeAccess: true);
+        var conversation = await LoadConversationInScopeAsync(conversationId, userId, forWrite: true);
         if (conversation == null)
         {
             return new BaseResult { Result = Result.Failure, Message = "Không tìm thấy hội thoại." };
@@ -189,7 +186,7 @@ public partial class SocialChatService : ISocialChatService
 
     public async Task<BaseResult> UnlinkCustomerAsync(int conversationId, int userId, string userName)
     {
-        var conversation = await LoadConversationInScopeAsync(conversationId, userId, writeAccess: true);
+        var conversation = await LoadConversationInScopeAsync(conversationId, userId, forWrite: true);
         if (conversation == null)
         {
             return new BaseResult { Result = Result.Failure, Message = "Không tìm thấy hội thoại." };
@@ -214,7 +211,7 @@ public partial class SocialChatService : ISocialChatService
         int userId, string userName)
     {
         // Theo phạm vi truy cập, không theo quyền riêng: phân công là ghi.
-        var conversation = await LoadConversationInScopeAsync(conversationId, userId, writeAccess: true);
+        var conversation = await LoadConversationInScopeAsync(conversationId, userId, forWrite: true);
 
         // Hội thoại đang ở hàng chờ không nằm trong phạm vi ghi, nên tìm thêm trong hàng chờ.
         conversation ??= await LoadQueuedConversationAsync(conversationId, userId);
@@ -322,7 +319,7 @@ public partial class SocialChatService : ISocialChatService
             return new BaseResult { Result = Result.Failure, Message = "Chưa chọn người nhận hội thoại." };
         }
 
-        var conversation = await LoadConversationInScopeAsync(conversationId, userId, writeAccess: true);
+        var conversation = await LoadConversationInScopeAsync(conversationId, userId, forWrite: true);
         if (conversation == null)
         {
             return new BaseResult { Result = Result.Failure, Message = "Không tìm thấy hội thoại." };
@@ -382,7 +379,7 @@ public partial class SocialChatService : ISocialChatService
         ChatReleaseReason reason, string? note, int userId, string userName)
     {
         // Hội thoại đã quay về hàng chờ thì không còn trong phạm vi ghi, nên tìm thêm trong hàng chờ.
-        var conversation = await LoadConversationInScopeAsync(conversationId, userId, writeAccess: true)
+        var conversation = await LoadConversationInScopeAsync(conversationId, userId, forWrite: true)
                            ?? await LoadQueuedConversationAsync(conversationId, userId);
         if (conversation == null)
         {

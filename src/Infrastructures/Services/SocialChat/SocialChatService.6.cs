@@ -1,6 +1,4 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.SocialChat;
-using Soldevel.BackEnd.Infrastructures.DTO.Reqs.SocialChat;
-using Soldevel.BackEnd.Infrastructures.DTO.Reqs.SocialChat.Webhooks;
 using Soldevel.BackEnd.Infrastructures.Services.SocialChat.Messengers;
 using Soldevel.BackEnd.Infrastructures.Services.SocialChat.WebhookParsers;
 using Lada.Framework.Data.Domains.SocialChat;

@@ -66,7 +66,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat
             };
         }
 
-        public async Task<BaseResult> ReleaseConversationAsync(int conversationId, int userId, string userName, ChatReleaseReason reason, string note)
+        public async Task<BaseResult> ReleaseConversationAsync(int conversationId, ChatReleaseReason reason, string note, int userId, string userName)
         {
             // Reason and note are checked before any database access. Bad input returns without
             // loading or touching the conversation.

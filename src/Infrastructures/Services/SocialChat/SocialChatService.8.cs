@@ -8,6 +8,11 @@ namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat
 {
     public partial class SocialChatService : ISocialChatService
     {
+        /// <summary>Trang tin cũ hơn <paramref name="beforeMessageId"/>, xếp từ cũ tới mới.</summary>
+        public Task<Soldevel.BackEnd.Infrastructures.DTO.Items.SocialChat.ChatConversationDetail?> GetOlderMessagesAsync(
+            int conversationId, int beforeMessageId, int limit, int currentUserId = 0)
+            => GetConversationDetailAsync(conversationId, currentUserId, beforeMessageId, limit);
+
         #region helpers
 
         /// <summary>Dẫn tin nhắn trả lời trích dẫn tới <c>ExternalMessageId</c> của tin được trả lời; lỗi thì trả về lý do.</summary>

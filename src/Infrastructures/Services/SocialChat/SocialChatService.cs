@@ -2,13 +2,11 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.SocialChat;
 using Soldevel.BackEnd.Infrastructures.Services.Crm;
 using Soldevel.BackEnd.Infrastructures.Services.SocialChat.Messengers;
 using Soldevel.BackEnd.Infrastructures.Services.SocialChat.WebhookParsers;
-using Lada.Framework.Core.Exceptions;
 using Lada.Framework.Data.Domains.Crm;
 using Lada.Framework.Data.Domains.SocialChat;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
-using Lada.Framework.DTO.Items.SocialChat;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

@@ -49,6 +49,7 @@ public class ChatQualityCriterionConfiguration : IEntityTypeConfiguration<ChatQu
         builder.Property(x => x.GoodThreshold).HasPrecision(18, 4);
         builder.Property(x => x.BadThreshold).HasPrecision(18, 4);
         builder.Property(x => x.Weight).HasPrecision(9, 4);
+        builder.Property(x => x.WeightPercent).HasPrecision(9, 4);
     }
 }
 

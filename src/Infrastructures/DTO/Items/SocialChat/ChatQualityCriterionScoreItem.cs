@@ -26,5 +26,18 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Items.SocialChat
         public decimal GoodThreshold     { get; set; }
         public decimal BadThreshold      { get; set; }
         public string  ImprovementHint   { get; set; } = string.Empty;
+        /// <summary>
+        /// The per-day view of one criterion for the staff member's own score page; Score stays
+        /// null when the criterion had no samples that day.
+        /// </summary>
+        public string  CriterionCode     { get; set; } = string.Empty;
+        public string  CriterionName     { get; set; } = string.Empty;
+        public string? ColorCode         { get; set; }
+        public decimal WeightPercent     { get; set; }
+        public int     SortOrder         { get; set; }
+        public decimal? Score            { get; set; }
+        public bool    IsSlipping        { get; set; }
+        public bool    IsProvisional     { get; set; }
+        public int     SampleCount       { get; set; }
     }
 }
