@@ -1,3 +1,5 @@
+using System.ComponentModel;
+
 namespace Lada.Framework.Data.Enums;
 
 /// <summary>
@@ -6,31 +8,52 @@ namespace Lada.Framework.Data.Enums;
 /// </summary>
 public enum ChatAgentStatus
 {
+    [Description("Chưa rõ")]
     Unknown = 0,
     /// <summary>Sẵn sàng nhận khách.</summary>
+    [Description("Sẵn sàng")]
     Available = 1,
     /// <summary>Ra ngoài.</summary>
+    [Description("Ra ngoài")]
     Away = 2,
+    [Description("Bận")]
     Busy = 3,
     /// <summary>Nghỉ (tự khai, tính theo ngày).</summary>
+    [Description("Nghỉ")]
     Offline = 4,
     /// <summary>Vắng dài ngày theo lịch nghỉ.</summary>
+    [Description("Nghỉ phép")]
     OnLeave = 5,
     /// <summary>Quản lý tạm ngưng chia khách.</summary>
+    [Description("Tạm ngưng nhận khách")]
     StoppedReceiving = 6,
+    [Description("Ngoài giờ làm việc")]
     OutOfWorkingHours = 7,
     /// <summary>Đã nghỉ việc.</summary>
+    [Description("Đã nghỉ việc")]
     Resigned = 8,
 
+    [Description("Sẵn sàng")]
+
     Active = Available,
+    [Description("Sẵn sàng")]
     Online = Available,
+    [Description("Sẵn sàng")]
     SanSang = Available,
+    [Description("Sẵn sàng")]
     Working = Available,
+    [Description("Ra ngoài")]
     StepAway = Away,
+    [Description("Nghỉ")]
     Leave = Offline,
+    [Description("Nghỉ")]
     Nghi = Offline,
+    [Description("Tạm ngưng nhận khách")]
     Suspended = StoppedReceiving,
+    [Description("Tạm ngưng nhận khách")]
     PauseIncomingDisabled = StoppedReceiving,
+    [Description("Ngoài giờ làm việc")]
     OutsideWorkingHours = OutOfWorkingHours,
+    [Description("Đã nghỉ việc")]
     LeftTheJob = Resigned,
 }

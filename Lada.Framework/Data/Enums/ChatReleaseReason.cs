@@ -1,3 +1,5 @@
+using System.ComponentModel;
+
 namespace Lada.Framework.Data.Enums;
 
 public enum ChatReleaseReason
@@ -6,6 +8,7 @@ public enum ChatReleaseReason
     AgentReply = 2,
     Auto = 3,
     ChamTienNapTimeout = 4,
+    [Description("Khách yêu cầu đổi người")]
     CustomerRequest = 5,
     Delegated = 6,
     DiChuyen_DaXuLy = 7,
@@ -16,5 +19,6 @@ public enum ChatReleaseReason
     Transfer = 12,
     Unassign = 13,
     Auto_ChuaDangNhap = 14,
+    [Description("Chất lượng chăm sóc kém")]
     PoorCareQuality = 15,
 }

@@ -13,6 +13,8 @@ public class ChatMessage : BaseEntityWithKey<int>
     public string? Content { get; set; }
     public string? AttachmentUrl { get; set; }
     public string? AttachmentSystemPath { get; set; }
+    /// <summary>Why the platform file could not be archived; set once the file is gone, so it is not tried again.</summary>
+    public string? AttachmentArchiveError { get; set; }
     public string? ExternalMessageId { get; set; }
     public string? ReplyToExternalMessageId { get; set; }
     public string? SenderName { get; set; }
