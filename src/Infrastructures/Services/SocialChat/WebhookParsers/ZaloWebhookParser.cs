@@ -163,15 +163,15 @@ public class ZaloWebhookParser : IWebhookParser
     }
 
     /// <summary>
-    /// Receipts name the messages by id and carry the time as watermark; the OA is the sender of
-    /// the receipted messages, so the user is the recipient.
+    /// Receipts name the messages by id and may carry a watermark; like every user_* event the
+    /// user who received or saw the messages is the sender and the OA the recipient.
     /// </summary>
     private static WebhookParseResult ParseReceipt(string eventName, JsonElement root, string senderId, string recipientId,
         JsonElement message, DateTimeOffset timestamp)
     {
         ChatDeliveryStatus status = eventName == "user_seen_message" ? ChatDeliveryStatus.Seen : ChatDeliveryStatus.Delivered;
-        string oaId = senderId;
-        string userId = recipientId;
+        string oaId = recipientId;
+        string userId = senderId;
 
         var deliveries = new List<DeliveryStatusUpdate>();
         if (message.ValueKind == JsonValueKind.Object
