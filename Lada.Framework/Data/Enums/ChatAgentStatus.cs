@@ -21,17 +21,14 @@ public enum ChatAgentStatus
     /// <summary>Nghỉ (tự khai, tính theo ngày).</summary>
     [Description("Nghỉ")]
     Offline = 4,
-    /// <summary>Vắng dài ngày theo lịch nghỉ.</summary>
-    [Description("Nghỉ phép")]
-    OnLeave = 5,
     /// <summary>Quản lý tạm ngưng chia khách.</summary>
     [Description("Tạm ngưng nhận khách")]
-    StoppedReceiving = 6,
+    StoppedReceiving = 5,
     [Description("Ngoài giờ làm việc")]
-    OutOfWorkingHours = 7,
+    OutOfWorkingHours = 6,
     /// <summary>Đã nghỉ việc.</summary>
     [Description("Đã nghỉ việc")]
-    Resigned = 8,
+    Resigned = 7,
 
     [Description("Sẵn sàng")]
 
@@ -48,6 +45,8 @@ public enum ChatAgentStatus
     Leave = Offline,
     [Description("Nghỉ")]
     Nghi = Offline,
+    [Description("Nghỉ")]
+    OnLeave = Offline,
     [Description("Tạm ngưng nhận khách")]
     Suspended = StoppedReceiving,
     [Description("Tạm ngưng nhận khách")]

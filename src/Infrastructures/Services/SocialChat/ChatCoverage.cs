@@ -173,7 +173,6 @@ public sealed class ChatCoverage
             switch (span.Status)
             {
                 case ChatAgentStatus.Offline:
-                case ChatAgentStatus.OnLeave:
                     // An absence stays in force until the returned effective end, capped by
                     // horizon; spans ending at or before their start are skipped.
                     var until = ChatAvailabilityProvider.MocKetThucHieuLuc(span.ToTime, span.ExpiresAt, horizon);
