@@ -337,8 +337,8 @@ public sealed class AnalyticsDimBuilder : IAnalyticsDimBuilder
             {
                 RouteId = r.Id,
                 Name = Clip(r.Name, 200) ?? string.Empty,
-                DistanceMinKm = r.DistanceMin / 1000m,
-                DistanceMaxKm = r.DistanceMax / 1000m,
+                DistanceMinKm = r.DistanceMin.GetValueOrDefault() / 1000m,
+                DistanceMaxKm = r.DistanceMax.GetValueOrDefault() / 1000m,
                 DisplayOrder = r.DisplayOrder,
             })
             .ToList();
