@@ -27,4 +27,6 @@ public class ContentImage : BaseEntityWithKey<int>
     public ContentImageStatus Status { get; set; }
     public string? AssetUrl { get; set; }
     public string? OgAssetUrl { get; set; }
+    /// <summary>QA checklist of the image as JSON; the admin's QA note is kept in it as qaNote.</summary>
+    public string? QaChecklistJson { get; set; }
 }

@@ -20,7 +20,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Cms;
 
-public class GoodsCategoryConfigService : IGoodsCategoryConfigService
+public partial class GoodsCategoryConfigService : IGoodsCategoryConfigService
 {
     private static readonly System.Text.RegularExpressions.Regex CodePattern =
         new(@"^[a-z0-9-]+$", System.Text.RegularExpressions.RegexOptions.Compiled);

@@ -6,6 +6,7 @@ using Lada.Framework.DTO;
 using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.Infrastructures.Services;
 using Soldevel.BackEnd.Infrastructures.AppSettings;
+using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Cms;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Cms;

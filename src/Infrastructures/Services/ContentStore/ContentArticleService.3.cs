@@ -74,7 +74,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
                 return ContentStoreResult<ContentArticleUpdateResultModel>.Fail(
                     "PAYLOAD_TOO_LARGE",
                     $"Thân bài {patch.BodyMarkdown.Length:N0} ký tự, vượt giới hạn {204800:N0}",
-                    data: new Dictionary<string, object?> {
+                    extra: new Dictionary<string, object?> {
                         ["BodyMarkdownLength"] = patch.BodyMarkdown.Length,
                         ["BodyMarkdownMaxChars"] = 204800
                     });
@@ -90,7 +90,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
                 return ContentStoreResult<ContentArticleUpdateResultModel>.Fail(
                     "INVALID_TRANSITION",
                     $"Bài #{article.Id} đang ở trạng thái đã duyệt/đã đăng — chuyển về 'Chờ duyệt' trước khi sửa nội dung",
-                    data: new Dictionary<string, object?> { ["Status"] = article.Status.ToString() });
+                    extra: new Dictionary<string, object?> { ["Status"] = article.Status.ToString() });
             }
             // Optimistic concurrency: the caller must send the version it edited. On mismatch the
             // current article is loaded and returned, so the client can merge against the latest
@@ -102,7 +102,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
                     ["Current"] = await GetById(article.Id)
                 };
                 return ContentStoreResult<ContentArticleUpdateResultModel>.Fail("VERSION_CONFLICT",
-                    $"Bài #{article.Id} đang ở bản {article.CurrentVersionNo}, payload gửi bản {model.ExpectedVersion}", data: data);
+                    $"Bài #{article.Id} đang ở bản {article.CurrentVersionNo}, payload gửi bản {model.ExpectedVersion}", extra: data);
             }
 
             // Each field falls back to the stored value when the patch leaves it null. Validation

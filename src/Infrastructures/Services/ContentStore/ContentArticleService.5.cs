@@ -269,7 +269,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
 		/// Tải bài cho thao tác sửa/soạn — khoá theo id khi có (<paramref name="articleId"/>
 		/// &gt; 0), ngược lại theo topic_code. Không thấy thì trả null.
 		/// </summary>
-		private async Task<ContentArticle> FindForEdit(int? articleId, string topicCode)
+		private async Task<ContentArticle> FindForEdit(int? articleId, string topicCode = null)
 		{
 			// An id greater than 0 wins over topicCode; zero, a negative id or no id falls back to
 			// the trimmed topic code, and a blank code gives null.
@@ -287,7 +287,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
 			return await _articleRepo.Query().FirstOrDefaultAsync(a => a.TopicCode == code);
 		}
 
-		private static string NotFoundMessage(int? articleId, string topicCode)
+		private static string NotFoundMessage(int? articleId, string topicCode = null)
 		{
 			// This uses the same id-greater-than-0 rule as FindForEdit, so the message names the
 			// same key that was used for the lookup.

@@ -11,7 +11,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore;
 
 public partial class ContentArticleService : IContentArticleService
 {
-    public async Task<ContentStoreResult<ContentArticleCreateResultModel>> CreateDraftAsync(
+    public async Task<ContentStoreResult<ContentArticleCreateResultModel>> CreateDraft(
         ContentArticleModel model, ContentActor? actor = null)
     {
         // A missing actor is replaced with an empty ContentActor, so Stamp and the topic's
@@ -101,7 +101,7 @@ public partial class ContentArticleService : IContentArticleService
             Cta = model.Cta,
             BodyMarkdown = model.BodyMarkdown,
             Faq = model.Faq,
-            BriefTexts = model.Brief.FlattenStrings(),
+            BriefTexts = ContentStoreJson.FlattenStrings(model.Brief),
             MaskPlaceholders = true,
         });
         // Each validator stops the request on its first failure. Warnings gathered up to that

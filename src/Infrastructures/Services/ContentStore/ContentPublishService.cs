@@ -383,15 +383,15 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
                 await _articleRepo.UpdateAsync(article);
 
                 await _auditRepo.InsertAsync(ContentAuditLogFactory.Create(actor, "publish_article",
-                    entityType: "ContentArticle", entityId: article.Id,
-                    detail: ContentStoreJson.Serialize(new
+                    entity: "ContentArticle", entityId: article.Id,
+                    diffJson: ContentStoreJson.Serialize(new
                     {
                         Mode = model.Mode.ToString(), PostId = postMoi.Id, Status = trangThaiMoi.ToString(),
                         Slug = slug, CmsCategoryId = category.Id, CmsCategorySource = categorySource,
                         Tags = tenTag.Count, Faqs = faqHopLe.Count, Images = dungCoAnh.ImageCount,
                         SanitizerRemoved = result.SanitizerRemovedCount, UsedStatus = article.Status.ToString(),
                     }),
-                    createdTime: now));
+                    now: now));
 
                 await tx.CommitAsync();
             }
@@ -566,14 +566,14 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
                 await _postRepo.UpdateAsync(post);
 
                 await _auditRepo.InsertAsync(ContentAuditLogFactory.Create(actor, "resync_images",
-                    entityType: "ContentArticle", entityId: article.Id,
-                    detail: ContentStoreJson.Serialize(new
+                    entity: "ContentArticle", entityId: article.Id,
+                    diffJson: ContentStoreJson.Serialize(new
                     {
                         PostId = post.Id, ThumbnailDaDoi = thumbnailDaDoi, ThanBaiDaDoi = thanBaiDaDoi,
                         ThanBaiBiSuaTay = suaTay,
                         ImageCount = dungCoAnh.ImageCount, Thumbnail = thumbnailMoi, OgImage = ogMoi,
                     }),
-                    createdTime: now));
+                    now: now));
                 await tx.CommitAsync();
             }
             catch
@@ -636,13 +636,13 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
                     await _articleRepo.UpdateAsync(a);
 
                     await _auditRepo.InsertAsync(ContentAuditLogFactory.Create(actor, "sync_published_status",
-                        entityType: "ContentArticle", entityId: a.Id,
-                        detail: ContentStoreJson.Serialize(new
+                        entity: "ContentArticle", entityId: a.Id,
+                        diffJson: ContentStoreJson.Serialize(new
                         {
                             From = truoc.ToString(), To = ContentArticleStatus.Published.ToString(),
                             PostId = a.PostId, Lý = "Post đã ở trạng thái Đã đăng trong CMS",
                         }),
-                        createdTime: now));
+                        now: now));
 
                     model.ArticleIds.Add(a.Id);
                 }
@@ -669,7 +669,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
                 .Trim(), out var macDinh);
 
             return await _categoryRepo.Query()
-                .Where(c => c.ContentType == Lada.Framework.Data.Enums.PostType.Article)
+                .Where(c => c.ContentType == Lada.Framework.Data.Enums.ContentType.Article)
                 .OrderBy(c => c.DisplayOrder).ThenBy(c => c.Name)
                 .Select(c => new ContentPublishCategoryItem
                 {

@@ -288,7 +288,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Crm
             }
 
             var scopeUserIds = await GetVisibleManagerIdsAsync(userId);
-            return await _userService.SugUser(keyword, UserType.Staff, "", null, null, manageByUserIds: scopeUserIds);
+            return await _userService.SugUser(keyword, UserType.Staff, "", null, null, userIds: scopeUserIds);
         }
         public async Task<List<CustomerSugItem>> Suggest(string keyword, int userId)
         {
@@ -702,7 +702,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Crm
                 return result;
             }
 
-            result = await _userService.ResetPasswordByAdmin(customer.UserId, model.Password, currentUser);
+            result = await _userService.ResetPasswordByAdmin(customer.UserId.GetValueOrDefault(), model.Password, currentUser);
             result.UserId = 0;
             return result;
         }
@@ -888,7 +888,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Crm
                         try
                         {
                             await _chatAlignmentService.MoveConversationsToManagerAsync(
-                                customer.Id, model.ManagerId, cutChatReadAccess: false,
+                                customer.Id, model.ManagerId, cutReadAccess: false,
                                 model.UpdatedBy, model.UpdatedByUserName);
                         }
                         catch (Exception ex)

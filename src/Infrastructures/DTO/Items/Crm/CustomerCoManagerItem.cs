@@ -8,5 +8,6 @@ public class CustomerCoManagerItem
     public int UserId { get; set; }
     public string UserName { get; set; } = string.Empty;
     public string FullName { get; set; } = string.Empty;
-    public DateTimeOffset? CreatedTime { get; set; }
+    /// <summary>When the co-manager was added, local time as dd/MM/yyyy HH:mm.</summary>
+    public string CreatedTime { get; set; } = string.Empty;
 }
