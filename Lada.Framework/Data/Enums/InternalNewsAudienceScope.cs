@@ -1,17 +1,20 @@
+using System.ComponentModel;
+
 namespace Lada.Framework.Data.Enums;
 
-/// <summary>Who an internal news post is for, broadly.</summary>
+/// <summary>
+/// Who may receive an internal news post beyond its audience rows: the company's own staff only,
+/// or also the franchise post offices. Lada and Fenlelix name the same company.
+/// </summary>
 public enum InternalNewsAudienceScope
 {
-    None = 0,
-    All = 1,
-    AllStores = 2,
-    Everyone = 3,
-    AllIncludingFranchise = 4,
-    Internal = 5,
-    StaffOnly = 6,
-    LadaOnly = 7,
-    FenlelixOnly = 8,
-    FranchiseOnly = 9,
-    Selected = 10
+    [Description("Chỉ nhân viên FENLELIX")]
+    StaffOnly = 0,
+    FenlelixOnly = StaffOnly,
+    LadaOnly = StaffOnly,
+    Internal = StaffOnly,
+
+    [Description("Gồm cả bưu cục nhượng quyền")]
+    AllIncludingFranchise = 1,
+    Everyone = AllIncludingFranchise,
 }

@@ -36,6 +36,7 @@ public enum UserType
     AgencyUser = 11,
     [Description("Người dùng")]
     User = 12,
-    [Description("Lada")]
-    Lada = 13,
+    /// <summary>Staff of the company itself (Lada and Fenlelix name the same company).</summary>
+    [Description("Nhân viên")]
+    Lada = Staff,
 }

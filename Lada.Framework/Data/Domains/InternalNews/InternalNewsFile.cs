@@ -8,7 +8,7 @@ namespace Lada.Framework.Data.Domains.InternalNews;
 /// </summary>
 public class InternalNewsFile : BaseEntityWithKey<int>
 {
-    public int? PostId { get; set; }
+    public int PostId { get; set; }
     public InternalNewsFileKind Kind { get; set; }
     public string? Title { get; set; }
     public string? FileName { get; set; }

@@ -33,6 +33,8 @@ public class InternalNewsPost : BaseEntityWithKey<int>
     public DateTimeOffset? RepublishedAt { get; set; }
     /// <summary>Blocks as last published (JSON); the draft lives in Blocks.</summary>
     public string? PublishedBlocksJson { get; set; }
+    /// <summary>Content fingerprint of PublishedBlocksJson, written with it.</summary>
+    public string? PublishedBlocksFingerprint { get; set; }
     public bool IsActive { get; set; }
     public virtual ICollection<InternalNewsBlock> Blocks { get; set; } = new List<InternalNewsBlock>();
     public virtual ICollection<InternalNewsAudience> Audiences { get; set; } = new List<InternalNewsAudience>();

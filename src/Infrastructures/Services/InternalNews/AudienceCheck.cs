@@ -1,7 +1,7 @@
 namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews;
 
 /// <summary>Kết quả validate một audience line.</summary>
-public sealed record AudienceCheck(string? Error, bool Forbidden)
+public sealed record AudienceCheck(string? Error, bool Forbidden = false)
 {
     /// <summary>
     /// Ok has no error and is not forbidden; IsOk looks only at Error.

@@ -147,12 +147,12 @@ public partial class InternalNewsAdminService : IInternalNewsAdminService
         audiences.Where(a => a.Kind == kind && a.TargetId.HasValue)
             .Select(a => a.TargetId!.Value).Distinct().ToList();
 
-    private static void Stamp<T>(T entity, InternalNewsActor actor, DateTimeOffset now, bool isNew)
+    private static void Stamp<T>(T entity, InternalNewsActor actor, DateTimeOffset now, bool creating)
         where T : Lada.Framework.Data.Domains.BaseEntities.BaseEntityWithKey<int>
     {
         // Creation fields are written only for new entities. Updates leave the original creator
         // and time untouched.
-        if (isNew)
+        if (creating)
         {
             entity.CreatedTime = now;
             entity.CreatedBy = actor.UserId;

@@ -15,7 +15,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews
         // ------------------------------------------------------------------
         // Resolve tên người nhận / đơn vị nhận từ AudienceTarget (DB)
         // ------------------------------------------------------------------
-        private async Task<AudienceTargetFacts> ResolveAudienceTargetsAsync(
+        private async Task<AudienceTargetFacts> TargetFactsAsync(
             IReadOnlyList<InternalNewsAudienceModel> audiences)
         {
             var agencyIds = TargetIds(audiences, InternalNewsAudienceKind.Unit);

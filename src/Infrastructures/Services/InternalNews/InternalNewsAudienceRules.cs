@@ -126,8 +126,8 @@ public static class InternalNewsAudienceRules
         // Null types are dropped, so a poster managing only untyped agencies gets neither flag and
         // falls through to StaffOnly.
         var managed = manageableAgencyTypes.Where(t => t.HasValue).ToList();
-        var hasFenlelix = managed.Any(t => InternalNewsVisibilityResolver.IsFenlelixAgency(t));
-        var hasFranchise = managed.Any(t => !InternalNewsVisibilityResolver.IsFenlelixAgency(t));
+        var hasFenlelix = managed.Any(t => InternalNewsVisibilityResolver.IsLadaAgency(t));
+        var hasFranchise = managed.Any(t => !InternalNewsVisibilityResolver.IsLadaAgency(t));
         // Managing both kinds leaves the scope to the poster's choice.
         if (hasFenlelix && hasFranchise) return null;
         return hasFranchise ? InternalNewsAudienceScope.AllIncludingFranchise
@@ -153,13 +153,13 @@ public static class InternalNewsAudienceRules
                 // An agency missing from facts.Agencies is not flagged here.
                 case InternalNewsAudienceKind.Agency
                     when a.TargetId is int agencyId && facts.Agencies.TryGetValue(agencyId, out var info)
-                         && !InternalNewsVisibilityResolver.IsFenlelixAgency(info.Type):
+                         && !InternalNewsVisibilityResolver.IsLadaAgency(info.Type):
                     hit = $"\"{info.Name}\" là bưu cục nhượng quyền nên không ai ở đó nhận được bài";
                     break;
                 // Normalize has already ensured typeId is a defined AgencyType.
                 case InternalNewsAudienceKind.AgencyType
                     when a.TargetId is int typeId
-                         && !InternalNewsVisibilityResolver.IsFenlelixAgency((AgencyType)typeId):
+                         && !InternalNewsVisibilityResolver.IsLadaAgency((AgencyType)typeId):
                     hit = @"""Mọi bưu cục nhượng quyền"" chỉ gồm người phía nhượng quyền nên không ai nhận được bài";
                     break;
                 // Only users listed in facts.FranchiseUsers are flagged; the value is the display

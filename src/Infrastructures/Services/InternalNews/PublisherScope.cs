@@ -30,7 +30,7 @@ public sealed record PublisherScope(
     /// default.
     /// </summary>
     public InternalNewsAudienceScope EffectiveAudienceScope(
-        InternalNewsAudienceScope? requested,
-        InternalNewsAudienceScope? current)
+        InternalNewsAudienceScope? requested = null,
+        InternalNewsAudienceScope? current = null)
         => (CanPublishAll ? null : ForcedAudienceScope) ?? requested ?? current ?? default;
 }

@@ -141,6 +141,8 @@ public class InternalNewsFeedItem
     public bool IsPinned { get; set; }
     public DateTimeOffset? PublishedAt { get; set; }
     public DateTimeOffset? RepublishedAt { get; set; }
+    /// <summary>The date readers see: a republish stands in for the first publish.</summary>
+    public DateTimeOffset? PostedAt => RepublishedAt ?? PublishedAt;
     public DateTimeOffset? EffectiveFrom { get; set; }
     public DateTimeOffset? EffectiveTo { get; set; }
     public bool RequireAcknowledgement { get; set; }
