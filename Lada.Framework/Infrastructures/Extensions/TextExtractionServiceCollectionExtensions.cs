@@ -1,7 +1,9 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Lada.Framework.Infrastructures.Services.TextExtraction;
 
-namespace Lada.Framework.Infrastructures.Services.TextExtraction;
+// The start imports Lada.Framework.Infrastructures.Extensions for its registration helpers.
+namespace Lada.Framework.Infrastructures.Extensions;
 
 public static class TextExtractionServiceCollectionExtensions
 {
