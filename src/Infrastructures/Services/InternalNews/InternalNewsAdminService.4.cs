@@ -81,10 +81,10 @@ public partial class InternalNewsAdminService : IInternalNewsAdminService
         {
             var found = await _agencies.QueryAll()
                 .Where(a => agencyIds.Contains(a.Id))
-                .Select(a => ValueTuple.Create(a.Id, a.Name, a.AgencyType))
+                .Select(a => new { a.Id, a.Name, a.AgencyType })
                 .ToListAsync();
 
-            foreach (var (id, name, type) in found)
+            foreach (var (id, name, type) in found.Select(a => (a.Id, a.Name, a.AgencyType)))
             {
                 // An agency with a null name still gets a label built from its id, so the summary
                 // never shows "?" for an agency that exists.
@@ -107,10 +107,10 @@ public partial class InternalNewsAdminService : IInternalNewsAdminService
         {
             var found = await _permissions.QueryAll()
                 .Where(p => permissionIds.Contains(p.Id))
-                .Select(p => ValueTuple.Create(p.Id, p.Name))
+                .Select(p => new { p.Id, p.Name })
                 .ToListAsync();
 
-            foreach (var (id, name) in found)
+            foreach (var (id, name) in found.Select(p => (p.Id, p.Name)))
             {
                 names[(InternalNewsAudienceKind.Permission, id)] = name
                     ?? $"Quyền {id}";
