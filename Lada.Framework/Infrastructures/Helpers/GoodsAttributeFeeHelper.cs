@@ -27,11 +27,13 @@ public static class GoodsAttributeFeeHelper
             switch (attribute.AttributeType)
             {
                 case GoodsAttributeType.OptionSingle:
-                    total += options.FirstOrDefault(o => o.Id == choice.OptionId)?.Price ?? 0m;
+                    var optionId = choice.OptionId ?? choice.OptionIds?.FirstOrDefault();
+                    total += options.FirstOrDefault(o => o.Id == optionId)?.Price ?? 0m;
                     break;
                 case GoodsAttributeType.OptionMultiple:
+                    // Same reading of a choice as the order pricing (GoodsCategoryPricingService).
                     var ids = (choice.OptionIds ?? []).ToHashSet();
-                    if (ids.Count == 0 && choice.OptionId.HasValue) ids.Add(choice.OptionId.Value);
+                    if (choice.OptionId.HasValue) ids.Add(choice.OptionId.Value);
                     total += options.Where(o => ids.Contains(o.Id)).Sum(o => o.Price ?? 0m);
                     break;
                 case GoodsAttributeType.Range:

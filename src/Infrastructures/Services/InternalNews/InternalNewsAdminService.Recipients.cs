@@ -34,8 +34,7 @@ public partial class InternalNewsAdminService
             .ToListAsync();
 
         return users
-            .Where(u => InternalNewsVisibilityResolver.MatchesAny(audienceScope, audiences,
-                InternalNewsVisibilityResolver.CreateViewer(u.Id, false, u.UserType, u.PermissionId, u.AgencyId, tree)))
+            .Where(u => UserMatchesAudience(audienceScope, u.Id, u.UserType, u.PermissionId, u.AgencyId, tree, audiences))
             .Select(u => u.Id)
             .OrderBy(id => id)
             .ToList();
@@ -92,6 +91,15 @@ public partial class InternalNewsAdminService
             };
         }).ToList();
     }
+
+    /// <summary>
+    /// Whether a post of this scope and these audience rows reaches the user, by the reader rules
+    /// (a founder's see-all is not counted: founders are recipients only when a row names them).
+    /// </summary>
+    private static bool UserMatchesAudience(InternalNewsAudienceScope audienceScope, int userId, UserType userType,
+        int? permissionId, int? agencyId, AgencyTree tree, IReadOnlyCollection<InternalNewsAudience> audiences)
+        => InternalNewsVisibilityResolver.MatchesAny(audienceScope, audiences,
+            InternalNewsVisibilityResolver.CreateViewer(userId, false, userType, permissionId, agencyId, tree));
 
     /// <summary>Display names of post authors by user id; unknown ids are left out.</summary>
     private Task<Dictionary<int, string>> AuthorNamesAsync(IEnumerable<int> userIds)
