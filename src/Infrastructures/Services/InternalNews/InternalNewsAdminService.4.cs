@@ -81,10 +81,10 @@ public partial class InternalNewsAdminService : IInternalNewsAdminService
         {
             var found = await _agencies.QueryAll()
                 .Where(a => agencyIds.Contains(a.Id))
-                .Select(a => ValueTuple.Create(a.Id, a.Name, a.AgencyType))
+                .Select(a => new { a.Id, a.Name, a.AgencyType })
                 .ToListAsync();
 
-            foreach (var (id, name, type) in found)
+            foreach (var (id, name, type) in found.Select(a => (a.Id, a.Name, a.AgencyType)))
             {
                 // An agency with a null name still gets a label built from its id, so the summary
                 // never shows "?" for an agency that exists.
@@ -107,10 +107,10 @@ public partial class InternalNewsAdminService : IInternalNewsAdminService
         {
             var found = await _permissions.QueryAll()
                 .Where(p => permissionIds.Contains(p.Id))
-                .Select(p => ValueTuple.Create(p.Id, p.Name))
+                .Select(p => new { p.Id, p.Name })
                 .ToListAsync();
 
-            foreach (var (id, name) in found)
+            foreach (var (id, name) in found.Select(p => (p.Id, p.Name)))
             {
                 names[(InternalNewsAudienceKind.Permission, id)] = name
                     ?? $"Quyền {id}";
@@ -147,12 +147,12 @@ public partial class InternalNewsAdminService : IInternalNewsAdminService
         audiences.Where(a => a.Kind == kind && a.TargetId.HasValue)
             .Select(a => a.TargetId!.Value).Distinct().ToList();
 
-    private static void Stamp<T>(T entity, InternalNewsActor actor, DateTimeOffset now, bool isNew)
+    private static void Stamp<T>(T entity, InternalNewsActor actor, DateTimeOffset now, bool creating)
         where T : Lada.Framework.Data.Domains.BaseEntities.BaseEntityWithKey<int>
     {
         // Creation fields are written only for new entities. Updates leave the original creator
         // and time untouched.
-        if (isNew)
+        if (creating)
         {
             entity.CreatedTime = now;
             entity.CreatedBy = actor.UserId;
