@@ -65,6 +65,9 @@ internal sealed class MediaStorage
         if (systemPath.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
             || systemPath.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             return systemPath;
+        // Some callers pass the full disk path of a file they wrote below the root.
+        if (Path.IsPathRooted(systemPath) && await SystemPathOfAsync(systemPath) is { } belowRoot)
+            systemPath = belowRoot;
         var path = systemPath.Replace('\\', '/').TrimStart('/');
         var domain = await DomainAsync();
         return string.IsNullOrEmpty(domain) ? "/" + path : domain + "/" + path;
