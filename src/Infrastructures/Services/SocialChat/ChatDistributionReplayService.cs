@@ -30,6 +30,7 @@ public class ChatDistributionReplayService : IChatDistributionReplayService
     private readonly IChatDistributionEngine _engine;
     private readonly IChatChannelStaffService _channelStaffService;
     private readonly IChatStaffDirectory _staffDirectory;
+    private readonly IChatPresenceSettings _presenceSettings;
 
     public ChatDistributionReplayService(
         IRepository<ChatConversation> conversationRepository,
@@ -38,7 +39,8 @@ public class ChatDistributionReplayService : IChatDistributionReplayService
         IRepository<ChatAssignmentDecision> decisionRepository,
         IChatDistributionEngine engine,
         IChatChannelStaffService channelStaffService,
-        IChatStaffDirectory staffDirectory)
+        IChatStaffDirectory staffDirectory,
+        IChatPresenceSettings presenceSettings)
     {
         _conversationRepository = conversationRepository;
         _messageRepository = messageRepository;
@@ -47,6 +49,7 @@ public class ChatDistributionReplayService : IChatDistributionReplayService
         _engine = engine;
         _channelStaffService = channelStaffService;
         _staffDirectory = staffDirectory;
+        _presenceSettings = presenceSettings;
     }
 
     public async Task<ChatDistributionReplayResult> ReplayAsync(DateTimeOffset from, DateTimeOffset to, int chatChannelId = 0)
@@ -74,6 +77,11 @@ public class ChatDistributionReplayService : IChatDistributionReplayService
             .Where(c => conversationIds.Contains(c.Id))
             .ToDictionaryAsync(c => c.Id);
 
+        var offset = (await _presenceSettings.GetWorkingHoursAsync()).Offset;
+        // What the replay itself has handed out: per staff and local day, and the last pick.
+        var replayedToday = new Dictionary<(int StaffId, DateTimeOffset Day), int>();
+        var replayedLast = new Dictionary<int, DateTimeOffset>();
+
         var decisions = new List<(ChatConversation Conversation, ChatDistributionResult Result)>();
         foreach (var item in firstInbound.OrderBy(x => x.At).ThenBy(x => x.ConversationId))
         {
@@ -81,6 +89,34 @@ public class ChatDistributionReplayService : IChatDistributionReplayService
                 continue;
 
             var result = await _engine.EvaluateAsync(conversation, Array.Empty<int>(), item.At);
+            var day = ChatDistributionEngine.DauNgay(item.At, offset);
+            // The engine counts load from real assignments, and a replay makes none, so every pick
+            // of the period would see the same load and go to the same person. A least-loaded pick
+            // is decided again by the same rule on the load the replay has handed out that day;
+            // the engine's exclusions (hours, presence, cap, cooldown, visibility) stand.
+            if (result.RuleCode == ChatDistributionRules.RuleLeastLoaded)
+            {
+                var again = ChatDistributionRules.Decide(new ChatDistributionInput
+                {
+                    Candidates = result.Candidates.Select(c => new ChatDistributionCandidate
+                    {
+                        StaffId = c.StaffId,
+                        Weight = c.Weight,
+                        OpenCount = c.OpenCount,
+                        TodayCount = replayedToday.GetValueOrDefault((c.StaffId, day)),
+                        LastAssignedAt = replayedLast.TryGetValue(c.StaffId, out var last) ? last : null,
+                        Exclusion = c.ExcludedReason
+                    }).ToList(),
+                    IsAnonymous = conversation.IsAnonymous,
+                    HasCustomer = conversation.CustomerId.HasValue
+                });
+                result = again with { Note = result.Note };
+            }
+            if (result.ChosenStaffId is int chosen)
+            {
+                replayedToday[(chosen, day)] = replayedToday.GetValueOrDefault((chosen, day)) + 1;
+                replayedLast[chosen] = item.At;
+            }
             decisions.Add((conversation, result));
             var now = DateTimeOffset.Now;
             await _decisionRepository.InsertAsync(new ChatAssignmentDecision
