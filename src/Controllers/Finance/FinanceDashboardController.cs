@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Soldevel.BackEnd.Controllers.Base;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
-using Soldevel.BackEnd.Infrastructures.Helpers.Operation;
 using Soldevel.BackEnd.Infrastructures.Services.Finance;
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Domains.Orders;
@@ -14,7 +13,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using AutoMapper;
-using static Soldevel.BackEnd.Infrastructures.Helpers.Security.RoleHelper;
 
 namespace Soldevel.BackEnd.Controllers.Finance;
 
@@ -77,24 +75,6 @@ public partial class FinanceDashboardController : ControllerBase
     // ========================================
     // 兩種財務模型端點
     // ========================================
-
-    /// <summary>
-    /// 依角色取得摘要指標
-    /// </summary>
-    [HttpGet("Summary")]
-    [Authorize(Roles = "FinanceDashboard.Summary")]
-    public async Task<IActionResult> GetSummary()
-    {
-        // Loads every loan with no role filter. With no loans, all three figures are 0.
-        var loans = await _loanRepository.Query().ToListAsync();
-        var summary = new
-        {
-            totalLoans = loans.Count,
-            totalOutstandingPrincipal = loans.Sum(x => x.CurrentPrincipalBalance),
-            totalLoanAmount = loans.Sum(x => x.LoanAmount)
-        };
-        return this.JsonContent(summary);
-    }
 
     /// <summary>
     /// 取得「財務健康總覽」指標（一頁角色 × 兩種財務模型）
