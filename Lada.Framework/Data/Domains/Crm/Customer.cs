@@ -25,5 +25,7 @@ public class Customer : BaseEntityWithKey<int>
     public CustomerStatus Status { get; set; }
     /// <summary>Staff member (user id) in charge of the customer.</summary>
     public int ManagerId { get; set; }
+    /// <summary>Franchise post office that owns the customer (its sales book to that office's wallet).</summary>
+    public int? OwnerAgencyId { get; set; }
     public virtual ICollection<CustomerCoManager> CoManagers { get; set; } = new List<CustomerCoManager>();
 }

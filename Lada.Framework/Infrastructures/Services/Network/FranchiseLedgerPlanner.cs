@@ -46,7 +46,7 @@ public static partial class FranchiseLedgerPlanner
     /// </summary>
     public static bool CountsInBalance(FranchiseWalletEntry e) =>
         !e.IsDeleted && !e.IsInformational
-        && e.Status is WalletEntryStatus.Posted or WalletEntryStatus.Settled or WalletEntryStatus.Withdrawn
+        && e.Status is WalletEntryStatus.Posted or WalletEntryStatus.Confirmed or WalletEntryStatus.Settled or WalletEntryStatus.Withdrawn
             or WalletEntryStatus.Adjusted or WalletEntryStatus.Reconciled or WalletEntryStatus.Invoiced;
 
     /// <summary>The calendar date of a moment in Vietnam time.</summary>

@@ -126,7 +126,7 @@ public static class FranchiseSettlementRules
         var toAgency = Lines(services.Where(e => e.Amount > 0), 1);
         var toFenlelix = Lines(services.Where(e => e.Amount < 0), -1);
         return new FranchiseStatements(toAgency, toFenlelix,
-            toAgency.Sum(l => l.AmountIncludingVat), toFenlelix.Sum(l => l.AmountIncludingVat));
+            toAgency.Sum(l => l.AmountIncludingVat), toFenlelix.Sum(l => l.AmountIncludingVat)) { VatRate = vatRate };
     }
 
     /// <summary>

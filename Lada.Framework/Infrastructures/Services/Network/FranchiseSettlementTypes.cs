@@ -20,7 +20,16 @@ public sealed record FranchiseStatements(
     IReadOnlyList<FranchiseStatementLine> FenlelixToAgency,
     IReadOnlyList<FranchiseStatementLine> AgencyToFenlelix,
     decimal FenlelixToAgencyTotal,
-    decimal AgencyToFenlelixTotal);
+    decimal AgencyToFenlelixTotal)
+{
+    /// <summary>VAT rate the amounts were split at (0.08 = 8%).</summary>
+    public decimal VatRate { get; init; }
+
+    public IReadOnlyList<FranchiseStatementLine> LadaToAgency => FenlelixToAgency;
+    public IReadOnlyList<FranchiseStatementLine> AgencyToLada => AgencyToFenlelix;
+    public decimal LadaToAgencyTotal => FenlelixToAgencyTotal;
+    public decimal AgencyToLadaTotal => AgencyToFenlelixTotal;
+}
 
 /// <summary>The settlement minutes: opening balance, movement of the period, deposits, withdrawals, closing balance.</summary>
 public sealed record FranchiseSettlementMinutes(

@@ -38,7 +38,10 @@ public sealed record InternalPriceVersionInfo(
 }
 
 /// <summary>The cells of the version that applies, for pricing.</summary>
-public sealed record InternalPricePick(int Id, string VersionCode, IReadOnlyList<InternalPriceCell> Cells);
+public sealed record InternalPricePick(int Id, string VersionCode, IReadOnlyList<InternalPriceCell> Cells)
+{
+    public int VersionId => Id;
+}
 
 /// <summary>The next version to apply and the day it starts.</summary>
 public sealed record InternalPriceNext(InternalPriceVersionInfo Version, DateTime From);

@@ -648,7 +648,7 @@ public class FranchiseLeadService : IFranchiseLeadService
 
         var changes = rows.ToLookup(
             x => x.FranchiseLeadId,
-            x => new FranchiseLeadStatusTimeline.Change(x.Id, x.CreatedTime, x.OldStatus, x.NewStatus!.Value));
+            x => new FranchiseLeadStatusTimeline.Change(x.Id, x.CreatedTime.GetValueOrDefault(), x.OldStatus, x.NewStatus!.Value));
 
         return leads.Select(l => new FranchiseLeadTimelineItem
         {

@@ -30,6 +30,14 @@ public sealed record FranchiseHeldParts
 
     public int? DeductCodFeeCashierId { get; init; }
 
+    /// <summary>1 when the source fee moves to "held by the office", else 0 (the fin's held flag).</summary>
+    public int SourceFee => SourceFeeCashierId is > 0 ? 1 : 0;
+
+    public int DestFee => DestFeeCashierId is > 0 ? 1 : 0;
+
+    /// <summary>The COD and the fee deducted from it move together.</summary>
+    public int CodFee => CodCashierId is > 0 || DeductCodFeeCashierId is > 0 ? 1 : 0;
+
     /// <summary>Không có phần nào được giữ.</summary>
     public bool IsEmpty =>
         SourceFeeCashierId is null &&

@@ -1,9 +1,8 @@
-using Soldevel.BackEnd.Infrastructures.Persistences.Repositories;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Network;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Enums;
-using Lada.Framework.Data.Enums.OrderFinEnum;
+using static Lada.Framework.Data.Enums.OrderFinEnum;
 using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.Infrastructures.Services;
 using Lada.Framework.Infrastructures.Services.Network;
@@ -66,7 +65,7 @@ public class FranchiseLedgerService : IFranchiseLedgerService
             {
                 // Orders without a franchise office still get a zero seller and the creator's
                 // office, so the nightly job does not treat them as unstamped.
-                await _store.StampOrderAsync(orderId, 0, creatorAgency > 0 ? creatorAgency : null);
+                await _store.StampOrderAsync(orderId, 0, creatorAgency > 0 ? creatorAgency : null, null, null);
                 return;
             }
 

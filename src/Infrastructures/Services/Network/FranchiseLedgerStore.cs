@@ -10,6 +10,8 @@ using Lada.Framework.Data.Mappings.DbContexts;
 using Lada.Framework.Infrastructures.Services.Network;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
+using Route = Lada.Framework.Data.Domains.Finance.Quotations.Route;
+using WalletStatus = Lada.Framework.Data.Domains.Network.FranchiseWalletStatus;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 
@@ -93,8 +95,8 @@ public class FranchiseLedgerStore : IFranchiseLedgerStore
         var hadFail = ops.Status == OrderStatus.DeliveryFailed
             || await db.Set<Lada.Framework.Data.Domains.Orders.OrderTrack>().AsNoTracking()
             .AnyAsync(t => t.OrderId == orderId && !t.IsDeleted
-                && (t.TrackActionType == TrackAction.ConfirmAgencyReceivedSuccessful
-                    || (t.TrackActionType == TrackAction.FromCRMVuaLong
+                && (t.TrackActionType == TrackActionType.ConfirmAgencyReceivedSuccessful
+                    || (t.TrackActionType == TrackActionType.FromCRMVuaLong
                         && t.Name.StartsWith(DeliveryFailTrackPrefix))));
 
         // SourceWardId and DestWardId become 0 when the address is missing, and
@@ -204,7 +206,7 @@ public class FranchiseLedgerStore : IFranchiseLedgerStore
     {
         await using var lease = Ctx(scope);
         return await lease.Db.Set<Lada.Framework.Data.Domains.Orders.OrderTrack>().AsNoTracking()
-            .AnyAsync(t => t.OrderId == orderId && !t.IsDeleted && t.TrackActionType == TrackAction.InboundOrder);
+            .AnyAsync(t => t.OrderId == orderId && !t.IsDeleted && t.TrackActionType == TrackActionType.InboundOrder);
     }
 
     public async Task<Dictionary<int, int>> LoadUserAgencyIdsAsync(IEnumerable<int> userIds, FranchiseLedgerScope? scope = null)
@@ -627,7 +629,7 @@ public class FranchiseLedgerStore : IFranchiseLedgerStore
         // Đơn có bưu cục giao/dự kiến giao thuộc phạm vi ví.
         var fromOrder = db.Set<Lada.Framework.Data.Domains.Orders.Order>().AsNoTracking()
             .Join(db.Set<OrderOps>().AsNoTracking(), o => o.Id, ops => ops.Id,
-                (o, ops) => new { o.Id, AgencyDeliver = ops.AgencyDeliveredId, AgencyExpect = ops.ExpectAgencyDeliveryId })
+                (o, ops) => new { o.Id, AgencyDeliver = (int?)ops.AgencyDeliveredId, AgencyExpect = (int?)ops.ExpectAgencyDeliveryId })
             .Where(x => x.AgencyDeliver != null && fr.Contains(x.AgencyDeliver.Value)
                 || x.AgencyExpect != null && fr.Contains(x.AgencyExpect.Value))
             .Select(x => x.Id);

@@ -10,7 +10,7 @@ public sealed record FranchiseOfficialFeeLock(
     decimal? OfficialFee,
     int? WeightGram,
     bool CodBelowFeeHold,
-    string? Error)
+    string? Error = null)
 {
     /// <summary>
     /// Shared instance: every flag false and all values null.

@@ -697,7 +697,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                 .Select(a => new FranchiseSettlementAgencyItem
                 {
                     AgencyId = a.Id, AgencyCode = a.Code ?? string.Empty,
-                    AgencyName = a.Name ?? string.Empty, IsActive = a.Status == AgencyStatusEnum.Active,
+                    AgencyName = a.Name ?? string.Empty, IsActive = a.Status == AgencyStatus.Active,
                 })
                 .ToListAsync();
             return InternalPriceResult<List<FranchiseSettlementAgencyItem>>.Ok(items);

@@ -11,7 +11,14 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
         decimal AppliedFee,
         decimal Offset,
         decimal NetAmount,
-        IReadOnlyList<FranchiseReturnFeeDebt> Debts);
+        IReadOnlyList<FranchiseReturnFeeDebt> Debts)
+    {
+        /// <summary>Nợ cước hoàn giữ cho đơn này trong phiên.</summary>
+        public IReadOnlyList<FranchiseReturnFeeDebt> ReservedDebts => Debts;
+
+        /// <summary>Cước của đơn lúc lập phiên, đối chiếu lại khi duyệt.</summary>
+        public decimal BookedFeeTotal => AppliedFee;
+    }
 
     public sealed class FranchiseSlipPlan
     {

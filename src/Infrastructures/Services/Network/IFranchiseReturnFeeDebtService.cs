@@ -30,7 +30,7 @@ public interface IFranchiseReturnFeeDebtService
     /// Takes the caller's open EF Core transaction, so debt changes commit or roll back together
     /// with the slip completion.
     /// </summary>
-    Task ApplySlipCompletedAsync(int slipId, IReadOnlyList<(int OrderId, decimal Amount)> details,
+    Task ApplySlipCompletedAsync(int slipId, IReadOnlyList<(int DetailId, decimal ApprovedAmount)> details,
         IDbContextTransaction transaction, int userId, string userName);
 
     Task<HashSet<int>> FindFranchiseSellerOrderIdsAsync(IReadOnlyCollection<int> orderIds);
