@@ -96,4 +96,48 @@ public static class InternalPriceFrame
 
         return new InternalPriceFrameCheck(diffs);
     }
+
+    /// <summary>
+    /// The listed frame of a table kind from the listed prices (the default customer's, without
+    /// goods category). Route tables (distance, internal cost) take every route's steps; the pickup
+    /// and delivery tables have no route and take the steps of the shortest route as their columns.
+    /// Prices on a route that no longer exists are left out with a warning.
+    /// </summary>
+    public static InternalPriceFrameResult Build(InternalPriceTableKind kind, IEnumerable<Lada.Framework.Data.Domains.Finance.Quotations.Price> prices,
+        IEnumerable<Lada.Framework.Data.Domains.Finance.Quotations.Route> routes)
+    {
+        var warnings = new List<string>();
+        var routeList = routes.Where(r => !r.IsDeleted)
+            .OrderBy(r => r.DistanceMin ?? int.MaxValue).ThenBy(r => r.DisplayOrder).ThenBy(r => r.Id).ToList();
+        var routeOrder = routeList.Select((r, i) => (r.Id, i)).ToDictionary(x => x.Id, x => x.i);
+        var live = prices.Where(p => !p.IsDeleted && p.GoodsCategoryId == null).ToList();
+
+        var orphan = live.Where(p => !routeOrder.ContainsKey(p.RouteId)).Select(p => p.RouteId).Distinct().ToList();
+        if (orphan.Count > 0)
+            warnings.Add($"Bảng niêm yết có giá trên tuyến không còn: #{string.Join(", #", orphan)} — bỏ qua.");
+        live = live.Where(p => routeOrder.ContainsKey(p.RouteId)).ToList();
+        if (live.Count == 0)
+        {
+            warnings.Add("Bảng niêm yết chưa có giá nào.");
+            return new InternalPriceFrameResult(Array.Empty<InternalPriceFrameEntry>(), warnings);
+        }
+
+        var byRoute = kind is InternalPriceTableKind.Pickup or InternalPriceTableKind.Delivery
+            ? live.Where(p => p.RouteId == live.OrderBy(x => routeOrder[x.RouteId]).First().RouteId)
+            : live;
+        var columnOnly = kind is InternalPriceTableKind.Pickup or InternalPriceTableKind.Delivery;
+        var entries = byRoute
+            .OrderBy(p => routeOrder[p.RouteId]).ThenBy(p => p.PriceType).ThenBy(p => p.MinWeight).ThenBy(p => p.DisplayOrder)
+            .Select(p => new InternalPriceFrameEntry(
+                new InternalPriceTierKey(columnOnly ? null : p.RouteId, p.PriceType, p.MinWeight, p.MaxWeight),
+                columnOnly ? null : routeList[routeOrder[p.RouteId]].Name,
+                p.StepWeight, p.Value, 0))
+            .ToList();
+
+        var duplicates = entries.GroupBy(e => e.Key).Where(g => g.Count() > 1).ToList();
+        foreach (var d in duplicates)
+            warnings.Add($"{Describe(d.Key, d.First().RouteName)}: bảng niêm yết có {d.Count()} dòng trùng nấc — lấy dòng đầu.");
+        entries = entries.GroupBy(e => e.Key).Select(g => g.First()).ToList();
+        return new InternalPriceFrameResult(entries.Select((e, i) => e with { SortOrder = i + 1 }).ToList(), warnings);
+    }
 }

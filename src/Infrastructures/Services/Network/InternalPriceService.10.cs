@@ -1,10 +1,8 @@
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 
-using Lada.Framework.Data.Contracts;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Finance.Quotations;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.Infrastructures.Contracts.Identity;
 using Lada.Framework.Infrastructures.Services.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Microsoft.EntityFrameworkCore;
@@ -13,8 +11,8 @@ using Microsoft.EntityFrameworkCore;
 public partial class InternalPriceService : IInternalPriceService
 {
     /// <inheritdoc />
-    public async Task<InternalPriceResult<InternalPriceApplicableItem>> ApplicableAsync(
-        InternalPriceActor actor, int? agencyId, DateTime? date)
+    public async Task<InternalPriceResult<InternalPriceApplicableItem>> GetApplicableAsync(
+        int? agencyId, DateTime? date, InternalPriceActor actor)
     {
         var access = await GetAccessAsync(actor.UserId);
         // An explicit positive agencyId wins; otherwise the caller's own branch is used if
@@ -65,27 +63,9 @@ public partial class InternalPriceService : IInternalPriceService
             item.Tables.Add(new InternalPriceApplicableTable
             {
                 Kind = kind, KindCode = InternalPriceRules.KindCode(kind), KindName = InternalPriceRules.KindName(kind),
-                Current = ToView(current, current?.EffectiveFrom ?? day),
-                Upcoming = upcoming == null ? null : ToView(upcoming.Version, upcoming.From),
+                Current = Shape(versions, cells, routeInfo, current, current?.EffectiveFrom ?? day),
+                Upcoming = upcoming == null ? null : Shape(versions, cells, routeInfo, upcoming.Version, upcoming.From),
             });
-            // The local function below captures this iteration's ids and cells, so rows come only
-            // from the versions resolved for this kind.
-            continue;
-
-            InternalPriceVersionView ToView(InternalPriceVersionInfo? version, DateTime? from)
-            {
-                var rows = version == null ? null : BuildRows(version.Kind,
-                    ids.Contains(version.Id) ? cells.Where(c => c.VersionId == version.Id) : null);
-                return new InternalPriceVersionView
-                {
-                    VersionId = version!.Id, No = version.No, VersionNo = version.VersionNo,
-                    Status = version.Status, Kind = version.Kind,
-                    KindCode = InternalPriceRules.KindCode(version.Kind),
-                    KindName = InternalPriceRules.KindName(version.Kind), EffectiveFrom = from,
-                    SourceName = version.Source?.Name, Computed = version.Computed,
-                    Rows = rows ?? [],
-                };
-            }
         }
 
         return InternalPriceResult<InternalPriceApplicableItem>.Ok(item);
@@ -97,6 +77,6 @@ public partial class InternalPriceService : IInternalPriceService
         var routes = await _routeRepo.QueryAll().Select(r => new { r.Id, r.DistanceMin, r.DistanceMax })
             .ToListAsync();
         // ToDictionary throws if two routes share an Id.
-        return routes.ToDictionary(r => r.Id, r => (r.DistanceMin, r.DistanceMax));
+        return routes.ToDictionary(r => r.Id, r => (r.DistanceMin ?? 0, r.DistanceMax ?? 0));
     }
 }

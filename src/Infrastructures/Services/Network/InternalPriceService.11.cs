@@ -13,7 +13,7 @@ public partial class InternalPriceService : IInternalPriceService
     /// <summary>
     /// Kiểm tra phạm vi áp dụng: trả về danh sách cảnh báo, rỗng nếu hợp lệ.
     /// </summary>
-    public async Task<List<string>> ValidateScopeAsync(
+    public async Task<List<string>> ScopeProblemsAsync(
         InternalPriceScopeType scopeType, IEnumerable<int>? agencyIds)
     {
         var warnings = new List<string>();
@@ -47,7 +47,7 @@ public partial class InternalPriceService : IInternalPriceService
 
     /// <inheritdoc cref="IInternalPriceService.SetEffectiveToAsync" />
     public async Task<InternalPriceResult<InternalPriceVersionItem>> SetEffectiveToAsync(
-        InternalPriceActor actor, int id, InternalPriceEffectiveToModel? model)
+        int id, InternalPriceEffectiveToModel? model, InternalPriceActor actor)
     {
         var access = await GetAccessAsync(actor.UserId);
         if (!access.Flags.CanApprove) return InternalPriceResult<InternalPriceVersionItem>.Forbidden("Cần quyền duyệt bảng giá nội bộ.");

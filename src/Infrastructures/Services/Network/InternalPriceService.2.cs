@@ -3,7 +3,6 @@ using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 using Lada.Framework.Data.Domains.Network;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Repositories;
-using Lada.Framework.Extensions;
 using Lada.Framework.Infrastructures.Services.Network;
 using Microsoft.EntityFrameworkCore;
 
@@ -248,7 +247,7 @@ public partial class InternalPriceService : IInternalPriceService
         // Sửa tay qua "Giá nhập" không có hệ số → chuyển bản này sang nhập tay.
         if (touched.Any(c => c.Coefficient == null))
             version.GenerationMode = InternalPriceGenerationMode.Manual;
-        Stamp(version, actor, now);
+        Stamp(version, actor, now, false);
 
         using var tx = _versionRepo.BeginTransaction();
         try
@@ -256,7 +255,7 @@ public partial class InternalPriceService : IInternalPriceService
             await _versionRepo.UpdateAsync(version);
             // Scope rows are replaced on every save, even when the scope did not change.
             await ReplaceScopesAsync(version.Id, model.ScopeType, model.AgencyIds, actor, now);
-            foreach (var c in touched) Stamp(c, actor, now);
+            foreach (var c in touched) Stamp(c, actor, now, false);
             if (touched.Count > 0) await _cellRepo.UpdateAsync(touched);
             await tx.CommitAsync();
         }

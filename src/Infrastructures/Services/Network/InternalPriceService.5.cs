@@ -2,15 +2,11 @@ using System.Globalization;
 using AutoMapper;
 using Soldevel.BackEnd.Infrastructures.DTO;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
-using Soldevel.BackEnd.Infrastructures.DTO.ServiceResult;
 using Soldevel.BackEnd.Infrastructures.Services;
-using Lada.Framework.Data.Contexts;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Network;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
-using Lada.Framework.Data.Repositories.Extensions;
-using Lada.Framework.Exceptions;
 using Lada.Framework.Infrastructures.Services.Network;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
@@ -44,17 +40,18 @@ public partial class InternalPriceService : IInternalPriceService
         Dictionary<int, InternalPriceVersionInfo> infos)
     {
         var ids = versions.Select(v => v.Id).ToList();
-        // Cells are counted in the database. For network scope only route-bound cells count, so
-        // cells with no route are left out of the total.
-        var cellCounts = await _versionRepo.Query().Where(v => ids.Contains(v.Id))
-            .Select(v => new
-            {
-                v.Id,
-                Counts = v.ScopeType == InternalPriceScopeType.Network
-                    ? v.Cells.Count(c => c.RouteId != null)
-                    : v.Cells.Count
-            })
-            .ToDictionaryAsync(v => v.Id, v => v.Counts);
+        // Cells and hand-corrected cells are counted per version in one query.
+        var stats = ids.Count == 0
+            ? new Dictionary<int, (int Cells, int Overridden)>()
+            : (await _cellRepo.Query().Where(c => ids.Contains(c.VersionId))
+                    .Select(c => new { c.VersionId, c.IsOverridden })
+                    .ToListAsync())
+                .GroupBy(c => c.VersionId)
+                .ToDictionary(g => g.Key, g => (Cells: g.Count(), Overridden: g.Count(c => c.IsOverridden)));
+        var sourceIds = versions.Where(v => v.SourceVersionId.HasValue).Select(v => v.SourceVersionId!.Value).Distinct().ToList();
+        var sourceCodes = sourceIds.Count == 0
+            ? new Dictionary<int, string>()
+            : await _versionRepo.QueryAll().Where(v => sourceIds.Contains(v.Id)).ToDictionaryAsync(v => v.Id, v => v.VersionCode);
 
         var names = new Dictionary<int, string>();
         // Agency names for all versions are fetched in one query, and the query is skipped
@@ -68,39 +65,8 @@ public partial class InternalPriceService : IInternalPriceService
                 .ToDictionary(x => x.Id, x => x.Name ?? string.Empty);
         }
 
-        return versions.Select(v =>
-        {
-            var hasInfo = infos.TryGetValue(v.Id, out var info);
-            // A version without info is never shown as effective today. The date uses the server's
-            // local day while the instant is UTC.
-            var effectiveOn = hasInfo && info!.IsEffectiveOn(today: DateOnly.FromDateTime(DateTime.Today), now: DateTimeOffset.UtcNow);
-            // Coverage is -1 for network scope, meaning every agency, and 0 when no info exists
-            // for an agency-scoped version.
-            return new InternalPriceVersionItem
-            {
-                Id = v.Id,
-                Kind = v.Kind,
-                VersionCode = v.VersionCode,
-                Name = v.Name,
-                Status = v.Status,
-                EffectiveFrom = v.EffectiveFrom,
-                EffectiveTo = v.EffectiveTo,
-                PublishedAt = v.PublishedAt,
-                PublishedBy = v.PublishedBy,
-                PublishedByUserName = v.PublishedByUserName,
-                ScopeType = v.ScopeType,
-                CellCount = cellCounts.TryGetValue(v.Id, out var cc) ? cc : 0,
-                Coverage = v.ScopeType == InternalPriceScopeType.Network
-                    ? -1
-                    : hasInfo ? info!.AgencyIds.Count : 0,
-                ScopeLabel = hasInfo ? ScopeLabel(info!, names) : "Toàn mạng",
-                EffectiveToday = effectiveOn,
-                CanPublish = v.Status == InternalPriceVersionStatus.Draft
-                    && v.EffectiveFrom.HasValue
-                    && (!v.EffectiveTo.HasValue || v.EffectiveFrom.Value <= v.EffectiveTo.Value)
-                    && (v.ScopeType == InternalPriceScopeType.Network || (hasInfo && info!.AgencyIds.Count > 0))
-            };
-        }).ToList();
+        var today = Today;
+        return versions.Select(v => ToVersionItem(v, infos, today, stats, names, sourceCodes)).ToList();
     }
 
     private static string ScopeLabel(InternalPriceVersionInfo info, Dictionary<int, string> names)
@@ -178,17 +144,6 @@ public partial class InternalPriceService : IInternalPriceService
             }).ToList();
     }
 
-    private async Task<Dictionary<int, (int FromKm, int ToKm)>> RouteInfoAsync()
-    {
-        // Only id and the km bounds are read. The row record must keep these column names so the
-        // raw query maps.
-        const string sql = "SELECT Id, FromKm, ToKm FROM PriceRoutes WITH (NOLOCK)";
-        var rows = await _versionRepo.Context.Database
-            .SqlQueryRaw<RouteNameRow>(sql)
-            .ToListAsync();
-        return rows.ToDictionary(r => r.Id, r => (r.FromKm, r.ToKm));
-    }
-
     private static (List<InternalPriceMatrixRow> Rows, List<InternalPriceMatrixColumn> Columns)
         BuildMatrix(IEnumerable<InternalPriceCell> cells, IReadOnlyDictionary<int, (int FromKm, int ToKm)> routes)
     {
@@ -257,14 +212,14 @@ public partial class InternalPriceService : IInternalPriceService
         PickupFee = r.PickupFee,
         DeliveryFee = r.DeliveryFee,
         AgencySells = new InternalPriceRetainItem { Amount = r.AgencySells.Amount, Percent = r.AgencySells.Percent },
-        FenlelixSells = new InternalPriceRetainItem { Amount = r.FenlelixSells.Amount, Percent = r.FenlelixSells.Percent },
+        LadaSells = new InternalPriceRetainItem { Amount = r.FenlelixSells.Amount, Percent = r.FenlelixSells.Percent },
         UpperWeight = r.UpperWeight,
         ListedAtUpper = r.ListedAtUpper,
         PurchaseAtUpper = r.PurchaseAtUpper,
         PickupAtUpper = r.PickupAtUpper,
         DeliveryAtUpper = r.DeliveryAtUpper,
         AgencySellsAtUpper = new InternalPriceRetainItem { Amount = r.AgencySellsAtUpper.Amount, Percent = r.AgencySellsAtUpper.Percent },
-        FenlelixSellsAtUpper = new InternalPriceRetainItem { Amount = r.FenlelixSellsAtUpper.Amount, Percent = r.FenlelixSellsAtUpper.Percent },
+        LadaSellsAtUpper = new InternalPriceRetainItem { Amount = r.FenlelixSellsAtUpper.Amount, Percent = r.FenlelixSellsAtUpper.Percent },
         Level = r.Level,
         Notes = r.Notes.ToList()
     };

@@ -1,6 +1,4 @@
-using Soldevel.BackEnd.Infrastructures.DTO.Items.Financial;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
-using Lada.Framework.Commons.Extensions;
 using Lada.Framework.Data;
 using Lada.Framework.Data.Domains.Network;
 using Lada.Framework.Infrastructures.Services.Network;
@@ -23,7 +21,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
         /// <param name="info">Resolved version snapshot, or <see langword="null"/> when no version applies.</param>
         /// <param name="appliesFrom">Date for which the snapshot applies.</param>
         /// <returns>The shaped agency view, or <see langword="null"/> when no version applies.</returns>
-        private static InternalPriceAgencyVersionItem? Shape(List<InternalPriceVersion> versions, List<InternalPriceCell> allCells, Dictionary<int, RouteInfo> routeInfo, InternalPriceVersionInfo? info, DateTime appliesFrom)
+        private static InternalPriceAgencyVersionItem? Shape(List<InternalPriceVersion> versions, List<InternalPriceCell> allCells, IReadOnlyDictionary<int, (int FromKm, int ToKm)> routeInfo, InternalPriceVersionInfo? info, DateTime appliesFrom)
         {
             // A date with no applicable version yields no view at all, so callers must handle null
             // rather than an empty table.

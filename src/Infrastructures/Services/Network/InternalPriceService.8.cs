@@ -21,11 +21,11 @@ public partial class InternalPriceService
     /// Tải balance view: gom cells của các version đang có hiệu lực trên 1 ngày (kèm bản xem thử nếu có),
     /// chạy balance check cho bưu cục được chọn hoặc toàn mạng.
     /// </summary>
-    public async Task<InternalPriceResult<InternalPriceBalanceItem>> GetBalanceAsync(
+    public async Task<InternalPriceResult<InternalPriceBalanceItem>> BalanceCheckAsync(
+        int? agencyId,
+        DateTime? date,
         int? draftVersionId,
-        InternalPriceActor actor,
-        DateTime? date = null,
-        int? agencyId = null)
+        InternalPriceActor actor)
     {
         var access = await GetAccessAsync(actor.UserId);
         // Only users who can see everything may build a balance view, even when the view is
@@ -94,6 +94,11 @@ public partial class InternalPriceService
             foreach (var grp in all.GroupBy(c => c.VersionId))
                 cellsByVersion[grp.Key] = grp.ToList();
         }
+
+        List<InternalPriceCell> cellsOf(InternalPriceTableKind kind) =>
+            picked.TryGetValue(kind, out var p) && cellsByVersion.TryGetValue(p.Version.Id, out var cs) ? cs : new List<InternalPriceCell>();
+        InternalPriceVersionRef metaOf(InternalPriceTableKind kind) =>
+            picked.TryGetValue(kind, out var p) ? ToRef(p.Version, p.IsDraft) : null!;
 
         // The route frame always comes from the Distance table, even when only an agency's Pickup
         // or Delivery tables differ.

@@ -1,10 +1,7 @@
-using Lada.Framework.Data.Contexts;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Network;
 using Lada.Framework.Infrastructures.Services.Network;
-using Soldevel.BackEnd.Infrastructures.Common.Extensions;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
-using Soldevel.BackEnd.Infrastructures.Interfaces.Network;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network

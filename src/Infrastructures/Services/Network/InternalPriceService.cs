@@ -9,10 +9,10 @@ using Lada.Framework.Data.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Lada.Framework.Infrastructures.Services.Network;
-using Lada.Framework.Infrastructures.Constants.Network;
 using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.DTO.SmartTable;
 using Newtonsoft.Json.Linq;
+using Route = Lada.Framework.Data.Domains.Finance.Quotations.Route;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 
@@ -76,18 +76,6 @@ public partial class InternalPriceService : IInternalPriceService
     }
 
     private DateTime Today => _clock().Date;
-
-    public async Task<InternalPriceAccess> GetAccessAsync(int userId)
-    {
-        var roles = (await _roleResolver.ResolveAsync(userId)).AppRoles;
-        var user = await _userRepo.Query().AsNoTracking()
-            .Where(u => u.Id == userId)
-            .Select(u => new { u.AgencyId, u.Name })
-            .FirstOrDefaultAsync();
-        // A user with no row resolves to no agency and an empty name. Access is then decided by
-        // roles alone.
-        return InternalPriceAccess.From(roles, userId, user?.AgencyId, user?.Name ?? string.Empty, Today);
-    }
 
     public async Task<SmartTableResult<InternalPriceVersionItem>> SearchVersionsAsync(SmartTableParam? param, InternalPriceActor actor)
     {
