@@ -106,4 +106,45 @@ public sealed record FranchiseWalletAccess(
     public bool CanViewEntries => CanSeeAll || CanViewOwn;
 
     public bool CanListWallets => CanSeeAll || Flags.CanConfig || IsTreasury;
+
+    public bool CanManage => Flags.CanManage;
+
+    /// <summary>The agencies an own-agency viewer is limited to (its own), by id and name; empty otherwise.</summary>
+    public IReadOnlyDictionary<int, string> Agencies => CanViewOwn
+        ? new Dictionary<int, string> { [OwnAgencyId] = OwnAgencyName ?? string.Empty }
+        : new Dictionary<int, string>();
+
+    /// <summary>Set when the caller sees only its own agency.</summary>
+    public int? SingleAgencyId => !CanSeeAll && CanViewOwn ? OwnAgencyId : null;
+
+    /// <summary>The entry search filters of the request, narrowing the caller's scope.</summary>
+    public FranchiseWalletEntrySearch? Search { get; init; }
+}
+
+/// <summary>Filters of an entry search: agency, event, status and event-time range.</summary>
+public sealed record FranchiseWalletEntrySearch(
+    int? AgencyId,
+    Lada.Framework.Data.Domains.Network.WalletEventType? EventType,
+    Lada.Framework.Data.Domains.Network.WalletEntryStatus? Status,
+    DateTimeOffset? FromDate,
+    DateTimeOffset? ToDate)
+{
+    /// <summary>Reads the filters from the table's predicate object; null when none is given.</summary>
+    public static FranchiseWalletEntrySearch? From(Newtonsoft.Json.Linq.JObject? predicate)
+    {
+        if (predicate == null) return null;
+        string? text(string key) => predicate.TryGetValue(key, StringComparison.OrdinalIgnoreCase, out var t)
+            && t.Type != Newtonsoft.Json.Linq.JTokenType.Null && !string.IsNullOrWhiteSpace(t.ToString()) ? t.ToString().Trim() : null;
+        int? number(string key) => int.TryParse(text(key), out var v) ? v : null;
+        DateTimeOffset? date(string key) => DateTimeOffset.TryParse(text(key), System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.AssumeLocal, out var v) ? v : null;
+
+        var search = new FranchiseWalletEntrySearch(
+            number("agencyId") is > 0 and var a ? a : null,
+            number("eventType") is { } e ? (Lada.Framework.Data.Domains.Network.WalletEventType)e : null,
+            number("status") is { } s ? (Lada.Framework.Data.Domains.Network.WalletEntryStatus)s : null,
+            date("fromDate") ?? date("from"),
+            date("toDate") ?? date("to"));
+        return search == new FranchiseWalletEntrySearch(null, null, null, null, null) ? null : search;
+    }
 }

@@ -13,8 +13,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 public partial class FranchiseWalletService : IFranchiseWalletService
 {
     /// <summary>Cấu hình ví 1 chi nhánh — Finance/Admin; ghi "nguồn: giá trị cũ → mới" vào lịch sử.</summary>
-    public async Task<InternalPriceResult<int>> UpdateConfigAsync(
-        int agencyId, InternalPriceActor actor, FranchiseWalletConfigModel? model)
+    public async Task<InternalPriceResult<int>> UpdateWalletConfigAsync(
+        int agencyId, FranchiseWalletConfigModel? model, InternalPriceActor actor)
     {
         var access = await GetAccessAsync(actor.UserId);
         if (!access.Flags.CanConfig)
@@ -69,8 +69,8 @@ public partial class FranchiseWalletService : IFranchiseWalletService
         var bankHolder = Clean(model.BankHolder);
         // Bank name, account and holder are compared as one combined value, so a change to any
         // part logs the whole account once.
-        Note("Tài khoản nhận tiền rút", Bank(wallet.BankName, wallet.BankAccountNo, wallet.BankHolder),
-            Bank(bankName, bankAcc, bankHolder));
+        Note("Tài khoản nhận tiền rút", BankLabel(wallet.BankName, wallet.BankAccountNo, wallet.BankHolder),
+            BankLabel(bankName, bankAcc, bankHolder));
         Note("Tài khoản ảo", wallet.VirtualAccountNo ?? "(trống)", vaNo ?? "(trống)");
 
         string Money(decimal v) => v.ToString("N0", vi);

@@ -1,6 +1,5 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
-using Lada.Framework.Data.Domains.Accounts;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Network;
 using Lada.Framework.Data.Repositories;
@@ -97,25 +96,6 @@ public partial class FranchiseWalletService : IFranchiseWalletService
     };
 
     /// <summary>
-    /// Dòng tiền dự thu khi xuất kho cho 1 đơn (Phụ lục C5) — ước tính phục vụ hiển thị.
-    /// </summary>
-    /// <param name="orderId">Đơn cần xuất kho.</param>
-    /// <param name="actor">Người thực hiện.</param>
-    public async Task<InternalPriceResult<FranchiseOrderForecastItem>> ForecastOrderAsync(
-        int orderId, InternalPriceActor actor)
-    {
-        var access = await GetAccessAsync(actor.UserId);
-        if (!access.HasAccess)
-            return InternalPriceResult<FranchiseOrderForecastItem>.Forbidden(
-                "Bạn không có quyền với tính năng này.");
-
-        // The forecast is always scoped to the caller's own agency, and HasAccess is taken to mean
-        // Agency is set.
-        return InternalPriceResult<FranchiseOrderForecastItem>.Ok(
-            await ForecastCoreAsync(orderId, access.Agency!.Id, DualApprovalThresholdAsync));
-    }
-
-    /// <summary>
     /// Quét lại phần hạch toán của 1 đơn (Phụ lục C2): gọi engine + trả về mọi dòng sổ
     /// của đơn và các ghi chú chưa xử lý (IssueCount). Cần quyền quản lý Ví bưu cục.
     /// </summary>
@@ -153,128 +133,6 @@ public partial class FranchiseWalletService : IFranchiseWalletService
             IssueCount = issues.Count,
             Issues = issues,
         });
-    }
-
-    /// <summary>Đọc chủ hàng của KH (Phụ lục E).</summary>
-    public async Task<InternalPriceResult<CustomerOwnerAgencyItem>> GetCustomerOwnerAsync(
-        int customerId, InternalPriceActor actor)
-    {
-        var access = await GetAccessAsync(actor.UserId);
-        if (!access.HasAccess)
-            return InternalPriceResult<CustomerOwnerAgencyItem>.Forbidden(
-                "Bạn không có quyền với tính năng này.");
-        var customer = await _customerRepo.QueryAll()
-            .FirstOrDefaultAsync(x => x.Id == customerId);
-        if (customer == null)
-            return InternalPriceResult<CustomerOwnerAgencyItem>.Fail("Không tìm thấy khách hàng.");
-        // Reading the owner requires the caller's agency to pass the owner-management check for
-        // this customer, in addition to general access.
-        if (!CanManageAsOwner(access.Agency, customer))
-            return InternalPriceResult<CustomerOwnerAgencyItem>.Forbidden(
-                "Bạn không có quyền xem chủ hàng của khách hàng này.");
-        return InternalPriceResult<CustomerOwnerAgencyItem>.Ok(await OwnerItemAsync(
-            customerId, customer.OwnerAgencyId,
-            CanManageAnyCustomerOwner(access.Agency, customer)));
-    }
-
-    /// <summary>Gán chủ hàng (Phụ lục E): Admin → bưu cục KD bất kỳ (hoặc xóa chủ); bưu cục
-    /// quản lý khách → chính mình. CTV không được gán.</summary>
-    public async Task<InternalPriceResult<CustomerOwnerAgencyItem>> SetCustomerOwnerAsync(
-        int customerId, CustomerOwnerAgencyModel model, InternalPriceActor actor)
-    {
-        var access = await GetAccessAsync(actor.UserId);
-        if (!access.HasAccess)
-            return InternalPriceResult<CustomerOwnerAgencyItem>.Forbidden(
-                "Bạn không có quyền với tính năng này.");
-        var customer = await _customerRepo.QueryAll()
-            .FirstOrDefaultAsync(x => x.Id == customerId);
-        if (customer == null)
-            return InternalPriceResult<CustomerOwnerAgencyItem>.Fail("Không tìm thấy khách hàng.");
-        // Tài khoản CTV không còn được gán chủ hàng.
-        if (model.AssignCtv)
-            return InternalPriceResult<CustomerOwnerAgencyItem>.Fail(
-                "Chức năng này không còn dành cho tài khoản CTV.");
-        var isAdmin = access.IsAdmin;
-        int? ownerAgencyId;
-        if (isAdmin)
-        {
-            // For admins, a missing, zero or negative OwnerAgencyId clears the owner instead of
-            // being rejected.
-            if (model.OwnerAgencyId.HasValue && model.OwnerAgencyId.Value > 0)
-            {
-                // The owner must be an agency of type Kinhdoanh. Any other type, or an unknown id,
-                // fails before any change is made.
-                var found = await _agencyRepo.QueryAll()
-                    .AnyAsync(a => a.Id == model.OwnerAgencyId.Value
-                        && a.AgencyType == AgencyType.Kinhdoanh);
-                if (!found)
-                    return InternalPriceResult<CustomerOwnerAgencyItem>.Fail(
-                        "Chủ hàng phải là bưu cục kinh doanh.");
-                ownerAgencyId = model.OwnerAgencyId.Value;
-            }
-            else
-            {
-                ownerAgencyId = null;
-            }
-        }
-        else
-        {
-            // A non-admin can only act on customers that their own agency manages. The owner then
-            // always becomes that managing agency, and model.OwnerAgencyId is ignored.
-            if (customer.ManagingAgencyId != access.Agency!.Id)
-                return InternalPriceResult<CustomerOwnerAgencyItem>.Forbidden(
-                    "Chỉ bưu cục quản lý khách mới chỉ định chủ hàng.");
-            ownerAgencyId = customer.ManagingAgencyId;
-        }
-
-        // Nothing is saved, logged or written to the ledger when the owner is unchanged. Repeating
-        // the same request has no side effects.
-        if (customer.OwnerAgencyId != ownerAgencyId)
-        {
-            // The previous owner id and name are read before the customer is overwritten, so the
-            // audit "Before" shows the old owner.
-            var beforeId = customer.OwnerAgencyId;
-            var beforeName = beforeId.HasValue
-                ? (await _agencyRepo.GetByIdAsync(beforeId.Value))?.Name
-                : null;
-            customer.OwnerAgencyId = ownerAgencyId;
-            customer.ModifiedTime = DateTime.UtcNow;
-            _customerRepo.Update(customer);
-            // The customer row is saved before the ledger owner-change entry and the audit record
-            // are written. If either later write fails, the new owner is already stored.
-            await _customerRepo.SaveChangesAsync();
-            await _ledger.WriteOwnerChangeAsync(customerId, ownerAgencyId, actor.UserId);
-            await WriteWalletAuditAsync(new WalletAuditRequest
-            {
-                UserId = actor.UserId,
-                Action = "set_customer_owner",
-                ResourceType = "CUSTOMER",
-                ResourceId = customerId.ToString(),
-                Before = new
-                {
-                    ownerAgencyId = beforeId,
-                    ownerAgencyName = beforeName,
-                },
-                After = new
-                {
-                    ownerAgencyId,
-                },
-                ExtraMetadata = new
-                {
-                    customerMaDinhDanhPhanTach = customer.MaDinhDanhPhanTach,
-                    customerFullName = customer.FullName,
-                    isAdmin,
-                    agencyId = access.Agency?.Id,
-                    branchManaged = !isAdmin,
-                },
-            });
-        }
-
-        // Edit rights are worked out from the customer after any change, so the reply reflects the
-        // new owner.
-        var canEdit = CanManageAnyCustomerOwner(access.Agency, customer);
-        return InternalPriceResult<CustomerOwnerAgencyItem>.Ok(
-            await OwnerItemAsync(customerId, ownerAgencyId, canEdit));
     }
 
     private async Task<CustomerOwnerAgencyItem> OwnerItemAsync(

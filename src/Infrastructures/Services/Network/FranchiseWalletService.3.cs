@@ -1,20 +1,15 @@
 using AutoMapper;
-using Lada.Framework.Data.Context;
 using Lada.Framework.Data.Domains.BaseEntities;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.Hubs;
 using Lada.Framework.Data.Domains.Settings;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.Infrastructures.Helpers;
-using Lada.Framework.Infrastructures.Managers.Payments;
 using Lada.Framework.Infrastructures.Services;
 using Lada.Framework.Infrastructures.Services.Network;
-using Lada.Framework.Infrastructures.Services.Payments;
 using Soldevel.BackEnd.Infrastructures.DTO.Items;
-using Soldevel.BackEnd.Infrastructures.DTO.Items.Common;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 using Microsoft.AspNetCore.SignalR;
@@ -26,9 +21,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 
 public partial class FranchiseWalletService : IFranchiseWalletService
 {
-    private const int DefaultPageSize = 25;
 
-    private readonly IRepository<Agency> _agencyRepo;
 
     private async Task<List<FranchiseWalletEntryItem>> ToItemsAsync(
         List<FranchiseWalletEntry> entries,

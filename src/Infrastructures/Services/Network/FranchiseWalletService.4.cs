@@ -18,7 +18,7 @@ public partial class FranchiseWalletService : IFranchiseWalletService
     /// Approve a pending adjustment (manual credit/debit, or a rejected withdrawal being returned).
     /// Above the dual-approval threshold the first approver is recorded and a second one is needed.
     /// </summary>
-    public async Task<InternalPriceResult<FranchiseWalletEntryItem>> DecideAdjustmentAsync(InternalPriceActor actor, long id)
+    public async Task<InternalPriceResult<FranchiseWalletEntryItem>> ApproveAdjustmentAsync(long id, InternalPriceActor actor)
     {
         var access = await GetAccessAsync(actor.UserId);
         // Rights are checked before the lookup, so a caller without them gets Forbidden whether or
@@ -63,7 +63,7 @@ public partial class FranchiseWalletService : IFranchiseWalletService
         }
         // Stamp runs for both outcomes, so the entry's audit fields change even when it stays
         // pending.
-        Stamp(entry, actor, now);
+        Stamp(entry, actor, now, false);
         await _entryRepo.UpdateAsync(entry);
 
         _logger.LogInformation("Ví bưu cục: {User} duyệt điều chỉnh {Id} → {Decision}", actor.UserName, id, decision);

@@ -10,7 +10,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 
 public partial class FranchiseWalletService : IFranchiseWalletService
 {
-	public async Task<InternalPriceResult<FranchiseWalletEntryItem>> AddManualAdjustmentAsync(FranchiseAdjustmentCreateModel model, CurrentActor actor)
+	public async Task<InternalPriceResult<FranchiseWalletEntryItem>> CreateAdjustmentAsync(FranchiseAdjustmentCreateModel model, InternalPriceActor actor)
 	{
 		var access = await GetAccessAsync(actor.UserId);
 		if (!access.Flags.CanManage)

@@ -1,29 +1,8 @@
-using System.Data.Common;
-using Soldevel.BackEnd.Controllers.Procedure;
-using Soldevel.BackEnd.Controllers.UserAgents;
-using Soldevel.BackEnd.Extensions.Providers;
-using Soldevel.BackEnd.Infrastructures.Constants;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
-using Soldevel.BackEnd.Infrastructures.Services.Clients;
-using Soldevel.BackEnd.Infrastructures.Reads.WarehousePortal;
-using Soldevel.BackEnd.Infrastructures.Util;
-using Lada.Framework.Data;
-using Lada.Framework.Data.Domains.BaseIdentity;
 using Lada.Framework.Data.Domains.Categories;
-using Lada.Framework.Data.Domains.Commercials;
-using Lada.Framework.Data.Domains.Commercials.PriceRules.Items;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.Infrastructures;
-using Lada.Framework.Infrastructures.DTO.Items.Network;
-using Lada.Framework.Infrastructures.DTO.Items.Pricings;
-using Lada.Framework.Infrastructures.DTO.Reports.Network;
-using Lada.Framework.Infrastructures.Services.Categories;
-using Lada.Framework.Infrastructures.Services.Commercials;
 using Lada.Framework.Infrastructures.Services.Network;
-using Lada.Framework.Infrastructures.Services.Network.Transfers;
-using Lada.Framework.Infrastructures.Services.PhysicalDeliveryLand;
-using Lada.Framework.Infrastructures.Services.Pricings;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -75,7 +54,7 @@ public partial class FranchiseWalletService : IFranchiseWalletService
             };
             // Audit stamping happens after the fields are set and before the insert, so the new
             // row carries creation metadata from the same clock reading as OpenedAt and EnabledAt.
-            Stamp(wallet, actor, now, creating: true);
+            Stamp(wallet, actor, now, isNew: true);
             await _walletRepo.InsertAsync(wallet);
         }
         else if (!alreadyEnabled)
@@ -84,7 +63,7 @@ public partial class FranchiseWalletService : IFranchiseWalletService
             wallet.EnabledAt = now;
             wallet.EnabledByUserName = actor.UserName;
             wallet.BlockOutbound = blockOutbound;
-            Stamp(wallet, actor, now, creating: false);
+            Stamp(wallet, actor, now, isNew: false);
             await _walletRepo.UpdateAsync(wallet);
         }
         // Runs on every successful call, including when the wallet was already active and nothing
@@ -115,55 +94,5 @@ public partial class FranchiseWalletService : IFranchiseWalletService
         // Both outcomes return Ok; callers tell a repeat request from a fresh enable by
         // AlreadyEnabled and the message.
         return InternalPriceResult<FranchiseWalletEnabledItem>.Ok(item, alreadyEnabled ? "Chi nhánh đã bật ví từ trước." : "Đã bật ví cho chi nhánh.");
-    }
-
-    public async Task<InternalPriceResult<FranchiseOrderForecastItem>> GetOrderForecastAsync(int orderId, InternalPriceActor actor)
-    {
-        var access = await GetAccessAsync(actor.UserId);
-        // Any one of the four wallet rights is enough to view the forecast, because it only reads
-        // and writes nothing.
-        if (!access.Flags.CanCredit && !access.Flags.CanAdminAdjust && !access.Flags.CanRefund && !access.Flags.CanConfig)
-            return InternalPriceResult<FranchiseOrderForecastItem>.Forbidden("Cần quyền cấu hình hoặc ghi có/điều chỉnh ví bưu cục.");
-
-        var forecast = await _network.GetFranchiseByOrderAsync(orderId);
-        if (forecast == null)
-            return InternalPriceResult<FranchiseOrderForecastItem>.NotFound("Không tìm thấy đơn theo cụm OrderId + DraftId đã nhập.");
-
-        // Tên đại lý + tên bưu cục: tra một lần.
-        var agents = await From.UserAgent().Items<Guid>(a => forecast.Agents.Select(x => x.AgentUserId).Contains(a.Id))
-            .Join(j => j.Left.Query += @" LEFT JOIN Category.Agencies ag ON ag.Id = a.AgencyId")
-            .Map(r => new { Id = r.Get<Guid>("Id"), AgencyName = r.Get<string?>("Name"), Code = r.Get<string>("Code") })
-            .ToArrayAsync();
-        // Duplicate agent ids would make ToDictionary throw; the lookup keeps only the code, while
-        // the joined agency name is fetched but not used.
-        var names = agents.ToDictionary(x => x.Id, x => x.Code, EqualityComparer<Guid>.Default);
-
-        var item = new FranchiseOrderForecastItem
-        {
-            OrderId = forecast.OrderId,
-            OrderCode = forecast.OrderCode ?? string.Empty,
-            OrderDraftId = forecast.OrderDraftId,
-            IsLocalDraft = forecast.IsLocalDraft,
-            ShopAgencyId = forecast.ShopAgencyId,
-            ShopAgencyName = forecast.ShopAgencyName ?? string.Empty,
-            TotalPrice = forecast.TotalPrice,
-            WalletAgencyIds = forecast.WalletAgencyIds.ToArray(),
-            Lines = forecast.Lines.Select(l => new FranchiseOrderForecastLineItem
-            {
-                Level = l.Level,
-                AgentUserId = l.AgentUserId,
-                AgentUserCode = names.TryGetValue(l.AgentUserId, out var code) && !string.IsNullOrWhiteSpace(code) ? code : l.AgentUserId.ToString(),
-                AgencyId = l.AgencyId,
-                AgencyName = l.AgencyName ?? string.Empty,
-                Amount = l.Amount,
-                WalletAgencyId = l.WalletAgencyId,
-                WalletAgencyName = l.WalletAgencyName,
-                Hit = l.Hit,
-                SkipReason = l.SkipReason,
-                RetailRate = l.RetailRate,
-                AgentRate = l.AgentRate,
-            }).ToArray(),
-        };
-        return InternalPriceResult<FranchiseOrderForecastItem>.Ok(item);
     }
 }

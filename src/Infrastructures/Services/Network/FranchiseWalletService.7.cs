@@ -10,7 +10,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 /// </summary>
 public partial class FranchiseWalletService : IFranchiseWalletService
 {
-	public async Task<InternalPriceResult<FranchiseOrderForecastItem>> GetOrderForecastAsync(InternalPriceActor actor, int orderId)
+	public async Task<InternalPriceResult<FranchiseOrderForecastItem>> ForecastOrderAsync(int orderId, InternalPriceActor actor)
 	{
 		var access = await GetAccessAsync(actor.UserId);
 		

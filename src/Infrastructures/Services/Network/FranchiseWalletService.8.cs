@@ -10,7 +10,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
     public partial class FranchiseWalletService : IFranchiseWalletService
     {
         public async Task<InternalPriceResult<CustomerOwnerAgencyItem>> GetCustomerOwnerAsync(
-            InternalPriceActor actor, int customerId)
+            int customerId, InternalPriceActor actor)
         {
             var access = await GetAccessAsync(actor.UserId);
             var roles = await _roleResolver.GetRolesAsync(actor.UserId);

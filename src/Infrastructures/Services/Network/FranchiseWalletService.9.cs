@@ -1,6 +1,5 @@
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.Infrastructures.Data;
 using Lada.Framework.Infrastructures.Services.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Microsoft.EntityFrameworkCore;
@@ -17,7 +16,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
     {
         /// <inheritdoc />
         public async Task<InternalPriceResult<FranchiseWalletSummaryItem>> GetSummaryAsync(
-            ActorContext actor, int? agencyId, DateTimeOffset? from, DateTimeOffset? to)
+            int? agencyId, DateTimeOffset? from, DateTimeOffset? to, InternalPriceActor actor)
         {
             // Resolve which office to show: an explicit positive agencyId wins, otherwise the
             // caller's own office if they may view it; zero means no target.

@@ -213,6 +213,26 @@ public class FranchiseWalletEntrySearchResult : SmartTableResult<FranchiseWallet
     /// </summary>
     public decimal ProvisionalTotalInFilter { get; set; }
 
+    /// <summary>200 for a result, 403 when the caller has no wallet in scope.</summary>
+    public int Code { get; set; } = 200;
+
+    public string? Message { get; set; }
+
+    /// <summary>Takes over the paging of the search over the ledger rows (Items carry the mapped rows).</summary>
+    [Newtonsoft.Json.JsonIgnore]
+    [System.Text.Json.Serialization.JsonIgnore]
+    public SmartTableResult<FranchiseWalletEntry> SmartTableResult
+    {
+        get => new() { TotalRecord = TotalRecord, NumberOfPages = NumberOfPages, From = From, To = To, LastPage = LastPage };
+        set
+        {
+            TotalRecord = value.TotalRecord;
+            NumberOfPages = value.NumberOfPages;
+            From = value.From;
+            To = value.To;
+            LastPage = value.LastPage;
+        }
+    }
 }
 
 /// <summary>Tổng số dư theo một nhà mạng.</summary>
@@ -370,6 +390,12 @@ public class FranchiseOrderForecastAgencyItem
     public string? AgencyName { get; set; }
     public decimal Total { get; set; }
     public decimal GrossMargin { get; set; }
+
+    /// <summary>Net of the agency's forecast lines.</summary>
+    public decimal Net { get; set; }
+
+    /// <summary>Number of the agency's forecast lines.</summary>
+    public int Lines { get; set; }
 }
 
 /// <summary>Mâu thuẫn số liệu so với sổ cái.</summary>
