@@ -213,7 +213,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             FranchisePortalAccessHistoryAction action,
             FranchisePortalActor actor,
             DateTimeOffset at,
-            System.Collections.Generic.IReadOnlyCollection<string> detail = null)
+            params System.Collections.Generic.IReadOnlyCollection<string> detail)
         {
             return new FranchisePortalAccessHistory
             {

@@ -1,5 +1,4 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
-using Soldevel.BackEnd.Infrastructures.DTO.Items.Paging;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 using Microsoft.EntityFrameworkCore;
 using Lada.Framework.Data.Domains.Network;
@@ -19,7 +18,7 @@ public partial class FranchisePortalAccessCodeService : IFranchisePortalAccessCo
     /// exception. Ownership, the one-live-code check and field checks all run before any code is
     /// generated or stored.
     /// </summary>
-    public async Task<FranchisePortalAccessCodeCreateResult> CreateCodeAsync(
+    public async Task<FranchisePortalAccessCodeCreateResult> CreateAsync(
         FranchisePortalAccessCodeCreateModel model, FranchisePortalActor actor)
     {
         if (model == null) return CreateFailed("Thiếu thông tin mã truy cập.");
@@ -121,7 +120,7 @@ public partial class FranchisePortalAccessCodeService : IFranchisePortalAccessCo
         bool saved = await SaveWithHistoryAsync(async () =>
         {
             // Hai yêu cầu cùng lúc cho cùng đăng ký: giữ kết quả của bên thắng, không tạo thêm mã.
-            if (await ContainsAsync(x => x.FranchiseLeadId == lead.Id
+            if (await _repository.Query().AnyAsync(x => x.FranchiseLeadId == lead.Id
                 && x.Status == FranchisePortalAccessCodeStatus.Active))
             {
                 refusal = ChangedMessage;

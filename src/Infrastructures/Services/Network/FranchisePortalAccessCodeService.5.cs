@@ -1,14 +1,10 @@
-using Soldevel.BackEnd.Infrastructures.DTO.Filters.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using AutoMapper;
 using Lada.Framework.Data.Domains.BaseEntities;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.Infrastructures.Enums;
 using Lada.Framework.Infrastructures.Helpers;
-using Lada.Framework.Infrastructures.Models.Responses;
 using Lada.Framework.Infrastructures.Services.Network;
-using Lada.Framework.Repositories.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -22,7 +18,7 @@ public partial class FranchisePortalAccessCodeService : IFranchisePortalAccessCo
 {
     #region Chat transcript
 
-    public async Task<FranchisePortalChatTranscriptItem?> GetChatTranscriptAsync(int id, FranchisePortalActor actor, int pageSize, int pageIndex)
+    public async Task<FranchisePortalChatTranscriptItem?> GetChatAsync(int id, int pageIndex, int pageSize, FranchisePortalActor actor)
     {
         // Lookup goes through the actor's scope, so a code the actor cannot see returns null
         // rather than another owner's transcript.
@@ -84,7 +80,7 @@ public partial class FranchisePortalAccessCodeService : IFranchisePortalAccessCo
 
     #region Province names
 
-    private async Task<Dictionary<int, string>> GetProvinceNamesAsync(IEnumerable<int> provinceIds)
+    private async Task<Dictionary<int, string>> ProvinceNamesAsync(IEnumerable<int> provinceIds)
     {
         // Duplicate ids are removed before querying; unknown ids are simply absent from the result
         // and null names map to empty strings.

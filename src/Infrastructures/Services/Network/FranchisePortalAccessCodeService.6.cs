@@ -7,7 +7,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 
 public partial class FranchisePortalAccessCodeService : IFranchisePortalAccessCodeService
 {
-    async Task<FranchisePortalAccessPriceScopeItem?> ScopeAsync(int accessCodeId, IReadOnlyList<Lada.Framework.Data.Domains.Network.FranchisePackageTier> tiers)
+    async Task<FranchisePortalAccessPriceScopeItem?> ReadPriceScopeAsync(int accessCodeId, IReadOnlyList<Lada.Framework.Data.Domains.Network.FranchisePackageTier> tiers)
     {
         // Only ward-level rows count toward the scope; rows without a ward are excluded, so the
         // tier is matched on ward count alone. Ordering by Id keeps province and ward order stable
@@ -36,7 +36,7 @@ public partial class FranchisePortalAccessCodeService : IFranchisePortalAccessCo
         };
     }
 
-    async Task<Dictionary<int, PriceSummary>> SummariesAsync(IReadOnlyCollection<int> accessCodeIds)
+    async Task<Dictionary<int, PriceSummary>> ReadPriceSummariesAsync(IReadOnlyCollection<int> accessCodeIds)
     {
         Dictionary<int, PriceSummary> result = new();
         // Empty input returns an empty map without querying.

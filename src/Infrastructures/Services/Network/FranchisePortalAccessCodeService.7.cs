@@ -5,7 +5,6 @@ using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.Infrastructures.Services.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
-using Soldevel.BackEnd.Infrastructures.Services.Interfaces.Network;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network

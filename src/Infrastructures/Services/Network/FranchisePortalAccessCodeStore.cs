@@ -1,5 +1,6 @@
 using Lada.Framework.Data.Domains.Network;
 using Lada.Framework.Data.Repositories;
+using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 
@@ -119,6 +120,19 @@ public class FranchisePortalAccessCodeStore : IFranchisePortalAccessCodeStore
         });
 
         return true;
+    }
+
+    public Task<int> EndOpenVisitsAsync(int accessCodeId, DateTimeOffset at, int userId, string userName)
+    {
+        // One statement for every visit of the code still open; a visit another call ended first is
+        // not counted again.
+        return _visitRepository.Query()
+            .Where(v => v.AccessCodeId == accessCodeId && v.EndedAt == null)
+            .ExecuteUpdateAsync(s => s
+                .SetProperty(v => v.EndedAt, at)
+                .SetProperty(v => v.UpdatedTime, at)
+                .SetProperty(v => v.UpdatedBy, userId)
+                .SetProperty(v => v.UpdatedByUserName, userName));
     }
 
     public async Task<bool> TouchActiveAsync(

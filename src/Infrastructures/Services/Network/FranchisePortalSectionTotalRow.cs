@@ -1,9 +1,5 @@
-using Soldevel.BackEnd.Data;
-using Soldevel.BackEnd.Infrastructures.Services.CRM;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.DTO.Network;
 using Lada.Framework.Infrastructures.Services.Network;
-using Lada.Framework.Infrastructures.Services.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 
