@@ -6,5 +6,7 @@ public enum ContentType
     Post = 1,
     SanPham = 2,
     Article = 3,
-    Location = 4
+    Location = 4,
+    /// <summary>Loại hàng bưu cục nhận gửi.</summary>
+    GoodsType = 5
 }

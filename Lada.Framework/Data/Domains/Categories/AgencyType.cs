@@ -55,6 +55,7 @@ public enum AgencyType
     Kinhdoanh = BanKinhDoanh,
     TM = RegionalAgency,
     Region = RegionalAgency,
+    DistributionRegion = RegionalAgency,
     Companycontrol = Branch,
     Agency = Franchise,
     ДилерскийЦентр = Franchise,

@@ -275,7 +275,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             // input order.
             var result = new ContentStoreValidationResult();
             foreach (var t in texts)
-                ContentGateText.Check(t.Field, t.Text, isTitle: false, result);
+                ContentGateText.Check(t.Field, t.Text, isInternal: false, result);
 
             return result.Errors;
         }

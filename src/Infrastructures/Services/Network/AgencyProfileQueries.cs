@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using Soldevel.BackEnd.Databases.EFCore;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Cms;
 using Lada.Framework.Data.Domains.Network;

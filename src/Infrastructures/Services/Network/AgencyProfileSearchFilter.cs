@@ -25,7 +25,7 @@ public sealed class AgencyProfileSearchFilter
     {
         // A missing param, search or predicate object yields a filter with nothing set, i.e. no
         // filtering.
-        var obj = param?.Search?.PredicateObject;
+        JObject obj = param?.Search?.PredicateObject;
         if (obj is null)
             return new AgencyProfileSearchFilter();
 

@@ -141,12 +141,14 @@ public partial class AgencyProfileService : IAgencyProfileService
                             toInsert.Add(new Lada.Framework.Data.Domains.Network.AgencyHourException
                             {
                                 AgencyId = profile.AgencyId,
-                                Date = date
+                                Date = date,
+                                IsClosed = this.model.IsClosed, OpenTime = open, CloseTime = close, Note = note
                             });
                             row.Added++;
                         }
                         else
                         {
+                            current.IsClosed = this.model.IsClosed; current.OpenTime = open; current.CloseTime = close; current.Note = note;
                             toUpdate.Add(current);
                             row.Updated++;
                         }

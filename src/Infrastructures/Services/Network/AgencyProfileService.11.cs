@@ -1,6 +1,5 @@
 #region
 
-using Soldevel.BackEnd.Common.Enums;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 using Lada.Framework.Data.Domains.BaseEntities;
@@ -18,8 +17,8 @@ public partial class AgencyProfileService : IAgencyProfileService
 {
     #region Search
 
-    public async Task<AgencyProfileResult<SmartTableResult<AgencyProfileSearchItem>>> SearchAsync(
-        AgencyProfileActor actor, SmartTableParam? param)
+    public async Task<AgencyProfileResult<SmartTableResult<AgencyProfileSearchItem>>> Search(
+        SmartTableParam? param, AgencyProfileActor actor)
     {
         var scope = await _scopeResolver.ResolveAsync(actor.UserId);
         // Both search and lookups require the actor to have at least one agency in scope.
@@ -100,33 +99,4 @@ public partial class AgencyProfileService : IAgencyProfileService
 
     #endregion
 
-    #region Lookups
-
-    public async Task<AgencyProfileResult<AgencyProfileLookups>> GetLookupsAsync(AgencyProfileActor actor)
-    {
-        var scope = await _scopeResolver.ResolveAsync(actor.UserId);
-        scope.EnsureAny();
-
-        var result = new AgencyProfileLookups
-        {
-            Regions = await RegionOptions(scope),
-            AgencyTypes = await LookupAsync(_typeRepo.Query()
-                .Select(t => new AgencyLookupOption
-                {
-                    Value = t.Id, Text = t.Name
-                })),
-            Statuses = await GetLookupListAsync("AGENCY_STATUS"),
-            NoteOptions = await GetLookupListAsync("AGENCY_NOTE"),
-            ServiceCatalog = await _serviceCatalogRepo.Query()
-                .Select(s => new AgencyLookupOption
-                {
-                    Value = s.Id, Text = s.Name
-                })
-                .OrderBy(o => o.Text)
-                .ToListAsync()
-        };
-        return AgencyProfileResult<AgencyProfileLookups>.Ok(result);
-    }
-
-    #endregion
 }

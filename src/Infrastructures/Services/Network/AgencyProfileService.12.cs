@@ -1,17 +1,18 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
+using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 using Soldevel.BackEnd.Infrastructures.Services.Cms;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Cms;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.Data.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using AgencyEnum = Lada.Framework.Data.Domains.Categories.AgencyType;
+using CmsContentType = Lada.Framework.Data.Enums.ContentType;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 
 public partial class AgencyProfileService : IAgencyProfileService
 {
-    public async Task<AgencyProfileResult<AgencyProfileLookups>> GetLookupsAsync(sts? actor = null)
+    public async Task<AgencyProfileResult<AgencyProfileLookups>> Lookups(AgencyProfileActor actor)
     {
         var scope = await _scopeResolver.ResolveAsync(actor.UserId);
         // The scope check runs before any list is loaded.
@@ -61,21 +62,11 @@ public partial class AgencyProfileService : IAgencyProfileService
         lookups.RoutePages = pages.OrderBy(p => p.Name)
             .Select(p => new AgencyRoutePageOption
             {
-                Id = p.ContentId,
+                Id = p.ProductId,
                 Name = p.Name,
-                Title = p.Title,
-                Slug = p.Slug?.Slug,
-                IsPublished = p.IsPublished,
-                PublishedAt = p.PublishedAt,
-                Status = p.Status,
+                Slug = p.Slug,
                 RouteFromCity = p.RouteFromCityId is { } f && cityNames.TryGetValue(f, out var fs) ? fs : null,
                 RouteToCity = p.RouteToCityId is { } tc && cityNames.TryGetValue(tc, out var ts) ? ts : null,
-                RouteCapacity = p.RouteCapacity,
-                SuccessReservations = p.SuccessReservations,
-                PhonePublic = p.PhonePublic,
-                EmailPublic = p.EmailPublic,
-                WebsitePublic = p.WebsitePublic,
-                DetailsDisplayMode = p.DetailsDisplayMode,
             }).ToList();
 
         // Only users with the update role get the agencies without a profile; for others that list

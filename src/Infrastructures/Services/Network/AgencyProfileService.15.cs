@@ -8,7 +8,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 
 public partial class AgencyProfileService : IAgencyProfileService
 {
-    public async Task<AgencyProfileDetailItem> GetDetailAsync(Lada.Framework.Data.Domains.Network.AgencyProfile profile, UserScope scope)
+    private async Task<AgencyProfileDetailItem> BuildDetailAsync(Lada.Framework.Data.Domains.Network.AgencyProfile profile, AgencyProfileScope scope)
     {
         // The publish context is loaded through the batch builder with a one-item list, so this
         // detail view sees the same context that the bulk publish checks see for this agency.
@@ -107,15 +107,9 @@ public partial class AgencyProfileService : IAgencyProfileService
                 .Select(r => new AgencyPendingChangeRequestItem
                 {
                     Id = r.Id,
-                    IdempotencyKey = r.IdempotencyKey,
-                    Type = r.Type,
-                    TypeName = Describe<AgencyChangeRequestType>(r.Type),
-                    Status = r.Status,
-                    StatusName = Describe<AgencyChangeRequestStatus>(r.Status),
-                    DetailJson = r.DetailJson,
-                    Note = r.Note,
-                    CreatedBy = r.CreatedBy,
-                    CreatedByName = r.CreatedByName,
+                    FieldGroup = r.FieldGroup,
+                    Summary = SummaryOf(r, staff),
+                    RequestedByUserName = r.CreatedByUserName,
                     CreatedTime = r.CreatedTime,
                 })
                 .ToList(),
@@ -200,9 +194,11 @@ public partial class AgencyProfileService : IAgencyProfileService
             Routes = routes.Select(r => new AgencyRouteItem
             {
                 Id = r.Id,
-                InboundLegOrder = r.InboundLegOrder,
                 ProductId = r.ProductId,
-                HubProfileId = r.HubProfileId,
+                ProductName = productNames.GetValueOrDefault(r.ProductId),
+                Role = r.Role,
+                RoleName = Describe(r.Role),
+                ScheduleNote = r.ScheduleNote,
                 SortOrder = r.SortOrder,
             })
                 .ToList(),
@@ -221,10 +217,10 @@ public partial class AgencyProfileService : IAgencyProfileService
                 Id = m.Id,
                 Role = m.Role,
                 RoleName = Describe<AgencyMediaRole>(m.Role),
-                FileUrl = m.FileUrl,
+                FileUrl = _mediaFiles.PreviewUrl(m),
                 AltText = m.AltText,
                 SortOrder = m.SortOrder,
-                IsPrimary = m.IsPrimary,
+                IsApproved = m.IsApproved,
             })
                 .ToList(),
             CoverageWardCount = context.CoverageWardCount,

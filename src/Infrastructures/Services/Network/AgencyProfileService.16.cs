@@ -1,9 +1,6 @@
 using Lada.Framework.Data;
-using Lada.Framework.Data.Domains.Master;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.Exceptions;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.Operation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using System.Linq.Expressions;
@@ -12,7 +9,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 
 public partial class AgencyProfileService : IAgencyProfileService
 {
-    public async Task<AgencyIntroCorpus> GetIntroCorpusAsync()
+    public async Task<AgencyIntroCorpus> LoadIntroCorpusAsync()
     {
         // Null and empty intros are filtered in the query, so they never reach Fingerprint.
         var rows = await _profileRepo.Query()

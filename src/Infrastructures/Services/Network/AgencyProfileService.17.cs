@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.Data.Repositories.Network;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network
 {
@@ -97,7 +96,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                             ScheduleNote = note,
                             SortOrder = route.SortOrder,
                         };
-                        Stamp(created, actor, now, create: true);
+                        Stamp(created, actor, now, true);
                         // The anonymous object copies the values for the change log, so the log
                         // does not hold the entity itself.
                         addItems.Add(new { created.ProductId, created.Role, created.ScheduleNote, created.SortOrder });
@@ -111,7 +110,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                         // the queued UpdateAsync.
                         match.ScheduleNote = note;
                         match.SortOrder = route.SortOrder;
-                        Stamp(match, actor, now, create: false);
+                        Stamp(match, actor, now, false);
                         updateItems.Add(new { match.ProductId, match.Role, match.ScheduleNote, match.SortOrder });
                         writes.Add(() => _routeRepo.UpdateAsync(match));
                     }
@@ -123,7 +122,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                 foreach (var existing in current.Where(r => !wanted.Any(w => w.ProductId == r.ProductId && w.Role == r.Role)))
                 {
                     existing.IsDeleted = true;
-                    Stamp(existing, actor, now, create: false);
+                    Stamp(existing, actor, now, false);
                     removeItems.Add(new { existing.ProductId, existing.Role });
                     writes.Add(() => _routeRepo.UpdateAsync(existing));
                 }
@@ -216,7 +215,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                             ShowOnWeb = s.ShowOnWeb,
                             SortOrder = s.SortOrder,
                         };
-                        Stamp(created, actor, now, create: true);
+                        Stamp(created, actor, now, true);
                         addItems.Add(new { created.FullName, created.RoleTitle, created.PhotoMediaId, created.ShowOnWeb, created.SortOrder });
                         writes.Add(() => _staffRepo.AddAsync(created));
                     }
@@ -237,7 +236,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                         match.PhotoMediaId = photoMediaId;
                         match.ShowOnWeb = s.ShowOnWeb;
                         match.SortOrder = s.SortOrder;
-                        Stamp(match, actor, now, create: false);
+                        Stamp(match, actor, now, false);
                         updateItems.Add(new { match.Id, match.FullName, match.RoleTitle, match.PhotoMediaId, match.ShowOnWeb, match.SortOrder });
                         writes.Add(() => _staffRepo.UpdateAsync(match));
                     }
@@ -249,7 +248,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                 foreach (var existing in allCurrent.Where(x => !matched.Contains(x.Id)))
                 {
                     existing.IsDeleted = true;
-                    Stamp(existing, actor, now, create: false);
+                    Stamp(existing, actor, now, false);
                     removeItems.Add(new { existing.Id, existing.FullName, existing.RoleTitle });
                     writes.Add(() => _staffRepo.UpdateAsync(existing));
                 }

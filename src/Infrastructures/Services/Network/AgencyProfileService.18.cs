@@ -3,13 +3,7 @@ using System.Text.Json;
 using ImageMagick;
 using Lada.Framework.Data.Domains.BaseEntities;
 using Lada.Framework.Data.Domains.Cms;
-using Lada.Framework.Data.Domains.Common;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.Helpers;
-using Lada.Framework.Infrastructures.Services.Core;
-using Lada.Framework.Utilities;
-using Soldevel.BackEnd.Helpers;
-using Soldevel.BackEnd.Infrastructures.Configurations;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 using Microsoft.AspNetCore.Http;
@@ -26,7 +20,7 @@ public partial class AgencyProfileService : IAgencyProfileService
     // Staff index ordering
     // ========================================================================
 
-    private async Task<AgencyProfileResult<AgencyProfileDetailItem>> RunProposalWithStaffOrderAsync(
+    private async Task<AgencyProfileResult<AgencyProfileDetailItem>> RunProposalAsync(
         int agencyId, AgencyFieldGroup group, ChangePayload p, int? expectedVersion, int currentVersion,
         AgencyProfileActor actor, AgencyProfileScope scope, ProposalRun run)
     {
@@ -74,10 +68,10 @@ public partial class AgencyProfileService : IAgencyProfileService
     // Field validation per group
     // ========================================================================
 
-    private async Task<List<Issue>> ValidateContentAsync(
-        int agencyId,
-        IReadOnlyCollection<AgencyFieldGroup> groups,
+    private async Task<List<Issue>> ValidateUpdateAsync(
         AgencyProfileUpdateModel m,
+        IReadOnlyCollection<AgencyFieldGroup> groups,
+        int agencyId,
         bool revealDuplicate)
     {
         // Every group in the request is checked and all issues are collected; no check stops the
@@ -219,7 +213,7 @@ public partial class AgencyProfileService : IAgencyProfileService
                 else if (ids.Count > 0)
                 {
                     List<int> existing = await _categoryRepo.Query()
-                        .Where(c => c.ContentType == ClassContentType.Goods && ids.Contains(c.Id))
+                        .Where(c => c.ContentType == Lada.Framework.Data.Enums.ContentType.GoodsType && ids.Contains(c.Id))
                         .Select(c => c.Id)
                         .ToListAsync();
                     // Except removes duplicates, so an unknown id sent twice is listed once in the

@@ -1,12 +1,9 @@
 using System.Globalization;
 using System.Linq.Expressions;
-using Lada.Framework.Data.AppSetting;
 using Lada.Framework.Data.Domains.Cms;
-using Lada.Framework.Data.Domains.Factories;
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Domains.Network;
 using Lada.Framework.Data.Repositories;
-using Lada.Framework.DTO.QueryBuilder;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures.Services;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
@@ -84,7 +81,7 @@ public partial class AgencyProfileService
         request.ReviewedBy = actor.UserId;
         request.ReviewedAt = now;
         request.ReviewNote = note;
-        Stamp(request, actor, now);
+        Stamp(request, actor, now, false);
     }
 
     /// <summary>
@@ -289,7 +286,7 @@ public partial class AgencyProfileService
         => AgencyProfileResult<AgencyChangeRequestItem>.Fail(code, message, field == null ? null : new[] { field });
 
     private static AgencyProfileResult<AgencyChangeRequestItem> RequestNotFound(int id)
-        => FailRequest("CHANGE_REQUEST_NOT_FOUND", $"Không tìm thấy đề xuất #{id}.", nameof(ChangeRequestSearchModel.Id));
+        => FailRequest("CHANGE_REQUEST_NOT_FOUND", $"Không tìm thấy đề xuất #{id}.", nameof(AgencyChangeRequestItem.Id));
 
     private static AgencyProfileResult<AgencyChangeRequestItem> RequestClosed(AgencyChangeRequest request)
         => FailRequest("CHANGE_REQUEST_CLOSED",

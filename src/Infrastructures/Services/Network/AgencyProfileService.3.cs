@@ -1,9 +1,6 @@
-using Soldevel.BackEnd.Infrastructures.DTO.Filter;
-using Soldevel.BackEnd.Infrastructures.DTO.Item;
 using Soldevel.BackEnd.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
-using Soldevel.BackEnd.Infrastructures.Services.Media;
 using Soldevel.BackEnd.Infrastructures.Services.ContentStore;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Network;
@@ -60,7 +57,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                     PublishStatus = AgencyPublishStatus.Draft,
                     VersionNo = 1
                 };
-                Stamp(profile, actor, now, created: true);
+                Stamp(profile, actor, now, true);
 
                 // 3) Ghi trong transaction; index UNIQUE chặn tạo trùng cùng lúc.
                 using (IDbContextTransaction tx = _profileRepo.BeginTransaction())
@@ -169,9 +166,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             bool publicChanged = changes.Keys.Any(k => k != nameof(AgencyProfile.PhoneAds));
             await CommitAsync(profile, actor, "Update",
                 new { Groups = groups.Select(g => g.ToString()), Changes = changes },
-                change: run?.ChangeNote ?? Clean(model.ChangeNote) ?? AgencyProfileVersionNotes.ForUpdate(groups),
-                publicChanged: publicChanged,
-                run: WithRun(null, profile, run));
+                changeNote: run?.ChangeNote ?? Clean(model.ChangeNote) ?? AgencyProfileVersionNotes.ForUpdate(groups),
+                contentChanged: publicChanged,
+                writeChildren: WithRun(null, profile, run));
             if (run != null) run.Changed = true;
             var saved = AgencyProfileResult<AgencyProfileDetailItem>.Ok(await BuildDetailAsync(profile, scope), "Đã lưu.");
             saved.Notices = notices;
@@ -302,7 +299,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                         bool validTarget = rid != profile.AgencyId
                             && await _profileRepo.Query().AnyAsync(p => p.AgencyId == rid
                                 && (p.PublishStatus == AgencyPublishStatus.Published || p.PublishStatus == AgencyPublishStatus.Paused))
-                            && await _agencyRepo.Query().AnyAsync(a => a.Id == rid && a.Status == Lada.Framework.Data.Domains.Categories.Enum.EntityStatus.Actived);
+                            && await _agencyRepo.Query().AnyAsync(a => a.Id == rid && a.Status == Lada.Framework.Data.Domains.Categories.AgencyStatus.Active);
                         if (!validTarget)
                             return Fail("INVALID_REDIRECT",
                                 "Bưu cục chuyển hướng phải là một bưu cục khác đang công bố hoặc tạm ngưng.", nameof(model.RedirectToAgencyId));
@@ -328,8 +325,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                         break;
                 }
                 await CommitAsync(profile, actor, "SetStatus",
-                    new { Changes = changes }, change: Clean(model.ChangeNote) ?? AgencyProfileVersionNotes.ForStatus(target),
-                    publicChanged: true, run: null);
+                    new { Changes = changes }, changeNote: Clean(model.ChangeNote) ?? AgencyProfileVersionNotes.ForStatus(target),
+                    contentChanged: true, writeChildren: null);
 
                 AgencyProfileDetailItem item = await BuildDetailAsync(profile, scope);
                 return AgencyProfileResult<AgencyProfileDetailItem>.Ok(item, $"Đã chuyển sang \"{EnumHelper.GetDescription(target)}\".");

@@ -2,18 +2,9 @@ using System.Data;
 using System.Data.Common;
 using System.Text.Json;
 using Dapper;
-using Lada.Framework.Cache;
-using Lada.Framework.Data.Context;
-using Lada.Framework.Data.Domains.Hub;
-using Lada.Framework.Data.Domains.Master;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.Data.Domains.Staff;
-using Lada.Framework.Object.Properties;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
-using Soldevel.BackEnd.Infrastructures.Helpers.Network;
-using Soldevel.BackEnd.Infrastructures.Services.Cache;
-using Soldevel.BackEnd.Infrastructures.Services.Security;
 using Lada.Framework.Data.Repositories;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -84,8 +75,8 @@ public partial class AgencyProfileService : IAgencyProfileService
             profile.ClosedAt = null;
             profile.RedirectToAgencyId = null;
 
-            await CommitAsync(profile, actor, "Reopen", new { Changes = changes }, model.ChangeNote, refreshIndex: true,
-                pendingWrites: history is null ? null : history.ApplyAsync);
+            await CommitAsync(profile, actor, "Reopen", new { Changes = changes }, model.ChangeNote, contentChanged: true,
+                writeChildren: history is null ? null : history.ApplyAsync);
             var detail = await BuildDetailAsync(profile, scope);
             return AgencyProfileResult<AgencyProfileDetailItem>.Ok(detail);
         });
@@ -153,7 +144,7 @@ public partial class AgencyProfileService : IAgencyProfileService
                 if (row is null)
                 {
                     row = new AgencyHour { AgencyId = profile.AgencyId, DayOfWeek = day.DayOfWeek };
-                    Stamp(row, actor, now, creating: true);
+                    Stamp(row, actor, now, true);
                     toInsert.Add(row);
                 }
                 else if (row.IsClosed == day.IsClosed
@@ -164,7 +155,7 @@ public partial class AgencyProfileService : IAgencyProfileService
                 }
                 else
                 {
-                    Stamp(row, actor, now, creating: false);
+                    Stamp(row, actor, now, false);
                     toUpdate.Add(row);
                 }
                 changes[DayName(day.DayOfWeek)] = new
@@ -185,7 +176,7 @@ public partial class AgencyProfileService : IAgencyProfileService
             }
 
             // Commit chung: một audit ghi thay đổi của từng ngày (CB-AP-16 "log cả tuần").
-            await CommitAsync(profile, actor, "UpsertHours", new { Changes = changes }, null, refreshIndex: true, pendingWrites: async () =>
+            await CommitAsync(profile, actor, "UpsertHours", new { Changes = changes }, null, contentChanged: true, writeChildren: async () =>
             {
                 foreach (var row in toInsert) await _hourRepo.InsertAsync(row);
                 foreach (var row in toUpdate) await _hourRepo.UpdateAsync(row);
@@ -246,7 +237,7 @@ public partial class AgencyProfileService : IAgencyProfileService
                 }
                 // Gỡ mềm: IsDeleted = true.
                 existing.IsDeleted = true;
-                Stamp(existing, actor, now, creating: false);
+                Stamp(existing, actor, now, false);
             }
             // Closed thì xóa giờ — giống UpsertHours.
             else
@@ -272,12 +263,12 @@ public partial class AgencyProfileService : IAgencyProfileService
                 if (existing is null)
                 {
                     existing = new AgencyHourException { AgencyId = profile.AgencyId, Date = date };
-                    Stamp(existing, actor, now, creating: true);
+                    Stamp(existing, actor, now, true);
                     isNew = true;
                 }
                 else
                 {
-                    Stamp(existing, actor, now, creating: false);
+                    Stamp(existing, actor, now, false);
                 }
                 existing.IsClosed = model.IsClosed;
                 existing.OpenTime = openEx;
@@ -293,7 +284,7 @@ public partial class AgencyProfileService : IAgencyProfileService
                     From = (object?)before,
                     To = model.Remove ? null : new { target.IsClosed, target.OpenTime, target.CloseTime, target.Note },
                 },
-                null, refreshIndex: true, pendingWrites: async () =>
+                null, contentChanged: true, writeChildren: async () =>
                 {
                     if (isNew) await _exceptionRepo.InsertAsync(target);
                     else await _exceptionRepo.UpdateAsync(target);

@@ -1,6 +1,4 @@
-using Lada.Framework.Data.Domain.Entities.Auditing;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.Data.Domains.UserIdentity;
 using Lada.Framework.Data.Repositories;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
@@ -73,14 +71,14 @@ public partial class AgencyProfileService : IAgencyProfileService
                     ScheduleNote = note,
                     SortOrder = route.SortOrder,
                 };
-                Stamp(row, actor, now, isNew: true);
+                Stamp(row, actor, now, true);
                 toInsert.Add(row);
             }
             else if (row.ScheduleNote != note || row.SortOrder != route.SortOrder)
             {
                 row.ScheduleNote = note;
                 row.SortOrder = route.SortOrder;
-                Stamp(row, actor, now, isNew: false);
+                Stamp(row, actor, now, false);
                 toUpdate.Add(row);
             }
         }
@@ -89,7 +87,7 @@ public partial class AgencyProfileService : IAgencyProfileService
         foreach (var row in toRemove)
         {
             row.IsDeleted = true;
-            Stamp(row, actor, now, isNew: false);
+            Stamp(row, actor, now, false);
         }
 
         if (toInsert.Count + toUpdate.Count + toRemove.Count == 0)

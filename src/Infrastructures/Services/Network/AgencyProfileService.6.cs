@@ -1,16 +1,10 @@
 using System.Linq.Expressions;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.Admin;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
-using Soldevel.BackEnd.Infrastructures.Settings;
-using Lada.Framework.Data.Context;
 using Lada.Framework.Data.Domains.BaseEntities;
 using Lada.Framework.Data.Domains.Categories;
-using Lada.Framework.Data.Domains.Logistics;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.Data.Domains.Partners;
 using Lada.Framework.Data.Repositories;
-using Lada.Framework.Infrastructures.Common;
 using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -230,12 +224,12 @@ public partial class AgencyProfileService : IAgencyProfileService
     }
 
     // Kết quả kiểm tra: Ok với message rỗng, kèm danh sách cảnh báo.
-    private static AgencyProfileResult<AgencyProfileDetailItem> ProbeResult(List<string> notices)
+    private static AgencyProfileResult<AgencyProfileDetailItem> ProbeResult(List<string>? notices = null)
     {
         // A successful probe returns null data and an empty message; the result is carried by the
         // notices.
         var result = AgencyProfileResult<AgencyProfileDetailItem>.Ok(null, "");
-        result.Notices = notices;
+        result.Notices = notices ?? new List<string>();
         return result;
     }
 

@@ -2,20 +2,13 @@ using AutoMapper;
 using Google.Apis.Auth.OAuth2;
 using ImageMagick;
 using IdentityModel;
-using Lada.Framework.Configs.AppSettingConfigs;
 using Lada.Framework.Data;
-using Lada.Framework.Data.Domains.Common;
 using Lada.Framework.Data.Domains.Network;
 using Lada.Framework.Data.Repositories;
-using Lada.Framework.Extensions.MediaLocal;
-using Lada.Framework.Infrastructures.DTO.Items;
-using Lada.Framework.Infrastructures.DTO.Models;
 using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.Infrastructures.Services;
-using Lada.Framework.Infrastructures.Services.Media;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
-using Soldevel.BackEnd.Infrastructures.Services.Common;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Distributed;
@@ -122,7 +115,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                 var changes = new { changes = new { slug = new { from = oldSlug, to = slug } }, restored = history is not null };
                 try
                 {
-                    await CommitAsync(profile, actor, "ChangeSlug", changes, model.ChangeNote, publishAffecting: true, writes.ApplyAsync);
+                    await CommitAsync(profile, actor, "ChangeSlug", changes, model.ChangeNote, contentChanged: true, writes.ApplyAsync);
                 }
                 catch (Exception ex) when (MentionsIndex(ex, "UX_AgencyProfile_Slug") || MentionsIndex(ex, "UX_AgencySlugHistory_OldSlug"))
                 {
@@ -161,37 +154,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
         #endregion
 
         #region Phiên bản + khôi phục
-
-        public Task<AgencyProfileResult<AgencyProfileVersionList>> Versions(int agencyId, int start, int pageSize, AgencyProfileActor actor) =>
-            Guarded(async () =>
-            {
-                var scope = await RequireAccessAsync(actor, agencyId);
-                if (!scope.HasRole("AgencyProfile.Versions")) return AgencyProfileResult<AgencyProfileVersionList>.Fail("FORBIDDEN", "Bạn không có quyền xem lịch sử phiên bản.", null);
-
-                var size = Math.Clamp(pageSize, 1, AgencyProfileVersionList.PageSize);
-                if (start is not (AgencyProfileVersionList.Newest or AgencyProfileVersionList.Oldest))
-                    return AgencyProfileResult<AgencyProfileVersionList>.Fail("VALIDATION_ERROR",
-                        $"Chiều liệt kê lịch sử phải là {AgencyProfileVersionList.Newest} (mới nhất trước, mặc định hiện tại) hoặc {AgencyProfileVersionList.Oldest} (cũ nhất trước, mặc định cho giao diện cuộn ngược dòng thời gian).", new[] { nameof(start) });
-                var profile = await FindProfileAsync(agencyId);
-                if (profile is null) return AgencyProfileResult<AgencyProfileVersionList>.Fail("BRANCH_NOT_FOUND", $"Bưu cục #{agencyId} chưa có hồ sơ hoặc không tồn tại.", new[] { "AgencyId" });
-
-                var versions = _versionRepo.Query().Where(v => v.AgencyId == agencyId);
-                versions = start == AgencyProfileVersionList.Oldest
-                    ? versions.OrderBy(v => v.VersionNo)
-                    : versions.OrderByDescending(v => v.VersionNo);
-                var page = await versions.Skip(start).Take(size).ToListAsync();
-                var usernames = await UsernamesAsync(page.Select(v => v.ChangedBy).Where(u => u > 0).ToHashSet());
-
-                return AgencyProfileResult<AgencyProfileVersionList>.Ok(new AgencyProfileVersionList
-                {
-                    AgencyId = agencyId, Current = profile.VersionNo, Start = start, Total = await _versionRepo.QueryAll().CountAsync(v => v.AgencyId == agencyId),
-                    Items = page.Select(v => new AgencyProfileVersionItem
-                    {
-                        Id = v.VersionNo, ChangedById = v.ChangedBy, ChangedBy = usernames.GetValueOrDefault(v.ChangedBy), ChangeNote = v.ChangeNote,
-                        ChangedAt = v.CreatedTime, ChangedGroups = v.ChangedGroupsJson, IsRollback = v.IsRollback, IsCurrent = v.VersionNo == profile.VersionNo,
-                    }).ToList(),
-                }, "");
-            });
 
         public Task<AgencyProfileResult<AgencyProfileVersionDetailItem>> GetVersion(int agencyId, int versionNo, AgencyProfileActor actor) =>
             Guarded(async () =>
@@ -236,10 +198,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                 var rowWrites = new List<Func<Task>>();
 
                 await RestoreProfileFieldsAsync(profile, parsed, versionNo, changes, notices);
-                await RestoreHoursAsync(profile.AgencyId, parsed, versionNo, actor, now, changes, notices, rowWrites);
-                await RestoreExceptionsAsync(profile.AgencyId, parsed, versionNo, actor, now, changes, notices, rowWrites);
-                await RestoreRoutesAsync(profile.AgencyId, parsed, versionNo, actor, now, changes, notices, rowWrites);
-                await RestoreStaffAsync(profile.AgencyId, parsed, versionNo, actor, now, changes, notices, rowWrites);
+                await RestoreHoursAsync(profile.AgencyId, parsed, versionNo, actor, now, rowWrites, changes, notices);
+                await RestoreHourExceptionsAsync(profile.AgencyId, parsed, versionNo, actor, now, rowWrites, changes, notices);
+                await AddDependentWritesAsync(profile.AgencyId, parsed, notices, versionNo, actor, now, rowWrites, changes);
 
                 if (changes.Count == 0)
                 {
@@ -247,7 +208,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                     same.Notices = notices;
                     return same;
                 }
-                await CommitAsync(profile, actor, "Restore", new { fromVersion = versionNo, changes, notices }, Clean(model.ChangeNote) ?? $"Khôi phục phiên bản {versionNo}", publishAffecting: true, async () =>
+                await CommitAsync(profile, actor, "Restore", new { fromVersion = versionNo, changes, notices }, Clean(model.ChangeNote) ?? $"Khôi phục phiên bản {versionNo}", contentChanged: true, async () =>
                 {
                     foreach (var apply in rowWrites) await apply();
                 });
@@ -303,7 +264,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
 
             foreach (var group in RestorableGroups)
             {
-                var problems = await ValidateUpdateAsync(candidate, new[] { group }, profile.AgencyId, ignoreAdvice: true);
+                var problems = await ValidateUpdateAsync(candidate, new[] { group }, profile.AgencyId, revealDuplicate: false);
                 if (problems.Count > 0)
                 {
                     notices.Add($"Giữ nguyên nhóm \"{group.GetDescription()}\" hiện tại — dữ liệu phiên bản {versionNo} vi phạm luật hiện hành: " + string.Join(" ", problems.Select(i => i.Message)));

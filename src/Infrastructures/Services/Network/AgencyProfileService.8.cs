@@ -131,7 +131,7 @@ public partial class AgencyProfileService : IAgencyProfileService
         if (requests.Count == 0) return new List<AgencyChangeRequestItem>();
 
         int[] agencyIds = requests.Select(r => r.AgencyId).Distinct().ToArray();
-        var agencyInfos = await _agencyReferenceService.GetByIdsAsync(agencyIds);
+        var agencyInfos = await _agencyRepo.QueryAll().Where(a => agencyIds.Contains(a.Id)).ToListAsync();
         var codes = agencyInfos.Select(a => new { a.Id, a.Code }).ToList();
         List<AgencyProfile> profiles = await _profileRepo.Query().Where(p => agencyIds.Contains(p.AgencyId)).ToListAsync();
 

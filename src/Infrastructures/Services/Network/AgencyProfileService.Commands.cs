@@ -1,6 +1,5 @@
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Network;
-using Lada.Framework.Data.Domains.System;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 using Microsoft.EntityFrameworkCore;
@@ -34,7 +33,7 @@ public partial class AgencyProfileService : IAgencyProfileService
 
         var now = DateTimeOffset.Now;
         row.IsDeleted = true;
-        Stamp(row, actor, now);
+        Stamp(row, actor, now, false);
         await CommitAsync(profile, actor, "DeleteStaff", new
         {
             row.Id,
@@ -80,7 +79,7 @@ public partial class AgencyProfileService : IAgencyProfileService
                 var row = rows.Single(r => r.Id == ids[i]);
                 if (row.SortOrder == i + 1) continue;
                 row.SortOrder = i + 1;
-                Stamp(row, actor, now);
+                Stamp(row, actor, now, false);
                 moved.Add(row);
             }
             if (moved.Count == 0)

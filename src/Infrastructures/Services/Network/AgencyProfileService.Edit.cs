@@ -15,8 +15,8 @@ public partial class AgencyProfileService
     /// Sửa một dòng ảnh (vai trò / chú thích / ảnh thật / thứ tự).
     /// Mỗi lần sửa ghi vết trên dòng media + một bản ghi lịch sử gọn (UpdateMedia).
     /// </summary>
-    public async Task<AgencyProfileResult<AgencyProfileDetailItem>> UpdateMediaAsync(
-        AgencyProfileActor actor, APPutMedia model)
+    public async Task<AgencyProfileResult<AgencyProfileDetailItem>> UpdateMedia(
+        AgencyMediaUpdateModel model, AgencyProfileActor actor)
     {
         var scope = await RequireAccessAsync(actor, model.AgencyId);
 
@@ -53,16 +53,15 @@ public partial class AgencyProfileService
         Apply("AltText", media.AltText, altText, v => media.AltText = v);
         Apply("Caption", media.Caption, caption, v => media.Caption = v);
         Apply("IsRealPhoto", media.IsRealPhoto, model.IsRealPhoto, v => media.IsRealPhoto = v);
-        Apply("SortOrder", media.SortOrder, model.SortOrder, v => media.SortOrder = v);
 
         if (changes.Count == 0)
             return AgencyProfileResult<AgencyProfileDetailItem>.Ok(
                 await BuildDetailAsync(profile, scope), "Không có thay đổi.");
 
-        Stamp(media, actor, DateTimeOffset.Now);
+        Stamp(media, actor, DateTimeOffset.Now, false);
         await CommitAsync(profile, actor, "UpdateMedia", new { mediaId = media.Id, changes }, null,
-            track: media.IsApproved,
-            whenProfileless: async () => await _mediaRepo.UpdateAsync(media));
+            contentChanged: media.IsApproved,
+            writeChildren: async () => await _mediaRepo.UpdateAsync(media));
         return AgencyProfileResult<AgencyProfileDetailItem>.Ok(
             await BuildDetailAsync(profile, scope));
     }
@@ -71,8 +70,8 @@ public partial class AgencyProfileService
     /// Danh sách phiên bản lịch sử (mới nhất trước) + phiên bản đang hiển thị +
     /// tổng số hàng. Cần quyền AgencyProfile.Versions.
     /// </summary>
-    public async Task<AgencyProfileResult<AgencyProfileVersionList>> GetVersionsAsync(
-        AgencyProfileActor actor, int agencyId, int start, int pageSize)
+    public async Task<AgencyProfileResult<AgencyProfileVersionList>> Versions(
+        int agencyId, int start, int pageSize, AgencyProfileActor actor)
     {
         var scope = await RequireAccessAsync(actor, agencyId);
         if (!scope.HasRole("AgencyProfile.Versions"))
@@ -80,7 +79,7 @@ public partial class AgencyProfileService
 
         var profile = await FindProfileAsync(agencyId);
         if (profile == null)
-            return AgencyProfileResult<AgencyProfileVersionList>.Fail("BRANCH_NOT_FOUND", $"Bưu cục #{agencyId} chưa có hồ sơ hoặc không tồn tại.", "AgencyId");
+            return AgencyProfileResult<AgencyProfileVersionList>.Fail("BRANCH_NOT_FOUND", $"Bưu cục #{agencyId} chưa có hồ sơ hoặc không tồn tại.", new[] { "AgencyId" });
 
         var size = pageSize > 0 ? Math.Min(pageSize, 200) : DefaultVersionPageSize;
         var skip = Math.Max(0, start);

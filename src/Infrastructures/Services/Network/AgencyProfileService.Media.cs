@@ -5,7 +5,6 @@ using Lada.Framework.Data.Domains.Network;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.Infrastructures.Services;
-using Lada.Framework.Infrastructures.Utilities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Internal;
 using System.Security.Principal;
@@ -80,7 +79,7 @@ public partial class AgencyProfileService
                 Headers = new HeaderDictionary(),
                 ContentType = contentType
             };
-            Lada.Framework.DTO.Results.Media.ImageProcessResult
+            var
                 processed = await _mediaService.ProcessImageAsync(iFormfile, ImageType.AGENCY);
             if (processed.Result != Lada.Framework.DTO.Result.OK)
                 return Fail("INVALID_MEDIA",
@@ -116,7 +115,7 @@ public partial class AgencyProfileService
                 IsApproved = approved,
                 UploadedBy = actor.UserId
             };
-            Stamp(media, actor, now, created: true);
+            Stamp(media, actor, now, true);
 
             var diff = new Dictionary<string, object?>
             {
@@ -127,7 +126,7 @@ public partial class AgencyProfileService
             };
             try
             {
-                await CommitAsync(profile, actor, "UploadMedia", diff, statusShown: approved, writes: async () =>
+                await CommitAsync(profile, actor, "UploadMedia", diff, null, contentChanged: approved, writeChildren: async () =>
                 {
                     await _mediaRepo.InsertAsync(media);
                     // Id mới chỉ có sau khi ghi — bổ sung vào bản ghi thay đổi.
@@ -170,7 +169,7 @@ public partial class AgencyProfileService
 
             DateTimeOffset now = DateTimeOffset.Now;
             media.IsDeleted = true;
-            Stamp(media, actor, now, created: false);
+            Stamp(media, actor, now, false);
             bool unlinkOg = profile.OgMediaId == media.Id;
             if (unlinkOg)
                 profile.OgMediaId = null;
@@ -182,7 +181,7 @@ public partial class AgencyProfileService
             foreach (AgencyStaffDisplay? row in staffRows)
             {
                 row.PhotoMediaId = null;
-                Stamp(row, actor, now, created: false);
+                Stamp(row, actor, now, false);
             }
 
             bool statusShown = media.IsApproved || unlinkOg || staffRows.Any(s => s.ShowOnWeb);
@@ -192,8 +191,8 @@ public partial class AgencyProfileService
                     Id = media.Id, media.Role, media.Url, wasApproved = media.IsApproved, unlinkOg,
                     unlinkedStaffIds = staffRows.Select(s => s.Id).ToList()
                 },
-                statusShown: statusShown,
-                writes: async () =>
+                null, contentChanged: statusShown,
+                writeChildren: async () =>
                 {
                     await _mediaRepo.UpdateAsync(media);
                     foreach (AgencyStaffDisplay row in staffRows)
@@ -249,7 +248,7 @@ public partial class AgencyProfileService
                 if (row.SortOrder == i + 1)
                     continue;
                 row.SortOrder = i + 1;
-                Stamp(row, actor, now, created: false);
+                Stamp(row, actor, now, false);
                 moved.Add(row);
             }
 
@@ -260,8 +259,8 @@ public partial class AgencyProfileService
             }
 
             await CommitAsync(profile, actor, "ReorderMedia", new { role, ids },
-                statusShown: moved.Any(m => m.IsApproved),
-                writes: async () =>
+                null, contentChanged: moved.Any(m => m.IsApproved),
+                writeChildren: async () =>
                 {
                     foreach (AgencyMedia row in moved)
                         await _mediaRepo.UpdateAsync(row);
@@ -297,7 +296,7 @@ public partial class AgencyProfileService
             }
 
             media.IsApproved = model.IsApproved;
-            Stamp(media, actor, DateTimeOffset.Now, created: false);
+            Stamp(media, actor, DateTimeOffset.Now, false);
             // Đổi trạng thái duyệt là dời file sang thư mục tương ứng, bên trong cùng một transaction với bản ghi DB.
             bool fileMoveStarted = false;
             Exception? moveError = null;
@@ -307,8 +306,8 @@ public partial class AgencyProfileService
                 {
                     await WriteVersionAsync(profile, actor, model.IsApproved ? "ApproveMedia" : "UnapproveMedia",
                         new { media.Id, wasApproved = !model.IsApproved, nowApproved = model.IsApproved }, null,
-                        statusShown: true,
-                        writes: async () => await _mediaRepo.UpdateAsync(media));
+                        contentChanged: true,
+                        writeChildren: async () => await _mediaRepo.UpdateAsync(media));
                     fileMoveStarted = true;
                     try
                     {

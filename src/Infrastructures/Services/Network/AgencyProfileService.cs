@@ -177,7 +177,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                 RequestNote = note,
                 BaseVersionNo = profile.VersionNo
             };
-            Stamp(request, actor, now, create: true);
+            Stamp(request, actor, now, true);
 
             // Tạo mới + đánh dấu các bản cũ BỊ THAY + audit = MỘT TRANSACTION. Check ở trên
             // chỉ là báo sớm; gửi đồng thời thì DB vẫn cản — catch hạ thành FailRequest.
@@ -189,7 +189,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                     {
                         old.Status = AgencyChangeRequestStatus.Superseded;
                         old.ReviewNote = "Đã thay bằng đề xuất mới.";
-                        Stamp(old, actor, now, create: false);
+                        Stamp(old, actor, now, false);
                         await _changeRequestRepo.UpdateAsync(old);
                     }
                     // The old pending rows leave Pending before the new row is inserted, so at

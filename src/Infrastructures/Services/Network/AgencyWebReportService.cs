@@ -5,6 +5,7 @@ using Lada.Framework.Data.Repositories;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Network;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Network;
 using Microsoft.EntityFrameworkCore;
+using AgencyTypeEnum = Lada.Framework.Data.Domains.Categories.AgencyType;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 
