@@ -85,6 +85,7 @@ public class FranchisePortalFileItem
 {
     public int Id { get; set; }
     public FranchisePortalFileKind Kind { get; set; }
+    public string KindName { get; set; } = string.Empty;
     public int? SectionId { get; set; }
     public string? Title { get; set; }
     public string FileName { get; set; } = string.Empty;
