@@ -11,5 +11,4 @@ public interface IFranchisePortalFileStorage
 
     /// <summary>False when the file is already gone.</summary>
     Task<bool> DeleteAsync(string storagePath);
-
 }
