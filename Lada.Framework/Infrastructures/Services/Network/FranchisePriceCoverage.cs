@@ -17,7 +17,8 @@ public static class FranchisePriceCoverage
         IQueryable<FranchisePriceVersion> versions, IQueryable<FranchisePriceLine> lines)
     {
         var current = CurrentVersionId(versions);
-        return locations.TwoLevelProvinces()
+        return locations
+            .Where(p => !p.IsDeleted && p.Level == 1 && p.LevelType == LocationLevelType.TwoLevel)
             .Where(p => lines.Any(l => l.ProvinceId == p.Id && current.Contains(l.VersionId)));
     }
 }
