@@ -80,7 +80,7 @@ public partial class FranchisePortalAiContextLoader(
                     .ToList();
                 var tiers = FranchisePackageTierRules.Ordered(await tierRepository.Query().AsNoTracking().ToListAsync(cancellationToken));
                 var match = FranchisePackageTierRules.TierFor(tiers, wardIds.Count);
-                packageText = match.Tier is null
+                packageText = match.Fit == FranchisePackageTierFit.BelowMin || match.Tier is null
                     ? $"{wardIds.Count} phường/xã — chưa đủ gói"
                     : $"{wardIds.Count} phường/xã — gói {match.Tier.Name}";
             }

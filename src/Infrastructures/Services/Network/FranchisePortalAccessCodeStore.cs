@@ -39,7 +39,7 @@ public class FranchisePortalAccessCodeStore : IFranchisePortalAccessCodeStore
         // first, no row matches and the caller gets false instead of overwriting that change.
         var affected = await _repository.BatchUpdateQuery()
             .WhereQuery(x => x.Id, id).And()
-            .WhereQuery(x => x.Revoked, false).And()
+            .WhereQuery(x => x.Status, FranchisePortalAccessCodeStatus.Active).And()
             .WhereQuery(x => x.ExpiresAt, expectedExpiresAt)
             .UpdateAsync(row => row
                 .SetColumn(x => x.ExpiresAt, newExpiresAt)
@@ -59,11 +59,11 @@ public class FranchisePortalAccessCodeStore : IFranchisePortalAccessCodeStore
         // and time.
         var affected = await _repository.BatchUpdateQuery()
             .WhereQuery(x => x.Id, id).And()
-            .WhereQuery(x => x.Revoked, false)
+            .WhereQuery(x => x.Status, FranchisePortalAccessCodeStatus.Active)
             .UpdateAsync(row => row
-                .SetColumn(x => x.Revoked, true)
+                .SetColumn(x => x.Status, FranchisePortalAccessCodeStatus.Revoked)
                 .SetColumn(x => x.RevokedAt, at)
-                .SetColumn(x => x.RevocationReason, reason)
+                .SetColumn(x => x.RevokedReason, reason)
                 .SetAuditFields(at, userId, userName));
 
         return affected == 1;
@@ -145,11 +145,11 @@ public class FranchisePortalAccessCodeStore : IFranchisePortalAccessCodeStore
         // still touched.
         var affected = await _repository.BatchUpdateQuery()
             .WhereQuery(x => x.Id, id).And()
-            .WhereQuery(x => x.Revoked, false)
+            .WhereQuery(x => x.Status, FranchisePortalAccessCodeStatus.Active)
             .UpdateAsync(row => row
-                .SetColumn(x => x.UpdatedAt, at)
+                .SetColumn(x => x.UpdatedTime, at)
                 .SetColumn(x => x.UpdatedBy, userId)
-                .SetColumn(x => x.UpdatedOnBehalfOf, userName));
+                .SetColumn(x => x.UpdatedByUserName, userName));
 
         return affected == 1;
     }
