@@ -177,19 +177,15 @@ public static partial class FranchiseLedgerPlanner
                 continue;
             }
 
-            // A single provisional line not yet settled is repriced in place.
-            if (want != null && have.Count == 1 && live.Count == 1 && live[0].Status == WalletEntryStatus.Pending
-                && live[0].SettlementId == null)
+            // A single provisional line not yet settled is repriced in place while the amount is
+            // still provisional; once final, it is reversed and booked again as confirmed (the
+            // store reprices only pending lines).
+            if (want is { Provisional: true } && have.Count == 1 && live.Count == 1
+                && live[0].Status == WalletEntryStatus.Pending && live[0].SettlementId == null)
             {
                 var recalculated = NewEntry(order, want, trigger, now, 0);
                 recalculated.Id = live[0].Id;
                 plan.Recalculations.Add(recalculated);
-                if (!want.Provisional)
-                {
-                    plan.StatusChanges.Add(new FranchiseLedgerStatusChange(
-                        new FranchiseWalletEntry { Id = live[0].Id, PostedAt = now }, WalletEntryStatus.Confirmed));
-                }
-
                 continue;
             }
 
