@@ -41,7 +41,7 @@ public static partial class FranchiseLedgerPlanner
     public static string EntryName(WalletEntryType type) => EnumHelper.GetDescription(type);
 
     /// <summary>
-    /// An entry counts in the balance once it is posted (or past posting: settled, reconciled,
+    /// An entry counts in the balance once it is confirmed or posted (or past posting: settled, reconciled,
     /// invoiced, withdrawn, adjusted), unless it is deleted or only informational.
     /// </summary>
     public static bool CountsInBalance(FranchiseWalletEntry e) =>
