@@ -25,6 +25,8 @@ public class Customer : BaseEntityWithKey<int>
     public CustomerStatus Status { get; set; }
     /// <summary>Staff member (user id) in charge of the customer.</summary>
     public int ManagerId { get; set; }
+    /// <summary>Franchise post office that owns the customer (its sales book to that office's wallet).</summary>
+    public int? OwnerAgencyId { get; set; }
     public virtual ICollection<CustomerCoManager> CoManagers { get; set; } = new List<CustomerCoManager>();
     public virtual ICollection<VatInfo> VatInfos { get; set; } = new List<VatInfo>();
 }
