@@ -41,12 +41,12 @@ public static partial class FranchiseLedgerPlanner
     public static string EntryName(WalletEntryType type) => EnumHelper.GetDescription(type);
 
     /// <summary>
-    /// An entry counts in the balance once it is posted (or past posting: settled, reconciled,
+    /// An entry counts in the balance once it is confirmed or posted (or past posting: settled, reconciled,
     /// invoiced, withdrawn, adjusted), unless it is deleted or only informational.
     /// </summary>
     public static bool CountsInBalance(FranchiseWalletEntry e) =>
         !e.IsDeleted && !e.IsInformational
-        && e.Status is WalletEntryStatus.Posted or WalletEntryStatus.Settled or WalletEntryStatus.Withdrawn
+        && e.Status is WalletEntryStatus.Posted or WalletEntryStatus.Confirmed or WalletEntryStatus.Settled or WalletEntryStatus.Withdrawn
             or WalletEntryStatus.Adjusted or WalletEntryStatus.Reconciled or WalletEntryStatus.Invoiced;
 
     /// <summary>The calendar date of a moment in Vietnam time.</summary>
