@@ -28,4 +28,5 @@ public class Customer : BaseEntityWithKey<int>
     /// <summary>Franchise post office that owns the customer (its sales book to that office's wallet).</summary>
     public int? OwnerAgencyId { get; set; }
     public virtual ICollection<CustomerCoManager> CoManagers { get; set; } = new List<CustomerCoManager>();
+    public virtual ICollection<VatInfo> VatInfos { get; set; } = new List<VatInfo>();
 }
