@@ -5,8 +5,6 @@ namespace Lada.Framework.Data.Domains.Network;
 /// <summary>Nhóm trường của hồ sơ bưu cục: đơn vị của quyền sửa và của đề xuất thay đổi.</summary>
 public enum AgencyFieldGroup
 {
-    [Description("Tên và nhận diện")]
-    Identity = 1,
     [Description("Thông tin lõi")]
     IdentityCore = 2,
     [Description("Pháp lý")]
@@ -15,16 +13,8 @@ public enum AgencyFieldGroup
     Status = 4,
     [Description("Liên hệ")]
     Contact = 5,
-    [Description("Số điện thoại")]
-    Phone = 6,
-    [Description("Toạ độ")]
-    Coordinate = 7,
-    [Description("Bản đồ")]
-    Map = 8,
     [Description("Vị trí")]
     Location = 9,
-    [Description("Địa lý")]
-    Geo = 10,
     [Description("Nội dung giới thiệu")]
     Content = 11,
     [Description("SEO")]
@@ -41,23 +31,36 @@ public enum AgencyFieldGroup
     HoursAndRoutes = 17,
     [Description("Nhân sự")]
     Staff = 18,
-    [Description("Vùng phục vụ")]
-    Area = 19,
     [Description("Khu vực phục vụ")]
     ServiceArea = 20,
-    [Description("Ghi chú vùng phục vụ")]
-    ServiceAreaNote = 21,
-    [Description("Hàng nhận gửi")]
-    Goods = 22,
-    [Description("Sản phẩm")]
-    Products = 23,
     [Description("Năng lực")]
     Capability = 24,
     [Description("Quan hệ bưu cục")]
     Relationship = 25,
-    [Description("Ảnh hồ sơ")]
-    AgencyProfile_Media = 26,
 
-    /// <summary>Short name of Coordinate.</summary>
-    Coord = Coordinate
+    // The pieces of the profile service name some groups differently; each name below is the
+    // group the field policy rules on, so a proposal, its check and its write touch one group
+    // (labels repeat the group's, whichever name an enum lookup returns).
+    [Description("Thông tin lõi")]
+    Identity = IdentityCore,
+    [Description("Liên hệ")]
+    Phone = Contact,
+    [Description("Vị trí")]
+    Coordinate = Location,
+    [Description("Vị trí")]
+    Coord = Location,
+    [Description("Vị trí")]
+    Map = Location,
+    [Description("Vị trí")]
+    Geo = Location,
+    [Description("Khu vực phục vụ")]
+    Area = ServiceArea,
+    [Description("Khu vực phục vụ")]
+    ServiceAreaNote = ServiceArea,
+    [Description("Năng lực")]
+    Goods = Capability,
+    [Description("Tuyến")]
+    Products = Routes,
+    [Description("Hình ảnh")]
+    AgencyProfile_Media = Media
 }

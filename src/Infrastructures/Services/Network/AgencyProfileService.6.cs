@@ -449,7 +449,7 @@ public partial class AgencyProfileService : IAgencyProfileService
     /// Name.
     /// </summary>
     private static List<AgencyLookupOption> EnumOptions<TEnum>() where TEnum : struct, Enum
-        => Enum.GetValues<TEnum>().Select(v => new AgencyLookupOption
+        => Enum.GetValues<TEnum>().Distinct().Select(v => new AgencyLookupOption
         {
             // Convert.ToInt32 throws for enum values outside the int range, so this assumes
             // int-sized enums.
