@@ -1,7 +1,8 @@
 namespace Lada.Framework.Data.Enums;
 
 /// <summary>
-/// Status of an expense.
+/// Status of an expense. The cash flow report counts Pending as 1 and Paid (Confirmed, the state
+/// that carries the PaymentsDate) as 3.
 /// </summary>
 public enum ExpenseStatus
 {
@@ -9,8 +10,8 @@ public enum ExpenseStatus
     Pending = 1,
     PendingApproval = Pending,
     Approved = 2,
-    Confirmed = Approved,
-    Rejected = 3,
-    Paid = 4,
+    Paid = 3,
     PaymentCompleted = Paid,
+    Confirmed = Paid,
+    Rejected = 4,
 }

@@ -7,7 +7,6 @@ using Dapper;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Crm;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;
-using Soldevel.BackEnd.Infrastructures.DTO.Models.Media;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Orders;
 using Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Finance;
@@ -15,7 +14,6 @@ using Soldevel.BackEnd.Infrastructures.DTO.StoredProcedureResults;
 using Soldevel.BackEnd.Infrastructures.Services.Crm;
 using Soldevel.BackEnd.Infrastructures.Services.Finances;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
-using Soldevel.BackEnd.Infrastructures.Services.Medias;
 using Soldevel.BackEnd.Infrastructures.Services.Orders;
 using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.BaseEntities;
@@ -26,7 +24,6 @@ using Lada.Framework.Data.Domains.Medias;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Enums;
 using static Lada.Framework.Data.Enums.OrderFinEnum;
-using Lada.Framework.Data.Models;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Lada.Framework.DTO.SmartTable;
@@ -34,7 +31,6 @@ using Lada.Framework.Infrastructures;
 using Lada.Framework.Infrastructures.Services;
 using Microsoft.EntityFrameworkCore;
 
-using Lada.Framework.Extensions;
 using Microsoft.Extensions.Logging;
 using Lada.Framework.DTO.Results.Media;
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Orders;
@@ -311,7 +307,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
                 };
             }
 
-            if (media.Status != MediaStatus.Active)
+            if (media.IsDeleted)
             {
                 return new TransferPaymentBillResult
                 {
@@ -324,23 +320,28 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
             // Validate orders: must belong to customer, have TransferFee > 0, Pay = No
             var query = _orderRepository.Query()
                 .Include(u => u.OrderFin)
+                .Include(u => u.OrderOps)
                 .Where(o => model.OrderIds.Contains(o.Id))
+                .ToList();
+
+            // The fee owed as debt (TransferFeeStage) is this schema's payment state, an open bill's
+            // rows hold the billing state, and the status list leaves out delivered and cancelled
+            // orders.
+            var billedOrderIds = _transferPaymentBillOrderRepository.Query()
+                .Where(bo => model.OrderIds.Contains(bo.OrderId) && bo.TransferPaymentBill.Status == TransferPaymentBillStatus.Draft)
+                .Select(bo => bo.OrderId)
                 .ToList();
 
             var orders = query.Where(x =>
                                 x.CustomerId == model.CustomerId
-                                && x.IsActive
-                                && x.OrderFeePaymentStatus == OrderFeeConditionalStatus.Conditional
-                                && x.PaymentStatus == PaymentStatus.Paid
-                                && x.Status is OrderStatus.ReadyToPick or OrderStatus.PickingFail or OrderStatus.PickingRefund
+                                && !x.IsDeleted
+                                && x.OrderOps?.Status is OrderStatus.ReadyToPick or OrderStatus.PickingFail or OrderStatus.PickingRefund
                                     or OrderStatus.Storing or OrderStatus.Transporting or OrderStatus.Delivering or OrderStatus.DeliveryFail or OrderStatus.Quarantined or OrderStatus.Returning
                                     or OrderStatus.BillDestroyed or OrderStatus.Refund or OrderStatus.Archived
-                                && (x.OrderFin.TransferFee > 0 || x.OrderFin.CarryingFee > 0)
+                                && (x.OrderFin.TransferFee > 0 || x.OrderFin.TotalFee > 0)
                                 && x.OrderFin.PayFeeType == PayFeeType.Sender
                                 && x.OrderFin.TransferFeeStage == OrderFeeStage.Debt
-                                && x.IsDeliverySuccess == false
-                                && x.IsSystemCancel == false
-                                && x.BillingState == OrderBillingState.None)
+                                && !billedOrderIds.Contains(x.Id))
                 .ToList();
 
 
@@ -406,7 +407,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
                 };
 
                 await _transferPaymentBillOrderRepository.InsertAsync(billOrder);
-                order.BillingState = OrderBillingState.CollectionRequested;
 
 
                 // Update order BillState
@@ -965,9 +965,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
                         await _orderTimeTrackService.UpdateFinancialTimesAsync(
                             billOrder.OrderId,
                             transferFeeStage: OrderFeeStage.BillPaid,
-                            transferFeeCashierId: currentUser.UserId,
-                            transferFeeCashierUsername: currentUser.UserName,
-                            transferFeeTime: DateTimeOffset.Now);
+                            updatedBy: currentUser.UserId,
+                            updatedByUserName: currentUser.UserName,
+                            currentTime: DateTimeOffset.Now);
 
                         // Create track cho từng order
                         await _orderTrackService.CreateAsync(new OrderTrackModel

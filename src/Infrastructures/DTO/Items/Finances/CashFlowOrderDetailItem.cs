@@ -11,6 +11,11 @@ public class CashFlowOrderDetailItem
     public DateTimeOffset HeadTime { get; set; }
 
     /// <summary>
+    /// The order's id.
+    /// </summary>
+    public int OrderId { get; set; }
+
+    /// <summary>
     /// The order code.
     /// </summary>
     public string OrderCode { get; set; } = string.Empty;

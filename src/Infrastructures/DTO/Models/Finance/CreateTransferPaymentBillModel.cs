@@ -39,4 +39,21 @@ public class CreateTransferPaymentBillModel : BaseModel<int>
     /// </summary>
     [MaxLength(1024, ErrorMessage = "Thông tin chuyển khoản không được vượt quá 1024 ký tự")]
     public string TransferInfo { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Ảnh hóa đơn đã tải lên (Media)
+    /// </summary>
+    public Guid? MediaId { get; set; }
+
+    /// <summary>
+    /// Tổng tiền của hóa đơn
+    /// </summary>
+    public decimal TotalAmount { get; set; }
+
+    /// <summary>
+    /// Runs the attribute rules above and throws a ValidationException on the first that fails,
+    /// for callers that did not come through model binding.
+    /// </summary>
+    public void ValidateAndThrow()
+        => Validator.ValidateObject(this, new ValidationContext(this), validateAllProperties: true);
 }

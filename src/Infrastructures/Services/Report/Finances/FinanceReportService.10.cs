@@ -1,5 +1,6 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Reports.Results;
 using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
@@ -69,8 +70,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
                 .Where(l => !l.IsDeleted
                     && l.DueDate <= in90Days
                     && l.DueDate >= now
-                    && l.Status != (int)LoanScheduleStatus.Paid
-                    && l.Status != (int)LoanScheduleStatus.Canceled)
+                    && l.Status != LoanPaymentStatus.Paid
+                    && l.Status != LoanPaymentStatus.Late)
                 .OrderBy(l => l.DueDate)
                 .Select(l => new LoanPaymentDueItem
                 {
@@ -133,8 +134,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
                 .Where(o => !o.IsDeleted
                     && o.OrderFin != null
                     && o.OrderFin.CollectAmount > 0
-                    && (o.OrderFin.CodStage >= (int)CollectState.NotCollected
-                        && o.OrderFin.CodStage < (int)CollectState.CollectedAccounted))
+                    && (o.OrderFin.CodStage >= OrderFinEnum.OrderCodStage.NotCollectedYet
+                        && o.OrderFin.CodStage < OrderFinEnum.OrderCodStage.ACCOUNTANT))
                 .GroupBy(o => new { o.CustomerId, CustomerName = o.Customer.FullName })
                 .Select(g => new CodDebtByCustomerItem
                 {

@@ -246,6 +246,24 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
                 GrandTotalOutflow = grandTotalOutflow,
                 GrandNetCashFlow = grandTotalInflow - grandTotalOutflow
             };
+
+            // Keys each row by the same local day or week key as the columns; a line holds only
+            // the periods that have rows.
+            CashFlowLineItem BuildLineItem<T>(string label, string category, IEnumerable<T> rows,
+                Func<T, decimal> amountOf, Func<T, DateTimeOffset> dateOf)
+            {
+                var line = new CashFlowLineItem { Label = label, Category = category };
+                foreach (var row in rows)
+                {
+                    var day = dateOf(row).ToLocalTime().Date;
+                    var key = isWeekly
+                        ? GetWeekKey(new DateTimeOffset(day, TimeSpan.FromHours(7)))
+                        : day.ToString("yyyy-MM-dd");
+                    line.AmountByPeriod[key] = line.AmountByPeriod.GetValueOrDefault(key) + amountOf(row);
+                }
+                line.TotalAmount = line.AmountByPeriod.Values.Sum();
+                return line;
+            }
         }
     }
 }

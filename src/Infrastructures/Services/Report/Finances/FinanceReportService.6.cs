@@ -13,7 +13,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
         /// newest first, with a total. Orders without finance data, never collected, with no
         /// collected amount, or cancelled or returned are left out.
         /// </summary>
-        public async Task<CashFlowInflowDetailResult> GetCashFlowInflowDetailAsync(DateTimeOffset startDate, DateTimeOffset endDate)
+        public async Task<CashFlowInflowDetailResult> GetCodInflowDetailAsync(DateTimeOffset startDate, DateTimeOffset endDate)
         {
             // Both ends are widened to whole local days, so a range from one day to the same day
             // covers that full day.
@@ -25,14 +25,14 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
                 .Include(o => o.OrderFin)
                 .Include(o => o.OrderTimeTrack)
                 .Where(o => o.OrderFin != null
-                    && (int)o.OrderFin.CodStage != (int)FinanceHelper.CodStage.NotCollected && o.OrderFin.CollectAmount > 0
-                    && (o.OrderOps == null || (int)o.OrderOps.Status != (int)ApplicationEnums.OrderStatus.CanceledOrReturned))
+                    && (int)o.OrderFin.CodStage != (int)OrderFinEnum.OrderCodStage.NotCollectedYet && o.OrderFin.CollectAmount > 0
+                    && (o.OrderOps == null || (int)o.OrderOps.Status != (int)OrderStatus.CanceledOrReturned))
                 .Select(o => new
                 {
                     o.Id,
                     OrderCode = o.Code,
-                    HeadTime = o.OrderTimeTrack != null && o.OrderTimeTrack.HeadCodCollectedTime.HasValue
-                        ? o.OrderTimeTrack.HeadCodCollectedTime.Value
+                    HeadTime = o.OrderTimeTrack != null && o.OrderTimeTrack.HeadCodTime.HasValue
+                        ? o.OrderTimeTrack.HeadCodTime.Value
                         : o.OrderFin.CodCollectedTime!.Value,
                     Fee = o.OrderFin.CollectAmount,
                     CashierUsername = o.OrderFin.CodCashierUsername
@@ -58,7 +58,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
             {
                 OrderId = x.Id,
                 OrderCode = x.OrderCode,
-                TransactionTime = x.HeadTime,
+                HeadTime = x.HeadTime,
                 Fee = x.Fee,
                 CashierUsername = x.CashierUsername,
                 ReconciliationCode = reconMap.GetValueOrDefault(x.Id)

@@ -116,8 +116,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
                     var item = new CostControlRowItem
                     {
                         CategoryId = child.Id,
-                        Title = child.Name!,
-                        IndentPath = indentPath + child.Name + "_",
+                        CategoryName = child.Name!,
                         DailyTotals = dateColumns.ToDictionary(
                             date => date,
                             date => expenseGrouped.TryGetValue((child.Id, date), out var val) ? val : 0m),

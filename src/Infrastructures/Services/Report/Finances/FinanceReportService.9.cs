@@ -15,7 +15,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
         /// Builds the cash-inflow detail for the given range: one line per collected fee, newest
         /// first, each with its first linked reconciliation code, plus the sum of all lines.
         /// </summary>
-        public async Task<CashFlowInflowDetailResult> GetCashFlowInflowDetailAsync(DateTimeOffset startDate, DateTimeOffset endDate)
+        public async Task<CashFlowInflowDetailResult> GetFeeInflowDetailAsync(DateTimeOffset startDate, DateTimeOffset endDate)
         {
             // Both bounds are converted to server local time and widened to whole days, so a
             // single date covers that entire day and both ends are inclusive.
@@ -117,16 +117,16 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
             var reconMapDict = reconMap.GroupBy(r => r.OrderId)
                                        .ToDictionary(g => g.Key, g => g.Select(x => x.Code).FirstOrDefault());
 
-            // The cashier username is placed in RunningNumber.
+            // The cashier username is placed in CashierUsername.
             var items = inflowPayments.Select(x => new CashFlowOrderDetailItem
             {
-                RunningNumber = x.cashier,
-                ActionDate = x.date,
+                CashierUsername = x.cashier,
+                HeadTime = x.date,
                 OrderId = x.orderId,
                 OrderCode = x.orderCode,
-                FeeType = x.type.GetDescription(),
+                PayFeeType = x.type.GetDescription(),
                 Fee = x.amount,
-                RelatedReconciliation = reconMapDict.TryGetValue(x.orderId, out var recon) ? recon : null
+                ReconciliationCode = reconMapDict.TryGetValue(x.orderId, out var recon) ? recon : null
             }).ToList();
 
             // The total is taken from the built lines, so it always matches the listed amounts.
