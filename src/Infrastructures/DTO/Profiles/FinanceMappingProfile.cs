@@ -18,17 +18,18 @@ public partial class FinanceMappingProfile : Profile
         MapReconciliableOrders();
         MapTransferPaymentBills();
         MapTransferPaymentBillExport();
+        MapFinanceRecords();
     }
 
     /// <summary>
     /// The pair's map, created on first use: AutoMapper keeps only the last CreateMap of a pair.
     /// </summary>
-    private IMappingExpression<TSource, TDestination> CreateOrExtendMap<TSource, TDestination>()
+    private IMappingExpression<TSource, TDestination> CreateOrExtendMap<TSource, TDestination>(MemberList memberList = MemberList.Destination)
     {
         var key = (typeof(TSource), typeof(TDestination));
         if (!_maps.TryGetValue(key, out var map))
         {
-            map = CreateMap<TSource, TDestination>();
+            map = CreateMap<TSource, TDestination>(memberList);
             _maps[key] = map;
         }
         return (IMappingExpression<TSource, TDestination>)map;

@@ -5,15 +5,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
 /// </summary>
 public class CashFlowReportResult
 {
-    public bool IsWeekly { get; set; }
     public List<string> PeriodColumns { get; set; } = new();
     public List<CashFlowLineItem> Inflows { get; set; } = new();
     public List<CashFlowLineItem> Outflows { get; set; } = new();
-    public List<CashFlowLineItem> InflowLines { get; set; } = new();
-    public List<CashFlowLineItem> PayExpenseLines { get; set; } = new();
-    public List<CashFlowLineItem> ForwardedBalances { get; set; } = new();
-    public CashFlowLineItem OperatingInflow { get; set; }
-    public decimal NetOperatingCashFlow { get; set; }
     public Dictionary<string, decimal> TotalInflowByPeriod { get; set; } = new();
     public Dictionary<string, decimal> TotalOutflowByPeriod { get; set; } = new();
     public Dictionary<string, decimal> NetCashFlowByPeriod { get; set; } = new();

@@ -1,0 +1,140 @@
+using AutoMapper;
+using Soldevel.BackEnd.Infrastructures.DTO.Items.Crm;
+using Soldevel.BackEnd.Infrastructures.DTO.Items.Finance;
+using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
+using Soldevel.BackEnd.Infrastructures.DTO.Models.Finance;
+using Soldevel.BackEnd.Infrastructures.DTO.Models.Finances;
+using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Domains.Finance.Wallets;
+using Lada.Framework.Data.Domains.Orders;
+using Lada.Framework.Data.Enums;
+
+namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles;
+
+public partial class FinanceMappingProfile
+{
+    /// <summary>
+    /// The pairs only the older whole copy of this profile (FinanceMappingProfile.2.cs, out of the
+    /// build) mapped, with those of its member rules that name members of this program's entities
+    /// and DTOs. Every pair is registered first, so the ToItem/ToModel/ToEntity extensions find it.
+    /// </summary>
+    private void MapFinanceRecords()
+    {
+        CreateOrExtendMap<ExpenseCategory, ExpenseCategoryItem>();
+        CreateOrExtendMap<ExpenseCategoryModel, ExpenseCategory>();
+        CreateOrExtendMap<IncomeCategory, IncomeCategoryItem>();
+        CreateOrExtendMap<IncomeCategoryModel, IncomeCategory>();
+        CreateOrExtendMap<Expense, ExpenseItem>();
+        CreateOrExtendMap<Expense, ExpenseModel>();
+        CreateOrExtendMap<ExpenseModel, Expense>();
+        CreateOrExtendMap<ExpenseHistory, ExpenseHistoryItem>();
+        CreateOrExtendMap<Income, IncomeItem>();
+        CreateOrExtendMap<Income, IncomeModel>();
+        CreateOrExtendMap<IncomeModel, Income>();
+        CreateOrExtendMap<IncomeHistory, IncomeHistoryItem>();
+        CreateOrExtendMap<TransferPaymentBill, TransferPaymentBillItem>();
+        CreateOrExtendMap<TransferPaymentBill, TransferPaymentBillDetailModel>();
+        CreateOrExtendMap<TransferPaymentBillOrder, TransferPaymentBillOrderItem>();
+        CreateOrExtendMap<CreateTransferPaymentBillModel, TransferPaymentBill>();
+        CreateOrExtendMap<UserBankAccount, UserBankAccountItem>(MemberList.None);
+        CreateOrExtendMap<UserBankAccountModel, UserBankAccount>();
+        CreateOrExtendMap<TaxInvoice, TaxInvoiceItem>();
+        CreateOrExtendMap<FuelCardStatement, FuelCardStatementItem>();
+        CreateOrExtendMap<FuelCardStatementModel, FuelCardStatement>();
+        CreateOrExtendMap<VehicleLoan, VehicleLoanItem>();
+        CreateOrExtendMap<VehicleLoanModel, VehicleLoan>();
+        CreateOrExtendMap<VehicleLoanTruck, VehicleLoanTruckModel>();
+        CreateOrExtendMap<VehicleLoanTruckModel, VehicleLoanTruck>();
+        CreateOrExtendMap<BankAccountModel, UserBankAccount>(MemberList.None);
+        CreateOrExtendMap<LoanSettlement, LoanSettlementItem>();
+        CreateOrExtendMap<ChartOfAccount, ChartOfAccountItem>();
+        CreateOrExtendMap<LoanInterestPeriodModel, LoanInterestPeriod>();
+
+        #region ExpenseCategory
+        // A category without a parent has a null ParentName.
+        CreateOrExtendMap<ExpenseCategory, ExpenseCategoryItem>().ForMember(
+            x => x.ParentName,
+            x => x.MapFrom(y => y.Parent != null ? y.Parent.Name : null));
+        // Top-level categories report ParentId 0 instead of null.
+        CreateOrExtendMap<ExpenseCategory, ExpenseCategoryItem>().ForMember(
+            x => x.ParentId,
+            x => x.MapFrom(y => y.Parent != null ? y.Parent.Id : 0));
+        // Parent and children are not copied from the model, so an edit cannot re-parent a
+        // category or replace its subtree through these navigations.
+        CreateOrExtendMap<ExpenseCategoryModel, ExpenseCategory>().ForMember(
+            x => x.Parent,
+            opt => opt.Ignore());
+        #endregion
+        #region IncomeCategory
+        // Same parent and child rules as the expense categories above. A root has a null
+        // ParentName and ParentId 0.
+        CreateOrExtendMap<IncomeCategory, IncomeCategoryItem>().ForMember(
+            x => x.ParentName,
+            x => x.MapFrom(y => y.Parent != null ? y.Parent.Name : null));
+        CreateOrExtendMap<IncomeCategory, IncomeCategoryItem>().ForMember(
+            x => x.ParentId,
+            x => x.MapFrom(y => y.Parent != null ? y.Parent.Id : 0));
+        CreateOrExtendMap<IncomeCategoryModel, IncomeCategory>().ForMember(
+            x => x.Parent,
+            opt => opt.Ignore());
+        #endregion
+        #region CreateTransferPaymentBillModel
+        // Navigations and server-computed amounts are not taken from the create request. They
+        // are filled in by other code after mapping, and the listed members stay at their
+        // entity defaults.
+        CreateOrExtendMap<CreateTransferPaymentBillModel, TransferPaymentBill>().ForMember(x => x.Customer, opt => opt.Ignore());
+        CreateOrExtendMap<CreateTransferPaymentBillModel, TransferPaymentBill>().ForMember(x => x.Transaction, opt => opt.Ignore());
+        #endregion
+        #region UserBankAccount
+        // User and Bank must be loaded for this item.
+        CreateOrExtendMap<UserBankAccount, UserBankAccountItem>().ForMember(
+            x => x.UserFullName,
+            x => x.MapFrom(y => y.User.FullName));
+        CreateOrExtendMap<UserBankAccountModel, UserBankAccount>().ForMember(
+            x => x.User,
+            opt => opt.Ignore());
+        CreateOrExtendMap<UserBankAccountModel, UserBankAccount>().ForMember(
+            x => x.Bank,
+            opt => opt.Ignore());
+        CreateOrExtendMap<UserBankAccountModel, UserBankAccount>().ForMember(
+            x => x.Expenses,
+            opt => opt.Ignore());
+        #endregion
+        #region FuelCardStatement
+        CreateOrExtendMap<FuelCardStatementModel, FuelCardStatement>().ForMember(x => x.FuelCard, opt => opt.Ignore());
+        CreateOrExtendMap<FuelCardStatementModel, FuelCardStatement>().ForMember(x => x.FuelCardTransactions, opt => opt.Ignore());
+        #endregion
+        #region VehicleLoan
+        CreateOrExtendMap<VehicleLoanModel, VehicleLoan>().ForMember(x => x.Documents, opt => opt.Ignore());
+        CreateOrExtendMap<VehicleLoanModel, VehicleLoan>().ForMember(x => x.InterestPeriods, opt => opt.Ignore());
+        CreateOrExtendMap<VehicleLoanModel, VehicleLoan>().ForMember(x => x.RepaymentSchedules, opt => opt.Ignore());
+        CreateOrExtendMap<VehicleLoanModel, VehicleLoan>().ForMember(x => x.Status, opt => opt.Ignore());
+        CreateOrExtendMap<VehicleLoanModel, VehicleLoan>().ForMember(x => x.Settlement, opt => opt.Ignore());
+        #endregion
+        #region VehicleLoanTruck
+        CreateOrExtendMap<VehicleLoanTruckModel, VehicleLoanTruck>().ForMember(x => x.VehicleLoan, opt => opt.Ignore());
+        CreateOrExtendMap<VehicleLoanTruckModel, VehicleLoanTruck>().ForMember(x => x.Truck, opt => opt.Ignore());
+        #endregion
+
+        #region Rules of .2 mended to this program's names (Customer.FullName, Orders, Bank.BrandName)
+        CreateOrExtendMap<TransferPaymentBill, TransferPaymentBillItem>().ForMember(
+            x => x.CustomerName,
+            x => x.MapFrom(y => y.Customer.FullName));
+        CreateOrExtendMap<TransferPaymentBill, TransferPaymentBillDetailModel>().ForMember(
+            x => x.CustomerName,
+            x => x.MapFrom(y => y.Customer.FullName));
+        CreateOrExtendMap<CreateTransferPaymentBillModel, TransferPaymentBill>().ForMember(x => x.Orders, opt => opt.Ignore());
+        CreateOrExtendMap<BankAccountModel, UserBankAccount>(MemberList.None)
+            .ForMember(
+            d => d.Id,
+            opt => opt.Ignore());
+        CreateOrExtendMap<UserBankAccount, UserBankAccountItem>(MemberList.None)
+            .ForMember(
+            d => d.BankName,
+            opt => opt.MapFrom(src => src.Bank.BrandName))
+            .ForMember(
+            d => d.UserFullName,
+            opt => opt.MapFrom(src => src.User.FullName));
+        #endregion
+    }
+}
