@@ -137,4 +137,28 @@ public partial class FinanceMappingProfile
             opt => opt.MapFrom(src => src.User.FullName));
         #endregion
     }
+
+    /// <summary>
+    /// Pairs the finance ToItem/ToModel/ToEntity extensions use that no piece configures: their
+    /// members map by name.
+    /// </summary>
+    private void MapExtensionPairs()
+    {
+        CreateOrExtendMap<ExpenseCategory, ExpenseCategoryModel>();
+        CreateOrExtendMap<ExpenseHistory, ExpenseHistoryModel>();
+        CreateOrExtendMap<IncomeCategory, IncomeCategoryModel>();
+        CreateOrExtendMap<IncomeHistory, IncomeHistoryModel>();
+        CreateOrExtendMap<BankAccount, BankAccountItem>();
+        CreateOrExtendMap<BankTransaction, BankTransactionItem>();
+        CreateOrExtendMap<BankStatementImport, BankStatementImportItem>();
+        CreateOrExtendMap<ReconciliationOrder, ReconciliationOrderItem>();
+        CreateOrExtendMap<UserBankAccount, UserBankAccountModel>();
+        CreateOrExtendMap<FuelCardStatement, FuelCardStatementModel>();
+        CreateOrExtendMap<VehicleLoan, VehicleLoanModel>();
+        CreateOrExtendMap<LoanRepaymentSchedule, LoanRepaymentScheduleItem>();
+        CreateOrExtendMap<LoanInterestPeriod, LoanInterestPeriodItem>();
+        CreateOrExtendMap<LoanInterestPeriod, LoanInterestPeriodModel>();
+        CreateOrExtendMap<LoanSettlementFee, LoanSettlementFeeItem>();
+        CreateOrExtendMap<ChartOfAccountModel, ChartOfAccount>();
+    }
 }

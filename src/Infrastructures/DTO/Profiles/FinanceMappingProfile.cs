@@ -19,6 +19,7 @@ public partial class FinanceMappingProfile : Profile
         MapTransferPaymentBills();
         MapTransferPaymentBillExport();
         MapFinanceRecords();
+        MapExtensionPairs();
     }
 
     /// <summary>
