@@ -15,7 +15,7 @@ public class Search
     /// A body read by System.Text.Json arrives as a JsonElement; it is turned into the JObject the
     /// services expect.
     /// </summary>
-    public dynamic PredicateObject
+    public dynamic? PredicateObject
     {
         get => _predicateObject;
         set => _predicateObject = value is JsonElement element ? ToJToken(element) : value;

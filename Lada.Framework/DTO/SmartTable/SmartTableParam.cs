@@ -7,8 +7,8 @@ namespace Lada.Framework.DTO.SmartTable;
 public class SmartTableParam
 {
     public Search Search { get; set; } = new Search();
-    public Sort Sort { get; set; }
-    public Pagination Pagination { get; set; }
+    public Sort? Sort { get; set; }
+    public Pagination? Pagination { get; set; }
     /// <summary>Raw filter values by key, as sent; each service parses the keys it knows.</summary>
     public Dictionary<string, object?> Queries { get; set; } = new();
 }

@@ -6,6 +6,6 @@ namespace Lada.Framework.DTO.SmartTable;
 /// </summary>
 public class Sort
 {
-    public string Predicate { get; set; }
+    public string? Predicate { get; set; }
     public bool Reverse { get; set; }
 }

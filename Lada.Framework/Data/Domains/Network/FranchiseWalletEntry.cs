@@ -82,8 +82,4 @@ public class FranchiseWalletEntry : BaseEntityWithKey<long>
     /// <summary>Amount under the name the wallet list uses.</summary>
     [NotMapped]
     public decimal TotalAmount { get => Amount; set => Amount = value; }
-
-    /// <summary>EventAt under the name the wallet search uses.</summary>
-    [NotMapped]
-    public DateTimeOffset EventTime { get => EventAt; set => EventAt = value; }
 }

@@ -143,11 +143,11 @@ public partial class FranchiseWalletService : IFranchiseWalletService
             }
             if (search.FromDate is { } fromDate)
             {
-                query = query.Where(e => e.EventTime >= fromDate);
+                query = query.Where(e => e.EventAt >= fromDate);
             }
             if (search.ToDate is { } toDate)
             {
-                query = query.Where(e => e.EventTime <= toDate);
+                query = query.Where(e => e.EventAt <= toDate);
             }
         }
 
@@ -161,9 +161,9 @@ public partial class FranchiseWalletService : IFranchiseWalletService
         var result = query.SmartTableSearch(param,
             customRequest: q =>
             {
-                // Id breaks ties between entries with equal EventTime, which keeps page boundaries
+                // Id breaks ties between entries with equal EventAt, which keeps page boundaries
                 // stable.
-                q = q.OrderByDescending(e => e.EventTime).ThenByDescending(e => e.Id);
+                q = q.OrderByDescending(e => e.EventAt).ThenByDescending(e => e.Id);
                 q = q.Skip(paging.SkipCount).Take(paging.Take);
                 return q;
             });
@@ -306,7 +306,7 @@ public partial class FranchiseWalletService : IFranchiseWalletService
                 AgencyId      = g.Key,
                 Balance       = g.Sum(e => e.TotalAmount),
                 Count         = g.Count(),
-                LastEventAt   = g.Max(e => e.EventTime),
+                LastEventAt   = g.Max(e => e.EventAt),
             })
             .ToListAsync();
         var activeByAgency = activeTotals.ToDictionary(
