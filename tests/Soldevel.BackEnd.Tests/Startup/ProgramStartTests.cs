@@ -124,8 +124,9 @@ public class ProgramStartTests : IClassFixture<ProgramHost>
                 .SelectMany(a => (a.Roles ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
                 .Distinct().ToList();
             var roles = scope.ServiceProvider.GetRequiredService<RoleManager<Role>>();
-            foreach (var name in roleNames.Where(n => roles.FindByNameAsync(n).Result == null))
-                await roles.CreateAsync(new Role { Name = name });
+            foreach (var name in roleNames)
+                if (await roles.FindByNameAsync(name) == null)
+                    await roles.CreateAsync(new Role { Name = name });
             var users = scope.ServiceProvider.GetRequiredService<UserManager<User>>();
             var founder = await users.FindByNameAsync("founder3");
             await users.AddToRolesAsync(founder!, roleNames.Except(await users.GetRolesAsync(founder!)));
