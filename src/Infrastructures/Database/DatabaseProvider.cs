@@ -25,10 +25,15 @@ public static class DatabaseProvider
 
     /// <summary>
     /// The code writes local DateTimeOffsets and DateTimes of any kind; Npgsql 6+ refuses those for
-    /// timestamptz unless its legacy behaviour is on. Must run before the first Npgsql use.
+    /// timestamptz unless its legacy behaviour is on. The code calls its stored procedures with
+    /// CommandType.StoredProcedure, which Npgsql runs as <c>SELECT * FROM name(...)</c> in its
+    /// compatibility mode (the routines are functions here). Must run before the first Npgsql use.
     /// </summary>
     public static void EnableLegacyTimestamps()
-        => AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+    {
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+        AppContext.SetSwitch("Npgsql.EnableStoredProcedureCompatMode", true);
+    }
 
     public static DbContextOptionsBuilder UseConfiguredDatabase(this DbContextOptionsBuilder options,
         IConfiguration configuration, string connectionString)
@@ -47,11 +52,32 @@ public static class DatabaseProvider
             ? hangfire.UsePostgreSqlStorage(o => o.UseNpgsqlConnection(connectionString))
             : hangfire.UseSqlServerStorage(connectionString);
 
-    /// <summary>On PostgreSQL, creates the schema from the model when the database has none.</summary>
+    /// <summary>The stored procedures (as functions) and lower-case views, one .sql file each.</summary>
+    public static readonly string RoutinesFolder = Path.Combine(AppContext.BaseDirectory, "Database", "PostgreSql");
+
+    /// <summary>
+    /// On PostgreSQL, creates the schema from the model when the database has none, then runs every
+    /// file of <see cref="RoutinesFolder"/> in name order on every start (each drops and creates its
+    /// routine or view, so a changed signature applies).
+    /// </summary>
     public static void EnsureSchema(IServiceProvider services, IConfiguration configuration)
     {
         if (!IsPostgreSql(configuration)) return;
         using var scope = services.CreateScope();
-        scope.ServiceProvider.GetRequiredService<LadaDbContext>().Database.EnsureCreated();
+        var database = scope.ServiceProvider.GetRequiredService<LadaDbContext>().Database;
+        database.EnsureCreated();
+        if (!Directory.Exists(RoutinesFolder)) return;
+        var connection = database.GetDbConnection();
+        connection.Open();
+        try
+        {
+            foreach (var file in Directory.GetFiles(RoutinesFolder, "*.sql").Order(StringComparer.Ordinal))
+            {
+                using var command = connection.CreateCommand();
+                command.CommandText = "SET check_function_bodies = off;\n" + File.ReadAllText(file);
+                command.ExecuteNonQuery();
+            }
+        }
+        finally { connection.Close(); }
     }
 }
