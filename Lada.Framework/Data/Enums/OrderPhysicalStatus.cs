@@ -4,34 +4,39 @@ namespace Lada.Framework.Data.Enums;
 
 /// <summary>
 /// Trạng thái vật lý của kiện hàng (OrderOps.PhysicalStatus): where the goods physically are.
-/// WaitingForPickup and WaitPickUp are aliases of WaitingToPickup.
+/// Aliases follow what the deploy and driver app code checks: a new order is New (AssignPickup's
+/// Created, the pickup list's Pending); assigned for pickup it is WaitingToPickup (WaitingForPickup,
+/// WaitPickUp, the driver app's PickingUp, and PickupCancel, which AssignPickup sets and accepts
+/// again to reassign); picked up it is SuccessPickup (the delivery deploy's Inventory); assigned
+/// for delivery it is Delivering (WaitDelivery); delivered it is SuccessDeliver.
 /// </summary>
 public enum OrderPhysicalStatus
 {
     [Description("Chưa xác định")] Unspecified = 0,
     [Description("Mới")] New = 1,
+    Created = New,
+    Pending = New,
     [Description("Chờ lấy hàng")] WaitingToPickup = 2,
     WaitingForPickup = WaitingToPickup,
     WaitPickUp = WaitingToPickup,
-    [Description("Đang lấy hàng")] PickingUp = 3,
+    PickingUp = WaitingToPickup,
+    PickupCancel = WaitingToPickup,
     [Description("Đã lấy hàng")] PickedUp = 4,
     [Description("Lấy thành công")] SuccessPickup = 5,
+    Inventory = SuccessPickup,
     [Description("Lấy hàng thất bại")] PickupFail = 6,
-    [Description("Huỷ lấy hàng")] PickupCancel = 7,
-    [Description("Tồn kho")] Inventory = 8,
     [Description("Nhập hub")] HubInbound = 9,
     [Description("Trung chuyển tại hub")] InTransitAtHub = 10,
     [Description("Xuất kho")] OutWarehouse = 11,
     [Description("Đã đến")] Arrived = 12,
     [Description("Đang giao")] Delivering = 13,
+    WaitDelivery = Delivering,
     [Description("Giao thành công")] SuccessDeliver = 14,
     [Description("Giao thất bại")] DeliveredFail = 15,
     [Description("Đang hoàn")] Returning = 16,
     [Description("Chờ hoàn")] ReturnPending = 17,
     [Description("Hoàn thất bại")] ReturnFail = 18,
     [Description("Huỷ")] Cancel = 19,
-    [Description("Chờ xử lý")] Pending = 20,
-    [Description("Đã tạo")] Created = 21,
     [Description("Đang cập nhật")] Updating = 22,
     [Description("Đã giải phóng")] Released = 23,
     [Description("Giải phóng chuyến")] ReleaseJob = 24,
@@ -42,7 +47,6 @@ public enum OrderPhysicalStatus
     [Description("Bưu cục đã nhận")] BranchReceipttedOrder = 29,
     [Description("Đặt chỗ")] Booking = 30,
     [Description("Chờ phân công")] WaitingAssign = 31,
-    [Description("Chờ giao")] WaitDelivery = 32,
     [Description("Đã quét")] Scanned = 33,
     [Description("Nhận tại điểm gửi")] SOURCE_CHECK_IN = 34,
     [Description("Tính cước điểm đến")] DEST_CHARGING = 35,

@@ -4,7 +4,7 @@ namespace Lada.Framework.Data.Enums;
 
 /// <summary>
 /// The kind of account. Internal staff is 10 (the code's comments: "UserType = 10"); Staff,
-/// InternalUser and Employee name that one kind.
+/// InternalUser, Employee and User name that one kind.
 /// </summary>
 public enum UserType
 {
@@ -34,8 +34,8 @@ public enum UserType
     Employee = Staff,
     [Description("Nhân viên đại lý")]
     AgencyUser = 11,
-    [Description("Người dùng")]
-    User = 12,
+    /// <summary>The first commit's UserTypeEnum.User: the staff kind (RegisterStaff makes InternalUser).</summary>
+    User = Staff,
     /// <summary>Staff of the company itself (Lada and Fenlelix name the same company).</summary>
     [Description("Nhân viên")]
     Lada = Staff,

@@ -6,7 +6,7 @@ namespace Lada.Framework.Infrastructures.Helpers;
 
 /// <summary>
 /// Display texts of enum values: the [Description] (or [Display(Name)]) of the member, else its
-/// name.
+/// name; among aliases of one value, the member that carries a text.
 /// </summary>
 public static class EnumHelper
 {
@@ -17,7 +17,11 @@ public static class EnumHelper
             return string.Empty;
         }
         var name = value.ToString();
-        var field = value.GetType().GetField(name, BindingFlags.Public | BindingFlags.Static);
+        // Where several names share the value (aliases), the one that carries a text speaks for it.
+        var field = value.GetType().GetFields(BindingFlags.Public | BindingFlags.Static)
+            .Where(f => Equals(f.GetValue(null), value))
+            .OrderByDescending(f => f.IsDefined(typeof(DescriptionAttribute)) || f.IsDefined(typeof(DisplayAttribute)))
+            .FirstOrDefault();
         if (field == null)
         {
             return name;

@@ -16,11 +16,11 @@ public static class OrderStatusTagExtensions
             or OrderStatus.ReturnedFail or OrderStatus.Failed or OrderStatus.PickingFail or OrderStatus.Destroy
             or OrderStatus.ReturnDestroy or OrderStatus.BillDestroyed or OrderStatus.Demolition
             or OrderStatus.CancelPay or OrderStatus.BankTransferCancel => "tag-danger",
-        OrderStatus.Pending or OrderStatus.Waiting or OrderStatus.Returning or OrderStatus.Returned
+        OrderStatus.Pending or OrderStatus.Returning or OrderStatus.Returned
             or OrderStatus.PendingReturn or OrderStatus.Return or OrderStatus.ReturnInProcess
             or OrderStatus.DispatchLate or OrderStatus.Quarantined or OrderStatus.Incomplete => "tag-warning",
-        OrderStatus.Shipping or OrderStatus.Delivering or OrderStatus.Transporting or OrderStatus.Sending
-            or OrderStatus.Shipped or OrderStatus.AssignToDriving or OrderStatus.Processing => "tag-info",
+        OrderStatus.Shipping or OrderStatus.Delivering or OrderStatus.Transporting
+            or OrderStatus.Shipped or OrderStatus.AssignToDriving => "tag-info",
         _ => "tag-default",
     };
 
@@ -29,11 +29,11 @@ public static class OrderStatusTagExtensions
         OrderPhysicalStatus.SuccessDeliver or OrderPhysicalStatus.SuccessPickup or OrderPhysicalStatus.PickedUp
             or OrderPhysicalStatus.Finished => "tag-success",
         OrderPhysicalStatus.PickupFail or OrderPhysicalStatus.DeliveredFail or OrderPhysicalStatus.ReturnFail
-            or OrderPhysicalStatus.PickupCancel or OrderPhysicalStatus.Cancel or OrderPhysicalStatus.FailedLogisticHold => "tag-danger",
+            or OrderPhysicalStatus.Cancel or OrderPhysicalStatus.FailedLogisticHold => "tag-danger",
         OrderPhysicalStatus.WaitingToPickup or OrderPhysicalStatus.Pending or OrderPhysicalStatus.Returning
-            or OrderPhysicalStatus.ReturnPending or OrderPhysicalStatus.WaitingAssign or OrderPhysicalStatus.WaitDelivery
+            or OrderPhysicalStatus.ReturnPending or OrderPhysicalStatus.WaitingAssign
             or OrderPhysicalStatus.DeliveryNotAssigned or OrderPhysicalStatus.HoldingIn => "tag-warning",
-        OrderPhysicalStatus.PickingUp or OrderPhysicalStatus.Delivering or OrderPhysicalStatus.InTransitAtHub
+        OrderPhysicalStatus.Delivering or OrderPhysicalStatus.InTransitAtHub
             or OrderPhysicalStatus.OutWarehouse or OrderPhysicalStatus.HubInbound or OrderPhysicalStatus.Arrived
             or OrderPhysicalStatus.DeliveryAssigned => "tag-info",
         _ => "tag-default",

@@ -8,7 +8,8 @@ using OfficeOpenXml;
 namespace Lada.Framework.Infrastructures.Services;
 
 /// <summary>
-/// Workbooks go below ExcelExport:RootPath (default "wwwroot/exports"); their address is
+/// Workbooks go below ExcelExport:RootPath (default "wwwroot/exports") in the area's folder, where
+/// the download endpoints look for them by file name; their address is
 /// ExcelExport:BaseUrl (default "/exports") followed by the same relative path.
 /// </summary>
 public class ExcelFileService : IExcelFileService
@@ -43,8 +44,6 @@ public class ExcelFileService : IExcelFileService
             var segments = new List<string> { Safe(area, "files") };
             if (!string.IsNullOrWhiteSpace(folderPath))
                 segments.AddRange(folderPath.Split('/', '\\', StringSplitOptions.RemoveEmptyEntries).Select(s => Safe(s, null)).Where(s => s != null)!);
-            segments.Add(DateTime.Now.ToString("yyyy"));
-            segments.Add(DateTime.Now.ToString("MM"));
 
             var savedFileName = $"{Safe(Path.GetFileNameWithoutExtension(fileName ?? string.Empty), "export")}_{DateTime.Now:yyyyMMddHHmmss}.xlsx";
             var relative = string.Join('/', segments) + "/" + savedFileName;

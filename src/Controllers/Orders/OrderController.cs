@@ -155,7 +155,7 @@ namespace Soldevel.BackEnd.Controllers.Orders
         public IActionResult GetPaymentMethods()
         {
             // Chuyển đổi sang định dạng phù hợp cho dropdown
-            var dropdownOptions = Enum.GetValues<OrderFinEnum.PayFeeType>()
+            var dropdownOptions = Enum.GetValues<OrderFinEnum.PayFeeType>().Distinct()
     .Select(x => new
     {
         Value = (int)x,

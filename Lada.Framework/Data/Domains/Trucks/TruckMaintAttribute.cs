@@ -8,6 +8,6 @@ namespace Lada.Framework.Data.Domains.Trucks;
 public class TruckMaintAttribute : BaseEntityWithKey<int>
 {
     public string? Name { get; set; }
-    /// <summary>Hạng mục còn dùng; danh sách phân trang chỉ lấy hạng mục đang bật.</summary>
-    public bool IsEnabled { get; set; }
+    /// <summary>Hạng mục còn dùng (a new one is); danh sách phân trang chỉ lấy hạng mục đang bật.</summary>
+    public bool IsEnabled { get; set; } = true;
 }

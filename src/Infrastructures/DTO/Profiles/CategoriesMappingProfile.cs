@@ -55,9 +55,8 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
 
             #region Route
             CreateMap<Route, RouteModel>();
-            CreateMap<Route, RouteItem>()
-              .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src => string.Format("{0:dd/MM/yyyy HH:mm}", src.CreatedTime)))
-              .ForMember(dest => dest.UpdatedTime, opt => opt.MapFrom(src => src.UpdatedTime.HasValue ? src.UpdatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""));
+            // RouteItem keeps the times as dates (BaseItem), so they are copied as they are.
+            CreateMap<Route, RouteItem>();
             CreateMap<RouteModel, Route>();
             #endregion
 

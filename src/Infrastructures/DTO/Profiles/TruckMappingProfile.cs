@@ -69,5 +69,11 @@ public class TruckMappingProfile : Profile
 
         // TruckSpecificationModel → TruckSpecification entity
         CreateMap<TruckSpecificationModel, TruckSpecification>();
+
+        // Garage and TruckComponentType: Model → entity on save, entity → Item for lists
+        CreateMap<GarageModel, Garage>();
+        CreateMap<Garage, GarageItem>();
+        CreateMap<TruckComponentTypeModel, TruckComponentType>();
+        CreateMap<TruckComponentType, TruckComponentTypeItem>();
     }
 }

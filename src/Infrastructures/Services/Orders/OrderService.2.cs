@@ -280,8 +280,7 @@ public partial class OrderService : IOrderService
             return result;
         }
         
-        // When validation fails the method returns the default OrderTrackResult untouched, with no
-        // failure message set.
+        // When validation fails the method returns a failure naming the current statuses.
         var validateStatusCurrent = ValidateUpdateStatus(order.OrderOps.Status, order.OrderOps.PhysicalStatus, model.NewStatus, model.NewPhysicalStatus);
         if (validateStatusCurrent)
         {
@@ -325,6 +324,11 @@ public partial class OrderService : IOrderService
                 result.Message = ex.ToString();
             }
             
+        }
+        else
+        {
+            result.Result = Result.Failed;
+            result.Message = "Trạng thái cập nhật không hợp lệ, trạng thái hiện tại đang là " + order.OrderOps.Status.GetDescription() + " và " + order.OrderOps.PhysicalStatus.GetDescription();
         }
         
         return result;

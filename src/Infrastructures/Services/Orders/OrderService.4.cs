@@ -37,7 +37,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
 
             // Options are listed in ascending numeric order of the enum values, not declaration
             // order, so the filter's Id always equals the stored enum value.
-            f.StatusOptions = Enum.GetValues<OrderStatus>()
+            f.StatusOptions = Enum.GetValues<OrderStatus>().Distinct()
                 .Select(x => new FilterOption
                 {
                     Id = (int)x,
@@ -46,7 +46,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
                 .OrderBy(x => x.Id)
                 .ToList();
             
-            f.PhysicalStatusOptions = Enum.GetValues<OrderPhysicalStatus>()
+            f.PhysicalStatusOptions = Enum.GetValues<OrderPhysicalStatus>().Distinct()
                 .Select(x => new FilterOption
                 {
                     Id = (int)x,
@@ -55,7 +55,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
                 .OrderBy(x => x.Id)
                 .ToList();
             
-            f.PayFeeTypeOptions = Enum.GetValues<Lada.Framework.Data.Enums.OrderFinEnum.PayFeeType>()
+            f.PayFeeTypeOptions = Enum.GetValues<Lada.Framework.Data.Enums.OrderFinEnum.PayFeeType>().Distinct()
                 .Select(x => new FilterOption
                 {
                     Id = (int)x,

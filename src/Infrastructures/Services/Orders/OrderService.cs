@@ -300,6 +300,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
             }
             order.OrderOps = new()
             {
+                Status = OrderStatus.New,
+                PhysicalStatus = OrderPhysicalStatus.New,
                 PickupNote = "",
                 DeliveryNote = "",
                 PicUserName = "",

@@ -158,6 +158,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Promotions
                         var conditions = model.Conditions.Select(c =>
                         {
                             var condition = _mapper.Map<PromotionCondition>(c);
+                            // A recreated row is a new row, whatever id the client sent.
+                            condition.Id = default;
                             // Conditions are linked by the existing entity's Id, which is already
                             // set because this is an edit.
                             condition.PromotionProgramId = entity.Id;

@@ -105,8 +105,8 @@ public class RewardPenaltyService : IRewardPenaltyService
         var result = new BaseResult();
         try
         {
-            // Manual tickets always start as Pending with no linked violation or business date, so
-            // the amnesty limit never applies to them.
+            // Manual tickets always start as Pending with no linked violation, on the business date
+            // the form gives.
             var ticket = new RewardPenaltyTicket
             {
                 Code          = GenerateTicketCode(),
@@ -115,6 +115,7 @@ public class RewardPenaltyService : IRewardPenaltyService
                 Source        = TicketSource.Manual,
                 Amount        = model.Amount,
                 Reason        = model.Reason,
+                BusinessDate  = model.BusinessDate,
                 Status        = TicketStatus.Pending,
                 CreatedBy     = currentUser.UserId,
                 CreatedByUserName = currentUser.UserName,

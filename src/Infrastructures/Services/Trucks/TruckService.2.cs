@@ -227,7 +227,7 @@ public partial class TruckService : ITruckService
 
     public async Task<SmartTableResult<TruckSpecificationItem>> TruckSpecSearch(SmartTableParam param)
     {
-        return await Task.FromResult(new SmartTableResult<TruckSpecificationItem>());
+        return await SearchTruckSpecificationsAsync(param);
     }
 
     /// <summary>
@@ -446,7 +446,7 @@ public partial class TruckService : ITruckService
 
     public async Task<SmartTableResult<TruckSpecAttributeItem>> TruckSpecAttrSearch(SmartTableParam param)
     {
-        return await Task.FromResult(await Task.FromResult(new SmartTableResult<TruckSpecAttributeItem>()));
+        return await _truckSpecAttributeRepository.Query().ToSmartTableResultAsync(param, x => x.ToItem());
     }
 
     /// <summary>
@@ -539,6 +539,17 @@ public partial class TruckService : ITruckService
     public async Task<SmartTableResult<TruckMaintenanceItem>> TruckMaintSearch(SmartTableParam param,
         MaintenanceAgencyScope scope)
     {
-        return await Task.FromResult(new SmartTableResult<TruckMaintenanceItem>());
+        // Maintenance rows of the trucks the caller's agency scope sees.
+        if (scope == null || scope.SeesNothing)
+        {
+            return new SmartTableResult<TruckMaintenanceItem>();
+        }
+        var query = _truckMaintenanceRepository.Query();
+        if (!scope.IsUnrestricted)
+        {
+            var truckIds = _truckRepository.Query().Where(t => scope.AgencyIds.Contains(t.AgencyId)).Select(t => t.Id);
+            query = query.Where(m => truckIds.Contains(m.TruckId));
+        }
+        return await query.ToSmartTableResultAsync(param, x => x.ToItem());
     }
 }

@@ -88,11 +88,11 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Models.Orders
             if ((OrderIds == null || !OrderIds.Any()) &&
                 (OrderCodes == null || !OrderCodes.Any()))
             {
+                // Clearing drops the base message: filters alone are enough. With no ids, no
+                // codes and no filters, the caller sees exactly one message that mentions filters.
+                validationErrors.Clear();
                 if (!HasAnyFilter())
                 {
-                    // Clearing swaps the base message for one that also mentions filters. With no
-                    // ids, no codes and no filters, the caller sees exactly one message.
-                    validationErrors.Clear();
                     validationErrors.Add("Vui lòng cung cấp danh sách OrderId/OrderCode hoặc các điều kiện lọc");
                 }
             }
