@@ -8,15 +8,13 @@ namespace Lada.Framework.Data.Enums;
 /// Created, the pickup list's Pending); assigned for pickup it is WaitingToPickup (WaitingForPickup,
 /// WaitPickUp, the driver app's PickingUp, and PickupCancel, which AssignPickup sets and accepts
 /// again to reassign); picked up it is SuccessPickup (the delivery deploy's Inventory); assigned
-/// for delivery it is Delivering (WaitDelivery); delivered it is SuccessDeliver.
+/// for delivery it is Delivering (WaitDelivery); delivered it is SuccessDeliver. Each keeps the
+/// number the order procedures use (Pending 20, PickingUp 3).
 /// </summary>
 public enum OrderPhysicalStatus
 {
     [Description("Chưa xác định")] Unspecified = 0,
-    [Description("Mới")] New = 1,
-    Created = New,
-    Pending = New,
-    [Description("Chờ lấy hàng")] WaitingToPickup = 2,
+    [Description("Chờ lấy hàng")] WaitingToPickup = 3,
     WaitingForPickup = WaitingToPickup,
     WaitPickUp = WaitingToPickup,
     PickingUp = WaitingToPickup,
@@ -37,6 +35,9 @@ public enum OrderPhysicalStatus
     [Description("Chờ hoàn")] ReturnPending = 17,
     [Description("Hoàn thất bại")] ReturnFail = 18,
     [Description("Huỷ")] Cancel = 19,
+    [Description("Mới")] New = 20,
+    Created = New,
+    Pending = New,
     [Description("Đang cập nhật")] Updating = 22,
     [Description("Đã giải phóng")] Released = 23,
     [Description("Giải phóng chuyến")] ReleaseJob = 24,

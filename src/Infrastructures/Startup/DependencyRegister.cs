@@ -391,6 +391,10 @@ namespace Soldevel.BackEnd.Infrastructures.Startup
             services.AddTransient<IPromotionWalletService, PromotionWalletService>();
             services.AddTransient<IPromotionRewardRuleService, PromotionRewardRuleService>();
             services.AddTransient<IPromotionAutoApplyService, PromotionAutoApplyService>();
+            services.AddTransient<Jobs.PromotionExpirationJob>();
+            services.AddTransient<Jobs.PromotionBudgetAlertJob>();
+            services.AddTransient<Jobs.PromotionCashbackJob>();
+            services.AddHostedService<PromotionBackgroundService>();
 
             // Training Module: Courses, Sections, Lessons, Media Storage
             services.AddTransient<ICourseService, CourseService>();

@@ -195,6 +195,11 @@ public partial class OrderService : IOrderService
         }
         
         var result = await UpdateStatus(model);
+        // A cancelled order gives back the promotion usage it held.
+        if (result.Result == Result.Success)
+        {
+            await _promotionValidationService.ReverseUsage(order.Id);
+        }
         
         return result;
     }

@@ -58,6 +58,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
         private readonly IGoodsCategoryPricingService _goodsCategoryPricingService;
         private readonly IUserRepository<User> _userRepository;
         private readonly IRepository<Agency> _agencyRepository;
+        private readonly Soldevel.BackEnd.Infrastructures.Services.Promotions.IPromotionAutoApplyService _promotionAutoApplyService;
+        private readonly Soldevel.BackEnd.Infrastructures.Services.Promotions.IPromotionValidationService _promotionValidationService;
         public OrderService(IDbConnection dbConnection,
             IFeeService feeService,
             IRepository<Order> orderRepository,
@@ -77,8 +79,12 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
             IGoodsCategoryPricingService goodsCategoryPricingService,
             IFranchiseLedgerService franchiseLedger,
             IUserRepository<User> userRepository,
-            IRepository<Agency> agencyRepository)
+            IRepository<Agency> agencyRepository,
+            Soldevel.BackEnd.Infrastructures.Services.Promotions.IPromotionAutoApplyService promotionAutoApplyService,
+            Soldevel.BackEnd.Infrastructures.Services.Promotions.IPromotionValidationService promotionValidationService)
         {
+            _promotionAutoApplyService = promotionAutoApplyService;
+            _promotionValidationService = promotionValidationService;
             _userRepository = userRepository;
             _agencyRepository = agencyRepository;
             _franchiseLedger = franchiseLedger;
@@ -195,6 +201,16 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
 
             // Tính phí
             model.OrderFin = await GetOrderFin(model, totalWeight, apiKey, goodsLines);
+            // The best automatic promotion at order close (T+0) discounts the carriage when the
+            // order carries no discount of its own; the fees are quoted again with it.
+            var autoPromotion = model.OrderFin.Discount == 0 && model.OrderFin.Fee > 0
+                ? await _promotionAutoApplyService.FindBestPromotion(model.CustomerId, model.OrderFin.Fee)
+                : null;
+            if (autoPromotion is { Found: true, ProgramId: > 0 })
+            {
+                model.OrderFin.Discount = autoPromotion.DiscountAmount;
+                model.OrderFin = await GetOrderFin(model, totalWeight, apiKey, goodsLines);
+            }
             // A quote with both fee and goods attribute fee at zero is treated as a pricing
             // failure, so an order can never be created with no charge at all.
             if (model.OrderFin.Fee == 0 && model.OrderFin.GoodsAttributeFee == 0)
@@ -351,6 +367,13 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
 
             // Tạo đơn
             var createResult = await Create(order, 0);
+
+            // The applied promotion's usage is recorded once the order stands.
+            if (createResult.Result == Result.Success && order.Id > 0 && autoPromotion is { Found: true, ProgramId: > 0 })
+            {
+                await _promotionValidationService.RecordUsage(autoPromotion.ProgramId.Value, null, order.CustomerId, order.Id,
+                    autoPromotion.DiscountAmount, order.OrderFin.Fee, order.OrderFin.Fee - autoPromotion.DiscountAmount, null);
+            }
 
             // Package-level goods categories (phân hàng) take precedence over single-select order categories.
             if (createResult.Result == Result.Success && order.Id > 0)

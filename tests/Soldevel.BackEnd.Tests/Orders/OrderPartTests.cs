@@ -1,0 +1,145 @@
+using Lada.Framework.Data.Enums;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Newtonsoft.Json.Linq;
+using Soldevel.BackEnd.Infrastructures.Services.Promotions;
+using Soldevel.BackEnd.Tests.Startup;
+
+namespace Soldevel.BackEnd.Tests.Orders;
+
+/// <summary>
+/// Orders, promotions and rewards through the real program: each test makes its input through the
+/// endpoints and checks what the program computed from it.
+/// </summary>
+public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
+{
+    private static async Task<JToken> OrderAsync(OrderWorld world, int orderId)
+        => (await world.Post("/api/Order/Search", OrderWorld.Page(new { world.CustomerId })))["Items"]!.Single(i => (int)i["Id"]! == orderId);
+
+    /// <summary>
+    /// A customer without a login account orders; the order is priced from its price list and
+    /// stored New; it is cancelled once, restored once, and a refused change says so.
+    /// </summary>
+    [Fact]
+    public async Task A_new_order_is_priced_stored_new_and_cancelled_once()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1001");
+        var orderId = await world.CreateOrderAsync("cancel-once");
+        var order = await OrderAsync(world, orderId);
+        Assert.Equal(OrderWorld.Fee, (decimal)order["OrderFin"]!["Fee"]!);
+        Assert.Equal((int)OrderStatus.New, (int)order["OrderOps"]!["Status"]!);
+        Assert.Equal((int)OrderPhysicalStatus.New, (int)order["OrderOps"]!["PhysicalStatus"]!);
+
+        Assert.Equal(1, (int)(await world.Put("/api/Order/Cancel", new { Id = orderId }))["Result"]!);
+        Assert.NotEqual(1, (int)(await world.Put("/api/Order/Cancel", new { Id = orderId }))["Result"]!);
+        Assert.Equal((int)OrderStatus.Cancel, (int)(await OrderAsync(world, orderId))["OrderOps"]!["Status"]!);
+        Assert.Equal(1, (int)(await world.Put("/api/Order/RemoveCancel", new { Id = orderId }))["Result"]!);
+        Assert.NotEqual(1, (int)(await world.Put("/api/Order/RemoveCancel", new { Id = orderId }))["Result"]!);
+    }
+
+    /// <summary>The order list's export downloads, and a filter alone is enough for the export by filter.</summary>
+    [Fact]
+    public async Task Exports_download_and_a_filter_alone_selects_the_orders()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1002");
+        await world.CreateOrderAsync("export");
+
+        var export = await world.Post("/api/Order/Export", new { SearchParam = OrderWorld.Page(new { world.CustomerId }) });
+        Assert.Equal(1, (int)export["TotalRecords"]!);
+        var download = await world.Client.GetAsync("/api/Order/Download/" + (string)export["FileName"]!);
+        Assert.True(download.IsSuccessStatusCode, (string)export["FileName"]!);
+        Assert.NotEmpty(await download.Content.ReadAsByteArrayAsync());
+
+        var byFilter = await world.Post("/api/OrderExport/export-with-filter", new { CustomerIds = new[] { world.CustomerId } });
+        Assert.True((int)byFilter["Result"]! == 1, byFilter.ToString());
+        var file = await world.Client.GetAsync("/api/OrderExport/download/" + (string)byFilter["FileName"]!);
+        Assert.True(file.IsSuccessStatusCode, byFilter.ToString());
+    }
+
+    [Fact]
+    public async Task Option_lists_name_each_value_once()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1003");
+        var methods = (await world.Get("/api/Order/PaymentMethods")).Select(m => (int)m["Value"]!).ToList();
+        Assert.Equal(methods.Distinct().Count(), methods.Count);
+        Assert.Equal(Enum.GetValues<OrderFinEnum.PayFeeType>().Distinct().Count(), methods.Count);
+        var filter = await world.Post("/api/Order/PrepareOrderListFilter", new { });
+        var statuses = filter["StatusOptions"]!.Select(o => (int)o["Id"]!).ToList();
+        Assert.Equal(statuses.Distinct().Count(), statuses.Count);
+        Assert.Contains((int)OrderStatus.New, statuses);
+    }
+
+    /// <summary>A program saved again with the ids of its conditions keeps the edit.</summary>
+    [Fact]
+    public async Task A_promotion_program_is_edited_with_its_conditions()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1004");
+        var program = new
+        {
+            Id = 0, Code = "EDIT1004", Name = "Giảm 5%", PromotionType = PromotionType.PercentageDiscount, DiscountValue = 5m,
+            StartAt = DateTimeOffset.Now.AddDays(-1), EndAt = DateTimeOffset.Now.AddDays(30), Status = PromotionStatus.Draft,
+            Conditions = new[] { new { Id = 0, ConditionType = 1, Operator = 1, ValueJson = "100000", Description = "Từ 100k" } },
+        };
+        Assert.Equal(1, (int)(await world.Post("/api/PromotionProgram/CreateOrUpdate", program))["Result"]!);
+        var id = (int)(await world.Post("/api/PromotionProgram/Search", OrderWorld.Page(new { })))["Items"]!.Single(p => (string?)p["Code"] == "EDIT1004")["Id"]!;
+        var saved = await world.Get($"/api/PromotionProgram/{id}");
+        var conditionId = (int)saved["Conditions"]![0]!["Id"]!;
+
+        var edited = await world.Post("/api/PromotionProgram/CreateOrUpdate", new
+        {
+            Id = id, program.Code, Name = "Giảm 7%", program.PromotionType, DiscountValue = 7m, program.StartAt, program.EndAt, program.Status,
+            Conditions = new[] { new { Id = conditionId, ConditionType = 1, Operator = 1, ValueJson = "200000", Description = "Từ 200k" } },
+        });
+        Assert.True((int)edited["Result"]! == 1, edited.ToString());
+        var reread = await world.Get($"/api/PromotionProgram/{id}");
+        Assert.Equal("Giảm 7%", (string?)reread["Name"]);
+        Assert.Equal("200000", (string?)reread["Conditions"]!.Single()["ValueJson"]);
+    }
+
+    /// <summary>
+    /// An automatic program discounts a new order's carriage and records the use; cancelling the
+    /// order gives the use back. The program's background jobs run in the program.
+    /// </summary>
+    [Fact]
+    public async Task An_automatic_promotion_discounts_a_new_order_until_it_is_cancelled()
+    {
+        Assert.Contains(host.Services.GetServices<IHostedService>(), s => s is PromotionBackgroundService);
+        var world = await OrderWorld.CreateAsync(host, "1005");
+        Assert.Equal(1, (int)(await world.Post("/api/PromotionProgram/CreateOrUpdate", new
+        {
+            Code = "AUTO1005", Name = "Tự động 10%", PromotionType = PromotionType.PercentageDiscount, DiscountValue = 10m,
+            StartAt = DateTimeOffset.Now.AddDays(-1), EndAt = DateTimeOffset.Now.AddDays(1), Status = PromotionStatus.Active,
+            AppliesAutomatically = true,
+        }))["Result"]!);
+        var programId = (int)(await world.Post("/api/PromotionProgram/Search", OrderWorld.Page(new { })))["Items"]!.Single(p => (string?)p["Code"] == "AUTO1005")["Id"]!;
+        try
+        {
+            var orderId = await world.CreateOrderAsync("auto-promotion");
+            Assert.Equal(3_000m, (decimal)(await OrderAsync(world, orderId))["OrderFin"]!["Discount"]!);
+            var logs = await world.Post($"/api/PromotionProgram/UsageLogs?promotionProgramId={programId}", OrderWorld.Page(new { }));
+            var log = logs["Items"]!.Single(l => (int)l["OrderId"]! == orderId);
+            Assert.Equal((int)PromotionUsageStatus.Success, (int)log["UsageStatus"]!);
+
+            Assert.Equal(1, (int)(await world.Put("/api/Order/Cancel", new { Id = orderId }))["Result"]!);
+            logs = await world.Post($"/api/PromotionProgram/UsageLogs?promotionProgramId={programId}", OrderWorld.Page(new { }));
+            Assert.Equal((int)PromotionUsageStatus.Reversed, (int)logs["Items"]!.Single(l => (int)l["OrderId"]! == orderId)["UsageStatus"]!);
+            var program = (await world.Post("/api/PromotionProgram/Search", OrderWorld.Page(new { })))["Items"]!.Single(p => (int)p["Id"]! == programId);
+            Assert.Equal(0, (int)program["UsageCount"]!);
+        }
+        finally
+        {
+            await world.Post("/api/PromotionProgram/ChangeStatus", new { Id = programId, Status = PromotionStatus.Ended });
+        }
+    }
+
+    [Fact]
+    public async Task A_manual_ticket_keeps_its_business_date()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1006");
+        var created = await world.Post("/api/RewardPenalty/Manual", new { UserId = world.DriverId, TicketType = 2, Amount = 50_000m, Reason = "Trễ ca", BusinessDate = new DateTime(2026, 11, 3) });
+        Assert.Equal(1, (int)created["Result"]!);
+        var ticket = (await world.Post("/api/RewardPenalty/Search", OrderWorld.Page(new { }))) ["Items"]!.Single(t => (int)t["UserId"]! == world.DriverId);
+        Assert.Equal(new DateTime(2026, 11, 3), ((DateTime)ticket["BusinessDate"]!).Date);
+        Assert.Equal(50_000m, (decimal)ticket["Amount"]!);
+    }
+}
