@@ -5,7 +5,8 @@ namespace Lada.Framework.Data.Repositories;
 
 /// <summary>
 /// Stamps the audit fields of an entity before it is saved. A row not stamped yet (no CreatedTime)
-/// also gets its creator and creation time; every call sets the updater and the update time.
+/// also gets its creator and creation time; every call sets the update time, and the updater when
+/// one is given (a call without a user keeps the updater the row has).
 /// The same instance is returned, so calls can be chained.
 /// </summary>
 public static class EntityCommonExtensions
@@ -54,6 +55,7 @@ public static class EntityCommonExtensions
             entity.CreatedByUserName = userName;
         }
         entity.UpdatedTime = now;
+        if (userId == 0 && userName == null) return;
         entity.UpdatedBy = userId;
         entity.UpdatedByUserName = userName;
     }

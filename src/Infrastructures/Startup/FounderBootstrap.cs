@@ -1,5 +1,6 @@
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Repositories;
 using Microsoft.AspNetCore.Identity;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
 
@@ -8,7 +9,9 @@ namespace Soldevel.BackEnd.Infrastructures.Startup;
 /// <summary>
 /// Makes the first Founder of an empty database: the roles and permission groups of
 /// RoleMigrationService, then the user through UserManager in the old "Founder" role, which the
-/// migration's last step turns into the "Founder Permission" group. Name and password come from
+/// migration's last step turns into the "Founder Permission" group; the user keeps the "Founder"
+/// role beside the group's roles (the authorization handler's bypass reads it) and sees all data
+/// (DataAccessScope.All, as the staff screens read it). Name and password come from
 /// whoever runs it (`dotnet run -- create-founder ...`); none is kept in code or settings.
 /// </summary>
 public static class FounderBootstrap
@@ -59,6 +62,14 @@ public static class FounderBootstrap
         if (!result.Succeeded) return result;
 
         await migration.MigrateUsersToPermissionGroupsAsync();
+        if (!await userManager.IsInRoleAsync(user, FounderRole))
+        {
+            result = await userManager.AddToRoleAsync(user, FounderRole);
+            if (!result.Succeeded) return result;
+        }
+
+        var preferences = scope.ServiceProvider.GetRequiredService<IRepository<UserPreference>>();
+        await preferences.InsertAsync(new UserPreference { UserId = user.Id, DataAccessScope = DataAccessScope.All });
         return IdentityResult.Success;
     }
 

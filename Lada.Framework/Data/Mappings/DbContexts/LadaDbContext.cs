@@ -3,6 +3,7 @@ using Lada.Framework.Data.Repositories;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Conventions;
 
 namespace Lada.Framework.Data.Mappings.DbContexts;
 
@@ -22,8 +23,20 @@ public partial class LadaDbContext
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         base.OnModelCreating(modelBuilder);
+        if (Database.IsNpgsql()) modelBuilder.HasPostgresExtension("citext");
         modelBuilder.UseOpenIddict();
         modelBuilder.ApplyConfigurationsFromAssembly(typeof(LadaDbContext).Assembly);
+    }
+
+    /// <summary>
+    /// Text columns are nullable unless a mapping requires them, as in the SQL Server schema the
+    /// code was written for (its writers leave many of them unset). On PostgreSQL text compares
+    /// without case (citext), as SQL Server's collation does, which the code's searches rely on.
+    /// </summary>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    {
+        configurationBuilder.Conventions.Remove(typeof(NonNullableReferencePropertyConvention));
+        if (Database.IsNpgsql()) configurationBuilder.Properties<string>().HaveColumnType("citext");
     }
 
     public bool HasActiveTransaction => Database.CurrentTransaction != null;

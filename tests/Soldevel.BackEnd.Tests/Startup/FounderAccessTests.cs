@@ -1,0 +1,87 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Soldevel.BackEnd.Infrastructures.Services.Identity;
+using Soldevel.BackEnd.Infrastructures.Startup;
+
+namespace Soldevel.BackEnd.Tests.Startup;
+
+/// <summary>What every screen rests on: who is let in, what a request must carry, the web root, case.</summary>
+public class FounderAccessTests : IClassFixture<ProgramHost>
+{
+    private const string Password = "Access-Test-9x";
+    private readonly ProgramHost _host;
+
+    public FounderAccessTests(ProgramHost host) => _host = host;
+
+    private async Task<(HttpClient Client, JObject Login)> LogInAsync(string userName)
+    {
+        var client = _host.CreateClient();
+        var response = await client.PostAsJsonAsync("/api/Account/Login", new { UserName = userName, Password, DeviceId = "test" });
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, body);
+        var login = JObject.Parse(body);
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)login["Token"]);
+        return (client, login);
+    }
+
+    private static readonly object EmptySearch = new { Pagination = new { Start = 0, Number = 10 }, Search = new { PredicateObject = new { } } };
+
+    [Fact]
+    public async Task The_Founder_passes_every_role_check_and_a_driver_is_refused_what_his_group_lacks()
+    {
+        var created = await FounderBootstrap.CreateFounderAsync(_host.Services, "boss", "boss@example.com", "0900000010", Password);
+        Assert.True(created.Succeeded);
+        var (founder, login) = await LogInAsync("boss");
+        Assert.True((bool?)login["IsFounder"]);
+        Assert.Equal(HttpStatusCode.OK, (await founder.PostAsJsonAsync("/api/Role/Search", EmptySearch)).StatusCode);
+
+        using (var scope = _host.Services.CreateScope())
+        {
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<User>>();
+            var driver = new User { UserName = "driver1", FullName = "Tài xế", Email = "driver1@example.com", PhoneNumber = "0900000012", CreatedTime = DateTimeOffset.Now };
+            Assert.True((await users.CreateAsync(driver, Password)).Succeeded);
+            var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
+            var group = (await permissions.GetAllPermissionsAsync()).First(p => p.Name == "Driver Permission");
+            await permissions.AssignPermissionToUserAsync(driver.Id, group.Id);
+        }
+        var (driverClient, _) = await LogInAsync("driver1");
+        Assert.Equal(HttpStatusCode.Forbidden, (await driverClient.PostAsJsonAsync("/api/Role/Search", EmptySearch)).StatusCode);
+
+        // A browser's SignalR connection carries the token in the query.
+        var anonymous = _host.CreateClient();
+        var token = founder.DefaultRequestHeaders.Authorization!.Parameter;
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsync("/hubs/notification/negotiate?negotiateVersion=1", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await anonymous.PostAsync($"/hubs/notification/negotiate?negotiateVersion=1&access_token={token}", null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_screen_saves_without_the_audit_names_and_searches_ignore_case()
+    {
+        await FounderBootstrap.CreateFounderAsync(_host.Services, "boss2", "boss2@example.com", "0900000011", Password);
+        var (client, _) = await LogInAsync("boss2");
+
+        var saved = await client.PostAsJsonAsync("/api/AppConfig/CreateOrUpdate", new { Key = "Test.Access", Value = "1" });
+        Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+        var list = JObject.Parse(await (await client.PostAsJsonAsync("/api/AppConfig/Search", EmptySearch)).Content.ReadAsStringAsync());
+        Assert.Contains(list["Items"]!, i => (string?)i["Key"] == "Test.Access");
+
+        using (var scope = _host.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
+            db.Add(new Location { Name = "Hòa Thứ", Level = 3, UnsignCombinedName = "Phuong Hoa Thu, Quan Cam Le", CreatedTime = DateTimeOffset.Now });
+            await db.SaveChangesAsync();
+        }
+        var found = JArray.Parse(await client.GetStringAsync("/api/Location/LoSug?keyword=hoa%20thu&type=Ward&parentId=0"));
+        Assert.Contains(found, l => (string?)l["Name"] == "Hòa Thứ");
+
+        Assert.True(Directory.Exists(_host.Services.GetRequiredService<IWebHostEnvironment>().WebRootPath));
+    }
+}
