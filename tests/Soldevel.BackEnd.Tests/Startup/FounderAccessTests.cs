@@ -84,4 +84,32 @@ public class FounderAccessTests : IClassFixture<ProgramHost>
 
         Assert.True(Directory.Exists(_host.Services.GetRequiredService<IWebHostEnvironment>().WebRootPath));
     }
+
+    [Fact]
+    public async Task A_locked_user_is_unlocked_and_the_API_notes_are_listed()
+    {
+        await FounderBootstrap.CreateFounderAsync(_host.Services, "boss3", "boss3@example.com", "0900000013", Password);
+        var (client, _) = await LogInAsync("boss3");
+        int id;
+        using (var scope = _host.Services.CreateScope())
+        {
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<User>>();
+            var staff = new User { UserName = "staff1", Email = "staff1@example.com", PhoneNumber = "0900000014", CreatedTime = DateTimeOffset.Now };
+            await users.CreateAsync(staff, Password);
+            id = staff.Id;
+        }
+        Assert.Equal(1, (int?)JObject.Parse(await (await client.PutAsJsonAsync("/api/User/Lock", new { Id = id })).Content.ReadAsStringAsync())["Result"]);
+        var unlocked = JObject.Parse(await (await client.PutAsJsonAsync("/api/User/UnLock", new { Id = id })).Content.ReadAsStringAsync());
+        Assert.Equal(1, (int?)unlocked["Result"]);
+        using (var scope = _host.Services.CreateScope())
+        {
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<User>>();
+            Assert.False(await users.IsLockedOutAsync((await users.FindByIdAsync(id.ToString()))!));
+        }
+
+        var docs = JArray.Parse(await client.GetStringAsync("/api/Doc/GetApiDocs"));
+        var note = Assert.Single(docs, d => (string?)d["Name"] == "Doc");
+        var detail = JObject.Parse(await client.GetStringAsync($"/api/Doc/GetDocDetail?path={note["RelativePath"]}"));
+        Assert.Contains("GetApiDocs", (string?)detail["content"]);
+    }
 }

@@ -699,20 +699,17 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Identity
             var user = await _userManager.FindByIdAsync(model.Id.ToString());
             if (user != null && user.Id > 0)
             {
-                // Disabling lockout is enough to unlock, because IsLockedOutAsync then returns
-                // false whatever the end date is.
+                // The end date is cleared first: Identity refuses to set it once lockout is off.
+                var unlockResult = await _userManager.SetLockoutEndDateAsync(user, null);
+                if (!unlockResult.Succeeded)
+                {
+                    var error = await BuildError(unlockResult); return error;
+                }
+                // Disabling lockout then keeps IsLockedOutAsync false whatever the end date is.
                 var setLockoutEnable = await _userManager.SetLockoutEnabledAsync(user, false);
                 if (!setLockoutEnable.Succeeded)
                 {
                     var error = await BuildError(setLockoutEnable); return error;
-                }
-                // The end date is still pushed twenty years ahead. The account stays usable only
-                // while LockoutEnabled remains false; turning it back on re-locks the account
-                // immediately.
-                var unlockResult = await _userManager.SetLockoutEndDateAsync(user, DateTimeOffset.Now.AddYears(20));
-                if (!unlockResult.Succeeded)
-                {
-                    var error = await BuildError(unlockResult); return error;
                 }
                 var userResult = await UpdateCommonUser(user, model.UpdatedBy, model.UpdatedByUserName); return userResult;
             }
