@@ -8,23 +8,23 @@ namespace Lada.Framework.Data.Enums;
 /// cancelled orders by that number.
 /// Dispatch, as the deploy lists, DeployConfigFactory and the driver app check it: a new order is
 /// New (also the pickup list's Waiting/CreateLocal, AssignPickup's Created and the driver app's
-/// Processing, whose number 5 the order procedures keep) until the driver picks it up; picked up
-/// it is Shipping (the delivery deploy's Sending); delivered it is Delivered (SuccessDeliver).
+/// Processing) until the driver picks it up; picked up it is Shipping (the delivery deploy's
+/// Sending); delivered it is Delivered (SuccessDeliver).
 /// </summary>
 public enum OrderStatus
 {
     [Description("Chưa xác định")] Unspecified = 0,
-    [Description("Chờ xử lý")] Pending = 2,
-    [Description("Đã xác nhận")] Confirm = 3,
-    Confirmed = Confirm,
-    [Description("Đã duyệt")] Approved = 4,
-    [Description("Mới tạo")] New = 5,
+    [Description("Mới tạo")] New = 1,
     NEW = New,
     Mới = New,
     Created = New,
     CreateLocal = New,
     Waiting = New,
     Processing = New,
+    [Description("Chờ xử lý")] Pending = 2,
+    [Description("Đã xác nhận")] Confirm = 3,
+    Confirmed = Confirm,
+    [Description("Đã duyệt")] Approved = 4,
     [Description("Đang vận chuyển")] Shipping = 6,
     Sending = Shipping,
     [Description("Giao thành công")] Delivered = 7,

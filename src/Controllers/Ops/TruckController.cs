@@ -121,8 +121,10 @@ namespace Soldevel.BackEnd.Controllers.Ops
 
         [HttpPost("CreateOrUpdate")]
         [Authorize(Roles = "Truck.CreateOrUpdate")]
-        public async Task<IActionResult> CreateOrUpdate([FromForm] TruckModel model)
+        public async Task<IActionResult> CreateOrUpdate([FromForm(Name = "")] TruckModel model)
         {
+            // The form's fields bind by their own names: the truck's "Model" field must not be
+            // taken for the "model" parameter's prefix, which would leave every other field unbound.
             var result = await _truckService.CreateOrUpdate(model);
             return Ok(result);
         }

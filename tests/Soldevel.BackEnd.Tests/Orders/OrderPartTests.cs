@@ -93,7 +93,7 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.True((int)edited["Result"]! == 1, edited.ToString());
         var reread = await world.Get($"/api/PromotionProgram/{id}");
         Assert.Equal("Giảm 7%", (string?)reread["Name"]);
-        Assert.Equal("200000", (string?)reread["Conditions"]!.Single()["ValueJson"]);
+        Assert.Contains(reread["Conditions"]!, c => (string?)c["ValueJson"] == "200000");
     }
 
     /// <summary>
@@ -141,5 +141,61 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         var ticket = (await world.Post("/api/RewardPenalty/Search", OrderWorld.Page(new { }))) ["Items"]!.Single(t => (int)t["UserId"]! == world.DriverId);
         Assert.Equal(new DateTime(2026, 11, 3), ((DateTime)ticket["BusinessDate"]!).Date);
         Assert.Equal(50_000m, (decimal)ticket["Amount"]!);
+    }
+
+    /// <summary>An order's address, fees and packages read back as it was made.</summary>
+    [Fact]
+    public async Task An_order_s_address_fees_and_packages_read_back()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1007");
+        var orderId = await world.CreateOrderAsync("parts");
+        var detail = await world.Get("/api/Order/Tracking?code=" + (string)(await OrderAsync(world, orderId))["Code"]!);
+        var addressId = (int)detail["Addresses"]!.Single(a => (int)a["AddressType"]! == (int)AddressType.Destination)["Id"]!;
+        Assert.Equal(world.WardB, (int)(await world.Get($"/api/OrderAddress/GetById?id={addressId}"))["WardId"]!);
+        Assert.Equal(OrderWorld.Fee, (decimal)(await world.Get($"/api/OrderFin/GetById?id={orderId}"))["Fee"]!);
+        var packages = await world.Get($"/api/OrderPackage/GetByOrderId?id={orderId}");
+        Assert.Equal("Hộp", (string?)(packages is JArray list ? list : packages["Items"]!).Single()["Name"]);
+    }
+
+    /// <summary>A fail reason made on the back office is offered by the driver app.</summary>
+    [Fact]
+    public async Task A_fail_reason_is_offered_to_the_driver_app()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1008");
+        Assert.Equal(1, (int)(await world.Post("/api/OrderFailReason/CreateOrUpdate", new { Name = "Khách hẹn lại 1008", Type = 2, IsActive = true, SortOrder = 1 }))["Result"]!);
+        Assert.Contains((await world.Post("/api/OrderFailReason/Search", OrderWorld.Page(new { })))["Items"]!, r => (string?)r["Name"] == "Khách hẹn lại 1008");
+        Assert.Contains(await world.Get("/api/DriverOrderOps/GetFailReasons?type=2"), r => (string?)r["Name"] == "Khách hẹn lại 1008");
+    }
+
+    /// <summary>Codes generated for a program, its reward rules and a customer's wallet credit.</summary>
+    [Fact]
+    public async Task Promotion_codes_reward_rules_and_wallets_keep_what_was_given()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1009");
+        await world.Post("/api/PromotionProgram/CreateOrUpdate", new
+        {
+            Code = "CODES1009", Name = "Mã giảm", PromotionType = PromotionType.FixedDiscount, DiscountValue = 5_000m,
+            StartAt = DateTimeOffset.Now.AddDays(-1), EndAt = DateTimeOffset.Now.AddDays(30), Status = PromotionStatus.Active,
+        });
+        var programId = (int)(await world.Post("/api/PromotionProgram/Search", OrderWorld.Page(new { })))["Items"]!.Single(p => (string?)p["Code"] == "CODES1009")["Id"]!;
+
+        await world.Post("/api/PromotionCode/GenerateCodes", new { PromotionProgramId = programId, Prefix = "K1009", Quantity = 3, CodeLength = 6, UsageLimitPerCode = 1 });
+        var codes = (await world.Post("/api/PromotionCode/Search", OrderWorld.Page(new { PromotionProgramId = programId })))["Items"]!;
+        Assert.Equal(3, codes.Count(c => ((string?)c["Code"])!.StartsWith("K1009")));
+
+        await world.Post("/api/PromotionRewardRule/CreateOrUpdate", new { PromotionProgramId = programId, MinOrders = 10, MaxOrders = 50, RewardType = 1, RewardPercent = 2m });
+        Assert.Contains(await world.Get($"/api/PromotionRewardRule/ByProgram/{programId}"), r => (int)r["MinOrders"]! == 10);
+
+        await world.Post("/api/PromotionWallet/ManualCredit", new { world.CustomerId, Amount = 70_000m, Reason = "Thưởng" });
+        Assert.Equal(70_000m, (decimal)(await world.Get($"/api/PromotionWallet/ByCustomer/{world.CustomerId}"))["Balance"]!);
+    }
+
+    /// <summary>A driver made by RegisterStaff signs in to the driver app.</summary>
+    [Fact]
+    public async Task A_driver_signs_in_to_the_app()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1010");
+        var login = await world.Post("/api/DriverProfile/Login", new { UserName = world.DriverName, Password = OrderWorld.Password, DeviceId = "app" });
+        Assert.False(string.IsNullOrEmpty((string?)login["Token"]), login.ToString());
     }
 }

@@ -1,9 +1,8 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Text.Json;
 using Lada.Framework.Data.Domains.Identity;
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
-using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Soldevel.BackEnd.Infrastructures.Startup;
@@ -12,14 +11,16 @@ using Soldevel.BackEnd.Tests.Startup;
 namespace Soldevel.BackEnd.Tests.Orders;
 
 /// <summary>
-/// What an order needs, made through the endpoints by a signed-in Founder (holding every role the
-/// endpoints name): an active agency he works in, two of its wards 5 km apart, a route, a customer
+/// What an order needs, made through the endpoints by a signed-in Founder: an active agency he
+/// works in, two of its wards, a route for their distance (a band of the world's own), a customer
 /// with its own price list (30,000 up to 100 kg) and a driver of the agency.
 /// </summary>
 public sealed class OrderWorld
 {
     public const decimal Fee = 30_000m;
-    private const string Password = "World-Test-9x";
+    /// <summary>Member names as written: the searches read their filters by name.</summary>
+    private static readonly JsonSerializerOptions AsWritten = new();
+    public const string Password = "World-Test-9x";
     public required HttpClient Client { get; init; }
     public required string Tag { get; init; }
     public int AgencyId { get; private set; }
@@ -27,29 +28,32 @@ public sealed class OrderWorld
     public int WardB { get; private set; }
     public int CustomerId { get; private set; }
     public int DriverId { get; private set; }
+    public int BossId { get; private set; }
     public string DriverName => "drv" + Tag;
 
     public static async Task<OrderWorld> CreateAsync(ProgramHost host, string tag)
     {
         var boss = "boss" + tag;
         await FounderBootstrap.CreateFounderAsync(host.Services, boss, boss + "@example.com", "090" + tag.PadLeft(7, '0'), Password);
-        await GrantEveryRoleAsync(host, boss);
         var world = new OrderWorld { Client = await LoginAsync(host, boss, Password), Tag = tag };
         world.AgencyId = (int)(await world.Post("/api/Agency/CreateOrUpdate", new { Code = "A" + tag, Name = "Bưu cục " + tag, Status = 1 }))["Id"]!;
         await world.Put("/api/Agency/UpdateStatus", new { Id = world.AgencyId, NewStatus = 3 });
         world.WardA = (int)(await world.Post("/api/Location/CreateOrUpdate", new { Name = "Phường A" + tag, AgencyId = world.AgencyId, Level = 3, LevelType = 3, Type = 3 }))["Id"]!;
         world.WardB = (int)(await world.Post("/api/Location/CreateOrUpdate", new { Name = "Phường B" + tag, AgencyId = world.AgencyId, Level = 3, LevelType = 3, Type = 3 }))["Id"]!;
-        await world.Post("/api/EndPoints/CreateOrUpdate", new { StartId = world.WardA, EndId = world.WardB, Distance = 5000 });
-        var routeId = (int)(await world.Post("/api/Route/CreateOrUpdate", new { Name = "Tuyến " + tag, DistanceMin = 0, DistanceMax = 100_000 }))["Id"]!;
+        // Each world has a distance band of its own, so its wards' distance picks its route.
+        var band = int.Parse(tag) * 10;
+        await world.Post("/api/EndPoints/CreateOrUpdate", new { StartId = world.WardA, EndId = world.WardB, Distance = band + 5 });
+        var routeId = (int)(await world.Post("/api/Route/CreateOrUpdate", new { Name = "Tuyến " + tag, DistanceMin = band, DistanceMax = band + 9 }))["Id"]!;
         world.CustomerId = (int)(await world.Post("/api/Customer/CreateOrUpdate", new { FullName = "Khách " + tag, PhoneNumber = "091" + tag.PadLeft(7, '0'), UseCustomPriceList = true }))["Id"]!;
         await world.Put("/api/Price/UpdatePriceList", new
         {
             CustomerId = world.CustomerId, PriceType = 1,
             PriceList = new[] { new { RouteId = routeId, MinWeight = 0, MaxWeight = 100_000, Value = Fee, PriceType = 1 } }
         });
-        var bossId = (int)(await world.Post("/api/User/SearchStaff", Page(new { Keyword = boss })))["Items"]![0]!["Id"]!;
-        await world.Put("/api/User/UpdateStaff", new { Id = bossId, UserName = boss, FullName = "Boss " + tag, PhoneNumber = "090" + tag.PadLeft(7, '0'), Email = boss + "@example.com", AgencyId = world.AgencyId });
-        await world.Post("/api/User/RegisterStaff", new { UserName = world.DriverName, Password, FullName = "Tài xế " + tag, PhoneNumber = "092" + tag.PadLeft(7, '0'), AgencyId = world.AgencyId });
+        using (var scope = host.Services.CreateScope())
+            world.BossId = (await scope.ServiceProvider.GetRequiredService<UserManager<User>>().FindByNameAsync(boss))!.Id;
+        await world.Put("/api/User/UpdateStaff", new { Id = world.BossId, UserName = boss, FullName = "Boss " + tag, PhoneNumber = "090" + tag.PadLeft(7, '0'), Email = boss + "@example.com", AgencyId = world.AgencyId });
+        await world.Post("/api/User/RegisterStaff", new { UserName = world.DriverName, Password, FullName = "Tài xế " + tag, PhoneNumber = "092" + tag.PadLeft(7, '0'), Email = world.DriverName + "@example.com", AgencyId = world.AgencyId });
         world.DriverId = (int)(await world.Post("/api/User/SearchStaff", Page(new { Keyword = world.DriverName })))["Items"]![0]!["Id"]!;
         return world;
     }
@@ -73,8 +77,9 @@ public sealed class OrderWorld
     public static object Page(object predicate) => new { Pagination = new { Start = 0, Number = 50 }, Sort = new { }, Search = new { PredicateObject = predicate } };
 
     public async Task<JToken> Get(string url) => await ReadAsync(await Client.GetAsync(url), url);
-    public async Task<JToken> Post(string url, object body) => await ReadAsync(await Client.PostAsJsonAsync(url, body), url);
-    public async Task<JToken> Put(string url, object body) => await ReadAsync(await Client.PutAsJsonAsync(url, body), url);
+    public async Task<JToken> Post(string url, object body) => await ReadAsync(await Client.PostAsJsonAsync(url, body, AsWritten), url);
+    public async Task<JToken> Put(string url, object body) => await ReadAsync(await Client.PutAsJsonAsync(url, body, AsWritten), url);
+    public async Task<JToken> PostForm(string url, Dictionary<string, string> fields) => await ReadAsync(await Client.PostAsync(url, new FormUrlEncodedContent(fields)), url);
 
     private static async Task<JToken> ReadAsync(HttpResponseMessage response, string url)
     {
@@ -89,22 +94,5 @@ public sealed class OrderWorld
         var login = JObject.Parse(await (await client.PostAsJsonAsync("/api/Account/Login", new { UserName = userName, Password = password, DeviceId = "test" })).Content.ReadAsStringAsync());
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)login["Token"]);
         return client;
-    }
-
-    /// <summary>Gives the user every role an endpoint names (as the start test does).</summary>
-    public static async Task GrantEveryRoleAsync(ProgramHost host, string userName)
-    {
-        var names = host.Services.GetRequiredService<EndpointDataSource>().Endpoints
-            .SelectMany(e => e.Metadata.GetOrderedMetadata<AuthorizeAttribute>())
-            .SelectMany(a => (a.Roles ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
-            .Distinct().ToList();
-        using var scope = host.Services.CreateScope();
-        var roles = scope.ServiceProvider.GetRequiredService<RoleManager<Role>>();
-        foreach (var name in names)
-            if (await roles.FindByNameAsync(name) == null)
-                await roles.CreateAsync(new Role { Name = name });
-        var users = scope.ServiceProvider.GetRequiredService<UserManager<User>>();
-        var user = await users.FindByNameAsync(userName);
-        await users.AddToRolesAsync(user!, names.Except(await users.GetRolesAsync(user!)));
     }
 }

@@ -1,0 +1,137 @@
+using Lada.Framework.Data.Enums;
+using Newtonsoft.Json.Linq;
+using Soldevel.BackEnd.Tests.Orders;
+using Soldevel.BackEnd.Tests.Startup;
+
+namespace Soldevel.BackEnd.Tests.Ops;
+
+/// <summary>
+/// Operations, trucks and KPI through the real program, on orders, trucks and staff made through
+/// the endpoints.
+/// </summary>
+public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>
+{
+    private static readonly object AllLocations = OrderWorld.Page(new { LocationId = 0 });
+
+    private static async Task<JToken> OpsOfAsync(OrderWorld world, int orderId)
+        => (await world.Post("/api/Order/Search", OrderWorld.Page(new { world.CustomerId })))["Items"]!.Single(i => (int)i["Id"]! == orderId)["OrderOps"]!;
+
+    /// <summary>
+    /// A new order is on both pickup lists, is assigned to a courier, who then has it among his
+    /// orders in hand and may pick it up.
+    /// </summary>
+    [Fact]
+    public async Task A_new_order_is_led_from_the_pickup_list_to_its_courier()
+    {
+        var world = await OrderWorld.CreateAsync(host, "2001");
+        var orderId = await world.CreateOrderAsync("dispatch");
+        Assert.Contains((await world.Post("/api/Deploy/GetPickupOrders", AllLocations))["Items"]!, o => (int)o["Id"]! == orderId);
+        Assert.Contains((await world.Post($"/api/Deploy/GetOrders?deployType={(int)DeployType.PickUp}", AllLocations))["Items"]!, o => (int)o["Id"]! == orderId);
+
+        var assigned = await world.Post("/api/Deploy/AssignPickup", new { OrderIds = new[] { orderId }, UserId = world.BossId });
+        Assert.True((int)assigned["Result"]! == 1, assigned.ToString());
+        var ops = await OpsOfAsync(world, orderId);
+        Assert.Equal((int)OrderPhysicalStatus.WaitPickUp, (int)ops["PhysicalStatus"]!);
+        Assert.Equal(world.BossId, (int)ops["PicId"]!);
+        Assert.Contains((await world.Post("/api/DriverOrder/SearchActiveOrders", OrderWorld.Page(new { })))["Items"]!, o => (int)o["Id"]! == orderId);
+
+        // The driver app's pickup accepts the assigned order (its status change is the procedure's).
+        var pickup = await world.PostForm("/api/DriverOrderOps/Pickup", new() { ["Id"] = orderId.ToString() });
+        Assert.DoesNotContain("Trạng thái cập nhật không hợp lệ", pickup.ToString());
+    }
+
+    [Fact]
+    public async Task Route_search_lists_a_route_with_its_dates()
+    {
+        var world = await OrderWorld.CreateAsync(host, "2002");
+        var route = (await world.Post("/api/Route/Search", OrderWorld.Page(new { Keyword = "Tuyến 2002" })))["Items"]!.Single();
+        Assert.Equal(20_029, (int)route["DistanceMax"]!);
+        Assert.Equal(DateTime.Today, ((DateTimeOffset)route["CreatedTime"]!).LocalDateTime.Date);
+    }
+
+    /// <summary>A garage, a component type and a truck's component are created and listed.</summary>
+    [Fact]
+    public async Task Garage_component_type_and_component_are_created()
+    {
+        var world = await OrderWorld.CreateAsync(host, "2003");
+        var truckId = await TruckAsync(world, "29C-20031");
+        Assert.Equal(1, (int)(await world.Post("/api/TruckMaintenance/GarageCreateOrUpdate", new { Name = "Gara 2003", IsActive = true }))["Result"]!);
+        Assert.Contains((await world.Post("/api/TruckMaintenance/GarageSearch", OrderWorld.Page(new { })))["Items"]!, g => (string?)g["Name"] == "Gara 2003");
+
+        Assert.Equal(1, (int)(await world.Post("/api/TruckMaintenance/ComponentTypeCreateOrUpdate", new { Code = "LOP2003", Name = "Lốp 2003", DefaultLifespanKm = 40_000, IsActive = true, QuantityPerTruck = "6", ReferenceCost = "0", Note = "" }))["Result"]!);
+        var typeId = (int)(await world.Post("/api/TruckMaintenance/ComponentTypeSearch", OrderWorld.Page(new { })))["Items"]!.Single(t => (string?)t["Code"] == "LOP2003")["Id"]!;
+
+        var component = await world.Post("/api/TruckMaintenance/ComponentCreateOrUpdate", new { TruckId = truckId, ComponentTypeId = typeId, Position = 0, IsActive = true, InstalledOdo = 1000, Note = "" });
+        Assert.True((int)component["Result"]! == 1, component.ToString());
+        Assert.Contains((await world.Post("/api/TruckMaintenance/ComponentSearch", OrderWorld.Page(new { })))["Items"]!, c => (int)c["ComponentTypeId"]! == typeId);
+    }
+
+    /// <summary>Spec attributes, maintenance attributes and maintenances made are found by their searches.</summary>
+    [Fact]
+    public async Task Truck_searches_list_what_was_made()
+    {
+        var world = await OrderWorld.CreateAsync(host, "2004");
+        var truckId = await TruckAsync(world, "29C-20041");
+        await world.Post("/api/Truck/TruckSpecAttrCreateOrUpdate", new { Name = "Tải trọng 2004" });
+        Assert.Contains((await world.Post("/api/Truck/TruckSpecAttrSearch", OrderWorld.Page(new { })))["Items"]!, a => (string?)a["Name"] == "Tải trọng 2004");
+        await world.Post("/api/Truck/TruckMaintAttrCreateOrUpdate", new { Name = "Thay dầu 2004" });
+        Assert.Contains((await world.Post("/api/Truck/TruckMaintAttrSearch", OrderWorld.Page(new { })))["Items"]!, a => (string?)a["Name"] == "Thay dầu 2004");
+
+        var maint = await world.Post("/api/Truck/TruckMaintCreateOrUpdate", new
+        {
+            world.AgencyId, TruckId = truckId, Title = "Bảo dưỡng 2004", Description = "", GarageName = "", GarageAddress = "", GaragePhone = "", InvoiceUrl = "",
+            Cost = 1_500_000m, StartTime = DateTimeOffset.Now, EndTime = DateTimeOffset.Now, NextTime = DateTimeOffset.Now.AddMonths(3),
+        });
+        Assert.True((int)maint["Result"]! == 1, maint.ToString());
+        var found = (await world.Post("/api/Truck/TruckMaintSearch", OrderWorld.Page(new { })))["Items"]!.Single(m => (string?)m["Title"] == "Bảo dưỡng 2004");
+        Assert.Equal(1_500_000m, (decimal)found["Cost"]!);
+    }
+
+    /// <summary>Staff made by RegisterStaff are offered as KPI subjects.</summary>
+    [Fact]
+    public async Task Kpi_subjects_list_registered_staff()
+    {
+        var world = await OrderWorld.CreateAsync(host, "2005");
+        var subjects = await world.Get($"/api/KpiAssignment/Subjects?subjectKind={(int)KpiSubjectKind.Employee}&keyword={world.DriverName}");
+        Assert.Contains(subjects, s => (int)s["Id"]! == world.DriverId);
+    }
+
+    /// <summary>
+    /// A manual metric assigned to a staff member for this month shows in the progress, the
+    /// period's close window and the reviews; a bonus policy is kept with its tiers.
+    /// </summary>
+    [Fact]
+    public async Task A_kpi_metric_is_assigned_tracked_and_reviewed()
+    {
+        var world = await OrderWorld.CreateAsync(host, "2006");
+        var now = DateTime.Now;
+        Assert.Equal(1, (int)(await world.Post("/api/KpiMetric/CreateOrUpdate", new { Code = "M2006", Name = "Số đơn 2006", Unit = "đơn", ApplicableTo = KpiSubjectKind.Employee, SourceType = 1, Direction = 1, IsActive = true }))["Result"]!);
+        var metricId = (int)(await world.Post("/api/KpiMetric/Search", OrderWorld.Page(new { })))["Items"]!.Single(m => (string?)m["Code"] == "M2006")["Id"]!;
+
+        var assigned = await world.Post("/api/KpiAssignment/CreateOrUpdate", new { MetricId = metricId, SubjectKind = KpiSubjectKind.Employee, SubjectId = world.DriverId, PeriodYear = now.Year, PeriodMonth = now.Month, TargetValue = 120m, Weight = 100m, CapPercent = 120m });
+        Assert.True((int)assigned["Result"]! == 1, assigned.ToString());
+        Assert.Contains((await world.Post("/api/KpiAssignment/Search", OrderWorld.Page(new { })))["Items"]!, a => (int)a["MetricId"]! == metricId && (decimal)a["TargetValue"]! == 120m);
+        var progress = await world.Get($"/api/kpi/progress?periodYear={now.Year}&periodMonth={now.Month}&subjectKind={(int)KpiSubjectKind.Employee}&subjectId={world.DriverId}");
+        Assert.Contains("M2006", progress.ToString());
+        var window = await world.Get($"/api/kpi/period-close/window?periodYear={now.Year}&periodMonth={now.Month}");
+        Assert.NotEqual(JTokenType.Null, window.Type);
+
+        var review = await world.Post("/api/KpiPeriodicReview/CreateOrUpdate", new { SubjectKind = KpiSubjectKind.Employee, SubjectId = world.DriverId, PeriodType = 1, PeriodYear = now.Year, PeriodIndex = (now.Month + 2) / 3, Rating = 4, ReviewNote = "Tốt" });
+        Assert.True((int)review["Result"]! == 1, review.ToString());
+        Assert.Contains((await world.Post("/api/KpiPeriodicReview/Search", OrderWorld.Page(new { })))["Items"]!, r => (int)r["SubjectId"]! == world.DriverId);
+
+        var policy = await world.Post("/api/KpiBonus/CreateOrUpdatePolicy", new { Name = "Thưởng 2006", Mode = 1, IsActive = true, Tiers = new[] { new { MinScore = 80m, BonusAmount = 500_000m } } });
+        Assert.True((int)policy["Result"]! == 1, policy.ToString());
+        Assert.Contains((await world.Post("/api/KpiBonus/SearchPolicy", OrderWorld.Page(new { })))["Items"]!, p => (string?)p["Name"] == "Thưởng 2006");
+    }
+
+    private static async Task<int> TruckAsync(OrderWorld world, string plate)
+    {
+        var created = await world.PostForm("/api/Truck/CreateOrUpdate", new()
+        {
+            ["LicensePlate"] = plate, ["Brand"] = "Hino", ["Model"] = "300", ["AgencyId"] = world.AgencyId.ToString(), ["RegistrationInfo"] = "",
+        });
+        Assert.True((int)created["Result"]! == 1, created.ToString());
+        return (int)(await world.Post("/api/Truck/TruckSearch", OrderWorld.Page(new { Keyword = plate })))["Items"]!.Single(t => (string?)t["LicensePlate"] == plate)["Id"]!;
+    }
+}
