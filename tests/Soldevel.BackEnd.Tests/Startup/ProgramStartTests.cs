@@ -109,8 +109,7 @@ public class ProgramStartTests : IClassFixture<ProgramHost>
     private static readonly string[] SqlServerOnly =
     [
         "/api/FinanceReport/CustomerAr/Search", "/api/FinanceReport/CodDebtByCustomer/Search",
-        "/api/RevenueReport/OrderRevenueByTeam/Export", "/api/OrderFinReport/", "/api/FuelRefillReport/Export",
-        "/api/FuelCard/ExportRefillsExcel", "/api/Cashier/Search", "/api/CustomerReconciliationSlip/GetCustomersOverview"
+        "/api/OrderFinReport/", "/api/FuelCard/ExportRefillsExcel", "/api/Cashier/Search", "/api/CustomerReconciliationSlip/GetCustomersOverview"
     ];
 
     [Fact]
