@@ -34,6 +34,8 @@ public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal((int)OrderPhysicalStatus.WaitPickUp, (int)ops["PhysicalStatus"]!);
         Assert.Equal(world.BossId, (int)ops["PicId"]!);
         Assert.Contains((await world.Post("/api/DriverOrder/SearchActiveOrders", OrderWorld.Page(new { })))["Items"]!, o => (int)o["Id"]! == orderId);
+        Assert.Contains((await world.Post("/api/Operation/Search", OrderWorld.Page(new { })))["Items"]!, o => (int)o["Id"]! == orderId);
+        Assert.Equal(orderId, (int)(await world.Get($"/api/DriverApp/GetOrder/{orderId}"))["Id"]!);
 
         // The driver app's pickup accepts the assigned order (its status change is the procedure's).
         var pickup = await world.PostForm("/api/DriverOrderOps/Pickup", new() { ["Id"] = orderId.ToString() });
@@ -57,8 +59,9 @@ public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         var truckId = await TruckAsync(world, "29C-20031");
         Assert.Equal(1, (int)(await world.Post("/api/TruckMaintenance/GarageCreateOrUpdate", new { Name = "Gara 2003", IsActive = true }))["Result"]!);
         Assert.Contains((await world.Post("/api/TruckMaintenance/GarageSearch", OrderWorld.Page(new { })))["Items"]!, g => (string?)g["Name"] == "Gara 2003");
+        Assert.Contains((await world.Get("/api/DriverTruck/GetTrucksByAgency"))["Items"]!, t => (int)t["Id"]! == truckId);
 
-        Assert.Equal(1, (int)(await world.Post("/api/TruckMaintenance/ComponentTypeCreateOrUpdate", new { Code = "LOP2003", Name = "Lốp 2003", DefaultLifespanKm = 40_000, IsActive = true, QuantityPerTruck = "6", ReferenceCost = "0", Note = "" }))["Result"]!);
+        Assert.Equal(1, (int)(await world.Post("/api/TruckMaintenance/ComponentTypeCreateOrUpdate", new { Code = "LOP2003", Name = "Lốp 2003", GroupType = 2, DefaultLifespanKm = 40_000, IsActive = true, QuantityPerTruck = "6", ReferenceCost = "0", Note = "" }))["Result"]!);
         var typeId = (int)(await world.Post("/api/TruckMaintenance/ComponentTypeSearch", OrderWorld.Page(new { })))["Items"]!.Single(t => (string?)t["Code"] == "LOP2003")["Id"]!;
 
         var component = await world.Post("/api/TruckMaintenance/ComponentCreateOrUpdate", new { TruckId = truckId, ComponentTypeId = typeId, Position = 0, IsActive = true, InstalledOdo = 1000, Note = "" });

@@ -154,7 +154,7 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal(world.WardB, (int)(await world.Get($"/api/OrderAddress/GetById?id={addressId}"))["WardId"]!);
         Assert.Equal(OrderWorld.Fee, (decimal)(await world.Get($"/api/OrderFin/GetById?id={orderId}"))["Fee"]!);
         var packages = await world.Get($"/api/OrderPackage/GetByOrderId?id={orderId}");
-        Assert.Equal("Hộp", (string?)(packages is JArray list ? list : packages["Items"]!).Single()["Name"]);
+        Assert.Equal("Hộp", (string?)packages["Packages"]!.Single()["Name"]);
     }
 
     /// <summary>A fail reason made on the back office is offered by the driver app.</summary>
@@ -190,12 +190,40 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal(70_000m, (decimal)(await world.Get($"/api/PromotionWallet/ByCustomer/{world.CustomerId}"))["Balance"]!);
     }
 
-    /// <summary>A driver made by RegisterStaff signs in to the driver app.</summary>
+    /// <summary>A driver made by RegisterStaff signs in to the driver app, which reads a text aloud.</summary>
     [Fact]
-    public async Task A_driver_signs_in_to_the_app()
+    public async Task A_driver_signs_in_to_the_app_which_reads_aloud()
     {
         var world = await OrderWorld.CreateAsync(host, "1010");
         var login = await world.Post("/api/DriverProfile/Login", new { UserName = world.DriverName, Password = OrderWorld.Password, DeviceId = "app" });
         Assert.False(string.IsNullOrEmpty((string?)login["Token"]), login.ToString());
+        var spoken = (await world.Post("/api/Tts/Batch", new { Texts = new[] { "Giao hàng thành công" } }))["Items"]!.Single();
+        Assert.Equal("Giao hàng thành công", (string?)spoken["Text"]);
+        Assert.True((bool)spoken["Ready"]! && ((string?)spoken["Audio"])!.Length > 100);
+    }
+
+    /// <summary>An automatic penalty config, a premise and a premise scoring criterion are kept as given.</summary>
+    [Fact]
+    public async Task Penalty_configs_premises_and_their_criteria_are_kept()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1011");
+        var config = await world.Post("/api/AutoPenaltyConfig/CreateOrUpdate", new
+        {
+            IsEnabled = true, CutoffTimeNextDay = "10:00:00", ResetPolicy = ResetPolicy.Monthly, MaxAmnestyPerCycle = 2, ChangeReason = "Thiết lập",
+            Levels = new[] { new { FromCount = 1, ToCount = 3, ActionType = 1, PenaltyAmount = 20_000m } },
+        });
+        Assert.True((int)config["Result"]! == 1, config.ToString());
+        Assert.Contains((await world.Post("/api/AutoPenaltyConfig/Search", OrderWorld.Page(new { })))["Items"]!, c => (int)c["MaxAmnestyPerCycle"]! == 2);
+
+        var premise = await world.PostForm("/api/Premise/CreateOrUpdate", new()
+        {
+            ["AgencyId"] = world.AgencyId.ToString(), ["Code"] = "MB1011", ["CityId"] = "1", ["DistrictId"] = "1", ["WardId"] = world.WardA.ToString(), ["AddressDetail"] = "12 Phố",
+        });
+        Assert.True((int)premise["Result"]! == 1, premise.ToString());
+        Assert.Contains((await world.Post("/api/Premise/Search", OrderWorld.Page(new { })))["Items"]!, p => (string?)p["Code"] == "MB1011");
+
+        var criteria = await world.Post("/api/PremiseScoring/CreateOrUpdateCriteria", new { Name = "Mặt tiền 1011", CriteriaType = 0, IsActive = true, Options = new[] { new { Label = "Rộng", Score = 5 } } });
+        Assert.True((int)criteria["Result"]! == 1, criteria.ToString());
+        Assert.Contains(await world.Get("/api/PremiseScoring/GetAllActiveCriteria"), c => (string?)c["Name"] == "Mặt tiền 1011");
     }
 }
