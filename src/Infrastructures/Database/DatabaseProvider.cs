@@ -43,7 +43,7 @@ public static class DatabaseProvider
 
     public static IDbConnection CreateConnection(IConfiguration configuration, string connectionString)
         => IsPostgreSql(configuration)
-            ? new NpgsqlConnection(connectionString)
+            ? new ListExpandingNpgsqlConnection(connectionString)
             : new global::Microsoft.Data.SqlClient.SqlConnection(connectionString);
 
     public static IGlobalConfiguration UseConfiguredStorage(this IGlobalConfiguration hangfire,
