@@ -8,12 +8,15 @@ namespace Soldevel.BackEnd.Infrastructures.Database;
 /// The PostgreSQL path's IDbConnection: an NpgsqlConnection under another type name. Dapper hands a
 /// list to an NpgsqlConnection as one array parameter, which leaves the code's SQL Server form
 /// <c>WHERE Id IN @Ids</c> as <c>IN $1</c>, a syntax error; to any other connection it expands the
-/// list into <c>IN (@Ids1, @Ids2 ...)</c>, as on SQL Server. Everything else goes to the inner
-/// connection, whose commands Npgsql runs as usual.
+/// list into <c>IN (@Ids1, @Ids2 ...)</c>, as on SQL Server. Dapper looks at the command's
+/// connection, so the commands are wrapped too (<see cref="ListExpandingNpgsqlCommand"/>);
+/// everything else goes to the inner connection and commands, which Npgsql runs as usual.
 /// </summary>
 public sealed class ListExpandingNpgsqlConnection(string connectionString) : DbConnection
 {
     private readonly NpgsqlConnection _inner = new(connectionString);
+
+    internal NpgsqlConnection Inner => _inner;
 
     [System.Diagnostics.CodeAnalysis.AllowNull]
     public override string ConnectionString
@@ -31,7 +34,7 @@ public sealed class ListExpandingNpgsqlConnection(string connectionString) : DbC
     public override Task OpenAsync(CancellationToken cancellationToken) => _inner.OpenAsync(cancellationToken);
     public override void Close() => _inner.Close();
     protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => _inner.BeginTransaction(isolationLevel);
-    protected override DbCommand CreateDbCommand() => _inner.CreateCommand();
+    protected override DbCommand CreateDbCommand() => new ListExpandingNpgsqlCommand(this, _inner.CreateCommand());
 
     protected override void Dispose(bool disposing)
     {

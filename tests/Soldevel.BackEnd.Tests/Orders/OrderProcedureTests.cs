@@ -152,7 +152,8 @@ public class OrderProcedureTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal(1, (int)locations.Single(l => (int)l["LocationId"]! == wardId)["OrderCount"]!);
 
         var response = await client.PostAsJsonAsync("/api/Deploy/GetPickupOrders",
-            new { Pagination = new { Start = 0, Number = 10 }, Sort = new { }, Search = new { PredicateObject = new { LocationId = wardId } } });
+            new { Pagination = new { Start = 0, Number = 10 }, Sort = new { }, Search = new { PredicateObject = new { LocationId = wardId } } },
+            new System.Text.Json.JsonSerializerOptions()); // the search reads its keys as named (LocationId)
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, body);
         var item = JObject.Parse(body)["Items"]!.Single();
