@@ -1,34 +1,33 @@
--- Customers by their managing salesperson (Customer.ManagerId, @SaleIds a comma-separated list of
--- user ids; null means every salesperson) with their ordering as of @AsOfDate: the last order made
--- up to then, and the orders delivered successfully (Delivered or Completed) in the three months
--- before it. A customer with such an order is active; @IsActive, when given, keeps only the
--- active (true) or inactive (false) ones.
+-- The customers of the sales SaleIds (CSV of Customers.ManagerId; null = every sale) with their
+-- ordering as of AsOfDate: the orders created in the three months up to AsOfDate (OrderCount, not
+-- cancelled: OrderOps.Status 8, 56), the last order up to AsOfDate (LastOrderTime, DaysSinceLastOrder).
+-- A customer is active with at least one order delivered (Status 7, 9, 17, 21, 23, 53, 60) in those
+-- three months. IsActive keeps only the active (true) or inactive (false) ones; null keeps all.
 DROP FUNCTION IF EXISTS sp_GetActiveCustomersBySale(timestamptz, text, boolean);
-CREATE FUNCTION sp_GetActiveCustomersBySale("AsOfDate" timestamptz, "SaleIds" text, "IsActive" boolean)
-RETURNS TABLE("CustomerId" integer, "FullName" text, "PhoneNumber" text, "ManagerId" integer,
-    "ManagerUserName" text, "LastOrderTime" timestamptz, "DaysSinceLastOrder" integer,
-    "OrderCount" integer, "IsActive" boolean)
-LANGUAGE sql AS $$
-    WITH ids AS (
-        SELECT NULLIF(trim(x), '')::integer AS id FROM unnest(string_to_array(coalesce($2, ''), ',')) x
-    ), c AS (
-        SELECT c."Id", c."FullName", c."PhoneNumber", c."ManagerId",
-               (SELECT max(o."CreatedTime") FROM "Orders" o
-                 WHERE o."CustomerId" = c."Id" AND NOT o."IsDeleted" AND o."CreatedTime" <= $1) AS last_order,
-               (SELECT count(*) FROM "Orders" o JOIN "OrderOps" p ON p."Id" = o."Id"
-                 WHERE o."CustomerId" = c."Id" AND NOT o."IsDeleted"
-                   AND p."Status" IN (7, 9) -- OrderStatus.Delivered, Completed
-                   AND coalesce(p."DeliveryDate", o."CreatedTime") > $1 - interval '3 months'
-                   AND coalesce(p."DeliveryDate", o."CreatedTime") <= $1)::integer AS delivered
-          FROM "Customers" c
-         WHERE NOT c."IsDeleted"
-           AND (NOT EXISTS (SELECT 1 FROM ids WHERE id IS NOT NULL) OR c."ManagerId" IN (SELECT id FROM ids))
+CREATE FUNCTION sp_GetActiveCustomersBySale("AsOfDate" timestamptz, "SaleIds" text DEFAULT NULL, "IsActive" boolean DEFAULT NULL)
+RETURNS TABLE("CustomerId" integer, "FullName" text, "PhoneNumber" text, "ManagerId" integer, "ManagerUserName" text,
+              "LastOrderTime" timestamptz, "DaysSinceLastOrder" integer, "OrderCount" integer, "IsActive" boolean)
+LANGUAGE sql STABLE AS $$
+    WITH o AS (
+        SELECT o."CustomerId" AS customer_id,
+               max(o."CreatedTime") AS last_order,
+               count(*) FILTER (WHERE o."CreatedTime" > "AsOfDate" - interval '3 months')::integer AS n,
+               bool_or(o."CreatedTime" > "AsOfDate" - interval '3 months'
+                       AND COALESCE(op."Status", 0) IN (7,9,17,21,23,53,60)) AS active
+          FROM "Orders" o
+          LEFT JOIN "OrderOps" op ON op."Id" = o."Id"
+         WHERE NOT o."IsDeleted" AND COALESCE(op."Status", 0) NOT IN (8,56) AND o."CreatedTime" <= "AsOfDate"
+         GROUP BY o."CustomerId"
     )
-    SELECT c."Id", coalesce(c."FullName", '')::text, coalesce(c."PhoneNumber", '')::text, c."ManagerId",
-           coalesce(u."UserName", '')::text, c.last_order,
-           ($1::date - c.last_order::date)::integer, c.delivered, c.delivered > 0
-      FROM c
-      LEFT JOIN "AspNetUsers" u ON u."Id" = c."ManagerId"
-     WHERE $3 IS NULL OR (c.delivered > 0) = $3
-     ORDER BY c."ManagerId", c."Id";
+    SELECT c."Id", COALESCE(c."FullName", '')::text, COALESCE(c."PhoneNumber", '')::text, c."ManagerId",
+           COALESCE(m."UserName", '')::text, o.last_order,
+           (date_trunc('day', "AsOfDate")::date - o.last_order::date)::integer,
+           COALESCE(o.n, 0), COALESCE(o.active, false)
+      FROM "Customers" c
+      LEFT JOIN o ON o.customer_id = c."Id"
+      LEFT JOIN "AspNetUsers" m ON m."Id" = c."ManagerId"
+     WHERE NOT c."IsDeleted"
+       AND ("SaleIds" IS NULL OR c."ManagerId" = ANY (string_to_array("SaleIds", ',')::integer[]))
+       AND (sp_GetActiveCustomersBySale."IsActive" IS NULL OR COALESCE(o.active, false) = sp_GetActiveCustomersBySale."IsActive")
+     ORDER BY c."ManagerId", o.last_order DESC NULLS LAST, c."Id";
 $$;
