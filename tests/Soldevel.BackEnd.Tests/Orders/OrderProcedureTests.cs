@@ -21,6 +21,7 @@ namespace Soldevel.BackEnd.Tests.Orders;
 /// The order status, warehouse, dispatch and attendance jobs that run through the PostgreSQL
 /// routines of src/Database/PostgreSql, on the real program and a Founder who is also the driver.
 /// </summary>
+[Collection(Soldevel.BackEnd.Tests.Startup.ProgramCollection.Name)]
 public class OrderProcedureTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
     private const string Password = "Driver-Test-9x";

@@ -27,6 +27,7 @@ namespace Soldevel.BackEnd.Tests.Reports;
 /// The report routines on PostgreSQL: each test makes its own orders (or refills), on a day or an
 /// agency of its own, then reads the report's rows and totals through the program.
 /// </summary>
+[Collection(Soldevel.BackEnd.Tests.Startup.ProgramCollection.Name)]
 public class ReportRoutineTests : IClassFixture<ProgramHost>
 {
     private const string Password = "Report-Test-9x";

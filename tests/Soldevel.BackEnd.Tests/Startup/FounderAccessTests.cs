@@ -14,6 +14,7 @@ using Soldevel.BackEnd.Infrastructures.Startup;
 namespace Soldevel.BackEnd.Tests.Startup;
 
 /// <summary>What every screen rests on: who is let in, what a request must carry, the web root, case.</summary>
+[Collection(ProgramCollection.Name)]
 public class FounderAccessTests : IClassFixture<ProgramHost>
 {
     private const string Password = "Access-Test-9x";

@@ -48,6 +48,18 @@ public sealed class ProgramHost : WebApplicationFactory<Program>
     }
 }
 
+/// <summary>
+/// The classes that host the program run one after another, each with a host of its own: Hangfire
+/// keeps static state (its storage and log provider) from the host that configured it last, which
+/// a host disposed beside a running one would leave behind.
+/// </summary>
+[CollectionDefinition(Name)]
+public sealed class ProgramCollection
+{
+    public const string Name = "Program";
+}
+
+[Collection(ProgramCollection.Name)]
 public class ProgramStartTests : IClassFixture<ProgramHost>
 {
     private const string Password = "Start-Test-9x";
