@@ -9,6 +9,7 @@ namespace Soldevel.BackEnd.Tests.Ops;
 /// Operations, trucks and KPI through the real program, on orders, trucks and staff made through
 /// the endpoints.
 /// </summary>
+[Collection(ProgramCollection.Name)]
 public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
     private static readonly object AllLocations = OrderWorld.Page(new { LocationId = 0 });
@@ -17,8 +18,8 @@ public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         => (await world.Post("/api/Order/Search", OrderWorld.Page(new { world.CustomerId })))["Items"]!.Single(i => (int)i["Id"]! == orderId)["OrderOps"]!;
 
     /// <summary>
-    /// A new order is on both pickup lists, is assigned to a courier, who then has it among his
-    /// orders in hand and may pick it up.
+    /// A new order is on both pickup lists, is assigned to a courier, who has it among his orders in
+    /// hand and picks it up; it is then handed out for delivery and delivered.
     /// </summary>
     [Fact]
     public async Task A_new_order_is_led_from_the_pickup_list_to_its_courier()
@@ -37,9 +38,19 @@ public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Contains((await world.Post("/api/Operation/Search", OrderWorld.Page(new { })))["Items"]!, o => (int)o["Id"]! == orderId);
         Assert.Equal(orderId, (int)(await world.Get($"/api/DriverApp/GetOrder/{orderId}"))["Id"]!);
 
-        // The driver app's pickup accepts the assigned order (its status change is the procedure's).
         var pickup = await world.PostForm("/api/DriverOrderOps/Pickup", new() { ["Id"] = orderId.ToString() });
-        Assert.DoesNotContain("Trạng thái cập nhật không hợp lệ", pickup.ToString());
+        Assert.True((int)pickup["Result"]! == 1, pickup.ToString());
+        ops = await OpsOfAsync(world, orderId);
+        Assert.Equal(((int)OrderStatus.Shipping, (int)OrderPhysicalStatus.SuccessPickup), ((int)ops["Status"]!, (int)ops["PhysicalStatus"]!));
+
+        // Picked up, it is handed out for delivery, then delivered.
+        var handedOut = await world.Post($"/api/Deploy/Assign?deployType={(int)DeployType.Delivery}", new { OrderIds = new[] { orderId }, UserId = world.BossId });
+        Assert.True((int)handedOut["Result"]! == 1, handedOut.ToString());
+        Assert.Equal((int)OrderPhysicalStatus.Delivering, (int)(await OpsOfAsync(world, orderId))["PhysicalStatus"]!);
+        var delivered = await world.PostForm("/api/DriverOrderOps/Delivery", new() { ["Id"] = orderId.ToString() });
+        Assert.True((int)delivered["Result"]! == 1, delivered.ToString());
+        ops = await OpsOfAsync(world, orderId);
+        Assert.Equal(((int)OrderStatus.Delivered, (int)OrderPhysicalStatus.SuccessDeliver), ((int)ops["Status"]!, (int)ops["PhysicalStatus"]!));
     }
 
     [Fact]

@@ -11,6 +11,7 @@ namespace Soldevel.BackEnd.Tests.Orders;
 /// Orders, promotions and rewards through the real program: each test makes its input through the
 /// endpoints and checks what the program computed from it.
 /// </summary>
+[Collection(ProgramCollection.Name)]
 public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
     private static async Task<JToken> OrderAsync(OrderWorld world, int orderId)
