@@ -51,6 +51,8 @@ public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.True((int)delivered["Result"]! == 1, delivered.ToString());
         ops = await OpsOfAsync(world, orderId);
         Assert.Equal(((int)OrderStatus.Delivered, (int)OrderPhysicalStatus.SuccessDeliver), ((int)ops["Status"]!, (int)ops["PhysicalStatus"]!));
+        var dashboard = await world.Get("/api/DriverDashboard/GetDashboard");
+        Assert.Equal((1, 1), ((int)dashboard["PickedupOrders"]!, (int)dashboard["DeliveredOrders"]!));
     }
 
     [Fact]
