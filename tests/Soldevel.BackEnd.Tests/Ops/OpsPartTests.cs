@@ -114,7 +114,8 @@ public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>
 
     /// <summary>
     /// A manual metric assigned to a staff member for this month shows in the progress, the
-    /// period's close window and the reviews; a bonus policy is kept with its tiers.
+    /// period's close window and the reviews; a bonus policy is kept with its tiers; a customer
+    /// without orders is inactive.
     /// </summary>
     [Fact]
     public async Task A_kpi_metric_is_assigned_tracked_and_reviewed()
@@ -139,6 +140,8 @@ public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         var policy = await world.Post("/api/KpiBonus/CreateOrUpdatePolicy", new { Name = "Thưởng 2006", Mode = 1, IsActive = true, Tiers = new[] { new { MinScore = 80m, BonusAmount = 500_000m } } });
         Assert.True((int)policy["Result"]! == 1, policy.ToString());
         Assert.Contains((await world.Post("/api/KpiBonus/SearchPolicy", OrderWorld.Page(new { })))["Items"]!, p => (string?)p["Name"] == "Thưởng 2006");
+        // The customer, who has no delivered order, is among the boss's inactive customers.
+        Assert.Contains(await world.Get($"/api/kpi/customer-activity/inactive?saleId={world.BossId}"), c => (int)c["CustomerId"]! == world.CustomerId);
     }
 
     private static async Task<int> TruckAsync(OrderWorld world, string plate)

@@ -67,7 +67,7 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         var filter = await world.Post("/api/Order/PrepareOrderListFilter", new { });
         var statuses = filter["StatusOptions"]!.Select(o => (int)o["Id"]!).ToList();
         Assert.Equal(statuses.Distinct().Count(), statuses.Count);
-        Assert.Contains((int)OrderStatus.New, statuses);
+        Assert.Equal("Mới tạo", (string?)filter["StatusOptions"]!.Single(o => (int)o["Id"]! == (int)OrderStatus.New)["Name"]);
     }
 
     /// <summary>A program saved again with the ids of its conditions keeps the edit.</summary>
@@ -191,13 +191,19 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal(70_000m, (decimal)(await world.Get($"/api/PromotionWallet/ByCustomer/{world.CustomerId}"))["Balance"]!);
     }
 
-    /// <summary>A driver made by RegisterStaff signs in to the driver app, which reads a text aloud.</summary>
+    /// <summary>
+    /// A driver made by RegisterStaff signs in to the driver app; a check-in with its odometer is
+    /// listed among one's own attendances; the app reads a text aloud.
+    /// </summary>
     [Fact]
-    public async Task A_driver_signs_in_to_the_app_which_reads_aloud()
+    public async Task A_driver_signs_in_checks_in_and_hears_the_app()
     {
         var world = await OrderWorld.CreateAsync(host, "1010");
         var login = await world.Post("/api/DriverProfile/Login", new { UserName = world.DriverName, Password = OrderWorld.Password, DeviceId = "app" });
         Assert.False(string.IsNullOrEmpty((string?)login["Token"]), login.ToString());
+        var punch = await world.PostForm("/api/DriverProfile/Attendance", new() { ["Odo"] = "12345" });
+        Assert.True((int)punch["Result"]! == 1, punch.ToString());
+        Assert.Contains((await world.Post("/api/DriverAttendance/SearchMyAttendance", OrderWorld.Page(new { })))["Items"]!, a => (int)a["CheckInOdo"]! == 12345);
         var spoken = (await world.Post("/api/Tts/Batch", new { Texts = new[] { "Giao hàng thành công" } }))["Items"]!.Single();
         Assert.Equal("Giao hàng thành công", (string?)spoken["Text"]);
         Assert.True((bool)spoken["Ready"]! && ((string?)spoken["Audio"])!.Length > 100);

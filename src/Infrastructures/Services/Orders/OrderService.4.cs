@@ -93,9 +93,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
         /// </summary>
         private static string GetEnumDescription(Enum enumValue)
         {
-            var field = enumValue.GetType().GetField(enumValue.ToString());
-            var attribute = field?.GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault() as DescriptionAttribute;
-            return attribute?.Description ?? enumValue.ToString();
+            // Among the names of one value (aliases), the one that carries the description.
+            return Lada.Framework.Infrastructures.Helpers.EnumHelper.GetDescription(enumValue);
         }
         
         /// <summary>
