@@ -4,8 +4,6 @@ namespace Lada.Framework.Data.Enums;
 
 public enum FranchisePortalFileKind
 {
-    [Description("Ảnh")]
-    Image = 0,
     [Description("Tài liệu")]
     Document = 1,
     [Description("Video")]
@@ -14,5 +12,10 @@ public enum FranchisePortalFileKind
     Audio = 3,
 
     /// <summary>Short name some callers use for <see cref="Document"/>.</summary>
-    Doc = Document
+    [Description("Tài liệu")]
+    Doc = Document,
+
+    /// <summary>The name the upload-document endpoint uses for <see cref="Document"/>.</summary>
+    [Description("Tài liệu")]
+    Image = Document
 }

@@ -41,6 +41,16 @@ public static class DatabaseProvider
             ? options.UseNpgsql(connectionString, b => b.MigrationsAssembly(MigrationsAssembly))
             : options.UseSqlServer(connectionString, b => b.MigrationsAssembly(MigrationsAssembly));
 
+    /// <summary>
+    /// A context on an open connection of the configured database: the connection's type, which
+    /// <see cref="UseConfiguredDatabase(DbContextOptionsBuilder, IConfiguration, string)"/> chose, picks the provider.
+    /// </summary>
+    public static DbContextOptionsBuilder UseConfiguredDatabase(this DbContextOptionsBuilder options,
+        System.Data.Common.DbConnection connection)
+        => connection is NpgsqlConnection
+            ? options.UseNpgsql(connection, b => b.MigrationsAssembly(MigrationsAssembly))
+            : options.UseSqlServer(connection, b => b.MigrationsAssembly(MigrationsAssembly));
+
     public static IDbConnection CreateConnection(IConfiguration configuration, string connectionString)
         => IsPostgreSql(configuration)
             ? new NpgsqlConnection(connectionString)
@@ -56,7 +66,8 @@ public static class DatabaseProvider
     public static readonly string RoutinesFolder = Path.Combine(AppContext.BaseDirectory, "Database", "PostgreSql");
 
     /// <summary>
-    /// On PostgreSQL, creates the schema from the model when the database has none, then runs every
+    /// On PostgreSQL, creates the schema from the model when the database has none, seeds what the
+    /// franchise plan screens need (<see cref="FranchisePlanSeed"/>), then runs every
     /// file of <see cref="RoutinesFolder"/> in name order on every start (each drops and creates its
     /// routine or view, so a changed signature applies).
     /// </summary>
@@ -66,6 +77,7 @@ public static class DatabaseProvider
         using var scope = services.CreateScope();
         var database = scope.ServiceProvider.GetRequiredService<LadaDbContext>().Database;
         database.EnsureCreated();
+        FranchisePlanSeed.Apply(scope.ServiceProvider.GetRequiredService<LadaDbContext>());
         if (!Directory.Exists(RoutinesFolder)) return;
         var connection = database.GetDbConnection();
         connection.Open();

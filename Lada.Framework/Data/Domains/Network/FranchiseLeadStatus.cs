@@ -6,10 +6,9 @@ public enum FranchiseLeadStatus
 {
     [Description("Mới")]
     New = 0,
-    [Description("Đang tư vấn")]
+    /// <summary>The status that holds the appointment (date and place); both names are one status.</summary>
+    [Description("Đã hẹn gặp")]
     Consulting = 1,
-    [Description("Hẹn gặp")]
-    Appointment = 2,
     [Description("Đã cấp mã truy cập")]
     AccessCodeIssued = 3,
     [Description("Đã ký hợp đồng")]
@@ -17,5 +16,8 @@ public enum FranchiseLeadStatus
     [Description("Không thành công")]
     Lost = 5,
     [Description("Thu hồi")]
-    Revoked = 6
+    Revoked = 6,
+
+    [Description("Đã hẹn gặp")]
+    Appointment = Consulting
 }

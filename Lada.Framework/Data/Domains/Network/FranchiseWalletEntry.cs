@@ -1,4 +1,3 @@
-using System.ComponentModel.DataAnnotations.Schema;
 using Lada.Framework.Data.Domains.BaseEntities;
 
 namespace Lada.Framework.Data.Domains.Network;
@@ -78,8 +77,4 @@ public class FranchiseWalletEntry : BaseEntityWithKey<long>
     public string? DebtResolution { get; set; }
     public string? DebtClosedByUserName { get; set; }
     public string? DebtNote { get; set; }
-
-    /// <summary>Amount under the name the wallet list uses.</summary>
-    [NotMapped]
-    public decimal TotalAmount { get => Amount; set => Amount = value; }
 }

@@ -5,12 +5,11 @@ namespace Lada.Framework.Infrastructures.Services.Network;
 /// <summary>Thứ tự hiển thị trạng thái đăng ký và những chuyển trạng thái được đổi bằng tay.</summary>
 public static class FranchiseLeadStatusRules
 {
-    /// <summary>Lifecycle order: new → consulting → appointment → code issued → converted, then the closed ones.</summary>
+    /// <summary>Lifecycle order: new → appointment → code issued → converted, then the closed ones.</summary>
     public static readonly IReadOnlyList<FranchiseLeadStatus> DisplayOrder =
     [
         FranchiseLeadStatus.New,
         FranchiseLeadStatus.Consulting,
-        FranchiseLeadStatus.Appointment,
         FranchiseLeadStatus.AccessCodeIssued,
         FranchiseLeadStatus.Converted,
         FranchiseLeadStatus.Lost,

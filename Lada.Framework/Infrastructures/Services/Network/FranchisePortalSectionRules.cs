@@ -24,8 +24,8 @@ public static class FranchisePortalSectionRules
     /// <summary>System name of the CMS topic holding a section's content.</summary>
     public static string TopicSystemName(string code) => TopicSystemNamePrefix + code;
 
-    /// <summary>Data sections show system data (price table ...) and have no topic to publish.</summary>
-    public static bool IsDataSection(FranchisePortalSectionKind kind) => kind == FranchisePortalSectionKind.Data;
+    /// <summary>Data sections are the system sections: they show system data (price table ...) and have no topic to publish.</summary>
+    public static bool IsDataSection(FranchisePortalSectionKind kind) => kind == FranchisePortalSectionKind.SystemData;
 
     /// <summary>Path of the time-limited preview of a section.</summary>
     public static string PreviewPath(string token) => BasePath + "xem-truoc?token=" + Uri.EscapeDataString(token);

@@ -40,15 +40,26 @@ public static class InternalPriceRules
             : "Mã phiên bản 3–40 ký tự: chữ in hoa, số, dấu chấm, gạch ngang, gạch dưới.";
 
     /// <summary>
-    /// Fills the pattern ({KIND}, {yyyyMMdd}, {yyMM} ...) for the kind and day, and adds -2, -3 ...
-    /// until the code is not among <paramref name="existingCodes"/> (case-insensitive).
+    /// Fills the pattern for the kind and day: {KIND}, {YYYY} (year), {Q} (quarter), {NN} (the first
+    /// two-digit sequence number free), or a date format ({yyyyMMdd}, {yyMM} ...); without {NN} it
+    /// adds -2, -3 ... until the code is not among <paramref name="existingCodes"/> (case-insensitive).
     /// </summary>
     public static string SuggestVersionCode(string? pattern, InternalPriceTableKind kind, DateTime day, IEnumerable<string> existingCodes)
     {
         var p = string.IsNullOrWhiteSpace(pattern) ? DefaultVersionCodePattern : pattern.Trim();
-        var baseCode = Regex.Replace(p, @"\{([^}]+)\}", m =>
-            m.Groups[1].Value == "KIND" ? KindCode(kind) : day.ToString(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToUpperInvariant();
         var taken = new HashSet<string>(existingCodes.Where(c => c != null), StringComparer.OrdinalIgnoreCase);
+        string Fill(int n) => Regex.Replace(p, @"\{([^}]+)\}", m => m.Groups[1].Value switch
+        {
+            "KIND" => KindCode(kind),
+            "YYYY" => day.Year.ToString("0000", CultureInfo.InvariantCulture),
+            "Q" => ((day.Month + 2) / 3).ToString(CultureInfo.InvariantCulture),
+            "NN" => n.ToString("00", CultureInfo.InvariantCulture),
+            var format => day.ToString(format, CultureInfo.InvariantCulture)
+        }).ToUpperInvariant();
+        if (p.Contains("{NN}"))
+            for (var n = 1; ; n++)
+                if (!taken.Contains(Fill(n))) return Fill(n);
+        var baseCode = Fill(1);
         if (!taken.Contains(baseCode)) return baseCode;
         for (var n = 2; ; n++)
         {

@@ -21,6 +21,8 @@ public static class AgencyProfileFieldPolicy
         new(AgencyFieldGroup.Hours, ["AgencyProfile.Hours"], AgencyManageOwnMode.Direct, false),
         new(AgencyFieldGroup.Location, ["AgencyProfile.Update"], AgencyManageOwnMode.Direct, true),
         new(AgencyFieldGroup.Content, ["AgencyProfile.Update"], AgencyManageOwnMode.Proposal, true),
+        new(AgencyFieldGroup.ServiceArea, ["AgencyProfile.Update"], AgencyManageOwnMode.Proposal, true),
+        new(AgencyFieldGroup.Capability, ["AgencyProfile.Update"], AgencyManageOwnMode.Forbidden, true),
         new(AgencyFieldGroup.Seo, ["AgencyProfile.Update"], AgencyManageOwnMode.Forbidden, true),
         new(AgencyFieldGroup.Routes, ["AgencyProfile.Routes"], AgencyManageOwnMode.Proposal, false),
         new(AgencyFieldGroup.PageSettings, ["AgencyProfile.Update"], AgencyManageOwnMode.Proposal, true),

@@ -218,8 +218,12 @@ public partial class AgencyProfileService : IAgencyProfileService
                 Role = m.Role,
                 RoleName = Describe<AgencyMediaRole>(m.Role),
                 FileUrl = _mediaFiles.PreviewUrl(m),
+                Width = m.Width,
+                Height = m.Height,
                 AltText = m.AltText,
+                Caption = m.Caption,
                 SortOrder = m.SortOrder,
+                IsRealPhoto = m.IsRealPhoto,
                 IsApproved = m.IsApproved,
             })
                 .ToList(),

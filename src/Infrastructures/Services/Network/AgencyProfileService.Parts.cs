@@ -24,7 +24,7 @@ public partial class AgencyProfileService
         public string? Intro { get; set; }
         public string? FaqJson { get; set; }
         public string? ServiceAreaNote { get; set; }
-        public List<AgencyRouteModel>? Routes { get; set; }
+        public List<AgencyRouteModel> Routes { get; set; } = [];
         public AgencyStaffProposalModel? Staff { get; set; }
     }
 

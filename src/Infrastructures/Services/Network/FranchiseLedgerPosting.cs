@@ -1,6 +1,7 @@
 using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
+using Soldevel.BackEnd.Infrastructures.Database;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 
@@ -124,7 +125,7 @@ public sealed class FranchiseLedgerScope : IAsyncDisposable
                 "Giao dịch không còn connection — đã commit / rollback?");
 
             var options = new DbContextOptionsBuilder<LadaDbContext>()
-                .UseSqlServer(connection)
+                .UseConfiguredDatabase(connection)
                 .Options;
             _db = new LadaDbContext(options);
             // Without enlisting, commands on this shared connection would run outside the open

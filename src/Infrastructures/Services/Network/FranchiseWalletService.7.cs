@@ -102,10 +102,10 @@ public partial class FranchiseWalletService : IFranchiseWalletService
 		}
 		
 		var agency = await _agencyRepo.Query().Where(a => a.Id == agencyId).Select(a => new { a.Name, a.AgencyType }).FirstOrDefaultAsync();
-		var isGeneral = agency != null && agency.AgencyType == AgencyType.General;
+		var isFranchise = agency != null && agency.AgencyType == AgencyType.Franchise;
 		
-		// An agency id that matches no row is reported as 0; a General agency may create only when
+		// An agency id that matches no row is reported as 0; a franchise agency may create only when
 		// the user is a founder.
-		return new FranchiseWalletAccess(flags, agency == null ? 0 : agencyId, agency?.Name, isGeneral, canCreate && (flags.IsFounder || !isGeneral));
+		return new FranchiseWalletAccess(flags, agency == null ? 0 : agencyId, agency?.Name, isFranchise, canCreate && (flags.IsFounder || !isFranchise));
 	}
 }

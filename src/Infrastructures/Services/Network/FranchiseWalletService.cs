@@ -297,14 +297,14 @@ public partial class FranchiseWalletService : IFranchiseWalletService
             .Where(a => visibleAgencyIds.Contains(a.Id))
             .OrderBy(a => a.Id).ToListAsync();
 
-        // Số dư: cộng dồn TotalAmount của các dòng Active.
+        // Số dư: cộng dồn Amount của các dòng Active.
         var activeTotals = await _entryRepo.Query()
             .Where(e => e.Status == EntryStatus.Active && visibleAgencyIds.Contains(e.AgencyId))
             .GroupBy(e => e.AgencyId)
             .Select(g => new
             {
                 AgencyId      = g.Key,
-                Balance       = g.Sum(e => e.TotalAmount),
+                Balance       = g.Sum(e => e.Amount),
                 Count         = g.Count(),
                 LastEventAt   = g.Max(e => e.EventAt),
             })

@@ -41,7 +41,7 @@ public class InternalPriceResult<T> : BaseResult
     {
         return new InternalPriceResult<T>
         {
-            Result = Result.Error,
+            Result = Result.Fail,
             Message = message,
             Errors = errors != null ? new List<string>(errors) : new List<string>()
         };
