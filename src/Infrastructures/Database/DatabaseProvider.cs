@@ -45,8 +45,8 @@ public static class DatabaseProvider
     /// A context on an open connection of the configured database: the connection's type, which
     /// <see cref="UseConfiguredDatabase(DbContextOptionsBuilder, IConfiguration, string)"/> chose, picks the provider.
     /// </summary>
-    public static DbContextOptionsBuilder UseConfiguredDatabase(this DbContextOptionsBuilder options,
-        System.Data.Common.DbConnection connection)
+    public static DbContextOptionsBuilder<TContext> UseConfiguredDatabase<TContext>(this DbContextOptionsBuilder<TContext> options,
+        System.Data.Common.DbConnection connection) where TContext : DbContext
         => connection is NpgsqlConnection
             ? options.UseNpgsql(connection, b => b.MigrationsAssembly(MigrationsAssembly))
             : options.UseSqlServer(connection, b => b.MigrationsAssembly(MigrationsAssembly));
