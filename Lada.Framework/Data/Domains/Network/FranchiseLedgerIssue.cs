@@ -1,4 +1,3 @@
-using System.ComponentModel.DataAnnotations.Schema;
 using Lada.Framework.Data.Domains.BaseEntities;
 
 namespace Lada.Framework.Data.Domains.Network;
@@ -19,8 +18,4 @@ public class FranchiseLedgerIssue : BaseEntityWithKey<int>
     public bool IsResolved { get; set; }
     public DateTimeOffset? ResolvedAt { get; set; }
     public string? ResolvedByUserName { get; set; }
-
-    /// <summary>An unresolved issue reads as pending.</summary>
-    [NotMapped]
-    public FranchiseProvisionalStatus Status => IsResolved ? FranchiseProvisionalStatus.Confirmed : FranchiseProvisionalStatus.Pending;
 }

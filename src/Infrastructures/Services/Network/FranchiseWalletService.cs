@@ -317,7 +317,7 @@ public partial class FranchiseWalletService : IFranchiseWalletService
         var provisionalByAgency = new Dictionary<int, decimal>();
 
         var pendingCountByAgency = await _issueRepo.Query()
-            .Where(i => i.Status == ProvisionalStatus.Pending && i.AgencyId != null && visibleAgencyIds.Contains(i.AgencyId.Value))
+            .Where(i => !i.IsResolved && i.AgencyId != null && visibleAgencyIds.Contains(i.AgencyId.Value))
             .GroupBy(i => i.AgencyId!.Value)
             .Select(g => new { AgencyId = g.Key, Count = g.Count() })
             .ToDictionaryAsync(x => x.AgencyId, x => x.Count);

@@ -1,0 +1,69 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using Newtonsoft.Json.Linq;
+using Soldevel.BackEnd.Infrastructures.Startup;
+using Soldevel.BackEnd.Tests.Startup;
+
+namespace Soldevel.BackEnd.Tests.Training;
+
+/// <summary>Courses, their sections and lessons through the real program, as a Founder builds a course.</summary>
+public class TrainingEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
+{
+    private const string Password = "Training-Test-9x";
+
+    private async Task<HttpClient> FounderAsync()
+    {
+        var name = "t" + Guid.NewGuid().ToString("N")[..8];
+        var created = await FounderBootstrap.CreateFounderAsync(host.Services, name, $"{name}@example.com", "09" + Random.Shared.Next(10_000_000, 99_999_999), Password);
+        Assert.True(created.Succeeded, string.Join("; ", created.Errors.Select(e => e.Description)));
+        var client = host.CreateClient();
+        var login = JObject.Parse(await (await client.PostAsJsonAsync("/api/Account/Login", new { UserName = name, Password, DeviceId = "test" })).Content.ReadAsStringAsync());
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)login["Token"]);
+        return client;
+    }
+
+    private static async Task<JToken> ReadAsync(Task<HttpResponseMessage> request)
+    {
+        var response = await request;
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{(int)response.StatusCode} {body}");
+        return JToken.Parse(body);
+    }
+
+    private static async Task<int> CourseAsync(HttpClient client, string title)
+        => (int)(await ReadAsync(client.PostAsJsonAsync("/api/Course/CreateOrUpdate", new { Title = title, CourseCode = "GN" + Random.Shared.Next(1000, 9999), TotalHours = 12, Status = 1 })))["Id"]!;
+
+    private static async Task<int> SectionAsync(HttpClient client, int courseId, string title)
+        => (int)(await ReadAsync(client.PostAsJsonAsync("/api/Section/CreateOrUpdate", new { CourseId = courseId, Title = title, OrderNumber = 1 })))["Id"]!;
+
+    [Fact]
+    public async Task A_course_is_created_and_read_back()
+    {
+        var client = await FounderAsync();
+        var id = await CourseAsync(client, "Nghiệp vụ giao nhận");
+        var course = await ReadAsync(client.GetAsync($"/api/Course/GetById?id={id}"));
+        Assert.Equal(("Nghiệp vụ giao nhận", 12), ((string?)course["Title"], (int)course["TotalHours"]!));
+    }
+
+    [Fact]
+    public async Task A_section_is_listed_under_its_course()
+    {
+        var client = await FounderAsync();
+        var courseId = await CourseAsync(client, "An toàn kho");
+        await SectionAsync(client, courseId, "Chương 1: Xếp hàng");
+        var sections = await ReadAsync(client.GetAsync($"/api/Section/GetByCourseId?courseId={courseId}"));
+        Assert.Equal("Chương 1: Xếp hàng", (string?)sections.Single()["Title"]);
+    }
+
+    [Fact]
+    public async Task A_lesson_is_listed_under_its_section()
+    {
+        var client = await FounderAsync();
+        var courseId = await CourseAsync(client, "Nhận hàng");
+        var sectionId = await SectionAsync(client, courseId, "Chương 1: Cân kiện");
+        await ReadAsync(client.PostAsJsonAsync("/api/Lesson/CreateOrUpdate", new { CourseId = courseId, SectionId = sectionId, Title = "Cân và đo kiện", DurationMinutes = 15, OrderNumber = 1 }));
+        var lessons = await ReadAsync(client.GetAsync($"/api/Lesson/GetBySectionId?sectionId={sectionId}"));
+        Assert.Equal(("Cân và đo kiện", 15), ((string?)lessons.Single()["Title"], (int)lessons.Single()["DurationMinutes"]!));
+    }
+}
