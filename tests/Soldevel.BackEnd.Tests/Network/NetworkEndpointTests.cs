@@ -10,6 +10,7 @@ using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Soldevel.BackEnd.Infrastructures.Services.Network;
 using Soldevel.BackEnd.Infrastructures.Startup;
@@ -85,8 +86,8 @@ public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         return JToken.Parse(body);
     }
 
-    private static Task<JToken> PostAsync(HttpClient client, string url, object body, HttpStatusCode expected = HttpStatusCode.OK)
-        => client.PostAsJsonAsync(url, body).ContinueWith(t => ReadAsync(t.Result, expected)).Unwrap();
+    private static async Task<JToken> PostAsync(HttpClient client, string url, object body, HttpStatusCode expected = HttpStatusCode.OK)
+        => await ReadAsync(await client.PostAsync(url, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")), expected);
 
     private static async Task<JToken> GetAsync(HttpClient client, string url) => await ReadAsync(await client.GetAsync(url));
 
@@ -167,9 +168,9 @@ public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     {
         var nav = await GetAsync(await FounderAsync(), "/api/FranchiseAdmin/nav-permissions");
         Assert.True((bool)nav["CanView"]!);
-        var (staff, _) = await StaffAsync(null, "FranchisePrice.Export");
+        var (staff, _) = await StaffAsync(null, "FranchisePortal.Manage", "FranchisePrice.Export");
         var staffNav = await GetAsync(staff, "/api/FranchiseAdmin/nav-permissions");
-        Assert.Equal((true, false), ((bool)staffNav["Price"]!["CanExport"]!, (bool)staffNav["Price"]!["CanManage"]!));
+        Assert.Equal((true, true, false), ((bool)staffNav["CanView"]!, (bool)staffNav["Price"]!["CanExport"]!, (bool)staffNav["Price"]!["CanManage"]!));
     }
 
     /// <summary>The four seeded package tiers are there at start and a rename is saved.</summary>
@@ -211,7 +212,7 @@ public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         var founder = await FounderAsync();
         var lead = await PostAsync(founder, "/api/FranchiseLead/create", new { FullName = "Nguyễn Văn Khách", PhoneNumber = "09" + Random.Shared.Next(10_000_000, 99_999_999), ProvinceCode = "01" });
         var id = (int)lead["Id"]!;
-        var at = DateTimeOffset.Now.AddDays(3);
+        var at = new DateTimeOffset(DateTime.Today.AddDays(3).AddHours(9));
         await PostAsync(founder, "/api/FranchiseLead/update-status", new { Id = id, Status = FranchiseLeadStatus.Appointment, AppointmentAt = at, AppointmentPlace = "Văn phòng Cầu Giấy" });
 
         var detail = await GetAsync(founder, $"/api/FranchiseLead/{id}");
