@@ -22,6 +22,7 @@ namespace Soldevel.BackEnd.Tests.Network;
 /// The franchise network's screens through the real program: a Founder (the head-office approver),
 /// an agency owner and a sale, each making their own input through the endpoints.
 /// </summary>
+[Collection(Soldevel.BackEnd.Tests.Startup.ProgramCollection.Name)]
 public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
     private const string Password = "Network-Test-9x";

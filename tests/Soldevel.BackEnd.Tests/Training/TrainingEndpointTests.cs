@@ -8,6 +8,7 @@ using Soldevel.BackEnd.Tests.Startup;
 namespace Soldevel.BackEnd.Tests.Training;
 
 /// <summary>Courses, their sections and lessons through the real program, as a Founder builds a course.</summary>
+[Collection(Soldevel.BackEnd.Tests.Startup.ProgramCollection.Name)]
 public class TrainingEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
     private const string Password = "Training-Test-9x";
