@@ -1,0 +1,92 @@
+// Stand-in for the AI providers (Anthropic's Messages API, OpenAI's and Gemini's chat completions
+// form), plain: the reply repeats the last user text it answers, and where the request asks for
+// JSON by a schema, the reply is a JSON value of that schema whose strings carry that text.
+using System.Text.Json.Nodes;
+
+namespace OutsideServices;
+
+public static class AiProviders
+{
+    public static void MapAiProviders(this WebApplication app)
+    {
+        app.MapPost("/api.anthropic.com/v1/messages", async (HttpRequest request) =>
+        {
+            if (string.IsNullOrEmpty(request.Headers["x-api-key"]))
+                return Results.Json(new { type = "error", error = new { type = "authentication_error", message = "x-api-key header is required" } }, statusCode: 401);
+            var body = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())!;
+            var prompt = LastUserText(body?["messages"] as JsonArray);
+            var schema = body["output_config"]?["format"]?["schema"];
+            var text = schema is null ? Reply(prompt) : FromSchema(schema, prompt).ToJsonString();
+            return Results.Json(new
+            {
+                id = "msg_" + Ids.Next("anthropic", prompt),
+                type = "message",
+                role = "assistant",
+                model = (string?)body["model"],
+                content = new[] { new { type = "text", text } },
+                stop_reason = "end_turn",
+                usage = new { input_tokens = Words(body.ToJsonString()), output_tokens = Words(text) }
+            });
+        });
+
+        foreach (var prefix in new[] { "/api.openai.com/v1", "/generativelanguage.googleapis.com/v1beta/openai" })
+        {
+            app.MapPost(prefix + "/chat/completions", async (HttpRequest request) =>
+            {
+                if (string.IsNullOrEmpty(Ids.Bearer(request)))
+                    return Results.Json(new { error = new { message = "Missing bearer key", type = "invalid_request_error" } }, statusCode: 401);
+                var body = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())!;
+                var prompt = LastUserText(body?["messages"] as JsonArray);
+                var schema = body["response_format"]?["json_schema"]?["schema"];
+                var text = schema is null ? Reply(prompt) : FromSchema(schema, prompt).ToJsonString();
+                return Results.Json(new
+                {
+                    id = "chatcmpl-" + Ids.Next("openai", prompt),
+                    @object = "chat.completion",
+                    model = (string?)body["model"],
+                    choices = new[] { new { index = 0, message = new { role = "assistant", content = text }, finish_reason = "stop" } },
+                    usage = new { prompt_tokens = Words(body.ToJsonString()), completion_tokens = Words(text) }
+                });
+            });
+            app.MapGet(prefix + "/models", () => Results.Json(new
+            {
+                @object = "list",
+                data = new[] { "stand-in-chat", "stand-in-mini" }.Select(id => new { id, @object = "model", owned_by = "stand-in" })
+            }));
+        }
+    }
+
+    private static string Reply(string prompt) => $"(Trả lời mẫu) {prompt}";
+
+    private static int Words(string text) => text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
+
+    /// <summary>The text of the last user message, its parts a string or a list of text parts.</summary>
+    private static string LastUserText(JsonArray? messages)
+    {
+        var last = messages?.LastOrDefault(m => (string?)m?["role"] == "user")?["content"];
+        return last switch
+        {
+            JsonValue v => (string?)v ?? string.Empty,
+            JsonArray parts => string.Join("\n", parts.Where(p => (string?)p?["type"] == "text").Select(p => (string?)p?["text"])),
+            _ => string.Empty,
+        };
+    }
+
+    /// <summary>A value of the given JSON schema: strings carry the prompt, numbers 0, lists one item.</summary>
+    private static JsonNode? FromSchema(JsonNode schema, string prompt)
+    {
+        if (schema["enum"] is JsonArray options && options.Count > 0)
+            return options[0]?.DeepClone();
+        var type = schema["type"] is JsonArray types ? (string?)types.FirstOrDefault(t => (string?)t != "null") : (string?)schema["type"];
+        return type switch
+        {
+            "object" => new JsonObject((schema["properties"] as JsonObject ?? new JsonObject())
+                .Select(p => KeyValuePair.Create(p.Key, FromSchema(p.Value!, prompt)))),
+            "array" => new JsonArray(schema["items"] is { } items ? FromSchema(items, prompt) : null),
+            "integer" or "number" => JsonValue.Create(0),
+            "boolean" => JsonValue.Create(false),
+            "null" => null,
+            _ => JsonValue.Create(Reply(prompt)),
+        };
+    }
+}
