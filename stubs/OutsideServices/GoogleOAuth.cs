@@ -1,13 +1,23 @@
 // Stand-in for Google's OAuth token endpoint (oauth2.googleapis.com/token), a sign-in service, so a
 // plain stand-in: a service account's signed assertion (push, search console), an ads
 // connection's refresh token or authorization code each get an access token made from what was
-// sent; a request missing its client or grant gets Google's error names.
+// sent; a request missing its client or grant gets Google's error names. At its start it writes a
+// service account key file whose token_uri is this endpoint (ServiceAccountKeyPath, by default
+// /tmp/soldevel-outside-services/service-account.json), for the program's push and search console
+// settings to name; the key is made anew each start and signs for nothing else.
+using System.Security.Cryptography;
+using System.Text.Json;
+
 namespace OutsideServices;
 
 public static class GoogleOAuth
 {
+    public const string DefaultKeyPath = "/tmp/soldevel-outside-services/service-account.json";
+
     public static void MapGoogleOAuth(this WebApplication app)
     {
+        app.Lifetime.ApplicationStarted.Register(() => WriteServiceAccountKey(app));
+
         app.MapPost("/oauth2.googleapis.com/token", async (HttpRequest request) =>
         {
             var form = await request.ReadFormAsync();
@@ -35,6 +45,24 @@ public static class GoogleOAuth
                     return Error("unsupported_grant_type", "Invalid grant_type: " + grantType);
             }
         });
+    }
+
+    private static void WriteServiceAccountKey(WebApplication app)
+    {
+        var path = app.Configuration["ServiceAccountKeyPath"] ?? DefaultKeyPath;
+        using var rsa = RSA.Create(2048);
+        var key = new
+        {
+            type = "service_account",
+            project_id = "soldevel-local",
+            private_key_id = Ids.From("key", path),
+            private_key = rsa.ExportPkcs8PrivateKeyPem(),
+            client_email = "stand-in@soldevel-local.iam.gserviceaccount.com",
+            client_id = Ids.Digits(21, "client", path),
+            token_uri = app.Urls.First().TrimEnd('/') + "/oauth2.googleapis.com/token"
+        };
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, JsonSerializer.Serialize(key));
     }
 
     private static IResult Error(string error, string description)

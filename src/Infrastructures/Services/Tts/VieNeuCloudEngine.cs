@@ -1,75 +1,67 @@
-// Stand-in: the VieNeu speech service cannot be had here, so this engine stands in for it behind
-// the code's own ITtsEngine. It makes the audio itself: a 16 kHz mono WAV with one short tone per
-// syllable and a pause between words, so every caller (cache, budgets, driver app) runs for real.
-using System.Text;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Tts;
 
-public sealed class VieNeuCloudEngine : ITtsEngine
+/// <summary>
+///     Client of the VieNeu speech service through the named client <c>VieNeu</c>: POST
+///     {VieNeu:BaseUrl}/v1/tts with the text, voice and model, the key VieNeu:ApiKey as a bearer
+///     token; the answer is the WAV audio. Without a base address the engine is not configured.
+/// </summary>
+public sealed class VieNeuCloudEngine(IHttpClientFactory httpClientFactory, IConfiguration configuration) : ITtsEngine
 {
-    private const int SampleRate = 16000;
-    private const double SyllableSeconds = 0.18;
-    private const double GapSeconds = 0.07;
+    public const string HttpClientName = "VieNeu";
 
-    public bool IsConfigured => true;
+    private string BaseUrl => configuration["VieNeu:BaseUrl"] ?? string.Empty;
+    private string Voice => configuration["VieNeu:Voice"] ?? string.Empty;
+    private string Model => configuration["VieNeu:Model"] ?? string.Empty;
 
-    /// <summary>Changes whenever the produced audio would, so cached files never mix versions.</summary>
-    public string CacheKey => "vieneu-standin-v1";
+    public bool IsConfigured => !string.IsNullOrWhiteSpace(BaseUrl);
+
+    /// <summary>Changes whenever the produced audio would, so cached files never mix voices or models.</summary>
+    public string CacheKey => $"vieneu-{Voice}-{Model}";
 
     public string FileExtension => "wav";
 
     public Task<TtsSynthesis> SynthesizeAsync(string text, CancellationToken cancellationToken)
+        => SynthesizeAsync(httpClientFactory.CreateClient(HttpClientName), BaseUrl, configuration["VieNeu:ApiKey"], Voice, Model, text, cancellationToken);
+
+    /// <summary>One synthesis call to a VieNeu server (cloud or self-hosted); its answers mapped to <see cref="TtsFailure"/>.</summary>
+    public static async Task<TtsSynthesis> SynthesizeAsync(HttpClient client, string baseUrl, string? apiKey, string voice,
+        string model, string text, CancellationToken cancellationToken)
     {
-        cancellationToken.ThrowIfCancellationRequested();
         if (string.IsNullOrWhiteSpace(text))
-            return Task.FromResult(TtsSynthesis.Fail(TtsFailure.Rejected, "Câu rỗng."));
-
-        var samples = new List<short>();
-        var words = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
-        foreach (var word in words)
+            return TtsSynthesis.Fail(TtsFailure.Rejected, "Câu rỗng.");
+        using var request = new HttpRequestMessage(HttpMethod.Post, baseUrl.TrimEnd('/') + "/v1/tts")
         {
-            // A Vietnamese word is one syllable; the pitch follows the word so repeats sound alike.
-            var pitch = 180 + Math.Abs(word.ToLowerInvariant().GetHashCode() % 120);
-            Tone(samples, pitch, SyllableSeconds);
-            Silence(samples, GapSeconds);
-        }
-        return Task.FromResult(TtsSynthesis.Success(Wav(samples)));
-    }
-
-    private static void Tone(List<short> samples, double hz, double seconds)
-    {
-        var count = (int)(SampleRate * seconds);
-        for (var i = 0; i < count; i++)
+            Content = JsonContent.Create(new { text, voice, model })
+        };
+        if (!string.IsNullOrEmpty(apiKey))
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
+        try
         {
-            // A short fade in and out keeps the tones from clicking.
-            var envelope = Math.Min(1.0, Math.Min(i, count - i) / (SampleRate * 0.01));
-            samples.Add((short)(Math.Sin(2 * Math.PI * hz * i / SampleRate) * 8000 * envelope));
+            using var response = await client.SendAsync(request, cancellationToken);
+            if (response.IsSuccessStatusCode)
+                return TtsSynthesis.Success(await response.Content.ReadAsByteArrayAsync(cancellationToken));
+            var message = await response.Content.ReadAsStringAsync(cancellationToken);
+            var retryAfter = response.Headers.RetryAfter?.Delta;
+            return response.StatusCode switch
+            {
+                HttpStatusCode.BadRequest or HttpStatusCode.UnprocessableEntity => TtsSynthesis.Fail(TtsFailure.Rejected, message),
+                HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden => TtsSynthesis.Fail(TtsFailure.Unauthorized, message),
+                HttpStatusCode.PaymentRequired => TtsSynthesis.Fail(TtsFailure.QuotaExhausted, message, retryAfter),
+                HttpStatusCode.TooManyRequests => TtsSynthesis.Fail(TtsFailure.RateLimited, message, retryAfter),
+                _ => TtsSynthesis.Fail(TtsFailure.Unavailable, $"VieNeu trả về {(int)response.StatusCode}: {message}"),
+            };
         }
-    }
-
-    private static void Silence(List<short> samples, double seconds)
-        => samples.AddRange(Enumerable.Repeat((short)0, (int)(SampleRate * seconds)));
-
-    private static byte[] Wav(List<short> samples)
-    {
-        using var stream = new MemoryStream();
-        using var writer = new BinaryWriter(stream, Encoding.ASCII);
-        var dataBytes = samples.Count * 2;
-        writer.Write(Encoding.ASCII.GetBytes("RIFF"));
-        writer.Write(36 + dataBytes);
-        writer.Write(Encoding.ASCII.GetBytes("WAVE"));
-        writer.Write(Encoding.ASCII.GetBytes("fmt "));
-        writer.Write(16);
-        writer.Write((short)1);
-        writer.Write((short)1);
-        writer.Write(SampleRate);
-        writer.Write(SampleRate * 2);
-        writer.Write((short)2);
-        writer.Write((short)16);
-        writer.Write(Encoding.ASCII.GetBytes("data"));
-        writer.Write(dataBytes);
-        foreach (var sample in samples) writer.Write(sample);
-        writer.Flush();
-        return stream.ToArray();
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            return TtsSynthesis.Fail(TtsFailure.Timeout, "VieNeu không trả lời kịp.");
+        }
+        catch (HttpRequestException exception)
+        {
+            return TtsSynthesis.Fail(TtsFailure.Unavailable, "Không kết nối được VieNeu: " + exception.Message);
+        }
     }
 }
