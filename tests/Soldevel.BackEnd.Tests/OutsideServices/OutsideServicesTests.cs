@@ -1,0 +1,163 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using Lada.Framework.Data.Domains.Categories;
+using Lada.Framework.Data.Domains.Notifications;
+using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using OutsideServices;
+using Soldevel.BackEnd.Infrastructures.Startup;
+using Soldevel.BackEnd.Tests.Startup;
+
+namespace Soldevel.BackEnd.Tests.OutsideServices;
+
+/// <summary>
+/// The program with its Development settings and the outside services' stand-in beside it: each
+/// family's client sends the request the stand-in answers, and the job keeps what came back.
+/// </summary>
+public class OutsideServicesTests : IClassFixture<OutsideServicesStandIn>, IClassFixture<ProgramHost>
+{
+    private const string Password = "Outside-Test-9x";
+    private readonly ProgramHost _host;
+
+    public OutsideServicesTests(OutsideServicesStandIn standIn, ProgramHost host) => _host = host;
+
+    private string _founder = string.Empty;
+
+    private async Task<HttpClient> FounderClientAsync()
+    {
+        var name = _founder = "outside" + Guid.NewGuid().ToString("N")[..6];
+        await FounderBootstrap.CreateFounderAsync(_host.Services, name, name + "@example.com", "09" + Random.Shared.Next(10000000, 99999999), Password);
+        var client = _host.CreateClient();
+        var login = JObject.Parse(await (await client.PostAsJsonAsync("/api/Account/Login", new { UserName = name, Password, DeviceId = "test" })).Content.ReadAsStringAsync());
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)login["Token"]);
+        return client;
+    }
+
+    private async Task<T> WithContext<T>(Func<LadaDbContext, Task<T>> work)
+    {
+        using var scope = _host.Services.CreateScope();
+        return await work(scope.ServiceProvider.GetRequiredService<LadaDbContext>());
+    }
+
+    private static async Task<T> Eventually<T>(Func<Task<T>> read, Func<T, bool> done)
+    {
+        var value = await read();
+        for (var i = 0; i < 40 && !done(value); i++)
+        {
+            await Task.Delay(250);
+            value = await read();
+        }
+        return value;
+    }
+
+    [Fact]
+    public async Task Maps_geocoding_stores_the_coordinates_of_the_wards_address()
+    {
+        var client = await FounderClientAsync();
+        var wardId = await WithContext(async db =>
+        {
+            var city = new Location { Name = "Hồ Chí Minh", Level = 1 };
+            db.Add(city);
+            await db.SaveChangesAsync();
+            var district = new Location { Name = "Quận 1", Level = 2, ParentId = city.Id };
+            db.Add(district);
+            await db.SaveChangesAsync();
+            var ward = new Location { Name = "Phường Bến Nghé", Level = 3, ParentId = district.Id };
+            db.Add(ward);
+            await db.SaveChangesAsync();
+            return ward.Id;
+        });
+
+        var answer = await client.PostAsJsonAsync("/api/Location/BatchUpdateLatLong", new[] { wardId });
+        Assert.Contains("1/1", await answer.Content.ReadAsStringAsync());
+
+        var ward = await WithContext(db => db.Set<Location>().AsNoTracking().SingleAsync(l => l.Id == wardId));
+        var expected = GoogleMaps.Point("Phường Bến Nghé,Quận 1,Hồ Chí Minh");
+        Assert.Equal((expected.Lat, expected.Lng), (ward.Lat, ward.Long));
+    }
+
+    [Fact]
+    public async Task Messenger_page_connects_and_a_sent_message_keeps_its_platform_id()
+    {
+        var client = await FounderClientAsync();
+        var pages = JObject.Parse(await (await client.PostAsJsonAsync("/api/socialchat/channel/facebook/pages", new { UserAccessToken = "user-token-test" })).Content.ReadAsStringAsync());
+        var pageId = (string)pages["Pages"]![0]!["Id"]!;
+        var connect = JObject.Parse(await (await client.PostAsJsonAsync("/api/socialchat/channel/facebook/connect", new { UserAccessToken = "user-token-test", PageId = pageId })).Content.ReadAsStringAsync());
+        Assert.Equal(1, (int)connect["Result"]!);
+        var channel = JArray.Parse(await client.GetStringAsync("/api/socialchat/channel/all")).Single(c => (string?)c["ExternalChannelId"] == pageId);
+        await client.PostAsync($"/api/socialchat/channel/{channel["Id"]}/set-active?isActive=true", null);
+
+        // A customer writes to the page; the program looks up the customer's name on the platform.
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        await client.PostAsJsonAsync("/api/socialchat/webhook/facebook", new
+        {
+            @object = "page",
+            entry = new[] { new { id = pageId, time = now, messaging = new[] { new { sender = new { id = "7000000000004321" }, recipient = new { id = pageId }, timestamp = now, message = new { mid = "m_in_test", text = "Xin chào" } } } } }
+        });
+        var conversation = await Eventually(
+            async () => JObject.Parse(await (await client.PostAsJsonAsync("/api/socialchat/conversation/search", new { })).Content.ReadAsStringAsync())["Items"]!
+                .FirstOrDefault(c => (string?)c["ExternalUserId"] == "7000000000004321"),
+            c => c != null);
+        Assert.Equal("Khách 4321", (string?)conversation!["ExternalUserName"]);
+
+        var sent = JObject.Parse(await (await client.PostAsJsonAsync("/api/socialchat/send", new { ConversationId = (int)conversation["Id"]!, Content = "Shop chào bạn" })).Content.ReadAsStringAsync());
+        Assert.Equal(1, (int)sent["Result"]!);
+        var detail = await client.GetStringAsync($"/api/socialchat/conversation/{conversation["Id"]}");
+        var message = JObject.Parse(detail).SelectTokens("$..Messages[*]").Single(m => (string?)m["Content"] == "Shop chào bạn");
+        Assert.StartsWith("m_", (string?)message["ExternalMessageId"]);
+    }
+
+    [Fact]
+    public async Task Vat_sync_stores_the_invoices_the_service_lists_for_the_dates()
+    {
+        var client = await FounderClientAsync();
+        var answer = JObject.Parse(await (await client.PostAsJsonAsync("/api/VatInvoice/SyncManual", new
+        {
+            FromDate = new DateTimeOffset(2026, 3, 1, 0, 0, 0, TimeSpan.Zero),
+            ToDate = new DateTimeOffset(2026, 3, 3, 0, 0, 0, TimeSpan.Zero),
+            InvoiceDirection = 2
+        })).Content.ReadAsStringAsync());
+        Assert.Equal(1, (int)answer["Result"]!);
+
+        var notes = await WithContext(db => db.Set<Lada.Framework.Data.Domains.Finance.VatInvoice>()
+            .Where(v => v.InvoiceDirection == 2 && v.BuyerTaxCode == "0100000001").Select(v => v.Note).ToListAsync());
+        Assert.Equal(new[] { "Hóa đơn ngày 01/03/2026", "Hóa đơn ngày 02/03/2026", "Hóa đơn ngày 03/03/2026" }, notes.Order());
+    }
+
+    [Fact]
+    public async Task Speech_status_probe_gets_audio_from_the_VieNeu_service()
+    {
+        var client = await FounderClientAsync();
+        var status = JObject.Parse(await client.GetStringAsync("/api/Tts/Status"));
+        Assert.Equal("VieNeuCloudEngine", (string?)status["Engine"]);
+        Assert.Equal("Success", (string?)status["Probe"]!["Result"]);
+        Assert.True((int)status["Probe"]!["AudioBytes"]! > 44, status.ToString());
+    }
+
+    [Fact]
+    public async Task Push_to_phones_drops_the_device_the_service_calls_unregistered()
+    {
+        var client = await FounderClientAsync();
+        var userId = await WithContext(db => db.Users.Where(u => u.UserName == _founder).Select(u => u.Id).SingleAsync());
+        var (good, gone) = await WithContext(async db =>
+        {
+            db.Add(new NotificationCategory { SystemName = "OUTSIDE_TEST", DisplayName = "Thử", GroupName = "test", GroupDisplayName = "Thử", IsActive = true });
+            var working = new DeviceToken { UserId = userId, Token = "fcm-device-token-1", IsActive = true };
+            var stale = new DeviceToken { UserId = userId, Token = "not a device token", IsActive = true };
+            db.AddRange(working, stale);
+            await db.SaveChangesAsync();
+            return (working.Id, stale.Id);
+        });
+
+        var send = await client.PostAsJsonAsync("/api/NotificationAdmin/Send", new { SystemName = "OUTSIDE_TEST", Title = "Chào", Content = "Thử gửi", Scope = 2, ScopeValue = userId.ToString() });
+        Assert.True(send.IsSuccessStatusCode, await send.Content.ReadAsStringAsync());
+
+        var active = await Eventually(
+            () => WithContext(db => db.Set<DeviceToken>().AsNoTracking().Where(d => d.Id == good || d.Id == gone).ToDictionaryAsync(d => d.Id, d => d.IsActive)),
+            tokens => !tokens[gone]);
+        Assert.True(active[good]);
+        Assert.False(active[gone]);
+    }
+}
