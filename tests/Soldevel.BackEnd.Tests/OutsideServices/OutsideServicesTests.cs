@@ -160,4 +160,40 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesStandIn>, IClas
         Assert.True(active[good]);
         Assert.False(active[gone]);
     }
+
+    [Fact]
+    public async Task Mail_test_send_reaches_the_local_smtp_server()
+    {
+        // Debian's python3-aiosmtpd on the port the README names, printing what it receives.
+        using var smtp = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/python3", "-u -m aiosmtpd -n -l 127.0.0.1:2525")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        })!;
+        var received = new System.Text.StringBuilder();
+        smtp.OutputDataReceived += (_, e) => { lock (received) received.AppendLine(e.Data); };
+        smtp.BeginOutputReadLine();
+        try
+        {
+            await Task.Delay(1500);
+            var client = await FounderClientAsync();
+            var accountId = await WithContext(async db =>
+            {
+                var account = new Lada.Framework.Data.Domains.Email.EmailAccount { Name = "Local", Host = "127.0.0.1", Port = 2525, FromEmail = "noreply@example.com", IsActive = true };
+                db.Add(account);
+                await db.SaveChangesAsync();
+                return account.Id;
+            });
+
+            var answer = JObject.Parse(await (await client.PostAsJsonAsync("/api/EmailAccount/TestSend", new { Id = accountId, ToEmail = "staff@example.com" })).Content.ReadAsStringAsync());
+            Assert.Equal(1, (int)answer["Result"]!);
+            var output = await Eventually(() => { lock (received) return Task.FromResult(received.ToString()); }, o => o.Contains("staff@example.com"));
+            Assert.Contains("MESSAGE FOLLOWS", output);
+            Assert.Contains("To: staff@example.com", output);
+        }
+        finally
+        {
+            smtp.Kill();
+        }
+    }
 }
