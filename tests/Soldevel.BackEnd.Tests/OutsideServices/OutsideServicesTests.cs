@@ -136,6 +136,22 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesStandIn>, IClas
         Assert.True((int)status["Probe"]!["AudioBytes"]! > 44, status.ToString());
     }
 
+    [Theory]
+    [InlineData("Anthropic")]
+    [InlineData("OpenAI")]
+    [InlineData("Gemini")]
+    public async Task Ai_provider_client_gets_a_reply_to_its_prompt_from_the_configured_address(string providerType)
+    {
+        var factory = _host.Services.GetRequiredService<Lada.Framework.Infrastructures.Services.Ai.ILlmClientFactory>();
+        var client = factory.Create(new Lada.Framework.Infrastructures.Services.Ai.LlmEndpoint { ProviderType = providerType, ApiKey = "local-key" });
+        var result = await client.CompleteAsync(new Lada.Framework.Infrastructures.Services.Ai.LlmRequest
+        {
+            Model = "stand-in-chat",
+            Messages = [new(Lada.Framework.Infrastructures.Services.Ai.LlmRole.User, "Giá cước Hà Nội đi Huế?")]
+        });
+        Assert.Contains("Giá cước Hà Nội đi Huế?", result.Text);
+    }
+
     [Fact]
     public async Task Push_to_phones_drops_the_device_the_service_calls_unregistered()
     {
