@@ -1,6 +1,8 @@
 // Stand-in for the AI providers (Anthropic's Messages API, OpenAI's and Gemini's chat completions
-// form), plain: the reply repeats the last user text it answers, and where the request asks for
-// JSON by a schema, the reply is a JSON value of that schema whose strings carry that text.
+// form, OpenAI's responses, image generation, files and model list), plain: the reply repeats the
+// last user text it answers, and where the request asks for JSON by a schema, the reply is a JSON
+// value of that schema whose strings carry that text; an image is a pattern drawn from the prompt;
+// an uploaded file gets an id made from its content.
 using System.Text.Json.Nodes;
 
 namespace OutsideServices;
@@ -48,6 +50,42 @@ public static class AiProviders
                     usage = new { prompt_tokens = Words(body.ToJsonString()), completion_tokens = Words(text) }
                 });
             });
+            app.MapPost(prefix + "/responses", async (HttpRequest request) =>
+            {
+                if (string.IsNullOrEmpty(Ids.Bearer(request)))
+                    return Results.Json(new { error = new { message = "Missing bearer key" } }, statusCode: 401);
+                var body = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+                var prompt = string.Join("\n", (body?["input"] as JsonArray ?? []).SelectMany(m => m?["content"] as JsonArray ?? [])
+                    .Where(c => (string?)c?["type"] == "input_text").Select(c => (string?)c?["text"]));
+                return Results.Json(new
+                {
+                    id = "resp_" + Ids.Next("responses", prompt),
+                    model = (string?)body?["model"],
+                    output = new object[]
+                    {
+                        new { type = "image_generation_call", result = Convert.ToBase64String(BankQr.Pattern(Ids.Seed(prompt))) },
+                        new { type = "message", content = new[] { new { type = "output_text", text = Reply(prompt) } } }
+                    }
+                });
+            });
+            app.MapPost(prefix + "/images/generations", async (HttpRequest request) =>
+            {
+                if (string.IsNullOrEmpty(Ids.Bearer(request)))
+                    return Results.Json(new { error = new { message = "Missing bearer key" } }, statusCode: 401);
+                var body = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+                var prompt = (string?)body?["prompt"] ?? string.Empty;
+                return Results.Json(new { created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), data = new[] { new { b64_json = Convert.ToBase64String(BankQr.Pattern(Ids.Seed(prompt))) } } });
+            });
+            app.MapPost(prefix + "/files", async (HttpRequest request) =>
+            {
+                var file = (await request.ReadFormAsync()).Files["file"];
+                if (string.IsNullOrEmpty(Ids.Bearer(request)) || file is null)
+                    return Results.Json(new { error = new { message = "Missing bearer key or file" } }, statusCode: 400);
+                using var stream = new MemoryStream();
+                await file.CopyToAsync(stream);
+                return Results.Json(new { id = "file-" + Ids.From("file", Convert.ToBase64String(stream.ToArray())), @object = "file", filename = file.FileName, bytes = stream.Length });
+            });
+            app.MapDelete(prefix + "/files/{fileId}", (string fileId) => Results.Json(new { id = fileId, @object = "file", deleted = true }));
             app.MapGet(prefix + "/models", () => Results.Json(new
             {
                 @object = "list",

@@ -19,11 +19,12 @@ public static class BankQr
             if (!image.EndsWith(".png", StringComparison.OrdinalIgnoreCase) || image.Split('-').Length < 3)
                 return Results.NotFound();
             var seed = SHA256.HashData(Encoding.UTF8.GetBytes(image + request.QueryString.Value));
-            return Results.File(Png(seed), "image/png");
+            return Results.File(Pattern(seed), "image/png");
         });
     }
 
-    private static byte[] Png(byte[] seed)
+    /// <summary>A PNG of QR-like squares drawn from the seed's bits.</summary>
+    public static byte[] Pattern(byte[] seed)
     {
         var size = Modules * Scale;
         var raw = new byte[size * (size + 1)];

@@ -30,6 +30,9 @@ public static class Ids
         return digits.ToString();
     }
 
+    /// <summary>The hash of a text, as the seed of a drawn pattern.</summary>
+    public static byte[] Seed(string text) => SHA256.HashData(Encoding.UTF8.GetBytes(text));
+
     /// <summary>The bearer token of a request, if any.</summary>
     public static string? Bearer(HttpRequest request)
     {
