@@ -16,9 +16,9 @@ public static class AiProviders
             if (string.IsNullOrEmpty(request.Headers["x-api-key"]))
                 return Results.Json(new { type = "error", error = new { type = "authentication_error", message = "x-api-key header is required" } }, statusCode: 401);
             var body = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())!;
-            var prompt = LastUserText(body?["messages"] as JsonArray);
+            var prompt = LastUserText(body["messages"] as JsonArray);
             var schema = body["output_config"]?["format"]?["schema"];
-            var text = schema is null ? Reply(prompt) : FromSchema(schema, prompt).ToJsonString();
+            var text = schema is null ? Reply(prompt) : FromSchema(schema, prompt)?.ToJsonString() ?? "null";
             return Results.Json(new
             {
                 id = "msg_" + Ids.Next("anthropic", prompt),
@@ -38,9 +38,9 @@ public static class AiProviders
                 if (string.IsNullOrEmpty(Ids.Bearer(request)))
                     return Results.Json(new { error = new { message = "Missing bearer key", type = "invalid_request_error" } }, statusCode: 401);
                 var body = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())!;
-                var prompt = LastUserText(body?["messages"] as JsonArray);
+                var prompt = LastUserText(body["messages"] as JsonArray);
                 var schema = body["response_format"]?["json_schema"]?["schema"];
-                var text = schema is null ? Reply(prompt) : FromSchema(schema, prompt).ToJsonString();
+                var text = schema is null ? Reply(prompt) : FromSchema(schema, prompt)?.ToJsonString() ?? "null";
                 return Results.Json(new
                 {
                     id = "chatcmpl-" + Ids.Next("openai", prompt),
