@@ -16,6 +16,7 @@ namespace Soldevel.BackEnd.Tests.OutsideServices;
 /// The program with its Development settings and the outside services' stand-in beside it: each
 /// family's client sends the request the stand-in answers, and the job keeps what came back.
 /// </summary>
+[Collection(Soldevel.BackEnd.Tests.Startup.ProgramCollection.Name)]
 public class OutsideServicesTests : IClassFixture<OutsideServicesStandIn>, IClassFixture<ProgramHost>
 {
     private const string Password = "Outside-Test-9x";
