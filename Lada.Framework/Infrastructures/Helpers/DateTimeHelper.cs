@@ -4,13 +4,29 @@ using Newtonsoft.Json.Linq;
 namespace Lada.Framework.Infrastructures.Helpers;
 
 /// <summary>
-/// The clock the services stamp rows with (the server's local time) and whole-day bounds.
+/// The clock the services stamp rows with (the business time zone, Vietnam's UTC+7, whatever the
+/// server's own zone) and whole-day bounds.
 /// </summary>
 public static class DateTimeHelper
 {
+    /// <summary>The zone the jobs are scheduled in ("SE Asia Standard Time", Asia/Ho_Chi_Minh).</summary>
+    public static readonly TimeZoneInfo BusinessTimeZone = FindBusinessTimeZone();
+
+    private static TimeZoneInfo FindBusinessTimeZone()
+    {
+        foreach (var id in new[] { "SE Asia Standard Time", "Asia/Ho_Chi_Minh" })
+        {
+            try { return TimeZoneInfo.FindSystemTimeZoneById(id); }
+            catch (TimeZoneNotFoundException) { }
+            catch (InvalidTimeZoneException) { }
+        }
+        return TimeZoneInfo.CreateCustomTimeZone("Asia/Ho_Chi_Minh", TimeSpan.FromHours(7), "Vietnam", "Vietnam");
+    }
+
+    /// <summary>Now, in the business time zone.</summary>
     public static DateTimeOffset CurrentTime()
     {
-        return DateTimeOffset.Now;
+        return TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, BusinessTimeZone);
     }
 
     /// <summary>Midnight at the start of the value's day, in the value's own offset.</summary>

@@ -195,14 +195,14 @@ namespace Soldevel.BackEnd.Controllers.Crm
                 return BadRequest("Số điện thoại không được để trống");
             }
 
-            // Builds a search filtered on PhoneNumber and returns only the first page of 50 rows,
+            // Builds a search on the number as its keyword and returns only the first page of 50 rows,
             // so a number with more calls is cut off in the list while the total can still count
             // them all.
             var param = new SmartTableParam
             {
                 Search = new Search
                 {
-                    PredicateObject = Newtonsoft.Json.Linq.JObject.FromObject(new { PhoneNumber = phoneNumber })
+                    PredicateObject = Newtonsoft.Json.Linq.JObject.FromObject(new { Keyword = phoneNumber })
                 },
                 Pagination = new Pagination
                 {

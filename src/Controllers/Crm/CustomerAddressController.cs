@@ -98,7 +98,7 @@ namespace Soldevel.BackEnd.Controllers.Crm
             // attribute is checked, not the CreateOrUpdate role.
             var result = await CreateOrUpdate(customerAddressModel);
 
-            return Ok(result);
+            return result;
         }
 
         [HttpPost("CreateOrUpdate")]

@@ -262,10 +262,10 @@ namespace Soldevel.BackEnd.Controllers.Medias
                 relativePath = url.TrimStart('/');
             }
 
-            // Forward slashes are turned into backslashes and only trailing backslashes are
-            // trimmed from the root, so this mapping assumes a Windows-style root path; with root
-            // "D:\media\" the example above yields "D:\media\a\b.webp".
-            relativePath = relativePath.Replace("/", "\\");
+            // Forward slashes are turned into the host's directory separator, so with root
+            // "D:\media\" the example above yields "D:\media\a\b.webp" on Windows and with
+            // "/data/media" it yields "/data/media/a/b.webp" on Linux.
+            relativePath = relativePath.Replace('/', Path.DirectorySeparatorChar);
             return Path.Combine(rootPathValue.TrimEnd('\\'), relativePath);
         }
     }

@@ -19,7 +19,7 @@ public class SearchUrl : BaseEntityWithKey<Guid>
     public decimal? SitemapPriority { get; set; }
     public bool InSitemap { get; set; }
     public DateTimeOffset FirstSeenAt { get; set; }
-    public DateTimeOffset LastSeenAt { get; set; }
+    public DateTimeOffset? LastSeenAt { get; set; }
     /// <summary>When the URL left the sitemap.</summary>
     public DateTimeOffset? RemovedAt { get; set; }
     /// <summary>The index inspections of this URL, one a search engine.</summary>

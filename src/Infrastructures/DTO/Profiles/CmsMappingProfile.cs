@@ -149,6 +149,15 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
                 .ForMember(dest => dest.PublishedBy, opt => opt.Ignore())
                 .ForMember(dest => dest.PublishedBlocksJson, opt => opt.Ignore())
                 .ForMember(dest => dest.TopicBlocks, opt => opt.Ignore());
+
+            // ScriptConfig: the model carries the audit times as DateTime.
+            CreateMap<ScriptConfig, ScriptConfigModel>()
+                .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src =>
+                    src.CreatedTime.HasValue ? src.CreatedTime.Value.DateTime : (DateTime?)null))
+                .ForMember(dest => dest.UpdatedTime, opt => opt.MapFrom(src =>
+                    src.UpdatedTime.HasValue ? src.UpdatedTime.Value.DateTime : (DateTime?)null));
+            CreateMap<ScriptConfig, ScriptConfigItem>();
+            CreateMap<ScriptConfigModel, ScriptConfig>();
         }
     }
 }

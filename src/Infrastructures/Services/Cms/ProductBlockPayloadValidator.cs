@@ -193,6 +193,7 @@ return context.Host.ValidateComposition(blocks.Select(b => b.BlockType));
 
             switch (blockType)
             {
+                case ProductBlockType.Text:
                 case ProductBlockType.Html:
                     return RequireString(obj, "html");
                 case ProductBlockType.Image:

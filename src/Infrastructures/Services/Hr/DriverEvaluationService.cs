@@ -277,6 +277,7 @@ public class DriverEvaluationService : IDriverEvaluationService
         {
             Id = Guid.NewGuid(),
             UserId = evaluation.UserId,
+            SalaryMode = SalaryMode.Driver,
             BaseSalary = baseSalary,
             DriverEvaluationId = evaluation.Id,
             EffectiveFrom = DateTime.UtcNow,

@@ -8,7 +8,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews
         /// <summary>پاک‌سازی HTML ویرایشگر غنی با فهرست مجاز تگ‌ها و ویژگی‌ها.</summary>
         string Sanitize(string html);
 
-        /// <summary>محمولهٔ JSON هر بلوک: فقط بلوک متن را پاک‌سازی می‌کند.</summary>
+        /// <summary>محمولهٔ JSON هر بلوک: بلوک متن و HTML را پاک‌سازی می‌کند.</summary>
         string SanitizeBlockPayload(ProductBlockType blockType, string payload);
     }
 }

@@ -102,14 +102,14 @@ namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews
         }
 
         /// <summary>
-        /// Only Text blocks are changed; other types come back unchanged, and null becomes an empty
-        /// string.
+        /// Only Text and Html blocks (both {"html": ...}) are changed; other types come back
+        /// unchanged, and null becomes an empty string.
         /// </summary>
         public string SanitizeBlockPayload(ProductBlockType blockType, string payload)
         {
-            if (blockType != ProductBlockType.Text || string.IsNullOrWhiteSpace(payload)) return payload ?? string.Empty;
+            if (blockType is not (ProductBlockType.Text or ProductBlockType.Html) || string.IsNullOrWhiteSpace(payload)) return payload ?? string.Empty;
 
-            // محمولهٔ بلوک متن: {"html":"<p>…</p>"}
+            // محمولهٔ بلوک متن و HTML: {"html":"<p>…</p>"}
             JObject payloadObject;
             try
             {

@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.Network;
+using Lada.Framework.Infrastructures.AppSettings;
 using Lada.Framework.Infrastructures.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.WebUtilities;
@@ -158,7 +159,8 @@ public class AgencyMediaFileStore : IAgencyMediaFileStore
     private async Task<(string ActiveFile, string PendingFile)> PathsAsync(string storedPath, bool forPlacing = false)
     {
         var mediaRoot = await _appConfig.GetConfigValueAsync("Media.RootPath");
-        if (string.IsNullOrWhiteSpace(mediaRoot)) throw new InvalidOperationException("Thiếu AppConfig Media.RootPath.");
+        // Without the AppConfig key, the root the framework's media storage writes to.
+        if (string.IsNullOrWhiteSpace(mediaRoot)) mediaRoot = Path.GetFullPath((_configuration.GetSection("MediaProcessingSettings").Get<MediaProcessingSettings>() ?? new MediaProcessingSettings()).RootPath);
         var pendingRoot = PendingRoot(mediaRoot, _configuration["Network:PendingMediaRoot"]);
         // Nesting in either direction or the same folder is refused, since moves and deletes would
         // then touch the other side.

@@ -268,8 +268,7 @@ public partial class SearchConsoleDashboardService : ISearchConsoleDashboardServ
         var items = await BuildQuery(engine).ToListAsync();
         StampRedirectFlags(items);
 
-        // MaxAsync on a non-nullable column throws when no row exists, and this depends on the
-        // type of LastSeenAt. An empty inventory reaches this call.
+        // LastSeenAt is nullable, so an empty inventory gives null here instead of throwing.
         var lastInventorySyncAt = await _context.Set<SearchUrl>()
             .Where(x => !x.IsDeleted)
             .MaxAsync(x => x.LastSeenAt);

@@ -1,5 +1,7 @@
 using System.Text.RegularExpressions;
+using Lada.Framework.Infrastructures.AppSettings;
 using Lada.Framework.Infrastructures.Services;
+using Microsoft.Extensions.Options;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat;
 
@@ -28,15 +30,18 @@ public class ChatAttachmentService : IChatAttachmentService
     private readonly IUnifiedMediaService _unifiedMediaService;
     private readonly IAppConfigService _appConfigService;
     private readonly ILogger<ChatAttachmentService> _logger;
+    private readonly MediaProcessingSettings _mediaSettings;
 
     public ChatAttachmentService(
         IUnifiedMediaService unifiedMediaService,
         IAppConfigService appConfigService,
-        ILogger<ChatAttachmentService> logger)
+        ILogger<ChatAttachmentService> logger,
+        IOptions<MediaProcessingSettings> mediaSettings)
     {
         _unifiedMediaService = unifiedMediaService;
         _appConfigService = appConfigService;
         _logger = logger;
+        _mediaSettings = mediaSettings.Value;
     }
 
     /// <inheritdoc />
@@ -83,6 +88,10 @@ public class ChatAttachmentService : IChatAttachmentService
             // A throwing config read and an empty value give staff the same message; only the log
             // tells them apart.
             rootPath = await _appConfigService.GetConfigValueAsync("Media.RootPath");
+            // Without the key, the root the framework's media storage writes to; made absolute
+            // as it does, so the media service maps the written path to its URL.
+            if (string.IsNullOrWhiteSpace(rootPath)) rootPath = _mediaSettings.RootPath;
+            if (!string.IsNullOrWhiteSpace(rootPath)) rootPath = Path.GetFullPath(rootPath);
         }
         catch (Exception ex)
         {
