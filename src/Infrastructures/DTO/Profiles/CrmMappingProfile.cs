@@ -36,7 +36,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
 
             #region Customer
             CreateMap<Customer, CustomerModel>();
-            CreateMap<CustomerModel, Customer>();
+            // A customer without a login account (UserId 0 on the form) keeps no account key.
+            CreateMap<CustomerModel, Customer>()
+                .ForMember(dest => dest.UserId, opt => opt.MapFrom(src => src.UserId > 0 ? src.UserId : (int?)null));
 
             // The four time fields are preformatted strings in "dd/MM/yyyy HH:mm"; a missing time
             // gives "", never null. CreatedTimeDisplay and UpdatedTimeDisplay get the same text as

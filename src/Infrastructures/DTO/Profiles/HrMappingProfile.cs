@@ -9,10 +9,14 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 
 /// <summary>
 /// AutoMapper profile for the HR pairs HrMappingExtensions maps. Times shown in lists are
-/// day-first on a 24-hour clock and dates day-first; a null time gives an empty string.
+/// day-first on a 24-hour clock in the business time zone and dates day-first; a null time gives
+/// an empty string. UserName and UserFullName come from the loaded User.
 /// </summary>
 public class HrMappingProfile : Profile
 {
+    private static string? Shown(DateTimeOffset? value, string format, string? none)
+        => value.HasValue ? TimeZoneInfo.ConvertTime(value.Value, DateTimeHelper.BusinessTimeZone).ToString(format) : none;
+
     public HrMappingProfile()
     {
         // JobPost
@@ -25,9 +29,9 @@ public class HrMappingProfile : Profile
                 src.UrlRecord != null && src.UrlRecord.Id > 0 ? src.UrlRecord.Slug : ""))
             .ForMember(dest => dest.CreatedBy, opt => opt.MapFrom(src => src.CreatedByUserName))
             .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src =>
-                src.CreatedTime.HasValue ? src.CreatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""))
-            .ForMember(dest => dest.StartDate, opt => opt.MapFrom(src => src.StartDate.ToString("dd/MM/yyyy")))
-            .ForMember(dest => dest.EndDate, opt => opt.MapFrom(src => src.EndDate.ToString("dd/MM/yyyy")))
+                Shown(src.CreatedTime, "dd/MM/yyyy HH:mm", "")))
+            .ForMember(dest => dest.StartDate, opt => opt.MapFrom(src => Shown(src.StartDate, "dd/MM/yyyy", "")))
+            .ForMember(dest => dest.EndDate, opt => opt.MapFrom(src => Shown(src.EndDate, "dd/MM/yyyy", "")))
             .ForMember(dest => dest.CandidateCount, opt => opt.MapFrom(src => src.Candidates.Count(c => !c.IsDeleted)));
         CreateMap<JobPostModel, JobPost>();
 
@@ -38,35 +42,37 @@ public class HrMappingProfile : Profile
             .ForMember(dest => dest.StatusStr, opt => opt.MapFrom(src => src.Status.GetDescription()))
             .ForMember(dest => dest.CreatedBy, opt => opt.MapFrom(src => src.CreatedByUserName))
             .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src =>
-                src.CreatedTime.HasValue ? src.CreatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""))
+                Shown(src.CreatedTime, "dd/MM/yyyy HH:mm", "")))
             .ForMember(dest => dest.CvUploadedTime, opt => opt.MapFrom(src =>
-                src.CvUploadedTime.HasValue ? src.CvUploadedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""));
+                Shown(src.CvUploadedTime, "dd/MM/yyyy HH:mm", "")));
         CreateMap<CandidateModel, Candidate>();
 
         // Attendance: the photo lists are filled by the callers.
         CreateMap<Attendance, AttendanceItem>()
-            .ForMember(dest => dest.CheckInTime, opt => opt.MapFrom(src => src.CheckInTime.ToString("dd/MM/yyyy HH:mm")))
+            .ForMember(dest => dest.UserName, opt => opt.MapFrom(src => src.User != null ? src.User.UserName : ""))
+            .ForMember(dest => dest.CheckInTime, opt => opt.MapFrom(src => Shown(src.CheckInTime, "dd/MM/yyyy HH:mm", "")))
             .ForMember(dest => dest.CheckOutTime, opt => opt.MapFrom(src =>
-                src.CheckOutTime.HasValue ? src.CheckOutTime.Value.ToString("dd/MM/yyyy HH:mm") : null))
+                Shown(src.CheckOutTime, "dd/MM/yyyy HH:mm", null)))
             .ForMember(dest => dest.CheckInMedias, opt => opt.Ignore())
             .ForMember(dest => dest.CheckOutMedias, opt => opt.Ignore());
 
         // Evaluation criteria
         CreateMap<EvaluationCriteriaGroup, EvaluationCriteriaGroupItem>()
             .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src =>
-                src.CreatedTime.HasValue ? src.CreatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""));
+                Shown(src.CreatedTime, "dd/MM/yyyy HH:mm", "")));
         CreateMap<EvaluationCriteriaGroupModel, EvaluationCriteriaGroup>();
         CreateMap<EvaluationCriteria, EvaluationCriteriaItem>();
         CreateMap<EvaluationCriteriaModel, EvaluationCriteria>();
 
         // Driver evaluations
         CreateMap<DriverEvaluation, DriverEvaluationItem>()
+            .ForMember(dest => dest.UserName, opt => opt.MapFrom(src => src.User != null ? src.User.UserName : ""))
             .ForMember(dest => dest.EvaluationTypeStr, opt => opt.MapFrom(src => src.EvaluationType.GetDescription()))
             .ForMember(dest => dest.StatusStr, opt => opt.MapFrom(src => src.Status.GetDescription()))
             .ForMember(dest => dest.DeterminedSalaryScaleName, opt => opt.MapFrom(src =>
                 src.DeterminedSalaryScale != null ? src.DeterminedSalaryScale.LevelName : null))
             .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src =>
-                src.CreatedTime.HasValue ? src.CreatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""));
+                Shown(src.CreatedTime, "dd/MM/yyyy HH:mm", "")));
         CreateMap<DriverEvaluationDetail, DriverEvaluationDetailItem>()
             .ForMember(dest => dest.GroupName, opt => opt.MapFrom(src =>
                 src.Criteria != null && src.Criteria.Group != null ? src.Criteria.Group.Name : ""))
@@ -76,6 +82,7 @@ public class HrMappingProfile : Profile
         CreateMap<DriverSalaryScale, DriverSalaryScaleItem>();
         CreateMap<DriverSalaryScaleModel, DriverSalaryScale>();
         CreateMap<EmployeeSalaryConfig, EmployeeSalaryConfigItem>()
+            .ForMember(dest => dest.UserName, opt => opt.MapFrom(src => src.User != null ? src.User.UserName : ""))
             .ForMember(dest => dest.SalaryModeStr, opt => opt.MapFrom(src => src.SalaryMode.GetDescription()))
             .ForMember(dest => dest.EffectiveFrom, opt => opt.MapFrom(src => src.EffectiveFrom.ToString("dd/MM/yyyy")))
             .ForMember(dest => dest.EffectiveTo, opt => opt.MapFrom(src =>
@@ -83,7 +90,7 @@ public class HrMappingProfile : Profile
             .ForMember(dest => dest.EvaluationScore, opt => opt.MapFrom(src =>
                 src.DriverEvaluation != null ? src.DriverEvaluation.TotalScorePercent : (decimal?)null))
             .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src =>
-                src.CreatedTime.HasValue ? src.CreatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""))
+                Shown(src.CreatedTime, "dd/MM/yyyy HH:mm", "")))
             .ForMember(dest => dest.EmployeeCategoryName, opt => opt.Ignore());
         CreateMap<EmployeeSalaryConfigModel, EmployeeSalaryConfig>();
         CreateMap<SalesCommissionTier, SalesCommissionTierItem>();
@@ -98,19 +105,21 @@ public class HrMappingProfile : Profile
         CreateMap<SalaryOtherDeduction, SalaryOtherDeductionItem>();
         CreateMap<SalaryOtherDeductionModel, SalaryOtherDeduction>();
         CreateMap<PayrollAdjustment, PayrollAdjustmentItem>()
+            .ForMember(dest => dest.UserName, opt => opt.MapFrom(src => src.User != null ? src.User.UserName : ""))
             .ForMember(dest => dest.TypeStr, opt => opt.MapFrom(src => src.IsPenalty ? "Phạt" : "Thưởng"))
             .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src =>
-                src.CreatedTime.HasValue ? src.CreatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""));
+                Shown(src.CreatedTime, "dd/MM/yyyy HH:mm", "")));
         CreateMap<PayrollAdjustmentModel, PayrollAdjustment>();
         CreateMap<EmployeePayrollRecord, EmployeePayrollRecordItem>()
+            .ForMember(dest => dest.UserName, opt => opt.MapFrom(src => src.User != null ? src.User.UserName : ""))
             .ForMember(dest => dest.Period, opt => opt.MapFrom(src => $"{src.Month:00}/{src.Year}"))
             .ForMember(dest => dest.SalaryModeStr, opt => opt.MapFrom(src => src.SalaryMode.GetDescription()))
             .ForMember(dest => dest.StatusStr, opt => opt.MapFrom(src => src.Status.GetDescription()))
             .ForMember(dest => dest.IsExpensePaid, opt => opt.MapFrom(src =>
                 src.Expense != null && src.Expense.Status == ExpenseStatus.Paid))
             .ForMember(dest => dest.ConfirmedAt, opt => opt.MapFrom(src =>
-                src.ConfirmedAt.HasValue ? src.ConfirmedAt.Value.ToString("dd/MM/yyyy HH:mm") : null))
+                Shown(src.ConfirmedAt, "dd/MM/yyyy HH:mm", null)))
             .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src =>
-                src.CreatedTime.HasValue ? src.CreatedTime.Value.ToString("dd/MM/yyyy HH:mm") : ""));
+                Shown(src.CreatedTime, "dd/MM/yyyy HH:mm", "")));
     }
 }

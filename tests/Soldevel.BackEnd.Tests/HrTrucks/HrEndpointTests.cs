@@ -1,0 +1,140 @@
+using System.Net.Http.Json;
+using Lada.Framework.Data.Domains.Hr;
+using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using OfficeOpenXml;
+using Soldevel.BackEnd.Tests.Startup;
+using static Soldevel.BackEnd.Tests.Startup.HostedFounder;
+
+namespace Soldevel.BackEnd.Tests.HrTrucks;
+
+/// <summary>The HR screens through the real program: what each computes from the input it is given.</summary>
+public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
+{
+    private static JToken Row(JToken items, string key, object value)
+        => items.Single(i => i[key]!.ToString() == value.ToString());
+
+    [Fact]
+    public async Task A_completed_evaluation_sets_a_driver_salary_from_the_scale_its_score_falls_in()
+    {
+        var (client, userId) = await LogInAsync(host, "hr.eval");
+        await ReadAsync(await client.PostAsJsonAsync("/api/DriverSalaryScale", new
+        { Level = 7, LevelName = "Bậc 7", MinScore = 50, MaxScore = 100, ProbationSalary = 7_500_000, OfficialSalary = 9_000_000, SortOrder = 7 }));
+        Assert.Equal(7_500_000m, (decimal)Row(await ReadAsync(await client.GetAsync("/api/DriverSalaryScale")), "LevelName", "Bậc 7")["ProbationSalary"]!);
+
+        await ReadAsync(await client.PostAsJsonAsync("/api/EvaluationCriteria/Groups", new { Name = "Kỹ năng lái", SortOrder = 1 }));
+        var groupId = Row(await ReadAsync(await client.GetAsync("/api/EvaluationCriteria/Groups")), "Name", "Kỹ năng lái")["Id"];
+        await ReadAsync(await client.PostAsJsonAsync("/api/EvaluationCriteria", new { GroupId = groupId, Name = "Đúng giờ", MaxScore = 10, SortOrder = 1 }));
+        var criteriaId = Row(await ReadAsync(await client.GetAsync($"/api/EvaluationCriteria/ByGroup/{groupId}")), "Name", "Đúng giờ")["Id"];
+
+        var details = Enumerable.Range(1, 3).Select(day => new { CriteriaId = criteriaId, Day = day, AchievedScore = 9 });
+        await ReadAsync(await client.PostAsJsonAsync("/api/DriverEvaluation", new { UserId = userId, EvaluationType = 1, Note = "Thử việc", Details = details }));
+        var evaluation = Assert.Single(await ReadAsync(await client.GetAsync($"/api/DriverEvaluation/ByUser/{userId}")));
+        Assert.Equal(90m, (decimal)evaluation["TotalScorePercent"]!);
+        Assert.Equal("hr.eval", (string?)evaluation["UserName"]);
+        Assert.Equal(1, (int)(await ReadAsync(await client.PostAsync($"/api/DriverEvaluation/Complete/{evaluation["Id"]}", null)))["Result"]!);
+
+        var config = await ReadAsync(await client.GetAsync($"/api/EmployeeSalaryConfig/Current/{userId}"));
+        Assert.Equal(1, (int)config["SalaryMode"]!); // SalaryMode.Driver
+        Assert.Equal(7_500_000m, (decimal)config["BaseSalary"]!);
+        Assert.Equal(90m, (decimal)config["EvaluationScore"]!);
+    }
+
+    [Fact]
+    public async Task A_job_post_and_its_candidate_are_listed()
+    {
+        var (client, _) = await LogInAsync(host, "hr.jobs");
+        var job = await ReadAsync(await client.PostAsJsonAsync("/api/Job/CreateOrUpdate", new
+        {
+            Title = "Tài xế xe tải Bắc Ninh", AgencyId = 1, Position = "Tài xế", MinSalary = 9_000_000, MaxSalary = 12_000_000,
+            StartDate = "2026-12-01T00:00:00+07:00", EndDate = "2027-01-31T00:00:00+07:00", Tags = new[] { new { Name = "Lái xe" } }
+        }));
+        var listed = Assert.Single((await ReadAsync(await client.PostAsJsonAsync("/api/Job/Search", Search(new { Keyword = "Bắc Ninh" }))))["Items"]!);
+        Assert.Equal("hr.jobs", (string?)listed["CreatedBy"]);
+        Assert.Equal("01/12/2026", (string?)listed["StartDate"]);
+        Assert.Equal(["lái xe"], (await ReadAsync(await client.GetAsync($"/api/Job/GetById?id={job["Id"]}")))["Tags"]!.Select(t => (string?)t["Name"]));
+
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent("Phạm Văn Bình"), "FullName" }, { new StringContent("0912000111"), "PhoneNumber" },
+            { new StringContent("Bắc Ninh"), "Address" }, { new StringContent(job["Id"]!.ToString()), "JobId" }
+        };
+        await ReadAsync(await client.PostAsync("/api/Candidate/Create", form));
+        var candidate = Assert.Single((await ReadAsync(await client.PostAsJsonAsync("/api/Candidate/Search", Search(new { Keyword = "Phạm Văn Bình" }))))["Items"]!);
+        Assert.Equal("Mới ứng tuyển", (string?)candidate["StatusStr"]);
+        Assert.Equal("hr.jobs", (string?)candidate["CreatedBy"]);
+    }
+
+    [Fact]
+    public async Task A_payroll_takes_the_salary_config_and_the_penalties_of_its_month()
+    {
+        var (client, userId) = await LogInAsync(host, "hr.payroll");
+        await ReadAsync(await client.PostAsJsonAsync("/api/EmployeeSalaryConfig", new
+        { UserId = userId, SalaryMode = 2, BaseSalary = 10_000_000, EffectiveFrom = "2026-01-01", StandardShiftHours = 8 }));
+        Assert.Equal("Văn phòng (lương cố định)", (string?)Assert.Single(await ReadAsync(await client.GetAsync($"/api/EmployeeSalaryConfig/History/{userId}")))["SalaryModeStr"]);
+
+        await ReadAsync(await client.PostAsJsonAsync("/api/PayrollAdjustment", new
+        { UserId = userId, AppliesToMonth = 11, AppliesToYear = 2026, Amount = 200_000, IsPenalty = true, Reason = "Đi muộn" }));
+        var adjustment = Row(await ReadAsync(await client.GetAsync("/api/PayrollAdjustment/ByPeriod?month=11&year=2026")), "UserId", userId);
+        Assert.Equal("Phạt", (string?)adjustment["TypeStr"]);
+
+        await ReadAsync(await client.PostAsJsonAsync("/api/Payroll/Create", new { UserIds = new[] { userId }, Month = 11, Year = 2026 }));
+        var payroll = Row(await ReadAsync(await client.GetAsync("/api/Payroll/ByPeriod?month=11&year=2026")), "UserId", userId);
+        Assert.Equal("11/2026", (string?)payroll["Period"]);
+        Assert.Equal(200_000m, (decimal)payroll["TotalPenalties"]!);
+        Assert.Equal("hr.payroll", (string?)payroll["UserName"]);
+    }
+
+    [Fact]
+    public async Task An_HR_permission_mapping_is_saved_and_listed_with_its_names()
+    {
+        var (client, _) = await LogInAsync(host, "hr.mapping");
+        int permissionId;
+        using (var scope = host.Services.CreateScope())
+            permissionId = await scope.ServiceProvider.GetRequiredService<LadaDbContext>().Set<Permission>().Select(p => p.Id).FirstAsync();
+        await ReadAsync(await client.PostAsJsonAsync("/api/hr/permission-mapping", new { Mappings = new[] { new { PermissionId = permissionId, EmployeeCategory = 2 } } }));
+        var mapping = Row(await ReadAsync(await client.GetAsync("/api/hr/permission-mapping")), "PermissionId", permissionId);
+        Assert.Equal("Văn phòng", (string?)mapping["EmployeeCategoryName"]);
+        Assert.False(string.IsNullOrEmpty((string?)mapping["PermissionName"]));
+    }
+
+    [Fact]
+    public async Task Attendance_is_listed_exported_and_imported_in_the_business_time_zone()
+    {
+        var (client, userId) = await LogInAsync(host, "hr.attendance");
+        await ReadAsync(await client.PostAsJsonAsync("/api/Attendance/CreateOrUpdateManual", new
+        { UserId = userId, CheckInTime = "2026-11-03T08:00:00+07:00", CheckOutTime = "2026-11-03T17:00:00+07:00", CheckInOdo = 100, CheckOutOdo = 160 }));
+        var shift = Row((await ReadAsync(await client.PostAsJsonAsync("/api/Attendance/search", Search(new { }))))["Items"]!, "UserId", userId);
+        Assert.Equal("03/11/2026 08:00", (string?)shift["CheckInTime"]);
+
+        var export = await ReadAsync(await client.PostAsJsonAsync("/api/Attendance/ExportToExcel", Search(new { })));
+        var file = Path.Combine(host.Services.GetRequiredService<IWebHostEnvironment>().WebRootPath, ((string)export["Url"]!).TrimStart('/'));
+        using (var package = new ExcelPackage(new FileInfo(file)))
+            Assert.Contains(Enumerable.Range(2, 10), row => package.Workbook.Worksheets[1].Cells[row, 2].Text == "hr.attendance");
+
+        using (var scope = host.Services.CreateScope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
+            (await context.Users.SingleAsync(u => u.Id == userId)).AttendanceCode = "NV-IMPORT-1";
+            await context.SaveChangesAsync();
+        }
+        using var sheet = new ExcelPackage();
+        var cells = sheet.Workbook.Worksheets.Add("Chấm công").Cells;
+        cells[1, 1].Value = "Ngày"; cells[1, 4].Value = "Mã chấm công"; cells[1, 5].Value = "Giờ vào"; cells[1, 6].Value = "Giờ ra";
+        cells[2, 1].Value = "04/11/2026"; cells[2, 4].Value = "NV-IMPORT-1"; cells[2, 5].Value = "08:00"; cells[2, 6].Value = "17:00";
+        var upload = new MultipartFormDataContent { { new ByteArrayContent(sheet.GetAsByteArray()), "file", "cham-cong.xlsx" } };
+        Assert.Equal(1, (int)(await ReadAsync(await client.PostAsync("/api/Attendance/ImportExcel", upload)))["ProcessedRows"]!);
+
+        using (var scope = host.Services.CreateScope())
+        {
+            var imported = await scope.ServiceProvider.GetRequiredService<LadaDbContext>().Set<Attendance>()
+                .SingleAsync(a => a.UserId == userId && a.CheckOutTime != null && a.CheckInOdo == 0);
+            Assert.Equal(new DateTime(2026, 11, 4, 1, 0, 0), imported.CheckInTime.UtcDateTime);
+            Assert.Equal(new DateTime(2026, 11, 4, 10, 0, 0), imported.CheckOutTime!.Value.UtcDateTime);
+        }
+    }
+}
