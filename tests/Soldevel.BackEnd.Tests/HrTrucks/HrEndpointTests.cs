@@ -27,9 +27,9 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal(7_500_000m, (decimal)Row(await ReadAsync(await client.GetAsync("/api/DriverSalaryScale")), "LevelName", "Bậc 7")["ProbationSalary"]!);
 
         await ReadAsync(await client.PostAsJsonAsync("/api/EvaluationCriteria/Groups", new { Name = "Kỹ năng lái", SortOrder = 1 }));
-        var groupId = Row(await ReadAsync(await client.GetAsync("/api/EvaluationCriteria/Groups")), "Name", "Kỹ năng lái")["Id"];
+        var groupId = (string?)Row(await ReadAsync(await client.GetAsync("/api/EvaluationCriteria/Groups")), "Name", "Kỹ năng lái")["Id"];
         await ReadAsync(await client.PostAsJsonAsync("/api/EvaluationCriteria", new { GroupId = groupId, Name = "Đúng giờ", MaxScore = 10, SortOrder = 1 }));
-        var criteriaId = Row(await ReadAsync(await client.GetAsync($"/api/EvaluationCriteria/ByGroup/{groupId}")), "Name", "Đúng giờ")["Id"];
+        var criteriaId = (string?)Row(await ReadAsync(await client.GetAsync($"/api/EvaluationCriteria/ByGroup/{groupId}")), "Name", "Đúng giờ")["Id"];
 
         var details = Enumerable.Range(1, 3).Select(day => new { CriteriaId = criteriaId, Day = day, AchievedScore = 9 });
         await ReadAsync(await client.PostAsJsonAsync("/api/DriverEvaluation", new { UserId = userId, EvaluationType = 1, Note = "Thử việc", Details = details }));
@@ -114,7 +114,7 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         var export = await ReadAsync(await client.PostAsJsonAsync("/api/Attendance/ExportToExcel", Search(new { })));
         var file = Path.Combine(host.Services.GetRequiredService<IWebHostEnvironment>().WebRootPath, ((string)export["Url"]!).TrimStart('/'));
         using (var package = new ExcelPackage(new FileInfo(file)))
-            Assert.Contains(Enumerable.Range(2, 10), row => package.Workbook.Worksheets[1].Cells[row, 2].Text == "hr.attendance");
+            Assert.Contains(Enumerable.Range(2, 10), row => package.Workbook.Worksheets[0].Cells[row, 2].Text == "hr.attendance");
 
         using (var scope = host.Services.CreateScope())
         {

@@ -1,0 +1,79 @@
+using System.Net.Http.Json;
+using Lada.Framework.Data.Domains.SearchEngines;
+using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.Extensions.DependencyInjection;
+using Soldevel.BackEnd.Tests.Startup;
+using static Soldevel.BackEnd.Tests.Startup.HostedFounder;
+
+namespace Soldevel.BackEnd.Tests.Cms;
+
+/// <summary>The CMS and search engine screens through the real program.</summary>
+public class CmsEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
+{
+    [Fact]
+    public async Task A_post_in_a_category_gets_its_url_record_and_tags()
+    {
+        var (client, _) = await LogInAsync(host, "cms.post");
+        var category = await ReadAsync(await client.PostAsJsonAsync("/api/Category/CreateOrUpdate", new { Name = "Tin vận tải", ContentType = 1 }));
+        Assert.Contains("Tin vận tải", (await ReadAsync(await client.GetAsync("/api/Category/GetTree?keyword=vận tải&contentType=1"))).ToString());
+
+        await ReadAsync(await client.PostAsJsonAsync("/api/Post/CreateOrUpdate", new
+        {
+            Title = "Giá cước dịp Tết", ShortDescription = "Bảng giá mới", Description = "<p>Giá mới</p>",
+            PostCategoryModels = new[] { new { Id = (int)category["Id"]! } }, Tags = new[] { new { Name = "cước tết" } }
+        }));
+        var post = Assert.Single((await ReadAsync(await client.PostAsJsonAsync("/api/Post/Search", Search(new { Keyword = "Giá cước dịp Tết" }))))["Items"]!);
+        var slug = (string)post["Slug"]!;
+        Assert.Contains("gia-cuoc-dip-tet", slug);
+        Assert.Contains("cước tết", (await ReadAsync(await client.GetAsync("/api/Tag/Autocomplete?keyword=cước"))).ToString());
+        var records = (await ReadAsync(await client.PostAsJsonAsync("/api/UrlRecord/search", Search(new { Keyword = "gia-cuoc-dip-tet" }))))["Items"]!;
+        var record = Assert.Single(records, r => (string?)r["Slug"] == slug);
+        Assert.Equal("Post", (string?)record["EntityName"]);
+    }
+
+    [Fact]
+    public async Task A_script_config_is_created_then_updated()
+    {
+        var (client, _) = await LogInAsync(host, "cms.script");
+        var created = await ReadAsync(await client.PostAsJsonAsync("/api/ScriptConfig/CreateOrUpdate", new
+        { Name = "Đo lượt xem", ScriptContent = "<script>track()</script>", Position = 1, Description = "Theo dõi" }));
+        Assert.True((int)created["Id"]! > 0, created.ToString());
+        await ReadAsync(await client.PostAsJsonAsync("/api/ScriptConfig/CreateOrUpdate", new
+        { Id = (int)created["Id"]!, Name = "Đo lượt xem 2", ScriptContent = "<script>track(2)</script>", Position = 2 }));
+
+        var script = Assert.Single((await ReadAsync(await client.PostAsJsonAsync("/api/ScriptConfig/Search", Search(new { Keyword = "Đo lượt xem" }))))["Items"]!);
+        Assert.Equal("<script>track(2)</script>", (string?)script["ScriptContent"]);
+        Assert.Equal(2, (int)script["Position"]!);
+    }
+
+    [Fact]
+    public async Task A_redirect_is_listed_by_its_old_path()
+    {
+        var (client, _) = await LogInAsync(host, "cms.redirect");
+        await ReadAsync(await client.PostAsJsonAsync("/api/url-redirect/create-or-update", new { FromPath = "/tin-cu-2025", ToUrl = "/tin-moi-2026", StatusCode = 301 }));
+        var redirect = Assert.Single((await ReadAsync(await client.PostAsJsonAsync("/api/url-redirect/search", Search(new { Keyword = "tin-cu-2025" }))))["Items"]!);
+        Assert.Equal("/tin-moi-2026", (string?)redirect["ToUrl"]);
+        Assert.True((bool)(await ReadAsync(await client.GetAsync("/api/url-redirect/nav-permissions")))["canManage"]!);
+    }
+
+    [Fact]
+    public async Task The_search_console_summary_counts_the_inventory_and_answers_when_it_is_empty()
+    {
+        var (client, _) = await LogInAsync(host, "cms.console");
+        var empty = await ReadAsync(await client.GetAsync("/api/search-console/summary"));
+        Assert.Equal(0, (int)empty["TotalUrls"]!);
+        Assert.Null((DateTimeOffset?)empty["LastInventorySyncAt"]);
+
+        var seen = new DateTimeOffset(2026, 12, 1, 9, 0, 0, TimeSpan.FromHours(7));
+        using (var scope = host.Services.CreateScope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
+            context.Add(new SearchUrl { Id = Guid.NewGuid(), Url = "https://example.vn/bang-gia", Path = "/bang-gia", InSitemap = true, FirstSeenAt = seen, LastSeenAt = seen });
+            await context.SaveChangesAsync();
+        }
+        var summary = await ReadAsync(await client.GetAsync("/api/search-console/summary"));
+        Assert.Equal(1, (int)summary["TotalUrls"]!);
+        Assert.Equal(seen, (DateTimeOffset?)summary["LastInventorySyncAt"]);
+        Assert.True((bool)(await ReadAsync(await client.GetAsync("/api/search-console/nav-permissions")))["canView"]!);
+    }
+}

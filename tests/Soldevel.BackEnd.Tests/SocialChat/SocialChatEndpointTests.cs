@@ -1,0 +1,48 @@
+using System.Net.Http.Json;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Soldevel.BackEnd.Infrastructures.Services.Network;
+using Soldevel.BackEnd.Tests.Startup;
+using static Soldevel.BackEnd.Tests.Startup.HostedFounder;
+
+namespace Soldevel.BackEnd.Tests.SocialChat;
+
+/// <summary>The social chat screens through the real program.</summary>
+public class SocialChatEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
+{
+    private string MediaRoot => Path.GetFullPath(host.Services.GetRequiredService<IConfiguration>()["MediaProcessingSettings:RootPath"]!);
+
+    /// <summary>With no Media.RootPath app setting, the image lands in the framework's media root and its URL is served from there.</summary>
+    [Fact]
+    public async Task A_quick_reply_image_is_stored_under_the_media_root_and_served_from_its_domain()
+    {
+        var (client, _) = await LogInAsync(host, "chat.quick");
+        var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3, 4 };
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent("Bảng giá"), "Title" }, { new StringContent("bang-gia"), "Shortcut" },
+            { new StringContent("Gửi anh/chị bảng giá mới."), "Content" }, { new ByteArrayContent(png), "File", "bang-gia.png" }
+        };
+        await ReadAsync(await client.PostAsync("/api/chatquickreply/save-personal", form));
+
+        var reply = Assert.Single((await ReadAsync(await client.PostAsJsonAsync("/api/chatquickreply/search", Search(new { }))))["Items"]!);
+        var url = (string)reply["ImageUrl"]!;
+        var domain = host.Services.GetRequiredService<IConfiguration>()["MediaProcessingSettings:Domain"]!.TrimEnd('/');
+        Assert.StartsWith(domain + "/Images/Chat/QuickReplies/", url);
+        Assert.Equal(png, await File.ReadAllBytesAsync(Path.Combine(MediaRoot, url[(domain.Length + 1)..])));
+    }
+
+    /// <summary>Agency photos are found under the same root when Media.RootPath is not set.</summary>
+    [Fact]
+    public async Task An_agency_photo_is_found_under_the_framework_media_root()
+    {
+        var storedPath = $"agency/{Guid.NewGuid():N}.webp";
+        var file = Path.Combine(MediaRoot, storedPath);
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        await File.WriteAllBytesAsync(file, [1, 2, 3]);
+
+        using var scope = host.Services.CreateScope();
+        var store = scope.ServiceProvider.GetRequiredService<IAgencyMediaFileStore>();
+        Assert.Equal(file, await store.ResolveExistingAsync(storedPath));
+    }
+}
