@@ -76,4 +76,26 @@ public class CmsEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal(seen, (DateTimeOffset?)summary["LastInventorySyncAt"]);
         Assert.True((bool)(await ReadAsync(await client.GetAsync("/api/search-console/nav-permissions")))["canView"]!);
     }
+
+    [Fact]
+    public async Task A_product_a_topic_and_a_goods_category_config_are_saved_as_sent()
+    {
+        var (client, _) = await LogInAsync(host, "cms.product");
+        var faq = "{\"items\":[{\"question\":\"Bao lâu?\",\"answer\":\"Trong ngày\"}]}";
+        var product = await ReadAsync(await client.PostAsJsonAsync("/api/Product/CreateOrUpdate", new
+        { Name = "Chuyển phát hỏa tốc", ShortDescription = "Giao trong ngày", Description = "<p>Nhanh</p>", Blocks = new[] { new { BlockType = 13, Payload = faq, SortOrder = 0 } } }));
+        Assert.Equal(faq, (string?)Assert.Single((await ReadAsync(await client.GetAsync($"/api/Product/GetById?id={product["Id"]}")))["Blocks"]!)["Payload"]);
+
+        var topic = await ReadAsync(await client.PostAsJsonAsync("/api/Topic/CreateOrUpdate", new { SystemName = "gioi-thieu-cong-ty", Title = "Giới thiệu", Description = "<p>Về chúng tôi</p>" }));
+        Assert.Equal((int)topic["Id"]!, (int)await ReadAsync(await client.GetAsync("/api/Topic/IdBySystemName?systemName=gioi-thieu-cong-ty")));
+
+        var category = await ReadAsync(await client.PostAsJsonAsync("/api/Category/CreateOrUpdate", new { Name = "Xe máy", ContentType = 5 }));
+        await ReadAsync(await client.PostAsJsonAsync("/api/GoodsCategoryConfig/CreateOrUpdate", new
+        {
+            CategoryId = (int)category["Id"]!, PricingMode = 1,
+            Attributes = new[] { new { Name = "Dung tích", Code = "dung-tich", AttributeType = 1, IsPriceAxis = true, Options = new[] { new { Label = "Dưới 50cc" }, new { Label = "Từ 50cc" } } } }
+        }));
+        var config = await ReadAsync(await client.GetAsync($"/api/GoodsCategoryConfig/GetByCategoryId/{category["Id"]}"));
+        Assert.Equal(["Dưới 50cc", "Từ 50cc"], Assert.Single(config["Attributes"]!)["Options"]!.Select(o => (string?)o["Label"]).Order());
+    }
 }

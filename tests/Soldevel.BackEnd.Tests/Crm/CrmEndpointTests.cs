@@ -1,4 +1,8 @@
 using System.Net.Http.Json;
+using Lada.Framework.Data.Domains.Crm;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Soldevel.BackEnd.Tests.Startup;
 using static Soldevel.BackEnd.Tests.Startup.HostedFounder;
@@ -62,5 +66,27 @@ public class CrmEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         { FullName = "Anh Tuấn", PhoneNumber = "0987654321", Message = "Báo giá chuyển hàng đi Đà Nẵng", SourcePath = "/bang-gia" }));
         var lead = Assert.Single((await ReadAsync(await client.PostAsJsonAsync("/api/Lead/Search", Search(new { Keyword = "0987654321" }))))["Items"]!);
         Assert.Equal("Báo giá chuyển hàng đi Đà Nẵng", (string?)lead["Message"]);
+    }
+
+    [Fact]
+    public async Task A_complaint_is_taken_up_and_a_manager_change_is_approved()
+    {
+        var (client, _) = await LogInAsync(host, "crm.care");
+        var (_, newManagerId) = await LogInAsync(host, "crm.care2");
+        var customerId = await CustomerAsync(client, "Cửa hàng Hoa Mai", "0906667778");
+        var complaint = new CustomerComplaint { Code = "KN-0001", CustomerId = customerId, Content = "Giao chậm", Status = ComplaintStatus.Open };
+        var change = new CustomerManagerChangeRequest { CustomerId = customerId, CurrentManagerId = 1, Reason = "Đổi khu vực", Status = ManagerChangeRequestStatus.Pending };
+        using (var scope = host.Services.CreateScope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
+            context.AddRange(complaint, change);
+            await context.SaveChangesAsync();
+        }
+
+        await ReadAsync(await client.PutAsJsonAsync("/api/CustomerComplaint/StartProcessing", new { complaint.Id }));
+        Assert.Equal((int)ComplaintStatus.Processing, (int)(await ReadAsync(await client.GetAsync($"/api/CustomerComplaint/GetById?id={complaint.Id}")))["Status"]!);
+
+        await ReadAsync(await client.PutAsJsonAsync("/api/ManagerChangeRequest/Approve", new { change.Id, NewManagerId = newManagerId }));
+        Assert.Equal(newManagerId, (int)(await ReadAsync(await client.GetAsync($"/api/Customer/GetById?id={customerId}")))["ManagerId"]!);
     }
 }

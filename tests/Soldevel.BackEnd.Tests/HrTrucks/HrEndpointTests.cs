@@ -1,12 +1,17 @@
 using System.Net.Http.Json;
+using Lada.Framework.Data.Domains;
+using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Domains.Hr;
 using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Mappings.DbContexts;
+using Lada.Framework.Data.Enums;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
+using Soldevel.BackEnd.Infrastructures.Services.Identity;
 using Soldevel.BackEnd.Tests.Startup;
 using static Soldevel.BackEnd.Tests.Startup.HostedFounder;
 
@@ -136,5 +141,52 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
             Assert.Equal(new DateTime(2026, 11, 4, 1, 0, 0), imported.CheckInTime.UtcDateTime);
             Assert.Equal(new DateTime(2026, 11, 4, 10, 0, 0), imported.CheckOutTime!.Value.UtcDateTime);
         }
+    }
+
+    [Fact]
+    public async Task Holidays_leave_and_deposits_follow_what_was_entered()
+    {
+        var (client, userId) = await LogInAsync(host, "hr.leave");
+        await ReadAsync(await client.PostAsJsonAsync("/api/Holiday/CreateOrUpdate", new { Name = "Tết Dương lịch", Date = "2031-01-01", Year = 2031 }));
+        Assert.Equal("Tết Dương lịch", (string?)Assert.Single(await ReadAsync(await client.GetAsync("/api/Holiday/GetByYear?year=2031")))["Name"]);
+
+        await ReadAsync(await client.PostAsJsonAsync("/api/LeaveConfig/LeaveType/CreateOrUpdate", new { Name = "Nghỉ phép năm", Code = "PN", IsPaidLeave = true, DefaultDaysPerYear = 12 }));
+        var leaveTypeId = (string?)Row(await ReadAsync(await client.GetAsync("/api/LeaveConfig/LeaveType/Active")), "Code", "PN")["Id"];
+        await ReadAsync(await client.PostAsJsonAsync("/api/LeaveConfig/Balance/CreateOrUpdate", new { UserId = userId, LeaveTypeId = leaveTypeId, Year = 2026, TotalAllocatedDays = 12 }));
+        await ReadAsync(await client.PostAsJsonAsync("/api/LeaveRequest/Create", new { LeaveTypeId = leaveTypeId, FromDate = "2026-12-21", ToDate = "2026-12-22", Reason = "Việc gia đình" }));
+        var balance = Row(await ReadAsync(await client.GetAsync("/api/LeaveRequest/MyBalances?year=2026")), "LeaveTypeId", leaveTypeId!);
+        Assert.Equal(2m, (decimal)balance["PendingDays"]!);
+        Assert.Equal(10m, (decimal)balance["RemainingDays"]!);
+
+        int driverId;
+        using (var scope = host.Services.CreateScope())
+        {
+            var driver = new User { UserName = "driver.deposit", FullName = "Tài xế Cọc", Email = "driver.deposit@example.com", PhoneNumber = "0900000099", UserType = UserType.Employee, CreatedTime = DateTimeOffset.Now };
+            Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<User>>().CreateAsync(driver, "Driver-Test-9x")).Succeeded);
+            var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
+            var group = (await permissions.GetAllPermissionsAsync()).First(p => p.Name == "Driver Permission");
+            await permissions.AssignPermissionToUserAsync(driver.Id, group.Id);
+            driverId = driver.Id;
+
+            // The deposit screens take drivers as the users whose group holds a role named "Driver".
+            var context = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
+            var driverRole = new Role { Name = "Driver", NormalizedName = "DRIVER" };
+            context.Add(driverRole);
+            await context.SaveChangesAsync();
+            context.Add(new PermissionRole { PermissionId = group.Id, RoleId = driverRole.Id });
+            var category = new ExpenseCategory { Code = "TU", Name = "Tạm ứng lương" };
+            context.Add(category);
+            await context.SaveChangesAsync();
+            context.Add(new AppConfig { Key = "Expense.SalaryAdvanceCategoryId", Value = category.Id.ToString() });
+            var preference = await context.Set<UserPreference>().SingleOrDefaultAsync(p => p.UserId == driverId);
+            if (preference == null) context.Add(preference = new UserPreference { UserId = driverId });
+            (preference.ResponsibilityDepositLimit, preference.ResponsibilityDepositPaid) = (5_000_000, 2_000_000);
+            await context.SaveChangesAsync();
+        }
+        Assert.Equal(1, (int)(await ReadAsync(await client.PostAsJsonAsync("/api/Deposit/CreateAdvance", new { UserId = driverId, Amount = 1_500_000, Note = "Tạm ứng" })))["Result"]!);
+        using (var scope = host.Services.CreateScope())
+            Assert.Equal(1_500_000m, (await scope.ServiceProvider.GetRequiredService<LadaDbContext>().Set<Expense>().SingleAsync(e => e.DepositUserId == driverId)).Amount);
+        var tracked = Row((await ReadAsync(await client.PostAsJsonAsync("/api/DepositTracking/Search", Search(new { }))))["Items"]!, "UserId", driverId);
+        Assert.Equal(5_000_000m, (decimal)tracked["DepositLimit"]!);
     }
 }

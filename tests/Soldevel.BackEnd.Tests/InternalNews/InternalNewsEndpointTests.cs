@@ -59,4 +59,37 @@ public class InternalNewsEndpointTests(ProgramHost host) : IClassFixture<Program
         var item = Assert.Single(result["Items"]!, i => (string?)i["OriginalUrl"] == thumbnail);
         Assert.True((bool)item["Success"]!, item.ToString());
     }
+
+    [Fact]
+    public async Task A_document_is_attached_to_its_post()
+    {
+        var (client, userId) = await LogInAsync(host, "news.files");
+        var post = await ReadAsync(await client.PostAsJsonAsync("/api/InternalNewsAdmin", new
+        { Title = "Quy định đồng phục", Kind = 3, AudienceScope = 0, Audiences = new[] { new { Kind = 5, TargetId = userId } } }));
+        var pdf = new ByteArrayContent("%PDF-1.4\n1 0 obj<<>>endobj\ntrailer<<>>\n%%EOF\n"u8.ToArray());
+        pdf.Headers.ContentType = new("application/pdf");
+        await ReadAsync(await client.PostAsync($"/api/InternalNewsFile/{post["Id"]}/upload-document",
+            new MultipartFormDataContent { { pdf, "file", "dong-phuc.pdf" }, { new StringContent("Quy định đồng phục"), "title" } }));
+        var file = Assert.Single((await ReadAsync(await client.GetAsync($"/api/InternalNewsAdmin/{post["Id"]}")))["Files"]!);
+        Assert.Contains("dong-phuc", file.ToString());
+    }
+
+    [Fact]
+    public async Task An_uploaded_picture_is_stored_as_webp_under_the_media_root()
+    {
+        var (client, _) = await LogInAsync(host, "media.upload");
+        using var png = new MagickImage(MagickColors.Red, 40, 30) { Format = MagickFormat.Png };
+        var upload = await ReadAsync(await client.PostAsync("/api/NewMedia/upload-image",
+            new MultipartFormDataContent { { new ByteArrayContent(png.ToByteArray()), "file", "do.png" } }));
+        var root = Path.GetFullPath(host.Services.GetRequiredService<IConfiguration>()["MediaProcessingSettings:RootPath"]!);
+        using (var stored = new MagickImage(Path.Combine(root, (string)upload["data"]!["path"]!)))
+        {
+            Assert.Equal(MagickFormat.WebP, stored.Format);
+            Assert.Equal(40u, stored.Width);
+        }
+
+        var picture = await ReadAsync(await client.PostAsync("/api/Picture/UploadGeneralPicture",
+            new MultipartFormDataContent { { new ByteArrayContent(png.ToByteArray()), "file", "do.png" } }));
+        Assert.EndsWith(".webp", (string)picture["Url"]!);
+    }
 }

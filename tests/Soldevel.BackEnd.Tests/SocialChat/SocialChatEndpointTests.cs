@@ -1,4 +1,7 @@
 using System.Net.Http.Json;
+using Lada.Framework.Data.Domains.SocialChat;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Soldevel.BackEnd.Infrastructures.Services.Network;
@@ -44,5 +47,33 @@ public class SocialChatEndpointTests(ProgramHost host) : IClassFixture<ProgramHo
         using var scope = host.Services.CreateScope();
         var store = scope.ServiceProvider.GetRequiredService<IAgencyMediaFileStore>();
         Assert.Equal(file, await store.ResolveExistingAsync(storedPath));
+    }
+
+    [Fact]
+    public async Task A_channel_its_staff_conversations_and_presence_are_shown_as_entered()
+    {
+        var (client, userId) = await LogInAsync(host, "chat.staff");
+        var channel = new ChatChannel { Platform = SocialPlatform.Zalo, ExternalChannelId = "oa-minh-an", Name = "OA Minh An", IsActive = true, AssignmentMode = ChatAssignmentMode.Auto };
+        using (var scope = host.Services.CreateScope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
+            context.Add(channel);
+            (await context.Users.FindAsync(userId))!.UserType = UserType.Staff;
+            await context.SaveChangesAsync();
+            context.Add(new ChatConversation { ChatChannelId = channel.Id, Platform = SocialPlatform.Zalo, ExternalUserId = "u-lan", ExternalUserName = "Chị Lan", Status = ChatConversationStatus.New });
+            await context.SaveChangesAsync();
+        }
+        Assert.Contains("OA Minh An", (await ReadAsync(await client.GetAsync("/api/socialchat/channel/all"))).ToString());
+        await ReadAsync(await client.PostAsJsonAsync("/api/socialchat/channel/staff", new { ChatChannelId = channel.Id, StaffId = userId }));
+        Assert.Contains("chat.staff", (await ReadAsync(await client.GetAsync($"/api/socialchat/channel/{channel.Id}/staff"))).ToString());
+        Assert.Contains("Chị Lan", (await ReadAsync(await client.PostAsJsonAsync("/api/socialchat/conversation/search", Search(new { })))).ToString());
+
+        await ReadAsync(await client.PostAsJsonAsync("/api/socialchat/presence/me", new { StaffId = userId, SelfStatus = 2, Note = "Đang họp", UntilTime = DateTimeOffset.Now.AddHours(1) }));
+        var presence = await ReadAsync(await client.GetAsync("/api/socialchat/presence/me"));
+        Assert.Equal(2, (int)presence["SelfStatus"]!);
+        Assert.Equal("Đang họp", (string?)presence["Note"]);
+
+        Assert.False((bool)(await ReadAsync(await client.GetAsync("/api/socialchat/quality/my-score")))["item"]!["HasScore"]!);
+        Assert.True((bool)(await ReadAsync(await client.GetAsync("/api/socialchat/distribution/status")))["isManager"]!);
     }
 }

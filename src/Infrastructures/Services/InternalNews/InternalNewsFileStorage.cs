@@ -22,10 +22,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews
         /// <summary>ریشهٔ استوریج: تنظیم پایگاه یا در نبودش مقدار سیستم.</summary>
         private async Task<string> MediaRootAsync()
         {
-            // A null database value falls back to the configured RootPath; an empty string is
-            // returned as is.
+            // A null database value falls back to the configured RootPath, made absolute as the
+            // framework's media storage does; an empty string is returned as is.
             var root = await _appConfigService.GetConfigValueAsync("Media.RootPath");
-            return root ?? _mediaSettings.RootPath;
+            return root ?? Path.GetFullPath(_mediaSettings.RootPath);
         }
 
         /// <summary>دامنهٔ سراسری آدرس رسانه: تنظیم پایگاه یا مقدار سیستم.</summary>
