@@ -8,6 +8,7 @@ using static Soldevel.BackEnd.Tests.Startup.HostedFounder;
 namespace Soldevel.BackEnd.Tests.Cms;
 
 /// <summary>The CMS and search engine screens through the real program.</summary>
+[Collection(Soldevel.BackEnd.Tests.Startup.ProgramCollection.Name)]
 public class CmsEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
     [Fact]

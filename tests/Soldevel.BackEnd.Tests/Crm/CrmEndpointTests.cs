@@ -10,6 +10,7 @@ using static Soldevel.BackEnd.Tests.Startup.HostedFounder;
 namespace Soldevel.BackEnd.Tests.Crm;
 
 /// <summary>The CRM screens through the real program: a customer and what hangs on it, calls and leads.</summary>
+[Collection(Soldevel.BackEnd.Tests.Startup.ProgramCollection.Name)]
 public class CrmEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
     private static async Task<int> CustomerAsync(HttpClient client, string name, string phone)

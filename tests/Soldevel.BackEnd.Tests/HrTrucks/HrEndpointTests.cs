@@ -18,6 +18,7 @@ using static Soldevel.BackEnd.Tests.Startup.HostedFounder;
 namespace Soldevel.BackEnd.Tests.HrTrucks;
 
 /// <summary>The HR screens through the real program: what each computes from the input it is given.</summary>
+[Collection(Soldevel.BackEnd.Tests.Startup.ProgramCollection.Name)]
 public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
     private static JToken Row(JToken items, string key, object value)

@@ -9,6 +9,7 @@ using static Soldevel.BackEnd.Tests.Startup.HostedFounder;
 namespace Soldevel.BackEnd.Tests.InternalNews;
 
 /// <summary>The internal news and media screens through the real program.</summary>
+[Collection(Soldevel.BackEnd.Tests.Startup.ProgramCollection.Name)]
 public class InternalNewsEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
     private static string Html(string html) => JsonConvert.SerializeObject(new { html });

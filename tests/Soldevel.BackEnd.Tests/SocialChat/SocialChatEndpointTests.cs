@@ -11,6 +11,7 @@ using static Soldevel.BackEnd.Tests.Startup.HostedFounder;
 namespace Soldevel.BackEnd.Tests.SocialChat;
 
 /// <summary>The social chat screens through the real program.</summary>
+[Collection(Soldevel.BackEnd.Tests.Startup.ProgramCollection.Name)]
 public class SocialChatEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
     private string MediaRoot => Path.GetFullPath(host.Services.GetRequiredService<IConfiguration>()["MediaProcessingSettings:RootPath"]!);
