@@ -36,7 +36,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
 
             #region Customer
             CreateMap<Customer, CustomerModel>();
-            // A customer without a login account has no user id (0 on the model).
+            // A customer without a login account (UserId 0 on the form) keeps no account key.
             CreateMap<CustomerModel, Customer>()
                 .ForMember(dest => dest.UserId, opt => opt.MapFrom(src => src.UserId > 0 ? src.UserId : (int?)null));
 
