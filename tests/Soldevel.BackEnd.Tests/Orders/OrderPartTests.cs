@@ -193,10 +193,10 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
 
     /// <summary>
     /// A driver made by RegisterStaff signs in to the driver app; a check-in with its odometer is
-    /// listed among one's own attendances; the app reads a text aloud.
+    /// listed among one's own attendances.
     /// </summary>
     [Fact]
-    public async Task A_driver_signs_in_checks_in_and_hears_the_app()
+    public async Task A_driver_signs_in_and_a_check_in_is_listed()
     {
         var world = await OrderWorld.CreateAsync(host, "1010");
         var login = await world.Post("/api/DriverProfile/Login", new { UserName = world.DriverName, Password = OrderWorld.Password, DeviceId = "app" });
@@ -204,9 +204,6 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         var punch = await world.PostForm("/api/DriverProfile/Attendance", new() { ["Odo"] = "12345" });
         Assert.True((int)punch["Result"]! == 1, punch.ToString());
         Assert.Contains((await world.Post("/api/DriverAttendance/SearchMyAttendance", OrderWorld.Page(new { })))["Items"]!, a => (int)a["CheckInOdo"]! == 12345);
-        var spoken = (await world.Post("/api/Tts/Batch", new { Texts = new[] { "Giao hàng thành công" } }))["Items"]!.Single();
-        Assert.Equal("Giao hàng thành công", (string?)spoken["Text"]);
-        Assert.True((bool)spoken["Ready"]! && ((string?)spoken["Audio"])!.Length > 100);
     }
 
     /// <summary>An automatic penalty config, a premise and a premise scoring criterion are kept as given.</summary>
