@@ -2,7 +2,7 @@ using System.ComponentModel;
 
 namespace Lada.Framework.Data.Enums;
 
-/// <summary>Trạng thái một bài viết trong kho nội dung. Draft..Posted là luồng chính (ContentArticleTransitions); các tên còn lại là của những đoạn mã cũ hơn vẫn dùng.</summary>
+/// <summary>Trạng thái một bài viết trong kho nội dung. Draft..Posted là luồng chính (ContentArticleTransitions); các tên còn lại là của những đoạn mã cũ hơn vẫn dùng — tên nào cùng một trạng thái thì cùng một giá trị (Approved = Posted: bài đã duyệt, chờ xuất bản; Revising = ReadyToPost: bài rút lại duyệt về hàng chờ duyệt).</summary>
 public enum ContentArticleStatus
 {
     [Description("Nháp")]
@@ -19,7 +19,7 @@ public enum ContentArticleStatus
     AgreedToPost = 5,
     [Description("Sẵn sàng đăng")]
     ReadyToPost = 6,
-    [Description("Đã đăng")]
+    [Description("Đã duyệt")]
     Posted = 7,
     [Description("Từ chối")]
     Rejected = 8,
@@ -28,13 +28,13 @@ public enum ContentArticleStatus
     [Description("Chờ xử lý")]
     Pending = 10,
     [Description("Đã duyệt")]
-    Approved = 11,
+    Approved = Posted,
     [Description("Đã xuất bản")]
     Published = 12,
     [Description("Trả lại")]
     Returned = 13,
-    [Description("Đang sửa")]
-    Revising = 14,
+    [Description("Sẵn sàng đăng")]
+    Revising = ReadyToPost,
     [Description("Đã rút")]
     Withdrawn = 15,
     [Description("Cần số liệu")]

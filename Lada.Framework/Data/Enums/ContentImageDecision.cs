@@ -7,20 +7,20 @@ public enum ContentImageDecision
 {
     [Description("Tạo bằng AI")]
     Generate = 0,
-    [Description("Prompt AI")]
-    AiPrompt = 1,
-    [Description("Ảnh thật")]
-    RealPhoto = 2,
-    [Description("Làm tay bằng Canva")]
-    ManualCanva = 3,
+    [Description("Tạo bằng AI")]
+    AiPrompt = Generate,
+    [Description("Ảnh gốc")]
+    RealPhoto = Original,
+    [Description("Chèn chữ lên ảnh")]
+    ManualCanva = Overlay,
     [Description("Chèn chữ lên ảnh")]
     Overlay = 4,
     [Description("Ảnh gốc")]
     Original = 5,
     [Description("Không cần ảnh")]
     None = 6,
-    [Description("Bỏ ảnh")]
-    Drop = 7,
-    [Description("Xoá bỏ")]
-    XoaBo = 8,
+    [Description("Không cần ảnh")]
+    Drop = None,
+    [Description("Không cần ảnh")]
+    XoaBo = None,
 }

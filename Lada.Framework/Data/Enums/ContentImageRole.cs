@@ -5,18 +5,18 @@ namespace Lada.Framework.Data.Enums;
 /// <summary>Vai trò của một ảnh trong bài.</summary>
 public enum ContentImageRole
 {
-    [Description("Ảnh bìa")]
+    [Description("Ảnh đại diện")]
     Cover = 0,
     [Description("Ảnh trong bài")]
     Inline = 1,
     [Description("Ảnh đại diện")]
-    Thumbnail = 2,
-    [Description("Ảnh đại diện + OG")]
-    ThumbnailOg = 3,
-    [Description("Banner")]
-    Banner = 4,
-    [Description("Ảnh nổi bật")]
-    Featured = 5,
-    [Description("Ảnh nội dung")]
-    Content = 6,
+    Thumbnail = Cover,
+    [Description("Ảnh đại diện")]
+    ThumbnailOg = Cover,
+    [Description("Ảnh đại diện")]
+    Banner = Cover,
+    [Description("Ảnh đại diện")]
+    Featured = Cover,
+    [Description("Ảnh trong bài")]
+    Content = Inline,
 }

@@ -11,8 +11,8 @@ public enum ContentImageStatus
     Accepted = 1,
     [Description("Đã duyệt")]
     Approved = 2,
-    [Description("Đã duyệt (cũ)")]
-    DaDuyet = 3,
+    [Description("Đã duyệt")]
+    DaDuyet = Approved,
     [Description("Từ chối")]
     Rejected = 4,
 }

@@ -1,4 +1,5 @@
 using Hangfire;
+using Lada.Framework.DTO;
 using Soldevel.BackEnd.Infrastructures.Services.Finances;
 
 namespace Soldevel.BackEnd.Infrastructures.Jobs;
@@ -26,5 +27,9 @@ public class VatInvoiceSyncJob
 
         var input = await _syncService.SyncYesterdayPurchaseInvoices();
         _logger.LogInformation("VatInvoiceSyncJob: mua vào — {Result} {Message}", input.Result, input.Message);
+
+        // A sync that failed inside returns its failure as a result; throwing marks the Hangfire run failed.
+        if (output.Result != Result.Success || input.Result != Result.Success)
+            throw new InvalidOperationException($"Đồng bộ hoá đơn VAT lỗi — bán ra: {output.Message}; mua vào: {input.Message}");
     }
 }

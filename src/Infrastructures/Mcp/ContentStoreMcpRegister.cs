@@ -271,11 +271,11 @@ public static class McpRegister
             options.ForwardDefaultSelector = context =>
             {
                 var authorization = context.Request.Headers.Authorization.ToString();
-                // Only a bearer value with the fenlelix_cs_ prefix goes to the PAT handler, and the
+                // Only a bearer value with the lada_cs_ prefix goes to the PAT handler, and the
                 // prefix check ignores case. Everything else, including a missing header, falls
                 // through to OpenIddict validation, so a request with no token still gets a
                 // challenge.
-                if (!authorization.StartsWith("Bearer fenlelix_cs_", StringComparison.OrdinalIgnoreCase))
+                if (!authorization.StartsWith("Bearer lada_cs_", StringComparison.OrdinalIgnoreCase))
                     return "OpenIddict.Validation.AspNetCore";
                 return "ContentPat";
             };

@@ -171,6 +171,8 @@ namespace Soldevel.BackEnd.Infrastructures.Startup
             services.AddTransient<ITruckConditionService, TruckConditionService>();
             services.AddTransient<ITruckComponentAlertService, TruckComponentAlertService>();
             services.AddTransient<ITruckMaintenanceNotifier, TruckMaintenanceNotifier>();
+            services.AddTransient<Soldevel.BackEnd.Infrastructures.Jobs.TruckMaintenanceScanJob>();
+            services.AddHostedService<TruckMaintenanceBackgroundService>();
             services.AddTransient<ICustomerAddressService, CustomerAddressService>();
             services.AddTransient<IImageService, ImageService>();
             services.AddTransient<IUrlRecordService, UrlRecordService>();
@@ -391,6 +393,10 @@ namespace Soldevel.BackEnd.Infrastructures.Startup
             services.AddTransient<IPromotionWalletService, PromotionWalletService>();
             services.AddTransient<IPromotionRewardRuleService, PromotionRewardRuleService>();
             services.AddTransient<IPromotionAutoApplyService, PromotionAutoApplyService>();
+            services.AddTransient<Soldevel.BackEnd.Infrastructures.Jobs.PromotionExpirationJob>();
+            services.AddTransient<Soldevel.BackEnd.Infrastructures.Jobs.PromotionBudgetAlertJob>();
+            services.AddTransient<Soldevel.BackEnd.Infrastructures.Jobs.PromotionCashbackJob>();
+            services.AddHostedService<PromotionBackgroundService>();
 
             // Training Module: Courses, Sections, Lessons, Media Storage
             services.AddTransient<ICourseService, CourseService>();

@@ -15,7 +15,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
         // =================================================================== Duyệt đăng
 
         /// <summary>
-        /// Duyệt bài để đăng: đánh Published. Chỉ bài ở trạng thái được phép chuyển sang Published mới duyệt được —
+        /// Duyệt bài để đăng: đánh Approved. Chỉ bài ở trạng thái được phép chuyển sang Approved mới duyệt được —
         /// còn lại → INVALID_TRANSITION kèm data.AllowedTargets. Bài còn điều kiện đăng chưa đạt → PUBLISH_PRECONDITION_FAILED.
         /// </summary>
         public async Task<ContentStoreResult<ContentArticleStatusResultModel>> Approve(ContentArticleApproveModel model, ContentActor actor)
@@ -35,12 +35,12 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
                 return ContentStoreResult<ContentArticleStatusResultModel>.Fail("ARTICLE_NOT_FOUND", NotFoundMessage(model.ArticleId, null));
 
             ContentArticleStatus from = article.Status;
-            // Published is checked before IsAllowed so re-approving gets a message saying the
+            // Approved is checked before IsAllowed so re-approving gets a message saying the
             // article is already in that state, not a generic refusal; both paths return
             // ManualTargetsFrom(from) as AllowedTargets.
-            if (from == ContentArticleStatus.Published)
+            if (from == ContentArticleStatus.Approved)
                 return InvalidTransition($"Bài #{article.Id} đã ở trạng thái \"{from.GetDescription()}\"", ContentArticleTransitions.ManualTargetsFrom(from));
-            if (!ContentArticleTransitions.IsAllowed(from, ContentArticleStatus.Published))
+            if (!ContentArticleTransitions.IsAllowed(from, ContentArticleStatus.Approved))
                 return InvalidTransition($"Không duyệt được bài đang ở \"{from.GetDescription()}\"", ContentArticleTransitions.ManualTargetsFrom(from));
 
             // Cổng điều kiện đăng: còn hàng chưa đạt thì chặn duyệt.
@@ -74,7 +74,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
             // All fields are changed in memory before the transaction opens; if UpdateAsync or the
             // audit insert throws, the rollback undoes the database writes but this tracked entity
             // still holds the new values.
-            article.Status = ContentArticleStatus.Published;
+            article.Status = ContentArticleStatus.Approved;
             article.StatusReason = reason.Length > 0 ? reason : null;
             // The "publish without images" flag is stored only when the images row really fails
             // without it; if images already pass, a true flag from the request is dropped to false
@@ -100,7 +100,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
                     await _auditRepo.InsertAsync(ContentAuditLogFactory.Create(actor, "approve_article", "ContentArticle", article.Id, ContentStoreJson.Serialize(new
                     {
                         from = from.ToString(),
-                        to = ContentArticleStatus.Published.ToString(),
+                        to = ContentArticleStatus.Approved.ToString(),
                         reason = article.StatusReason,
                         withoutImages = article.PublishWithoutImages,
                         withoutImagesReason = article.PublishWithoutImagesReason,
@@ -131,7 +131,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
         }
 
         /// <summary>
-        /// Rút lại bài đã duyệt (Published → Revising): bài được duyệt nhưng chưa xuất bản thành bài viết,
+        /// Rút lại bài đã duyệt (Approved → Revising): bài được duyệt nhưng chưa xuất bản thành bài viết,
         /// cần sửa lại — hạ về Revising để mở khóa sửa tay ảnh và nội dung.
         /// </summary>
         public async Task<ContentStoreResult<ContentArticleStatusResultModel>> RevokeApproval(ContentArticleRevokeApprovalModel model, ContentActor actor)
@@ -155,12 +155,12 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
                 return ContentStoreResult<ContentArticleStatusResultModel>.Fail("ARTICLE_NOT_FOUND", NotFoundMessage(model.ArticleId, null));
 
             ContentArticleStatus from = article.Status;
-            // Only Published can be revoked, whatever the general transition table allows from
+            // Only Approved can be revoked, whatever the general transition table allows from
             // other states.
-            if (from != ContentArticleStatus.Published)
+            if (from != ContentArticleStatus.Approved)
             {
                 return InvalidTransition(
-                    $"Chỉ rút lại được bài đang ở \"{ContentArticleStatus.Published.GetDescription()}\"; bài #{article.Id} đang ở \"{from.GetDescription()}\"",
+                    $"Chỉ rút lại được bài đang ở \"{ContentArticleStatus.Approved.GetDescription()}\"; bài #{article.Id} đang ở \"{from.GetDescription()}\"",
                     ContentArticleTransitions.ManualTargetsFrom(from));
             }
             // Bài đã xuất bản thành bài viết trong CMS (có PostId) thì không rút lại duyệt được nữa:

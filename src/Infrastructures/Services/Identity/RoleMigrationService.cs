@@ -168,6 +168,18 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Identity
                 {"Ads.Delete", "Xoá chiến dịch quảng cáo trong LADA"},
                 {"Ads.Publish", "Đẩy chiến dịch lên nền tảng, đổi ngân sách, bật/tắt quảng cáo"},
                 {"Ads.Connection", "Cấu hình kết nối nền tảng quảng cáo (credentials, OAuth)"},
+
+                // ==================== KHO NỘI DUNG (ContentStore, MCP) ====================
+                {"ContentStore.Search", "Xem danh sách kho nội dung"},
+                {"ContentStore.GetById", "Xem chi tiết bài, chủ đề trong kho nội dung"},
+                {"ContentStore.Draft", "Soạn bài nháp trong kho nội dung"},
+                {"ContentStore.Edit", "Sửa bài, đổi trạng thái bài trong kho nội dung"},
+                {"ContentStore.Approve", "Duyệt / rút lại duyệt bài trong kho nội dung"},
+                {"ContentStore.Import", "Nhập bài vào kho nội dung"},
+                {"ContentStore.ManageAuthor", "Quản lý tác giả kho nội dung"},
+                {"ContentStore.ManageToken", "Quản lý token truy cập MCP kho nội dung"},
+                {"ContentStore.ManageAssets", "Quản lý bộ ảnh kho nội dung"},
+                {"ContentStore.Publish", "Xuất bản bài từ kho nội dung sang CMS"},
             };
         }
 
