@@ -1,0 +1,139 @@
+using System.Net;
+using Lada.Framework.Data.Enums;
+using Newtonsoft.Json.Linq;
+using Soldevel.BackEnd.Tests.Startup;
+using static Soldevel.BackEnd.Tests.ContentStore.ContentAdsJobsProgram;
+
+namespace Soldevel.BackEnd.Tests.ContentStore;
+
+/// <summary>
+/// The content store's screens through the running program: a topic, an author and a draft made
+/// through the endpoints, approved and published; the MCP access token; the deploy check.
+/// </summary>
+[Collection(ContentAdsJobsProgram.Name)]
+public class ContentStoreProgramTests(ProgramHost host)
+{
+    private static object Draft(string topicCode, string slug) => new
+    {
+        TopicCode = topicCode,
+        Slug = slug,
+        Title = "Gửi xe máy đi tỉnh an toàn",
+        AltTitles = new[] { "Cách gửi xe máy đi tỉnh", "Gửi xe máy liên tỉnh cần gì" },
+        MetaDescription = "Những điều cần biết khi gửi xe máy đi tỉnh: giấy tờ, đóng gói, cước và thời gian nhận xe tại bưu cục.",
+        SearchIntent = ContentSearchIntent.Informational,
+        PrimaryKeyword = "gửi xe máy đi tỉnh",
+        Brief = new { PillarLink = "/dich-vu/gui-xe-may", LateralLinks = new[] { "/cuoc-xe-may", "/dong-goi-xe-may" } },
+        BodyMarkdown = "## Giấy tờ cần mang\n\nĐăng ký xe bản gốc và căn cước.\n\n## Đóng gói xe\n\nXả hết xăng trước khi giao.",
+        // The thumbnail as the validator names it; the OG file and the publish hero read it under other names.
+        Images = new[] { new { OrderNo = 1, Role = ContentImageRole.ThumbnailOg, Decision = ContentImageDecision.RealPhoto, CaptionAlt = "Xe máy đã đóng gói" } },
+        SelfScore = new
+        {
+            GatePassed = true,
+            Sections = new Dictionary<string, object>
+            {
+                ["A_facts"] = new { Score = 30 }, ["B_operations"] = new { Score = 18 }, ["C_structure"] = new { Score = 13 },
+                ["D_conversion"] = new { Score = 12 }, ["E_seo"] = new { Score = 9 }, ["F_language"] = new { Score = 5 }
+            },
+            Total = 87,
+            Verdict = ContentSelfScoreVerdict.Pass,
+            ReviewerTodos = new[] { "Kiểm giá cước", "Kiểm giấy tờ", "Kiểm thời gian" }
+        },
+        DraftedBy = "bien-tap"
+    };
+
+    /// <summary>Topic, author and draft through the endpoints; the draft's thumbnail approved with its files. Returns the article id.</summary>
+    private static async Task<int> ReadyDraftAsync(HttpClient client, string topicCode, string slug, string category)
+    {
+        await PostAsync(client, "/api/ContentTopic/Create", new[] { new { TopicCode = topicCode, CategoryL2 = category, Title = "Gửi xe máy đi tỉnh", WeekNo = 7, PageType = ContentPageType.Pillar } });
+        var author = await PostAsync(client, "/api/ContentAuthor/CreateOrUpdate", new { FullName = "Nguyễn Văn Biên", RoleTitle = "Biên tập", ProfileUrl = "/tac-gia/bien", IsActive = true });
+        var created = await PostAsync(client, "/api/ContentArticle/Create", Draft(topicCode, slug));
+        Assert.True((bool)created["Success"]!, created.ToString());
+        var articleId = (int)created["Data"]!["ArticleId"]!;
+        var article = await GetAsync(client, $"/api/ContentArticle/GetById/{articleId}");
+        var imageId = (int)article["Images"]![0]!["Id"]!;
+
+        var image = await PostAsync(client, "/api/ContentArticle/SetImageStatus", new
+        {
+            ImageId = imageId, AssetUrl = $"/uploads/{slug}.jpg", OgAssetUrl = $"/uploads/{slug}-og.jpg", Status = ContentImageStatus.Approved
+        });
+        Assert.True((bool)image["Success"]!, image.ToString());
+        await PostAsync(client, "/api/ContentArticle/SetPeople", new { ArticleId = articleId, AuthorId = (int)author["Data"]!["Id"]! });
+        return articleId;
+    }
+
+    [Fact]
+    public async Task A_draft_with_an_approved_thumbnail_is_approved_and_published_with_that_thumbnail()
+    {
+        var client = await FounderClientAsync(host, "cs-founder1", "0900002901");
+        var articleId = await ReadyDraftAsync(client, "W7-11", "gui-xe-may-di-tinh", "A2");
+        await PostAsync(client, "/api/Category/CreateOrUpdate", new { Name = "Gửi xe máy", ContentType = ContentType.Article, ContentCategoryCode = "A2" });
+        await PostAsync(client, "/api/AppConfig/CreateOrUpdate", new { Key = "ContentStore.PublishEnabled", Value = "true", Description = "bật" });
+
+        // An approved image counts as reviewed.
+        var check = await GetAsync(client, $"/api/ContentArticle/PublishCheck/{articleId}");
+        Assert.True((bool)check["Data"]!["Ready"]!, check.ToString());
+
+        var approved = await PostAsync(client, "/api/ContentArticle/Approve", new { ArticleId = articleId, Reason = "Đạt" });
+        Assert.True((bool)approved["Success"]!, approved.ToString());
+        Assert.Equal(ContentArticleStatus.Approved, approved["Data"]!["Status"]!.ToObject<ContentArticleStatus>());
+
+        var published = await PostAsync(client, "/api/ContentPublish/Publish", new { ArticleId = articleId, Mode = ContentPublishModeNow });
+        Assert.True((bool)published["Success"]!, published.ToString());
+        Assert.Equal(("/uploads/gui-xe-may-di-tinh.jpg", "/uploads/gui-xe-may-di-tinh-og.jpg"),
+            ((string?)published["Data"]!["Thumbnail"], (string?)published["Data"]!["OgImage"]));
+        var article = await GetAsync(client, $"/api/ContentArticle/GetById/{articleId}");
+        Assert.Equal(ContentArticleStatus.Published, article["Status"]!.ToObject<ContentArticleStatus>());
+        Assert.Equal((int)published["Data"]!["PostId"]!, (int)article["PostId"]!);
+    }
+
+    private const int ContentPublishModeNow = 2;
+
+    [Fact]
+    public async Task An_approval_revoked_goes_back_to_the_queue_and_can_be_approved_again()
+    {
+        var client = await FounderClientAsync(host, "cs-founder2", "0900002902");
+        var articleId = await ReadyDraftAsync(client, "W7-12", "gui-xe-may-ra-bac", "A3");
+        await PostAsync(client, "/api/ContentArticle/Approve", new { ArticleId = articleId });
+
+        var revoked = await PostAsync(client, "/api/ContentArticle/RevokeApproval", new { ArticleId = articleId, Reason = "Sửa giá cước" });
+        Assert.True((bool)revoked["Success"]!, revoked.ToString());
+        var again = await PostAsync(client, "/api/ContentArticle/Approve", new { ArticleId = articleId });
+        Assert.True((bool)again["Success"]!, again.ToString());
+        Assert.Equal(ContentArticleStatus.Approved, again["Data"]!["Status"]!.ToObject<ContentArticleStatus>());
+    }
+
+    [Fact]
+    public async Task An_access_token_issued_on_the_screen_opens_the_MCP_endpoint()
+    {
+        var client = await FounderClientAsync(host, "cs-founder3", "0900002903");
+        var assistantId = await McpUserAsync(host, "tro-ly-token", "0900002905");
+        var issued = await PostAsync(client, "/api/ContentAccessToken/Create", new { UserId = assistantId, Name = "trợ lý viết", Scopes = new[] { "content:read" }, ExpiresInDays = 30 });
+        Assert.True((bool)issued["Success"]!, issued.ToString());
+        var plain = (string)issued["Data"]!["PlainToken"]!;
+        await PostAsync(client, "/api/AppConfig/CreateOrUpdate", new { Key = "ContentStore.McpEnabled", Value = "true", Description = "bật" });
+
+        var mcp = host.CreateClient();
+        using var request = new HttpRequestMessage(HttpMethod.Post, "/mcp")
+        {
+            Content = new StringContent("""{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"test","version":"1"}}}""",
+                System.Text.Encoding.UTF8, "application/json")
+        };
+        request.Headers.Authorization = new("Bearer", plain);
+        request.Headers.Accept.ParseAdd("application/json");
+        request.Headers.Accept.ParseAdd("text/event-stream");
+        var response = await mcp.SendAsync(request);
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{(int)response.StatusCode} {body}");
+        Assert.Contains("\"serverInfo\"", body);
+    }
+
+    [Fact]
+    public async Task The_deploy_check_finds_every_content_store_role_seeded()
+    {
+        var client = await FounderClientAsync(host, "cs-founder4", "0900002904");
+        var check = await GetAsync(client, "/api/ContentStore/DeployCheck");
+        var roles = check["Roles"]!.Where(r => ((string)r["Role"]!).StartsWith("ContentStore.")).ToList();
+        Assert.Equal(10, roles.Count);
+        Assert.All(roles, r => Assert.True((bool)r["Seeded"]!, r.ToString()));
+    }
+}

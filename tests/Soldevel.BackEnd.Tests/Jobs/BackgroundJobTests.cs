@@ -1,0 +1,46 @@
+using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Soldevel.BackEnd.Infrastructures.Jobs;
+using Soldevel.BackEnd.Infrastructures.Services.Promotions;
+using Soldevel.BackEnd.Infrastructures.Services.Trucks;
+using Soldevel.BackEnd.Tests.ContentStore;
+using Soldevel.BackEnd.Tests.Startup;
+
+namespace Soldevel.BackEnd.Tests.Jobs;
+
+/// <summary>The jobs the program runs by itself, and what a Hangfire run of a failing sync reports.</summary>
+[Collection(ContentAdsJobsProgram.Name)]
+public class BackgroundJobTests(ProgramHost host)
+{
+    [Fact]
+    public void The_promotion_and_truck_maintenance_services_run_with_the_program_and_their_jobs_resolve()
+    {
+        var hosted = host.Services.GetServices<IHostedService>().Select(s => s.GetType()).ToList();
+        Assert.Contains(typeof(PromotionBackgroundService), hosted);
+        Assert.Contains(typeof(TruckMaintenanceBackgroundService), hosted);
+
+        using var scope = host.Services.CreateScope();
+        Assert.NotNull(scope.ServiceProvider.GetRequiredService<PromotionExpirationJob>());
+        Assert.NotNull(scope.ServiceProvider.GetRequiredService<PromotionBudgetAlertJob>());
+        Assert.NotNull(scope.ServiceProvider.GetRequiredService<PromotionCashbackJob>());
+        Assert.NotNull(scope.ServiceProvider.GetRequiredService<TruckMaintenanceScanJob>());
+    }
+
+    [Fact]
+    public async Task A_vat_invoice_sync_that_fails_inside_fails_the_job_run()
+    {
+        // Development names no tax code, so the provider can't be asked and each direction fails.
+        using var scope = host.Services.CreateScope();
+        var job = ActivatorUtilities.CreateInstance<VatInvoiceSyncJob>(scope.ServiceProvider);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(job.Execute);
+
+        var db = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
+        var logs = await db.Set<VatInvoiceSyncLog>().AsNoTracking().Where(l => l.SyncType == "Auto").ToListAsync();
+        Assert.Equal(new[] { 1, 2 }, logs.Select(l => l.InvoiceDirection).OrderBy(d => d).ToArray());
+        Assert.All(logs, l => Assert.Equal("Failed", l.Status));
+    }
+}
