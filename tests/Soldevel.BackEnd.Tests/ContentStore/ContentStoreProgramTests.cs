@@ -111,6 +111,8 @@ public class ContentStoreProgramTests(ProgramHost host)
         Assert.True((bool)issued["Success"]!, issued.ToString());
         var plain = (string)issued["Data"]!["PlainToken"]!;
         await PostAsync(client, "/api/AppConfig/CreateOrUpdate", new { Key = "ContentStore.McpEnabled", Value = "true", Description = "bật" });
+        // The in-process server has no client address to check against an allowlist.
+        await PostAsync(client, "/api/AppConfig/CreateOrUpdate", new { Key = "ContentStore.McpIpWhitelistEnabled", Value = "false", Description = "tắt" });
 
         var mcp = host.CreateClient();
         using var request = new HttpRequestMessage(HttpMethod.Post, "/mcp")
