@@ -130,6 +130,37 @@ public class ContentStoreProgramTests(ProgramHost host)
     }
 
     [Fact]
+    public async Task A_style_base_saved_on_the_image_kit_is_in_the_kit()
+    {
+        var client = await FounderClientAsync(host, "cs-founder5", "0900002907");
+        await PostAsync(client, "/api/ContentImageKit/SaveStyleBase", new { Code = "SB-A9", Lane = "A", DisplayName = "Bộ nhận diện", StyleBaseText = "flat illustration, brand orange", DoNotText = "no logos", IsDefault = true });
+        var kit = await GetAsync(client, "/api/ContentImageKit/GetKit");
+        var style = Assert.Single(kit["StyleBases"]!, s => (string?)s["Code"] == "SB-A9");
+        Assert.Equal("flat illustration, brand orange", (string?)style["StyleBaseText"]);
+    }
+
+    [Fact]
+    public async Task A_run_log_is_kept_with_its_average_score()
+    {
+        var client = await FounderClientAsync(host, "cs-founder6", "0900002908");
+        var appended = await PostAsync(client, "/api/ContentRunLog/Append", new { RunDate = "2026-12-14", TopicCodes = new[] { "W7-21", "W7-22" }, Scores = new[] { 80, 91 }, TriggeredBy = "tro-ly" });
+        var log = await GetAsync(client, $"/api/ContentRunLog/GetById/{(int)appended["Data"]!["Id"]!}");
+        Assert.Equal(85.5m, (decimal)log["AvgScore"]!);
+        Assert.Equal(new[] { "W7-21", "W7-22" }, log["TopicCodes"]!.Select(t => (string)t!));
+    }
+
+    [Fact]
+    public async Task A_dry_run_import_names_the_sections_a_file_lacks()
+    {
+        var client = await FounderClientAsync(host, "cs-founder7", "0900002909");
+        using var form = new MultipartFormDataContent { { new StringContent("# Gửi hàng đi tỉnh\n\n## Cước\n\nGiá tốt.\n"), "files", "w9-01.md" } };
+        var response = await client.PostAsync("/api/ContentImport/Upload?dryRun=true", form);
+        var file = JObject.Parse(await response.Content.ReadAsStringAsync())["Data"]!["Files"]![0]!;
+        Assert.Equal(("w9-01.md", false), ((string?)file["FileName"], (bool)file["Success"]!));
+        Assert.Contains(file["Errors"]!, e => (string?)e["Rule"] == "MD_SECTION_MISSING" && ((string)e["Message"]!).Contains("(b) BÀI NHÁP"));
+    }
+
+    [Fact]
     public async Task The_deploy_check_finds_every_content_store_role_seeded()
     {
         var client = await FounderClientAsync(host, "cs-founder4", "0900002904");
