@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using Lada.Framework.Data.Enums;
 using Newtonsoft.Json.Linq;
 using Soldevel.BackEnd.Tests.Startup;
@@ -87,6 +88,29 @@ public class ContentStoreProgramTests(ProgramHost host)
     }
 
     private const int ContentPublishModeNow = 2;
+    private const int ContentPublishModeWait = 1;
+
+    [Fact]
+    public async Task An_article_waiting_in_the_CMS_is_marked_published_by_the_sync_once_its_post_is_published()
+    {
+        var client = await FounderClientAsync(host, "cs-founder8", "0900002910");
+        var articleId = await ReadyDraftAsync(client, "W7-13", "gui-xe-may-vao-nam", "A4");
+        await PostAsync(client, "/api/Category/CreateOrUpdate", new { Name = "Gửi xe máy miền Nam", ContentType = ContentType.Article, ContentCategoryCode = "A4" });
+        await PostAsync(client, "/api/AppConfig/CreateOrUpdate", new { Key = "ContentStore.PublishEnabled", Value = "true", Description = "bật" });
+        await PostAsync(client, "/api/ContentArticle/Approve", new { ArticleId = articleId });
+        var queued = await PostAsync(client, "/api/ContentPublish/Publish", new { ArticleId = articleId, Mode = ContentPublishModeWait });
+        Assert.True((bool)queued["Success"]!, queued.ToString());
+        var waiting = await GetAsync(client, $"/api/ContentArticle/GetById/{articleId}");
+        Assert.Equal(ContentArticleStatus.Approved, waiting["Status"]!.ToObject<ContentArticleStatus>());
+
+        var post = await client.PutAsJsonAsync("/api/Post/Publish", new { Id = (int)waiting["PostId"]! });
+        Assert.True(post.IsSuccessStatusCode, await post.Content.ReadAsStringAsync());
+        var synced = await PostAsync(client, "/api/ContentPublish/SyncPublishedStatus", new { });
+
+        Assert.Contains(articleId, synced["ArticleIds"]!.Select(i => (int)i!));
+        var article = await GetAsync(client, $"/api/ContentArticle/GetById/{articleId}");
+        Assert.Equal(ContentArticleStatus.Published, article["Status"]!.ToObject<ContentArticleStatus>());
+    }
 
     [Fact]
     public async Task An_approval_revoked_goes_back_to_the_queue_and_can_be_approved_again()
