@@ -4,9 +4,8 @@ using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
-using Soldevel.BackEnd.Tests.ContentStore;
 using Soldevel.BackEnd.Tests.Startup;
-using static Soldevel.BackEnd.Tests.ContentStore.ContentAdsJobsProgram;
+using static Soldevel.BackEnd.Tests.ContentStore.ProgramCalls;
 
 namespace Soldevel.BackEnd.Tests.Ads;
 
@@ -15,8 +14,8 @@ namespace Soldevel.BackEnd.Tests.Ads;
 /// the platform would list under it (the platform is a stand-in, so the account is stored
 /// directly), then a draft campaign and what hangs on it.
 /// </summary>
-[Collection(ContentAdsJobsProgram.Name)]
-public class AdsProgramTests(ProgramHost host)
+[Collection(ProgramCollection.Name)]
+public class AdsProgramTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
     private async Task<(HttpClient Client, int ConnectionId, int AccountId)> AccountAsync(string founder, string phone, string externalId)
     {

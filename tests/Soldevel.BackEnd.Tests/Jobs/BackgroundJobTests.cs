@@ -1,19 +1,19 @@
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Soldevel.BackEnd.Infrastructures.Jobs;
 using Soldevel.BackEnd.Infrastructures.Services.Promotions;
 using Soldevel.BackEnd.Infrastructures.Services.Trucks;
-using Soldevel.BackEnd.Tests.ContentStore;
 using Soldevel.BackEnd.Tests.Startup;
 
 namespace Soldevel.BackEnd.Tests.Jobs;
 
 /// <summary>The jobs the program runs by itself, and what a Hangfire run of a failing sync reports.</summary>
-[Collection(ContentAdsJobsProgram.Name)]
-public class BackgroundJobTests(ProgramHost host)
+[Collection(ProgramCollection.Name)]
+public class BackgroundJobTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
     [Fact]
     public void The_promotion_and_truck_maintenance_services_run_with_the_program_and_their_jobs_resolve()
@@ -32,8 +32,9 @@ public class BackgroundJobTests(ProgramHost host)
     [Fact]
     public async Task A_vat_invoice_sync_that_fails_inside_fails_the_job_run()
     {
-        // Development names no tax code, so the provider can't be asked and each direction fails.
-        using var scope = host.Services.CreateScope();
+        // Without a tax code the e-invoice provider can't be asked, so each direction fails inside.
+        await using var noTaxCode = host.WithWebHostBuilder(b => b.UseSetting("MisaInvoice:TaxCode", ""));
+        using var scope = noTaxCode.Services.CreateScope();
         var job = ActivatorUtilities.CreateInstance<VatInvoiceSyncJob>(scope.ServiceProvider);
 
         await Assert.ThrowsAsync<InvalidOperationException>(job.Execute);

@@ -10,8 +10,6 @@ using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 using Lada.Framework.DTO.SmartTable;
 using Newtonsoft.Json.Linq;
 using Npgsql;
@@ -37,9 +35,6 @@ public sealed class ProgramHost : WebApplicationFactory<Program>
         builder.UseSetting("ConnectionStrings:FenlelixConnection", ConnectionString);
         builder.UseSetting("ConnectionStrings:LadaConnection", ConnectionString);
         builder.UseSetting("ConnectionStrings:AnalyticsConnection", ConnectionString);
-        // Hangfire keeps the logger factory of the host that configured it last in a static; a
-        // factory no host owns outlives any one host, so another host's disposal breaks no job client.
-        builder.ConfigureServices(services => services.AddSingleton<ILoggerFactory>(NullLoggerFactory.Instance));
     }
 
     public override async ValueTask DisposeAsync()

@@ -10,13 +10,11 @@ using Soldevel.BackEnd.Tests.Startup;
 namespace Soldevel.BackEnd.Tests.ContentStore;
 
 /// <summary>
-/// One program host shared by the content store, ads and background job tests (one database),
-/// and the Founder's client they call it with.
+/// What the content store, ads and background job tests call the hosted program with: a
+/// Founder's client, the AI assistant's account, JSON in and out.
 /// </summary>
-[CollectionDefinition(Name)]
-public class ContentAdsJobsProgram : ICollectionFixture<ProgramHost>
+public static class ProgramCalls
 {
-    public const string Name = "content, ads and jobs program";
     public const string Password = "Content-Test-9x";
 
     /// <summary>Makes a Founder of that name and returns a client carrying his token.</summary>
