@@ -28,14 +28,17 @@ namespace Soldevel.BackEnd.Controllers.Finance
     public class ReconciliationController : ControllerBase
     {
         private readonly IReconciliationService _reconciliationService;
+        private readonly Soldevel.BackEnd.Infrastructures.Services.Finance.IReconciliationExcelService _reconciliationExcelService;
 
         /// <summary>
-        /// The service is the only collaborator; this controller holds no state between requests,
+        /// The services are the only collaborators; this controller holds no state between requests,
         /// so every action reads the caller from the request's claims each time.
         /// </summary>
-        public ReconciliationController(IReconciliationService reconciliationService)
+        public ReconciliationController(IReconciliationService reconciliationService,
+            Soldevel.BackEnd.Infrastructures.Services.Finance.IReconciliationExcelService reconciliationExcelService)
         {
             _reconciliationService = reconciliationService;
+            _reconciliationExcelService = reconciliationExcelService;
         }
 
         /// <summary>
@@ -325,7 +328,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         /// </summary>
         [HttpPost("ExportExcel")]
         [Authorize(Roles = "Reconciliation.ExportExcel")]
-        public Task<IActionResult> ExportExcel([FromBody] ReconciliationExcelExportModel model)
+        public async Task<IActionResult> ExportExcel([FromBody] ReconciliationExcelExportModel model)
         {
             // Every failure inside the try is turned into a 500 carrying a SystemError result and
             // the exception message.
@@ -336,44 +339,36 @@ namespace Soldevel.BackEnd.Controllers.Finance
                 // user is reported before binding errors.
                 if (currentUser == null)
                 {
-                    return Task.FromResult<IActionResult>(BadRequest("Không xác định được người dùng"));
+                    return BadRequest("Không xác định được người dùng");
                 }
 
                 if (!ModelState.IsValid)
                 {
-                    return Task.FromResult<IActionResult>(BadRequest(ModelState));
+                    return BadRequest(ModelState);
                 }
 
                 // Gán thông tin người dùng
                 model.UpdatedBy = currentUser.UserId;
                 model.UpdatedByUserName = currentUser.UserName;
 
-                var result = new ReconciliationExcelExportResult
-                {
-                    Result = Lada.Framework.DTO.Result.Success,
-                    Message = "Chức năng xuất Excel đang được phát triển",
-                    FileName = "DanhSachPhieuDoiSoat.xlsx",
-                    TotalRecords = 0
-                };
+                var result = await _reconciliationExcelService.ExportReconciliationsAsync(model);
 
-                // The result is always built with Success just above, so the BadRequest branch
-                // cannot currently be reached.
                 if (result.Result == Lada.Framework.DTO.Result.Success)
                 {
-                    return Task.FromResult<IActionResult>(Ok(result));
+                    return Ok(result);
                 }
                 else
                 {
-                    return Task.FromResult<IActionResult>(BadRequest(result));
+                    return BadRequest(result);
                 }
             }
             catch (Exception ex)
             {
-                return Task.FromResult<IActionResult>(StatusCode(500, new ReconciliationExcelExportResult
+                return StatusCode(500, new ReconciliationExcelExportResult
                 {
                     Result = Lada.Framework.DTO.Result.SystemError,
                     Message = "Lỗi hệ thống: " + ex.Message
-                }));
+                });
             }
         }
 
@@ -382,55 +377,49 @@ namespace Soldevel.BackEnd.Controllers.Finance
         /// </summary>
         [HttpPost("ExportExcelDetail/{reconciliationId}")]
         [Authorize(Roles = "Reconciliation.ExportExcel")]
-        public Task<IActionResult> ExportExcelDetail(int reconciliationId, [FromBody] ReconciliationExcelExportModel model)
+        public async Task<IActionResult> ExportExcelDetail(int reconciliationId, [FromBody] ReconciliationExcelExportModel model)
         {
             try
             {
                 // The id is checked first, before the user and the model.
                 if (reconciliationId <= 0)
                 {
-                    return Task.FromResult<IActionResult>(BadRequest("ID phiếu đối soát không hợp lệ"));
+                    return BadRequest("ID phiếu đối soát không hợp lệ");
                 }
 
                 var currentUser = UserHelper.GetCurrentUser(User);
                 if (currentUser == null)
                 {
-                    return Task.FromResult<IActionResult>(BadRequest("Không xác định được người dùng"));
+                    return BadRequest("Không xác định được người dùng");
                 }
 
                 if (!ModelState.IsValid)
                 {
-                    return Task.FromResult<IActionResult>(BadRequest(ModelState));
+                    return BadRequest(ModelState);
                 }
 
                 // Gán thông tin người dùng
                 model.UpdatedBy = currentUser.UserId;
                 model.UpdatedByUserName = currentUser.UserName;
 
-                var result = new ReconciliationExcelExportResult
-                {
-                    Result = Lada.Framework.DTO.Result.Success,
-                    Message = "Chức năng xuất Excel chi tiết đang được phát triển",
-                    FileName = $"ChiTietPhieuDoiSoat_{reconciliationId}.xlsx",
-                    TotalRecords = 1
-                };
+                var result = await _reconciliationExcelService.ExportReconciliationDetailAsync(reconciliationId, model);
 
                 if (result.Result == Lada.Framework.DTO.Result.Success)
                 {
-                    return Task.FromResult<IActionResult>(Ok(result));
+                    return Ok(result);
                 }
                 else
                 {
-                    return Task.FromResult<IActionResult>(BadRequest(result));
+                    return BadRequest(result);
                 }
             }
             catch (Exception ex)
             {
-                return Task.FromResult<IActionResult>(StatusCode(500, new ReconciliationExcelExportResult
+                return StatusCode(500, new ReconciliationExcelExportResult
                 {
                     Result = Lada.Framework.DTO.Result.SystemError,
                     Message = "Lỗi hệ thống: " + ex.Message
-                }));
+                });
             }
         }
     }

@@ -234,14 +234,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
                 model.UpdatedBy = currentUser.UserId;
                 model.UpdatedByUserName = currentUser.UserName;
 
-                // Tạm thời trả về kết quả giả lập
-                var result = new Soldevel.BackEnd.Infrastructures.DTO.Results.Finance.TransferPaymentBillExcelExportResult
-                {
-                    Result = Lada.Framework.DTO.Result.Success,
-                    Message = "Chức năng xuất Excel đang được phát triển",
-                    FileName = "DanhSachPhieuChuyenKhoan.xlsx",
-                    TotalRecords = 0
-                };
+                var result = await _transferPaymentBillExcelService.ExportTransferPaymentBillsAsync(model);
                 if (result.Result == Lada.Framework.DTO.Result.Success)
                 {
                     return Ok(result);
@@ -293,14 +286,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
                 model.UpdatedBy = currentUser.UserId;
                 model.UpdatedByUserName = currentUser.UserName;
 
-                // Tạm thời trả về kết quả giả lập
-                var result = new Soldevel.BackEnd.Infrastructures.DTO.Results.Finance.TransferPaymentBillExcelExportResult
-                {
-                    Result = Lada.Framework.DTO.Result.Success,
-                    Message = "Chức năng xuất Excel chi tiết đang được phát triển",
-                    FileName = $"ChiTietPhieuChuyenKhoan_{transferPaymentBillId}.xlsx",
-                    TotalRecords = 1
-                };
+                var result = await _transferPaymentBillExcelService.ExportTransferPaymentBillDetailAsync(transferPaymentBillId, model);
 
                 if (result.Result == Lada.Framework.DTO.Result.Success)
                 {

@@ -55,10 +55,10 @@ public partial class FinanceMappingProfile
         CreateOrExtendMap<ExpenseCategory, ExpenseCategoryItem>().ForMember(
             x => x.ParentName,
             x => x.MapFrom(y => y.Parent != null ? y.Parent.Name : null));
-        // Top-level categories report ParentId 0 instead of null.
+        // A top-level category keeps a null ParentId, which the hierarchy reads as a root.
         CreateOrExtendMap<ExpenseCategory, ExpenseCategoryItem>().ForMember(
             x => x.ParentId,
-            x => x.MapFrom(y => y.Parent != null ? y.Parent.Id : 0));
+            x => x.MapFrom(y => y.ParentId));
         // Parent and children are not copied from the model, so an edit cannot re-parent a
         // category or replace its subtree through these navigations.
         CreateOrExtendMap<ExpenseCategoryModel, ExpenseCategory>().ForMember(
@@ -67,13 +67,13 @@ public partial class FinanceMappingProfile
         #endregion
         #region IncomeCategory
         // Same parent and child rules as the expense categories above. A root has a null
-        // ParentName and ParentId 0.
+        // ParentName and a null ParentId.
         CreateOrExtendMap<IncomeCategory, IncomeCategoryItem>().ForMember(
             x => x.ParentName,
             x => x.MapFrom(y => y.Parent != null ? y.Parent.Name : null));
         CreateOrExtendMap<IncomeCategory, IncomeCategoryItem>().ForMember(
             x => x.ParentId,
-            x => x.MapFrom(y => y.Parent != null ? y.Parent.Id : 0));
+            x => x.MapFrom(y => y.ParentId));
         CreateOrExtendMap<IncomeCategoryModel, IncomeCategory>().ForMember(
             x => x.Parent,
             opt => opt.Ignore());
@@ -110,6 +110,12 @@ public partial class FinanceMappingProfile
         CreateOrExtendMap<VehicleLoanModel, VehicleLoan>().ForMember(x => x.RepaymentSchedules, opt => opt.Ignore());
         CreateOrExtendMap<VehicleLoanModel, VehicleLoan>().ForMember(x => x.Status, opt => opt.Ignore());
         CreateOrExtendMap<VehicleLoanModel, VehicleLoan>().ForMember(x => x.Settlement, opt => opt.Ignore());
+        // The trucks are inserted by the service as their own rows once the loan has its id.
+        CreateOrExtendMap<VehicleLoanModel, VehicleLoan>().ForMember(x => x.Trucks, opt => opt.Ignore());
+        CreateOrExtendMap<VehicleLoan, VehicleLoanItem>().ForMember(x => x.TruckCount, opt => opt.MapFrom(y => y.Trucks.Count));
+        CreateOrExtendMap<VehicleLoan, VehicleLoanItem>().ForMember(
+            x => x.TruckNames,
+            opt => opt.MapFrom(y => string.Join(", ", y.Trucks.Where(t => t.Truck != null).Select(t => t.Truck.LicensePlate))));
         #endregion
         #region VehicleLoanTruck
         CreateOrExtendMap<VehicleLoanTruckModel, VehicleLoanTruck>().ForMember(x => x.VehicleLoan, opt => opt.Ignore());
@@ -160,5 +166,20 @@ public partial class FinanceMappingProfile
         CreateOrExtendMap<LoanInterestPeriod, LoanInterestPeriodModel>();
         CreateOrExtendMap<LoanSettlementFee, LoanSettlementFeeItem>();
         CreateOrExtendMap<ChartOfAccountModel, ChartOfAccount>();
+        CreateOrExtendMap<Bank, BankItem>();
+        CreateOrExtendMap<Bank, BankModel>();
+        CreateOrExtendMap<BankModel, Bank>();
+        CreateOrExtendMap<Bank, BankOptionItem>();
+        CreateOrExtendMap<Wallet, WalletItem>()
+            .ForMember(x => x.UserName, opt => opt.MapFrom(y => y.User != null ? y.User.UserName : null))
+            .ForMember(x => x.FullName, opt => opt.MapFrom(y => y.User != null ? y.User.FullName : null));
+        CreateOrExtendMap<Wallet, WalletDetailModel>()
+            .ForMember(x => x.UserName, opt => opt.MapFrom(y => y.User != null ? y.User.UserName : null))
+            .ForMember(x => x.FullName, opt => opt.MapFrom(y => y.User != null ? y.User.FullName : null))
+            .ForMember(x => x.CanAdjustBalance, opt => opt.Ignore());
+        // A price row carries no route navigation: RouteName and RouteRange stay empty.
+        CreateOrExtendMap<Lada.Framework.Data.Domains.Finance.Quotations.Price, PriceDetailModel>()
+            .ForMember(x => x.RouteName, opt => opt.Ignore())
+            .ForMember(x => x.RouteRange, opt => opt.Ignore());
     }
 }

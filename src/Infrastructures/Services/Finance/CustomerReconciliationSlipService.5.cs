@@ -281,7 +281,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
 
                         await this._orderFinRepository.UpdateAsync(order.OrderFin);
 
-                        await _orderTimeTrackService.UpdateFinancialTimesAsync(
+                        var timeTrack = await _orderTimeTrackService.UpdateFinancialTimesAsync(
                             order.Id,
                             null,
                             null,
@@ -291,6 +291,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
                             currentUser.UserId,
                             currentUser.UserName,
                             System.DateTimeOffset.Now);
+
+                        if (timeTrack.Result != Lada.Framework.DTO.Result.Success) throw new System.Exception(timeTrack.Message);
 
                         // Tạo OrderTrack
                         await _orderTrackService.CreateAsync(new Soldevel.BackEnd.Infrastructures.DTO.Models.Orders.OrderTrackModel

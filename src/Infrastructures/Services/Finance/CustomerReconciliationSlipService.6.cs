@@ -43,12 +43,13 @@ public partial class CustomerReconciliationSlipService : ICustomerReconciliation
 
                     // The financial time record is updated only on the transfer-fee branch. The
                     // collection branch changes CodStage without calling this.
-                    await _orderTimeTrackService.UpdateFinancialTimesAsync(
+                    var timeTrack = await _orderTimeTrackService.UpdateFinancialTimesAsync(
                         order.Id,
                         transferFeeStage: OrderFinEnum.OrderFeeStage.CashierReceived,
                         updatedBy: currentUser.UserId,
                         updatedByUserName: currentUser.UserName,
                         currentTime: DateTimeOffset.Now);
+                    if (timeTrack.Result != Lada.Framework.DTO.Result.Success) throw new Exception(timeTrack.Message);
 
                     await _orderTrackService.CreateAsync(new OrderTrackModel
                     {

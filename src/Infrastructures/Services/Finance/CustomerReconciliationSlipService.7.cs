@@ -20,7 +20,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance;
 public partial class CustomerReconciliationSlipService : ICustomerReconciliationSlipService
 {
     /// <summary>
-    /// Creates a Draft slip for the given customer's orders and returns its id. Every check runs
+    /// Creates a slip, pending approval, for the given customer's orders and returns its id. Every check runs
     /// before anything is written. Failures after the slip insert undo only the slip and the
     /// franchise reservation.
     /// </summary>
@@ -148,7 +148,7 @@ public partial class CustomerReconciliationSlipService : ICustomerReconciliation
             Code = code,
             CustomerId = model.CustomerId,
             Type = type,
-            Status = CustomerReconciliationSlipStatus.Draft,
+            Status = CustomerReconciliationSlipStatus.PendingSlip,
             TotalCodAmount = totalCodAmount,
             TotalFeeAmount = totalFeeAmount,
             FinalAmount = finalAmount,

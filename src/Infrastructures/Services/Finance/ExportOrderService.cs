@@ -123,7 +123,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
                     .Include(o => o.Packages)
                     .ToListAsync();
 
-                result = await ProcessOrdersAndCreateExcel(orders, orderIds.Select(id => id.ToString()).ToList(), filePath);
+                result = await ProcessOrdersAndCreateExcel(orders, orderIds.Select(id => id.ToString()).ToList(), filePath, byId: true);
             }
             catch (Exception ex)
             {
@@ -162,7 +162,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
             return result;
         }
 
-        private async Task<ExportOrderResult> ProcessOrdersAndCreateExcel(List<Order> orders, List<string> requestedItems, string filePath)
+        private async Task<ExportOrderResult> ProcessOrdersAndCreateExcel(List<Order> orders, List<string> requestedItems, string filePath, bool byId = false)
         {
             var result = new ExportOrderResult();
             var exportItems = new List<TransferPaymentBillExportOrderItem>();
@@ -203,8 +203,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
             // Tạo file Excel
             await CreateExcelFile(exportItems, filePath);
 
-            // Kiểm tra orders không tìm thấy
-            var foundOrderCodes = orders.Select(o => o.Code).ToList();
+            // Kiểm tra orders không tìm thấy (by id when the export was asked by ids)
+            var foundOrderCodes = orders.Select(o => byId ? o.Id.ToString() : o.Code).ToList();
             var notFoundItems = requestedItems.Where(item => !foundOrderCodes.Contains(item)).ToList();
 
             result.Result = Result.Success;

@@ -285,6 +285,31 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
                 };
             }
 
+            // The screen sends the bill's image as the uploaded file: it is saved as the bill's media.
+            if (!model.MediaId.HasValue && model.Files?.Count > 0)
+            {
+                var upload = await _unifiedMediaService.ProcessImageAsync(model.Files[0], ImageType.PaymentSlip);
+                if (upload.Result != Result.Success)
+                {
+                    return new TransferPaymentBillResult { Result = Result.Fail, Message = $"Lỗi khi xử lý ảnh: {upload.Message}" };
+                }
+                var uploaded = new Media
+                {
+                    Id = Guid.NewGuid(),
+                    SystemPath = upload.SystemPath,
+                    AltText = "Ảnh hóa đơn chuyển khoản",
+                    Caption = "Ảnh hóa đơn chuyển khoản",
+                    CreatedTime = DateTimeOffset.Now,
+                    UpdatedTime = DateTimeOffset.Now,
+                    CreatedBy = currentUser.UserId,
+                    CreatedByUserName = currentUser.UserName,
+                    UpdatedBy = currentUser.UserId,
+                    UpdatedByUserName = currentUser.UserName
+                };
+                await _mediaRepository.InsertAsync(uploaded);
+                model.MediaId = uploaded.Id;
+            }
+
             // Validate media
             if (!model.MediaId.HasValue)
             {
@@ -861,7 +886,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
                     .Include(x => x.Orders)
                     .ThenInclude(bo => bo.Order)
                     .ThenInclude(sp => sp.OrderFin)
-                    .FirstOrDefaultAsync(x => x.Id == model.Id);
+                    .FirstOrDefaultAsync(x => x.Id == model.TransferPaymentBillId);
                 if (bill == null)
                 {
                     return new TransferPaymentBillResult { Result = Result.Fail, Message = "Không tìm thấy hóa đơn" };
@@ -962,12 +987,13 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
                         await _orderFinRepository.UpdateAsync(billOrder.Order.OrderFin);
 
                         // Update financial time tracking for transfer fee paid
-                        await _orderTimeTrackService.UpdateFinancialTimesAsync(
+                        var timeTrack = await _orderTimeTrackService.UpdateFinancialTimesAsync(
                             billOrder.OrderId,
                             transferFeeStage: OrderFeeStage.BillPaid,
                             updatedBy: currentUser.UserId,
                             updatedByUserName: currentUser.UserName,
                             currentTime: DateTimeOffset.Now);
+                        if (timeTrack.Result != Result.Success) throw new Exception(timeTrack.Message);
 
                         // Create track cho từng order
                         await _orderTrackService.CreateAsync(new OrderTrackModel

@@ -855,7 +855,7 @@ public class DriverTransferSlipService : IDriverTransferSlipService
                 var trackModels = new List<OrderTrackModel>();
                 foreach (var slipOrder in slip.Orders)
                 {
-                    if (targetFeeStage == OrderFinEnum.OrderFeeStage.CreditedToClient)
+                    var timeTrack = targetFeeStage != OrderFinEnum.OrderFeeStage.CreditedToClient ? null :
                         await _orderTimeTrackService.UpdateFinancialTimesAsync(
                             slipOrder.OrderId,
                             slipOrder.SourceFeeAmount     > 0 ? targetFeeStage : null,
@@ -866,6 +866,8 @@ public class DriverTransferSlipService : IDriverTransferSlipService
                             currentUser.UserId,
                             currentUser.UserName,
                             now);
+                    // A failed time update is not success: it ends the post-commit step and is logged.
+                    if (timeTrack != null && timeTrack.Result != Lada.Framework.DTO.Result.Success) throw new Exception(timeTrack.Message);
 
                     var parts = new List<string>();
                     if (slipOrder.CodAmount > 0) parts.Add($"COD: {CurrencyHelper.FormatCurrency(slipOrder.CodAmount)}");

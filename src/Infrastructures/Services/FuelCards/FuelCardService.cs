@@ -70,7 +70,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.FuelCards
             {
                 // The keyword is trimmed and lowercased, and the columns are lowercased too, so
                 // matching ignores case. A blank keyword applies no filter.
-                string keyword = param.Search.PredicateObject.Keyword?.Trim().ToLower();
+                string keyword = ((string)param.Search.PredicateObject.Keyword)?.Trim().ToLower();
                 if (!string.IsNullOrEmpty(keyword))
                 {
                     query = query.Where(x => 

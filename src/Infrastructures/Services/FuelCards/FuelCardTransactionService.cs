@@ -53,10 +53,13 @@ public class FuelCardTransactionService : IFuelCardTransactionService
                 return result;
             }
 
-            // Failure is set explicitly only past the card check; the not-found path returns
-            // whatever Result a new BaseResult carries.
-            result.Result = Lada.Framework.DTO.Result.Failure;
-            result.Message = "Chức năng import sao kê đang được phát triển";
+            // The statement's rows are read by the transaction import, for this card only. The
+            // not-found path above returns whatever Result a new BaseResult carries.
+            return await ImportTransactionHistoryAsync(new FuelCardTransactionHistoryImportModel
+            {
+                File = model.File,
+                FuelCardId = model.FuelCardId
+            }, currentUser);
         }
         catch (Exception ex)
         {
