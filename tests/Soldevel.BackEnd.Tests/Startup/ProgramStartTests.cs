@@ -108,9 +108,8 @@ public class ProgramStartTests : IClassFixture<ProgramHost>
     /// <summary>Searches that run through the first commit's stored procedures or T-SQL, which only SQL Server runs.</summary>
     private static readonly string[] SqlServerOnly =
     [
-        "/api/FinanceReport/CustomerAr/Search", "/api/FinanceReport/CodDebtByCustomer/Search",
         "/api/RevenueReport/OrderRevenueByTeam/Export", "/api/OrderFinReport/", "/api/FuelRefillReport/Export",
-        "/api/FuelCard/ExportRefillsExcel", "/api/Cashier/Search", "/api/CustomerReconciliationSlip/GetCustomersOverview"
+        "/api/FuelCard/ExportRefillsExcel", "/api/Cashier/Search"
     ];
 
     [Fact]

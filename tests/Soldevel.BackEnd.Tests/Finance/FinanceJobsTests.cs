@@ -1,0 +1,300 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using Lada.Framework.Data.Domains.Crm;
+using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Domains.Finance.Quotations;
+using Lada.Framework.Data.Domains.Finance.Wallets;
+using Lada.Framework.Data.Domains.Orders;
+using Lada.Framework.Data.Domains.Trucks;
+using Lada.Framework.Data.Enums;
+using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Soldevel.BackEnd.Infrastructures.Startup;
+using Soldevel.BackEnd.Tests.Startup;
+using static Lada.Framework.Data.Enums.OrderFinEnum;
+
+namespace Soldevel.BackEnd.Tests.Finance;
+
+/// <summary>
+/// The finance screens through the real program on PostgreSQL: the reports and lists that run
+/// through the finance stored procedures (written as PostgreSQL functions), and the rules mended
+/// for issue 28. Orders come from the order screens, which are another part's: they are put in
+/// the database here as those screens leave them.
+/// </summary>
+public class FinanceJobsTests : IClassFixture<ProgramHost>
+{
+    private const string Password = "Finance-Test-9x";
+    private readonly ProgramHost _host;
+
+    public FinanceJobsTests(ProgramHost host) => _host = host;
+
+    private async Task<HttpClient> LogInAsync(string userName)
+    {
+        await FounderBootstrap.CreateFounderAsync(_host.Services, userName, $"{userName}@example.com", "09" + Math.Abs(userName.GetHashCode() % 100000000).ToString("D8"), Password);
+        var client = _host.CreateClient();
+        var login = JObject.Parse(await (await client.PostAsJsonAsync("/api/Account/Login", new { UserName = userName, Password, DeviceId = "test" })).Content.ReadAsStringAsync());
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)login["Token"]);
+        return client;
+    }
+
+    private async Task<T> InDbAsync<T>(Func<LadaDbContext, Task<T>> work)
+    {
+        using var scope = _host.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
+        var result = await work(db);
+        await db.SaveChangesAsync();
+        return result;
+    }
+
+    private static Customer NewCustomer(string name, int managerId = 0)
+        => new() { FullName = name, UserName = name.Replace(" ", "").ToLowerInvariant(), PhoneNumber = "0912345678", ManagerId = managerId, CreatedTime = DateTimeOffset.Now };
+
+    /// <summary>An order as the order screens leave it: its money row and its operation row share its id.</summary>
+    private static Order NewOrder(Customer customer, string code, OrderStatus status, Action<OrderFin> money)
+    {
+        var fin = new OrderFin { CreatedTime = DateTimeOffset.Now };
+        money(fin);
+        return new Order
+        {
+            Code = code, Customer = customer, CreatedTime = DateTimeOffset.Now, OrderFin = fin,
+            OrderOps = new OrderOps { Status = status, CreatedTime = DateTimeOffset.Now },
+            Addresses = [new OrderAddress { AddressType = AddressType.Source, Name = "Người gửi", PhoneNumber1 = "0900000001", Address1 = "Kho A" },
+                         new OrderAddress { AddressType = AddressType.Destination, Name = "Người nhận", PhoneNumber1 = "0900000002", Address1 = "Số 1 Lê Lợi" }]
+        };
+    }
+
+    /// <summary>The screens send member names as declared; PredicateObject's keys are read by exact name.</summary>
+    private static readonly System.Text.Json.JsonSerializerOptions AsDeclared = new();
+
+    private static Task<HttpResponseMessage> Post(HttpClient client, string url, object body) => client.PostAsJsonAsync(url, body, AsDeclared);
+
+    private static object Search(object predicate) => new { Pagination = new { Start = 0, Number = 10 }, Sort = new { }, Search = new { PredicateObject = predicate } };
+
+    private static async Task<JToken> ReadAsync(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {body}");
+        return JToken.Parse(body);
+    }
+
+    [Fact]
+    public async Task Customer_receivables_and_COD_debt_come_from_the_customers_orders()
+    {
+        var client = await LogInAsync("fin_ar");
+        var customer = NewCustomer("Khách Công Nợ AR", managerId: 770001);
+        await InDbAsync(db =>
+        {
+            db.AddRange(
+                NewOrder(customer, "AR-1", OrderStatus.New, f => { f.TransferFee = 30_000; f.TransferFeeStage = OrderFeeStage.Debt; }),
+                NewOrder(customer, "AR-2", OrderStatus.Delivered, f => { f.Fee = 50_000; f.TransferFeeStage = OrderFeeStage.Debt; }),
+                NewOrder(customer, "AR-3", OrderStatus.Delivering, f => { f.CollectAmount = 500_000; f.Fee = 20_000; f.CodStage = OrderCodStage.Collected; }));
+            return Task.FromResult(0);
+        });
+
+        var summary = await ReadAsync(await client.GetAsync("/api/FinanceReport/CustomerAr?saleId=770001"));
+        Assert.Equal((80_000m, 2, 30_000m, 50_000m), ((decimal)summary["TotalCustomerDebt"]!, (int)summary["TotalDebtOrderCount"]!, (decimal)summary["PendingDebt"]!, (decimal)summary["DeliveredDebt"]!));
+
+        var ar = await ReadAsync(await Post(client, "/api/FinanceReport/CustomerAr/Search", Search(new { Keyword = "Công Nợ AR" })));
+        var row = Assert.Single(ar["Items"]!);
+        Assert.Equal((customer.Id, 80_000m, 2), ((int)row["CustomerId"]!, (decimal)row["TotalDebt"]!, (int)row["OrderCount"]!));
+
+        var cod = await ReadAsync(await Post(client, "/api/FinanceReport/CodDebtByCustomer/Search", Search(new { Keyword = "Công Nợ AR" })));
+        Assert.Equal(480_000m, (decimal)Assert.Single(cod["Items"]!)["NetDebt"]!);
+
+        var export = await ReadAsync(await client.GetAsync($"/api/FinanceReport/CustomerAr/Export/{customer.Id}"));
+        Assert.Equal(2, (int)export["TotalRecords"]!);
+    }
+
+    /// <summary>
+    /// The overview and a customer's reconcilable orders feed a slip; the slip starts pending, so a
+    /// payout slip can be approved and then completed.
+    /// </summary>
+    [Fact]
+    public async Task Reconcilable_orders_feed_a_slip_that_is_approved()
+    {
+        var client = await LogInAsync("fin_rec");
+        var customer = NewCustomer("Khách Đối Soát RC");
+        var orders = await InDbAsync(db =>
+        {
+            var list = new[]
+            {
+                NewOrder(customer, "RC-1", OrderStatus.Delivered, f => { f.CollectAmount = 300_000; f.PayFeeType = PayFeeType.Source; f.CodStage = OrderCodStage.Collected; }),
+                NewOrder(customer, "RC-2", OrderStatus.Delivered, f => { f.Fee = 40_000; f.PayFeeType = PayFeeType.Transfer; })
+            };
+            db.AddRange(list);
+            return Task.FromResult(list);
+        });
+
+        var overview = await ReadAsync(await Post(client, "/api/CustomerReconciliationSlip/GetCustomersOverview", Search(new { Keyword = "Đối Soát RC" })));
+        var row = Assert.Single(overview["Items"]!);
+        Assert.Equal((2, 300_000m, 40_000m, 260_000m), ((int)row["PendingOrderCount"]!, (decimal)row["TotalCodAmount"]!, (decimal)row["TotalTransferFee"]!, (decimal)row["EstimatedNetAmount"]!));
+
+        var reconcilable = (JArray)await ReadAsync(await client.GetAsync($"/api/CustomerReconciliationSlip/GetReconciliableOrders?customerId={customer.Id}"));
+        Assert.Equal(new[] { 300_000m, -40_000m }, reconcilable.Select(o => (decimal)o["NetAmount"]!));
+
+        var form = new MultipartFormDataContent { { new StringContent(customer.Id.ToString()), "CustomerId" } };
+        foreach (var order in reconcilable)
+            form.Add(new StringContent((string)order["OrderId"]!), "OrderIds");
+        var slipId = (int)(await ReadAsync(await client.PostAsync("/api/CustomerReconciliationSlip/Create", form)))["Id"]!;
+        Assert.Empty((await ReadAsync(await Post(client, "/api/CustomerReconciliationSlip/GetCustomersOverview", Search(new { Keyword = "Đối Soát RC" }))))["Items"]!);
+
+        await ReadAsync(await client.PutAsync($"/api/CustomerReconciliationSlip/Approve/{slipId}", null));
+        var slip = await ReadAsync(await client.GetAsync($"/api/CustomerReconciliationSlip/GetById/{slipId}"));
+        Assert.Equal(260_000m, (decimal)slip["Slip"]!["FinalAmount"]!);
+        Assert.Equal((int)CustomerReconciliationSlipStatus.Approved, (int)slip["Slip"]!["Status"]!);
+        Assert.True((bool)slip["CanComplete"]!);
+    }
+
+    /// <summary>The bill is made from the screen's uploaded image and approved by its TransferPaymentBillId.</summary>
+    [Fact]
+    public async Task Transferable_orders_feed_a_transfer_payment_bill_that_is_approved()
+    {
+        var client = await LogInAsync("fin_tpb");
+        var customer = NewCustomer("Khách Chuyển Khoản TP");
+        await InDbAsync(db =>
+        {
+            db.Add(NewOrder(customer, "TP-1", OrderStatus.Delivering, f => { f.TransferFee = 25_000; f.PayFeeType = PayFeeType.Sender; f.TransferFeeStage = OrderFeeStage.Debt; }));
+            return Task.FromResult(0);
+        });
+
+        var customers = await ReadAsync(await Post(client, "/api/TransferPaymentBill/SearchCustomersForTransferPayment", Search(new { Keyword = "Chuyển Khoản TP" })));
+        var row = Assert.Single(customers["Items"]!);
+        Assert.Equal((1, 25_000m), ((int)row["PendingOrderCount"]!, (decimal)row["EstimatedNetAmount"]!));
+
+        var transferable = await ReadAsync(await client.GetAsync($"/api/TransferPaymentBill/GetTransferableOrdersByCustomer?customerId={customer.Id}"));
+        var order = Assert.Single(transferable["Orders"]!);
+        Assert.Equal(25_000m, (decimal)order["TransferFeeAmount"]!);
+
+        var image = new ByteArrayContent(Convert.FromBase64String(OnePixelPng));
+        image.Headers.ContentType = new MediaTypeHeaderValue("image/png");
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent(customer.Id.ToString()), "CustomerId" }, { new StringContent((string)order["OrderId"]!), "OrderIds" },
+            { new StringContent("25000"), "TotalAmount" }, { new StringContent("CK tháng 3"), "Note" }, { new StringContent("VCB"), "TransferInfo" },
+            { image, "Files", "bill.png" }
+        };
+        var created = await ReadAsync(await client.PostAsync("/api/TransferPaymentBill/Create", form));
+        Assert.Equal((int)Lada.Framework.DTO.Result.Success, (int)created["Result"]!);
+        var billId = (int)created["Id"]!;
+
+        await ReadAsync(await Post(client, "/api/TransferPaymentBill/Approve", new { TransferPaymentBillId = billId }));
+        var bill = await ReadAsync(await client.GetAsync($"/api/TransferPaymentBill/GetById/{billId}"));
+        Assert.Equal((int)TransferPaymentBillStatus.Approved, (int)bill["Status"]!);
+
+        // The list export is made by the Excel service from the bills.
+        Assert.Equal(1, (int)(await ReadAsync(await Post(client, "/api/TransferPaymentBill/ExportExcel", new { })))["TotalRecords"]!);
+    }
+
+    [Fact]
+    public async Task Cash_flow_inflows_and_the_income_expense_report_come_from_the_days_rows()
+    {
+        var client = await LogInAsync("fin_cash");
+        var day = new DateTimeOffset(2026, 3, 10, 10, 0, 0, TimeSpan.Zero);
+        var founderId = await InDbAsync(db => db.Users.Where(u => u.UserName == "fin_cash").Select(u => u.Id).SingleAsync());
+        await InDbAsync(db =>
+        {
+            var customer = NewCustomer("Khách Dòng Tiền CF");
+            db.Add(NewOrder(customer, "CF-1", OrderStatus.Delivered, f =>
+            {
+                f.SourceFee = 15_000; f.SourceFeeCollectedTime = day;
+                f.CollectAmount = 200_000; f.CodCollectedTime = day;
+            }));
+            var wallet = new Wallet { UserId = founderId, WalletType = WalletType.Cash, CreatedTime = day };
+            var incomeCategory = new IncomeCategory { Name = "Thu cước CF", CreatedTime = day };
+            var expenseCategory = new ExpenseCategory { Name = "Chi xăng CF", CreatedTime = day };
+            var income = new Income { Id = Guid.NewGuid(), Amount = 70_000, IncomeCategory = incomeCategory, CreatedTime = day };
+            var expense = new Expense { Id = Guid.NewGuid(), Amount = 45_000, ExpenseCategory = expenseCategory, CreatedTime = day };
+            db.AddRange(wallet, income, expense);
+            db.AddRange(
+                new Transaction { Wallet = wallet, Amount = 70_000, IncomeId = income.Id, TransactionDirection = TransactionDirection.In, TransactionType = TransactionType.Income, TransactionDate = day, CreatedTime = day },
+                new Transaction { Wallet = wallet, Amount = 45_000, ExpenseId = expense.Id, TransactionDirection = TransactionDirection.Out, TransactionType = TransactionType.Expense, TransactionDate = day, CreatedTime = day });
+            return Task.FromResult(0);
+        });
+
+        var cash = await ReadAsync(await Post(client, "/api/FinanceReport/CashFlow", new { StartDate = day, EndDate = day, ViewMode = "daily" }));
+        var inflows = cash["Inflows"]!.ToDictionary(l => (string)l["Category"]!, l => (decimal)l["TotalAmount"]!);
+        Assert.Equal(15_000m, inflows["Fee"]);
+        Assert.Equal(200_000m, inflows["COD"]);
+
+        var report = await ReadAsync(await Post(client, "/api/IncomeExpenseReport/GetReport", new { FromDate = day.Date, ToDate = day.Date.AddDays(1).AddSeconds(-1) }));
+        var rows = report["Rows"]!.ToDictionary(r => (string)r["CategoryName"]!, r => (decimal)r["Total"]!);
+        Assert.Equal(70_000m, rows["Thu cước CF"]);
+        Assert.Equal(45_000m, rows["Chi xăng CF"]);
+    }
+
+    /// <summary>Bank, wallet and price list reads map their rows; the fuel card keyword search filters.</summary>
+    [Fact]
+    public async Task Bank_wallet_price_and_fuel_card_screens_answer_from_their_rows()
+    {
+        var client = await LogInAsync("fin_maps");
+        await ReadAsync(await Post(client, "/api/Bank/Create", new { BankCode = "TSTB", FullName = "Ngân hàng Thử nghiệm", BrandName = "TestBank" }));
+        Assert.Contains((await ReadAsync(await client.GetAsync("/api/Bank/GetAll")))["data"]!, b => (string?)b["BankCode"] == "TSTB");
+
+        var customer = NewCustomer("Khách Bảng Giá PL");
+        await InDbAsync(async db =>
+        {
+            var founderId = await db.Users.Where(u => u.UserName == "fin_maps").Select(u => u.Id).SingleAsync();
+            db.Add(new Wallet { UserId = founderId, WalletType = WalletType.PersonalWallet, Balance = 123_000, CreatedTime = DateTimeOffset.Now });
+            db.Add(customer);
+            await db.SaveChangesAsync();
+            db.Add(new Price { Name = "", CustomerId = customer.Id, RouteId = 1, PriceType = PriceType.ByWeight, MinWeight = 0, MaxWeight = 1000, Value = 18_000, CreatedTime = DateTimeOffset.Now });
+            db.Add(new FuelCard { CardNumber = "FC-987654", CardholderName = "Nguyễn Thẻ", CreatedTime = DateTimeOffset.Now });
+            return 0;
+        });
+
+        Assert.Equal(123_000m, (decimal)(await ReadAsync(await client.GetAsync("/api/Wallet/GetMyWallet")))["Balance"]!);
+        var prices = await ReadAsync(await client.GetAsync($"/api/Price/GetPriceList?customerId={customer.Id}&priceType={(int)PriceType.ByWeight}"));
+        Assert.Equal(18_000m, (decimal)Assert.Single(prices["PriceList"]!)["Value"]!);
+        var cards = await ReadAsync(await Post(client, "/api/FuelCard/Search", Search(new { Keyword = " fc-9876 " })));
+        Assert.Equal("FC-987654", (string?)Assert.Single(cards["Items"]!)["CardNumber"]);
+    }
+
+    [Fact]
+    public async Task Category_trees_nest_children_under_their_roots()
+    {
+        var client = await LogInAsync("fin_tree");
+        foreach (var screen in new[] { "ExpenseCategory", "IncomeCategory" })
+        {
+            await ReadAsync(await Post(client, $"/api/{screen}/CreateOrUpdate", new { Code = $"G{screen.Length}", Name = $"Gốc {screen}" }));
+            var rootId = (int)(await ReadAsync(await client.GetAsync($"/api/{screen}/GetAll"))).First(c => (string?)c["Name"] == $"Gốc {screen}")["Id"]!;
+            await ReadAsync(await Post(client, $"/api/{screen}/CreateOrUpdate", new { Code = $"C{screen.Length}", Name = $"Con {screen}", ParentId = rootId }));
+
+            var tree = await ReadAsync(await client.GetAsync($"/api/{screen}/Hierarchy"));
+            var root = tree.Single(c => (int)c["Id"]! == rootId);
+            Assert.Equal($"Con {screen}", (string?)Assert.Single(root["Children"]!)["Name"]);
+        }
+    }
+
+    [Fact]
+    public async Task A_vehicle_loan_stores_each_truck_once_and_the_list_counts_them()
+    {
+        var client = await LogInAsync("fin_loan");
+        var truck = await InDbAsync(db => { var t = new Truck { LicensePlate = "51C-123.45", Agency = new() { Name = "Bưu cục xe" }, CreatedTime = DateTimeOffset.Now }; db.Add(t); return Task.FromResult(t); });
+        await ReadAsync(await Post(client, "/api/VehicleLoan/CreateOrUpdate", new
+        {
+            LoanAmount = 600_000_000m, DownPayment = 200_000_000m, BankName = "VCB", ContractNumber = "HDV-TEST-1", InterestRate = 9m,
+            TermMonths = 12, StartDate = DateTimeOffset.Now, MonthlyPaymentDay = 5,
+            Trucks = new[] { new { TruckId = truck.Id, PurchasePrice = 800_000_000m } }
+        }));
+
+        var loans = await ReadAsync(await Post(client, "/api/VehicleLoan/Search", Search(new { Keyword = "HDV-TEST-1" })));
+        var loan = Assert.Single(loans["Items"]!);
+        Assert.Equal(1, (int)loan["TruckCount"]!);
+        Assert.Equal(1, await InDbAsync(db => db.Set<VehicleLoanTruck>().CountAsync(t => t.VehicleLoanId == (int)loan["Id"]!)));
+    }
+
+    [Fact]
+    public async Task An_export_by_ids_finds_the_orders_it_was_given()
+    {
+        var client = await LogInAsync("fin_exp");
+        var order = await InDbAsync(db => { var o = NewOrder(NewCustomer("Khách Xuất EX"), "EX-1", OrderStatus.Delivered, _ => { }); db.Add(o); return Task.FromResult(o); });
+
+        var result = await ReadAsync(await Post(client, "/api/ExportOrder/export-by-ids", new[] { order.Id }));
+        Assert.Equal((1, 0), ((int)result["TotalOrders"]!, (int)result["NotFoundOrders"]!));
+    }
+
+    private const string OnePixelPng = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";
+}
