@@ -135,11 +135,13 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         var reconcilable = (JArray)await ReadAsync(await client.GetAsync($"/api/CustomerReconciliationSlip/GetReconciliableOrders?customerId={customer.Id}"));
         Assert.Equal(new[] { 300_000m, -40_000m }, reconcilable.Select(o => (decimal)o["NetAmount"]!));
 
+        var receivables = (decimal)(await ReadAsync(await client.GetAsync("/api/FinanceDashboard/summary")))["receivableTotal"]!;
         var form = new MultipartFormDataContent { { new StringContent(customer.Id.ToString()), "CustomerId" } };
         foreach (var order in reconcilable)
             form.Add(new StringContent((string)order["OrderId"]!), "OrderIds");
         var slipId = (int)(await ReadAsync(await client.PostAsync("/api/CustomerReconciliationSlip/Create", form)))["Id"]!;
         Assert.Empty((await ReadAsync(await Post(client, "/api/CustomerReconciliationSlip/GetCustomersOverview", Search(new { Keyword = "Đối Soát RC" }))))["Items"]!);
+        Assert.Equal(receivables - 260_000m, (decimal)(await ReadAsync(await client.GetAsync("/api/FinanceDashboard/summary")))["receivableTotal"]!);
 
         await ReadAsync(await client.PutAsync($"/api/CustomerReconciliationSlip/Approve/{slipId}", null));
         var slip = await ReadAsync(await client.GetAsync($"/api/CustomerReconciliationSlip/GetById/{slipId}"));
