@@ -298,5 +298,33 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         Assert.Equal((1, 0), ((int)result["TotalOrders"]!, (int)result["NotFoundOrders"]!));
     }
 
+    /// <summary>The ledger screens keep what they are given and list it; the reconciliation export writes its file.</summary>
+    [Fact]
+    public async Task Ledger_screens_save_and_list_what_they_are_given()
+    {
+        var client = await LogInAsync("fin_ledger");
+        var all = Search(new { });
+        await ReadAsync(await Post(client, "/api/ChartOfAccount/CreateOrUpdate", new { Code = "1111", Name = "Tiền mặt VND", Level = 1, Type = 1, Category = 1 }));
+        Assert.Contains((await ReadAsync(await Post(client, "/api/ChartOfAccount/Search", all)))["Items"]!, a => (string?)a["Code"] == "1111");
+
+        var bankId = (int)(await ReadAsync(await Post(client, "/api/Bank/Create", new { BankCode = "LDG", FullName = "Ngân hàng Sổ cái", BrandName = "LedgerBank" })))["Key"]!;
+        await ReadAsync(await Post(client, "/api/BankAccount/CreateOrUpdate", new { BankId = bankId, AccountName = "Công ty", AccountNumber = "0011223344" }));
+        Assert.Contains((await ReadAsync(await Post(client, "/api/BankAccount/Search", all)))["Items"]!, a => (string?)a["AccountNumber"] == "0011223344" && (string?)a["BankName"] == "LedgerBank");
+        await ReadAsync(await Post(client, "/api/MyBankAccount/CreateOrUpdate", new { BankId = bankId, AccountNumber = "5566778899", AccountHolderName = "FIN LEDGER" }));
+        Assert.Contains(await ReadAsync(await client.GetAsync("/api/MyBankAccount/GetAll")), a => (string?)a["AccountNumber"] == "5566778899");
+
+        await ReadAsync(await Post(client, "/api/ExpenseCategory/CreateOrUpdate", new { Code = "VPP", Name = "Văn phòng phẩm LG" }));
+        await ReadAsync(await Post(client, "/api/IncomeCategory/CreateOrUpdate", new { Name = "Thu khác LG" }));
+        var expenseCategory = (await ReadAsync(await client.GetAsync("/api/ExpenseCategory/GetAll"))).First(c => (string?)c["Name"] == "Văn phòng phẩm LG");
+        var incomeCategory = (await ReadAsync(await client.GetAsync("/api/IncomeCategory/GetAll"))).First(c => (string?)c["Name"] == "Thu khác LG");
+        await ReadAsync(await Post(client, "/api/Expense/CreateOrUpdate", new { Amount = 120_000m, ExpenseCategoryId = (int)expenseCategory["Id"]!, Description = "Mua giấy LG", PaymentMethod = 1 }));
+        await ReadAsync(await Post(client, "/api/Income/CreateOrUpdate", new { Amount = 90_000m, IncomeCategoryId = (int)incomeCategory["Id"]!, Description = "Bán phế liệu LG" }));
+        Assert.Contains((await ReadAsync(await Post(client, "/api/Expense/Search", all)))["Items"]!, e => (string?)e["Description"] == "Mua giấy LG" && (decimal)e["Amount"]! == 120_000m);
+        Assert.Contains((await ReadAsync(await Post(client, "/api/Income/Search", all)))["Items"]!, i => (string?)i["Description"] == "Bán phế liệu LG" && (decimal)i["Amount"]! == 90_000m);
+
+        var export = await ReadAsync(await Post(client, "/api/Reconciliation/ExportExcel", new { }));
+        Assert.True(File.Exists((string?)export["FilePath"]), export.ToString());
+    }
+
     private const string OnePixelPng = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";
 }
