@@ -196,7 +196,7 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         var client = await LogInAsync("fin_cash");
         var day = new DateTimeOffset(2026, 3, 10, 10, 0, 0, TimeSpan.Zero);
         var founderId = await InDbAsync(db => db.Users.Where(u => u.UserName == "fin_cash").Select(u => u.Id).SingleAsync());
-        await InDbAsync(db =>
+        var wallet = await InDbAsync(db =>
         {
             var customer = NewCustomer("Khách Dòng Tiền CF");
             db.Add(NewOrder(customer, "CF-1", OrderStatus.Delivered, f =>
@@ -213,8 +213,11 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
             db.AddRange(
                 new Transaction { Wallet = wallet, Amount = 70_000, IncomeId = income.Id, TransactionDirection = TransactionDirection.In, TransactionType = TransactionType.Income, TransactionDate = day, CreatedTime = day },
                 new Transaction { Wallet = wallet, Amount = 45_000, ExpenseId = expense.Id, TransactionDirection = TransactionDirection.Out, TransactionType = TransactionType.Expense, TransactionDate = day, CreatedTime = day });
-            return Task.FromResult(0);
+            return Task.FromResult(wallet);
         });
+
+        var walletRows = await ReadAsync(await Post(client, "/api/Transaction/SearchWalletTransactions", Search(new { WalletId = wallet.Id })));
+        Assert.Equal(new[] { 45_000m, 70_000m }, walletRows["Items"]!.Select(t => (decimal)t["Amount"]!).Order());
 
         var cash = await ReadAsync(await Post(client, "/api/FinanceReport/CashFlow", new { StartDate = day, EndDate = day, ViewMode = "daily" }));
         var inflows = cash["Inflows"]!.ToDictionary(l => (string)l["Category"]!, l => (decimal)l["TotalAmount"]!);
