@@ -182,7 +182,8 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         Assert.Equal((int)Lada.Framework.DTO.Result.Success, (int)created["Result"]!);
         var billId = (int)created["Id"]!;
 
-        await ReadAsync(await Post(client, "/api/TransferPaymentBill/Approve", new { TransferPaymentBillId = billId }));
+        var approved = await ReadAsync(await Post(client, "/api/TransferPaymentBill/Approve", new { TransferPaymentBillId = billId }));
+        Assert.True((int)approved["Result"]! == (int)Lada.Framework.DTO.Result.Success, approved.ToString());
         var bill = await ReadAsync(await client.GetAsync($"/api/TransferPaymentBill/GetById/{billId}"));
         Assert.Equal((int)TransferPaymentBillStatus.Approved, (int)bill["Status"]!);
 
