@@ -148,6 +148,17 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         Assert.Equal(260_000m, (decimal)slip["Slip"]!["FinalAmount"]!);
         Assert.Equal((int)CustomerReconciliationSlipStatus.Approved, (int)slip["Slip"]!["Status"]!);
         Assert.True((bool)slip["CanComplete"]!);
+
+        // A payout is paid from the wallet of whoever completes it.
+        await InDbAsync(async db =>
+        {
+            var founderId = await db.Users.Where(u => u.UserName == "fin_rec").Select(u => u.Id).SingleAsync();
+            db.Add(new Wallet { UserId = founderId, WalletType = WalletType.PersonalWallet, Balance = 500_000, CreatedTime = DateTimeOffset.Now });
+            return 0;
+        });
+        await ReadAsync(await Post(client, "/api/CustomerReconciliationSlip/Complete", new { Id = slipId }));
+        slip = await ReadAsync(await client.GetAsync($"/api/CustomerReconciliationSlip/GetById/{slipId}"));
+        Assert.Equal((int)CustomerReconciliationSlipStatus.Completed, (int)slip["Slip"]!["Status"]!);
     }
 
     /// <summary>The bill is made from the screen's uploaded image and approved by its TransferPaymentBillId.</summary>
