@@ -24,6 +24,7 @@ namespace Soldevel.BackEnd.Tests.Finance;
 /// for issue 28. Orders come from the order screens, which are another part's: they are put in
 /// the database here as those screens leave them.
 /// </summary>
+[Collection(ProgramCollection.Name)]
 public class FinanceJobsTests : IClassFixture<ProgramHost>
 {
     private const string Password = "Finance-Test-9x";
