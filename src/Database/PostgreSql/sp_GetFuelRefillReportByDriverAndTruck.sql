@@ -1,23 +1,12 @@
 -- One row a driver and truck.
--- Refills (FuelRefills) dated (RefillTime) from StartDate to EndDate (whole days), narrowed to DriverIds,
--- TruckIds and Statuses (CSV, FuelRefillStatus; null = all). Liters are ActualLiters, the amount is
--- Amount, split by PaymentMethod (2 fuel card, 1 cash); AvgUnitPrice = amount / liters.
+-- The refills read: fuel_refills_in_range.sql.
 DROP FUNCTION IF EXISTS sp_GetFuelRefillReportByDriverAndTruck(timestamptz, timestamptz, text, text, text);
 CREATE FUNCTION sp_GetFuelRefillReportByDriverAndTruck("StartDate" timestamptz, "EndDate" timestamptz, "DriverIds" text DEFAULT NULL, "TruckIds" text DEFAULT NULL, "Statuses" text DEFAULT NULL)
 RETURNS TABLE("DriverId" integer, "DriverUserName" text, "DriverFullName" text, "TruckId" integer, "TruckPlate" text, "TruckName" text,
               "TotalRefillCount" integer, "TotalDistanceKm" integer, "TotalActualLiters" numeric, "TotalActualAmount" numeric,
               "AvgUnitPrice" numeric, "TotalCardAmount" numeric, "TotalCashAmount" numeric)
 LANGUAGE sql STABLE AS $$
-    WITH r AS (
-        SELECT r."RefillTime"::date AS day, r."DriverId" AS driver_id, r."TruckId" AS truck_id, r."Status" AS status,
-               r."DistanceKm" AS km, r."ActualLiters" AS liters, r."Amount" AS amount, r."PaymentMethod" AS method
-          FROM "FuelRefills" r
-         WHERE NOT r."IsDeleted"
-           AND r."RefillTime"::date BETWEEN "StartDate"::date AND "EndDate"::date
-           AND ("DriverIds" IS NULL OR r."DriverId" = ANY (string_to_array("DriverIds", ',')::integer[]))
-           AND ("TruckIds" IS NULL OR r."TruckId" = ANY (string_to_array("TruckIds", ',')::integer[]))
-           AND ("Statuses" IS NULL OR r."Status" = ANY (string_to_array("Statuses", ',')::integer[]))
-    )
+    WITH r AS (SELECT * FROM fuel_refills_in_range("StartDate", "EndDate", "DriverIds", "TruckIds", "Statuses"))
     SELECT r.driver_id, COALESCE(d."UserName", '')::text, COALESCE(NULLIF(d."FullName", ''), d."UserName", '')::text, r.truck_id, COALESCE(t."LicensePlate", '')::text, trim(concat_ws(' ', t."Brand", t."Model"))::text,
            count(*)::integer, COALESCE(sum(km), 0)::integer, COALESCE(sum(liters), 0), COALESCE(sum(amount), 0),
            CASE WHEN COALESCE(sum(liters), 0) = 0 THEN 0 ELSE round(sum(amount) / sum(liters), 2) END,
