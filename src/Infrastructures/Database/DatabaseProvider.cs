@@ -67,7 +67,8 @@ public static class DatabaseProvider
 
     /// <summary>
     /// On PostgreSQL, creates the schema from the model when the database has none, seeds what the
-    /// franchise plan screens need (<see cref="FranchisePlanSeed"/>), then runs every
+    /// franchise plan screens need (<see cref="FranchisePlanSeed"/>) and the default customer of the
+    /// listed price list (<see cref="DefaultCustomerSeed"/>), then runs every
     /// file of <see cref="RoutinesFolder"/> in name order on every start (each drops and creates its
     /// routine or view, so a changed signature applies).
     /// </summary>
@@ -78,6 +79,7 @@ public static class DatabaseProvider
         var database = scope.ServiceProvider.GetRequiredService<LadaDbContext>().Database;
         database.EnsureCreated();
         FranchisePlanSeed.Apply(scope.ServiceProvider.GetRequiredService<LadaDbContext>());
+        DefaultCustomerSeed.Apply(scope.ServiceProvider.GetRequiredService<LadaDbContext>());
         if (!Directory.Exists(RoutinesFolder)) return;
         var connection = database.GetDbConnection();
         connection.Open();

@@ -270,6 +270,20 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         Assert.Equal("FC-987654", (string?)Assert.Single(cards["Items"]!)["CardNumber"]);
     }
 
+    /// <summary>A new database has the default customer, so the listed price list saves and reads back; its goods category is none.</summary>
+    [Fact]
+    public async Task The_default_price_list_saves_and_reads_back_on_a_new_database()
+    {
+        var client = await LogInAsync("fin_default_price");
+        var row = new { RouteId = 1, MinWeight = 0, MaxWeight = 2, Value = 25_000m };
+        var saved = await ReadAsync(await client.PutAsJsonAsync("/api/Price/UpdateDefaultPriceList", new { PriceType = (int)PriceType.ByWeight, PriceList = new[] { row } }, AsDeclared));
+        Assert.Equal(1, (int)saved["Result"]!);
+        var list = await ReadAsync(await client.GetAsync($"/api/Price/GetDefaultPriceList?priceType={(int)PriceType.ByWeight}"));
+        var read = Assert.Single(list["PriceList"]!);
+        Assert.Equal((25_000m, 2), ((decimal)read["Value"]!, (int)read["MaxWeight"]!));
+        Assert.Equal(0, (int)(await ReadAsync(await client.GetAsync("/api/Price/GetDefaultGoodsCategoryId")))["Value"]!);
+    }
+
     [Fact]
     public async Task Category_trees_nest_children_under_their_roots()
     {

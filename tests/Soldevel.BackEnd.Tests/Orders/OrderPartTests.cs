@@ -192,7 +192,7 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
     }
 
     /// <summary>
-    /// A driver made by RegisterStaff signs in to the driver app; a check-in with its odometer is
+    /// A driver made by RegisterStaff with no email signs in to the driver app; a check-in with its odometer is
     /// listed among one's own attendances.
     /// </summary>
     [Fact]

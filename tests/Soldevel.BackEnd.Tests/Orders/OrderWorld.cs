@@ -53,7 +53,7 @@ public sealed class OrderWorld
         using (var scope = host.Services.CreateScope())
             world.BossId = (await scope.ServiceProvider.GetRequiredService<UserManager<User>>().FindByNameAsync(boss))!.Id;
         await world.Put("/api/User/UpdateStaff", new { Id = world.BossId, UserName = boss, FullName = "Boss " + tag, PhoneNumber = "090" + tag.PadLeft(7, '0'), Email = boss + "@example.com", AgencyId = world.AgencyId });
-        await world.Post("/api/User/RegisterStaff", new { UserName = world.DriverName, Password, FullName = "Tài xế " + tag, PhoneNumber = "092" + tag.PadLeft(7, '0'), Email = world.DriverName + "@example.com", AgencyId = world.AgencyId });
+        await world.Post("/api/User/RegisterStaff", new { UserName = world.DriverName, Password, FullName = "Tài xế " + tag, PhoneNumber = "092" + tag.PadLeft(7, '0'), AgencyId = world.AgencyId }); // no email: it is optional
         world.DriverId = (int)(await world.Post("/api/User/SearchStaff", Page(new { Keyword = world.DriverName })))["Items"]![0]!["Id"]!;
         return world;
     }

@@ -20,6 +20,8 @@ public class FeeConfigProvider : IFeeConfigProvider
             ["CodFeeRate"] = 0.01m,
             ["InsuranceFeeRate"] = 0.01m,
             ["DefaultStepWeight"] = 500m,
+            // No goods category: the fee check then prices from the general list (GoodsCategoryId null).
+            ["DEFAULT_GOODS_CATEGORY_ID"] = 0m,
         };
 
     private readonly IRepository<FeeConfig> _repository;

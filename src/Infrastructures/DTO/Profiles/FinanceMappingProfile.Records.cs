@@ -177,8 +177,11 @@ public partial class FinanceMappingProfile
             .ForMember(x => x.UserName, opt => opt.MapFrom(y => y.User != null ? y.User.UserName : null))
             .ForMember(x => x.FullName, opt => opt.MapFrom(y => y.User != null ? y.User.FullName : null))
             .ForMember(x => x.CanAdjustBalance, opt => opt.Ignore());
-        // A price row carries no route navigation: RouteName and RouteRange stay empty.
+        // A price row carries no route navigation: RouteName and RouteRange stay empty. Rows keep
+        // grams; the price list screen sends and reads kilograms (PriceService.UpdatePriceList).
         CreateOrExtendMap<Lada.Framework.Data.Domains.Finance.Quotations.Price, PriceDetailModel>()
+            .ForMember(x => x.MinWeight, opt => opt.MapFrom(y => y.MinWeight / 1000))
+            .ForMember(x => x.MaxWeight, opt => opt.MapFrom(y => y.MaxWeight / 1000))
             .ForMember(x => x.RouteName, opt => opt.Ignore())
             .ForMember(x => x.RouteRange, opt => opt.Ignore());
     }

@@ -1111,11 +1111,11 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Identity
             var claims = new List<Claim>
             {
                 new Claim(JwtRegisteredClaimNames.Sub, user.Id.ToString()),
-                new Claim(JwtRegisteredClaimNames.Email, user.Email),
+                new Claim(JwtRegisteredClaimNames.Email, user.Email ?? ""),
                 new Claim(JwtRegisteredClaimNames.UniqueName, user.UserName),
                 new Claim(JwtRegisteredClaimNames.Jti, Guid.NewGuid().ToString()),
                 new Claim("phone_number", user.PhoneNumber),
-                new Claim("given_name", user.FullName), //User given name claims
+                new Claim("given_name", user.FullName ?? ""), //User given name claims
             };
             if (listRole.Any())
             {
