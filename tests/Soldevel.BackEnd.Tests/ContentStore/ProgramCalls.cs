@@ -1,10 +1,8 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Lada.Framework.Data.Domains.Identity;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
-using Soldevel.BackEnd.Infrastructures.Startup;
 using Soldevel.BackEnd.Tests.Startup;
 
 namespace Soldevel.BackEnd.Tests.ContentStore;
@@ -20,13 +18,7 @@ public static class ProgramCalls
     /// <summary>Makes a Founder of that name and returns a client carrying his token.</summary>
     public static async Task<HttpClient> FounderClientAsync(ProgramHost host, string userName, string phone)
     {
-        var created = await FounderBootstrap.CreateFounderAsync(host.Services, userName, userName + "@example.com", phone, Password);
-        Assert.True(created.Succeeded, string.Join("; ", created.Errors.Select(e => e.Description)));
-        var client = host.CreateClient();
-        var login = await client.PostAsJsonAsync("/api/Account/Login", new { UserName = userName, Password, DeviceId = "test" });
-        var token = (string?)JObject.Parse(await login.Content.ReadAsStringAsync())["Token"];
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return client;
+        return (await HostedFounder.LogInAsync(host, userName, phone)).Client;
     }
 
     /// <summary>An account of the AI assistant: MCP roles only, as tokens and the OAuth sign-in require. Returns its id.</summary>

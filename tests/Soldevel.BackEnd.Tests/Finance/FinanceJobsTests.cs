@@ -12,7 +12,6 @@ using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
-using Soldevel.BackEnd.Infrastructures.Startup;
 using Soldevel.BackEnd.Tests.Startup;
 using static Lada.Framework.Data.Enums.OrderFinEnum;
 
@@ -27,19 +26,11 @@ namespace Soldevel.BackEnd.Tests.Finance;
 [Collection(ProgramCollection.Name)]
 public class FinanceJobsTests : IClassFixture<ProgramHost>
 {
-    private const string Password = "Finance-Test-9x";
     private readonly ProgramHost _host;
 
     public FinanceJobsTests(ProgramHost host) => _host = host;
 
-    private async Task<HttpClient> LogInAsync(string userName)
-    {
-        await FounderBootstrap.CreateFounderAsync(_host.Services, userName, $"{userName}@example.com", "09" + Math.Abs(userName.GetHashCode() % 100000000).ToString("D8"), Password);
-        var client = _host.CreateClient();
-        var login = JObject.Parse(await (await client.PostAsJsonAsync("/api/Account/Login", new { UserName = userName, Password, DeviceId = "test" })).Content.ReadAsStringAsync());
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)login["Token"]);
-        return client;
-    }
+    private async Task<HttpClient> LogInAsync(string userName) => (await HostedFounder.LogInAsync(_host, userName)).Client;
 
     private async Task<T> InDbAsync<T>(Func<LadaDbContext, Task<T>> work)
     {
@@ -74,12 +65,7 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
 
     private static object Search(object predicate) => new { Pagination = new { Start = 0, Number = 10 }, Sort = new { }, Search = new { PredicateObject = predicate } };
 
-    private static async Task<JToken> ReadAsync(HttpResponseMessage response)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {body}");
-        return JToken.Parse(body);
-    }
+    private static Task<JToken> ReadAsync(HttpResponseMessage response) => HostedFounder.ReadAsync(response);
 
     [Fact]
     public async Task Customer_receivables_and_COD_debt_come_from_the_customers_orders()

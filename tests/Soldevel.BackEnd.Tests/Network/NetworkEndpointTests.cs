@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Text;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Identity;
@@ -13,7 +11,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Soldevel.BackEnd.Infrastructures.Services.Network;
-using Soldevel.BackEnd.Infrastructures.Startup;
 using Soldevel.BackEnd.Tests.Startup;
 
 namespace Soldevel.BackEnd.Tests.Network;
@@ -29,21 +26,11 @@ public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
 
     private static string Tag() => Guid.NewGuid().ToString("N")[..8];
 
-    private async Task<HttpClient> LoginAsync(string userName)
-    {
-        var client = host.CreateClient();
-        var login = JObject.Parse(await (await client.PostAsJsonAsync("/api/Account/Login",
-            new { UserName = userName, Password, DeviceId = "test" })).Content.ReadAsStringAsync());
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)login["Token"]);
-        return client;
-    }
+    private Task<HttpClient> LoginAsync(string userName) => HostedFounder.SignInAsync(host, userName, Password);
 
     private async Task<HttpClient> FounderAsync()
     {
-        var name = "f" + Tag();
-        var created = await FounderBootstrap.CreateFounderAsync(host.Services, name, $"{name}@example.com", "09" + Random.Shared.Next(10_000_000, 99_999_999), Password);
-        Assert.True(created.Succeeded, string.Join("; ", created.Errors.Select(e => e.Description)));
-        return await LoginAsync(name);
+        return (await HostedFounder.LogInAsync(host, "f" + Tag())).Client;
     }
 
     /// <summary>A staff user of the given agency holding the given roles.</summary>

@@ -1,5 +1,4 @@
 using System.Data;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Dapper;
 using Lada.Framework.Data.Domains.Categories;
@@ -12,7 +11,6 @@ using Lada.Framework.DTO;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
-using Soldevel.BackEnd.Infrastructures.Startup;
 using Soldevel.BackEnd.Tests.Startup;
 
 namespace Soldevel.BackEnd.Tests.Orders;
@@ -24,12 +22,11 @@ namespace Soldevel.BackEnd.Tests.Orders;
 [Collection(Soldevel.BackEnd.Tests.Startup.ProgramCollection.Name)]
 public class OrderProcedureTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
-    private const string Password = "Driver-Test-9x";
 
     /// <summary>A Founder in an agency of their own, logged in; returns the client, user id and agency.</summary>
     private async Task<(HttpClient Client, int UserId, Agency Agency)> DriverAsync(string name)
     {
-        await FounderBootstrap.CreateFounderAsync(host.Services, name, name + "@example.com", "09" + Random.Shared.Next(10000000, 99999999), Password);
+        var (client, _) = await HostedFounder.LogInAsync(host, name);
         using var scope = host.Services.CreateScope();
         var context = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
         var agency = new Agency { Code = "BC-" + name, Name = "Bưu cục " + name };
@@ -38,10 +35,6 @@ public class OrderProcedureTests(ProgramHost host) : IClassFixture<ProgramHost>
         var user = await context.Users.SingleAsync(u => u.UserName == name);
         user.AgencyId = agency.Id;
         await context.SaveChangesAsync();
-
-        var client = host.CreateClient();
-        var login = JObject.Parse(await (await client.PostAsJsonAsync("/api/Account/Login", new { UserName = name, Password, DeviceId = "test" })).Content.ReadAsStringAsync());
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)login["Token"]);
         return (client, user.Id, agency);
     }
 

@@ -1,11 +1,9 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Lada.Framework.Data.Domains.Identity;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
-using Soldevel.BackEnd.Infrastructures.Startup;
 using Soldevel.BackEnd.Tests.Startup;
 
 namespace Soldevel.BackEnd.Tests.Orders;
@@ -34,8 +32,7 @@ public sealed class OrderWorld
     public static async Task<OrderWorld> CreateAsync(ProgramHost host, string tag)
     {
         var boss = "boss" + tag;
-        await FounderBootstrap.CreateFounderAsync(host.Services, boss, boss + "@example.com", "090" + tag.PadLeft(7, '0'), Password);
-        var world = new OrderWorld { Client = await LoginAsync(host, boss, Password), Tag = tag };
+        var world = new OrderWorld { Client = (await HostedFounder.LogInAsync(host, boss, "090" + tag.PadLeft(7, '0'))).Client, Tag = tag };
         world.AgencyId = (int)(await world.Post("/api/Agency/CreateOrUpdate", new { Code = "A" + tag, Name = "Bưu cục " + tag, Status = 1 }))["Id"]!;
         await world.Put("/api/Agency/UpdateStatus", new { Id = world.AgencyId, NewStatus = 3 });
         world.WardA = (int)(await world.Post("/api/Location/CreateOrUpdate", new { Name = "Phường A" + tag, AgencyId = world.AgencyId, Level = 3, LevelType = 3, Type = 3 }))["Id"]!;
@@ -86,13 +83,5 @@ public sealed class OrderWorld
         var text = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, $"{url}: {(int)response.StatusCode} {text[..Math.Min(600, text.Length)]}");
         return string.IsNullOrEmpty(text) ? JValue.CreateNull() : JToken.Parse(text);
-    }
-
-    public static async Task<HttpClient> LoginAsync(ProgramHost host, string userName, string password)
-    {
-        var client = host.CreateClient();
-        var login = JObject.Parse(await (await client.PostAsJsonAsync("/api/Account/Login", new { UserName = userName, Password = password, DeviceId = "test" })).Content.ReadAsStringAsync());
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)login["Token"]);
-        return client;
     }
 }

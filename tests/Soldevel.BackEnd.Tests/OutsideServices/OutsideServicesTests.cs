@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Notifications;
@@ -7,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using OutsideServices;
-using Soldevel.BackEnd.Infrastructures.Startup;
 using Soldevel.BackEnd.Tests.Startup;
 
 namespace Soldevel.BackEnd.Tests.OutsideServices;
@@ -19,7 +17,6 @@ namespace Soldevel.BackEnd.Tests.OutsideServices;
 [Collection(Soldevel.BackEnd.Tests.Startup.ProgramCollection.Name)]
 public class OutsideServicesTests : IClassFixture<OutsideServicesStandIn>, IClassFixture<ProgramHost>
 {
-    private const string Password = "Outside-Test-9x";
     private readonly ProgramHost _host;
 
     public OutsideServicesTests(OutsideServicesStandIn standIn, ProgramHost host) => _host = host;
@@ -28,12 +25,8 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesStandIn>, IClas
 
     private async Task<HttpClient> FounderClientAsync()
     {
-        var name = _founder = "outside" + Guid.NewGuid().ToString("N")[..6];
-        await FounderBootstrap.CreateFounderAsync(_host.Services, name, name + "@example.com", "09" + Random.Shared.Next(10000000, 99999999), Password);
-        var client = _host.CreateClient();
-        var login = JObject.Parse(await (await client.PostAsJsonAsync("/api/Account/Login", new { UserName = name, Password, DeviceId = "test" })).Content.ReadAsStringAsync());
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)login["Token"]);
-        return client;
+        _founder = "outside" + Guid.NewGuid().ToString("N")[..6];
+        return (await HostedFounder.LogInAsync(_host, _founder)).Client;
     }
 
     private async Task<T> WithContext<T>(Func<LadaDbContext, Task<T>> work)

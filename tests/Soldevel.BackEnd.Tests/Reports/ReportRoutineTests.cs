@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Lada.Framework.Data.Domains.Categories;
@@ -17,7 +16,6 @@ using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
 using Soldevel.BackEnd.Infrastructures.Services.Kpi;
 using Soldevel.BackEnd.Infrastructures.Services.Report.Orders;
-using Soldevel.BackEnd.Infrastructures.Startup;
 using Soldevel.BackEnd.Tests.Startup;
 using static Lada.Framework.Data.Enums.OrderFinEnum;
 
@@ -231,17 +229,7 @@ public class ReportRoutineTests : IClassFixture<ProgramHost>
         return user;
     }
 
-    private async Task<(HttpClient Client, int FounderId)> LoginAsync(string userName, string phone)
-    {
-        var created = await FounderBootstrap.CreateFounderAsync(_host.Services, userName, $"{userName}@example.com", phone, Password);
-        Assert.True(created.Succeeded, string.Join("; ", created.Errors.Select(e => e.Description)));
-        var client = _host.CreateClient();
-        var login = JObject.Parse(await (await client.PostAsJsonAsync("/api/Account/Login",
-            new { UserName = userName, Password, DeviceId = "test" })).Content.ReadAsStringAsync());
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)login["Token"]);
-        using var scope = _host.Services.CreateScope();
-        return (client, (await scope.ServiceProvider.GetRequiredService<UserManager<User>>().FindByNameAsync(userName))!.Id);
-    }
+    private Task<(HttpClient Client, int UserId)> LoginAsync(string userName, string phone) => HostedFounder.LogInAsync(_host, userName, phone);
 
     /// <summary>The filter keys keep their case: the services read them by name.</summary>
     private static readonly JsonSerializerOptions AsNamed = new();

@@ -13,17 +13,24 @@ public static class HostedFounder
 {
     private const string Password = "Founder-Test-9x";
 
-    public static async Task<(HttpClient Client, int UserId)> LogInAsync(ProgramHost host, string userName)
+    public static async Task<(HttpClient Client, int UserId)> LogInAsync(ProgramHost host, string userName, string? phone = null)
     {
-        var phone = "09" + Random.Shared.Next(10000000, 99999999);
+        phone ??= "09" + Random.Shared.Next(10000000, 99999999);
         var created = await FounderBootstrap.CreateFounderAsync(host.Services, userName, userName + "@example.com", phone, Password);
         Assert.True(created.Succeeded, string.Join("; ", created.Errors.Select(e => e.Description)));
-        var client = host.CreateClient();
-        var login = await ReadAsync(await client.PostAsJsonAsync("/api/Account/Login", new { UserName = userName, Password, DeviceId = "test" }));
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)login["Token"]);
+        var client = await SignInAsync(host, userName, Password);
         using var scope = host.Services.CreateScope();
         var user = await scope.ServiceProvider.GetRequiredService<UserManager<User>>().FindByNameAsync(userName);
         return (client, user!.Id);
+    }
+
+    /// <summary>A client carrying the token of a user that exists.</summary>
+    public static async Task<HttpClient> SignInAsync(ProgramHost host, string userName, string password)
+    {
+        var client = host.CreateClient();
+        var login = await ReadAsync(await client.PostAsJsonAsync("/api/Account/Login", new { UserName = userName, Password = password, DeviceId = "test" }));
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)login["Token"]);
+        return client;
     }
 
     public static async Task<JToken> ReadAsync(HttpResponseMessage response)

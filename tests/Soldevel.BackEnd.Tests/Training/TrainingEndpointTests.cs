@@ -1,8 +1,6 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Newtonsoft.Json.Linq;
-using Soldevel.BackEnd.Infrastructures.Startup;
 using Soldevel.BackEnd.Tests.Startup;
 
 namespace Soldevel.BackEnd.Tests.Training;
@@ -11,17 +9,10 @@ namespace Soldevel.BackEnd.Tests.Training;
 [Collection(Soldevel.BackEnd.Tests.Startup.ProgramCollection.Name)]
 public class TrainingEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
-    private const string Password = "Training-Test-9x";
 
     private async Task<HttpClient> FounderAsync()
     {
-        var name = "t" + Guid.NewGuid().ToString("N")[..8];
-        var created = await FounderBootstrap.CreateFounderAsync(host.Services, name, $"{name}@example.com", "09" + Random.Shared.Next(10_000_000, 99_999_999), Password);
-        Assert.True(created.Succeeded, string.Join("; ", created.Errors.Select(e => e.Description)));
-        var client = host.CreateClient();
-        var login = JObject.Parse(await (await client.PostAsJsonAsync("/api/Account/Login", new { UserName = name, Password, DeviceId = "test" })).Content.ReadAsStringAsync());
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)login["Token"]);
-        return client;
+        return (await HostedFounder.LogInAsync(host, "t" + Guid.NewGuid().ToString("N")[..8])).Client;
     }
 
     private static async Task<JToken> ReadAsync(Task<HttpResponseMessage> request)
