@@ -70,7 +70,7 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal("Mới tạo", (string?)filter["StatusOptions"]!.Single(o => (int)o["Id"]! == (int)OrderStatus.New)["Name"]);
     }
 
-    /// <summary>A program saved again with the ids of its conditions keeps the edit.</summary>
+    /// <summary>A program saved again with the ids of its conditions keeps the edit, and only the new set.</summary>
     [Fact]
     public async Task A_promotion_program_is_edited_with_its_conditions()
     {
@@ -94,7 +94,7 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.True((int)edited["Result"]! == 1, edited.ToString());
         var reread = await world.Get($"/api/PromotionProgram/{id}");
         Assert.Equal("Giảm 7%", (string?)reread["Name"]);
-        Assert.Contains(reread["Conditions"]!, c => (string?)c["ValueJson"] == "200000");
+        Assert.Equal("200000", (string?)Assert.Single(reread["Conditions"]!)["ValueJson"]);
     }
 
     /// <summary>

@@ -228,13 +228,13 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Promotions
         }
 
         /// <summary>
-        /// Returns null when no program has this id. Conditions are included so the model carries
-        /// them.
+        /// Returns null when no program has this id. Its live conditions are included so the model
+        /// carries them (an edit deletes the old set).
         /// </summary>
         public async Task<PromotionProgramModel> GetById(int id)
         {
             var entity = await _repository.Query()
-                .Include(p => p.Conditions)
+                .Include(p => p.Conditions.Where(c => !c.IsDeleted))
                 .FirstOrDefaultAsync(p => p.Id == id);
 
             if (entity == null) return null;
