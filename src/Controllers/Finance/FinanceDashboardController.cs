@@ -88,13 +88,39 @@ public partial class FinanceDashboardController : ControllerBase
     [Authorize(Roles = "FinanceDashboard.FinancialHealthOverview")]
     public async Task<IActionResult> GetFinancialHealthOverview()
     {
-        // Each metric is a fixed placeholder value of zero, whatever the data holds.
+        // The last 30 days of the rows the other endpoints read: fees and CoD of the orders made,
+        // paid expenses (tolls, maintenance...), fuel card statements, loan instalments paid; the
+        // debt is the active loans' outstanding principal. A ratio whose divisor is not positive is 0.
+        var now = DateTimeOffset.UtcNow;
+        var from = now.AddDays(-30);
+        var orders = await _orderFinRepository.Query().Where(x => x.CreatedTime >= from)
+            .Select(x => new { x.TotalFee, x.CollectAmount, x.CreatedTime, Closed = x.SourceFeeCollectedTime ?? x.DestFeeCollectedTime })
+            .ToListAsync();
+        var expenses = await _expenseRepository.Query().Where(x => x.Status == Lada.Framework.Data.Enums.ExpenseStatus.Paid && x.PaymentsDate >= from)
+            .SumAsync(x => (decimal?)x.Amount) ?? 0m;
+        var fuel = await _fuelStatementRepository.Query().Where(x => x.StatementDate >= from)
+            .Select(x => new { x.TotalCharges, x.PaidAmount }).ToListAsync();
+        var instalments = await _scheduleRepository.Query()
+            .Where(x => x.Status == Lada.Framework.Data.Enums.LoanPaymentStatus.Paid && x.ActualPaidDate >= from)
+            .Select(x => new { Interest = x.ActualInterestAmount ?? x.InterestAmount, Paid = x.ActualPaidAmount ?? x.TotalAmount })
+            .ToListAsync();
+        var netDebt = await _loanRepository.Query().Where(x => x.Status == Lada.Framework.Data.Enums.VehicleLoanStatus.Active)
+            .SumAsync(x => (decimal?)x.CurrentPrincipalBalance) ?? 0m;
+
+        var ebitda = orders.Sum(x => x.TotalFee) - expenses - fuel.Sum(x => x.TotalCharges);
+        var netIncome = ebitda - instalments.Sum(x => x.Interest);
+        var operatingCashFlow = orders.Sum(x => x.CollectAmount + x.TotalFee) - expenses - fuel.Sum(x => x.PaidAmount);
+        // Cash days: what the month's operating and loan cash flow left, over a day's cash out.
+        var dailyCashOut = (expenses + fuel.Sum(x => x.PaidAmount) + instalments.Sum(x => x.Paid)) / 30m;
+        var cashLeft = operatingCashFlow - instalments.Sum(x => x.Paid);
+        var closeDays = orders.Where(x => x.Closed.HasValue && x.CreatedTime.HasValue)
+            .Select(x => (x.Closed!.Value - x.CreatedTime!.Value).TotalDays).ToList();
         var overview = new
         {
-            cashReserveBufferDays = 0,         // 缺口日 - 現金日
-            debtCoverageMultiple = 0.0,        // 淨負債 / EBITDA
-            cashConversionRatio = 0.0,         // 營運現金流 / 淨利
-            averageCollectionDays = 0.0        // avg_fee_close_days
+            cashReserveBufferDays = dailyCashOut > 0 && cashLeft > 0 ? (int)(cashLeft / dailyCashOut) : 0, // 缺口日 - 現金日
+            debtCoverageMultiple = ebitda > 0 ? Math.Round((double)(netDebt / ebitda), 2) : 0.0,         // 淨負債 / EBITDA
+            cashConversionRatio = netIncome > 0 ? Math.Round((double)(operatingCashFlow / netIncome), 2) : 0.0, // 營運現金流 / 淨利
+            averageCollectionDays = closeDays.Count > 0 ? Math.Round(closeDays.Average(), 1) : 0.0        // avg_fee_close_days
         };
         return this.JsonContent(overview);
     }

@@ -41,11 +41,11 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         return result;
     }
 
-    private static Customer NewCustomer(string name, int managerId = 0)
+    internal static Customer NewCustomer(string name, int managerId = 0)
         => new() { FullName = name, UserName = name.Replace(" ", "").ToLowerInvariant(), PhoneNumber = "0912345678", ManagerId = managerId, CreatedTime = DateTimeOffset.Now };
 
     /// <summary>An order as the order screens leave it: its money row and its operation row share its id.</summary>
-    private static Order NewOrder(Customer customer, string code, OrderStatus status, Action<OrderFin> money)
+    internal static Order NewOrder(Customer customer, string code, OrderStatus status, Action<OrderFin> money)
     {
         var fin = new OrderFin { CreatedTime = DateTimeOffset.Now };
         money(fin);
