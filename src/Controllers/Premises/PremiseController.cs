@@ -1,4 +1,5 @@
 using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures.Helpers;
 using Lada.Framework.DTO.SmartTable;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Premises;
 using Soldevel.BackEnd.Infrastructures.Services.Premises;
@@ -39,6 +40,9 @@ public class PremiseController : ControllerBase
     [Authorize(Roles = "Premise.CreateOrUpdate")]
     public async Task<IActionResult> CreateOrUpdate([FromForm] PremiseModel model)
     {
+        var currentUser = UserHelper.GetCurrentUser(User);
+        model.UpdatedBy = currentUser.UserId;
+        model.UpdatedByUserName = currentUser.UserName;
         var result = await _service.CreateOrUpdate(model);
         return Ok(result);
     }
@@ -55,6 +59,9 @@ public class PremiseController : ControllerBase
     [Authorize(Roles = "Premise.ChangeStatus")]
     public async Task<IActionResult> ChangeStatus([FromBody] PremiseStatusModel model)
     {
+        var currentUser = UserHelper.GetCurrentUser(User);
+        model.UpdatedBy = currentUser.UserId;
+        model.UpdatedByUserName = currentUser.UserName;
         var result = await _service.ChangeStatus(model);
         return Ok(result);
     }
@@ -63,6 +70,9 @@ public class PremiseController : ControllerBase
     [Authorize(Roles = "Premise.UpdateFinancial")]
     public async Task<IActionResult> UpdateFinancial([FromBody] PremiseFinancialModel model)
     {
+        var currentUser = UserHelper.GetCurrentUser(User);
+        model.UpdatedBy = currentUser.UserId;
+        model.UpdatedByUserName = currentUser.UserName;
         var result = await _service.UpdateFinancial(model);
         return Ok(result);
     }

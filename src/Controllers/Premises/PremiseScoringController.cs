@@ -1,4 +1,5 @@
 using Lada.Framework.DTO.SmartTable;
+using Lada.Framework.Infrastructures.Helpers;
 using Soldevel.BackEnd.Infrastructures.DTO.Models.Premises;
 using Soldevel.BackEnd.Infrastructures.Services.Premises;
 using Microsoft.AspNetCore.Authorization;
@@ -38,6 +39,9 @@ public class PremiseScoringController : ControllerBase
     [Authorize(Roles = "PremiseScoring.CreateOrUpdateCriteria")]
     public async Task<IActionResult> CreateOrUpdateCriteria([FromBody] PremiseScoringCriteriaModel model)
     {
+        var currentUser = UserHelper.GetCurrentUser(User);
+        model.UpdatedBy = currentUser.UserId;
+        model.UpdatedByUserName = currentUser.UserName;
         var result = await _service.CreateOrUpdateCriteria(model);
         return Ok(result);
     }

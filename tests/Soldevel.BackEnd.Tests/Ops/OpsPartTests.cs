@@ -144,6 +144,22 @@ public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Contains(await world.Get($"/api/kpi/customer-activity/inactive?saleId={world.BossId}"), c => (int)c["CustomerId"]! == world.CustomerId);
     }
 
+    /// <summary>A premise is stamped with the signed-in user who made it, and its status change is kept.</summary>
+    [Fact]
+    public async Task A_premise_names_who_made_it()
+    {
+        var world = await OrderWorld.CreateAsync(host, "2007");
+        var premise = await world.PostForm("/api/Premise/CreateOrUpdate", new()
+        {
+            ["AgencyId"] = world.AgencyId.ToString(), ["Code"] = "MB2007", ["CityId"] = "1", ["DistrictId"] = "1", ["WardId"] = world.WardA.ToString(), ["AddressDetail"] = "7 Phố",
+        });
+        Assert.True((int)premise["Result"]! == 1, premise.ToString());
+        var id = (int)(await world.Post("/api/Premise/Search", OrderWorld.Page(new { })))["Items"]!.Single(p => (string?)p["Code"] == "MB2007")["Id"]!;
+        await world.Post("/api/Premise/ChangeStatus", new { Id = id, Status = 2 });
+        var read = await world.Get($"/api/Premise/GetById/{id}");
+        Assert.Equal(("boss2007", 2), ((string?)read["CreatedByUserName"], (int)read["Status"]!));
+    }
+
     private static async Task<int> TruckAsync(OrderWorld world, string plate)
     {
         var created = await world.PostForm("/api/Truck/CreateOrUpdate", new()
