@@ -494,6 +494,7 @@ public partial class OrderService : IOrderService
         // The order's own fin model is changed in place and returned; it and both addresses must
         // be non-null.
         var finModel = orderModel.OrderFin!;
+        finModel.ChargeWeight = (int)totalWeight;
 
         var request = new OrderFeeCalculationRequest
         {
