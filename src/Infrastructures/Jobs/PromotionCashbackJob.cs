@@ -55,7 +55,7 @@ public class PromotionCashbackJob
 
         foreach (var program in programs)
         {
-            var rules = await _ruleRepo.QueryAll()
+            var rules = await _ruleRepo.Query()
                 .Where(r => r.PromotionProgramId == program.Id)
                 .OrderBy(r => r.MinOrders)
                 .ToListAsync();

@@ -27,7 +27,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Promotions
         {
             // Rules are sorted by MinOrders ascending, so the tiers come back from the lowest
             // order threshold to the highest.
-            var list = await _ruleRepo.QueryAll().Where(r => r.PromotionProgramId == programId).OrderBy(r => r.MinOrders).ToListAsync();
+            var list = await _ruleRepo.Query().Where(r => r.PromotionProgramId == programId).OrderBy(r => r.MinOrders).ToListAsync();
             return _mapper.Map<List<PromotionRewardRuleItem>>(list);
         }
 
