@@ -53,7 +53,7 @@ public class TrainingMappingProfile : Profile
 
         // TrainingLesson → LessonItem
         CreateMap<TrainingLesson, LessonItem>()
-            .ForMember(dest => dest.MediaCount, opt => opt.MapFrom(src => src.MediaItems != null ? src.MediaItems.Count : 0));
+            .ForMember(dest => dest.MediaCount, opt => opt.MapFrom(src => src.MediaItems != null ? src.MediaItems.Count(m => !m.IsDeleted) : 0));
 
         // TrainingLesson → LessonModel
         CreateMap<TrainingLesson, LessonModel>()

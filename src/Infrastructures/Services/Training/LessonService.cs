@@ -80,7 +80,7 @@ public class LessonService : ILessonService
                 DurationMinutes = l.DurationMinutes,
                 OrderNumber = l.OrderNumber,
                 IsPreview = l.IsPreview,
-                MediaCount = l.MediaItems.Count
+                MediaCount = l.MediaItems.Count(m => !m.IsDeleted)
             })
             .ToListAsync();
 
@@ -102,7 +102,7 @@ public class LessonService : ILessonService
             .Include(l => l.Section)
                 .ThenInclude(s => s!.Course)
             .Include(l => l.Course)
-            .Include(l => l.MediaItems.OrderBy(m => m.OrderNumber))
+            .Include(l => l.MediaItems.Where(m => !m.IsDeleted).OrderBy(m => m.OrderNumber))
             .FirstOrDefaultAsync(l => l.Id == lessonId);
 
         if (entity == null) return null;
