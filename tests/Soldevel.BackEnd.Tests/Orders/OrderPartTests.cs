@@ -230,4 +230,33 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.True((int)criteria["Result"]! == 1, criteria.ToString());
         Assert.Contains(await world.Get("/api/PremiseScoring/GetAllActiveCriteria"), c => (string?)c["Name"] == "Mặt tiền 1011");
     }
+
+    /// <summary>A new order keeps the weight it was priced by: its 2 kg parcel, in grams.</summary>
+    [Fact]
+    public async Task A_new_order_keeps_its_charge_weight()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1012");
+        var orderId = await world.CreateOrderAsync("charge-weight");
+        Assert.Equal(2_000, (int)(await OrderAsync(world, orderId))["OrderFin"]!["ChargeWeight"]!);
+    }
+
+    /// <summary>A deleted reward rule leaves its program's tiers.</summary>
+    [Fact]
+    public async Task A_deleted_reward_rule_leaves_the_program()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1013");
+        await world.Post("/api/PromotionProgram/CreateOrUpdate", new
+        {
+            Code = "RULE1013", Name = "Hoàn thưởng", PromotionType = PromotionType.FixedDiscount, DiscountValue = 1_000m,
+            StartAt = DateTimeOffset.Now.AddDays(-1), EndAt = DateTimeOffset.Now.AddDays(30), Status = PromotionStatus.Draft,
+        });
+        var programId = (int)(await world.Post("/api/PromotionProgram/Search", OrderWorld.Page(new { })))["Items"]!.Single(p => (string?)p["Code"] == "RULE1013")["Id"]!;
+        await world.Post("/api/PromotionRewardRule/CreateOrUpdate", new { PromotionProgramId = programId, MinOrders = 5, MaxOrders = 9, RewardType = 1, RewardPercent = 3m });
+        var ruleId = (int)(await world.Get($"/api/PromotionRewardRule/ByProgram/{programId}")).Single()["Id"]!;
+        Assert.Equal(1, (int)(await ReadDeleteAsync(world, $"/api/PromotionRewardRule/{ruleId}"))["Result"]!);
+        Assert.Empty(await world.Get($"/api/PromotionRewardRule/ByProgram/{programId}"));
+    }
+
+    private static async Task<JToken> ReadDeleteAsync(OrderWorld world, string url)
+        => JToken.Parse(await (await world.Client.DeleteAsync(url)).EnsureSuccessStatusCode().Content.ReadAsStringAsync());
 }

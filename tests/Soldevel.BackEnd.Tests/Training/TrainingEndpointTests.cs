@@ -58,4 +58,23 @@ public class TrainingEndpointTests(ProgramHost host) : IClassFixture<ProgramHost
         var lessons = await ReadAsync(client.GetAsync($"/api/Lesson/GetBySectionId?sectionId={sectionId}"));
         Assert.Equal(("Cân và đo kiện", 15), ((string?)lessons.Single()["Title"], (int)lessons.Single()["DurationMinutes"]!));
     }
+
+    /// <summary>A lesson's deleted photo leaves its detail and its media count.</summary>
+    [Fact]
+    public async Task A_deleted_media_leaves_the_lesson()
+    {
+        var client = await FounderAsync();
+        var courseId = await CourseAsync(client, "Giao hàng");
+        var sectionId = await SectionAsync(client, courseId, "Chương 1: Ảnh");
+        var lessonId = (int)(await ReadAsync(client.PostAsJsonAsync("/api/Lesson/CreateOrUpdate", new { CourseId = courseId, SectionId = sectionId, Title = "Ảnh kiện", OrderNumber = 1 })))["Id"]!;
+        var mediaIds = new List<int>();
+        foreach (var name in new[] { "a.png", "b.png" })
+        {
+            using var form = new MultipartFormDataContent { { new ByteArrayContent([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2]), "file", name } };
+            mediaIds.Add((int)(await ReadAsync(client.PostAsync($"/api/Lesson/{lessonId}/UploadMedia", form)))["Id"]!);
+        }
+        await ReadAsync(client.DeleteAsync($"/api/Lesson/DeleteMedia?mediaId={mediaIds[0]}"));
+        Assert.Equal(mediaIds[1], (int)(await ReadAsync(client.GetAsync($"/api/Lesson/GetDetail?id={lessonId}")))["MediaItems"]!.Single()["Id"]!);
+        Assert.Equal(1, (int)(await ReadAsync(client.GetAsync($"/api/Lesson/GetBySectionId?sectionId={sectionId}"))).Single()["MediaCount"]!);
+    }
 }
