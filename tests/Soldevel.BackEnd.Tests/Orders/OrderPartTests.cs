@@ -257,6 +257,17 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Empty(await world.Get($"/api/PromotionRewardRule/ByProgram/{programId}"));
     }
 
+    /// <summary>A credit to a customer's promotion wallet is logged with its time.</summary>
+    [Fact]
+    public async Task A_wallet_credit_is_logged_with_its_time()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1014");
+        await world.Post("/api/PromotionWallet/ManualCredit", new { world.CustomerId, Amount = 20_000m, Reason = "Thưởng" });
+        var walletId = (int)(await world.Get($"/api/PromotionWallet/ByCustomer/{world.CustomerId}"))["Id"]!;
+        var log = (await world.Post($"/api/PromotionWallet/Logs?walletId={walletId}", OrderWorld.Page(new { })))["Items"]!.Single();
+        Assert.Equal(DateTime.Today, ((DateTime?)log["CreatedTime"])?.Date);
+    }
+
     private static async Task<JToken> ReadDeleteAsync(OrderWorld world, string url)
         => JToken.Parse(await (await world.Client.DeleteAsync(url)).EnsureSuccessStatusCode().Content.ReadAsStringAsync());
 }
