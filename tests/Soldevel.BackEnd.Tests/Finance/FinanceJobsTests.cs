@@ -342,5 +342,77 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         Assert.True(File.Exists((string?)export["FilePath"]), export.ToString());
     }
 
+    /// <summary>The VAT invoice list maps its rows; a fuel card statement lists its card's number.</summary>
+    [Fact]
+    public async Task Vat_invoice_and_fuel_card_statement_lists_show_their_rows()
+    {
+        var client = await LogInAsync("fin_lists");
+        var cardId = await InDbAsync(async db =>
+        {
+            db.Add(new VatInvoice { InvoiceNumber = "VAT-0042", SellerName = "Cty Bán", IssueDate = DateTimeOffset.Now, TotalAmount = 1_080_000, CreatedTime = DateTimeOffset.Now });
+            var card = new FuelCard { CardNumber = "FC-STMT-1", CardholderName = "Lê Sao Kê", CreatedTime = DateTimeOffset.Now };
+            db.Add(card);
+            await db.SaveChangesAsync();
+            return card.Id;
+        });
+        var vat = await ReadAsync(await Post(client, "/api/VatInvoice/Search", Search(new { })));
+        Assert.Contains(vat["Items"]!, v => (string?)v["InvoiceNumber"] == "VAT-0042" && (decimal)v["TotalAmount"]! == 1_080_000m);
+
+        var day = DateTimeOffset.Now;
+        await ReadAsync(await Post(client, "/api/FuelCardStatement/CreateOrUpdate", new { FuelCardId = cardId, StatementDate = day, PeriodFrom = day.AddDays(-30), PeriodTo = day, DueDate = day.AddDays(15), TotalCharges = 3_000_000m }));
+        var statements = await ReadAsync(await Post(client, "/api/FuelCardStatement/Search", Search(new { })));
+        Assert.Equal("FC-STMT-1", (string?)statements["Items"]!.Single(x => (int)x["FuelCardId"]! == cardId)["FuelCardNumber"]);
+    }
+
+    /// <summary>A tax invoice starts as a draft and is issued with the numbers its status screen sends (Draft 2, Issued 3).</summary>
+    [Fact]
+    public async Task A_tax_invoice_is_issued_with_the_status_its_screen_sends()
+    {
+        var client = await LogInAsync("fin_tax");
+        var (slipId, vatInfoId) = await InDbAsync(async db =>
+        {
+            var customer = NewCustomer("Khách Hóa Đơn TX");
+            var slip = new CustomerReconciliationSlip { Code = "CR-TX-1", Customer = customer, Status = CustomerReconciliationSlipStatus.Approved, TotalFeeAmount = 108_000, CreatedTime = DateTimeOffset.Now };
+            var vatInfo = new VatInfo { Customer = customer, CompanyName = "Cty TX", TaxCode = "0101234567", IsDefault = true, CreatedTime = DateTimeOffset.Now };
+            db.AddRange(slip, vatInfo);
+            await db.SaveChangesAsync();
+            return (slip.Id, vatInfo.Id);
+        });
+        var created = await ReadAsync(await Post(client, "/api/TaxInvoice/Create", new { CustomerReconciliationSlipId = slipId, VatInfoId = vatInfoId }));
+        Assert.Equal(2, (int)created["Status"]!);
+
+        var pdf = new ByteArrayContent("%PDF-1.4\n1 0 obj<<>>endobj\ntrailer<<>>\n%%EOF\n"u8.ToArray());
+        pdf.Headers.ContentType = new MediaTypeHeaderValue("application/pdf");
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent((string)created["TaxInvoiceId"]!), "TaxInvoiceId" }, { new StringContent("0000123"), "InvoiceNumber" }, { new StringContent(DateTimeOffset.Now.ToString("O")), "InvoiceDate" },
+            { new StringContent("3"), "Status" }, { pdf, "Files", "hoadon.pdf" }
+        };
+        var updated = await ReadAsync(await client.PostAsync("/api/TaxInvoice/UpdateStatus", form));
+        Assert.True((int)updated["Result"]! == (int)Lada.Framework.DTO.Result.Success, updated.ToString());
+        Assert.Equal(3, (int)(await ReadAsync(await client.GetAsync($"/api/TaxInvoice/{created["TaxInvoiceId"]}")))["Status"]!);
+    }
+
+    /// <summary>A customer the reconciliation summary lists has its waiting orders listed; a reconciliation takes them out of the summary.</summary>
+    [Fact]
+    public async Task A_reconciliation_takes_the_waiting_orders_the_summary_lists()
+    {
+        var client = await LogInAsync("fin_recon");
+        var order = await InDbAsync(db =>
+        {
+            var o = NewOrder(NewCustomer("Khách Đối Soát RX"), "RX-1", OrderStatus.Delivered, f => { f.CollectAmount = 400_000; f.CodStage = OrderCodStage.OrderWaitForPayment; });
+            db.Add(o);
+            return Task.FromResult(o);
+        });
+        var summary = await ReadAsync(await Post(client, "/api/Reconciliation/SearchCustomersForReconciliation", Search(new { Keyword = "Đối Soát RX" })));
+        Assert.Equal(400_000m, (decimal)Assert.Single(summary["Items"]!)["PendingCodAmount"]!);
+        var orders = await ReadAsync(await Post(client, "/api/Reconciliation/SearchReconciliableOrders", Search(new { CustomerId = order.CustomerId })));
+        Assert.Equal(order.Id, (int)Assert.Single(orders["Items"]!)["Id"]!);
+
+        var created = await ReadAsync(await Post(client, "/api/Reconciliation/Create", new { CustomerId = order.CustomerId, FromDate = DateTimeOffset.Now.AddDays(-1), ToDate = DateTimeOffset.Now, OrderIds = new[] { order.Id } }));
+        Assert.True((int)created["Result"]! == (int)Lada.Framework.DTO.Result.Success, created.ToString());
+        Assert.Empty((await ReadAsync(await Post(client, "/api/Reconciliation/SearchCustomersForReconciliation", Search(new { Keyword = "Đối Soát RX" }))))["Items"]!);
+    }
+
     private const string OnePixelPng = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";
 }

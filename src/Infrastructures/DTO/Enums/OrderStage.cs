@@ -5,6 +5,6 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Enums;
 /// </summary>
 public enum OrderStage
 {
-    /// <summary>COD received and waiting to be reconciled with the customer (OrderCodStage.ReconciliationBeReceived).</summary>
+    /// <summary>COD received and waiting to be reconciled with the customer (OrderCodStage.OrderWaitForPayment).</summary>
     NovaReceivedReconciliation = 9,
 }

@@ -39,7 +39,7 @@ public partial class FinanceMappingProfile
         CreateOrExtendMap<UserBankAccount, UserBankAccountItem>(MemberList.None);
         CreateOrExtendMap<UserBankAccountModel, UserBankAccount>();
         CreateOrExtendMap<TaxInvoice, TaxInvoiceItem>();
-        CreateOrExtendMap<FuelCardStatement, FuelCardStatementItem>();
+        CreateOrExtendMap<FuelCardStatement, FuelCardStatementItem>().ForMember(x => x.FuelCardNumber, opt => opt.MapFrom(y => y.FuelCard.CardNumber));
         CreateOrExtendMap<FuelCardStatementModel, FuelCardStatement>();
         CreateOrExtendMap<VehicleLoan, VehicleLoanItem>();
         CreateOrExtendMap<VehicleLoanModel, VehicleLoan>();
@@ -48,6 +48,7 @@ public partial class FinanceMappingProfile
         CreateOrExtendMap<BankAccountModel, UserBankAccount>(MemberList.None);
         CreateOrExtendMap<LoanSettlement, LoanSettlementItem>();
         CreateOrExtendMap<ChartOfAccount, ChartOfAccountItem>();
+        CreateOrExtendMap<VatInvoice, VatInvoiceItem>();
         CreateOrExtendMap<LoanInterestPeriodModel, LoanInterestPeriod>();
 
         #region ExpenseCategory
