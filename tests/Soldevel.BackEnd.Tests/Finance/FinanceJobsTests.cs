@@ -364,7 +364,7 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         Assert.Equal("FC-STMT-1", (string?)statements["Items"]!.Single(x => (int)x["FuelCardId"]! == cardId)["FuelCardNumber"]);
     }
 
-    /// <summary>A tax invoice starts as a draft and is issued with the numbers its status screen sends (Draft 2, Issued 3).</summary>
+    /// <summary>A tax invoice starts as a draft and is issued with the numbers its status screen sends (Draft 2, Issued 3); it reads back with its VAT info, slip code and PDF.</summary>
     [Fact]
     public async Task A_tax_invoice_is_issued_with_the_status_its_screen_sends()
     {
@@ -390,7 +390,9 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         };
         var updated = await ReadAsync(await client.PostAsync("/api/TaxInvoice/UpdateStatus", form));
         Assert.True((int)updated["Result"]! == (int)Lada.Framework.DTO.Result.Success, updated.ToString());
-        Assert.Equal(3, (int)(await ReadAsync(await client.GetAsync($"/api/TaxInvoice/{created["TaxInvoiceId"]}")))["Status"]!);
+        var invoice = await ReadAsync(await client.GetAsync($"/api/TaxInvoice/{created["TaxInvoiceId"]}"));
+        Assert.Equal((3, "0101234567", "CR-TX-1"), ((int)invoice["Status"]!, (string?)invoice["TaxCode"], (string?)invoice["ReconciliationSlipCode"]));
+        Assert.EndsWith(".pdf", (string?)invoice["PdfUrl"]);
     }
 
     /// <summary>A customer the reconciliation summary lists has its waiting orders listed; a reconciliation takes them out of the summary.</summary>

@@ -38,7 +38,13 @@ public partial class FinanceMappingProfile
         CreateOrExtendMap<CreateTransferPaymentBillModel, TransferPaymentBill>();
         CreateOrExtendMap<UserBankAccount, UserBankAccountItem>(MemberList.None);
         CreateOrExtendMap<UserBankAccountModel, UserBankAccount>();
-        CreateOrExtendMap<TaxInvoice, TaxInvoiceItem>();
+        CreateOrExtendMap<TaxInvoice, TaxInvoiceItem>()
+            .ForMember(x => x.ReconciliationSlipCode, opt => opt.MapFrom(y => y.CustomerReconciliationSlip.Code))
+            .ForMember(x => x.TaxCode, opt => opt.MapFrom(y => y.VatInfo.TaxCode))
+            .ForMember(x => x.CompanyName, opt => opt.MapFrom(y => y.VatInfo.CompanyName))
+            .ForMember(x => x.Address, opt => opt.MapFrom(y => y.VatInfo.Address))
+            .ForMember(x => x.InvoiceEmail, opt => opt.MapFrom(y => y.VatInfo.InvoiceEmail))
+            .ForMember(x => x.PdfUrl, opt => opt.MapFrom(y => y.Media.SystemPath));
         CreateOrExtendMap<FuelCardStatement, FuelCardStatementItem>().ForMember(x => x.FuelCardNumber, opt => opt.MapFrom(y => y.FuelCard.CardNumber));
         CreateOrExtendMap<FuelCardStatementModel, FuelCardStatement>();
         CreateOrExtendMap<VehicleLoan, VehicleLoanItem>();
