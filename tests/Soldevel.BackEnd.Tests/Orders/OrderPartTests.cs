@@ -18,8 +18,9 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         => (await world.Post("/api/Order/Search", OrderWorld.Page(new { world.CustomerId })))["Items"]!.Single(i => (int)i["Id"]! == orderId);
 
     /// <summary>
-    /// A customer without a login account orders; the order is priced from its price list and
-    /// stored New; it is cancelled once, restored once, and a refused change says so.
+    /// A customer without a login account orders; the order is priced from its price list, keeps
+    /// its charge weight and is stored New; it is cancelled once, restored once, and a refused
+    /// change says so.
     /// </summary>
     [Fact]
     public async Task A_new_order_is_priced_stored_new_and_cancelled_once()
@@ -28,6 +29,7 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         var orderId = await world.CreateOrderAsync("cancel-once");
         var order = await OrderAsync(world, orderId);
         Assert.Equal(OrderWorld.Fee, (decimal)order["OrderFin"]!["Fee"]!);
+        Assert.Equal(2_000, (int)order["OrderFin"]!["ChargeWeight"]!); // the 2 kg it was priced by, in grams
         Assert.Equal((int)OrderStatus.New, (int)order["OrderOps"]!["Status"]!);
         Assert.Equal((int)OrderPhysicalStatus.New, (int)order["OrderOps"]!["PhysicalStatus"]!);
 
@@ -168,7 +170,7 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Contains(await world.Get("/api/DriverOrderOps/GetFailReasons?type=2"), r => (string?)r["Name"] == "Khách hẹn lại 1008");
     }
 
-    /// <summary>Codes generated for a program, its reward rules and a customer's wallet credit.</summary>
+    /// <summary>Codes generated for a program, its reward rules (a deleted one leaves) and a customer's wallet credit, logged with its time.</summary>
     [Fact]
     public async Task Promotion_codes_reward_rules_and_wallets_keep_what_was_given()
     {
@@ -185,10 +187,18 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal(3, codes.Count(c => ((string?)c["Code"])!.StartsWith("K1009")));
 
         await world.Post("/api/PromotionRewardRule/CreateOrUpdate", new { PromotionProgramId = programId, MinOrders = 10, MaxOrders = 50, RewardType = 1, RewardPercent = 2m });
-        Assert.Contains(await world.Get($"/api/PromotionRewardRule/ByProgram/{programId}"), r => (int)r["MinOrders"]! == 10);
+        var rule = Assert.Single(await world.Get($"/api/PromotionRewardRule/ByProgram/{programId}"));
+        Assert.Equal(10, (int)rule["MinOrders"]!);
+        // A deleted rule leaves the program's tiers.
+        Assert.Equal(1, (int)(await ReadDeleteAsync(world, $"/api/PromotionRewardRule/{(int)rule["Id"]!}"))["Result"]!);
+        Assert.Empty(await world.Get($"/api/PromotionRewardRule/ByProgram/{programId}"));
 
         await world.Post("/api/PromotionWallet/ManualCredit", new { world.CustomerId, Amount = 70_000m, Reason = "Thưởng" });
-        Assert.Equal(70_000m, (decimal)(await world.Get($"/api/PromotionWallet/ByCustomer/{world.CustomerId}"))["Balance"]!);
+        var wallet = await world.Get($"/api/PromotionWallet/ByCustomer/{world.CustomerId}");
+        Assert.Equal(70_000m, (decimal)wallet["Balance"]!);
+        // The credit is logged with its time.
+        var log = (await world.Post($"/api/PromotionWallet/Logs?walletId={(int)wallet["Id"]!}", OrderWorld.Page(new { })))["Items"]!.Single();
+        Assert.Equal(DateTime.Today, ((DateTime?)log["CreatedTime"])?.Date);
     }
 
     /// <summary>
@@ -229,43 +239,6 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         var criteria = await world.Post("/api/PremiseScoring/CreateOrUpdateCriteria", new { Name = "Mặt tiền 1011", CriteriaType = 0, IsActive = true, Options = new[] { new { Label = "Rộng", Score = 5 } } });
         Assert.True((int)criteria["Result"]! == 1, criteria.ToString());
         Assert.Contains(await world.Get("/api/PremiseScoring/GetAllActiveCriteria"), c => (string?)c["Name"] == "Mặt tiền 1011");
-    }
-
-    /// <summary>A new order keeps the weight it was priced by: its 2 kg parcel, in grams.</summary>
-    [Fact]
-    public async Task A_new_order_keeps_its_charge_weight()
-    {
-        var world = await OrderWorld.CreateAsync(host, "1012");
-        var orderId = await world.CreateOrderAsync("charge-weight");
-        Assert.Equal(2_000, (int)(await OrderAsync(world, orderId))["OrderFin"]!["ChargeWeight"]!);
-    }
-
-    /// <summary>A deleted reward rule leaves its program's tiers.</summary>
-    [Fact]
-    public async Task A_deleted_reward_rule_leaves_the_program()
-    {
-        var world = await OrderWorld.CreateAsync(host, "1013");
-        await world.Post("/api/PromotionProgram/CreateOrUpdate", new
-        {
-            Code = "RULE1013", Name = "Hoàn thưởng", PromotionType = PromotionType.FixedDiscount, DiscountValue = 1_000m,
-            StartAt = DateTimeOffset.Now.AddDays(-1), EndAt = DateTimeOffset.Now.AddDays(30), Status = PromotionStatus.Draft,
-        });
-        var programId = (int)(await world.Post("/api/PromotionProgram/Search", OrderWorld.Page(new { })))["Items"]!.Single(p => (string?)p["Code"] == "RULE1013")["Id"]!;
-        await world.Post("/api/PromotionRewardRule/CreateOrUpdate", new { PromotionProgramId = programId, MinOrders = 5, MaxOrders = 9, RewardType = 1, RewardPercent = 3m });
-        var ruleId = (int)(await world.Get($"/api/PromotionRewardRule/ByProgram/{programId}")).Single()["Id"]!;
-        Assert.Equal(1, (int)(await ReadDeleteAsync(world, $"/api/PromotionRewardRule/{ruleId}"))["Result"]!);
-        Assert.Empty(await world.Get($"/api/PromotionRewardRule/ByProgram/{programId}"));
-    }
-
-    /// <summary>A credit to a customer's promotion wallet is logged with its time.</summary>
-    [Fact]
-    public async Task A_wallet_credit_is_logged_with_its_time()
-    {
-        var world = await OrderWorld.CreateAsync(host, "1014");
-        await world.Post("/api/PromotionWallet/ManualCredit", new { world.CustomerId, Amount = 20_000m, Reason = "Thưởng" });
-        var walletId = (int)(await world.Get($"/api/PromotionWallet/ByCustomer/{world.CustomerId}"))["Id"]!;
-        var log = (await world.Post($"/api/PromotionWallet/Logs?walletId={walletId}", OrderWorld.Page(new { })))["Items"]!.Single();
-        Assert.Equal(DateTime.Today, ((DateTime?)log["CreatedTime"])?.Date);
     }
 
     private static async Task<JToken> ReadDeleteAsync(OrderWorld world, string url)
