@@ -45,6 +45,7 @@ public class Repository<T> : IRepository<T> where T : class
     public virtual async Task<int> InsertAsync(T entity)
     {
         ArgumentNullException.ThrowIfNull(entity);
+        StampCreation(entity);
         await _dbSet.AddAsync(entity);
         return await _context.SaveChangesAsync();
     }
@@ -53,6 +54,7 @@ public class Repository<T> : IRepository<T> where T : class
     {
         var list = entities.ToList();
         if (list.Count == 0) return 0;
+        list.ForEach(StampCreation);
         await _dbSet.AddRangeAsync(list);
         return await _context.SaveChangesAsync();
     }
@@ -167,6 +169,13 @@ public class Repository<T> : IRepository<T> where T : class
     }
 
     /// <summary>Soft-deletes where the entity has an IsDeleted flag, removes the row otherwise.</summary>
+    /// <summary>A row inserted without a creation time gets now (the lists show and sort by it).</summary>
+    private static void StampCreation(T entity)
+    {
+        if (entity is Domains.BaseEntities.BaseEntity row)
+            row.CreatedTime ??= Infrastructures.Helpers.DateTimeHelper.CurrentTime();
+    }
+
     protected void MarkDeleted(T entity)
     {
         if (SoftDelete<T>.Flag is { } flag)

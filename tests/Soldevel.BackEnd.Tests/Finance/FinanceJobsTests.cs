@@ -287,7 +287,7 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
     }
 
     [Fact]
-    public async Task A_vehicle_loan_stores_each_truck_once_and_the_list_counts_them()
+    public async Task A_vehicle_loan_stores_each_truck_once_and_the_list_counts_them_and_dates_it()
     {
         var client = await LogInAsync("fin_loan");
         var truck = await InDbAsync(db => { var t = new Truck { LicensePlate = "51C-123.45", Agency = new() { Name = "Bưu cục xe" }, CreatedTime = DateTimeOffset.Now }; db.Add(t); return Task.FromResult(t); });
@@ -301,6 +301,7 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         var loans = await ReadAsync(await Post(client, "/api/VehicleLoan/Search", Search(new { Keyword = "HDV-TEST-1" })));
         var loan = Assert.Single(loans["Items"]!);
         Assert.Equal(1, (int)loan["TruckCount"]!);
+        Assert.True(((DateTimeOffset)loan["CreatedTime"]!).Year > 2000, "a loan is listed with the time it was made");
         Assert.Equal(1, await InDbAsync(db => db.Set<VehicleLoanTruck>().CountAsync(t => t.VehicleLoanId == (int)loan["Id"]!)));
     }
 
