@@ -107,12 +107,14 @@ public partial class FinanceDashboardController : ControllerBase
         var netDebt = await _loanRepository.Query().Where(x => x.Status == Lada.Framework.Data.Enums.VehicleLoanStatus.Active)
             .SumAsync(x => (decimal?)x.CurrentPrincipalBalance) ?? 0m;
 
+        var fuelPaid = fuel.Sum(x => x.PaidAmount);
+        var instalmentsPaid = instalments.Sum(x => x.Paid);
         var ebitda = orders.Sum(x => x.TotalFee) - expenses - fuel.Sum(x => x.TotalCharges);
         var netIncome = ebitda - instalments.Sum(x => x.Interest);
-        var operatingCashFlow = orders.Sum(x => x.CollectAmount + x.TotalFee) - expenses - fuel.Sum(x => x.PaidAmount);
+        var operatingCashFlow = orders.Sum(x => x.CollectAmount + x.TotalFee) - expenses - fuelPaid;
         // Cash days: what the month's operating and loan cash flow left, over a day's cash out.
-        var dailyCashOut = (expenses + fuel.Sum(x => x.PaidAmount) + instalments.Sum(x => x.Paid)) / 30m;
-        var cashLeft = operatingCashFlow - instalments.Sum(x => x.Paid);
+        var dailyCashOut = (expenses + fuelPaid + instalmentsPaid) / 30m;
+        var cashLeft = operatingCashFlow - instalmentsPaid;
         var closeDays = orders.Where(x => x.Closed.HasValue && x.CreatedTime.HasValue)
             .Select(x => (x.Closed!.Value - x.CreatedTime!.Value).TotalDays).ToList();
         var overview = new

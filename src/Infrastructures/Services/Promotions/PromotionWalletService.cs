@@ -106,7 +106,6 @@ public class PromotionWalletService : IPromotionWalletService {
                 TotalCredited = 0,
                 TotalUsed = 0,
                 Status = PromotionWalletStatus.Active,
-                CreatedTime = DateTimeOffset.Now,
             };
             // The wallet is inserted before the status check and update, so that wallet.Id exists
             // when the log entry is written.
@@ -129,7 +128,6 @@ public class PromotionWalletService : IPromotionWalletService {
             OrderId = orderId,
             ReferencePeriod = period,
             Description = description,
-            CreatedTime = DateTimeOffset.Now,
         });
 
         return new BaseResult { Result = Result.Success, Message = $"Đã nạp {amount:N0}đ vào ví khuyến mãi" };
@@ -160,7 +158,6 @@ public class PromotionWalletService : IPromotionWalletService {
             BalanceAfter = wallet.Balance,
             OrderId = orderId,
             Description = description,
-            CreatedTime = DateTimeOffset.Now,
         });
 
         return new BaseResult { Result = Result.Success, Message = $"Đã trừ {amount:N0}đ từ ví khuyến mãi" };
