@@ -1,5 +1,7 @@
 // Stand-in for Google Maps (maps.googleapis.com): place autocomplete, geocoding by address or
-// place id, and directions, as LocationService and GoogleMapService call them. A place id carries
+// place id, and directions, as LocationService and GoogleMapService call them; and the short share
+// links (maps.app.goo.gl) OrderAddressService follows, redirected to the full link of a point drawn
+// from the link's code, here under www.google.com. A place id carries
 // the text it was suggested for; coordinates come from the address text (the same address always
 // lands on the same point inside Vietnam); a distance is the great-circle length between the two
 // points, whether given as "lat,lng" or as an address.
@@ -13,6 +15,13 @@ public static class GoogleMaps
 {
     public static void MapGoogleMaps(this WebApplication app)
     {
+        app.MapGet("/maps.app.goo.gl/{code}", (string code) =>
+        {
+            var at = string.Create(CultureInfo.InvariantCulture, $"{Point(code).Lat},{Point(code).Lng}");
+            return Results.Redirect($"/www.google.com/maps/place/{at}/@{at},17z");
+        });
+        app.MapGet("/www.google.com/maps/{**place}", () => Results.Content("<html></html>", "text/html"));
+
         var maps = app.MapGroup("/maps.googleapis.com/maps/api");
 
         maps.MapGet("/place/autocomplete/json", (string? input) =>

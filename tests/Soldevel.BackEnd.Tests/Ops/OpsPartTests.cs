@@ -1,6 +1,8 @@
 using Lada.Framework.Data.Enums;
 using Newtonsoft.Json.Linq;
+using OutsideServices;
 using Soldevel.BackEnd.Tests.Orders;
+using Soldevel.BackEnd.Tests.OutsideServices;
 using Soldevel.BackEnd.Tests.Startup;
 
 namespace Soldevel.BackEnd.Tests.Ops;
@@ -10,7 +12,7 @@ namespace Soldevel.BackEnd.Tests.Ops;
 /// the endpoints.
 /// </summary>
 [Collection(ProgramCollection.Name)]
-public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>
+public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>, IClassFixture<OutsideServicesStandIn>
 {
     private static readonly object AllLocations = OrderWorld.Page(new { LocationId = 0 });
 
@@ -47,12 +49,29 @@ public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         var handedOut = await world.Post($"/api/Deploy/Assign?deployType={(int)DeployType.Delivery}", new { OrderIds = new[] { orderId }, UserId = world.BossId });
         Assert.True((int)handedOut["Result"]! == 1, handedOut.ToString());
         Assert.Equal((int)OrderPhysicalStatus.Delivering, (int)(await OpsOfAsync(world, orderId))["PhysicalStatus"]!);
+        var code = (string)(await world.Post("/api/Order/Search", OrderWorld.Page(new { world.CustomerId })))["Items"]![0]!["Code"]!;
+        Assert.Contains((await world.Get($"/api/Order/Tracking?code={code}"))["Tracks"]!, t => ((string?)t["Name"])!.Contains("gán giao hàng cho"));
         var delivered = await world.PostForm("/api/DriverOrderOps/Delivery", new() { ["Id"] = orderId.ToString() });
         Assert.True((int)delivered["Result"]! == 1, delivered.ToString());
         ops = await OpsOfAsync(world, orderId);
         Assert.Equal(((int)OrderStatus.Delivered, (int)OrderPhysicalStatus.SuccessDeliver), ((int)ops["Status"]!, (int)ops["PhysicalStatus"]!));
         var dashboard = await world.Get("/api/DriverDashboard/GetDashboard");
         Assert.Equal((1, 1), ((int)dashboard["PickedupOrders"]!, (int)dashboard["DeliveredOrders"]!));
+    }
+
+    /// <summary>The dispatch screen geocodes an order's addresses through the maps service, keeping the points on them.</summary>
+    [Fact]
+    public async Task Dispatch_geocodes_the_addresses_of_an_order()
+    {
+        var world = await OrderWorld.CreateAsync(host, "2052");
+        var orderId = await world.CreateOrderAsync("geocode");
+        var code = (string)(await world.Post("/api/Order/Search", OrderWorld.Page(new { world.CustomerId })))["Items"]!.Single(o => (int)o["Id"]! == orderId)["Code"]!;
+        var addressIds = (await world.Get($"/api/Order/Tracking?code={code}"))["Addresses"]!.Select(a => (int)a["Id"]!).ToArray();
+
+        var coords = await world.Post("/api/Deploy/GeocodeOrderAddresses", addressIds);
+        var point = GoogleMaps.Point("1 Phố, Phường B2052");
+        Assert.Contains(coords, c => ((double)c["Lat"]!, (double)c["Long"]!) == point);
+        Assert.Contains((await world.Get($"/api/Order/Tracking?code={code}"))["Addresses"]!, a => (double?)a["Lat"] == point.Lat);
     }
 
     [Fact]
@@ -95,12 +114,16 @@ public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>
 
         var maint = await world.Post("/api/Truck/TruckMaintCreateOrUpdate", new
         {
-            world.AgencyId, TruckId = truckId, Title = "Bảo dưỡng 2004", Description = "", GarageName = "", GarageAddress = "", GaragePhone = "", InvoiceUrl = "",
+            world.AgencyId, TruckId = truckId, UserId = world.DriverId, Title = "Bảo dưỡng 2004", Description = "", GarageName = "", GarageAddress = "", GaragePhone = "", InvoiceUrl = "",
             Cost = 1_500_000m, StartTime = DateTimeOffset.Now, EndTime = DateTimeOffset.Now, NextTime = DateTimeOffset.Now.AddMonths(3),
         });
         Assert.True((int)maint["Result"]! == 1, maint.ToString());
         var found = (await world.Post("/api/Truck/TruckMaintSearch", OrderWorld.Page(new { })))["Items"]!.Single(m => (string?)m["Title"] == "Bảo dưỡng 2004");
         Assert.Equal(1_500_000m, (decimal)found["Cost"]!);
+        // Both lists name the truck, the agency and the user.
+        var byIds = (await world.Post("/api/Truck/TruckMaintByIds", new { Ids = new[] { (int)found["Id"]! } }))["Items"]!.Single();
+        foreach (var listed in new[] { found, byIds })
+            Assert.Equal(("29C-20041", "Bưu cục 2004", world.DriverName, "Tài xế 2004"), ((string?)listed["TruckLicensePlate"], (string?)listed["AgencyName"], (string?)listed["UserName"], (string?)listed["FullName"]));
     }
 
     /// <summary>Staff made by RegisterStaff are offered as KPI subjects.</summary>

@@ -2,7 +2,9 @@ using Lada.Framework.Data.Enums;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
+using OutsideServices;
 using Soldevel.BackEnd.Infrastructures.Services.Promotions;
+using Soldevel.BackEnd.Tests.OutsideServices;
 using Soldevel.BackEnd.Tests.Startup;
 
 namespace Soldevel.BackEnd.Tests.Orders;
@@ -12,7 +14,7 @@ namespace Soldevel.BackEnd.Tests.Orders;
 /// endpoints and checks what the program computed from it.
 /// </summary>
 [Collection(ProgramCollection.Name)]
-public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
+public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, IClassFixture<OutsideServicesStandIn>
 {
     private static async Task<JToken> OrderAsync(OrderWorld world, int orderId)
         => (await world.Post("/api/Order/Search", OrderWorld.Page(new { world.CustomerId })))["Items"]!.Single(i => (int)i["Id"]! == orderId);
@@ -160,6 +162,24 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal("Hộp", (string?)packages["Packages"]!.Single()["Name"]);
     }
 
+    /// <summary>
+    /// A package re-weighed on an order re-prices it by its new charge weight; a short map link
+    /// resolves, through the maps service, to the point of its full link.
+    /// </summary>
+    [Fact]
+    public async Task A_reweighed_package_keeps_its_charge_weight_and_a_short_map_link_resolves()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1052");
+        var orderId = await world.CreateOrderAsync("reweigh");
+        var packageId = (int)(await world.Get($"/api/OrderPackage/GetByOrderId?id={orderId}"))["Packages"]!.Single()["Id"]!;
+        var updated = await world.Put("/api/OrderPackage/Update", new { OrderId = orderId, Packages = new[] { new { Id = packageId, Name = "Hộp", Weight = 5, Quantity = 1 } } });
+        Assert.True((int)updated["Result"]! == 1, updated.ToString());
+        Assert.Equal(5_000, (int)(await OrderAsync(world, orderId))["OrderFin"]!["ChargeWeight"]!);
+
+        var link = await world.Post("/api/OrderAddress/ResolveMapLink", new { Url = "https://maps.app.goo.gl/Pin1052" });
+        Assert.Equal(GoogleMaps.Point("Pin1052"), ((double)link["Lat"]!, (double)link["Long"]!));
+    }
+
     /// <summary>A fail reason made on the back office is offered by the driver app.</summary>
     [Fact]
     public async Task A_fail_reason_is_offered_to_the_driver_app()
@@ -196,6 +216,7 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         await world.Post("/api/PromotionWallet/ManualCredit", new { world.CustomerId, Amount = 70_000m, Reason = "Thưởng" });
         var wallet = await world.Get($"/api/PromotionWallet/ByCustomer/{world.CustomerId}");
         Assert.Equal(70_000m, (decimal)wallet["Balance"]!);
+        Assert.Equal("Khách 1009", (string?)(await world.Post("/api/PromotionWallet/Search", OrderWorld.Page(new { search = world.CustomerId.ToString() })))["Items"]!.Single()["CustomerName"]);
         // The credit is logged with its time.
         var log = (await world.Post($"/api/PromotionWallet/Logs?walletId={(int)wallet["Id"]!}", OrderWorld.Page(new { })))["Items"]!.Single();
         Assert.Equal(DateTime.Today, ((DateTime?)log["CreatedTime"])?.Date);

@@ -1,4 +1,5 @@
 using Lada.Framework.Data.Domains.BaseEntities;
+using Lada.Framework.Data.Domains.Crm;
 using Lada.Framework.Data.Enums;
 
 namespace Lada.Framework.Data.Domains.Promotions;
@@ -9,6 +10,7 @@ namespace Lada.Framework.Data.Domains.Promotions;
 public class PromotionWallet : BaseEntityWithKey<int>
 {
     public int CustomerId { get; set; }
+    public virtual Customer? Customer { get; set; }
     public decimal Balance { get; set; }
     public decimal TotalCredited { get; set; }
     public decimal TotalUsed { get; set; }

@@ -43,7 +43,7 @@ public class PromotionsMappingProfile : Profile
             .ForMember(dest => dest.ProgramName, opt => opt.MapFrom(src => src.PromotionProgram != null ? src.PromotionProgram.Name : null));
 
         CreateMap<PromotionWallet, PromotionWalletItem>()
-            .ForMember(dest => dest.CustomerName, opt => opt.Ignore())
+            .ForMember(dest => dest.CustomerName, opt => opt.MapFrom(src => src.Customer != null ? src.Customer.FullName : null))
             .ForMember(dest => dest.Status, opt => opt.MapFrom(src => (int)src.Status))
             .ForMember(dest => dest.StatusDisplay, opt => opt.MapFrom(src => src.Status.GetDescription()))
             .ForMember(dest => dest.CreatedTime, opt => opt.MapFrom(src => ((DateTimeOffset?)src.CreatedTime).HasValue ? ((DateTimeOffset?)src.CreatedTime).Value.LocalDateTime : (DateTime?)null));

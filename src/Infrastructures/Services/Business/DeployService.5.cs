@@ -18,9 +18,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
     {
         public async Task<List<AddressCoordItem>> GeocodeOrderAddresses(List<int> addressIds, int updatedBy, string updatedByUserName)
         {
-            var results = new List<AddressCoordItem>();
-
-            return results;
+            return await BackfillAddressCoordsAsync(addressIds, updatedBy, updatedByUserName);
         }
 
         /// <summary>
@@ -372,8 +370,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
                     foreach (var item in batch)
                     {
                         // The track's agency comes from the deliveryAgencyId argument, not from
-                        // the order. Transit mode also marks the track as OrderIn.
-                        item.Track.AgencyId = deliveryAgencyId;
+                        // the order; 0 (no agency) stores none. Transit mode also marks the track as OrderIn.
+                        item.Track.AgencyId = deliveryAgencyId > 0 ? deliveryAgencyId : null;
                         item.Track.TransitStatus = transit ? TransitStatus.OrderIn : TransitStatus.None;
                         // The order changes are applied here, right before the save, not while the
                         // orders are validated. If the first batch fails, the method returns and

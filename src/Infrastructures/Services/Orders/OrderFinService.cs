@@ -385,6 +385,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
                     orderFin.Fee = _orderFinCalculationService.ResolveFee(pricing.IsFixedPrice, feeResult!.Fee);
                 }
                 orderFin.CodFee = _orderFinCalculationService.CalculateCodFee(orderFin.CollectAmount);
+                orderFin.ChargeWeight = (int)totalWeight;
 
                 // Cập nhật phân bổ phí dựa trên phương thức thu
                 var newTotalFee = orderFin.TotalFee;

@@ -550,6 +550,31 @@ public partial class TruckService : ITruckService
             var truckIds = _truckRepository.Query().Where(t => scope.AgencyIds.Contains(t.AgencyId)).Select(t => t.Id);
             query = query.Where(m => truckIds.Contains(m.TruckId));
         }
-        return await query.ToSmartTableResultAsync(param, x => x.ToItem());
+        var result = await query.ToSmartTableResultAsync(param, x => x.ToItem());
+        await FillTruckMaintNamesAsync(result.Items);
+        return result;
+    }
+
+    /// <summary>
+    /// Names a page of maintenance rows: the truck's plate, the agency and the user, looked up once
+    /// for the distinct ids on it; a missing truck, agency or user leaves its field empty.
+    /// </summary>
+    private async Task FillTruckMaintNamesAsync(IEnumerable<TruckMaintenanceItem> items)
+    {
+        if (items == null || !items.Any()) return;
+        var truckIds = items.Select(x => x.TruckId).Distinct().ToList();
+        var trucks = await _truckRepository.Query().Where(x => truckIds.Contains(x.Id)).ToListAsync();
+        var agencyIds = items.Select(x => x.AgencyId).Distinct().ToList();
+        var agencies = await _agencyRepository.Query().Where(x => agencyIds.Contains(x.Id)).ToListAsync();
+        var userIds = items.Select(x => x.UserId).Distinct().ToList();
+        var users = await _userRepository.Query().Where(x => userIds.Contains(x.Id)).ToListAsync();
+        foreach (var item in items)
+        {
+            item.AgencyName = agencies.FirstOrDefault(x => x.Id == item.AgencyId)?.Name;
+            item.TruckLicensePlate = trucks.FirstOrDefault(x => x.Id == item.TruckId)?.LicensePlate;
+            var user = users.FirstOrDefault(x => x.Id == item.UserId);
+            item.FullName = user?.FullName;
+            item.UserName = user?.UserName;
+        }
     }
 }

@@ -76,6 +76,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
                         }
                     }
 
+                    await FillTruckMaintNamesAsync(items);
                     result.Items = items;
                     result.Result = Result.Success;
                 }

@@ -11,5 +11,7 @@ public class PromotionWalletConfiguration : IEntityTypeConfiguration<PromotionWa
         builder.Property(x => x.Balance).HasPrecision(18, 2);
         builder.Property(x => x.TotalCredited).HasPrecision(18, 2);
         builder.Property(x => x.TotalUsed).HasPrecision(18, 2);
+        // The wallet lists name the customer.
+        builder.Navigation(x => x.Customer).AutoInclude();
     }
 }
