@@ -33,8 +33,10 @@ public sealed class ListTopicsTool()
         CancellationToken cancellationToken)
     {
         var service = services.GetRequiredService<IContentTopicService>();
-        // The list comes from the service with the request as given; total is just the size of
-        // this returned page, not a count of all matches.
+        // The list comes from the service with the tool's own default status (queued), which the
+        // service's default (unused) is not; total is just the size of this returned page, not a
+        // count of all matches.
+        input.Status ??= ContentTopicStatus.Queued;
         var topics = await service.List(input);
         var repo = services.GetRequiredService<IRepository<ContentTopic>>();
         // The count ignores the status filter in the input and always counts Queued topics, so
