@@ -133,9 +133,11 @@ public class ContentStoreProgramTests(ProgramHost host) : IClassFixture<ProgramH
     }
 
     [Fact]
-    public async Task An_access_token_issued_on_the_screen_opens_the_MCP_endpoint()
+    public async Task An_access_token_issued_on_the_screen_opens_the_MCP_endpoint_whose_topic_list_gives_the_queued_topics()
     {
         var client = await FounderClientAsync(host, "cs-founder3", "0900002903");
+        await PostAsync(client, "/api/ContentTopic/Create", new[] { new { TopicCode = "W8-01", CategoryL2 = "A2", Title = "Cước gửi hàng Bắc Nam", WeekNo = 8, PageType = ContentPageType.Pillar } });
+        await PostAsync(client, "/api/ContentTopic/UpdateStatus", new { TopicCode = "W8-01", Status = ContentTopicStatus.Queued });
         var assistantId = await McpUserAsync(host, "tro-ly-token", "0900002905");
         var issued = await PostAsync(client, "/api/ContentAccessToken/Create", new { UserId = assistantId, Name = "trợ lý viết", Scopes = new[] { "content:read" }, ExpiresInDays = 30 });
         Assert.True((bool)issued["Success"]!, issued.ToString());
@@ -145,18 +147,22 @@ public class ContentStoreProgramTests(ProgramHost host) : IClassFixture<ProgramH
         await PostAsync(client, "/api/AppConfig/CreateOrUpdate", new { Key = "ContentStore.McpIpWhitelistEnabled", Value = "false", Description = "tắt" });
 
         var mcp = host.CreateClient();
-        using var request = new HttpRequestMessage(HttpMethod.Post, "/mcp")
+        async Task<string> CallAsync(string json)
         {
-            Content = new StringContent("""{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"test","version":"1"}}}""",
-                System.Text.Encoding.UTF8, "application/json")
-        };
-        request.Headers.Authorization = new("Bearer", plain);
-        request.Headers.Accept.ParseAdd("application/json");
-        request.Headers.Accept.ParseAdd("text/event-stream");
-        var response = await mcp.SendAsync(request);
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{(int)response.StatusCode} {body}");
-        Assert.Contains("\"serverInfo\"", body);
+            using var request = new HttpRequestMessage(HttpMethod.Post, "/mcp") { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+            request.Headers.Authorization = new("Bearer", plain);
+            request.Headers.Accept.ParseAdd("application/json");
+            request.Headers.Accept.ParseAdd("text/event-stream");
+            var response = await mcp.SendAsync(request);
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.StatusCode == HttpStatusCode.OK, $"{(int)response.StatusCode} {body}");
+            return body;
+        }
+        Assert.Contains("\"serverInfo\"", await CallAsync("""{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"test","version":"1"}}}"""));
+
+        // The writing round's first call gives no status: the tool's default is queued.
+        var listed = await CallAsync("""{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"list_topics","arguments":{}}}""");
+        Assert.Contains("W8-01", listed);
     }
 
     [Fact]

@@ -20,7 +20,7 @@ namespace Soldevel.BackEnd.Tests.Network;
 /// an agency owner and a sale, each making their own input through the endpoints.
 /// </summary>
 [Collection(Soldevel.BackEnd.Tests.Startup.ProgramCollection.Name)]
-public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
+public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>, IClassFixture<Soldevel.BackEnd.Tests.OutsideServices.OutsideServicesStandIn>
 {
     private const string Password = "Network-Test-9x";
 
@@ -222,14 +222,31 @@ public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal("Trần Thị Mã", (string?)detail["CustomerName"]);
     }
 
+    /// <summary>A provider made on the AI provider screen, made default and its models synced from the stand-in, answers the assistant's test question.</summary>
     [Fact]
-    public async Task Portal_assistant_config_is_saved()
+    public async Task Portal_assistant_config_is_saved_and_answers_through_a_provider_made_on_screen()
     {
         var founder = await FounderAsync();
         var knowledge = "Hotline nhượng quyền " + Tag();
         await PostAsync(founder, "/api/FranchisePortalAssistant/config", new { MaxQuestionsPerDay = 7, MaxContextChars = 30_000, Knowledge = knowledge });
         var config = await GetAsync(founder, "/api/FranchisePortalAssistant/config");
         Assert.Equal((knowledge, 7), ((string?)config["Knowledge"], (int)config["MaxQuestionsPerDay"]!));
+
+        var provider = await PostAsync(founder, "/api/AiProvider/CreateOrUpdate", new { Name = "OpenAI " + Tag(), ProviderType = "OpenAI", BaseUrl = "http://127.0.0.1:5090/api.openai.com/v1", ApiKey = "sk-local-" + Tag(), IsActive = true });
+        var id = (int)provider["Id"]!;
+        Assert.True((bool)await ReadAsync(await founder.PutAsync($"/api/AiProvider/SetAsDefault?id={id}", null)));
+        Assert.Equal(2, (int)(await PostAsync(founder, $"/api/AiProvider/SyncModels?id={id}", new { }))["ModelCount"]!);
+        var models = await GetAsync(founder, $"/api/AiProvider/GetModels?id={id}");
+        var chosen = (await GetAsync(founder, "/api/FranchisePortalAssistant/config"))["Providers"]!.Single(p => (int)p["Id"]! == id);
+        Assert.True((bool)chosen["IsDefault"]!);
+        await PostAsync(founder, "/api/FranchisePortalAssistant/config", new { ProviderId = id, ProviderPin = (string?)chosen["Pin"], Model = (string?)models[0]!["Id"], MaxQuestionsPerDay = 7, MaxContextChars = 30_000, Knowledge = knowledge });
+
+        var (sale, saleId) = await StaffAsync(null, "FranchiseLead.Search", "FranchisePortal.Sale");
+        var lead = await PostAsync(founder, "/api/FranchiseLead/create", new { FullName = "Lê Văn Hỏi", PhoneNumber = "09" + Random.Shared.Next(10_000_000, 99_999_999), ProvinceCode = "01" });
+        await PostAsync(founder, "/api/FranchiseLead/assign", new { Id = (int)lead["Id"]!, PicId = saleId });
+        var code = await PostAsync(sale, "/api/FranchisePortalAccessCode/create", new { FranchiseLeadId = (int)lead["Id"]!, ProvinceCodes = new[] { "01" } });
+        var answer = await PostAsync(founder, "/api/FranchisePortalAssistant/ask-test", new { AccessCodeId = (int)code["Id"]!, Question = "Vốn đầu tư ban đầu bao nhiêu?" });
+        Assert.Contains("Vốn đầu tư ban đầu bao nhiêu?", (string?)answer["Answer"]);
     }
 
     /// <summary>A section made through the API holds content blocks, and a PDF uploaded to it is listed as a document.</summary>
