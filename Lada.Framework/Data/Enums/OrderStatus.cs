@@ -10,6 +10,9 @@ namespace Lada.Framework.Data.Enums;
 /// New (also the pickup list's Waiting/CreateLocal, AssignPickup's Created and the driver app's
 /// Processing) until the driver picks it up; picked up it is Shipping (the delivery deploy's
 /// Sending); delivered it is Delivered (SuccessDeliver).
+/// The return of a failed delivery: the order handed in at the warehouse is Inbounding, which
+/// SetOrderReturn takes as PendingReturn; set to return it is ReturnInProcess, which the
+/// return-delivery list reads as ReturnConfirmHub and the driver app's Return as ReturnedFail.
 /// </summary>
 public enum OrderStatus
 {
@@ -42,7 +45,6 @@ public enum OrderStatus
     DeliveryFail = DeliveredFail,
     DeliveryFailed = DeliveredFail,
     [Description("Hoàn thất bại")] ReturningFail = 14,
-    [Description("Đã hoàn thất bại")] ReturnedFail = 15,
     [Description("Đã đối soát thu")] ReviewCollected = 17,
     [Description("Đặt chỗ")] Booking = 18,
     [Description("Đang đặt xe")] Placing = 19,
@@ -52,6 +54,7 @@ public enum OrderStatus
     [Description("Đã đóng")] Closed = 23,
     [Description("Đang giao")] Delivering = 24,
     [Description("Đang nhập kho")] Inbounding = 25,
+    PendingReturn = Inbounding,
     [Description("Chưa hoàn tất")] Incomplete = 26,
     [Description("Xác nhận hoàn tiền")] RefundingConfirm = 27,
     [Description("Đã trả người gửi")] ReturnToSenderSuccess = 28,
@@ -65,14 +68,14 @@ public enum OrderStatus
     [Description("Đang trung chuyển")] Transporting = 36,
     [Description("Lưu kho")] Storing = 37,
     [Description("Đang xử lý hoàn")] ReturnInProcess = 38,
+    ReturnConfirmHub = ReturnInProcess,
+    ReturnedFail = ReturnInProcess,
     [Description("Huỷ hàng hoàn")] ReturnDestroy = 39,
-    [Description("Bưu cục xác nhận hoàn")] ReturnConfirmHub = 40,
     [Description("Hoàn tiền")] Refund = 41,
     [Description("Sẵn sàng lấy hàng")] ReadyToPick = 42,
     [Description("Cách ly")] Quarantined = 43,
     [Description("Đang lấy hàng hoàn")] PickingRefund = 44,
     [Description("Đang lấy hàng thất bại")] PickingFail = 45,
-    [Description("Chờ hoàn")] PendingReturn = 46,
     [Description("Thanh toán")] Payment = 47,
     [Description("Lên lịch")] Jobscheduling = 48,
     [Description("Thất bại")] Failed = 49,

@@ -13,7 +13,7 @@ public static class OrderStatusTagExtensions
         OrderStatus.Delivered or OrderStatus.Completed or OrderStatus.ReturnToSenderSuccess
             or OrderStatus.CompleteBanking or OrderStatus.ReviewCollected => "tag-success",
         OrderStatus.Cancel or OrderStatus.PickupFail or OrderStatus.DeliveredFail or OrderStatus.ReturningFail
-            or OrderStatus.ReturnedFail or OrderStatus.Failed or OrderStatus.PickingFail or OrderStatus.Destroy
+            or OrderStatus.Failed or OrderStatus.PickingFail or OrderStatus.Destroy
             or OrderStatus.ReturnDestroy or OrderStatus.BillDestroyed or OrderStatus.Demolition
             or OrderStatus.CancelPay or OrderStatus.BankTransferCancel => "tag-danger",
         OrderStatus.Pending or OrderStatus.Returning or OrderStatus.Returned
@@ -31,7 +31,7 @@ public static class OrderStatusTagExtensions
         OrderPhysicalStatus.PickupFail or OrderPhysicalStatus.DeliveredFail or OrderPhysicalStatus.ReturnFail
             or OrderPhysicalStatus.Cancel or OrderPhysicalStatus.FailedLogisticHold => "tag-danger",
         OrderPhysicalStatus.WaitingToPickup or OrderPhysicalStatus.Pending or OrderPhysicalStatus.Returning
-            or OrderPhysicalStatus.ReturnPending or OrderPhysicalStatus.WaitingAssign
+            or OrderPhysicalStatus.WaitingAssign
             or OrderPhysicalStatus.DeliveryNotAssigned or OrderPhysicalStatus.HoldingIn => "tag-warning",
         OrderPhysicalStatus.Delivering or OrderPhysicalStatus.InTransitAtHub
             or OrderPhysicalStatus.OutWarehouse or OrderPhysicalStatus.HubInbound or OrderPhysicalStatus.Arrived

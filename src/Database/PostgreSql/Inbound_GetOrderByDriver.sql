@@ -1,5 +1,5 @@
--- The orders @UserId hands in at the warehouse (in the driver's hands, PickedUp, SuccessPickup,
--- DeliveredFail or ReturnFail; see Inbound_GetDrivers), newest first, one page of @PageSize rows (all
+-- The orders @UserId hands in at the warehouse (in the driver's hands, PickedUp, SuccessPickup while
+-- Shipping, DeliveredFail or ReturnFail; see Inbound_GetDrivers), newest first, one page of @PageSize rows (all
 -- when 0). The SQL Server procedure returns the orders' photos, packages and addresses as further
 -- result sets; a PostgreSQL function returns one, so those lists stay empty here (README).
 DROP FUNCTION IF EXISTS Inbound_GetOrderByDriver(integer, integer, integer);
@@ -21,6 +21,7 @@ LANGUAGE sql AS $$
       JOIN "Orders" o ON o."Id" = p."Id" AND NOT o."IsDeleted"
       LEFT JOIN "OrderFins" f ON f."Id" = p."Id"
      WHERE p."PicId" = $1 AND NOT p."IsDeleted" AND p."PhysicalStatus" IN (4, 5, 15, 18)
+       AND (p."PhysicalStatus" <> 5 OR p."Status" = 6)
      ORDER BY o."CreatedTime" DESC, o."Id" DESC
      LIMIT NULLIF(greatest($3, 0), 0) OFFSET (greatest($2, 1) - 1) * greatest($3, 0);
 $$;

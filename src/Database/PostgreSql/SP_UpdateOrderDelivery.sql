@@ -1,6 +1,8 @@
--- A successful delivery. From the driver app: Shipping/DeliveredFail while Delivering/DeliveredFail ->
--- Delivered, SuccessDeliver; from the operation screen: Processing/Booking while Released/Booking ->
--- Finished, Finished. Stamps who delivered it, when, at which agency.
+-- A successful delivery, from the driver app or the operation screen: Shipping/DeliveredFail while
+-- Delivering/DeliveredFail -> Delivered, SuccessDeliver. Stamps who delivered it, when, at which
+-- agency; the COD (CollectAmount) and a fee the receiver pays (DestFee) that no one has collected yet
+-- are the deliverer's to hold: he is their cashier (and first cashier), collected now at stage
+-- Success (OrderCodStage 17, OrderFeeStage 19), which the driver's financial info reads.
 -- Result codes are those of the Result enum (1 Success, 3 Fail); statuses are OrderStatus /
 -- OrderPhysicalStatus numbers, the track's action an OrderActionType number.
 DROP FUNCTION IF EXISTS SP_UpdateOrderDelivery(integer, integer, text, integer);
@@ -12,13 +14,22 @@ LANGUAGE plpgsql AS $$
 BEGIN
     SELECT s.result, s.message, s.track_id INTO "Result", "Message", "OrderTrackId"
       FROM order_driverstep("OrderId", "PicId", "PicUserName", "AgencyId",
-           ARRAY[[6, 13, 7, 14], [6, 15, 7, 14], [13, 13, 7, 14], [13, 15, 7, 14],
-                 [1, 23, 9, 38], [1, 30, 9, 38], [18, 23, 9, 38], [18, 30, 9, 38]],
+           ARRAY[[6, 13, 7, 14], [6, 15, 7, 14], [13, 13, 7, 14], [13, 15, 7, 14]],
            3, 'Giao hàng thành công') s;
     IF "Result" = 1 THEN
         UPDATE "OrderOps" SET "DeliveredById" = "PicId", "DeliveredByUserName" = "PicUserName",
                "DeliveryDate" = now(), "AgencyDeliveredId" = "AgencyId"
          WHERE "Id" = "OrderId";
+        UPDATE "OrderFins" SET "CodCashierId" = "PicId", "CodCashierUsername" = "PicUserName",
+               "CodCashierAgencyId" = NULLIF("AgencyId", 0), "CodCollectedTime" = now(), "CodStage" = 17,
+               "OriginalCodCashierId" = coalesce("OriginalCodCashierId", "PicId"),
+               "OriginalCodCashierUsername" = coalesce("OriginalCodCashierUsername", "PicUserName")
+         WHERE "Id" = "OrderId" AND "CollectAmount" > 0 AND "CodCashierId" = 0;
+        UPDATE "OrderFins" SET "DestFeeCashierId" = "PicId", "DestFeeCashierUsername" = "PicUserName",
+               "DestFeeCashierAgencyId" = NULLIF("AgencyId", 0), "DestFeeCollectedTime" = now(), "DestFeeStage" = 19,
+               "OriginalDestFeeCashierId" = coalesce("OriginalDestFeeCashierId", "PicId"),
+               "OriginalDestFeeCashierUsername" = coalesce("OriginalDestFeeCashierUsername", "PicUserName")
+         WHERE "Id" = "OrderId" AND "DestFee" > 0 AND "DestFeeCashierId" = 0;
         INSERT INTO "OrderTimeTracks" ("Id", "DeliveryDate", "CreatedTime", "CreatedBy", "CreatedByUserName",
             "UpdatedTime", "UpdatedBy", "UpdatedByUserName", "IsDeleted")
         VALUES ("OrderId", now(), now(), "PicId", "PicUserName", now(), "PicId", "PicUserName", false)

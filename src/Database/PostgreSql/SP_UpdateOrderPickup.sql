@@ -1,6 +1,8 @@
--- A successful pickup. From the driver app: Processing/PickupFail while PickingUp/PickupFail ->
--- Shipping, SuccessPickup; from the operation screen: Pending/Placing while Pending/Updating ->
--- Processing, PickedUp. Stamps who picked it up, when, at which agency.
+-- A successful pickup, from the driver app or the operation screen: Processing/PickupFail while
+-- PickingUp/PickupFail -> Shipping, SuccessPickup. Stamps who picked it up, when, at which agency;
+-- a fee the sender pays (SourceFee) that no one has collected yet is the picker's to hold: he is its
+-- cashier (and first cashier), collected now at stage Success (OrderFeeStage 19), which the driver's
+-- financial info reads.
 -- Result codes are those of the Result enum (1 Success, 3 Fail); statuses are OrderStatus /
 -- OrderPhysicalStatus numbers, the track's action an OrderActionType number.
 DROP FUNCTION IF EXISTS SP_UpdateOrderPickup(integer, integer, text, integer);
@@ -12,13 +14,17 @@ LANGUAGE plpgsql AS $$
 BEGIN
     SELECT s.result, s.message, s.track_id INTO "Result", "Message", "OrderTrackId"
       FROM order_driverstep("OrderId", "PicId", "PicUserName", "AgencyId",
-           ARRAY[[1, 3, 6, 5], [1, 6, 6, 5], [12, 3, 6, 5], [12, 6, 6, 5],
-                 [2, 20, 1, 4], [2, 22, 1, 4], [19, 20, 1, 4], [19, 22, 1, 4]],
+           ARRAY[[1, 3, 6, 5], [1, 6, 6, 5], [12, 3, 6, 5], [12, 6, 6, 5]],
            1, 'Lấy hàng thành công') s;
     IF "Result" = 1 THEN
         UPDATE "OrderOps" SET "PickedupById" = "PicId", "PickedupByUserName" = "PicUserName",
                "PickupTime" = now(), "AgencyPickedupId" = "AgencyId"
          WHERE "Id" = "OrderId";
+        UPDATE "OrderFins" SET "SourceFeeCashierId" = "PicId", "SourceFeeCashierUsername" = "PicUserName",
+               "SourceFeeCashierAgencyId" = NULLIF("AgencyId", 0), "SourceFeeCollectedTime" = now(), "SourceFeeStage" = 19,
+               "OriginalSourceFeeCashierId" = coalesce("OriginalSourceFeeCashierId", "PicId"),
+               "OriginalSourceFeeCashierUsername" = coalesce("OriginalSourceFeeCashierUsername", "PicUserName")
+         WHERE "Id" = "OrderId" AND "SourceFee" > 0 AND "SourceFeeCashierId" = 0;
         INSERT INTO "OrderTimeTracks" ("Id", "PickupTime", "CreatedTime", "CreatedBy", "CreatedByUserName",
             "UpdatedTime", "UpdatedBy", "UpdatedByUserName", "IsDeleted")
         VALUES ("OrderId", now(), now(), "PicId", "PicUserName", now(), "PicId", "PicUserName", false)

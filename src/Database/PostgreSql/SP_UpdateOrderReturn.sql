@@ -1,5 +1,5 @@
--- The driver takes a return: ReturnedFail/ReturningFail while ReturnPending/ReturnFail -> Returning,
--- Returning.
+-- The driver takes a return: ReturnedFail (ReturnInProcess, set to return)/ReturningFail while
+-- ReturnPending (Returning, assigned for the return)/ReturnFail -> Returning, Returning.
 -- Result codes are those of the Result enum (1 Success, 3 Fail); statuses are OrderStatus /
 -- OrderPhysicalStatus numbers, the track's action an OrderActionType number.
 DROP FUNCTION IF EXISTS SP_UpdateOrderReturn(integer, integer, text, integer);
@@ -11,6 +11,6 @@ LANGUAGE plpgsql AS $$
 BEGIN
     SELECT s.result, s.message, s.track_id INTO "Result", "Message", "OrderTrackId"
       FROM order_driverstep("OrderId", "PicId", "PicUserName", "AgencyId",
-           ARRAY[[15, 17, 10, 16], [15, 18, 10, 16], [14, 17, 10, 16], [14, 18, 10, 16]],
+           ARRAY[[38, 16, 10, 16], [38, 18, 10, 16], [14, 16, 10, 16], [14, 18, 10, 16]],
            5, 'Đang hoàn hàng') s;
 END $$;

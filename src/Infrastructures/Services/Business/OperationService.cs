@@ -286,9 +286,9 @@ public class OperationService : IOperationService
                 return result;
             }
             
-             // Pickup moves the order to Processing, so it is accepted only while the order is
-             // Pending or Placing and physically Pending or Updating. Any other pair is rejected
-             // before anything is written.
+             // Pickup is accepted while the order is New (assigned for pickup, as the driver app
+             // takes it), Pending or Placing and physically Pending or Updating (WaitingToPickup).
+             // Any other pair is rejected before anything is written.
              var validate = ValidateUpdateStatus(order.Status, order.PhysicalStatus, OrderStatus.Processing, OrderPhysicalStatus.PickedUp);
              if(!validate)
                 {
@@ -420,8 +420,8 @@ public class OperationService : IOperationService
                 return result;
             }
             
-            // Delivery moves the order to Finished, so it is accepted only while the order is
-            // Processing or Booking and physically Released or Booking.
+            // Delivery is accepted while the order is Shipping (picked up, as the driver app takes
+            // it), Processing or Booking and physically Released (handed out for delivery) or Booking.
             var validate = ValidateUpdateStatus(order.Status, order.PhysicalStatus, OrderStatus.Finished, OrderPhysicalStatus.Finished);
             if(!validate)
             {
@@ -532,7 +532,7 @@ public class OperationService : IOperationService
                 }
                 break;
             case OrderStatus.Processing:
-                if (currentStatus == OrderStatus.Pending || currentStatus == OrderStatus.Placing)
+                if (currentStatus == OrderStatus.New || currentStatus == OrderStatus.Pending || currentStatus == OrderStatus.Placing)
                 {
                     if (currentPhysicalStatus == OrderPhysicalStatus.Pending || currentPhysicalStatus == OrderPhysicalStatus.Updating)
                     {
@@ -559,7 +559,7 @@ public class OperationService : IOperationService
                 }
                 break;
             case OrderStatus.Finished:
-                if (currentStatus == OrderStatus.Processing || currentStatus == OrderStatus.Booking)
+                if (currentStatus == OrderStatus.Shipping || currentStatus == OrderStatus.Processing || currentStatus == OrderStatus.Booking)
                 {
                     if (currentPhysicalStatus == OrderPhysicalStatus.Released || currentPhysicalStatus == OrderPhysicalStatus.Booking)
                     {
