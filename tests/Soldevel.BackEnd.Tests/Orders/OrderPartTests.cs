@@ -241,6 +241,61 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Contains(await world.Get("/api/PremiseScoring/GetAllActiveCriteria"), c => (string?)c["Name"] == "Mặt tiền 1011");
     }
 
+    /// <summary>
+    /// The operation screen leads an order assigned for pickup through pickup, the delivery hand-out
+    /// and delivery; its person in charge then holds the carriage he collected at pickup and the COD
+    /// collected at delivery.
+    /// </summary>
+    [Fact]
+    public async Task The_operation_screen_picks_up_and_delivers_and_the_courier_holds_the_money()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1012");
+        var orderId = await world.CreateOrderAsync("operation", cod: 200_000m);
+        await world.Post("/api/Deploy/AssignPickup", new { OrderIds = new[] { orderId }, UserId = world.BossId });
+        var pickup = await world.PostForm("/api/Operation/Pickup", new() { ["Id"] = orderId.ToString() });
+        Assert.True((int)pickup["Result"]! == 1, pickup.ToString());
+        await world.Post($"/api/Deploy/Assign?deployType={(int)DeployType.Delivery}", new { OrderIds = new[] { orderId }, UserId = world.BossId });
+        var delivery = await world.PostForm("/api/Operation/Delivery", new() { ["Id"] = orderId.ToString() });
+        Assert.True((int)delivery["Result"]! == 1, delivery.ToString());
+        var ops = (await OrderAsync(world, orderId))["OrderOps"]!;
+        Assert.Equal(((int)OrderStatus.Delivered, (int)OrderPhysicalStatus.SuccessDeliver), ((int)ops["Status"]!, (int)ops["PhysicalStatus"]!));
+
+        var info = await world.Get("/api/DriverFinance/GetFinancialInfo");
+        Assert.Equal((OrderWorld.Fee, 200_000m), ((decimal)info["TotalSourceFee"]!, (decimal)info["TotalCollectAmount"]!));
+        var listed = (await world.Post("/api/DriverFinance/SearchFinancialOrders", OrderWorld.Page(new { })))["Items"]!.Single();
+        Assert.Equal("SourceFee, COD", (string?)listed["CashierType"]);
+    }
+
+    /// <summary>
+    /// A failed delivery handed in at the warehouse is set to return, listed and assigned for the
+    /// return delivery; the courier's failed return and then his return complete it.
+    /// </summary>
+    [Fact]
+    public async Task A_failed_delivery_goes_back_through_the_return_screens()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1013");
+        var orderId = await world.CreateOrderAsync("return", returnToSender: true);
+        var id = new[] { orderId };
+        await world.Post("/api/Deploy/AssignPickup", new { OrderIds = id, UserId = world.BossId });
+        await world.PostForm("/api/DriverOrderOps/Pickup", new() { ["Id"] = orderId.ToString() });
+        await world.Post($"/api/Deploy/Assign?deployType={(int)DeployType.Delivery}", new { OrderIds = id, UserId = world.BossId });
+        Assert.Equal(1, (int)(await world.PostForm("/api/DriverOrderOps/DeliveryFail", new() { ["Id"] = orderId.ToString(), ["Reason"] = "vắng nhà" }))["Result"]!);
+        Assert.Equal(1, (int)(await world.Post("/api/Warehouse/Inbound", new { OrderIds = id }))["Result"]!);
+
+        var setReturn = await world.Post("/api/Deploy/SetOrderReturn", id);
+        Assert.True((int)setReturn["Result"]! == 1, setReturn.ToString());
+        var returns = await world.Post($"/api/Deploy/GetOrders?deployType={(int)DeployType.ReturnDelivery}", OrderWorld.Page(new { LocationId = 0 }));
+        Assert.Contains(returns["Items"]!, o => (int)o["Id"]! == orderId);
+        var assigned = await world.Post($"/api/Deploy/Assign?deployType={(int)DeployType.ReturnDelivery}", new { OrderIds = id, UserId = world.BossId });
+        Assert.True((int)assigned["Result"]! == 1, assigned.ToString());
+
+        Assert.Equal(1, (int)(await world.PostForm("/api/DriverOrderOps/ReturnFail", new() { ["Id"] = orderId.ToString(), ["Reason"] = "đóng cửa" }))["Result"]!);
+        var returned = await world.PostForm("/api/DriverOrderOps/Return", new() { ["Id"] = orderId.ToString() });
+        Assert.True((int)returned["Result"]! == 1, returned.ToString());
+        var ops = (await OrderAsync(world, orderId))["OrderOps"]!;
+        Assert.Equal(((int)OrderStatus.Returning, (int)OrderPhysicalStatus.Returning), ((int)ops["Status"]!, (int)ops["PhysicalStatus"]!));
+    }
+
     private static async Task<JToken> ReadDeleteAsync(OrderWorld world, string url)
         => JToken.Parse(await (await world.Client.DeleteAsync(url)).EnsureSuccessStatusCode().Content.ReadAsStringAsync());
 }
