@@ -280,31 +280,37 @@ namespace Soldevel.BackEnd.Controllers.Finance
         /// </summary>
         [HttpPost("UploadTransferProof/{reconciliationId}")]
         [Authorize(Roles = "Reconciliation.Transfer")]
-        public Task<IActionResult> UploadTransferProof(int reconciliationId, List<IFormFile> files)
+        public async Task<IActionResult> UploadTransferProof(int reconciliationId, List<IFormFile> files)
         {
             // The checks run in order id, files, user, so an invalid id is reported even when the
             // caller is unknown.
             if (reconciliationId <= 0)
             {
-                return Task.FromResult<IActionResult>(BadRequest("ID đối soát không hợp lệ"));
+                return BadRequest("ID đối soát không hợp lệ");
             }
 
             // Both a missing and an empty file list are refused; at least one file is needed to
             // pass.
             if (files == null || !files.Any())
             {
-                return Task.FromResult<IActionResult>(BadRequest("Vui lòng chọn ít nhất một file ảnh"));
+                return BadRequest("Vui lòng chọn ít nhất một file ảnh");
             }
 
             var currentUser = UserHelper.GetCurrentUser(User);
             if (currentUser == null)
             {
-                return Task.FromResult<IActionResult>(BadRequest("Không xác định được người dùng"));
+                return BadRequest("Không xác định được người dùng");
             }
 
-            // Files that pass the checks are not read or stored here; the reply is always the same
-            // success message.
-            return Task.FromResult<IActionResult>(Ok(new { message = "Upload ảnh chứng từ thành công" }));
+            // Each image is stored as a media record linked to the reconciliation; an unknown
+            // reconciliation or an image that can't be processed is refused.
+            var result = await _reconciliationService.UploadTransferProof(reconciliationId, files, currentUser);
+            if (result.Result != Lada.Framework.DTO.Result.Success)
+            {
+                return BadRequest(result);
+            }
+
+            return Ok(new { message = result.Message });
         }
 
         /// <summary>
@@ -312,15 +318,21 @@ namespace Soldevel.BackEnd.Controllers.Finance
         /// </summary>
         [HttpGet("GetTransferProof/{reconciliationId}")]
         [Authorize(Roles = "Reconciliation.View")]
-        public Task<IActionResult> GetTransferProof(int reconciliationId)
+        public async Task<IActionResult> GetTransferProof(int reconciliationId)
         {
             if (reconciliationId <= 0)
             {
-                return Task.FromResult<IActionResult>(BadRequest("ID đối soát không hợp lệ"));
+                return BadRequest("ID đối soát không hợp lệ");
             }
 
-            // Any positive id receives an empty list, whether or not the slip exists.
-            return Task.FromResult<IActionResult>(Ok(new List<object>()));
+            // The stored proof images of the reconciliation, oldest upload first; an unknown id is 404.
+            var result = await _reconciliationService.GetTransferProof(reconciliationId);
+            if (result == null)
+            {
+                return NotFound("Không tìm thấy đối soát");
+            }
+
+            return Ok(result);
         }
 
         /// <summary>

@@ -43,6 +43,7 @@ public partial class LadaDbContext
     public DbSet<LoanSettlementFee> LoanSettlementFees { get; set; }
     public DbSet<Reconciliation> Reconciliations { get; set; }
     public DbSet<ReconciliationOrder> ReconciliationOrders { get; set; }
+    public DbSet<ReconciliationMedia> ReconciliationMedias { get; set; }
     public DbSet<TransferPaymentBill> TransferPaymentBills { get; set; }
     public DbSet<TransferPaymentBillOrder> TransferPaymentBillOrders { get; set; }
     public DbSet<UserBankAccount> UserBankAccounts { get; set; }

@@ -80,6 +80,11 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
             // Kiểm tra trạng thái
             ValidateSlipStatusForCompletion(slip);
 
+            // A payout's wallet is made before the slip changes and outside the payment's
+            // transaction, so it stays when the payout is refused for a short balance and can be funded.
+            if (slip.Type == Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlipType.ReceivableSlip)
+                await GetOrCreateWalletAsync(currentUser);
+
             var oldStatus = slip.Status;
             slip.Status = Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlipStatus.CompletedSlip;
             

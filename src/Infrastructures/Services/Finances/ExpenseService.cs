@@ -632,6 +632,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finances
 
           if (wallet.Balance < expense.Amount)
           {
+            // The wallet made above is kept, so it can be funded and the payment tried again.
+            await dbTransaction.CommitAsync();
             result.Result = Result.Failure;
             result.Message = $"Số dư ví không đủ. Số dư hiện tại: {wallet.Balance:N0} VND, cần: {expense.Amount:N0} VND";
             return result;

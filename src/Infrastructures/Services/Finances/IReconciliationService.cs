@@ -60,4 +60,14 @@ public interface IReconciliationService
     /// </summary>
     [Obsolete("Sử dụng Cancel(CancelReconciliationModel model) thay thế")]
     Task<BaseResult> Cancel(int id, CurrentUser currentUser);
+
+    /// <summary>
+    /// Lưu ảnh chứng từ chuyển tiền của phiếu đối soát
+    /// </summary>
+    Task<BaseResult> UploadTransferProof(int reconciliationId, List<Microsoft.AspNetCore.Http.IFormFile> files, CurrentUser currentUser);
+
+    /// <summary>
+    /// Danh sách ảnh chứng từ chuyển tiền của phiếu đối soát (null khi không có phiếu)
+    /// </summary>
+    Task<List<Soldevel.BackEnd.Infrastructures.DTO.Items.Medias.MediaItem>?> GetTransferProof(int reconciliationId);
 }

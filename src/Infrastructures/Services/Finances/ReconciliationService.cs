@@ -10,6 +10,8 @@ using Soldevel.BackEnd.Infrastructures.Services.Finance;
 using Soldevel.BackEnd.Infrastructures.Services.Orders;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
 using Microsoft.EntityFrameworkCore;
+using Lada.Framework.DTO;
+using Lada.Framework.Infrastructures;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Finances;
 
@@ -30,6 +32,8 @@ public partial class ReconciliationService : IReconciliationService
     private readonly IRepository<CustomerCoManager> _coManagerRepository;
     private readonly IReconciliationVisibilityResolver _visibilityResolver;
     private readonly Soldevel.BackEnd.Infrastructures.Services.Network.IFranchiseReturnFeeDebtService? _franchiseDebts;
+    private readonly IRepository<ReconciliationMedia> _reconciliationMediaRepository;
+    private readonly Lada.Framework.Infrastructures.Services.IUnifiedMediaService _unifiedMediaService;
 
     public ReconciliationService(
         IRepository<Reconciliation> reconciliationRepository,
@@ -43,6 +47,8 @@ public partial class ReconciliationService : IReconciliationService
         IUserService userService,
         IRepository<CustomerCoManager> coManagerRepository,
         IReconciliationVisibilityResolver visibilityResolver,
+        IRepository<ReconciliationMedia> reconciliationMediaRepository,
+        Lada.Framework.Infrastructures.Services.IUnifiedMediaService unifiedMediaService,
         Soldevel.BackEnd.Infrastructures.Services.Network.IFranchiseReturnFeeDebtService? franchiseDebts = null)
     {
         _franchiseDebts = franchiseDebts;
@@ -57,6 +63,8 @@ public partial class ReconciliationService : IReconciliationService
         _userService = userService;
         _coManagerRepository = coManagerRepository;
         _visibilityResolver = visibilityResolver;
+        _reconciliationMediaRepository = reconciliationMediaRepository;
+        _unifiedMediaService = unifiedMediaService;
     }
 
     /// <summary>
@@ -96,5 +104,73 @@ public partial class ReconciliationService : IReconciliationService
         ReconciliationType? reconciliationType = null)
     {
         return await GetReconciliableOrdersAsync(param, reconciliationType, userId);
+    }
+
+    /// <summary>
+    /// Lưu ảnh chứng từ chuyển tiền của phiếu đối soát: mỗi ảnh thành một media record gắn với phiếu.
+    /// </summary>
+    public async Task<BaseResult> UploadTransferProof(int reconciliationId, List<IFormFile> files, CurrentUser currentUser)
+    {
+        if (!await _reconciliationRepository.Query().AnyAsync(r => r.Id == reconciliationId))
+            return new BaseResult { Result = Result.Failure, Message = "Không tìm thấy đối soát" };
+
+        for (int i = 0; i < files.Count; i++)
+        {
+            var processResult = await _unifiedMediaService.ProcessImageWithDatabaseAsync(files[i], new Lada.Framework.DTO.Models.Media.ImageSaveOptions
+            {
+                ImageType = Lada.Framework.Data.Enums.ImageType.PaymentSlip,
+                SaveToDatabase = true,
+                DisplayOrder = i + 1,
+                AltText = $"Chứng từ chuyển tiền đối soát {reconciliationId}",
+                Caption = $"Ảnh chứng từ chuyển tiền {i + 1}/{files.Count}",
+                CreatedBy = currentUser.UserId,
+                CreatedByUserName = currentUser.UserName,
+                UpdatedBy = currentUser.UserId,
+                UpdatedByUserName = currentUser.UserName
+            });
+            if (processResult.Result != Result.Success || processResult.MediaId == null)
+                return new BaseResult { Result = Result.Failure, Message = $"Lỗi khi xử lý ảnh \"{files[i].FileName}\": {processResult.Message}" };
+
+            await _reconciliationMediaRepository.InsertAsync(new ReconciliationMedia
+            {
+                ReconciliationId = reconciliationId,
+                MediaId = processResult.MediaId.Value,
+                DisplayOrder = i + 1,
+                CreatedTime = DateTimeOffset.Now,
+                CreatedBy = currentUser.UserId,
+                CreatedByUserName = currentUser.UserName
+            });
+        }
+
+        return new BaseResult { Result = Result.Success, Message = "Upload ảnh chứng từ thành công" };
+    }
+
+    /// <summary>
+    /// Danh sách ảnh chứng từ chuyển tiền của phiếu đối soát; null khi không có phiếu.
+    /// </summary>
+    public async Task<List<Soldevel.BackEnd.Infrastructures.DTO.Items.Medias.MediaItem>?> GetTransferProof(int reconciliationId)
+    {
+        if (!await _reconciliationRepository.Query().AnyAsync(r => r.Id == reconciliationId))
+            return null;
+
+        var medias = await _reconciliationMediaRepository.Query()
+            .Where(x => x.ReconciliationId == reconciliationId)
+            .OrderBy(x => x.CreatedTime).ThenBy(x => x.DisplayOrder)
+            .Select(x => x.Media!)
+            .ToListAsync();
+
+        var items = new List<Soldevel.BackEnd.Infrastructures.DTO.Items.Medias.MediaItem>();
+        foreach (var media in medias)
+        {
+            items.Add(new Soldevel.BackEnd.Infrastructures.DTO.Items.Medias.MediaItem
+            {
+                Id = media.Id,
+                Url = await _unifiedMediaService.GetUrlBySystemPathAsync(media.SystemPath ?? string.Empty),
+                AltText = media.AltText,
+                Caption = media.Caption,
+                DisplayOrder = media.DisplayOrder
+            });
+        }
+        return items;
     }
 }

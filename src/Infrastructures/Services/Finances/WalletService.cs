@@ -251,6 +251,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finances
                     Note = $"Số dư cũ: {currentBalance:N0} VND, Số dư mới: {desiredBalance:N0} VND. Lý do: {model.Reason}",
                     CashAmount = 0,
                     TransferAmount = adjustmentAmount,
+                    TransactionDate = DateTimeOffset.Now,
                     CreatedTime = DateTimeOffset.Now,
                     CreatedBy = model.UpdatedBy,
                     CreatedByUserName = model.UpdatedByUserName,
