@@ -97,7 +97,7 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
 
     /// <summary>
     /// The overview and a customer's reconcilable orders feed a slip; the slip starts pending, so a
-    /// payout slip can be approved and then completed.
+    /// payout slip can be approved, and completed once the wallet its refusal left is funded.
     /// </summary>
     [Fact]
     public async Task Reconcilable_orders_feed_a_slip_that_is_approved()
@@ -136,13 +136,11 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         Assert.Equal((int)CustomerReconciliationSlipStatus.Approved, (int)slip["Slip"]!["Status"]!);
         Assert.True((bool)slip["CanComplete"]!);
 
-        // A payout is paid from the wallet of whoever completes it.
-        await InDbAsync(async db =>
-        {
-            var founderId = await db.Users.Where(u => u.UserName == "fin_rec").Select(u => u.Id).SingleAsync();
-            db.Add(new Wallet { UserId = founderId, WalletType = WalletType.PersonalWallet, Balance = 500_000, CreatedTime = DateTimeOffset.Now });
-            return 0;
-        });
+        // A payout is paid from the wallet of whoever completes it: refused while it is empty, the
+        // wallet stays, the Founder funds it and the payout goes through.
+        Assert.False((await Post(client, "/api/CustomerReconciliationSlip/Complete", new { Id = slipId })).IsSuccessStatusCode);
+        var wallet = Assert.Single((await ReadAsync(await Post(client, "/api/Wallet/Search", Search(new { Keyword = "fin_rec", WalletType = (int)WalletType.PersonalWallet }))))["Items"]!);
+        await ReadAsync(await Post(client, $"/api/Wallet/BalanceAdjustment/{wallet["Id"]}", new { DesiredBalance = 500_000m, Reason = "Nạp quỹ RC" }));
         await ReadAsync(await Post(client, "/api/CustomerReconciliationSlip/Complete", new { Id = slipId }));
         slip = await ReadAsync(await client.GetAsync($"/api/CustomerReconciliationSlip/GetById/{slipId}"));
         Assert.Equal((int)CustomerReconciliationSlipStatus.Completed, (int)slip["Slip"]!["Status"]!);
@@ -187,6 +185,28 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
 
         // The list export is made by the Excel service from the bills.
         Assert.Equal(1, (int)(await ReadAsync(await Post(client, "/api/TransferPaymentBill/ExportExcel", new { })))["TotalRecords"]!);
+    }
+
+    /// <summary>A payment refused for a short balance keeps the payer's expense wallet; the Founder's top-up, dated, funds it and the expense is paid.</summary>
+    [Fact]
+    public async Task An_expense_is_paid_once_the_wallet_its_refusal_left_is_topped_up()
+    {
+        var client = await LogInAsync("fin_pay");
+        await ReadAsync(await Post(client, "/api/ExpenseCategory/CreateOrUpdate", new { Code = "PAY", Name = "Chi trả PAY" }));
+        var categoryId = (int)(await ReadAsync(await client.GetAsync("/api/ExpenseCategory/GetAll"))).First(c => (string?)c["Name"] == "Chi trả PAY")["Id"]!;
+        await ReadAsync(await Post(client, "/api/Expense/CreateOrUpdate", new { Amount = 350_000m, ExpenseCategoryId = categoryId, Description = "Đổ dầu PAY", PaymentMethod = 1 }));
+        var expenseId = (string)(await ReadAsync(await Post(client, "/api/Expense/Search", Search(new { }))))["Items"]!.Single(e => (string?)e["Description"] == "Đổ dầu PAY")["Id"]!;
+        await ReadAsync(await client.PostAsync($"/api/Expense/Approve/{expenseId}", null));
+        Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, $"/api/Expense/MarkAsPaid/{expenseId}", new { Note = "" })).StatusCode);
+
+        var walletId = (int)Assert.Single((await ReadAsync(await Post(client, "/api/Wallet/Search", Search(new { Keyword = "fin_pay", WalletType = (int)WalletType.Debit }))))["Items"]!)["Id"]!;
+        await ReadAsync(await Post(client, $"/api/Wallet/BalanceAdjustment/{walletId}", new { DesiredBalance = 500_000m, Reason = "Nạp quỹ PAY" }));
+        await ReadAsync(await Post(client, $"/api/Expense/MarkAsPaid/{expenseId}", new { Note = "" }));
+
+        var rows = (await ReadAsync(await Post(client, "/api/Wallet/GetTransactions", Search(new { WalletId = walletId }))))["Items"]!;
+        Assert.Equal(150_000m, (decimal)rows.Single(t => (int)t["TransactionType"]! == (int)TransactionType.Income)["BalanceAfterTransaction"]!);
+        var topUp = rows.Single(t => (int)t["TransactionType"]! == (int)TransactionType.WalletAdjustment);
+        Assert.True((DateTimeOffset)topUp["TransactionDate"]! > DateTimeOffset.Now.AddHours(-1), "the top-up is dated when it is made");
     }
 
     [Fact]
@@ -396,7 +416,10 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         Assert.EndsWith(".pdf", (string?)invoice["PdfUrl"]);
     }
 
-    /// <summary>A customer the reconciliation summary lists has its waiting orders listed; a reconciliation takes them out of the summary.</summary>
+    /// <summary>
+    /// A customer the reconciliation summary lists has its waiting orders listed; a reconciliation takes them out of the
+    /// summary, and keeps the transfer proof images uploaded for it.
+    /// </summary>
     [Fact]
     public async Task A_reconciliation_takes_the_waiting_orders_the_summary_lists()
     {
@@ -415,6 +438,24 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         var created = await ReadAsync(await Post(client, "/api/Reconciliation/Create", new { CustomerId = order.CustomerId, FromDate = DateTimeOffset.Now.AddDays(-1), ToDate = DateTimeOffset.Now, OrderIds = new[] { order.Id } }));
         Assert.True((int)created["Result"]! == (int)Lada.Framework.DTO.Result.Success, created.ToString());
         Assert.Empty((await ReadAsync(await Post(client, "/api/Reconciliation/SearchCustomersForReconciliation", Search(new { Keyword = "Đối Soát RX" }))))["Items"]!);
+
+        MultipartFormDataContent Proofs(params string[] names)
+        {
+            var form = new MultipartFormDataContent();
+            foreach (var name in names)
+            {
+                var image = new ByteArrayContent(Convert.FromBase64String(OnePixelPng));
+                image.Headers.ContentType = new MediaTypeHeaderValue("image/png");
+                form.Add(image, "files", name);
+            }
+            return form;
+        }
+        var id = (int)created["Data"]!["Id"]!;
+        await ReadAsync(await client.PostAsync($"/api/Reconciliation/UploadTransferProof/{id}", Proofs("ck1.png", "ck2.png")));
+        var proofs = await ReadAsync(await client.GetAsync($"/api/Reconciliation/GetTransferProof/{id}"));
+        Assert.Equal(2, proofs.Count());
+        Assert.All(proofs, p => Assert.EndsWith(".webp", (string?)p["Url"]));
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"/api/Reconciliation/UploadTransferProof/{int.MaxValue}", Proofs("ck3.png"))).StatusCode);
     }
 
     private const string OnePixelPng = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";
