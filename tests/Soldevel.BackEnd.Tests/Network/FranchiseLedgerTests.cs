@@ -37,7 +37,7 @@ public class FranchiseLedgerTests(PostgresDatabase database)
     }
 
     /// <summary>Two franchise offices with wallets on, network-wide internal prices, and an order sold by the first.</summary>
-    private static async Task<(int Seller, int Delivery, int OrderId)> SeedAsync(LadaDbContext context, bool delivered)
+    internal static async Task<(int Seller, int Delivery, int OrderId)> SeedAsync(LadaDbContext context, bool delivered)
     {
         var tag = Guid.NewGuid().ToString("N")[..8];
         var seller = new Agency { Name = $"BC bán {tag}", Code = $"S{tag}", AgencyType = AgencyType.Postoffice, Status = AgencyStatus.Active };

@@ -296,6 +296,48 @@ public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Contains("Số tiền phải khác 0.", refused["Errors"]!.Values<string>());
     }
 
+    /// <summary>
+    /// A delivered order's COD hold (−200,000) and an approved +250,000 adjustment count alike in the
+    /// summary, the wallet list and the withdrawal limit (the 5,000 delivery fee stays provisional),
+    /// and still do once last month's settlement is locked and invoiced, closing at the same 50,000.
+    /// </summary>
+    [Fact]
+    public async Task Franchise_wallet_balances_match_the_settlement()
+    {
+        var founder = await FounderAsync();
+        int delivery, orderId;
+        using (var scope = host.Services.CreateScope())
+            (_, delivery, orderId) = await FranchiseLedgerTests.SeedAsync(scope.ServiceProvider.GetRequiredService<LadaDbContext>(), delivered: true);
+        await PostAsync(founder, $"/api/FranchiseWallet/orders/{orderId}/reconcile", new { });
+        var adjustment = await PostAsync(founder, "/api/FranchiseWallet/adjustments", new { AgencyId = delivery, EntryType = WalletEntryType.Adjustment, Amount = 250_000, Reason = "Thưởng doanh số" });
+        await PostAsync(await FounderAsync(), $"/api/FranchiseWallet/adjustments/{(long)adjustment["Data"]!["Id"]!}/approve", new { });
+
+        async Task<decimal[]> BalancesAsync() =>
+        [
+            (decimal)(await GetAsync(founder, $"/api/FranchiseWallet/summary?agencyId={delivery}"))["Data"]!["Balance"]!,
+            (decimal)(await GetAsync(founder, "/api/FranchiseWallet/wallets"))["Data"]!.Single(w => (int)w["AgencyId"]! == delivery)["Balance"]!,
+            (decimal)(await GetAsync(founder, $"/api/FranchiseWallet/withdrawals?agencyId={delivery}"))["Data"]!["MaxWithdrawable"]!,
+        ];
+        Assert.Equal([50_000m, 50_000m, 50_000m], await BalancesAsync());
+        Assert.Equal(5_000m, (decimal)(await GetAsync(founder, $"/api/FranchiseWallet/summary?agencyId={delivery}"))["Data"]!["ProvisionalTotal"]!);
+
+        // Only a past month is settled: the lines are dated into last month.
+        var month = DateTime.Today.AddMonths(-1);
+        using (var scope = host.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<LadaDbContext>().Set<FranchiseWalletEntry>().Where(e => e.AgencyId == delivery)
+                .ExecuteUpdateAsync(u => u.SetProperty(e => e.EventAt, new DateTimeOffset(month.Year, month.Month, 15, 10, 0, 0, TimeSpan.FromHours(7))));
+        await PostAsync(founder, "/api/FranchiseSettlement/generate", new { Period = month.Year * 100 + month.Month, AgencyId = delivery });
+        var found = await PostAsync(founder, "/api/FranchiseSettlement/search", new { Search = new { PredicateObject = new { agencyId = delivery } } });
+        var id = (int)found["Items"]!.Single()["Id"]!;
+        await PostAsync(founder, $"/api/FranchiseSettlement/{id}/publish", new { });
+        await PostAsync((await StaffAsync(delivery, "FranchiseSettlement.Confirm")).Client, $"/api/FranchiseSettlement/{id}/confirm", new { });
+        await PostAsync(founder, $"/api/FranchiseSettlement/{id}/lock", new { });
+        await PostAsync(founder, $"/api/FranchiseSettlement/{id}/mark-invoiced", new { InvoiceNoFenlelixToAgency = "HD" + Tag() });
+
+        Assert.Equal(50_000m, (decimal)(await GetAsync(founder, $"/api/FranchiseSettlement/{id}"))["Data"]!["Settlement"]!["ClosingBalance"]!);
+        Assert.Equal([50_000m, 50_000m, 50_000m], await BalancesAsync());
+    }
+
     [Fact]
     public async Task Internal_price_suggests_the_configured_code_pattern()
     {

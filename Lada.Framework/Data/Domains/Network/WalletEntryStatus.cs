@@ -11,8 +11,6 @@ public enum WalletEntryStatus
     Pending = 1,
     [Description("Tạm tính")]
     Provisional = 2,
-    [Description("Đã xác nhận")]
-    Confirmed = 3,
     [Description("Đã ghi sổ")]
     Posted = 4,
     [Description("Chờ duyệt")]
@@ -25,10 +23,6 @@ public enum WalletEntryStatus
     Settled = 8,
     [Description("Đã rút")]
     Withdrawn = 9,
-    [Description("Đã đối soát")]
-    Reconciled = 10,
-    [Description("Đã xuất hoá đơn")]
-    Invoiced = 11,
     [Description("Đã huỷ")]
     Cancelled = 12,
     [Description("Vô hiệu")]
@@ -43,5 +37,13 @@ public enum WalletEntryStatus
     LedgeredOnly = 17,
 
     /// <summary>A top-up applied to the wallet is posted.</summary>
-    Applied = Posted
+    Applied = Posted,
+
+    /// <summary>
+    /// A confirmed order line, and a line reconciled or invoiced by its settlement, stay posted: the
+    /// balance readers count them under Posted (and Active), as the settlement's closing balance does.
+    /// </summary>
+    Confirmed = Posted,
+    Reconciled = Posted,
+    Invoiced = Posted
 }

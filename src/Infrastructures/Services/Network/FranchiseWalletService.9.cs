@@ -45,14 +45,14 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             if (to.HasValue) entries = entries.Where(e => e.EventAt < to.Value);
 
             // Posted counts Posted, Settled, Withdrawn and Adjusted entries, Provisional counts
-            // Confirmed ones; informational entries are counted in Count but add nothing to either
+            // Pending ones; informational entries are counted in Count but add nothing to either
             // sum.
             var byType = await entries.GroupBy(e => e.EntryType).Select(g => new
             {
                 EntryType = g.Key,
                 Posted = g.Sum(e => !e.IsInformational && (e.Status == WalletEntryStatus.Posted || e.Status == WalletEntryStatus.Settled ||
                     e.Status == WalletEntryStatus.Withdrawn || e.Status == WalletEntryStatus.Adjusted) ? e.Amount : 0),
-                Provisional = g.Sum(e => !e.IsInformational && e.Status == WalletEntryStatus.Confirmed ? e.Amount : 0),
+                Provisional = g.Sum(e => !e.IsInformational && e.Status == WalletEntryStatus.Pending ? e.Amount : 0),
                 Count = g.Count()
             }).ToListAsync();
 
@@ -67,7 +67,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             // 0 instead of failing.
             item.Balance = await agencyEntries.Where(e => !e.IsInformational && (e.Status == WalletEntryStatus.Posted || e.Status == WalletEntryStatus.Settled ||
                 e.Status == WalletEntryStatus.Withdrawn || e.Status == WalletEntryStatus.Adjusted)).SumAsync(e => (decimal?)e.Amount) ?? 0m;
-            item.ProvisionalTotal = await agencyEntries.Where(e => !e.IsInformational && e.Status == WalletEntryStatus.Confirmed).SumAsync(e => (decimal?)e.Amount) ?? 0m;
+            item.ProvisionalTotal = await agencyEntries.Where(e => !e.IsInformational && e.Status == WalletEntryStatus.Pending).SumAsync(e => (decimal?)e.Amount) ?? 0m;
             // Pending adjustments are not filtered on IsInformational, unlike the balance and
             // provisional totals.
             item.PendingAdjustmentTotal = await agencyEntries.Where(e => e.Status == WalletEntryStatus.PendingAdjustment).SumAsync(e => (decimal?)e.Amount) ?? 0m;
