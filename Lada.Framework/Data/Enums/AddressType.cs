@@ -4,6 +4,7 @@ namespace Lada.Framework.Data.Enums;
 
 /// <summary>
 /// Loại địa chỉ của đơn (OrderAddress.Type). The code names each kind many ways (Source, Sender, Pickup, LayHang ...); those names are aliases.
+/// DeliveryTo is the return address SetOrderReturn writes (cloned from the source), which the return-delivery list reads as Return.
 /// </summary>
 public enum AddressType
 {
@@ -27,10 +28,10 @@ public enum AddressType
     Delivery = Destination,
     DELIVERY = Destination,
     DeliveryAddress = Destination,
-    DeliveryTo = Destination,
     GiaoHang = Destination,
     Nhan = Destination,
     Ship = Destination,
     [Description("Hoàn hàng")] Return = 3,
+    DeliveryTo = Return,
     [Description("Lấy hàng hoàn")] ReturnPickup = 4,
 }

@@ -295,7 +295,7 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
     public async Task A_failed_delivery_goes_back_through_the_return_screens()
     {
         var world = await OrderWorld.CreateAsync(host, "1013");
-        var orderId = await world.CreateOrderAsync("return", returnToSender: true);
+        var orderId = await world.CreateOrderAsync("return");
         var id = new[] { orderId };
         await world.Post("/api/Deploy/AssignPickup", new { OrderIds = id, UserId = world.BossId });
         await world.PostForm("/api/DriverOrderOps/Pickup", new() { ["Id"] = orderId.ToString() });
