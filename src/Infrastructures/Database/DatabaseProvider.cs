@@ -4,6 +4,7 @@ using Hangfire.PostgreSql;
 using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
+using Soldevel.BackEnd.Infrastructures.Services.Notifications;
 
 namespace Soldevel.BackEnd.Infrastructures.Database;
 
@@ -68,7 +69,9 @@ public static class DatabaseProvider
     /// <summary>
     /// On PostgreSQL, creates the schema from the model when the database has none, seeds what the
     /// franchise plan screens need (<see cref="FranchisePlanSeed"/>) and the default customer of the
-    /// listed price list (<see cref="DefaultCustomerSeed"/>), then runs every
+    /// listed price list (<see cref="DefaultCustomerSeed"/>), the notification categories the system
+    /// notifications are sent under (<see cref="NotificationCategorySeed"/>) and the chat quality
+    /// criteria (<see cref="ChatQualityCriterionSeed"/>), then runs every
     /// file of <see cref="RoutinesFolder"/> in name order on every start (each drops and creates its
     /// routine or view, so a changed signature applies).
     /// </summary>
@@ -80,6 +83,8 @@ public static class DatabaseProvider
         database.EnsureCreated();
         FranchisePlanSeed.Apply(scope.ServiceProvider.GetRequiredService<LadaDbContext>());
         DefaultCustomerSeed.Apply(scope.ServiceProvider.GetRequiredService<LadaDbContext>());
+        NotificationCategorySeed.SeedAsync(scope.ServiceProvider.GetRequiredService<LadaDbContext>()).GetAwaiter().GetResult();
+        ChatQualityCriterionSeed.Apply(scope.ServiceProvider.GetRequiredService<LadaDbContext>());
         if (!Directory.Exists(RoutinesFolder)) return;
         var connection = database.GetDbConnection();
         connection.Open();

@@ -1,9 +1,11 @@
+using System.Net;
 using System.Net.Http.Json;
 using Lada.Framework.Data.Domains.SocialChat;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Soldevel.BackEnd.Infrastructures.Jobs;
 using Soldevel.BackEnd.Infrastructures.Services.Network;
 using Soldevel.BackEnd.Tests.Startup;
 using static Soldevel.BackEnd.Tests.Startup.HostedFounder;
@@ -50,18 +52,31 @@ public class SocialChatEndpointTests(ProgramHost host) : IClassFixture<ProgramHo
         Assert.Equal(file, await store.ResolveExistingAsync(storedPath));
     }
 
+    /// <summary>A Messenger webhook not signed with the app secret is refused; Meta's subscribe handshake gets its challenge back.</summary>
+    [Fact]
+    public async Task A_forged_messenger_webhook_is_refused_and_the_subscribe_handshake_answers()
+    {
+        var client = host.CreateClient();
+        var forged = new HttpRequestMessage(HttpMethod.Post, "/api/socialchat/webhook/facebook") { Content = JsonContent.Create(new { @object = "page", entry = Array.Empty<object>() }) };
+        forged.Headers.Add("X-Hub-Signature-256", "sha256=00");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(forged)).StatusCode);
+        var token = host.Services.GetRequiredService<IConfiguration>()["SocialChat:Facebook:VerifyToken"];
+        Assert.Equal("ch-4711", await client.GetStringAsync($"/api/socialchat/webhook/facebook?hub.mode=subscribe&hub.verify_token={token}&hub.challenge=ch-4711"));
+    }
+
     [Fact]
     public async Task A_channel_its_staff_conversations_and_presence_are_shown_as_entered()
     {
         var (client, userId) = await LogInAsync(host, "chat.staff");
         var channel = new ChatChannel { Platform = SocialPlatform.Zalo, ExternalChannelId = "oa-minh-an", Name = "OA Minh An", IsActive = true, AssignmentMode = ChatAssignmentMode.Auto };
+        ChatConversation conversation;
         using (var scope = host.Services.CreateScope())
         {
             var context = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
             context.Add(channel);
             (await context.Users.FindAsync(userId))!.UserType = UserType.Staff;
             await context.SaveChangesAsync();
-            context.Add(new ChatConversation { ChatChannelId = channel.Id, Platform = SocialPlatform.Zalo, ExternalUserId = "u-lan", ExternalUserName = "Chị Lan", Status = ChatConversationStatus.New });
+            context.Add(conversation = new ChatConversation { ChatChannelId = channel.Id, Platform = SocialPlatform.Zalo, ExternalUserId = "u-lan", ExternalUserName = "Chị Lan", Status = ChatConversationStatus.New });
             await context.SaveChangesAsync();
         }
         Assert.Contains("OA Minh An", (await ReadAsync(await client.GetAsync("/api/socialchat/channel/all"))).ToString());
@@ -75,6 +90,12 @@ public class SocialChatEndpointTests(ProgramHost host) : IClassFixture<ProgramHo
         Assert.Equal("Đang họp", (string?)presence["Note"]);
 
         Assert.False((bool)(await ReadAsync(await client.GetAsync("/api/socialchat/quality/my-score")))["item"]!["HasScore"]!);
+        // The quality job scores the staff member by the criteria the start added: one assignment kept, none taken back.
+        await ReadAsync(await client.PostAsJsonAsync("/api/socialchat/conversation/assign", new { ConversationId = conversation.Id, AssignedStaffId = userId }));
+        using (var scope = host.Services.CreateScope())
+            await ActivatorUtilities.CreateInstance<ChatQualityRecomputeJob>(scope.ServiceProvider).Execute();
+        var reclaim = (await ReadAsync(await client.GetAsync("/api/socialchat/quality/my-score")))["item"]!["Criteria"]!.Single(c => (string?)c["CriterionCode"] == "chat.reclaim-rate");
+        Assert.Equal((100m, 1), ((decimal)reclaim["Score"]!, (int)reclaim["SampleCount"]!));
         Assert.True((bool)(await ReadAsync(await client.GetAsync("/api/socialchat/distribution/status")))["isManager"]!);
     }
 }

@@ -97,6 +97,17 @@ public class ProgramStartTests : IClassFixture<ProgramHost>
         Assert.True(string.IsNullOrEmpty((string?)login["Token"]));
     }
 
+    /// <summary>The start adds the notification categories, so an announcement sent under one reaches its user.</summary>
+    [Fact]
+    public async Task An_announcement_under_a_category_the_start_added_reaches_its_user()
+    {
+        var (client, userId) = await HostedFounder.LogInAsync(_host, "founder.notice");
+        await HostedFounder.ReadAsync(await client.PostAsJsonAsync("/api/NotificationAdmin/Send", new
+        { SystemName = "SYSTEM_ANNOUNCEMENT", Title = "Bảo trì tối nay 22h", Scope = 2, ScopeValue = userId.ToString() }));
+        var item = Assert.Single((await HostedFounder.ReadAsync(await client.GetAsync("/api/Notification")))["Items"]!);
+        Assert.Equal(("Bảo trì tối nay 22h", "Thông báo chung"), ((string?)item["Title"], (string?)item["CategoryDisplayName"]));
+    }
+
     /// <summary>Each controller is built from the program's own services, so a missing registration fails here.</summary>
     [Fact]
     public void Every_controller_resolves()
