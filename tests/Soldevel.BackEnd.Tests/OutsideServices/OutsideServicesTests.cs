@@ -1,11 +1,16 @@
 using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Notifications;
 using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using OutsideServices;
+using Soldevel.BackEnd.Infrastructures.Jobs;
 using Soldevel.BackEnd.Tests.Startup;
 
 namespace Soldevel.BackEnd.Tests.OutsideServices;
@@ -83,13 +88,21 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesStandIn>, IClas
         var channel = JArray.Parse(await client.GetStringAsync("/api/socialchat/channel/all")).Single(c => (string?)c["ExternalChannelId"] == pageId);
         await client.PostAsync($"/api/socialchat/channel/{channel["Id"]}/set-active?isActive=true", null);
 
-        // A customer writes to the page; the program looks up the customer's name on the platform.
+        // A customer writes to the page and sends a picture (one the stand-in serves); the webhook is
+        // signed with the Development app secret. The program looks up the customer's name on the platform.
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        await client.PostAsJsonAsync("/api/socialchat/webhook/facebook", new
+        var settings = _host.Services.GetRequiredService<IConfiguration>();
+        var picture = settings["DriverPaymentBank:QrImageBaseUrl"] + "TCB-1903555777-compact.png";
+        var body = JsonSerializer.Serialize(new
         {
             @object = "page",
-            entry = new[] { new { id = pageId, time = now, messaging = new[] { new { sender = new { id = "7000000000004321" }, recipient = new { id = pageId }, timestamp = now, message = new { mid = "m_in_test", text = "Xin chào" } } } } }
+            entry = new[] { new { id = pageId, time = now, messaging = new object[] {
+                new { sender = new { id = "7000000000004321" }, recipient = new { id = pageId }, timestamp = now, message = new { mid = "m_in_test", text = "Xin chào" } },
+                new { sender = new { id = "7000000000004321" }, recipient = new { id = pageId }, timestamp = now, message = new { mid = "m_in_picture", attachments = new[] { new { type = "image", payload = new { url = picture } } } } } } } }
         });
+        var webhook = new HttpRequestMessage(HttpMethod.Post, "/api/socialchat/webhook/facebook") { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+        webhook.Headers.Add("X-Hub-Signature-256", "sha256=" + Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(settings["SocialChat:Facebook:AppSecret"]!), Encoding.UTF8.GetBytes(body))));
+        await client.SendAsync(webhook);
         var conversation = await Eventually(
             async () => JObject.Parse(await (await client.PostAsJsonAsync("/api/socialchat/conversation/search", new { })).Content.ReadAsStringAsync())["Items"]!
                 .FirstOrDefault(c => (string?)c["ExternalUserId"] == "7000000000004321"),
@@ -101,6 +114,15 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesStandIn>, IClas
         var detail = await client.GetStringAsync($"/api/socialchat/conversation/{conversation["Id"]}");
         var message = JObject.Parse(detail).SelectTokens("$..Messages[*]").Single(m => (string?)m["Content"] == "Shop chào bạn");
         Assert.StartsWith("m_", (string?)message["ExternalMessageId"]);
+
+        // The media archive job stores the customer's picture under the media root and serves it from the media domain.
+        using (var scope = _host.Services.CreateScope())
+            await ActivatorUtilities.CreateInstance<ChatMediaArchiveJob>(scope.ServiceProvider).Execute();
+        var stored = JObject.Parse(await client.GetStringAsync($"/api/socialchat/conversation/{conversation["Id"]}")).SelectTokens("$..Messages[*]").Single(m => (string?)m["ExternalMessageId"] == "m_in_picture");
+        var (domain, url) = (settings["MediaProcessingSettings:Domain"]!.TrimEnd('/'), (string)stored["AttachmentUrl"]!);
+        Assert.StartsWith(domain + "/Images/Chat/", url);
+        var file = Path.Combine(Path.GetFullPath(settings["MediaProcessingSettings:RootPath"]!), url[(domain.Length + 1)..]);
+        Assert.Equal(await new HttpClient().GetByteArrayAsync(picture), await File.ReadAllBytesAsync(file));
     }
 
     [Fact]

@@ -87,7 +87,7 @@ public class ChatMediaArchiveTests(PostgresDatabase database) : IDisposable
         var media = new UnifiedMediaService(new ImageService(settings, appConfig, null), new VideoService(settings, appConfig, null),
             new Repository<Media>(context), settings, appConfig);
         return new ChatMediaArchiveService(new Repository<ChatMessage>(context), _platform, appConfig, media,
-            NullLogger<ChatMediaArchiveService>.Instance);
+            NullLogger<ChatMediaArchiveService>.Instance, settings);
     }
 
     private static async Task SetConfigAsync(LadaDbContext context, string key, string value)

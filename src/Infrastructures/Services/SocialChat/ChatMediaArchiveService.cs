@@ -2,8 +2,10 @@ using System.Net;
 using Lada.Framework.Data.Domains.SocialChat;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Repositories;
+using Lada.Framework.Infrastructures.AppSettings;
 using Lada.Framework.Infrastructures.Services;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat;
 
@@ -31,25 +33,32 @@ public class ChatMediaArchiveService : IChatMediaArchiveService
     private readonly IAppConfigService _appConfigService;
     private readonly IUnifiedMediaService _unifiedMediaService;
     private readonly ILogger<ChatMediaArchiveService> _logger;
+    private readonly MediaProcessingSettings _mediaSettings;
 
     public ChatMediaArchiveService(
         IRepository<ChatMessage> messageRepository,
         IHttpClientFactory httpClientFactory,
         IAppConfigService appConfigService,
         IUnifiedMediaService unifiedMediaService,
-        ILogger<ChatMediaArchiveService> logger)
+        ILogger<ChatMediaArchiveService> logger,
+        IOptions<MediaProcessingSettings> mediaSettings)
     {
         _messageRepository = messageRepository;
         _httpClientFactory = httpClientFactory;
         _appConfigService = appConfigService;
         _unifiedMediaService = unifiedMediaService;
         _logger = logger;
+        _mediaSettings = mediaSettings.Value;
     }
 
     public async Task<ChatMediaArchiveRunResult> ArchivePendingAsync(CancellationToken cancellationToken = default)
     {
         var result = new ChatMediaArchiveRunResult();
         var rootPath = await _appConfigService.GetConfigValueAsync("Media.RootPath");
+        // Without the key, the root the framework's media storage writes to, made absolute as it
+        // does, so the media service maps the stored path to its URL (as ChatAttachmentService).
+        if (string.IsNullOrWhiteSpace(rootPath)) rootPath = _mediaSettings.RootPath;
+        if (!string.IsNullOrWhiteSpace(rootPath)) rootPath = Path.GetFullPath(rootPath);
         if (string.IsNullOrWhiteSpace(rootPath))
         {
             _logger.LogWarning("Cấu hình Media.RootPath rỗng — không lưu được tệp đính kèm chat");
