@@ -40,6 +40,8 @@ public class CrmEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         await ReadAsync(await client.PostAsJsonAsync("/api/VatInfo/CreateOrUpdate", new
         { CustomerId = customerId, CompanyName = "Công ty TNHH Minh An", TaxCode = "0101234567", Address = "Hà Nội", InvoiceEmail = "ketoan@minhan.vn", IsDefault = true }));
         Assert.Equal("0101234567", (string?)(await ReadAsync(await client.GetAsync($"/api/VatInfo/GetDefaultByCustomerId?customerId={customerId}")))["TaxCode"]);
+        var vat = Assert.Single((await ReadAsync(await client.PostAsJsonAsync("/api/VatInfo/Search", Search(new { CustomerId = customerId }))))["Items"]!);
+        Assert.Equal("Công ty Minh An", (string?)vat["CustomerName"]);
 
         await ReadAsync(await client.PostAsJsonAsync("/api/CustomerBankAccount/CreateOrUpdate", new
         { CustomerId = customerId, AccountNumber = "1903555777", AccountHolderName = "CONG TY MINH AN", BankCode = "TCB", BankName = "Techcombank" }));

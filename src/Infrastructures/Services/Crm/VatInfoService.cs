@@ -38,7 +38,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Crm
         /// </summary>
         public async Task<SmartTableResult<VatInfoItem>> Search(SmartTableParam param)
         {
-            var q = _customerVatInfoRepository.Query();
+            IQueryable<CrmVatInfo> q = _customerVatInfoRepository.Query().Include(x => x.Customer);
 
             // Apply search filters
             if (param.Search.PredicateObject != null)
