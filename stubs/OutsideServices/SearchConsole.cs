@@ -1,16 +1,19 @@
 // Stand-in for Google Search Console (searchconsole.googleapis.com URL inspection, the webmasters
 // v3 sitemaps and search analytics on www.googleapis.com) and the Indexing API
 // (indexing.googleapis.com), as the SearchEngines clients call them. A page of the inspected site
-// is indexed, another is not; a sitemap is known once submitted here; analytics rows follow the
-// dimensions and dates asked for; a notification is echoed back with its time.
+// is indexed, another is not; a sitemap is known once submitted here, and counts the URLs it held
+// when fetched from its address then; analytics rows follow the dimensions and dates asked for; a
+// notification is echoed back with its time. Route values come decoded (%2F included).
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
+using System.Xml.Linq;
 
 namespace OutsideServices;
 
 public static class SearchConsole
 {
-    private static readonly ConcurrentDictionary<string, DateTimeOffset> Sitemaps = new();
+    private static readonly ConcurrentDictionary<string, (DateTimeOffset At, int? Submitted)> Sitemaps = new();
+    private static readonly HttpClient Fetcher = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     public static void MapSearchConsole(this WebApplication app)
     {
@@ -44,19 +47,20 @@ public static class SearchConsole
         });
 
         var sites = app.MapGroup("/www.googleapis.com/webmasters/v3/sites/{site}");
-        sites.MapPut("/sitemaps/{feedpath}", (HttpRequest request, string site, string feedpath) =>
+        sites.MapPut("/sitemaps/{feedpath}", async (HttpRequest request, string feedpath) =>
         {
             if (string.IsNullOrEmpty(Ids.Bearer(request))) return Unauthenticated();
-            Sitemaps[feedpath] = DateTimeOffset.UtcNow;
+            feedpath = Uri.UnescapeDataString(feedpath);
+            Sitemaps[feedpath] = (DateTimeOffset.UtcNow, await CountUrlsAsync(feedpath));
             return Results.Text(string.Empty);
         });
-        sites.MapGet("/sitemaps/{feedpath}", (HttpRequest request, string site, string feedpath) =>
+        sites.MapGet("/sitemaps/{feedpath}", (HttpRequest request, string feedpath) =>
             string.IsNullOrEmpty(Ids.Bearer(request)) ? Unauthenticated()
-            : Sitemaps.TryGetValue(feedpath, out var at) ? Results.Json(Sitemap(feedpath, at))
+            : Sitemaps.TryGetValue(feedpath = Uri.UnescapeDataString(feedpath), out var known) ? Results.Json(Sitemap(feedpath, known))
             : Results.Json(new { error = new { code = 404, message = "Sitemap not found" } }, statusCode: 404));
         sites.MapGet("/sitemaps", (HttpRequest request, string site) =>
             string.IsNullOrEmpty(Ids.Bearer(request)) ? Unauthenticated()
-            : Results.Json(new { sitemap = Sitemaps.Where(s => s.Key.StartsWith(site, StringComparison.OrdinalIgnoreCase)).Select(s => Sitemap(s.Key, s.Value)) }));
+            : Results.Json(new { sitemap = Sitemaps.Where(s => s.Key.StartsWith(Uri.UnescapeDataString(site), StringComparison.OrdinalIgnoreCase)).Select(s => Sitemap(s.Key, s.Value)) }));
 
         sites.MapPost("/searchAnalytics/query", async (HttpRequest request, string site) =>
         {
@@ -107,16 +111,30 @@ public static class SearchConsole
         });
     }
 
-    private static object Sitemap(string path, DateTimeOffset submitted) => new
+    private static object Sitemap(string path, (DateTimeOffset At, int? Submitted) known) => new
     {
         path,
-        lastSubmitted = submitted.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
-        lastDownloaded = submitted.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+        lastSubmitted = known.At.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+        lastDownloaded = known.At.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
         isPending = false,
         errors = "0",
         warnings = "0",
-        contents = new[] { new { type = "web", submitted = (path.Length * 7).ToString(), indexed = "0" } }
+        contents = known.Submitted is int count ? new[] { new { type = "web", submitted = count.ToString(), indexed = "0" } } : null
     };
+
+    /// <summary>The &lt;url&gt; entries of the sitemap at its address; null (no figure) when it can't be read as a url set.</summary>
+    private static async Task<int?> CountUrlsAsync(string address)
+    {
+        try
+        {
+            var root = XDocument.Parse(await Fetcher.GetStringAsync(address)).Root;
+            return root?.Name.LocalName == "urlset" ? root.Elements().Count(e => e.Name.LocalName == "url") : null;
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or InvalidOperationException or UriFormatException or System.Xml.XmlException)
+        {
+            return null;
+        }
+    }
 
     private static IResult Unauthenticated()
         => Results.Json(new { error = new { code = 401, message = "Request is missing required authentication credential.", status = "UNAUTHENTICATED" } }, statusCode: 401);

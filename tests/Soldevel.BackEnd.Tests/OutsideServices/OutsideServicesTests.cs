@@ -2,6 +2,8 @@ using System.Net.Http.Json;
 using Lada.Framework.Data.Domains.Categories;
 using Lada.Framework.Data.Domains.Notifications;
 using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -118,6 +120,27 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesStandIn>, IClas
         var notes = await WithContext(db => db.Set<Lada.Framework.Data.Domains.Finance.VatInvoice>()
             .Where(v => v.InvoiceDirection == 2 && v.BuyerTaxCode == "0100000001").Select(v => v.Note).ToListAsync());
         Assert.Equal(new[] { "Hóa đơn ngày 01/03/2026", "Hóa đơn ngày 02/03/2026", "Hóa đơn ngày 03/03/2026" }, notes.Order());
+    }
+
+    [Fact]
+    public async Task A_submitted_sitemap_is_counted_from_the_urls_it_holds()
+    {
+        var client = await FounderClientAsync();
+        // The website: a sitemap of two pages, served where the settings name it.
+        await using var site = WebApplication.Create();
+        site.Urls.Add("http://127.0.0.1:0");
+        site.MapGet("/sitemap.xml", (HttpRequest r) => Results.Text(
+            $"<urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\"><url><loc>http://{r.Host}/bang-gia</loc></url><url><loc>http://{r.Host}/lien-he</loc></url></urlset>", "application/xml"));
+        await site.StartAsync();
+        var origin = site.Urls.Single();
+        foreach (var (key, value) in new[] { ("Search.Google.Enabled", "True"), ("Search.Google.SubmitEnabled", "True"), ("Search.Google.SiteUrl", origin + "/"), ("Search.Google.SitemapUrl", origin + "/sitemap.xml") })
+            await HostedFounder.ReadAsync(await client.PostAsJsonAsync("/api/AppConfig/CreateOrUpdate", new { Key = key, Value = value, Description = "Search Console" }));
+
+        // The first submission's stamp lands in a row of its own (SearchConsoleActionService); the second shows Google's figures.
+        for (var i = 0; i < 2; i++)
+            Assert.Equal(1, (int)(await HostedFounder.ReadAsync(await client.PostAsync("/api/search-console/submit-sitemap-now", null)))["Result"]!);
+        var status = await HostedFounder.ReadAsync(await client.GetAsync("/api/search-console/sitemap-status"));
+        Assert.Equal(2, (int?)status["UrlCountSubmitted"]);
     }
 
     [Fact]
