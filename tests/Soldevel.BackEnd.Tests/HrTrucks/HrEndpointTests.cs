@@ -3,6 +3,7 @@ using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Domains.Hr;
 using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Domains.SearchEngines;
 using Lada.Framework.Data.Mappings.DbContexts;
 using Lada.Framework.Data.Enums;
 using Microsoft.AspNetCore.Hosting;
@@ -73,6 +74,24 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         var candidate = Assert.Single((await ReadAsync(await client.PostAsJsonAsync("/api/Candidate/Search", Search(new { Keyword = "Phạm Văn Bình" }))))["Items"]!);
         Assert.Equal("Mới ứng tuyển", (string?)candidate["StatusStr"]);
         Assert.Equal("hr.jobs", (string?)candidate["CreatedBy"]);
+    }
+
+    [Fact]
+    public async Task An_approved_job_post_is_announced_to_search_engines_at_its_address_on_the_site()
+    {
+        var (client, _) = await LogInAsync(host, "hr.jobnotice");
+        await ReadAsync(await client.PostAsJsonAsync("/api/AppConfig/CreateOrUpdate", new { Key = "SEO.BaseUrl", Value = "https://tuyendung.example.vn/", Description = "Website" }));
+        var job = await ReadAsync(await client.PostAsJsonAsync("/api/Job/CreateOrUpdate", new
+        {
+            Title = "Phụ xe Hải Phòng", AgencyId = 1, Position = "Phụ xe", MinSalary = 7_000_000, MaxSalary = 8_000_000,
+            StartDate = DateTimeOffset.Now.AddDays(-1), EndDate = DateTimeOffset.Now.AddDays(30), Tags = new[] { new { Name = "Phụ xe" } }
+        }));
+        await ReadAsync(await client.PutAsJsonAsync("/api/Job/Approve", new { Id = (int)job["Id"]! }));
+
+        using var scope = host.Services.CreateScope();
+        var notice = await scope.ServiceProvider.GetRequiredService<LadaDbContext>().Set<SearchUrlNotification>()
+            .SingleAsync(n => n.Url!.Contains("phu-xe-hai-phong"));
+        Assert.Equal("https://tuyendung.example.vn/tuyen-dung/phu-xe-hai-phong", notice.Url);
     }
 
     [Fact]
