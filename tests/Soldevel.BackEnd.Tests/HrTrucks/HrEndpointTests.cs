@@ -135,11 +135,19 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         { UserId = userId, CheckInTime = "2026-11-03T08:00:00+07:00", CheckOutTime = "2026-11-03T17:00:00+07:00", CheckInOdo = 100, CheckOutOdo = 160 }));
         var shift = Row((await ReadAsync(await client.PostAsJsonAsync("/api/Attendance/search", Search(new { }))))["Items"]!, "UserId", userId);
         Assert.Equal("03/11/2026 08:00", (string?)shift["CheckInTime"]);
+        await ReadAsync(await client.PostAsJsonAsync("/api/Attendance/CreateOrUpdateManual", new
+        { UserId = userId, CheckInTime = "2026-12-01T06:00:00+07:00", CheckOutTime = "2026-12-01T12:00:00+07:00", CheckInOdo = 200, CheckOutOdo = 230 }));
+        // Days are the business zone's on any host: the day searched, the month counted, the hour exported.
+        var day = (await ReadAsync(await client.PostAsJsonAsync("/api/Attendance/search", Search(new Dictionary<string, object>
+            { ["UserId"] = userId, ["CheckInStart"] = "2026-11-03T00:00:00+07:00", ["CheckInEnd"] = "2026-11-03T00:00:00+07:00" }))))["Items"]!;
+        Assert.Equal(["03/11/2026 08:00"], day.Select(i => (string?)i["CheckInTime"]));
+        Assert.Equal(1, (int)Row(await ReadAsync(await client.GetAsync("/api/Attendance/GetMonthlySummary?month=12&year=2026")), "UserId", userId)["TotalDays"]!);
 
         var export = await ReadAsync(await client.PostAsJsonAsync("/api/Attendance/ExportToExcel", Search(new { })));
         var file = Path.Combine(host.Services.GetRequiredService<IWebHostEnvironment>().WebRootPath, ((string)export["Url"]!).TrimStart('/'));
         using (var package = new ExcelPackage(new FileInfo(file)))
-            Assert.Contains(Enumerable.Range(2, 10), row => package.Workbook.Worksheets[0].Cells[row, 2].Text == "hr.attendance");
+            Assert.Contains(Enumerable.Range(2, 10), row => package.Workbook.Worksheets[0].Cells[row, 2].Text == "hr.attendance"
+                && package.Workbook.Worksheets[0].Cells[row, 4].Text == "03/11/2026 08:00");
 
         using (var scope = host.Services.CreateScope())
         {
