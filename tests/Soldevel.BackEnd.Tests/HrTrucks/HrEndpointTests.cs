@@ -55,10 +55,11 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     public async Task A_job_post_and_its_candidate_are_listed()
     {
         var (client, _) = await LogInAsync(host, "hr.jobs");
+        await ReadAsync(await client.PostAsJsonAsync("/api/AppConfig/CreateOrUpdate", new { Key = "SEO.BaseUrl", Value = "https://tuyendung.example.vn/", Description = "Website" }));
         var job = await ReadAsync(await client.PostAsJsonAsync("/api/Job/CreateOrUpdate", new
         {
             Title = "Tài xế xe tải Bắc Ninh", AgencyId = 1, Position = "Tài xế", MinSalary = 9_000_000, MaxSalary = 12_000_000,
-            StartDate = "2026-12-01T00:00:00+07:00", EndDate = "2027-01-31T00:00:00+07:00", Tags = new[] { new { Name = "Lái xe" } }
+            StartDate = "2026-12-01T00:00:00+07:00", EndDate = "2099-01-31T00:00:00+07:00", Tags = new[] { new { Name = "Lái xe" } }
         }));
         var listed = Assert.Single((await ReadAsync(await client.PostAsJsonAsync("/api/Job/Search", Search(new { Keyword = "Bắc Ninh" }))))["Items"]!);
         Assert.Equal("hr.jobs", (string?)listed["CreatedBy"]);
@@ -74,24 +75,12 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         var candidate = Assert.Single((await ReadAsync(await client.PostAsJsonAsync("/api/Candidate/Search", Search(new { Keyword = "Phạm Văn Bình" }))))["Items"]!);
         Assert.Equal("Mới ứng tuyển", (string?)candidate["StatusStr"]);
         Assert.Equal("hr.jobs", (string?)candidate["CreatedBy"]);
-    }
 
-    [Fact]
-    public async Task An_approved_job_post_is_announced_to_search_engines_at_its_address_on_the_site()
-    {
-        var (client, _) = await LogInAsync(host, "hr.jobnotice");
-        await ReadAsync(await client.PostAsJsonAsync("/api/AppConfig/CreateOrUpdate", new { Key = "SEO.BaseUrl", Value = "https://tuyendung.example.vn/", Description = "Website" }));
-        var job = await ReadAsync(await client.PostAsJsonAsync("/api/Job/CreateOrUpdate", new
-        {
-            Title = "Phụ xe Hải Phòng", AgencyId = 1, Position = "Phụ xe", MinSalary = 7_000_000, MaxSalary = 8_000_000,
-            StartDate = DateTimeOffset.Now.AddDays(-1), EndDate = DateTimeOffset.Now.AddDays(30), Tags = new[] { new { Name = "Phụ xe" } }
-        }));
+        // Approved, the post is announced to search engines at its address on the site.
         await ReadAsync(await client.PutAsJsonAsync("/api/Job/Approve", new { Id = (int)job["Id"]! }));
-
         using var scope = host.Services.CreateScope();
-        var notice = await scope.ServiceProvider.GetRequiredService<LadaDbContext>().Set<SearchUrlNotification>()
-            .SingleAsync(n => n.Url!.Contains("phu-xe-hai-phong"));
-        Assert.Equal("https://tuyendung.example.vn/tuyen-dung/phu-xe-hai-phong", notice.Url);
+        var notice = await scope.ServiceProvider.GetRequiredService<LadaDbContext>().Set<SearchUrlNotification>().SingleAsync();
+        Assert.Equal("https://tuyendung.example.vn/tuyen-dung/tai-xe-xe-tai-bac-ninh", notice.Url);
     }
 
     [Fact]
