@@ -3,6 +3,7 @@ using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Domains.Hr;
 using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Domains.SearchEngines;
 using Lada.Framework.Data.Mappings.DbContexts;
 using Lada.Framework.Data.Enums;
 using Microsoft.AspNetCore.Hosting;
@@ -54,10 +55,11 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     public async Task A_job_post_and_its_candidate_are_listed()
     {
         var (client, _) = await LogInAsync(host, "hr.jobs");
+        await ReadAsync(await client.PostAsJsonAsync("/api/AppConfig/CreateOrUpdate", new { Key = "SEO.BaseUrl", Value = "https://tuyendung.example.vn/", Description = "Website" }));
         var job = await ReadAsync(await client.PostAsJsonAsync("/api/Job/CreateOrUpdate", new
         {
             Title = "Tài xế xe tải Bắc Ninh", AgencyId = 1, Position = "Tài xế", MinSalary = 9_000_000, MaxSalary = 12_000_000,
-            StartDate = "2026-12-01T00:00:00+07:00", EndDate = "2027-01-31T00:00:00+07:00", Tags = new[] { new { Name = "Lái xe" } }
+            StartDate = "2026-12-01T00:00:00+07:00", EndDate = "2099-01-31T00:00:00+07:00", Tags = new[] { new { Name = "Lái xe" } }
         }));
         var listed = Assert.Single((await ReadAsync(await client.PostAsJsonAsync("/api/Job/Search", Search(new { Keyword = "Bắc Ninh" }))))["Items"]!);
         Assert.Equal("hr.jobs", (string?)listed["CreatedBy"]);
@@ -73,6 +75,12 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         var candidate = Assert.Single((await ReadAsync(await client.PostAsJsonAsync("/api/Candidate/Search", Search(new { Keyword = "Phạm Văn Bình" }))))["Items"]!);
         Assert.Equal("Mới ứng tuyển", (string?)candidate["StatusStr"]);
         Assert.Equal("hr.jobs", (string?)candidate["CreatedBy"]);
+
+        // Approved, the post is announced to search engines at its address on the site.
+        await ReadAsync(await client.PutAsJsonAsync("/api/Job/Approve", new { Id = (int)job["Id"]! }));
+        using var scope = host.Services.CreateScope();
+        var notice = await scope.ServiceProvider.GetRequiredService<LadaDbContext>().Set<SearchUrlNotification>().SingleAsync();
+        Assert.Equal("https://tuyendung.example.vn/tuyen-dung/tai-xe-xe-tai-bac-ninh", notice.Url);
     }
 
     [Fact]
@@ -116,11 +124,19 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         { UserId = userId, CheckInTime = "2026-11-03T08:00:00+07:00", CheckOutTime = "2026-11-03T17:00:00+07:00", CheckInOdo = 100, CheckOutOdo = 160 }));
         var shift = Row((await ReadAsync(await client.PostAsJsonAsync("/api/Attendance/search", Search(new { }))))["Items"]!, "UserId", userId);
         Assert.Equal("03/11/2026 08:00", (string?)shift["CheckInTime"]);
+        await ReadAsync(await client.PostAsJsonAsync("/api/Attendance/CreateOrUpdateManual", new
+        { UserId = userId, CheckInTime = "2026-12-01T06:00:00+07:00", CheckOutTime = "2026-12-01T12:00:00+07:00", CheckInOdo = 200, CheckOutOdo = 230 }));
+        // Days are the business zone's on any host: the day searched, the month counted, the hour exported.
+        var day = (await ReadAsync(await client.PostAsJsonAsync("/api/Attendance/search", Search(new Dictionary<string, object>
+            { ["UserId"] = userId, ["CheckInStart"] = "2026-11-03T00:00:00+07:00", ["CheckInEnd"] = "2026-11-03T00:00:00+07:00" }))))["Items"]!;
+        Assert.Equal(["03/11/2026 08:00"], day.Select(i => (string?)i["CheckInTime"]));
+        Assert.Equal(1, (int)Row(await ReadAsync(await client.GetAsync("/api/Attendance/GetMonthlySummary?month=12&year=2026")), "UserId", userId)["TotalDays"]!);
 
         var export = await ReadAsync(await client.PostAsJsonAsync("/api/Attendance/ExportToExcel", Search(new { })));
         var file = Path.Combine(host.Services.GetRequiredService<IWebHostEnvironment>().WebRootPath, ((string)export["Url"]!).TrimStart('/'));
         using (var package = new ExcelPackage(new FileInfo(file)))
-            Assert.Contains(Enumerable.Range(2, 10), row => package.Workbook.Worksheets[0].Cells[row, 2].Text == "hr.attendance");
+            Assert.Contains(Enumerable.Range(2, 10), row => package.Workbook.Worksheets[0].Cells[row, 2].Text == "hr.attendance"
+                && package.Workbook.Worksheets[0].Cells[row, 4].Text == "03/11/2026 08:00");
 
         using (var scope = host.Services.CreateScope())
         {
