@@ -2,7 +2,7 @@ using System.ComponentModel;
 
 namespace Lada.Framework.Data.Enums;
 
-/// <summary>Trạng thái một bài viết trong kho nội dung. Draft..Posted là luồng chính (ContentArticleTransitions); các tên còn lại là của những đoạn mã cũ hơn vẫn dùng — tên nào cùng một trạng thái thì cùng một giá trị (Approved = Posted: bài đã duyệt, chờ xuất bản; Revising = ReadyToPost: bài rút lại duyệt về hàng chờ duyệt).</summary>
+/// <summary>Trạng thái một bài viết trong kho nội dung. Draft..Posted là luồng chính (ContentArticleTransitions); các tên còn lại là của những đoạn mã cũ hơn vẫn dùng — tên nào cùng một trạng thái thì cùng một giá trị (Approved = Posted: bài đã duyệt, chờ xuất bản; Revising = ReadyToPost: bài rút lại duyệt về hàng chờ duyệt; DRAFT = Draft: bài mới tạo).</summary>
 public enum ContentArticleStatus
 {
     [Description("Nháp")]
@@ -23,8 +23,8 @@ public enum ContentArticleStatus
     Posted = 7,
     [Description("Từ chối")]
     Rejected = 8,
-    [Description("Nháp (cũ)")]
-    DRAFT = 9,
+    [Description("Nháp")]
+    DRAFT = Draft,
     [Description("Chờ xử lý")]
     Pending = 10,
     [Description("Đã duyệt")]

@@ -2,7 +2,7 @@ using System.ComponentModel;
 
 namespace Lada.Framework.Data.Enums;
 
-/// <summary>Trạng thái một đề bài trong kế hoạch nội dung.</summary>
+/// <summary>Trạng thái một đề bài trong kế hoạch nội dung. DRAFTED (tên lúc tạo bài ghi) là Drafted.</summary>
 public enum ContentTopicStatus
 {
     [Description("Chưa dùng")]
@@ -11,8 +11,8 @@ public enum ContentTopicStatus
     Queued = 1,
     [Description("Đã có bài")]
     Drafted = 2,
-    [Description("Đã có bài (cũ)")]
-    DRAFTED = 3,
+    [Description("Đã có bài")]
+    DRAFTED = Drafted,
     [Description("Đã xuất bản")]
     PUBLISHED = 4,
     [Description("Ngừng dùng")]

@@ -2,7 +2,7 @@ using System.ComponentModel;
 
 namespace Lada.Framework.Data.Domains.Network;
 
-/// <summary>Sự kiện của đơn (hoặc của ví) sinh ra bút toán.</summary>
+/// <summary>Sự kiện của đơn (hoặc của ví) sinh ra bút toán. Adjust (dòng điều chỉnh tay ghi) và ManualEdit (số thứ tự dòng sửa tay đọc) là Adjustment.</summary>
 public enum WalletEventType
 {
     [Description("Tạo đơn")]
@@ -65,10 +65,10 @@ public enum WalletEventType
     Credited = 29,
     [Description("Rút tiền")]
     Withdrawal = 30,
-    [Description("Điều chỉnh")]
+    [Description("Điều chỉnh tay")]
     Adjustment = 31,
     [Description("Điều chỉnh tay")]
-    Adjust = 32,
-    [Description("Sửa tay")]
-    ManualEdit = 33
+    Adjust = Adjustment,
+    [Description("Điều chỉnh tay")]
+    ManualEdit = Adjustment
 }

@@ -19,7 +19,7 @@ public static class SearchConsoleLabels
         SearchUrlGroup.Service => "Dịch vụ",
         SearchUrlGroup.Recruitment => "Tin tuyển dụng",
         SearchUrlGroup.Category => "Danh mục",
-        SearchUrlGroup.Topic => "Chủ đề",
+        SearchUrlGroup.TopicCategory => "Chủ đề",
         SearchUrlGroup.PostOffice => "Bưu cục",
         _ => "Chưa khớp nội dung",
     };
