@@ -20,7 +20,7 @@ namespace Soldevel.BackEnd.Tests.ContentStore;
 [Collection(ProgramCollection.Name)]
 public class ContentStoreProgramTests(ProgramHost host) : IClassFixture<ProgramHost>
 {
-    private static object Draft(string topicCode, string slug) => new
+    private static object Draft(string topicCode, string slug, object? image = null) => new
     {
         TopicCode = topicCode,
         Slug = slug,
@@ -32,7 +32,7 @@ public class ContentStoreProgramTests(ProgramHost host) : IClassFixture<ProgramH
         Brief = new { PillarLink = "/dich-vu/gui-xe-may", LateralLinks = new[] { "/cuoc-xe-may", "/dong-goi-xe-may" } },
         BodyMarkdown = "## Giấy tờ cần mang\n\nĐăng ký xe bản gốc và căn cước.\n\n## Đóng gói xe\n\nXả hết xăng trước khi giao.",
         // The thumbnail as the validator names it; the OG file and the publish hero read it under other names.
-        Images = new[] { new { OrderNo = 1, Role = ContentImageRole.ThumbnailOg, Decision = ContentImageDecision.RealPhoto, CaptionAlt = "Xe máy đã đóng gói" } },
+        Images = new[] { image ?? new { OrderNo = 1, Role = ContentImageRole.ThumbnailOg, Decision = ContentImageDecision.RealPhoto, CaptionAlt = "Xe máy đã đóng gói" } },
         SelfScore = new
         {
             GatePassed = true,
@@ -91,6 +91,25 @@ public class ContentStoreProgramTests(ProgramHost host) : IClassFixture<ProgramH
         var article = await GetAsync(client, $"/api/ContentArticle/GetById/{articleId}");
         Assert.Equal(ContentArticleStatus.Published, article["Status"]!.ToObject<ContentArticleStatus>());
         Assert.Equal((int)published["Data"]!["PostId"]!, (int)article["PostId"]!);
+    }
+
+    [Fact]
+    public async Task A_topic_with_a_draft_is_listed_as_drafted_and_a_gpt_image_2_frame_must_be_sized_in_sixteens()
+    {
+        var client = await FounderClientAsync(host, "cs-founder9", "0900002913");
+        await ReadyDraftAsync(client, "W9-21", "xe-may-da-co-bai", "A3");
+        var drafted = JArray.Parse(await client.GetStringAsync("/api/ContentTopic/List?Status=Drafted"));
+        Assert.Contains(drafted, t => (string?)t["TopicCode"] == "W9-21");
+
+        // The tool the markdown parser writes for "gptimage" is the one the size rule reads.
+        await PostAsync(client, "/api/ContentTopic/Create", new[] { new { TopicCode = "W9-22", CategoryL2 = "A3", Title = "Gửi xe máy đi tỉnh", WeekNo = 9, PageType = ContentPageType.Pillar } });
+        var frame = new
+        {
+            OrderNo = 1, Role = ContentImageRole.ThumbnailOg, Decision = ContentImageDecision.AiPrompt, FrameCode = "A1", Lane = "B", Tool = ContentImageTool.Gptimage2,
+            WidthPx = 1000, HeightPx = 640, BriefVi = "Xe máy đã đóng gói", CaptionAlt = "Xe máy đã đóng gói", PromptEn = "A packed motorbike on a pallet"
+        };
+        var refused = await client.PostAsJsonAsync("/api/ContentArticle/Create", Draft("W9-22", "xe-may-khung-anh", frame));
+        Assert.Contains("IMG_SIZE_NOT_16", await refused.Content.ReadAsStringAsync());
     }
 
     private const int ContentPublishModeNow = 2;

@@ -6,6 +6,10 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using OutsideServices;
+using Lada.Framework.DTO;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Soldevel.BackEnd.Infrastructures.Jobs;
 using Soldevel.BackEnd.Tests.Startup;
 
 namespace Soldevel.BackEnd.Tests.OutsideServices;
@@ -44,6 +48,76 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesStandIn>, IClas
             value = await read();
         }
         return value;
+    }
+
+    /// <summary>Settings saved on the AppConfig screen.</summary>
+    private static async Task SaveSettingsAsync(HttpClient client, params (string Key, string Value)[] settings)
+    {
+        foreach (var (key, value) in settings)
+            await HostedFounder.ReadAsync(await client.PostAsJsonAsync("/api/AppConfig/CreateOrUpdate", new { Key = key, Value = value }));
+    }
+
+    /// <summary>One run of a job, as the scheduler starts it.</summary>
+    private async Task RunJobAsync<TJob>(Func<TJob, Task<BaseResult>> run)
+    {
+        using var scope = _host.Services.CreateScope();
+        var result = await run(ActivatorUtilities.CreateInstance<TJob>(scope.ServiceProvider));
+        Assert.True(result.Result == Result.Success, result.Message);
+    }
+
+    [Fact]
+    public async Task Search_console_performance_reads_the_figures_the_analytics_pull_stored()
+    {
+        var client = await FounderClientAsync();
+        await SaveSettingsAsync(client, ("Search.Google.Enabled", "true"), ("Search.Google.SiteUrl", "https://lada.example.vn/"), ("Search.Google.AnalyticsWindowDays", "3"));
+        await RunJobAsync<SearchAnalyticsPullJob>(job => job.Execute());
+
+        // The stand-in answers 100 + (day number % 50) impressions for each day asked, with one query a day.
+        var performance = JObject.Parse(await client.GetStringAsync("/api/search-console/performance"));
+        var days = performance["TheoNgay"]!.Select(d => DateOnly.Parse((string)d["Date"]!)).ToList();
+        Assert.Equal(3, days.Count);
+        Assert.Equal(days.Sum(d => 100 + d.DayNumber % 50), (int)performance["Impressions"]!);
+        Assert.Equal(3, JArray.Parse(await client.GetStringAsync("/api/search-console/performance/top-queries")).Count);
+    }
+
+    [Fact]
+    public async Task Search_console_labels_the_sitemaps_pages_by_their_content_and_the_widgets_count_googles_verdicts()
+    {
+        var client = await FounderClientAsync();
+        await HostedFounder.ReadAsync(await client.PostAsJsonAsync("/api/Product/CreateOrUpdate", new { Name = "Chuyển phát hỏa tốc", ShortDescription = "Giao trong ngày", Description = "<p>Nhanh</p>" }));
+        await HostedFounder.ReadAsync(await client.PostAsJsonAsync("/api/Job/CreateOrUpdate", new { Title = "Tài xế xe tải Bình Dương", MinSalary = 10_000_000, MaxSalary = 15_000_000, StartDate = DateTimeOffset.Now, EndDate = DateTimeOffset.Now.AddMonths(2) }));
+        await HostedFounder.ReadAsync(await client.PostAsJsonAsync("/api/Post/CreateOrUpdate", new { Title = "Giá cước dịp Tết", ShortDescription = "Bảng giá", Description = "<p>Giá</p>" }));
+        await HostedFounder.ReadAsync(await client.PostAsJsonAsync("/api/Topic/CreateOrUpdate", new { SystemName = "gioi-thieu", Title = "Giới thiệu", Description = "<p>Về chúng tôi</p>" }));
+        var records = (await HostedFounder.ReadAsync(await client.PostAsJsonAsync("/api/UrlRecord/search", HostedFounder.Search(new { }))))["Items"]!
+            .ToDictionary(r => "/" + (string)r["Slug"]!, r => (string)r["EntityName"]!);
+
+        // Our own sitemap: the home page, the pages made above, and a network page on another origin, which Google does not index.
+        var locs = records.Keys.Append("/").Select(p => "https://lada.example.vn" + p).Append("http://lada.example.vn/mang-luoi/buu-cuc-thu-duc");
+        var site = WebApplication.Create();
+        site.Urls.Add("http://127.0.0.1:0");
+        site.MapGet("/sitemap.xml", () => Results.Text($"<urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\">{string.Concat(locs.Select(l => $"<url><loc>{l}</loc></url>"))}</urlset>", "application/xml"));
+        await site.StartAsync();
+        await SaveSettingsAsync(client, ("Search.Google.Enabled", "true"), ("Search.Google.SiteUrl", "https://lada.example.vn/"), ("Search.Google.SitemapUrl", site.Urls.First() + "/sitemap.xml"));
+        await RunJobAsync<SearchInventorySyncJob>(job => job.Execute());
+        await site.DisposeAsync();
+        await RunJobAsync<SearchIndexInspectJob>(job => job.Execute());
+
+        var labels = (await HostedFounder.ReadAsync(await client.PostAsJsonAsync("/api/search-console/search", HostedFounder.Search(new { }))))["Items"]!
+            .ToDictionary(u => (string)u["Path"]!, u => (string)u["GroupName"]!);
+        var expected = new Dictionary<string, string> { ["Product"] = "Dịch vụ", ["JobPost"] = "Tin tuyển dụng", ["Post"] = "Bài viết", ["Topic"] = "Chủ đề" };
+        Assert.Equal(records.ToDictionary(r => r.Key, r => expected[r.Value]).Append(new("/", "Trang tĩnh")).Append(new("/mang-luoi/buu-cuc-thu-duc", "Bưu cục")).OrderBy(l => l.Key), labels.OrderBy(l => l.Key));
+
+        foreach (var code in new[] { "search.index-summary", "search.not-indexed" })
+        {
+            await HostedFounder.ReadAsync(await client.PostAsJsonAsync("/api/WidgetAdmin/CreateOrUpdate", new { Code = code, Name = code, Type = "table" }));
+            var widget = (await HostedFounder.ReadAsync(await client.GetAsync("/api/Dashboard/GetWidgetLibrary"))).Single(w => (string?)w["Code"] == code);
+            await HostedFounder.ReadAsync(await client.PostAsJsonAsync("/api/Dashboard/AddWidget", new { WidgetId = (int)widget["Id"]! }));
+        }
+        var placed = (await HostedFounder.ReadAsync(await client.GetAsync("/api/Dashboard/GetLayout")))["Zones"]!.SelectMany(z => z["Widgets"]!).ToDictionary(w => (string)w["Code"]!, w => (int)w["Id"]!);
+        var summary = (await HostedFounder.ReadAsync(await client.GetAsync($"/api/Dashboard/GetWidgetData/{placed["search.index-summary"]}")))["Data"]!;
+        Assert.Equal(records.Count + 1, (int)summary["Rows"]!.Single(r => (string?)r["ChiSo"] == "Đã index")!["SoTrang"]!);
+        var notIndexed = (await HostedFounder.ReadAsync(await client.GetAsync($"/api/Dashboard/GetWidgetData/{placed["search.not-indexed"]}")))["Data"]!;
+        Assert.Equal("http://lada.example.vn/mang-luoi/buu-cuc-thu-duc", (string?)Assert.Single(notIndexed["Ds"]!)["Url"]);
     }
 
     [Fact]
