@@ -93,13 +93,12 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesStandIn>, IClas
 
         // Our own sitemap: the home page, the pages made above, and a network page on another origin, which Google does not index.
         var locs = records.Keys.Append("/").Select(p => "https://lada.example.vn" + p).Append("http://lada.example.vn/mang-luoi/buu-cuc-thu-duc");
-        var site = WebApplication.Create();
+        await using var site = WebApplication.Create();
         site.Urls.Add("http://127.0.0.1:0");
         site.MapGet("/sitemap.xml", () => Results.Text($"<urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\">{string.Concat(locs.Select(l => $"<url><loc>{l}</loc></url>"))}</urlset>", "application/xml"));
         await site.StartAsync();
         await SaveSettingsAsync(client, ("Search.Google.Enabled", "true"), ("Search.Google.SiteUrl", "https://lada.example.vn/"), ("Search.Google.SitemapUrl", site.Urls.First() + "/sitemap.xml"));
         await RunJobAsync<SearchInventorySyncJob>(job => job.Execute());
-        await site.DisposeAsync();
         await RunJobAsync<SearchIndexInspectJob>(job => job.Execute());
 
         var labels = (await HostedFounder.ReadAsync(await client.PostAsJsonAsync("/api/search-console/search", HostedFounder.Search(new { }))))["Items"]!
