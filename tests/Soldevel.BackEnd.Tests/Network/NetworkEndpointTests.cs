@@ -327,6 +327,7 @@ public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
             (_, delivery, orderId) = await FranchiseLedgerTests.SeedAsync(scope.ServiceProvider.GetRequiredService<LadaDbContext>(), delivered: true);
         await PostAsync(founder, $"/api/FranchiseWallet/orders/{orderId}/reconcile", new { });
         var adjustment = await PostAsync(founder, "/api/FranchiseWallet/adjustments", new { AgencyId = delivery, EntryType = WalletEntryType.Adjustment, Amount = 250_000, Reason = "Thưởng doanh số" });
+        Assert.Equal(250_000m, (decimal)(await GetAsync(founder, $"/api/FranchiseWallet/summary?agencyId={delivery}"))["Data"]!["PendingAdjustmentTotal"]!);
         await PostAsync(await FounderAsync(), $"/api/FranchiseWallet/adjustments/{(long)adjustment["Data"]!["Id"]!}/approve", new { });
 
         async Task<decimal[]> BalancesAsync() =>

@@ -9,14 +9,10 @@ public enum WalletEntryStatus
     Draft = 0,
     [Description("Chờ xử lý")]
     Pending = 1,
-    [Description("Tạm tính")]
-    Provisional = 2,
     [Description("Đã ghi sổ")]
     Posted = 4,
     [Description("Chờ duyệt")]
     PendingApproval = 5,
-    [Description("Chờ điều chỉnh")]
-    PendingAdjustment = 6,
     [Description("Đã điều chỉnh")]
     Adjusted = 7,
     [Description("Đã quyết toán")]
@@ -38,6 +34,13 @@ public enum WalletEntryStatus
 
     /// <summary>A top-up applied to the wallet is posted.</summary>
     Applied = Posted,
+
+    /// <summary>
+    /// A manual adjustment (or a withdrawal's reversal) waiting for approval: written as Provisional,
+    /// read as PendingApproval by the second-approval flag and as PendingAdjustment by the summary.
+    /// </summary>
+    Provisional = PendingApproval,
+    PendingAdjustment = PendingApproval,
 
     /// <summary>
     /// A confirmed order line, and a line reconciled or invoiced by its settlement, stay posted: the
