@@ -122,10 +122,9 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesStandIn>, IClas
         var notIndexed = (await HostedFounder.ReadAsync(await client.GetAsync($"/api/Dashboard/GetWidgetData/{placed["search.not-indexed"]}")))["Data"]!;
         Assert.Equal("http://lada.example.vn/mang-luoi/buu-cuc-thu-duc", (string?)Assert.Single(notIndexed["Ds"]!)["Url"]);
 
-        // The submitted count is the sitemap's own <url> entries. The first submission's stamp lands in a row of its own (SearchConsoleActionService); the second shows Google's figures.
+        // A submission shows Google's figures at once: the sitemap's own <url> entries.
         await SaveSettingsAsync(client, ("Search.Google.SubmitEnabled", "true"));
-        for (var i = 0; i < 2; i++)
-            Assert.Equal(1, (int)(await HostedFounder.ReadAsync(await client.PostAsync("/api/search-console/submit-sitemap-now", null)))["Result"]!);
+        Assert.Equal(1, (int)(await HostedFounder.ReadAsync(await client.PostAsync("/api/search-console/submit-sitemap-now", null)))["Result"]!);
         Assert.Equal(locs.Count(), (int?)(await HostedFounder.ReadAsync(await client.GetAsync("/api/search-console/sitemap-status")))["UrlCountSubmitted"]);
     }
 

@@ -367,7 +367,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.SearchEngines
             var now = DateTimeHelper.CurrentTime();
             var engine = _client.Engine;
 
-            var status = await _context.Set<SearchSitemapStatus>()
+            // The row the status refresh just added (not saved yet) is stamped, not a second one.
+            var status = _context.Set<SearchSitemapStatus>().Local
+                .FirstOrDefault(x => !x.IsDeleted && x.Engine == engine && x.SitemapUrl == sitemapUrl)
+                ?? await _context.Set<SearchSitemapStatus>()
                 .FirstOrDefaultAsync(x => !x.IsDeleted && x.Engine == engine && x.SitemapUrl == sitemapUrl, cancellationToken);
 
             if (status == null)
