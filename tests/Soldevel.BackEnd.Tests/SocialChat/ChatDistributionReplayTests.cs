@@ -27,7 +27,8 @@ public class ChatDistributionReplayTests(PostgresDatabase database)
     public async Task Replay_spreads_by_weight_logs_dry_run_decisions_and_assigns_nobody()
     {
         var tag = Guid.NewGuid().ToString("N");
-        var from = DateTimeOffset.Now.AddDays(-2);
+        // 09:00 in the business zone two days ago: the four messages fall on one business day, whatever the clock.
+        var from = new DateTimeOffset(DateTime.UtcNow.Date.AddDays(-2).AddHours(2), TimeSpan.Zero);
         int channelId, light, heavy;
         var conversationIds = new List<int>();
         using (var context = database.CreateContext())
