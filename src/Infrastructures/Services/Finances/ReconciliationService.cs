@@ -136,7 +136,6 @@ public partial class ReconciliationService : IReconciliationService
                 ReconciliationId = reconciliationId,
                 MediaId = processResult.MediaId.Value,
                 DisplayOrder = i + 1,
-                CreatedTime = DateTimeOffset.Now,
                 CreatedBy = currentUser.UserId,
                 CreatedByUserName = currentUser.UserName
             });
