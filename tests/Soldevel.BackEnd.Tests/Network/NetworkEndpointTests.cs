@@ -356,6 +356,29 @@ public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal([50_000m, 50_000m, 50_000m], await BalancesAsync());
     }
 
+    /// <summary>
+    /// The wallet list and the entry search total a delivered order's lines as the summary does (the
+    /// −200,000 COD hold posted, the 5,000 delivery fee provisional); a search for the provisional
+    /// rows totals only those in its "InFilter" figures.
+    /// </summary>
+    [Fact]
+    public async Task Franchise_wallet_list_and_entry_search_total_as_the_summary()
+    {
+        var founder = await FounderAsync();
+        int delivery, orderId;
+        using (var scope = host.Services.CreateScope())
+            (_, delivery, orderId) = await FranchiseLedgerTests.SeedAsync(scope.ServiceProvider.GetRequiredService<LadaDbContext>(), delivered: true);
+        await PostAsync(founder, $"/api/FranchiseWallet/orders/{orderId}/reconcile", new { });
+
+        var summary = (await GetAsync(founder, $"/api/FranchiseWallet/summary?agencyId={delivery}"))["Data"]!;
+        Assert.Equal((-200_000m, 5_000m), ((decimal)summary["Balance"]!, (decimal)summary["ProvisionalTotal"]!));
+        var listed = (await GetAsync(founder, "/api/FranchiseWallet/wallets"))["Data"]!.Single(w => (int)w["AgencyId"]! == delivery);
+        Assert.Equal(5_000m, (decimal)listed["ProvisionalTotal"]!);
+        var found = await PostAsync(founder, "/api/FranchiseWallet/entries/search", new { Search = new { PredicateObject = new { agencyId = delivery, status = (int)WalletEntryStatus.Pending } } });
+        Assert.Equal((-200_000m, 5_000m, 0m, 5_000m), ((decimal)found["Balance"]!, (decimal)found["ProvisionalTotal"]!,
+            (decimal)found["PostedTotalInFilter"]!, (decimal)found["ProvisionalTotalInFilter"]!));
+    }
+
     [Fact]
     public async Task Internal_price_suggests_the_configured_code_pattern()
     {

@@ -101,6 +101,11 @@ public partial class FranchiseWalletService : IFranchiseWalletService
 
     // ----- đọc -----
 
+    /// <summary>What the summary counts as posted (in the balance) and as provisional (pending, outside it).</summary>
+    private static readonly System.Linq.Expressions.Expression<Func<FranchiseWalletEntry, bool>> CountsPosted = e => !e.IsInformational
+        && (e.Status == WalletEntryStatus.Posted || e.Status == WalletEntryStatus.Settled || e.Status == WalletEntryStatus.Withdrawn || e.Status == WalletEntryStatus.Adjusted);
+    private static readonly System.Linq.Expressions.Expression<Func<FranchiseWalletEntry, bool>> CountsProvisional = e => !e.IsInformational && e.Status == WalletEntryStatus.Pending;
+
     public async Task<FranchiseWalletEntrySearchResult> SearchEntriesAsync(SmartTableParam param, InternalPriceActor actor)
     {
         var access = await GetAccessAsync(actor.UserId);
@@ -126,12 +131,13 @@ public partial class FranchiseWalletService : IFranchiseWalletService
         }
 
         // Search filters narrow the scope further and never widen it, because they are added on
-        // top of the scope filter.
+        // top of the scope filter. The account (scope and agency) gives Balance and ProvisionalTotal.
+        var account = query;
         if (access.Search is { } search)
         {
             if (search.AgencyId is { } agencyId)
             {
-                query = query.Where(e => e.AgencyId == agencyId);
+                query = account = query.Where(e => e.AgencyId == agencyId);
             }
             if (search.EventType is { } eventType)
             {
@@ -202,6 +208,10 @@ public partial class FranchiseWalletService : IFranchiseWalletService
             Message        =  "",
             Items           = items,
             SmartTableResult = result.Items,
+            Balance          = await account.Where(CountsPosted).SumAsync(e => (decimal?)e.Amount) ?? 0m,
+            ProvisionalTotal = await account.Where(CountsProvisional).SumAsync(e => (decimal?)e.Amount) ?? 0m,
+            PostedTotalInFilter      = await query.Where(CountsPosted).SumAsync(e => (decimal?)e.Amount) ?? 0m,
+            ProvisionalTotalInFilter = await query.Where(CountsProvisional).SumAsync(e => (decimal?)e.Amount) ?? 0m,
         };
     }
 
@@ -313,8 +323,12 @@ public partial class FranchiseWalletService : IFranchiseWalletService
             x => x.AgencyId,
             x => new { x.Balance, x.Count, x.LastEventAt });
 
-        // This map is never filled, so ProvisionalTotal is always 0.
-        var provisionalByAgency = new Dictionary<int, decimal>();
+        // Tiền chờ duyệt: cộng dồn Amount của các dòng chờ xử lý, như summary.
+        var provisionalByAgency = await _entryRepo.Query()
+            .Where(CountsProvisional).Where(e => visibleAgencyIds.Contains(e.AgencyId))
+            .GroupBy(e => e.AgencyId)
+            .Select(g => new { AgencyId = g.Key, Total = g.Sum(e => e.Amount) })
+            .ToDictionaryAsync(x => x.AgencyId, x => x.Total);
 
         var pendingCountByAgency = await _issueRepo.Query()
             .Where(i => !i.IsResolved && i.AgencyId != null && visibleAgencyIds.Contains(i.AgencyId.Value))
