@@ -17,7 +17,7 @@ LANGUAGE sql AS $$
             (SELECT count(*) FROM "OrderOps" o WHERE NOT o."IsDeleted" AND o."PicId" = $1
                 AND o."PhysicalStatus" IN (13, 15))::integer AS delivering,     -- Delivering, DeliveredFail
             (SELECT count(*) FROM "OrderOps" o WHERE NOT o."IsDeleted" AND o."PicId" = $1
-                AND o."PhysicalStatus" IN (16, 18))::integer AS to_return,      -- ReturnPending, ReturnFail
+                AND o."PhysicalStatus" IN (16, 18) AND o."Status" IN (38, 14))::integer AS to_return, -- ReturnPending, ReturnFail while not taken: ReturnedFail, ReturningFail
             (SELECT count(*) FROM "OrderOps" o, d WHERE NOT o."IsDeleted" AND o."PickedupById" = $1
                 AND o."PickupTime" >= d.day_start)::integer AS picked,
             (SELECT count(*) FROM "OrderOps" o, d WHERE NOT o."IsDeleted" AND o."DeliveredById" = $1

@@ -35,5 +35,8 @@ BEGIN
         VALUES ("OrderId", now(), now(), "PicId", "PicUserName", now(), "PicId", "PicUserName", false)
         ON CONFLICT ("Id") DO UPDATE SET "DeliveryDate" = now(), "UpdatedTime" = now(),
             "UpdatedBy" = "PicId", "UpdatedByUserName" = "PicUserName";
+        -- A dest fee collected and not yet booked is booked at its collection time (the cash flow's fee detail reads it).
+        UPDATE "OrderTimeTracks" t SET "HeadDestFeeTime" = f."DestFeeCollectedTime"
+          FROM "OrderFins" f WHERE t."Id" = "OrderId" AND f."Id" = "OrderId" AND t."HeadDestFeeTime" IS NULL;
     END IF;
 END $$;

@@ -30,5 +30,8 @@ BEGIN
         VALUES ("OrderId", now(), now(), "PicId", "PicUserName", now(), "PicId", "PicUserName", false)
         ON CONFLICT ("Id") DO UPDATE SET "PickupTime" = now(), "UpdatedTime" = now(),
             "UpdatedBy" = "PicId", "UpdatedByUserName" = "PicUserName";
+        -- A fee collected and not yet booked is booked at its collection time (the cash flow's fee detail reads it).
+        UPDATE "OrderTimeTracks" t SET "HeadSourceFeeTime" = f."SourceFeeCollectedTime"
+          FROM "OrderFins" f WHERE t."Id" = "OrderId" AND f."Id" = "OrderId" AND t."HeadSourceFeeTime" IS NULL;
     END IF;
 END $$;

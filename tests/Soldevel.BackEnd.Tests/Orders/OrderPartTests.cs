@@ -288,8 +288,32 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
     }
 
     /// <summary>
+    /// A fee the receiver pays, collected by the courier at delivery, grows the cash flow's fee line
+    /// and its fee detail alike.
+    /// </summary>
+    [Fact]
+    public async Task A_fee_collected_at_delivery_is_in_the_cash_flow_and_its_fee_detail()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1014");
+        var (from, to) = (DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now);
+        async Task<(decimal Line, decimal Detail)> FeesAsync() => (
+            (await world.Post("/api/FinanceReport/CashFlow", new { StartDate = from, EndDate = to, ViewMode = "daily" }))["Inflows"]!
+                .Where(l => (string?)l["Category"] == "Fee").Sum(l => (decimal)l["TotalAmount"]!),
+            (decimal)(await world.Get($"/api/FinanceReport/CashFlow/FeeDetail?startDate={from:yyyy-MM-dd}&endDate={to:yyyy-MM-dd}"))["TotalAmount"]!);
+        var before = await FeesAsync();
+        var orderId = await world.CreateOrderAsync("fee-inflow", payFeeType: (int)OrderFinEnum.PayFeeType.Receiver);
+        await world.Post("/api/Deploy/AssignPickup", new { OrderIds = new[] { orderId }, UserId = world.BossId });
+        await world.PostForm("/api/DriverOrderOps/Pickup", new() { ["Id"] = orderId.ToString() });
+        await world.Post($"/api/Deploy/Assign?deployType={(int)DeployType.Delivery}", new { OrderIds = new[] { orderId }, UserId = world.BossId });
+        Assert.Equal(1, (int)(await world.PostForm("/api/DriverOrderOps/Delivery", new() { ["Id"] = orderId.ToString() }))["Result"]!);
+        var after = await FeesAsync();
+        Assert.Equal((OrderWorld.Fee, OrderWorld.Fee), (after.Line - before.Line, after.Detail - before.Detail));
+    }
+
+    /// <summary>
     /// A failed delivery handed in at the warehouse is set to return, listed and assigned for the
-    /// return delivery; the courier's failed return and then his return complete it.
+    /// return delivery; the courier's failed return and then his return complete it, and his
+    /// dashboard counts the taken return once, as returned.
     /// </summary>
     [Fact]
     public async Task A_failed_delivery_goes_back_through_the_return_screens()
@@ -315,6 +339,8 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
         Assert.True((int)returned["Result"]! == 1, returned.ToString());
         var ops = (await OrderAsync(world, orderId))["OrderOps"]!;
         Assert.Equal(((int)OrderStatus.Returning, (int)OrderPhysicalStatus.Returning), ((int)ops["Status"]!, (int)ops["PhysicalStatus"]!));
+        var dashboard = await world.Get("/api/DriverDashboard/GetDashboard");
+        Assert.Equal((1, 0, 1), ((int)dashboard["TotalReturnOrders"]!, (int)dashboard["ReturningOrders"]!, (int)dashboard["ReturnedOrders"]!));
     }
 
     private static async Task<JToken> ReadDeleteAsync(OrderWorld world, string url)

@@ -55,8 +55,8 @@ public sealed class OrderWorld
         return world;
     }
 
-    /// <summary>A 2 kg parcel from ward A to ward B, paid by the sender, with the COD given; its id.</summary>
-    public async Task<int> CreateOrderAsync(string note, decimal cod = 0)
+    /// <summary>A 2 kg parcel from ward A to ward B, paid by the sender (or as given), with the COD given; its id.</summary>
+    public async Task<int> CreateOrderAsync(string note, decimal cod = 0, int payFeeType = 9)
     {
         object Address(int ward) => new { Name = "Người " + ward, PhoneNumber1 = "0911222333", PhoneNumber2 = "", Address1 = "1 Phố", Address2 = "", Note = "", CityId = 1, DistrictId = 1, WardId = ward };
         var created = await Post("/api/Order/CreateOrder", new
@@ -64,7 +64,7 @@ public sealed class OrderWorld
             CustomerId, Note = note, GoodsAttributes = Array.Empty<object>(),
             SourceAddress = Address(WardA), DestAddress = Address(WardB),
             Packages = new[] { new { Name = "Hộp", Weight = 2, Quantity = 1, GoodsAttributes = Array.Empty<object>() } },
-            OrderFin = new { PayFeeType = 9, CollectAmount = cod },
+            OrderFin = new { PayFeeType = payFeeType, CollectAmount = cod },
         });
         Assert.True((int)created["Result"]! == 1, created.ToString());
         var found = await Post("/api/Order/Search", Page(new { CustomerId }));
