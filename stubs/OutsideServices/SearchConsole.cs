@@ -3,7 +3,8 @@
 // (indexing.googleapis.com), as the SearchEngines clients call them. A page of the inspected site
 // is indexed, another is not; a sitemap is known once submitted here, and counts the URLs it held
 // when fetched from its address then; analytics rows follow the dimensions and dates asked for; a
-// notification is echoed back with its time. Route values come decoded (%2F included).
+// notification is echoed back with its time. Route values keep %2F encoded, so they are unescaped here;
+// analytics pages are the site's pages in the sitemaps submitted here, one a day.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
@@ -12,7 +13,7 @@ namespace OutsideServices;
 
 public static class SearchConsole
 {
-    private static readonly ConcurrentDictionary<string, (DateTimeOffset At, int? Submitted)> Sitemaps = new();
+    private static readonly ConcurrentDictionary<string, (DateTimeOffset At, string[]? Urls)> Sitemaps = new();
     private static readonly HttpClient Fetcher = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     public static void MapSearchConsole(this WebApplication app)
@@ -51,7 +52,7 @@ public static class SearchConsole
         {
             if (string.IsNullOrEmpty(Ids.Bearer(request))) return Unauthenticated();
             feedpath = Uri.UnescapeDataString(feedpath);
-            Sitemaps[feedpath] = (DateTimeOffset.UtcNow, await CountUrlsAsync(feedpath));
+            Sitemaps[feedpath] = (DateTimeOffset.UtcNow, await UrlsAsync(feedpath));
             return Results.Text(string.Empty);
         });
         sites.MapGet("/sitemaps/{feedpath}", (HttpRequest request, string feedpath) =>
@@ -65,6 +66,8 @@ public static class SearchConsole
         sites.MapPost("/searchAnalytics/query", async (HttpRequest request, string site) =>
         {
             if (string.IsNullOrEmpty(Ids.Bearer(request))) return Unauthenticated();
+            site = Uri.UnescapeDataString(site);
+            var pages = Sitemaps.Values.SelectMany(m => m.Urls ?? []).Where(u => u.StartsWith(site, StringComparison.OrdinalIgnoreCase)).Distinct().DefaultIfEmpty(site).ToArray();
             var body = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
             var start = DateOnly.TryParse((string?)body?["startDate"], out var s) ? s : DateOnly.FromDateTime(DateTime.Today.AddDays(-7));
             var end = DateOnly.TryParse((string?)body?["endDate"], out var e) ? e : start;
@@ -78,7 +81,7 @@ public static class SearchConsole
                 var keys = dimensions.Select(d => d switch
                 {
                     "date" => day.ToString("yyyy-MM-dd"),
-                    "page" => $"{site.TrimEnd('/')}/trang-{i + 1}",
+                    "page" => pages[day.DayNumber % pages.Length],
                     "query" => $"tu khoa {i + 1}",
                     "country" => "vnm",
                     "device" => "MOBILE",
@@ -111,7 +114,7 @@ public static class SearchConsole
         });
     }
 
-    private static object Sitemap(string path, (DateTimeOffset At, int? Submitted) known) => new
+    private static object Sitemap(string path, (DateTimeOffset At, string[]? Urls) known) => new
     {
         path,
         lastSubmitted = known.At.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
@@ -119,16 +122,16 @@ public static class SearchConsole
         isPending = false,
         errors = "0",
         warnings = "0",
-        contents = known.Submitted is int count ? new[] { new { type = "web", submitted = count.ToString(), indexed = "0" } } : null
+        contents = known.Urls is { } urls ? new[] { new { type = "web", submitted = urls.Length.ToString(), indexed = "0" } } : null
     };
 
-    /// <summary>The &lt;url&gt; entries of the sitemap at its address; null (no figure) when it can't be read as a url set.</summary>
-    private static async Task<int?> CountUrlsAsync(string address)
+    /// <summary>The &lt;loc&gt; of each &lt;url&gt; entry of the sitemap at its address; null (no figure) when it can't be read as a url set.</summary>
+    private static async Task<string[]?> UrlsAsync(string address)
     {
         try
         {
             var root = XDocument.Parse(await Fetcher.GetStringAsync(address)).Root;
-            return root?.Name.LocalName == "urlset" ? root.Elements().Count(e => e.Name.LocalName == "url") : null;
+            return root?.Name.LocalName == "urlset" ? root.Elements().Where(e => e.Name.LocalName == "url").Select(e => e.Elements().FirstOrDefault(l => l.Name.LocalName == "loc")?.Value.Trim() ?? string.Empty).ToArray() : null;
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or InvalidOperationException or UriFormatException or System.Xml.XmlException)
         {

@@ -70,7 +70,7 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesStandIn>, IClas
     }
 
     [Fact]
-    public async Task Search_console_performance_reads_the_figures_the_analytics_pull_stored()
+    public async Task Search_console_performance_and_summary_read_the_figures_the_analytics_pull_stored()
     {
         var client = await FounderClientAsync();
         await SaveSettingsAsync(client, ("Search.Google.Enabled", "true"), ("Search.Google.SiteUrl", "https://lada.example.vn/"), ("Search.Google.AnalyticsWindowDays", "3"));
@@ -82,6 +82,7 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesStandIn>, IClas
         Assert.Equal(3, days.Count);
         Assert.Equal(days.Sum(d => 100 + d.DayNumber % 50), (int)performance["Impressions"]!);
         Assert.Equal(3, JArray.Parse(await client.GetStringAsync("/api/search-console/performance/top-queries")).Count);
+        Assert.True((bool)JObject.Parse(await client.GetStringAsync("/api/search-console/summary"))["HasMetrics"]!);
     }
 
     [Fact]

@@ -304,7 +304,7 @@ public partial class SearchConsoleDashboardService : ISearchConsoleDashboardServ
             ApiCalls24h = recentCalls.Count,
             ApiErrors24h = recentCalls.Count(x => !x),
 
-            HasMetrics = false,
+            HasMetrics = await _context.Set<SearchMetricDaily>().AnyAsync(x => !x.IsDeleted && x.Engine == engine),
 
             LastInventorySyncAt = lastInventorySyncAt,
             LastInspectAt = items.Max(x => x.CheckedAt),
