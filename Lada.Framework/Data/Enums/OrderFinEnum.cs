@@ -12,7 +12,8 @@ public static class OrderFinEnum
     /// <summary>
     /// Stage of a fee (source, dest, transfer, deduct-COD). The order matters: money is owed by
     /// its holder only while the stage is below the collector's own stage (CashCollectRules), and
-    /// stages above Collected count as handed in.
+    /// stages above Collected count as handed in. Success is HeldByDriver: the money a driver holds
+    /// after his pickup or delivery, until he hands it in.
     /// </summary>
     public enum OrderFeeStage
     {
@@ -35,7 +36,7 @@ public static class OrderFinEnum
         [Description("Yêu cầu thành công")] RequestSuccess = 16,
         [Description("Đã thu tiền")] DaThuTien = 17,
         [Description("Đã nhận tiền, hoàn tất thanh toán")] ReceivedMoneyFinishPay = 18,
-        [Description("Thành công")] Success = 19,
+        Success = HeldByDriver,
         [Description("Hoàn tất")] Done = 20,
         [Description("Đã ghi có cho khách")] CreditedToClient = 21,
         [Description("Đã thanh toán bảng kê")] BillPaid = 22,
@@ -45,7 +46,7 @@ public static class OrderFinEnum
     }
 
     /// <summary>
-    /// Stage of the COD amount; ordered like <see cref="OrderFeeStage"/>.
+    /// Stage of the COD amount; ordered like <see cref="OrderFeeStage"/>, Success is HeldByDriver too.
     /// </summary>
     public enum OrderCodStage
     {
@@ -66,7 +67,7 @@ public static class OrderFinEnum
         [Description("Đối soát đã nhận")] ReconciliationBeReceived = 14,
         [Description("Đã chuyển")] Transferred = 15,
         [Description("Đã ghi có")] Credited = 16,
-        [Description("Thành công")] Success = 17,
+        Success = HeldByDriver,
         [Description("Hoàn tất")] Done = 18,
         [Description("Đã điều chỉnh")] Adjusted = 19,
         [Description("Đã huỷ")] Canceled = 20,

@@ -2,7 +2,8 @@
 -- Delivering/DeliveredFail -> Delivered, SuccessDeliver. Stamps who delivered it, when, at which
 -- agency; the COD (CollectAmount) and a fee the receiver pays (DestFee) that no one has collected yet
 -- are the deliverer's to hold: he is their cashier (and first cashier), collected now at stage
--- Success (OrderCodStage 17, OrderFeeStage 19), which the driver's financial info reads.
+-- HeldByDriver (= Success, OrderCodStage 3, OrderFeeStage 4), which the driver's financial info, his
+-- transfer slip and the liability reports read.
 -- Result codes are those of the Result enum (1 Success, 3 Fail); statuses are OrderStatus /
 -- OrderPhysicalStatus numbers, the track's action an OrderActionType number.
 DROP FUNCTION IF EXISTS SP_UpdateOrderDelivery(integer, integer, text, integer);
@@ -21,12 +22,12 @@ BEGIN
                "DeliveryDate" = now(), "AgencyDeliveredId" = "AgencyId"
          WHERE "Id" = "OrderId";
         UPDATE "OrderFins" SET "CodCashierId" = "PicId", "CodCashierUsername" = "PicUserName",
-               "CodCashierAgencyId" = NULLIF("AgencyId", 0), "CodCollectedTime" = now(), "CodStage" = 17,
+               "CodCashierAgencyId" = NULLIF("AgencyId", 0), "CodCollectedTime" = now(), "CodStage" = 3,
                "OriginalCodCashierId" = coalesce("OriginalCodCashierId", "PicId"),
                "OriginalCodCashierUsername" = coalesce("OriginalCodCashierUsername", "PicUserName")
          WHERE "Id" = "OrderId" AND "CollectAmount" > 0 AND "CodCashierId" = 0;
         UPDATE "OrderFins" SET "DestFeeCashierId" = "PicId", "DestFeeCashierUsername" = "PicUserName",
-               "DestFeeCashierAgencyId" = NULLIF("AgencyId", 0), "DestFeeCollectedTime" = now(), "DestFeeStage" = 19,
+               "DestFeeCashierAgencyId" = NULLIF("AgencyId", 0), "DestFeeCollectedTime" = now(), "DestFeeStage" = 4,
                "OriginalDestFeeCashierId" = coalesce("OriginalDestFeeCashierId", "PicId"),
                "OriginalDestFeeCashierUsername" = coalesce("OriginalDestFeeCashierUsername", "PicUserName")
          WHERE "Id" = "OrderId" AND "DestFee" > 0 AND "DestFeeCashierId" = 0;

@@ -1,8 +1,8 @@
 -- A successful pickup, from the driver app or the operation screen: Processing/PickupFail while
 -- PickingUp/PickupFail -> Shipping, SuccessPickup. Stamps who picked it up, when, at which agency;
 -- a fee the sender pays (SourceFee) that no one has collected yet is the picker's to hold: he is its
--- cashier (and first cashier), collected now at stage Success (OrderFeeStage 19), which the driver's
--- financial info reads.
+-- cashier (and first cashier), collected now at stage HeldByDriver (= Success, OrderFeeStage 4), which
+-- the driver's financial info, his transfer slip and the liability reports read.
 -- Result codes are those of the Result enum (1 Success, 3 Fail); statuses are OrderStatus /
 -- OrderPhysicalStatus numbers, the track's action an OrderActionType number.
 DROP FUNCTION IF EXISTS SP_UpdateOrderPickup(integer, integer, text, integer);
@@ -21,7 +21,7 @@ BEGIN
                "PickupTime" = now(), "AgencyPickedupId" = "AgencyId"
          WHERE "Id" = "OrderId";
         UPDATE "OrderFins" SET "SourceFeeCashierId" = "PicId", "SourceFeeCashierUsername" = "PicUserName",
-               "SourceFeeCashierAgencyId" = NULLIF("AgencyId", 0), "SourceFeeCollectedTime" = now(), "SourceFeeStage" = 19,
+               "SourceFeeCashierAgencyId" = NULLIF("AgencyId", 0), "SourceFeeCollectedTime" = now(), "SourceFeeStage" = 4,
                "OriginalSourceFeeCashierId" = coalesce("OriginalSourceFeeCashierId", "PicId"),
                "OriginalSourceFeeCashierUsername" = coalesce("OriginalSourceFeeCashierUsername", "PicUserName")
          WHERE "Id" = "OrderId" AND "SourceFee" > 0 AND "SourceFeeCashierId" = 0;

@@ -265,7 +265,7 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
     /// <summary>
     /// The operation screen leads an order assigned for pickup through pickup, the delivery hand-out
     /// and delivery; its person in charge then holds the carriage he collected at pickup and the COD
-    /// collected at delivery.
+    /// collected at delivery, which the COD debt report counts as owed to the customer.
     /// </summary>
     [Fact]
     public async Task The_operation_screen_picks_up_and_delivers_and_the_courier_holds_the_money()
@@ -285,6 +285,8 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
         Assert.Equal((OrderWorld.Fee, 200_000m), ((decimal)info["TotalSourceFee"]!, (decimal)info["TotalCollectAmount"]!));
         var listed = (await world.Post("/api/DriverFinance/SearchFinancialOrders", OrderWorld.Page(new { })))["Items"]!.Single();
         Assert.Equal("SourceFee, COD", (string?)listed["CashierType"]);
+        var debt = await world.Post("/api/FinanceReport/CodDebtByCustomer/Search", OrderWorld.Page(new { Keyword = "Khách 1012" }));
+        Assert.Equal(200_000m, (decimal)debt["Items"]!.Single()["TotalCollectAmount"]!);
     }
 
     /// <summary>
