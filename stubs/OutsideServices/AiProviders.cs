@@ -31,6 +31,15 @@ public static class AiProviders
             });
         });
 
+        // The SDK sends its key as a bearer token, other clients as x-api-key; Anthropic takes either.
+        app.MapGet("/api.anthropic.com/v1/models", (HttpRequest request) => string.IsNullOrEmpty(request.Headers["x-api-key"]) && string.IsNullOrEmpty(Ids.Bearer(request))
+            ? Results.Json(new { type = "error", error = new { type = "authentication_error", message = "x-api-key header is required" } }, statusCode: 401)
+            : Results.Json(new
+            {
+                data = new[] { "stand-in-sonnet", "stand-in-haiku" }.Select(id => new { type = "model", id, display_name = id, created_at = "2025-01-01T00:00:00Z" }),
+                has_more = false, first_id = "stand-in-sonnet", last_id = "stand-in-haiku"
+            }));
+
         foreach (var prefix in new[] { "/api.openai.com/v1", "/generativelanguage.googleapis.com/v1beta/openai" })
         {
             app.MapPost(prefix + "/chat/completions", async (HttpRequest request) =>
@@ -110,11 +119,13 @@ public static class AiProviders
         };
     }
 
-    /// <summary>A value of the given JSON schema: strings carry the prompt, numbers 0, lists one item.</summary>
+    /// <summary>A value of the given JSON schema: strings carry the prompt, numbers 0, lists one item, an anyOf its first non-null branch.</summary>
     private static JsonNode? FromSchema(JsonNode schema, string prompt)
     {
         if (schema["enum"] is JsonArray options && options.Count > 0)
             return options[0]?.DeepClone();
+        if (schema["anyOf"] is JsonArray branches && branches.Count > 0)
+            return FromSchema(branches.FirstOrDefault(b => (string?)b?["type"] != "null") ?? branches[0]!, prompt);
         var type = schema["type"] is JsonArray types ? (string?)types.FirstOrDefault(t => (string?)t != "null") : (string?)schema["type"];
         return type switch
         {

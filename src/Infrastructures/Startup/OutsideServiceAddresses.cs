@@ -4,7 +4,8 @@ namespace Soldevel.BackEnd.Infrastructures.Startup;
 
 /// <summary>
 /// Outside services whose addresses the code fixes (maps.googleapis.com in LocationService, the
-/// search console and indexing hosts, Google's OAuth token endpoint in the ads adapter) are reached
+/// search console and indexing hosts, Google's OAuth token endpoint in the ads adapter, Anthropic's
+/// API in the AI provider model sync) are reached
 /// through the setting <c>OutsideServices:BaseAddresses</c>, keyed by the host the code calls, as
 /// <see cref="SocialChatPlatformAddresses"/> does for the messengers: only the scheme, host and port
 /// (and a path prefix of the base) change, on every client of the HTTP client factory.

@@ -249,6 +249,17 @@ public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Contains("Vốn đầu tư ban đầu bao nhiêu?", (string?)answer["Answer"]);
     }
 
+    /// <summary>An Anthropic provider made on screen (no base URL: Anthropic's own) has its models synced from the stand-in.</summary>
+    [Fact]
+    public async Task Anthropic_provider_models_are_synced()
+    {
+        var founder = await FounderAsync();
+        var id = (int)(await PostAsync(founder, "/api/AiProvider/CreateOrUpdate", new { Name = "Claude " + Tag(), ProviderType = "Anthropic", ApiKey = "sk-ant-local-" + Tag(), IsActive = true }))["Id"]!;
+        var sync = await PostAsync(founder, $"/api/AiProvider/SyncModels?id={id}", new { });
+        Assert.True((int)sync["ModelCount"]! == 2, sync.ToString());
+        Assert.All(await GetAsync(founder, $"/api/AiProvider/GetModels?id={id}"), m => Assert.Equal("anthropic", (string?)m["OwnedBy"]));
+    }
+
     /// <summary>A section made through the API holds content blocks, and a PDF uploaded to it is listed as a document.</summary>
     [Fact]
     public async Task Portal_section_holds_blocks_and_documents()
