@@ -3,7 +3,7 @@ namespace Lada.Framework.Infrastructures.Helpers;
 /// <summary>
 /// Normal forms of the site's addresses for redirect rules and URL lookups: a path starts with
 /// "/", has no query, fragment or trailing slash, and is compared without regard to case.
-/// A target may also be given as an absolute http(s) URL of the site, which is cut to its path.
+/// A target may also be an absolute http(s) URL.
 /// </summary>
 public static class UrlRedirectHelper
 {
@@ -28,10 +28,7 @@ public static class UrlRedirectHelper
         return true;
     }
 
-    /// <summary>
-    /// A target: a site path (normalised) with its query; an absolute http(s) URL gives its path and
-    /// query, as the callers compare it with the site's paths or put the site's base address before it.
-    /// </summary>
+    /// <summary>A target: a site path (normalised) or an absolute http(s) URL (kept as given, trimmed).</summary>
     public static bool TryNormalizeToUrl(string? input, out string url, out string error)
     {
         url = string.Empty;
@@ -42,7 +39,7 @@ public static class UrlRedirectHelper
         if (HasUnsafeCharacters(value)) { error = "Địa chỉ đích chứa ký tự không hợp lệ."; return false; }
         if (IsAbsoluteHttp(value, out var uri))
         {
-            url = NormalizeLookupPath(uri!.AbsolutePath) + uri.Query;
+            url = uri!.GetLeftPart(UriPartial.Authority) + NormalizeLookupPath(uri.AbsolutePath) + uri.Query;
             return true;
         }
         if (!value.StartsWith('/') || value.StartsWith("//"))

@@ -330,7 +330,9 @@ namespace Soldevel.BackEnd.Infrastructures.Mcp
             // 1) enum: giá trị đã là snake_case (nhờ JsonStringEnumConverter + policy). snake_name = Description
             if (type.IsEnum && obj.ContainsKey("enum") && !obj.ContainsKey("description"))
             {
-                string members = string.Join("; ", Enum.GetNames(type)
+                // An alias (DRAFTED = Drafted) has the same snake_case name: each name is listed once.
+                obj["enum"] = new JsonArray(obj["enum"].AsArray().DistinctBy(v => v?.ToJsonString()).Select(v => v?.DeepClone()).ToArray());
+                string members = string.Join("; ", Enum.GetNames(type).DistinctBy(ToSnakeCase)
                     .Select(n =>
                     {
                         string desc = type.GetField(n)?.GetCustomAttribute<DescriptionAttribute>()?.Description;
@@ -510,7 +512,7 @@ namespace Soldevel.BackEnd.Infrastructures.Mcp
 
             private static string AllowedValues(Type enumType)
             {
-                return string.Join(", ", Enum.GetNames(enumType).Select(ToSnakeCase));
+                return string.Join(", ", Enum.GetNames(enumType).Select(ToSnakeCase).Distinct());
             }
         }
 

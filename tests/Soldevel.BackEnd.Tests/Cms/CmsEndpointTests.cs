@@ -58,6 +58,15 @@ public class CmsEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     }
 
     [Fact]
+    public async Task A_redirect_off_the_site_keeps_its_whole_address()
+    {
+        var (client, _) = await LogInAsync(host, "cms.redirect.off");
+        var saved = await ReadAsync(await client.PostAsJsonAsync("/api/url-redirect/create-or-update", new { FromPath = "/lien-he-zalo", ToUrl = "https://zalo.me/soldevel", StatusCode = 302, IsEnabled = true }));
+        var rule = await ReadAsync(await client.GetAsync($"/api/url-redirect/get-by-id?id={(int)saved["Id"]!}"));
+        Assert.Equal("https://zalo.me/soldevel", (string?)rule["ToUrl"]);
+    }
+
+    [Fact]
     public async Task The_search_console_summary_counts_the_inventory_and_answers_when_it_is_empty()
     {
         var (client, _) = await LogInAsync(host, "cms.console");

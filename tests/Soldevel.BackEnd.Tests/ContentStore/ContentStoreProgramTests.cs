@@ -157,7 +157,18 @@ public class ContentStoreProgramTests(ProgramHost host) : IClassFixture<ProgramH
         var client = await FounderClientAsync(host, "cs-founder3", "0900002903");
         await PostAsync(client, "/api/ContentTopic/Create", new[] { new { TopicCode = "W8-01", CategoryL2 = "A2", Title = "Cước gửi hàng Bắc Nam", WeekNo = 8, PageType = ContentPageType.Pillar } });
         await PostAsync(client, "/api/ContentTopic/UpdateStatus", new { TopicCode = "W8-01", Status = ContentTopicStatus.Queued });
-        var assistantId = await McpUserAsync(host, "tro-ly-token", "0900002905");
+        var CallAsync = await McpCallerAsync(client, "tro-ly-token", "0900002905");
+        Assert.Contains("\"serverInfo\"", await CallAsync("""{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"test","version":"1"}}}"""));
+
+        // The writing round's first call gives no status: the tool's default is queued.
+        var listed = await CallAsync("""{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"list_topics","arguments":{}}}""");
+        Assert.Contains("W8-01", listed);
+    }
+
+    /// <summary>An access token issued on the screen to a new assistant, the MCP turned on; returns a call to the MCP endpoint with that token.</summary>
+    private async Task<Func<string, Task<string>>> McpCallerAsync(HttpClient client, string assistant, string phone)
+    {
+        var assistantId = await McpUserAsync(host, assistant, phone);
         var issued = await PostAsync(client, "/api/ContentAccessToken/Create", new { UserId = assistantId, Name = "trợ lý viết", Scopes = new[] { "content:read" }, ExpiresInDays = 30 });
         Assert.True((bool)issued["Success"]!, issued.ToString());
         var plain = (string)issued["Data"]!["PlainToken"]!;
@@ -166,7 +177,7 @@ public class ContentStoreProgramTests(ProgramHost host) : IClassFixture<ProgramH
         await PostAsync(client, "/api/AppConfig/CreateOrUpdate", new { Key = "ContentStore.McpIpWhitelistEnabled", Value = "false", Description = "tắt" });
 
         var mcp = host.CreateClient();
-        async Task<string> CallAsync(string json)
+        return async json =>
         {
             using var request = new HttpRequestMessage(HttpMethod.Post, "/mcp") { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
             request.Headers.Authorization = new("Bearer", plain);
@@ -176,12 +187,19 @@ public class ContentStoreProgramTests(ProgramHost host) : IClassFixture<ProgramH
             var body = await response.Content.ReadAsStringAsync();
             Assert.True(response.StatusCode == HttpStatusCode.OK, $"{(int)response.StatusCode} {body}");
             return body;
-        }
-        Assert.Contains("\"serverInfo\"", await CallAsync("""{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"test","version":"1"}}}"""));
+        };
+    }
 
-        // The writing round's first call gives no status: the tool's default is queued.
-        var listed = await CallAsync("""{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"list_topics","arguments":{}}}""");
-        Assert.Contains("W8-01", listed);
+    [Fact]
+    public async Task The_MCP_tool_schemas_and_refusals_name_each_enum_value_once()
+    {
+        var call = await McpCallerAsync(await FounderClientAsync(host, "cs-founder10", "0900002915"), "tro-ly-schema", "0900002916");
+        var tools = JObject.Parse(Regex.Match(await call("""{"jsonrpc":"2.0","id":1,"method":"tools/list"}"""), "data: (.+)").Groups[1].Value);
+        var enums = tools.SelectTokens("$..enum").ToList();
+        Assert.NotEmpty(enums);
+        Assert.All(enums, e => Assert.Equal(e.Select(v => v.ToString()).Distinct().Count(), e.Count()));
+        var refused = await call("""{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"list_topics","arguments":{"status":"xyz"}}}""");
+        Assert.Contains("unused, queued, drafted, published, deprecated", refused);
     }
 
     [Fact]

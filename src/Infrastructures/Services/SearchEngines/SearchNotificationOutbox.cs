@@ -117,9 +117,9 @@ public class SearchNotificationOutbox : ISearchNotificationOutbox
                 cancellationToken);
         }
 
-        // The base address is added in front of normalizedPath. This assumes TryNormalizeToUrl
-        // returns a path-only value.
-        string target = baseUrl.TrimEnd('/') + normalizedPath;
+        // TryNormalizeToUrl keeps an absolute URL whole, so the base address is added in front of
+        // normalizedPath only when it is a path.
+        string target = normalizedPath.StartsWith('/') ? baseUrl.TrimEnd('/') + normalizedPath : normalizedPath;
 
         SearchUrlNotification row = NewRow(target, type, DateTimeHelper.CurrentTime());
         row.Status = SearchNotificationStatus.Pending;
