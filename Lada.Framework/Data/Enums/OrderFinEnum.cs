@@ -74,16 +74,14 @@ public static class OrderFinEnum
     }
 
     /// <summary>
-    /// Who pays the carriage and how. Names that mean the same payer (Source, SourceFee, Sender)
-    /// are aliases. CodDeductFee is 5: payment reports leave those orders out by that number.
+    /// Who pays the carriage and how. Names that mean the same payer are aliases: Source,
+    /// SourceFee, Sender and SENDER are SenderPayShip (9), All is SenderPayFullAll (10), the
+    /// values the collection flow writes. CodDeductFee is 5: payment reports leave those orders
+    /// out by that number.
     /// </summary>
     public enum PayFeeType
     {
         [Description("Không")] None = 0,
-        [Description("Người gửi trả")] Source = 1,
-        SourceFee = Source,
-        Sender = Source,
-        SENDER = Source,
         [Description("Người nhận trả")] Dest = 2,
         DestFee = Dest,
         Receiver = Dest,
@@ -98,7 +96,12 @@ public static class OrderFinEnum
         [Description("Khác")] Other = 7,
         [Description("Thu ở đầu nhận, thủ quỹ đầu gửi")] DestCashierSource = 8,
         [Description("Người gửi trả cước vận chuyển")] SenderPayShip = 9,
+        Source = SenderPayShip,
+        SourceFee = SenderPayShip,
+        Sender = SenderPayShip,
+        SENDER = SenderPayShip,
         [Description("Người gửi trả toàn bộ")] SenderPayFullAll = 10,
+        All = SenderPayFullAll,
         [Description("Thanh toán bên ngoài")] ExternalPayFee = 11,
         [Description("Công nợ cước")] ArOrderFee = 12,
         [Description("Thu hộ")] CollectionFee = 13,
@@ -107,7 +110,6 @@ public static class OrderFinEnum
         [Description("Người nhận trả cước")] ReceiverPaysCarriage = 16,
         [Description("Người nhận trả cước kèm COD")] ReceiverPaysCarriageAndCod = 17,
         [Description("Công ty trả")] ByCompany = 18,
-        [Description("Tất cả")] All = 19,
     }
 
     /// <summary>

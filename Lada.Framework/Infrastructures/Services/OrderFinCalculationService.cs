@@ -42,7 +42,6 @@ public class OrderFinCalculationService : IOrderFinCalculationService
     {
         switch (payFeeType)
         {
-            case PayFeeType.Source:
             case PayFeeType.SenderPayShip:
             case PayFeeType.SenderPayFullAll:
             case PayFeeType.CollectFromSender:

@@ -1,5 +1,5 @@
 -- The orders of one customer a transfer payment bill can take, as the bill creation checks them: live
--- orders whose sender pays (OrderFins.PayFeeType 1) a fee owed as debt (TransferFeeStage 3), with a
+-- orders whose sender pays (OrderFins.PayFeeType 9) a fee owed as debt (TransferFeeStage 3), with a
 -- fee (TransferFee or TotalFee > 0), in a status the bill accepts (OrderOps.Status 42,45,44,37,36,24,13,
 -- 43,10,56,41,60) and on no draft bill (TransferPaymentBills.Status 0). TransferFeeAmount is the
 -- TransferFee, else the TotalFee; sender and receiver from the pickup (1) and delivery (2) addresses.
@@ -25,7 +25,7 @@ LANGUAGE sql STABLE AS $$
      WHERE o."CustomerId" = $1 AND NOT o."IsDeleted"
        AND op."Status" IN (42, 45, 44, 37, 36, 24, 13, 43, 10, 56, 41, 60)
        AND (f."TransferFee" > 0 OR f."TotalFee" > 0)
-       AND f."PayFeeType" = 1 AND f."TransferFeeStage" = 3
+       AND f."PayFeeType" = 9 AND f."TransferFeeStage" = 3
        AND NOT EXISTS (SELECT 1 FROM "TransferPaymentBillOrders" bo JOIN "TransferPaymentBills" b ON b."Id" = bo."TransferPaymentBillId"
                         WHERE bo."OrderId" = o."Id" AND NOT bo."IsDeleted" AND NOT b."IsDeleted" AND b."Status" = 0)
      ORDER BY o."CreatedTime", o."Id"

@@ -27,7 +27,7 @@ LANGUAGE sql STABLE AS $$
          WHERE NOT o."IsDeleted"
            AND op."Status" IN (42, 45, 44, 37, 36, 24, 13, 43, 10, 56, 41, 60)
            AND (f."TransferFee" > 0 OR f."TotalFee" > 0)
-           AND f."PayFeeType" = 1 AND f."TransferFeeStage" = 3
+           AND f."PayFeeType" = 9 AND f."TransferFeeStage" = 3
            AND NOT EXISTS (SELECT 1 FROM "TransferPaymentBillOrders" bo JOIN "TransferPaymentBills" b ON b."Id" = bo."TransferPaymentBillId"
                             WHERE bo."OrderId" = o."Id" AND NOT bo."IsDeleted" AND NOT b."IsDeleted" AND b."Status" = 0)
            AND (p.sale_id IS NULL OR c."ManagerId" = p.sale_id)

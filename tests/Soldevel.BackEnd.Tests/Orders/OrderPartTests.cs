@@ -288,8 +288,8 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
     }
 
     /// <summary>
-    /// A fee the receiver pays, collected by the courier at delivery, grows the cash flow's fee line
-    /// and its fee detail alike.
+    /// A fee the receiver pays, collected by the courier at delivery, and a fee the sender pays (the
+    /// default type), collected at pickup, grow the cash flow's fee line and its fee detail alike.
     /// </summary>
     [Fact]
     public async Task A_fee_collected_at_delivery_is_in_the_cash_flow_and_its_fee_detail()
@@ -306,8 +306,11 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
         await world.PostForm("/api/DriverOrderOps/Pickup", new() { ["Id"] = orderId.ToString() });
         await world.Post($"/api/Deploy/Assign?deployType={(int)DeployType.Delivery}", new { OrderIds = new[] { orderId }, UserId = world.BossId });
         Assert.Equal(1, (int)(await world.PostForm("/api/DriverOrderOps/Delivery", new() { ["Id"] = orderId.ToString() }))["Result"]!);
+        var senderPays = await world.CreateOrderAsync("fee-inflow-sender");
+        await world.Post("/api/Deploy/AssignPickup", new { OrderIds = new[] { senderPays }, UserId = world.BossId });
+        await world.PostForm("/api/DriverOrderOps/Pickup", new() { ["Id"] = senderPays.ToString() });
         var after = await FeesAsync();
-        Assert.Equal((OrderWorld.Fee, OrderWorld.Fee), (after.Line - before.Line, after.Detail - before.Detail));
+        Assert.Equal((2 * OrderWorld.Fee, 2 * OrderWorld.Fee), (after.Line - before.Line, after.Detail - before.Detail));
     }
 
     /// <summary>
