@@ -3,6 +3,7 @@ using Hangfire;
 using Hangfire.PostgreSql;
 using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Query;
 using Npgsql;
 using Soldevel.BackEnd.Infrastructures.Services.Notifications;
 
@@ -40,6 +41,7 @@ public static class DatabaseProvider
         IConfiguration configuration, string connectionString)
         => IsPostgreSql(configuration)
             ? options.UseNpgsql(connectionString, b => b.MigrationsAssembly(MigrationsAssembly))
+                .ReplaceService<IMemberTranslatorProvider, BusinessZoneMemberTranslatorProvider>()
             : options.UseSqlServer(connectionString, b => b.MigrationsAssembly(MigrationsAssembly));
 
     /// <summary>
@@ -50,6 +52,7 @@ public static class DatabaseProvider
         System.Data.Common.DbConnection connection) where TContext : DbContext
         => connection is NpgsqlConnection
             ? options.UseNpgsql(connection, b => b.MigrationsAssembly(MigrationsAssembly))
+                .ReplaceService<IMemberTranslatorProvider, BusinessZoneMemberTranslatorProvider>()
             : options.UseSqlServer(connection, b => b.MigrationsAssembly(MigrationsAssembly));
 
     public static IDbConnection CreateConnection(IConfiguration configuration, string connectionString)

@@ -458,5 +458,37 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"/api/Reconciliation/UploadTransferProof/{int.MaxValue}", Proofs("ck3.png"))).StatusCode);
     }
 
+    /// <summary>A bank and a fuel card statement imported a second time add nothing: their rows' day and minute are read in +07.</summary>
+    [Fact]
+    public async Task A_statement_imported_twice_stores_its_rows_once()
+    {
+        var client = await LogInAsync("fin_stmt2");
+        var tcb = (int)(await ReadAsync(await Post(client, "/api/Bank/Create", new { BankCode = "Techcombank", FullName = "Ngân hàng Kỹ Thương", BrandName = "Techcombank" })))["Key"]!;
+        await ReadAsync(await Post(client, "/api/BankAccount/CreateOrUpdate", new { BankId = tcb, AccountName = "CTY SAO KE", AccountNumber = "1903222444" }));
+        var accountId = (int)(await ReadAsync(await client.GetAsync("/api/BankAccount/GetActiveAccounts"))).Single(a => (string?)a["AccountNumber"] == "1903222444")["Id"]!;
+        await ReadAsync(await Post(client, "/api/FuelCard/CreateOrUpdate", new { CardNumber = "FC-TWICE-1", CardholderName = "Lê Hai Lần" }));
+        var cardId = (int)(await ReadAsync(await Post(client, "/api/FuelCard/Search", Search(new { Keyword = "FC-TWICE" }))))["Items"]![0]!["Id"]!;
+
+        static ByteArrayContent Sheet(params string[][] rows)
+        {
+            using var package = new OfficeOpenXml.ExcelPackage();
+            var cells = package.Workbook.Worksheets.Add("Sao kê").Cells;
+            for (var r = 0; r < rows.Length; r++)
+                for (var c = 0; c < rows[r].Length; c++) cells[r + 1, c + 1].Value = rows[r][c];
+            return new ByteArrayContent(package.GetAsByteArray());
+        }
+        async Task<JToken> Import(string url, string field, ByteArrayContent sheet, string idField, int id)
+            => await ReadAsync(await client.PostAsync(url, new MultipartFormDataContent { { new StringContent(id.ToString()), idField }, { sheet, field, "sao-ke.xlsx" } }));
+        for (var run = 1; run <= 2; run++)
+        {
+            var bank = await Import("/api/BankAccount/ImportStatement", "ExcelFile", Sheet(["Ngày", "Mô tả", "Mã GD", "Nợ", "Có", "Số dư"],
+                ["13/12/2026", "Chuyen khoan", "FT-2X-1", "", "1,000,000", "1,000,000"], ["14/12/2026", "Thanh toan phi", "FT-2X-2", "50,000", "", "950,000"]), "BankAccountId", accountId);
+            var fuel = await Import("/api/FuelCard/ImportStatement", "File", Sheet(["Số thẻ", "Thời gian giao dịch", "Số tiền"],
+                ["FC-TWICE-1", "14/12/2026 10:30", "-1,200,000"], ["FC-TWICE-1", "14/12/2026 18:45", "-800,000"]), "FuelCardId", cardId);
+            Assert.Equal(run == 1 ? (2, 2, 0) : (0, 0, 2), ((int)bank["ProcessedRows"]!, (int)fuel["ProcessedRows"]!, (int)fuel["DuplicateRows"]!));
+            if (run == 2) Assert.All(bank["ErrorMessages"]!, m => Assert.Contains("Giao dịch đã tồn tại", (string?)m));
+        }
+    }
+
     private const string OnePixelPng = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";
 }

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Newtonsoft.Json.Linq;
 using Soldevel.BackEnd.Infrastructures.Jobs;
 using Soldevel.BackEnd.Infrastructures.Services.Promotions;
 using Soldevel.BackEnd.Infrastructures.Services.Trucks;
@@ -43,5 +44,30 @@ public class BackgroundJobTests(ProgramHost host) : IClassFixture<ProgramHost>
         var logs = await db.Set<VatInvoiceSyncLog>().AsNoTracking().Where(l => l.SyncType == "Auto").ToListAsync();
         Assert.Equal(new[] { 1, 2 }, logs.Select(l => l.InvoiceDirection).OrderBy(d => d).ToArray());
         Assert.All(logs, l => Assert.Equal("Failed", l.Status));
+    }
+
+    /// <summary>A job run from HangfireJob leaves Hangfire's queue, and its times and duration read as they were.</summary>
+    [Fact]
+    public async Task A_job_that_ran_leaves_the_queue_and_shows_its_own_times()
+    {
+        var client = (await HostedFounder.LogInAsync(host, "jobs_queue")).Client;
+        var started = DateTimeOffset.Now;
+        await HostedFounder.ReadAsync(await client.PostAsync("/api/HangfireJob/Recurring/Trigger?id=notification-cleanup", null));
+        var jobId = (string)(await HostedFounder.ReadAsync(await client.GetAsync("/api/HangfireJob/Recurring"))).Single(r => (string?)r["Id"] == "notification-cleanup")["LastJobId"]!;
+        JToken overview;
+        JToken? succeeded;
+        var waited = 0;
+        do
+        {
+            await Task.Delay(500);
+            overview = await HostedFounder.ReadAsync(await client.GetAsync("/api/HangfireJob/Overview"));
+            succeeded = (await HostedFounder.ReadAsync(await client.GetAsync("/api/HangfireJob/Jobs?state=Succeeded&count=50")))["Items"]!.SingleOrDefault(j => (string?)j["Id"] == jobId);
+        } while ((succeeded == null || overview["QueueList"]!.Sum(q => (int)q["Fetched"]!) > 0) && ++waited < 40);
+        Assert.NotNull(succeeded);
+        Assert.Equal(0, overview["QueueList"]!.Sum(q => (int)q["Fetched"]!));
+        Assert.InRange((long)succeeded["DurationMs"]!, 0, 60_000);
+        var now = DateTimeOffset.Now;
+        Assert.InRange((DateTimeOffset)(await HostedFounder.ReadAsync(await client.GetAsync($"/api/HangfireJob/Jobs/Detail?id={jobId}")))["CreatedAt"]!, started.AddSeconds(-5), now);
+        Assert.Contains(overview["ServerList"]!, s => (DateTimeOffset)s["Heartbeat"]! > now.AddMinutes(-1) && (DateTimeOffset)s["Heartbeat"]! <= now);
     }
 }

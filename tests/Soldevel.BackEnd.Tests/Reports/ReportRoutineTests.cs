@@ -168,6 +168,24 @@ public class ReportRoutineTests : IClassFixture<ProgramHost>
         Assert.Contains(600_000m, cells.Where(v => v is double or decimal).Select(Convert.ToDecimal));
     }
 
+    /// <summary>A refill made at 06:00 (+07), before UTC's day turns, is listed on its own day.</summary>
+    [Fact]
+    public async Task A_refill_made_before_seven_in_the_morning_is_listed_on_its_own_day()
+    {
+        var (client, _) = await LoginAsync("rev7", "0900000107");
+        var agency = await AddAsync(new Agency { Code = "BC-DS7", Name = "Bưu cục Sáng", AgencyType = AgencyType.PickUpAndDelivery });
+        var truck = await AddAsync(new Truck { LicensePlate = "29C-777.07", Brand = "Hino", Model = "300", AgencyId = agency.Id });
+        var at = new DateTimeOffset(2026, 3, 15, 6, 0, 0, TimeSpan.FromHours(7));
+        var form = new MultipartFormDataContent { { new ByteArrayContent(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==")), "Files", "bill.png" } };
+        foreach (var (name, value) in new[] { ("TruckId", $"{truck.Id}"), ("CurrentOdo", "1000"), ("PreviousOdo", "0"), ("Amount", "500000"),
+                     ("UnitPrice", "25000"), ("RefillTime", at.ToString("o")), ("PaymentMethod", "1"), ("MediaTypes", "1") })
+            form.Add(new StringContent(value), name);
+        Assert.Equal(1, (int)JObject.Parse(await (await client.PostAsync("/api/FuelCard/CreateOrUpdateRefill", form)).Content.ReadAsStringAsync())["Result"]!);
+
+        var day = (await PostAsync(client, "/api/FuelRefillReport/GetByDate", new { StartDate = at, EndDate = at, TruckIds = new[] { truck.Id }, Statuses = new[] { 0 } }))["Items"]!.Single();
+        Assert.Equal((new DateTime(2026, 3, 15), 500_000m), ((DateTime)day["RefillDate"]!, (decimal)day["TotalActualAmount"]!));
+    }
+
     [Fact]
     public async Task Kpi_actuals_of_a_sale_count_its_revenue_orders_and_active_customers()
     {

@@ -65,7 +65,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Settings
                     WorkersCount = s.WorkersCount,
                     Queues = string.Join(", ", s.Queues ?? Array.Empty<string>()),
                     StartedAt = ToVietnamTime(s.StartedAt),
-                    Heartbeat = ToVietnamTime(s.Heartbeat)
+                    // Hangfire.PostgreSql stamps the heartbeat with the database's NOW(), which Npgsql's
+                    // legacy timestamps hand back as local time (SQL Server's comes as UTC).
+                    Heartbeat = ToVietnamTime(s.Heartbeat?.Kind == DateTimeKind.Local ? s.Heartbeat.Value.ToUniversalTime() : s.Heartbeat)
                 })
                 .OrderBy(s => s.Name)
                 .ToList();
