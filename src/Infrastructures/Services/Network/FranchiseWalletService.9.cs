@@ -65,9 +65,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             };
             // Summing as decimal? lets an office with no matching entries yield null, turned into
             // 0 instead of failing.
-            item.Balance = await agencyEntries.Where(e => !e.IsInformational && (e.Status == WalletEntryStatus.Posted || e.Status == WalletEntryStatus.Settled ||
-                e.Status == WalletEntryStatus.Withdrawn || e.Status == WalletEntryStatus.Adjusted)).SumAsync(e => (decimal?)e.Amount) ?? 0m;
-            item.ProvisionalTotal = await agencyEntries.Where(e => !e.IsInformational && e.Status == WalletEntryStatus.Pending).SumAsync(e => (decimal?)e.Amount) ?? 0m;
+            item.Balance = await agencyEntries.Where(CountsPosted).SumAsync(e => (decimal?)e.Amount) ?? 0m;
+            item.ProvisionalTotal = await agencyEntries.Where(CountsProvisional).SumAsync(e => (decimal?)e.Amount) ?? 0m;
             // Pending adjustments are not filtered on IsInformational, unlike the balance and
             // provisional totals.
             item.PendingAdjustmentTotal = await agencyEntries.Where(e => e.Status == WalletEntryStatus.PendingAdjustment).SumAsync(e => (decimal?)e.Amount) ?? 0m;

@@ -101,7 +101,7 @@ public partial class FranchiseWalletService : IFranchiseWalletService
 
     // ----- đọc -----
 
-    /// <summary>What the summary counts as posted (in the balance) and as provisional (pending, outside it).</summary>
+    /// <summary>What the summary, the wallet list and the entry search count as posted (in the balance) and as provisional (pending, outside it).</summary>
     private static readonly System.Linq.Expressions.Expression<Func<FranchiseWalletEntry, bool>> CountsPosted = e => !e.IsInformational
         && (e.Status == WalletEntryStatus.Posted || e.Status == WalletEntryStatus.Settled || e.Status == WalletEntryStatus.Withdrawn || e.Status == WalletEntryStatus.Adjusted);
     private static readonly System.Linq.Expressions.Expression<Func<FranchiseWalletEntry, bool>> CountsProvisional = e => !e.IsInformational && e.Status == WalletEntryStatus.Pending;
