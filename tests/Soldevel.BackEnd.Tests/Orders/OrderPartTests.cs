@@ -19,6 +19,12 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
     private static async Task<JToken> OrderAsync(OrderWorld world, int orderId)
         => (await world.Post("/api/Order/Search", OrderWorld.Page(new { world.CustomerId })))["Items"]!.Single(i => (int)i["Id"]! == orderId);
 
+    /// <summary>The cash flow's fee line and its fee detail total, for the days from..to.</summary>
+    private static async Task<(decimal Line, decimal Detail)> FeesAsync(OrderWorld world, DateTimeOffset from, DateTimeOffset to) => (
+        (await world.Post("/api/FinanceReport/CashFlow", new { StartDate = from, EndDate = to, ViewMode = "daily" }))["Inflows"]!
+            .Where(l => (string?)l["Category"] == "Fee").Sum(l => (decimal)l["TotalAmount"]!),
+        (decimal)(await world.Get($"/api/FinanceReport/CashFlow/FeeDetail?startDate={from:yyyy-MM-dd}&endDate={to:yyyy-MM-dd}"))["TotalAmount"]!);
+
     /// <summary>
     /// A customer without a login account orders; the order is priced from its price list, keeps
     /// its charge weight and is stored New; it is cancelled once, restored once, and a refused
@@ -298,11 +304,7 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
     {
         var world = await OrderWorld.CreateAsync(host, "1014");
         var (from, to) = (DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now);
-        async Task<(decimal Line, decimal Detail)> FeesAsync() => (
-            (await world.Post("/api/FinanceReport/CashFlow", new { StartDate = from, EndDate = to, ViewMode = "daily" }))["Inflows"]!
-                .Where(l => (string?)l["Category"] == "Fee").Sum(l => (decimal)l["TotalAmount"]!),
-            (decimal)(await world.Get($"/api/FinanceReport/CashFlow/FeeDetail?startDate={from:yyyy-MM-dd}&endDate={to:yyyy-MM-dd}"))["TotalAmount"]!);
-        var before = await FeesAsync();
+        var before = await FeesAsync(world, from, to);
         var orderId = await world.CreateOrderAsync("fee-inflow", payFeeType: (int)OrderFinEnum.PayFeeType.Receiver);
         await world.Post("/api/Deploy/AssignPickup", new { OrderIds = new[] { orderId }, UserId = world.BossId });
         await world.PostForm("/api/DriverOrderOps/Pickup", new() { ["Id"] = orderId.ToString() });
@@ -311,8 +313,25 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
         var senderPays = await world.CreateOrderAsync("fee-inflow-sender");
         await world.Post("/api/Deploy/AssignPickup", new { OrderIds = new[] { senderPays }, UserId = world.BossId });
         await world.PostForm("/api/DriverOrderOps/Pickup", new() { ["Id"] = senderPays.ToString() });
-        var after = await FeesAsync();
+        var after = await FeesAsync(world, from, to);
         Assert.Equal((2 * OrderWorld.Fee, 2 * OrderWorld.Fee), (after.Line - before.Line, after.Detail - before.Detail));
+    }
+
+    /// <summary>
+    /// A fee paid by transfer (PayFeeType 3), collected through a customer slip, moves the cash
+    /// flow's fee line as it moves its fee detail, which lists no line for that type.
+    /// </summary>
+    [Fact]
+    public async Task A_fee_paid_by_transfer_through_a_slip_moves_the_fee_line_as_its_fee_detail()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1015");
+        var (from, to) = (DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now);
+        var before = await FeesAsync(world, from, to);
+        var orderId = await world.CreateOrderAsync("fee-transfer", payFeeType: (int)OrderFinEnum.PayFeeType.Transfer);
+        var slip = await world.PostForm("/api/CustomerReconciliationSlip/Create", new() { ["CustomerId"] = world.CustomerId.ToString(), ["OrderIds"] = orderId.ToString() });
+        await world.Post("/api/CustomerReconciliationSlip/Complete", new { Id = (int)slip["Id"]! });
+        var after = await FeesAsync(world, from, to);
+        Assert.Equal(after.Detail - before.Detail, after.Line - before.Line);
     }
 
     /// <summary>
