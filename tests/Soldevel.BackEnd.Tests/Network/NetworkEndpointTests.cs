@@ -390,6 +390,20 @@ public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
             (decimal)found["PostedTotalInFilter"]!, (decimal)found["ProvisionalTotalInFilter"]!));
     }
 
+    /// <summary>A date-only "to" date is its whole day: a search from and to today finds and totals today's approved adjustment.</summary>
+    [Fact]
+    public async Task Franchise_wallet_entry_search_keeps_the_whole_to_day()
+    {
+        var founder = await FounderAsync();
+        var agencyId = await AgencyAsync(AgencyType.Franchise);
+        await PostAsync(founder, "/api/FranchiseWallet/wallets/enable", new { AgencyId = agencyId });
+        var adjustment = await PostAsync(founder, "/api/FranchiseWallet/adjustments", new { AgencyId = agencyId, EntryType = WalletEntryType.Adjustment, Amount = 70_000, Reason = "Thưởng" });
+        await PostAsync(await FounderAsync(), $"/api/FranchiseWallet/adjustments/{(long)adjustment["Data"]!["Id"]!}/approve", new { });
+        var today = DateTimeOffset.Now.ToOffset(TimeSpan.FromHours(7)).ToString("yyyy-MM-dd");
+        var found = await PostAsync(founder, "/api/FranchiseWallet/entries/search", new { Search = new { PredicateObject = new { agencyId, fromDate = today, toDate = today } } });
+        Assert.Equal((1, 70_000m), ((int)found["TotalRecord"]!, (decimal)found["PostedTotalInFilter"]!));
+    }
+
     [Fact]
     public async Task Internal_price_suggests_the_configured_code_pattern()
     {

@@ -144,7 +144,10 @@ public sealed record FranchiseWalletEntrySearch(
             number("eventType") is { } e ? (Lada.Framework.Data.Domains.Network.WalletEventType)e : null,
             number("status") is { } s ? (Lada.Framework.Data.Domains.Network.WalletEntryStatus)s : null,
             date("fromDate") ?? date("from"),
-            date("toDate") ?? date("to"));
+            // A "to" date is its whole day in +7, as the lead and access-code searches read it: the
+            // bound is that day's last moment, which the search keeps with EventAt <= ToDate.
+            (FranchiseLeadSearchFilter.Date(predicate, "toDate") ?? FranchiseLeadSearchFilter.Date(predicate, "to")) is { } to
+                ? new DateTimeOffset(to.AddDays(1), TimeSpan.FromHours(7)).AddTicks(-1) : null);
         return search == new FranchiseWalletEntrySearch(null, null, null, null, null) ? null : search;
     }
 }
