@@ -161,6 +161,17 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     }
 
     [Fact]
+    public async Task A_shift_still_open_adds_no_hours_to_the_attendance_detail_of_its_month()
+    {
+        var (client, userId) = await LogInAsync(host, "hr.openshift");
+        await ReadAsync(await client.PostAsJsonAsync("/api/Attendance/CreateOrUpdateManual", new
+        { UserId = userId, CheckInTime = "2027-03-02T06:00:00+07:00", CheckOutTime = "2027-03-02T20:00:00+07:00" }));
+        await ReadAsync(await client.PostAsJsonAsync("/api/Attendance/CreateOrUpdateManual", new { UserId = userId, CheckInTime = "2027-03-05T08:00:00+07:00" }));
+        var detail = await ReadAsync(await client.GetAsync($"/api/Attendance/GetUserAttendanceDetail?month=3&year=2027&userId={userId}"));
+        Assert.Equal([1m, 0m], detail.Select(d => (decimal)d["Hours"]!));
+    }
+
+    [Fact]
     public async Task Holidays_leave_and_deposits_follow_what_was_entered()
     {
         var (client, userId) = await LogInAsync(host, "hr.leave");

@@ -168,7 +168,7 @@ public partial class AttendanceService : IAttendanceService
              .Select(g => new AttendanceDetailItem
              {
                  Day = g.Key,
-                 Hours = g.Sum(s => AttendanceFormulas.CalculateOvertimeKips((s.CheckOutTime!.Value - s.CheckInTime).TotalHours))
+                 Hours = g.Where(s => s.CheckOutTime.HasValue).Sum(s => AttendanceFormulas.CalculateOvertimeKips((s.CheckOutTime!.Value - s.CheckInTime).TotalHours))
              });
 
         return result.ToList();
