@@ -20,11 +20,15 @@ public static class DriverActiveOrderFilter
     private static readonly OrderPhysicalStatus[] ReturnStatuses =
         { OrderPhysicalStatus.ReturnPending, OrderPhysicalStatus.ReturnFail };
 
+    // A return stays physically ReturnPending once taken (Returning); it is in hand only while
+    // not yet taken, as the driver dashboard's to-return count takes it.
+    private static readonly OrderStatus[] ReturnNotTakenStatuses =
+        { OrderStatus.ReturnedFail, OrderStatus.ReturningFail };
+
     private static readonly OrderPhysicalStatus[] ActiveStatuses =
         PickupStatuses.Concat(DeliveryStatuses).Concat(ReturnStatuses).ToArray();
 
-    public static Expression<Func<OrderOps, bool>> IsActive { get; } =
-        o => ActiveStatuses.Contains(o.PhysicalStatus);
+    public static Expression<Func<OrderOps, bool>> IsActive { get; } = In(ActiveStatuses);
 
     /// <summary>
     /// The filter of one group, or null for a blank or unknown group (no group filter).
@@ -42,6 +46,10 @@ public static class DriverActiveOrderFilter
         {
             return null;
         }
-        return o => statuses.Contains(o.PhysicalStatus);
+        return In(statuses);
     }
+
+    private static Expression<Func<OrderOps, bool>> In(OrderPhysicalStatus[] statuses) =>
+        o => statuses.Contains(o.PhysicalStatus)
+             && (!ReturnStatuses.Contains(o.PhysicalStatus) || ReturnNotTakenStatuses.Contains(o.Status));
 }
