@@ -156,8 +156,13 @@ namespace Soldevel.BackEnd.Controllers.DriverApp
 
             try
             {
-                // The report is always scoped to the caller's UserId; the paging and filter
-                // parameters cannot select another driver.
+                // The report is always scoped to the caller's UserId: it replaces the filter's
+                // DriverIds, so the paging and filter parameters cannot select another driver (a
+                // request without a filter object has no dates, and so no rows).
+                if (param.Search?.PredicateObject is Newtonsoft.Json.Linq.JObject filter)
+                {
+                    filter["DriverIds"] = new Newtonsoft.Json.Linq.JArray(user.UserId);
+                }
                 var result = await _driverReportService.GetDriverProductivityReportByDateAsync(param, user.UserId);
                 return Ok(result);
             }

@@ -237,6 +237,22 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
         Assert.Contains((await world.Post("/api/DriverAttendance/SearchMyAttendance", OrderWorld.Page(new { })))["Items"]!, a => (int)a["CheckInOdo"]! == 12345);
     }
 
+    /// <summary>Two drivers each pick up an order; one's payroll, even asked for the other's id, lists his own day alone.</summary>
+    [Fact]
+    public async Task A_drivers_payroll_lists_only_his_own_days()
+    {
+        var (mine, other) = (await OrderWorld.CreateAsync(host, "1454"), await OrderWorld.CreateAsync(host, "1455"));
+        foreach (var world in new[] { mine, other })
+        {
+            var orderId = await world.CreateOrderAsync("payroll");
+            await world.Post("/api/Deploy/AssignPickup", new { OrderIds = new[] { orderId }, UserId = world.BossId });
+            await world.PostForm("/api/DriverOrderOps/Pickup", new() { ["Id"] = orderId.ToString() });
+        }
+        var filter = new { FromDate = DateTimeOffset.Now.AddDays(-1), ToDate = DateTimeOffset.Now, DriverIds = new[] { other.BossId } };
+        var payroll = await mine.Post("/api/DriverProfile/Payroll", OrderWorld.Page(filter));
+        Assert.Equal([(mine.BossId, 1)], payroll["Items"]!.Select(i => ((int)i["DriverId"]!, (int)i["TotalCount"]!)));
+    }
+
     /// <summary>An automatic penalty config, a premise and a premise scoring criterion are kept as given.</summary>
     [Fact]
     public async Task Penalty_configs_premises_and_their_criteria_are_kept()
