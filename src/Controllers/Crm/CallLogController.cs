@@ -232,7 +232,7 @@ namespace Soldevel.BackEnd.Controllers.Crm
             {
                 Search = new Search
                 {
-                    PredicateObject = Newtonsoft.Json.Linq.JObject.FromObject(new { StartDate = startDate, EndDate = endDate })
+                    PredicateObject = Newtonsoft.Json.Linq.JObject.FromObject(new { TimeStart = startDate, TimeEnd = endDate })
                 },
                 Pagination = new Pagination
                 {

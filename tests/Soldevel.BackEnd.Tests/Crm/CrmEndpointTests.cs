@@ -62,6 +62,18 @@ public class CrmEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     }
 
     [Fact]
+    public async Task Call_statistics_count_only_the_calls_begun_in_the_period()
+    {
+        var (client, _) = await LogInAsync(host, "crm.callstats");
+        foreach (var (call, start, duration) in new[] { ("s-1", "2024-03-05T09:00:00", "00:02:30"), ("s-2", "2024-03-06T09:00:00", "00:01:00") })
+            await ReadAsync(await client.PostAsJsonAsync("/api/CallLog/Create", new
+            { CallID = call, HistoryID = "h" + call, FromNo = "0907777888", ToNo = "19001000", FromDN = "10000", TimeStart = start, Duration = duration }));
+
+        var stats = await ReadAsync(await client.GetAsync("/api/CallLog/Statistics?startDate=2024-03-05&endDate=2024-03-05"));
+        Assert.Equal((1, 2.5), ((int)stats["TotalCalls"]!, (double)stats["TotalDuration"]!));
+    }
+
+    [Fact]
     public async Task A_lead_is_listed_with_its_message()
     {
         var (client, _) = await LogInAsync(host, "crm.lead");
