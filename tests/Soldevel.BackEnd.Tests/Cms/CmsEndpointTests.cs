@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using Lada.Framework.Data.Domains.SearchEngines;
+using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.Extensions.DependencyInjection;
 using Soldevel.BackEnd.Tests.Startup;
@@ -85,6 +86,26 @@ public class CmsEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal(1, (int)summary["TotalUrls"]!);
         Assert.Equal(seen, (DateTimeOffset?)summary["LastInventorySyncAt"]);
         Assert.True((bool)(await ReadAsync(await client.GetAsync("/api/search-console/nav-permissions")))["canView"]!);
+    }
+
+    [Fact]
+    public async Task A_search_console_url_shows_its_latest_clicks_and_its_enabled_redirect_rule()
+    {
+        var (client, _) = await LogInAsync(host, "cms.console.urls");
+        using var scope = host.Services.CreateScope();
+        var context = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
+        var url = new SearchUrl { Id = Guid.NewGuid(), Url = "https://example.vn/tin-cu", Path = "/tin-cu/", InSitemap = true, FirstSeenAt = DateTimeOffset.Now };
+        context.Add(url);
+        context.AddRange(new[] { (1, 3L), (2, 5L) }.Select(d => new SearchMetricDaily
+        { Id = Guid.NewGuid(), Engine = SearchEngine.Google, Level = SearchMetricLevel.Page, Date = new DateOnly(2026, 12, d.Item1), Url = url.Url, Clicks = d.Item2, Impressions = 10 * d.Item2 }));
+        await context.SaveChangesAsync();
+        await ReadAsync(await client.PostAsJsonAsync("/api/url-redirect/create-or-update", new { FromPath = "/tin-cu", ToUrl = "/tin-moi", StatusCode = 301, IsEnabled = true }));
+
+        var item = Assert.Single((await ReadAsync(await client.PostAsJsonAsync("/api/search-console/search", Search(new { Status = "redirect-still-in-sitemap" }))))["Items"]!);
+        Assert.Equal((5, 50, true), ((int)item["Clicks"]!, (int)item["Impressions"]!, (bool)item["RedirectRuleButStillInSitemap"]!));
+        // The summary test starts from an empty inventory.
+        context.Remove(url);
+        await context.SaveChangesAsync();
     }
 
     [Fact]
