@@ -37,9 +37,9 @@ public static class UrlRedirectHelper
         if (value.Length == 0) { error = "Địa chỉ đích không được để trống."; return false; }
         if (value.Length > MaxLength) { error = "Địa chỉ đích quá dài."; return false; }
         if (HasUnsafeCharacters(value)) { error = "Địa chỉ đích chứa ký tự không hợp lệ."; return false; }
-        if (IsAbsoluteHttp(value, out var uri))
+        if (IsAbsoluteHttp(value, out _))
         {
-            url = uri!.GetLeftPart(UriPartial.Authority) + NormalizeLookupPath(uri.AbsolutePath) + uri.Query;
+            url = value;
             return true;
         }
         if (!value.StartsWith('/') || value.StartsWith("//"))
@@ -53,11 +53,19 @@ public static class UrlRedirectHelper
         return true;
     }
 
-    /// <summary>The normalised path of a path or absolute URL.</summary>
-    public static string GetPathOnly(string? url)
+    /// <summary>
+    /// The normalised path of a path or absolute URL. Given the site's address (siteUrl, SEO.BaseUrl), an
+    /// absolute URL of another host comes back whole, as none of the site's paths; without it any URL is cut.
+    /// </summary>
+    public static string GetPathOnly(string? url, string? siteUrl = null)
     {
         var value = (url ?? string.Empty).Trim();
-        if (IsAbsoluteHttp(value, out var uri)) value = uri!.AbsolutePath;
+        if (IsAbsoluteHttp(value, out var uri))
+        {
+            if (siteUrl != null && !(IsAbsoluteHttp(siteUrl.Trim(), out var site)
+                    && string.Equals(site!.Authority, uri!.Authority, StringComparison.OrdinalIgnoreCase))) return value;
+            value = uri!.AbsolutePath;
+        }
         return NormalizeLookupPath(value);
     }
 

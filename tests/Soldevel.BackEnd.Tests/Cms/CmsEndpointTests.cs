@@ -67,6 +67,18 @@ public class CmsEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     }
 
     [Fact]
+    public async Task An_off_site_redirect_target_keeps_its_case_and_is_none_of_the_sites_paths()
+    {
+        var (client, _) = await LogInAsync(host, "cms.redirect.host");
+        var save = async (string from, string to) => await ReadAsync(await client.PostAsJsonAsync("/api/url-redirect/create-or-update", new { FromPath = from, ToUrl = to, StatusCode = 302, IsEnabled = true }));
+        var video = await save("/video-gioi-thieu", "https://youtu.be/AbC123xYz");
+        Assert.Equal("https://youtu.be/AbC123xYz", (string?)(await ReadAsync(await client.GetAsync($"/api/url-redirect/get-by-id?id={(int)video["Id"]!}")))["ToUrl"]);
+        await save("/lien-he-cu", "/lien-he");
+        foreach (var saved in new[] { await save("/soldevel", "https://zalo.me/soldevel"), await save("/zalo-lien-he", "https://zalo.me/lien-he-cu") })
+            Assert.True((int)saved["Result"]! == 1, saved.ToString());
+    }
+
+    [Fact]
     public async Task The_search_console_summary_counts_the_inventory_and_answers_when_it_is_empty()
     {
         var (client, _) = await LogInAsync(host, "cms.console");

@@ -18,15 +18,18 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Cms
         private readonly IRepository<UrlRedirect> _repository;
         private readonly IRepository<UrlRecord> _urlRecordRepository;
         private readonly IRepository<SearchUrl> _searchUrlRepository;
+        private readonly IAppConfigService _appConfigService;
 
         public UrlRedirectService(
             IRepository<UrlRedirect> repository,
             IRepository<UrlRecord> urlRecordRepository,
-            IRepository<SearchUrl> searchUrlRepository)
+            IRepository<SearchUrl> searchUrlRepository,
+            IAppConfigService appConfigService)
         {
             _repository = repository;
             _urlRecordRepository = urlRecordRepository;
             _searchUrlRepository = searchUrlRepository;
+            _appConfigService = appConfigService;
         }
 
         private static readonly string[] SortableFields =
@@ -139,7 +142,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Cms
 
             // A missing Id becomes 0, which marks a create. Any value greater than 0 is an update.
             var id = model.Id.GetValueOrDefault();
-            var appRelativeToPath = UrlRedirectHelper.GetPathOnly(toUrl);
+            var siteUrl = await _appConfigService.GetConfigValueAsync(SearchEngines.SearchNotificationOutbox.BaseUrlConfigKey, string.Empty);
+            var appRelativeToPath = UrlRedirectHelper.GetPathOnly(toUrl, siteUrl);
             if (string.Equals(appRelativeToPath, fromPath, StringComparison.OrdinalIgnoreCase))
                 return Failed(
                     "Đường dẫn cũ và địa chỉ đích là cùng một trang — luật này sẽ tự chuyển hướng về chính nó, " +
@@ -156,7 +160,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Cms
 
             // This runs only after the self-loop and duplicate-source checks have passed. A
             // disabled rule skips the chain check because it takes part in no chain.
-            var chainConflict = await FindChainConflictAsync(id, fromPath, appRelativeToPath, model.IsEnabled);
+            var chainConflict = await FindChainConflictAsync(id, fromPath, appRelativeToPath, siteUrl, model.IsEnabled);
             if (chainConflict != null)
                 return Failed(chainConflict);
 
@@ -346,7 +350,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Cms
         /// Phat hien xung dot chuoi: đích mới trùng đường dẫn cũ của một luật khác, hoặc đường dẫn cũ
         /// mới trùng đích của một luật khác — cả hai đều dựng chuyển hướng hai bước giữa hai luật.
         /// </summary>
-        private async Task<string> FindChainConflictAsync(int id, string fromPath, string toPath, bool isEnabled)
+        private async Task<string> FindChainConflictAsync(int id, string fromPath, string toPath, string siteUrl, bool isEnabled)
         {
             if (isEnabled == false)
                 return null;
@@ -369,10 +373,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Cms
                        collidesWithTo.ToUrl + "\".";
 
             // Case 2: another rule's target path is the new source, as in an existing X→A plus a
-            // new A→B. The other rule's ToUrl is reduced to its path because it may be an absolute
-            // URL.
+            // new A→B. The other rule's ToUrl is reduced to its path when it is an absolute URL of the
+            // site's host (SEO.BaseUrl); another host's URL is none of the site's paths.
             var collidesWithFrom = others.FirstOrDefault(x =>
-                string.Equals(UrlRedirectHelper.GetPathOnly(x.ToUrl), fromPath, StringComparison.OrdinalIgnoreCase));
+                string.Equals(UrlRedirectHelper.GetPathOnly(x.ToUrl, siteUrl), fromPath, StringComparison.OrdinalIgnoreCase));
             if (collidesWithFrom != null)
                 return $"Đang có luật khác (luật #{collidesWithFrom.Id}, từ \"{collidesWithFrom.FromPath}\") trỏ tới " +
                        $"đúng \"{fromPath}\". Thêm luật này nữa là dựng chuyển hướng hai bước — hãy sửa " +
