@@ -59,27 +59,6 @@ public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>, IClass
         Assert.Equal((1, 1), ((int)dashboard["PickedupOrders"]!, (int)dashboard["DeliveredOrders"]!));
     }
 
-    /// <summary>A return assigned to the courier is in his active "return" group until he has returned it.</summary>
-    [Fact]
-    public async Task A_returned_order_leaves_the_active_return_group()
-    {
-        var world = await OrderWorld.CreateAsync(host, "2045");
-        var orderId = await world.CreateOrderAsync("returned");
-        var id = new[] { orderId };
-        await world.Post("/api/Deploy/AssignPickup", new { OrderIds = id, UserId = world.BossId });
-        await world.PostForm("/api/DriverOrderOps/Pickup", new() { ["Id"] = orderId.ToString() });
-        await world.Post($"/api/Deploy/Assign?deployType={(int)DeployType.Delivery}", new { OrderIds = id, UserId = world.BossId });
-        await world.PostForm("/api/DriverOrderOps/DeliveryFail", new() { ["Id"] = orderId.ToString(), ["Reason"] = "vắng nhà" });
-        await world.Post("/api/Warehouse/Inbound", new { OrderIds = id });
-        await world.Post("/api/Deploy/SetOrderReturn", id);
-        await world.Post($"/api/Deploy/Assign?deployType={(int)DeployType.ReturnDelivery}", new { OrderIds = id, UserId = world.BossId });
-        async Task<bool> ListedAsync() => (await world.Post("/api/DriverOrder/SearchActiveOrders", OrderWorld.Page(new { Group = "return" })))["Items"]!.Any(o => (int)o["Id"]! == orderId);
-        Assert.True(await ListedAsync());
-
-        Assert.Equal(1, (int)(await world.PostForm("/api/DriverOrderOps/Return", new() { ["Id"] = orderId.ToString() }))["Result"]!);
-        Assert.False(await ListedAsync());
-    }
-
     /// <summary>The dispatch screen geocodes an order's addresses through the maps service, keeping the points on them.</summary>
     [Fact]
     public async Task Dispatch_geocodes_the_addresses_of_an_order()

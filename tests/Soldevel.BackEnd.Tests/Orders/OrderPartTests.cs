@@ -352,8 +352,8 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
 
     /// <summary>
     /// A failed delivery handed in at the warehouse is set to return, listed and assigned for the
-    /// return delivery; the courier's failed return and then his return complete it, and his
-    /// dashboard counts the taken return once, as returned.
+    /// return delivery, in the courier's active "return" group; his failed return and then his return
+    /// complete it, and it leaves that group: his dashboard counts the taken return once, as returned.
     /// </summary>
     [Fact]
     public async Task A_failed_delivery_goes_back_through_the_return_screens()
@@ -373,6 +373,8 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
         Assert.Contains(returns["Items"]!, o => (int)o["Id"]! == orderId);
         var assigned = await world.Post($"/api/Deploy/Assign?deployType={(int)DeployType.ReturnDelivery}", new { OrderIds = id, UserId = world.BossId });
         Assert.True((int)assigned["Result"]! == 1, assigned.ToString());
+        async Task<bool> ListedAsync() => (await world.Post("/api/DriverOrder/SearchActiveOrders", OrderWorld.Page(new { Group = "return" })))["Items"]!.Any(o => (int)o["Id"]! == orderId);
+        Assert.True(await ListedAsync());
 
         Assert.Equal(1, (int)(await world.PostForm("/api/DriverOrderOps/ReturnFail", new() { ["Id"] = orderId.ToString(), ["Reason"] = "đóng cửa" }))["Result"]!);
         var returned = await world.PostForm("/api/DriverOrderOps/Return", new() { ["Id"] = orderId.ToString() });
@@ -381,6 +383,7 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
         Assert.Equal(((int)OrderStatus.Returning, (int)OrderPhysicalStatus.Returning), ((int)ops["Status"]!, (int)ops["PhysicalStatus"]!));
         var dashboard = await world.Get("/api/DriverDashboard/GetDashboard");
         Assert.Equal((1, 0, 1), ((int)dashboard["TotalReturnOrders"]!, (int)dashboard["ReturningOrders"]!, (int)dashboard["ReturnedOrders"]!));
+        Assert.False(await ListedAsync());
     }
 
     private static async Task<JToken> ReadDeleteAsync(OrderWorld world, string url)
