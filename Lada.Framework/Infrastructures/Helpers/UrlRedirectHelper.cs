@@ -55,14 +55,14 @@ public static class UrlRedirectHelper
 
     /// <summary>
     /// The normalised path of a path or absolute URL. Given the site's address (siteUrl, SEO.BaseUrl), an
-    /// absolute URL of another host comes back whole, as none of the site's paths; without it any URL is cut.
+    /// absolute URL of another host comes back whole, as none of the site's paths; without it (null or blank) any URL is cut.
     /// </summary>
     public static string GetPathOnly(string? url, string? siteUrl = null)
     {
         var value = (url ?? string.Empty).Trim();
         if (IsAbsoluteHttp(value, out var uri))
         {
-            if (siteUrl != null && !(IsAbsoluteHttp(siteUrl.Trim(), out var site)
+            if (!string.IsNullOrWhiteSpace(siteUrl) && !(IsAbsoluteHttp(siteUrl.Trim(), out var site)
                     && string.Equals(site!.Authority, uri!.Authority, StringComparison.OrdinalIgnoreCase))) return value;
             value = uri!.AbsolutePath;
         }

@@ -71,12 +71,29 @@ public class CmsEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     public async Task An_off_site_redirect_target_keeps_its_case_and_is_none_of_the_sites_paths()
     {
         var (client, _) = await LogInAsync(host, "cms.redirect.host");
-        var save = async (string from, string to) => await ReadAsync(await client.PostAsJsonAsync("/api/url-redirect/create-or-update", new { FromPath = from, ToUrl = to, StatusCode = 302, IsEnabled = true }));
-        var video = await save("/video-gioi-thieu", "https://youtu.be/AbC123xYz");
-        Assert.Equal("https://youtu.be/AbC123xYz", (string?)(await ReadAsync(await client.GetAsync($"/api/url-redirect/get-by-id?id={(int)video["Id"]!}")))["ToUrl"]);
-        await save("/lien-he-cu", "/lien-he");
-        foreach (var saved in new[] { await save("/soldevel", "https://zalo.me/soldevel"), await save("/zalo-lien-he", "https://zalo.me/lien-he-cu") })
-            Assert.True((int)saved["Result"]! == 1, saved.ToString());
+        // The site's address (SEO.BaseUrl) tells the site's own host from another; it goes at the end, as the other tests run without it.
+        var site = await ReadAsync(await client.PostAsJsonAsync("/api/AppConfig/CreateOrUpdate", new { Key = "SEO.BaseUrl", Value = "https://soldevel.example.vn/", Description = "Website" }));
+        try
+        {
+            var save = async (string from, string to) => await ReadAsync(await client.PostAsJsonAsync("/api/url-redirect/create-or-update", new { FromPath = from, ToUrl = to, StatusCode = 302, IsEnabled = true }));
+            var video = await save("/video-gioi-thieu", "https://youtu.be/AbC123xYz");
+            Assert.Equal("https://youtu.be/AbC123xYz", (string?)(await ReadAsync(await client.GetAsync($"/api/url-redirect/get-by-id?id={(int)video["Id"]!}")))["ToUrl"]);
+            await save("/lien-he-cu", "/lien-he");
+            foreach (var saved in new[] { await save("/soldevel", "https://zalo.me/soldevel"), await save("/zalo-lien-he", "https://zalo.me/lien-he-cu") })
+                Assert.True((int)saved["Result"]! == 1, saved.ToString());
+        }
+        finally
+        {
+            await ReadAsync(await client.DeleteAsync($"/api/AppConfig/Delete?id={(int)site["Id"]!}"));
+        }
+    }
+
+    [Fact]
+    public async Task Without_the_sites_address_a_redirect_to_its_own_page_by_full_url_is_refused()
+    {
+        var (client, _) = await LogInAsync(host, "cms.redirect.self");
+        var saved = await ReadAsync(await client.PostAsJsonAsync("/api/url-redirect/create-or-update", new { FromPath = "/gioi-thieu-moi", ToUrl = "http://localhost/gioi-thieu-moi", StatusCode = 301, IsEnabled = true }));
+        Assert.NotEqual(1, (int)saved["Result"]!);
     }
 
     [Fact]

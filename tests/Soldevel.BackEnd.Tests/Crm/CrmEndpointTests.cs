@@ -74,6 +74,14 @@ public class CrmEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     }
 
     [Fact]
+    public async Task An_unknown_call_log_id_is_not_found_to_read_or_to_update_its_lead_status()
+    {
+        var (client, _) = await LogInAsync(host, "crm.callmissing");
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync("/api/CallLog/GetById/999999")).StatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.PutAsJsonAsync("/api/CallLog/UpdateLeadStatus/999999", new { LeadStatus = 2, StatusContent = "Đã gọi lại" })).StatusCode);
+    }
+
+    [Fact]
     public async Task A_lead_is_listed_with_its_message()
     {
         var (client, _) = await LogInAsync(host, "crm.lead");

@@ -160,8 +160,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Crm
             var callLog = await _callLogRepository.Query()
                 .FirstOrDefaultAsync(x => x.Id == id);
 
-            // A missing id gives a new, empty model, not null.
-            return callLog?.ToModel() ?? new CallLogModel();
+            // A missing id gives null, which the controller answers with NotFound.
+            return callLog?.ToModel();
         }
 
         public async Task<CallLogResult> CreateOrUpdate(CallLogModel model)

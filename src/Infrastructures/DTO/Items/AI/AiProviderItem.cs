@@ -9,7 +9,6 @@ public class AiProviderItem
     public string? BaseUrl { get; set; }
     public string? MaskedApiKey { get; set; }
     public string? Description { get; set; }
-    public string? DefaultModel { get; set; }
     public bool IsActive { get; set; }
     public bool IsDefault { get; set; }
     public int ModelCount { get; set; }

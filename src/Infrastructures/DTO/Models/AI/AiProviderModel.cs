@@ -9,7 +9,6 @@ public class AiProviderModel
     public string? BaseUrl { get; set; }
     public string? ApiKey { get; set; }
     public string? Description { get; set; }
-    public string? DefaultModel { get; set; }
     public bool IsActive { get; set; } = true;
     public bool IsDefault { get; set; }
 }
