@@ -22,7 +22,7 @@ public class ContentImportController : ContentStoreControllerBase
     // dryRun=true: phân tích, trả preview + cảnh báo, không tạo bản nào.
     [HttpPost("Upload")]
     [Authorize(Roles = "ContentStore.Import")]
-    [RequestSizeLimit(524288)]
+    [RequestSizeLimit(60L * 524288)]
     public async Task<IActionResult> Upload([FromForm] List<IFormFile> files, [FromQuery] bool dryRun = false)
     {
         // An empty or missing file list is rejected before any reading, so the service never sees
