@@ -87,8 +87,11 @@ namespace Soldevel.BackEnd.Controllers.Crm
         [Authorize(Roles = "Lead.UpdateReview")]
         public async Task<IActionResult> UpdateReview([FromBody] LeadStatusModel model)
         {
-            // Unlike AssignManager, the body goes through unchanged, so the client chooses the
-            // status and the editor fields.
+            // Unlike AssignManager, the client chooses the status; the editor fields always come
+            // from the caller.
+            var currentUser = UserHelper.GetCurrentUser(User);
+            model.UpdatedBy = currentUser.UserId;
+            model.UpdatedByUserName = currentUser.UserName;
             var result = await _leadService.UpdateLeadStatus(model);
             return Ok(result);
         }
