@@ -52,6 +52,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         }
 
         [HttpPost("CreateOrUpdate")]
+        [Authorize(Roles = "BankAccount.CreateOrUpdate")]
         public async Task<IActionResult> CreateOrUpdate([FromBody] BankAccountModel model)
         {
             try
