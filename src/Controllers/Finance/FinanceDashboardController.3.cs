@@ -34,7 +34,7 @@ namespace Soldevel.BackEnd.Controllers.Finance;
 [Route("api/[controller]")]
 [ApiController]
 [Authorize]
-public class FinanceDashboardController : ControllerBase
+public partial class FinanceDashboardController : ControllerBase
 {
     /// <summary>
     /// The user context is created per controller instance rather than injected. Dealer is read
