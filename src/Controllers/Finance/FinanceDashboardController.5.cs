@@ -16,7 +16,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
     [Route("api/[controller]")]
     [ApiController]
     [Authorize]
-    public class FinanceDashboardController : ControllerBase
+    public partial class FinanceDashboardController : ControllerBase
     {
         private readonly IFinanceDashboardService _dashboardService;
         private readonly ILogger<FinanceDashboardController> _logger;
