@@ -128,7 +128,12 @@ public class TaxInvoiceController(
         if (taxInvoice.CustomerReconciliationSlipId > 0)
         {
             var slipInfo = await _reconciliationService.GetSlipByIdAsync(taxInvoice.CustomerReconciliationSlipId, currentUser.UserId);
-            if (slipInfo?.Slip?.Status == Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlipStatus.Rejected)
+            if (slipInfo?.Slip is null)
+            {
+                return NotFound("Không tìm thấy phiếu đối soát");
+            }
+
+            if (slipInfo.Slip.Status == Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlipStatus.Rejected)
             {
                 return BadRequest("Không thể xem hóa đơn thuế cho phiếu đối soát đã bị từ chối");
             }
