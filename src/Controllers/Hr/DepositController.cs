@@ -4,6 +4,7 @@ using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
 using Soldevel.BackEnd.Infrastructures.Services.Hr;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using System.Security.Claims;
 
 namespace Soldevel.BackEnd.Controllers.Hr
 {
@@ -40,6 +41,8 @@ namespace Soldevel.BackEnd.Controllers.Hr
         [HttpGet("History/{userId}")]
         public async Task<IActionResult> GetHistory(int userId)
         {
+            if (!CanViewDeposit(userId))
+                return Forbid();
             var result = await _service.GetHistoryAsync(userId);
             return Ok(result);
         }
@@ -47,6 +50,8 @@ namespace Soldevel.BackEnd.Controllers.Hr
         [HttpGet("Balance/{userId}")]
         public async Task<IActionResult> GetBalance(int userId)
         {
+             if (!CanViewDeposit(userId))
+                 return Forbid();
              var result = await _service.GetBalanceAsync(userId);
              return Ok(result);
         }
@@ -57,6 +62,14 @@ namespace Soldevel.BackEnd.Controllers.Hr
         {
             var result = await _service.SearchAsync(param);
             return Ok(result);
+        }
+
+        private bool CanViewDeposit(int userId)
+        {
+            if (User.IsInRole("Founder") || User.IsInRole("Deposit.Search") || User.IsInRole("Deposit.Create"))
+                return true;
+            var currentId = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+            return currentId != null && currentId == userId.ToString();
         }
     }
 }
