@@ -125,6 +125,8 @@ namespace Soldevel.BackEnd.Controllers.Hr
             BaseResult result;
             if (model.Id.HasValue && model.Id.Value != Guid.Empty)
             {
+                if (!User.IsInRole("DriverEvaluation.Update"))
+                    return Forbid();
                 result = await _service.UpdateAsync(model, currentUser);
             }
             else
