@@ -31,6 +31,8 @@ namespace Soldevel.BackEnd.Controllers.Hr
         [Authorize(Roles = "EvaluationCriteria.Create")]
         public async Task<IActionResult> CreateOrUpdate([FromBody] EvaluationCriteriaModel model)
         {
+            if (model.Id.HasValue && model.Id.Value != Guid.Empty && !User.IsInRole("EvaluationCriteria.Update"))
+                return Forbid();
             var user = UserHelper.GetCurrentUser(User);
             var result = model.Id.HasValue && model.Id.Value != Guid.Empty
                 ? await _service.UpdateCriteriaAsync(model, user)
