@@ -112,6 +112,9 @@ namespace Soldevel.BackEnd.Controllers.Hr
         {
             var currentUser = UserHelper.GetCurrentUser(User);
 
+            if (model.Id.HasValue && model.Id.Value != Guid.Empty && !User.IsInRole("PayrollAdjustment.Update"))
+                return Forbid();
+
             BaseResult result = model.Id.HasValue && model.Id.Value != Guid.Empty
                 ? await _service.UpdateAsync(model, currentUser)
                 : await _service.CreateAsync(model, currentUser);
