@@ -103,10 +103,11 @@ namespace Soldevel.BackEnd.Controllers.Identity {
             List<int>? agencyIds = null;
             if (!isAdminOrFounder) {
                 var agencyId = await _userService.GetAgencyIdByIdAsync(currentUser.UserId);
-                // When the caller's agency id is 0 or less, agencyIds stays null and Search gets
-                // the same argument as the Founder path.
+                // When the caller's agency id is 0 or less, agencyIds is an empty list, so no
+                // staff match the branch filter.
+                agencyIds = new List<int>();
                 if (agencyId > 0) {
-                    agencyIds = await _agencyService.GetAgencyWithDescendantIdsAsync(agencyId);
+                    agencyIds = await _agencyService.GetAgencyWithDescendantIdsAsync(agencyId) ?? new List<int>();
                 }
             }
 

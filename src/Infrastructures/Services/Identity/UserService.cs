@@ -407,7 +407,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Identity
                 query = query.Where(u => u.UserType == userType);
             }
             query = query.Include(u => u.UserPreference);
-            if (agencyIds != null && agencyIds.Any())
+            if (agencyIds != null)
             {
                 query = query.Where(u => u.AgencyId.HasValue && agencyIds.Contains(u.AgencyId.Value));
             }
