@@ -241,10 +241,17 @@ namespace Soldevel.BackEnd.Controllers.Medias
                 // Tự động xử lý theo loại
                 if (mediaType == Lada.Framework.Infrastructures.Services.MediaType.Image)
                 {
-                    // Unlike UploadImage, the processing result is not checked here, so a failed
-                    // ProcessImageAsync still returns 200 with success true and whatever Url and
-                    // SystemPath the result holds.
+                    // As in UploadImage, a failed ProcessImageAsync returns 400 with the service's
+                    // message.
                     var result = await _unifiedMediaService.ProcessImageAsync(file, ImageType.General);
+                    if (result.Result != Result.OK)
+                    {
+                        return BadRequest(new
+                        {
+                            success = false,
+                            message = result.Message
+                        });
+                    }
                     return Ok(new
                     {
                         success = true,
@@ -258,9 +265,17 @@ namespace Soldevel.BackEnd.Controllers.Medias
                 }
                 else // Video
                 {
-                    // Any non-null type other than Image is treated as video; the result is
-                    // likewise not checked for failure.
+                    // Any non-null type other than Image is treated as video; a failed result
+                    // likewise returns 400.
                     var result = await _unifiedMediaService.ProcessVideoAsync(file, VideoType.General);
+                    if (result.Result != Result.OK)
+                    {
+                        return BadRequest(new
+                        {
+                            success = false,
+                            message = result.Message
+                        });
+                    }
                     return Ok(new
                     {
                         success = true,
