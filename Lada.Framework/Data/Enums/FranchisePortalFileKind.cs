@@ -15,7 +15,7 @@ public enum FranchisePortalFileKind
     [Description("Tài liệu")]
     Doc = Document,
 
-    /// <summary>The name the upload-document endpoint uses for <see cref="Document"/>.</summary>
+    /// <summary>The name the file service uses for <see cref="Document"/>.</summary>
     [Description("Tài liệu")]
     Image = Document
 }

@@ -47,7 +47,7 @@ public class FranchisePortalFileController : ControllerBase
         [FromForm] string? title,
         CancellationToken cancellationToken)
     {
-        return UploadAsync(FranchisePortalFileKind.Image, file, sectionId, title, cancellationToken);
+        return UploadAsync(FranchisePortalFileKind.Document, file, sectionId, title, cancellationToken);
     }
 
     [HttpPost("upload-video")]
