@@ -19,15 +19,17 @@ namespace Soldevel.BackEnd.Controllers.Ops
         private readonly IDeployService _deployService;
         private readonly IUserService _userService;
         private readonly IAgencyService _agencyService;
+        private readonly IUserRoleResolver _roleResolver;
         /// <summary>
-        /// All three services come from dependency injection. The agency service is used only to
+        /// All four services come from dependency injection. The agency service is used only to
         /// expand an agency into itself plus its descendants.
         /// </summary>
-        public DeployController(IDeployService deployService, IUserService userService, IAgencyService agencyService)
+        public DeployController(IDeployService deployService, IUserService userService, IAgencyService agencyService, IUserRoleResolver roleResolver)
         {
             _deployService = deployService;
             _userService = userService;
             _agencyService = agencyService;
+            _roleResolver = roleResolver;
         }
 
         [HttpGet("GetDeployLocations")]
@@ -391,6 +393,13 @@ namespace Soldevel.BackEnd.Controllers.Ops
             // name is therefore not required to be non-empty here.
             if (currentUser == null || currentUser.UserId <= 0)
                 return BadRequest("Không xác định được người dùng");
+            // Roles are read from the database, as the role attributes are, and Founder passes.
+            if (deployType == Lada.Framework.Data.Enums.DeployType.Delivery)
+            {
+                var roles = await _roleResolver.GetRolesAsync(currentUser.UserId);
+                if (!roles.Contains("Founder") && !roles.Contains("Deploy.AssignDelivery"))
+                    return Forbid();
+            }
             model.UpdatedBy = currentUser.UserId;
             model.UpdatedByUserName = currentUser.UserName;
             var result = await _deployService.Assign(deployType, model);
