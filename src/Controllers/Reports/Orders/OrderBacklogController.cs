@@ -34,7 +34,8 @@ namespace Soldevel.BackEnd.Controllers.Reports.Orders
 
         /// <summary>
         /// Returns expanded agency IDs for non-founder users.
-        /// Null means no restriction (founder, or user without an agency).
+        /// Null means no restriction (founder only); a user without an agency gets an empty list,
+        /// and the actions then answer with no rows.
         /// </summary>
         private async Task<List<int>> GetCurrentAgencyHierarchyAsync()
         {
@@ -45,7 +46,7 @@ namespace Soldevel.BackEnd.Controllers.Reports.Orders
             var agencyId = await _userService.GetAgencyIdByIdAsync(currentUser.UserId);
             if (agencyId > 0)
                 return await _agencyService.GetAgencyWithDescendantIdsAsync(agencyId);
-            return null;
+            return new List<int>();
         }
 
         /// <summary>Lấy tổng hợp tồn đọng theo nhóm</summary>
@@ -57,6 +58,8 @@ namespace Soldevel.BackEnd.Controllers.Reports.Orders
             {
                 var allowedIds = await GetCurrentAgencyHierarchyAsync();
                 var isFounder = allowedIds == null;
+                if (allowedIds?.Count == 0)
+                    return Ok(new OrderBacklogResult());
                 if (!isFounder)
                     param = EnsureAgencyFilter(param, allowedIds);
 
@@ -79,6 +82,8 @@ namespace Soldevel.BackEnd.Controllers.Reports.Orders
             {
                 var allowedIds = await GetCurrentAgencyHierarchyAsync();
                 var isFounder = allowedIds == null;
+                if (allowedIds?.Count == 0)
+                    return Ok(new OrderBacklogByAgencyResult());
                 if (!isFounder)
                     param = EnsureAgencyFilter(param, allowedIds);
 
@@ -100,6 +105,8 @@ namespace Soldevel.BackEnd.Controllers.Reports.Orders
             try
             {
                 var allowedIds = await GetCurrentAgencyHierarchyAsync();
+                if (allowedIds?.Count == 0)
+                    return Ok(new OrderBacklogDetailResult());
                 if (allowedIds != null)
                     param = EnsureAgencyFilter(param, allowedIds);
 
