@@ -47,7 +47,7 @@ namespace Soldevel.BackEnd.Controllers.Systems
             if (currentAgencyId > 0)
                 return await _agencyService.GetAgencyWithDescendantIdsAsync(currentAgencyId);
 
-            return null;
+            return new List<int>();
         }
 
         /// <summary>
