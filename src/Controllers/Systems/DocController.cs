@@ -73,7 +73,7 @@ namespace Soldevel.BackEnd.Controllers.Systems
                 var safePath = path.Replace("../", "").Replace("..\\", "");
                 var fullPath = Path.GetFullPath(Path.Combine(_docsPath, safePath));
 
-                if (!fullPath.StartsWith(_docsPath, StringComparison.OrdinalIgnoreCase))
+                if (!fullPath.StartsWith(Path.GetFullPath(_docsPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     return BadRequest("Yêu cầu không hợp lệ");
                 }
