@@ -24,12 +24,12 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Items.Orders
 
         public int CustomerId { get; set; }
         /// <summary>
-        /// These name fields are typed int, so the names themselves cannot be held here.
+        /// These name fields hold the customer and sale names as text.
         /// </summary>
-        public int CustomerFullName { get; set; }
-        public int CustomerUserName { get; set; }
+        public string? CustomerFullName { get; set; }
+        public string? CustomerUserName { get; set; }
         public int SaleId { get; set; }
-        public int SaleFullName { get; set; }
-        public int SaleUserName { get; set; }
+        public string? SaleFullName { get; set; }
+        public string? SaleUserName { get; set; }
     }
 }
