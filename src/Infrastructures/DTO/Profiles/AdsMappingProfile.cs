@@ -132,9 +132,9 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
             // Null or empty returns null rather than a mask, so the item shows that nothing is
             // stored.
             if (string.IsNullOrEmpty(value)) return null;
-            // Secrets shorter than 8 characters are fully hidden. Keeping 4 characters at each end
+            // Secrets of 8 characters or fewer are fully hidden. Keeping 4 characters at each end
             // would reveal all or most of a short value.
-            if (value.Length < 8) return "***";
+            if (value.Length <= 8) return "***";
             // For example, "ABCD1234WXYZ" becomes "ABCD***WXYZ". Only the first 4 and last 4
             // characters are ever shown.
             return value.Substring(0, 4) + "***" + value.Substring(value.Length - 4);
