@@ -232,8 +232,6 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
             CreateMap<Transaction, TransactionItem>().ForMember(x => x.CloseBalance, opt => opt.Ignore());
             CreateMap<Transaction, TransactionItem>().ForMember(x => x.AbsAmount, opt => opt.Ignore());
             CreateMap<Transaction, TransactionItem>().ForMember(x => x.FeeRatio, opt => opt.Ignore());
-            CreateMap<Transaction, TransactionItem>().ForMember(x => x.HandlerFullName, opt => opt.Ignore());
-            CreateMap<Transaction, TransactionItem>().ForMember(x => x.DriverFee, opt => opt.Ignore());
             CreateMap<Transaction, TransactionItem>().ForMember(x => x.FromCustomerName, opt => opt.Ignore());
             CreateMap<Transaction, TransactionItem>().ForMember(x => x.ToCustomerName, opt => opt.Ignore());
             CreateMap<Transaction, TransactionItem>().ForMember(x => x.CategoryName, opt => opt.Ignore());
@@ -732,7 +730,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
 
             CreateMap<Order, TransferPaymentBillExportOrderItem>().ForMember(
                 x => x.PayableAmount,
-                x => x.MapFrom((y, _, z, r) => (int)r.Items["PayableAmount"]));
+                x => x.MapFrom((y, _, z, r) => (int)(decimal)r.Items["PayableAmount"]));
 
             CreateMap<Order, TransferPaymentBillExportOrderItem>().ForMember(
                 x => x.PayStatus,
