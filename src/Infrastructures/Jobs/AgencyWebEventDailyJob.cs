@@ -83,15 +83,20 @@ public class AgencyWebEventDailyJob
             SessionCount = c.Sessions
         }).ToList();
 
-        _context.AgencyWebEventDailies.AddRange(rows);
-        await _context.SaveChangesAsync();
-        await tx.CommitAsync();
-
-        // Detaches the rows so the long-lived context does not keep tracking them across the days
-        // of one run.
-        foreach (var row in rows)
+        try
         {
-            _context.Entry(row).State = EntityState.Detached;
+            _context.AgencyWebEventDailies.AddRange(rows);
+            await _context.SaveChangesAsync();
+            await tx.CommitAsync();
+        }
+        finally
+        {
+            // Detaches the rows so the long-lived context does not keep tracking them across the days
+            // of one run.
+            foreach (var row in rows)
+            {
+                _context.Entry(row).State = EntityState.Detached;
+            }
         }
 
         _logger.LogInformation(
