@@ -18,6 +18,8 @@ public class ContentStoreDcrCleanupJob
     public const int GiuClientNgay = 30;
     public const int TranMoiLuot = 500;
 
+    private static int _viTriTiepTheo;
+
     private readonly IOpenIddictApplicationManager _applications;
     private readonly IOpenIddictAuthorizationManager _authorizations;
     private readonly IOpenIddictTokenManager _tokens;
@@ -52,9 +54,10 @@ public class ContentStoreDcrCleanupJob
             // Sau đó mới xóa các client DCR đã cũ VÀ không còn authorization/token nào.
             int daXoa = 0;
             int daXet = 0;
-            // Only the first 500 applications returned are examined in each run, so a large table
-            // is worked through across several runs.
-            await foreach (var app in _applications.ListAsync(count: TranMoiLuot))
+            // Up to 500 applications are examined in each run, continuing from where the previous
+            // run stopped, so a large table is worked through across several runs.
+            var batDau = _viTriTiepTheo;
+            await foreach (var app in _applications.ListAsync(count: TranMoiLuot, offset: batDau))
             {
                 daXet++;
 
@@ -83,6 +86,8 @@ public class ContentStoreDcrCleanupJob
                     "Dọn client DCR {ClientId} (đăng ký {TaoLuc:yyyy-MM-dd}, không còn authorization/token nào)",
                     clientId, taoLuc);
             }
+
+            _viTriTiepTheo = daXet < TranMoiLuot ? 0 : batDau + daXet - daXoa;
 
             // A run that removed nothing logs only at debug level.
             if (soToken == 0 && soAuth == 0 && daXoa == 0)
