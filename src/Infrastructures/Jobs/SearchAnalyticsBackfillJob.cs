@@ -9,7 +9,7 @@ namespace Soldevel.BackEnd.Infrastructures.Jobs;
 /// <summary>
 ///     Kéo bù số liệu Search Analytics của những ngày đã qua.
 ///
-///     Kéo ngược từ hôm qua về một mốc cách hôm nay [SearchSettings.AnalyticsBackfillMonths] tháng
+///     Kéo ngược từ hôm qua (hoặc từ ngày sớm nhất đã có trong bảng) về một mốc cách hôm nay [SearchSettings.AnalyticsBackfillMonths] tháng
 ///     (giới hạn 1–24), tách thành nhiều lô [ChunkDays] ngày. Dừng khi hai lô liền nhau không có
 ///     dòng nào, khi bị chặn, khi hết hạn mức Google hoặc khi có lỗi.
 /// </summary>
@@ -37,7 +37,7 @@ public class SearchAnalyticsBackfillJob
     private const int MaxChunks = 40;
 
     /// <summary>
-    /// Walks backwards from yesterday in 30-day chunks until it reaches the earliest wanted date,
+    /// Walks backwards from yesterday, or from the earliest date already stored, in 30-day chunks until it reaches the earliest wanted date,
     /// hits MaxChunks, sees two empty chunks in a row, or a chunk is blocked, out of quota or
     /// fails. Totals cover every chunk that ran, including the one that stopped the run.
     /// </summary>
@@ -62,6 +62,13 @@ public class SearchAnalyticsBackfillJob
 
         // Giới hạn cứng 1–24 tháng.
         var ngaySomNhatMongMuon = today.AddMonths(-Math.Clamp(settings.AnalyticsBackfillMonths, 1, 24));
+
+        // Tiếp tục từ ngày sớm nhất đã có trong bảng, để lượt sau không kéo lại các lô đã có.
+        var ngayDaCoSomNhat = await _analyticsService.GetNgayCoSoSomNhatAsync(SearchEngine.Google);
+        if (ngayDaCoSomNhat != null && ngayDaCoSomNhat.Value < denNgay)
+        {
+            denNgay = ngayDaCoSomNhat.Value;
+        }
 
         var tongResult = new SearchAnalyticsPullResult
         {
@@ -108,8 +115,7 @@ public class SearchAnalyticsBackfillJob
             }
 
             // Reported as Success because an exhausted quota is expected during a long backfill.
-            // Running it again starts from yesterday and covers the newest chunks again before
-            // going further back.
+            // Running it again resumes from the earliest date already stored and goes further back.
             if (result.QuotaExceeded)
             {
                 _logger.LogWarning(
