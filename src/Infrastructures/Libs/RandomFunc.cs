@@ -56,8 +56,8 @@ public static class RandomFunc
         // Substring throws.
         ma = ma.Substring(0, 10 - begin.ToString().Length) + begin.ToString();
         // The fourth padded digit is overwritten by the check digit. Example: begin 41 becomes 42,
-        // padded to "0000000042", check digit 4, result "1009" + "000" + "4" + "000042" =
-        // "10090004000042".
+        // padded to "0000000042", check digit 2, result "1009" + "000" + "2" + "000042" =
+        // "10090002000042".
         return dauMa + ma.Substring(0, 3) + kiemTra + ma.Substring(4);
     }
 
@@ -74,7 +74,7 @@ public static class RandomFunc
         {
             if (k % 2 == 0)
             {
-                sum += intArray[k] >= 10 ? ((2 * intArray[k]) - 9) : intArray[k];
+                sum += 2 * intArray[k] >= 10 ? ((2 * intArray[k]) - 9) : 2 * intArray[k];
             }
             else
             {
@@ -115,7 +115,7 @@ public static class RandomFunc
             // sits at index 0.
             if (k % 2 != 0)
             {
-                sum += intArray[k] >= 10 ? ((2 * intArray[k]) - 9) : intArray[k];
+                sum += 2 * intArray[k] >= 10 ? ((2 * intArray[k]) - 9) : 2 * intArray[k];
             }
             else
             {
