@@ -117,6 +117,8 @@ MANDATORY RULES:
         var provider = await _aiProviderService.GetDefaultProviderAsync()
             ?? throw new InvalidOperationException("Chưa cấu hình nhà cung cấp AI mặc định.");
 
+        var fileSize = fileStream.Length;
+
         // Upload to OpenAI Files API
         var fileId = await UploadToOpenAiFilesApiAsync(provider, fileStream, fileName);
 
@@ -142,9 +144,9 @@ MANDATORY RULES:
             existing.DisplayName = displayName;
             existing.OpenAiFileId = fileId;
             existing.MimeType = GetMimeType(fileName);
-            // Length is read after the stream has already been uploaded, so the stream must
-            // support Length. Streams that cannot seek throw NotSupportedException here.
-            existing.FileSizeBytes = fileStream.Length;
+            // Length is read before the stream is uploaded, so the stream must
+            // support Length. Streams that cannot seek throw NotSupportedException there.
+            existing.FileSizeBytes = fileSize;
             existing.Description = description;
             existing.UploadedAt = DateTimeOffset.UtcNow;
             existing.IsActive = true;
@@ -160,7 +162,7 @@ MANDATORY RULES:
             AssetType = assetType,
             OpenAiFileId = fileId,
             MimeType = GetMimeType(fileName),
-            FileSizeBytes = fileStream.Length,
+            FileSizeBytes = fileSize,
             Description = description,
             IsActive = true,
             UploadedAt = DateTimeOffset.UtcNow
