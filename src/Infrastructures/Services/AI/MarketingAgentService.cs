@@ -242,7 +242,7 @@ public class MarketingAgentService : IMarketingAgentService
 
     public async Task<List<MarketingContent>> GetPendingReviewAsync()
     {
-        // Deleted rows are not excluded here, unlike SearchAsync, and the query runs synchronously
+        // Query() already leaves out deleted rows, and the query runs synchronously
         // inside the task.
         return await Task.FromResult(_contentRepository.Query()
             .Where(c => c.Status == MarketingContentStatus.PendingReview)
