@@ -156,7 +156,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Ads
                 // Dòng đã đổi từ lúc xem trước thì bỏ qua, không ghi đè lên dữ liệu mới.
                 if (expectationMap != null && expectationMap.TryGetValue(target.EntityId, out AdsBulkBidExpectation expected))
                 {
-                    if (expected.ExpectedToChange == false)
+                    if (expected.ExpectedToChange == false
+                        && AdsBulkBidCalculator.Compute(target.OldBid, model.Operation, model.Value,
+                            model.MinBid, model.MaxBid, target.CurrencyCode).SkipReason == AdsBulkBidSkipReason.None)
                     {
                         row.Outcome = AdsBulkBidOutcome.Skipped;
                         row.StaleBid = true;
