@@ -351,6 +351,14 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Ads
 
                 if (campaign.AdsAccountId != model.AdsAccountId && !string.IsNullOrEmpty(campaign.ExternalId))
                     return FailedWithKey("Chiến dịch đã có trên nền tảng nên không đổi được tài khoản quảng cáo.");
+
+                var requestedGroupIds = model.Groups.Select(x => x.Id).ToList();
+                var pushedRemovedGroup = await _groupRepository.Query()
+                    .FirstOrDefaultAsync(x => x.AdsCampaignId == campaign.Id && !x.IsDeleted
+                                              && !string.IsNullOrEmpty(x.ExternalId) && !requestedGroupIds.Contains(x.Id));
+                if (pushedRemovedGroup != null)
+                    return FailedWithKey(
+                        $"Nhóm \"{pushedRemovedGroup.Name}\" đã có trên nền tảng nên không xoá được từ đây. Hãy tạm dừng hoặc xoá nhóm trên nền tảng trước.");
             }
 
             campaign.AdsAccountId = account.Id;
@@ -489,6 +497,20 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Ads
                 if (!string.IsNullOrEmpty(removedGroup.ExternalId))
                     return FailedWithKey(
                         $"Nhóm \"{removedGroup.Name}\" đã có trên nền tảng nên không xoá được từ đây. Hãy tạm dừng hoặc xoá nhóm trên nền tảng trước.");
+
+                var removedGroupItems = await _itemRepository.Query()
+                    .Where(x => x.AdsGroupId == removedGroup.Id && !x.IsDeleted)
+                    .ToListAsync();
+                foreach (var removedGroupItem in removedGroupItems)
+                {
+                    removedGroupItem.IsDeleted = true;
+                    removedGroupItem.UpdatedTime = now;
+                    removedGroupItem.UpdatedBy = userId;
+                    removedGroupItem.UpdatedByUserName = userName;
+                    await _itemRepository.UpdateAsync(removedGroupItem);
+                }
+
+                await SaveTargetingAsync(removedGroup, null, removedGroup.Platform, userId, userName, now);
 
                 removedGroup.IsDeleted = true;
                 removedGroup.UpdatedTime = now;
