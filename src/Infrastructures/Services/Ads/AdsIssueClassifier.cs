@@ -313,7 +313,7 @@ public static class AdsIssueClassifier
     {
         AdsIssueType.ConnectionError => AdsIssueAction.OpenConnections,
         AdsIssueType.StaleAccount => AdsIssueAction.SyncAccount,
-        AdsIssueType.ScheduleOutOfSync => AdsIssueAction.OpenCampaign,
+        AdsIssueType.ScheduleOutOfSync or AdsIssueType.FieldOutOfSync => AdsIssueAction.OpenCampaign,
         AdsIssueType.MetricsStopped => AdsIssueAction.SyncMetrics,
         _ => AdsIssueAction.RetryCampaign,
     };
