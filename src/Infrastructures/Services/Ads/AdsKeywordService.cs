@@ -437,8 +437,11 @@ public class AdsKeywordService : IAdsKeywordService
             .GroupBy(x => x.ExternalId!, StringComparer.Ordinal)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
 
-        var existingList = await _keywordRepository.Query()
-            .Where(x => x.AdsCampaignId == campaignId && !x.IsDeleted)
+        // Rows deleted locally since their last sync but still holding a platform id are loaded
+        // too, so their pending removal is kept instead of the platform keyword being inserted again.
+        var existingList = await _keywordRepository.QueryAll()
+            .Where(x => x.AdsCampaignId == campaignId && (!x.IsDeleted || (x.ExternalId != null && x.ExternalId != ""
+                && (x.LastSyncedAt == null || x.UpdatedTime > x.LastSyncedAt))))
             .ToListAsync(cancellationToken);
 
         // All rows touched by one sync share this timestamp, so LastSyncedAt is the same for the
@@ -476,6 +479,17 @@ public class AdsKeywordService : IAdsKeywordService
             // repeated ExternalId in one fetch updates the row just created instead of inserting a
             // second one.
             var entity = existingList.FirstOrDefault(x => x.ExternalId == dto.ExternalId);
+
+            if (entity?.IsDeleted == true)
+            {
+                continue;
+            }
+
+            // A pushed row whose platform id was not returned is matched by identity in the same
+            // scope, so this read fills its id instead of inserting a second row.
+            entity ??= existingList.FirstOrDefault(x => string.IsNullOrWhiteSpace(x.ExternalId) && !x.IsDeleted
+                && x.SyncStatus == AdsSyncStatus.Synced && x.AdsGroupId == group?.Id
+                && ToEntry(x).IdentityKey == NewEntry(dto.Level, dto.IsNegative, dto.Text, dto.MatchType).IdentityKey);
 
             if (entity == null)
             {
@@ -519,13 +533,22 @@ public class AdsKeywordService : IAdsKeywordService
             .ToHashSet(StringComparer.Ordinal);
 
         // Any local row that has an ExternalId the platform no longer returns is soft-deleted;
-        // drafts without an ExternalId are never touched here.
+        // drafts without an ExternalId are never touched here. A pending removal the platform no
+        // longer returns is done, and its sync time keeps later reads from loading it.
         var gone = existingList
             .Where(x => !string.IsNullOrWhiteSpace(x.ExternalId) && !remoteIds.Contains(x.ExternalId!))
             .ToList();
 
         foreach (var entity in gone)
         {
+            entity.LastSyncedAt = now;
+
+            if (entity.IsDeleted)
+            {
+                await _keywordRepository.UpdateAsync(entity);
+                continue;
+            }
+
             entity.IsDeleted = true;
             entity.UpdatedTime = now;
             entity.UpdatedBy = userId;
