@@ -35,9 +35,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Ads
             if (list.Count == 0) return null;
 
             // One item per calendar date, oldest first. Descriptive fields such as Level,
-            // EntityId, Platform, account and currency come from the first row of each date, so
+            // EntityId, Platform and account come from the first row of each date, so
             // rows from other entities on that date are summed into the same item under the first
-            // row's labels.
+            // row's labels. CurrencyCode is set only when that date's rows share one currency.
             var daily = list
                 .GroupBy(x => x.Date)
                 .OrderBy(g => g.Key)
@@ -49,7 +49,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Ads
                     EntityId = g.First().EntityId,
                     Platform = g.First().Platform,
                     AdsAccountId = g.First().AdsAccountId,
-                    CurrencyCode = g.First().CurrencyCode,
+                    CurrencyCode = DistinctCurrencies(g) is { Count: 1 } dayCurrencies ? dayCurrencies[0] : null,
                     Impressions = g.Sum(x => x.Impressions),
                     Clicks = g.Sum(x => x.Clicks),
                     Cost = g.Sum(x => x.Cost),
