@@ -182,6 +182,15 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Ads
 
             var request = BuildPublishRequest(context);
 
+            // Claim the campaign in one conditional database update, so only one request can move it to PendingSync.
+            var claimed = await _campaignRepository.Query()
+                .Where(x => x.Id == campaign.Id && x.SyncStatus != AdsSyncStatus.PendingSync && (x.ExternalId == null || x.ExternalId == ""))
+                .ExecuteUpdateAsync(s => s.SetProperty(x => x.SyncStatus, AdsSyncStatus.PendingSync));
+            if (claimed == 0)
+            {
+                return Failed("Chiến dịch đang trong quá trình đẩy lên nền tảng. Hãy đợi kết quả rồi kiểm tra log đồng bộ.");
+            }
+
             // Đánh dấu đang đẩy trước khi gọi mạng — nếu tiến trình chết giữa chừng, log vẫn có dấu vết.
             campaign.SyncStatus = AdsSyncStatus.PendingSync;
             campaign.LastErrorMessage = null;
