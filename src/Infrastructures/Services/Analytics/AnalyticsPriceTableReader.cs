@@ -44,14 +44,16 @@ ORDER BY ProvinceCode, Code;
         // cancelled after 30 seconds. TwoLevel is bound as a parameter instead of being inlined in
         // the SQL.
         await using var reader = await connection.QueryMultipleAsync(new CommandDefinition(Sql, new { TwoLevel = 2 }, commandTimeout: 30, flags: CommandFlags.Buffered, cancellationToken: cancellationToken));
-        var tables = new AnalyticsPriceTables();
         // Result sets must be read in the same order as the SELECT statements in Sql; reordering
         // either side maps rows to the wrong type.
-        tables.Routes = (await reader.ReadAsync<AnalyticsRouteRow>()).ToList();
-        tables.Prices = (await reader.ReadAsync<AnalyticsPriceLineRow>()).ToList();
-        tables.FeeConfigs = (await reader.ReadAsync<AnalyticsFeeConfigLineRow>()).ToList();
-        tables.GoodsCategories = (await reader.ReadAsync<AnalyticsGoodsNameRow>()).ToList();
-        tables.RemoteWards = (await reader.ReadAsync<AnalyticsRemoteWardRow>()).ToList();
+        var tables = new AnalyticsPriceTables
+        {
+            Routes = (await reader.ReadAsync<AnalyticsRouteRow>()).ToList(),
+            Prices = (await reader.ReadAsync<AnalyticsPriceLineRow>()).ToList(),
+            FeeConfigs = (await reader.ReadAsync<AnalyticsFeeConfigLineRow>()).ToList(),
+            GoodsCategories = (await reader.ReadAsync<AnalyticsGoodsNameRow>()).ToList(),
+            RemoteWards = (await reader.ReadAsync<AnalyticsRemoteWardRow>()).ToList(),
+        };
         return tables;
     }
 }
