@@ -12,8 +12,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
    
     {
         /// <summary>
-        /// Returns one page of monitor rows plus the total row count. On any exception the result
-        /// is an empty list with a total of 0, so callers cannot tell a failure from an empty page.
+        /// Returns one page of monitor rows plus the total row count. Any exception is passed on
+        /// to the caller, so a failure is not mistaken for an empty page.
         /// </summary>
         public async Task<(List<DeployMonitorItem>, int)> GetDeployMonitor(int pageNumber = 1, int pageSize = 10, int agencyId = 0)
         {
@@ -40,6 +40,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
             }
             catch(Exception)
             {
+                throw;
             }
 
             return (monitorItems, totalRecords);
