@@ -80,7 +80,7 @@ public class OperationService : IOperationService
 
                 if (stuff.Keyword != null)
                 {
-                    string? keyword = stuff.Keyword.Trim();
+                    string? keyword = ((string?)stuff.Keyword)?.Trim();
                     // A keyword that is whitespace only is ignored rather than matching every
                     // code.
                     if (!string.IsNullOrWhiteSpace(keyword))
