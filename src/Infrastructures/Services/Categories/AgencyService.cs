@@ -451,8 +451,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
             if (!string.IsNullOrEmpty(keyword))
             {
                 keyword = keyword.Trim();
-                // With a keyword, only matching agencies are loaded, so a match whose parent does
-                // not match never reaches a root and is left out of the tree.
+                // With a keyword, only matching agencies are loaded; a match whose parent does
+                // not match is shown as a root of the tree.
                 agencies = await query
                                 .Where(t => t.Name.Contains(keyword))
                                 .ToListAsync();
@@ -461,9 +461,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
             {
                 agencies = await query.ToListAsync();
             }
-            // Roots are agencies with ParentId 0; siblings at each level are ordered by
-            // DisplayOrder.
-            var agenciesRoot = agencies.Where(c => c.ParentId == 0)
+            // Roots are agencies with ParentId 0, plus, with a keyword, matches whose parent was
+            // not loaded; siblings at each level are ordered by DisplayOrder.
+            var agenciesRoot = agencies.Where(c => c.ParentId == 0
+                                                    || (!string.IsNullOrEmpty(keyword) && !agencies.Any(p => p.Id == c.ParentId)))
                                                     .OrderBy(c => c.DisplayOrder)
                                                     .ToList();
 
