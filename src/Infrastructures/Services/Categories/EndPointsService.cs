@@ -283,11 +283,18 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
             }
             try
             {
-                // Only the start, end and distance are copied onto the stored row; other fields of
-                // the model, such as LevelType and DistanceText, are not changed by an update.
+                // Only the start, end, distance and update audit fields are copied onto the stored
+                // row; other fields of the model, such as LevelType, are not changed by an update.
+                // The model has no DistanceText, so a new distance clears the stored text, which
+                // described the old one.
                 endPointsForUpdate.StartId = endPoints.StartId;
                 endPointsForUpdate.EndId = endPoints.EndId;
+                if (endPointsForUpdate.Distance != endPoints.Distance)
+                    endPointsForUpdate.DistanceText = null;
                 endPointsForUpdate.Distance = endPoints.Distance;
+                endPointsForUpdate.UpdatedBy = endPoints.UpdatedBy;
+                endPointsForUpdate.UpdatedByUserName = endPoints.UpdatedByUserName;
+                endPointsForUpdate.UpdatedTime = endPoints.UpdatedTime;
                 await _endPointsRepository.UpdateAsync(endPointsForUpdate);
                 result.Id = endPointsForUpdate.Id;
             }
