@@ -37,9 +37,11 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
                         var city = cities.FirstOrDefault(c => c.Id == district.ParentId);
                         // Wards whose district or province row is missing are skipped and left at
                         // 0,0, so they will be selected again on the next run.
-                        if (city != null && city.Id > 0 && ward.Id > 0 && district.Id > 0 && city.Id > 0)
+                        if ((district.Level == 1 || (city != null && city.Id > 0)) && ward.Id > 0 && district.Id > 0)
                         {
-                            string address = $"{ward.Name},{district.Name},{city.Name}";
+                            string address = district.Level == 1
+                                ? $"{ward.Name},{district.Name}"
+                                : $"{ward.Name},{district.Name},{city.Name}";
                             var getLatLonResult = await GetLatLngFromAddress(address);
                             // A successful lookup that returns 0,0 is written back unchanged and
                             // the ward stays eligible for the next run; the batch method rejects
