@@ -107,11 +107,11 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
                     foreach (var item in result.Items)
                     {
                         // A ParentId of 0 means top level. A ParentId above zero whose parent row
-                        // is absent leaves parentMenu null, and reading Label then throws.
+                        // is absent leaves ParentName empty.
                         if (item.ParentId > 0)
                         {
                             Menu parentMenu = parentMenus.FirstOrDefault(p => p.Id == item.ParentId);
-                            item.ParentName = parentMenu.Label;
+                            item.ParentName = parentMenu?.Label ?? "";
                         }
                         else
                         {
@@ -177,9 +177,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
                     foreach (var item in result)
                     {
                         item.Childs = new List<MenuTreeItem>();
-                        // GetChildMenu returns a list whose only element is item itself, so each
-                        // top-level item ends up listed inside its own Childs.
-                        item.Childs.AddRange(GetChildMenu(item, allMenus));
+                        // GetChildMenu fills item.Childs itself; the list it returns holds only
+                        // item, so that list is not added to Childs.
+                        GetChildMenu(item, allMenus);
                     }
                 }
                 else
@@ -194,7 +194,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
                     foreach (var item in result)
                     {
                         item.Childs = new List<MenuTreeItem>();
-                        item.Childs.AddRange(GetChildMenu(item, allMenuAllows));
+                        GetChildMenu(item, allMenuAllows);
                     }
                 }
             }
