@@ -103,7 +103,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Cms
                     // The end bound becomes the last instant of the local day of CreatedEnd, so a
                     // range that starts and ends on the same day covers that whole day.
                     DateTimeOffset endParam = ((DateTimeOffset)search.CreatedEnd)
-                                               .EndOfDay()
                                                .ToLocalTime()
                                                .EndOfDay();
                     query = query
