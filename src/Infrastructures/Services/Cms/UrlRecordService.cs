@@ -142,7 +142,13 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Cms
             if (listUrl.Count > 0)
             {
                 var count = listUrl.Count;
-                return slug = slug + "-" + count;
+                var candidate = slug + "-" + count;
+                while (await _urlRecordRepository.QueryAll().AnyAsync(u => u.Slug == candidate))
+                {
+                    count++;
+                    candidate = slug + "-" + count;
+                }
+                return slug = candidate;
             }
             return slug;
         }
@@ -214,7 +220,13 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Cms
             if (listPost.Count > 0)
             {
                 var count = listPost.Count;
-                return slug = slug + "-" + count;
+                var candidate = slug + "-" + count;
+                while (await _urlRecordRepository.QueryAll().AnyAsync(u => u.Slug == candidate && u.Id != currentId))
+                {
+                    count++;
+                    candidate = slug + "-" + count;
+                }
+                return slug = candidate;
             }
             return slug;
         }
@@ -462,6 +474,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Cms
                 urlRecordForUpdate.Priority = urlRecord.Priority;
                 urlRecordForUpdate.IncludeInSiteMap = urlRecord.IncludeInSiteMap;
                 urlRecordForUpdate.Frequency = urlRecord.Frequency;
+                urlRecordForUpdate = urlRecordForUpdate.UpdateCommonInt(urlRecord.UpdatedBy, urlRecord.UpdatedByUserName);
                 await _urlRecordRepository.UpdateAsync(urlRecordForUpdate);
                 result.Id = urlRecordForUpdate.Id;
             }
