@@ -142,15 +142,17 @@ public class MarkdownDraftParser : IMarkdownDraftParser
                 continue;
             }
             DraftSection? section = null;
-            if (text.Contains("(a)") || text.StartsWith("a)") || text.Contains("brief"))
+            // Names only count when the heading carries no section letter.
+            var named = !isSectionTitle && !Regex.IsMatch(text, @"^[a-d]\)");
+            if (text.Contains("(a)") || text.StartsWith("a)") || (named && text.Contains("brief")))
             {
                 section = DraftSection.Brief;
             }
-            else if (text.Contains("(b)") || text.StartsWith("b)") || text.Contains("bai nhap"))
+            else if (text.Contains("(b)") || text.StartsWith("b)") || (named && text.Contains("bai nhap")))
             {
                 section = DraftSection.Draft;
             }
-            else if (text.Contains("(c)") || text.StartsWith("c)") || text.Contains("bo anh"))
+            else if (text.Contains("(c)") || text.StartsWith("c)") || (named && text.Contains("bo anh")))
             {
                 section = DraftSection.Images;
             }
@@ -249,6 +251,15 @@ public class MarkdownDraftParser : IMarkdownDraftParser
                 {
                     header.StatusText = value;
                     continue;
+                }
+                if (key.StartsWith("ma de"))
+                {
+                    var topic = (value.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty).ToUpperInvariant();
+                    if (ContentTopicCode.IsValid(topic))
+                    {
+                        header.TopicCode = topic;
+                        continue;
+                    }
                 }
                 if (key.StartsWith("cap 2") || key.StartsWith("nhanh"))
                 {
