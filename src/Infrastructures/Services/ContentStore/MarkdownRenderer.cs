@@ -58,7 +58,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
         /// Up to three leading spaces are allowed, and closing hashes are trimmed, so "## Title ##"
         /// yields "Title".
         /// </summary>
-        private static readonly Regex HeadingLine = new Regex(@"^ {0,3}(#{1,6})\s+(.*?)\s*#*\s*$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        private static readonly Regex HeadingLine = new Regex(@"^ {0,3}(#{1,6})\s+(.*?)(?:(?<=\s)#+)?\s*$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
         /// <summary>
         /// A fence opens on three or more backticks or tildes, indented by at most three spaces.
         /// </summary>
