@@ -193,6 +193,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Dashboards
                         if (instance == null)
                             continue;
                         keptInstanceIds.Add(instance.Id);
+                        widgets.TryGetValue(instance.WidgetId, out widget);
                         AttachToZone(instance, zone);
                         instance.SortOrder = widgetModel.SortOrder;
                         instance.Width = NormalizeWidth(widgetModel.Width, widget?.DefaultWidth ?? 6);
