@@ -99,6 +99,26 @@ public class EmailLogService : IEmailLogService
         {
             var predicate = param.Search.PredicateObject;
 
+            if (predicate.Keyword != null)
+            {
+                string keyword = ((string)predicate.Keyword).Trim().ToLower();
+                query = query.Where(x =>
+                    x.ToEmail.ToLower().Contains(keyword) ||
+                    x.Subject.ToLower().Contains(keyword));
+            }
+
+            if (predicate.ToEmail != null)
+            {
+                string toEmail = ((string)predicate.ToEmail).Trim().ToLower();
+                query = query.Where(x => x.ToEmail.ToLower().Contains(toEmail));
+            }
+
+            if (predicate.Status != null)
+            {
+                int status = (int)predicate.Status;
+                query = query.Where(x => (int)x.Status == status);
+            }
+
             if (predicate.SentStart != null && predicate.SentEnd != null)
             {
                 DateTimeOffset startParam = DateTimeHelper.StartOfDay(predicate.SentStart);
