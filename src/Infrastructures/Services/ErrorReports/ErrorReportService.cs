@@ -305,45 +305,61 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ErrorReports
                 // rows reference it.
                 await _errorReportRepository.InsertAsync(errorReport);
 
-                if (model.Images != null && model.Images.Any())
+                var processedPaths = new List<string>();
+                try
                 {
-                    var mediaItems = new List<ErrorReportMedia>();
-                    // The order starts at 1 and only increments for images that are stored, so
-                    // skipped empty files leave no gaps.
-                    var displayOrder = 1;
-
-                    foreach (var image in model.Images)
+                    if (model.Images != null && model.Images.Any())
                     {
-                        if (image.Length <= 0) continue;
+                        var mediaItems = new List<ErrorReportMedia>();
+                        // The order starts at 1 and only increments for images that are stored, so
+                        // skipped empty files leave no gaps.
+                        var displayOrder = 1;
 
-                        // Each image is processed before any media row is saved. If one throws,
-                        // the report row already exists and is not removed, and files already
-                        // processed stay on disk.
-                        var res = await _mediaService.ProcessImageAsync(image, ImageType.ErrorReport);
-                        var mediaEntity = new ErrorReportMedia
+                        foreach (var image in model.Images)
                         {
-                            ErrorReportId = errorReport.Id,
-                            SystemPath = res.SystemPath,
-                            OriginalFileName = image.FileName,
-                            FileSize = res.FileSize > 0 ? res.FileSize : image.Length,
-                            ContentType = image.ContentType,
-                            DisplayOrder = displayOrder++,
-                            CreatedTime = currentTime,
-                            UpdatedTime = currentTime,
-                            CreatedBy = currentUser.UserId,
-                            CreatedByUserName = currentUser.UserName,
-                            UpdatedBy = currentUser.UserId,
-                            UpdatedByUserName = currentUser.UserName
-                        };
-                        mediaItems.Add(mediaEntity);
-                    }
+                            if (image.Length <= 0) continue;
 
-                    if (mediaItems.Any())
-                    {
-                        // All media rows are saved in one batch after every image has been
-                        // processed.
-                        await _errorReportMediaRepository.InsertAsync(mediaItems);
+                            // Each image is processed before any media row is saved. If one throws,
+                            // the report row and the files already processed are removed.
+                            var res = await _mediaService.ProcessImageAsync(image, ImageType.ErrorReport);
+                            processedPaths.Add(res.SystemPath);
+                            var mediaEntity = new ErrorReportMedia
+                            {
+                                ErrorReportId = errorReport.Id,
+                                SystemPath = res.SystemPath,
+                                OriginalFileName = image.FileName,
+                                FileSize = res.FileSize > 0 ? res.FileSize : image.Length,
+                                ContentType = image.ContentType,
+                                DisplayOrder = displayOrder++,
+                                CreatedTime = currentTime,
+                                UpdatedTime = currentTime,
+                                CreatedBy = currentUser.UserId,
+                                CreatedByUserName = currentUser.UserName,
+                                UpdatedBy = currentUser.UserId,
+                                UpdatedByUserName = currentUser.UserName
+                            };
+                            mediaItems.Add(mediaEntity);
+                        }
+
+                        if (mediaItems.Any())
+                        {
+                            // All media rows are saved in one batch after every image has been
+                            // processed.
+                            await _errorReportMediaRepository.InsertAsync(mediaItems);
+                        }
                     }
+                }
+                catch
+                {
+                    foreach (var path in processedPaths)
+                    {
+                        if (!string.IsNullOrEmpty(path) && System.IO.File.Exists(path))
+                        {
+                            System.IO.File.Delete(path);
+                        }
+                    }
+                    await _errorReportRepository.DeleteAsync(errorReport);
+                    throw;
                 }
 
                 result.Id = errorReport.Id;
