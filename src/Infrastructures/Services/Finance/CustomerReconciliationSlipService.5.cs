@@ -120,10 +120,11 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
 
         private void ValidateSlipStatusForCompletion(Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlip slip)
         {
-            // Payable slips complete straight from Pending, without approval. Receivable slips
+            // Payable slips complete from Pending, without approval, or from Approved. Receivable slips
             // must be Approved first. Any other type or status combination is refused.
             bool canComplete = (slip.Type == Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlipType.PayableSlip && 
-                               slip.Status == Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlipStatus.PendingSlip) ||
+                               (slip.Status == Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlipStatus.PendingSlip ||
+                                slip.Status == Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlipStatus.ApprovedSlip)) ||
                               (slip.Type == Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlipType.ReceivableSlip && 
                                slip.Status == Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlipStatus.ApprovedSlip);
 
