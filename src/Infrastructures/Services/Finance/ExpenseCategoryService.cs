@@ -179,6 +179,27 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
                         result.Message = "Danh mục cha không tồn tại";
                         return result;
                     }
+
+                    // Walk up from the new parent; reaching this category would form a cycle.
+                    if (model.Id > 0)
+                    {
+                        var visited = new HashSet<int>();
+                        int? ancestorId = model.ParentId;
+                        while (ancestorId.HasValue && visited.Add(ancestorId.Value))
+                        {
+                            if (ancestorId.Value == model.Id)
+                            {
+                                result.Result = Result.Invalid;
+                                result.Message = "Danh mục cha không thể là danh mục con của chính nó";
+                                return result;
+                            }
+                            var currentId = ancestorId.Value;
+                            ancestorId = await _expenseCategoryRepository.Query()
+                                .Where(x => x.Id == currentId)
+                                .Select(x => x.ParentId)
+                                .FirstOrDefaultAsync();
+                        }
+                    }
                 }
 
                 // Any Id of zero or below creates a new row. A positive Id must match a live row,
