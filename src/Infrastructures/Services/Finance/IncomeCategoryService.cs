@@ -99,8 +99,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
                 // User names are filled in on the flat list before nesting, so nested children get
                 // them too.
                 await PopulateApprovedByUserNames(allItems);
-                // Only rows with a null ParentId become top-level nodes. A row appears only if its
-                // chain of parents reaches such a root within the loaded rows.
+                // Rows with a null ParentId, or whose parent was not loaded, become top-level nodes.
                 var treeItems = BuildTreeStructure(allItems);
                 
                 return new SmartTableResult<IncomeCategoryItem>
@@ -149,12 +148,32 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
                     return result;
                 }
 
-                // Only a direct self-reference is rejected here.
+                // A parent that is the category itself or one of its descendants is rejected here.
                 if (model.ParentId.HasValue && model.ParentId == model.Id)
                 {
                     result.Result = Result.Invalid;
                     result.Message = "Danh mục không thể là cha của chính nó";
                     return result;
+                }
+
+                if (model.ParentId.HasValue && model.Id > 0)
+                {
+                    var ancestorId = model.ParentId;
+                    var visited = new HashSet<int>();
+                    while (ancestorId.HasValue && visited.Add(ancestorId.Value))
+                    {
+                        if (ancestorId.Value == model.Id)
+                        {
+                            result.Result = Result.Invalid;
+                            result.Message = "Danh mục không thể là cha của chính nó";
+                            return result;
+                        }
+                        var currentId = ancestorId.Value;
+                        ancestorId = await _incomeCategoryRepository.Query()
+                            .Where(x => x.Id == currentId)
+                            .Select(x => x.ParentId)
+                            .FirstOrDefaultAsync();
+                    }
                 }
 
                 if (model.ParentId.HasValue)
@@ -387,7 +406,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
 
         private List<IncomeCategoryItem> BuildTreeStructure(List<IncomeCategoryItem> allItems)
         {
-            var rootItems = allItems.Where(x => !x.ParentId.HasValue).ToList();
+            var loadedIds = new HashSet<int>(allItems.Select(x => x.Id));
+            var rootItems = allItems.Where(x => !x.ParentId.HasValue || !loadedIds.Contains(x.ParentId.Value)).ToList();
             var childItems = allItems.Where(x => x.ParentId.HasValue).ToList();
 
             foreach (var root in rootItems)
