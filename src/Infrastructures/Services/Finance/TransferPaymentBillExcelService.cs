@@ -207,6 +207,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
                 .Include(tpb => tpb.Orders)
                     .ThenInclude(tpbo => tpbo.Order)
                         .ThenInclude(o => o.OrderFin)
+                .Include(tpb => tpb.Transaction)
                 .AsQueryable();
 
             // Áp dụng các bộ lọc
@@ -252,7 +253,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
         /// </summary>
         private async Task<Lada.Framework.Data.Domains.Finance.TransferPaymentBill?> GetTransferPaymentBillDetailDataAsync(int transferPaymentBillId)
         {
-            // Unlike the list query, this one also loads Transaction. A bill that does not exist
+            // Like the list query, this one also loads Transaction. A bill that does not exist
             // yields null, not an exception.
             var transferPaymentBill = await _transferPaymentBillRepository.Query()
                 .Include(tpb => tpb.Customer)
