@@ -281,14 +281,14 @@ public class UserBankAccountService : IUserBankAccountService
     }
 
     /// <summary>
-    /// Marked-deleted accounts are included; default accounts come first, then newest.
+    /// Marked-deleted accounts are excluded; default accounts come first, then newest.
     /// </summary>
     public async Task<List<UserBankAccountItem>> GetByUserId(int userId)
     {
         var accounts = await _userBankAccountRepository.Query()
             .Include(x => x.User)
             .Include(x => x.Bank)
-            .Where(x => x.UserId == userId)
+            .Where(x => x.UserId == userId && !x.IsDeleted)
             .OrderByDescending(x => x.IsDefault)
             .ThenByDescending(x => x.CreatedTime)
             .ToListAsync();
@@ -307,7 +307,7 @@ public class UserBankAccountService : IUserBankAccountService
             .Include(x => x.User)
             .Include(x => x.Bank)
             .Include(x => x.Expenses)
-            .Where(x => x.UserId == userId);
+            .Where(x => x.UserId == userId && !x.IsDeleted);
 
         // Áp dụng logic lọc nhiều tiêu chí (không filter UserId trong PredicateObject vì đã filter ở trên)
         if (param.Search.PredicateObject is not null)
