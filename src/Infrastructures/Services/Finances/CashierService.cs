@@ -239,10 +239,12 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finances
 
                 // Khóa người nộp tiền và các đơn trong giao dịch để tránh thu trùng
                 var holderLocked = await _cashHolderLock.TryAcquireHolderAsync(dbtransaction, model.FromUserId);
-                // The holder is locked before the orders. If either lock cannot be taken, the
-                // request fails at once and asks the user to retry, so two collections for the
-                // same driver or order never run together.
-                if (!holderLocked || !await _cashHolderLock.TryAcquireOrdersAsync(dbtransaction, orderIds))
+                var collectorLocked = holderLocked && (model.UpdatedBy == model.FromUserId
+                    || await _cashHolderLock.TryAcquireHolderAsync(dbtransaction, model.UpdatedBy));
+                // The holder and the collector are locked before the orders. If any lock cannot be
+                // taken, the request fails at once and asks the user to retry, so two collections
+                // for the same driver, collector wallet or order never run together.
+                if (!collectorLocked || !await _cashHolderLock.TryAcquireOrdersAsync(dbtransaction, orderIds))
                 {
                     await dbtransaction.RollbackAsync();
                     result.Result = Result.ERROR;
