@@ -87,6 +87,14 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finances
                     return result;
                 }
 
+                bool codeTaken = await _repository.Query().AnyAsync(x => !x.IsDeleted && x.Code == model.Code && x.Id != item.Id);
+                if (codeTaken)
+                {
+                    result.Result = Result.Exception;
+                    result.Message = $"Mã TK '{model.Code}' đã tồn tại";
+                    return result;
+                }
+
                 item.Code = model.Code;
                 item.Name = model.Name;
                 item.Level = model.Level;
@@ -104,7 +112,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finances
             else
             {
                 // Codes must be unique only among live accounts. The code of a soft-deleted
-                // account can be used again by a new one. This check runs on create only.
+                // account can be used again by a new one. Updates run the same check, skipping the
+                // account itself.
                 bool exists = await _repository.Query().AnyAsync(x => !x.IsDeleted && x.Code == model.Code);
                 if (exists)
                 {
