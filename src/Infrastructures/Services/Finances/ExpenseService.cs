@@ -223,6 +223,21 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finances
             return result;
           }
 
+          var isFounder = await _permissionService.UserHasRoleAsync(currentUser.UserId, "Founder");
+          if (!isFounder && existingExpense.CreatedBy != currentUser.UserId)
+          {
+            result.Result = Result.Failure;
+            result.Message = "Bạn không có quyền cập nhật chi phí này";
+            return result;
+          }
+
+          if (existingExpense.Status == ExpenseStatus.Approved || existingExpense.Status == ExpenseStatus.Paid)
+          {
+            result.Result = Result.Failure;
+            result.Message = "Không thể cập nhật chi phí đã được duyệt hoặc đã chuyển tiền";
+            return result;
+          }
+
           existingExpense.Description = model.Description;
           existingExpense.Note = model.Note;
           existingExpense.Amount = model.Amount;
@@ -397,7 +412,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finances
         }
       }
 
-      if (expense.Status == ExpenseStatus.Approved)
+      if (expense.Status == ExpenseStatus.Approved || expense.Status == ExpenseStatus.Paid)
       {
         result.Result = Result.Failure;
         result.Message = "Chi phí đã được duyệt trước đó";
