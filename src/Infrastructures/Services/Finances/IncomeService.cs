@@ -221,6 +221,20 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finances
                         return result;
                     }
 
+                    if (!await HasViewPermission(income, currentUser))
+                    {
+                        result.Result = Result.NotExists;
+                        result.Message = "Bạn không có quyền cập nhật doanh thu này";
+                        return result;
+                    }
+
+                    if (income.Status == IncomeStatus.Approved || income.Status == IncomeStatus.PaidToUser)
+                    {
+                        result.Result = Result.NotExists;
+                        result.Message = "Không thể cập nhật doanh thu đã được duyệt hoặc đã nhận tiền";
+                        return result;
+                    }
+
                     income.Description = model.Description;
                     income.Note = model.Note;
                     income.Amount = model.Amount;
@@ -434,6 +448,16 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finances
                 // Sử dụng transaction để đảm bảo tính toàn vẹn
                 using (var dbTransaction = _walletRepository.BeginTransaction())
                 {
+                    var claimed = await _incomeRepository.Query()
+                        .Where(e => e.Id == income.Id && e.Status == IncomeStatus.Approved)
+                        .ExecuteUpdateAsync(s => s.SetProperty(e => e.Status, IncomeStatus.PaidToUser));
+                    if (claimed == 0)
+                    {
+                        result.Result = Result.NotExists;
+                        result.Message = "Chỉ có thể đánh dấu nhận tiền cho doanh thu đã được phê duyệt";
+                        return result;
+                    }
+
                     // Tìm ví cá nhân của người dùng hiện tại
                     var wallet = await _walletRepository.Query()
                         .FirstOrDefaultAsync(w => w.UserId == currentUser.UserId);
@@ -550,6 +574,13 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finances
                 {
                     result.Result = Result.NotExists;
                     result.Message = "Không tìm thấy doanh thu";
+                    return result;
+                }
+
+                if (!await HasViewPermission(entity, currentUser))
+                {
+                    result.Result = Result.NotExists;
+                    result.Message = "Bạn không có quyền xóa doanh thu này";
                     return result;
                 }
 
