@@ -166,6 +166,7 @@ public partial class ReconciliationService : IReconciliationService
 
             // The header is inserted first because each line needs the header Id as its foreign
             // key.
+            using var scope = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeAsyncFlowOption.Enabled);
             await _reconciliationRepository.InsertAsync(reconciliation);
 
             // Tạo chi tiết đối soát
@@ -206,6 +207,9 @@ public partial class ReconciliationService : IReconciliationService
                 order.OrderFin.UpdateCommonInt(model.CreatedBy, model.CreatedByUsername);
                 await _orderFinRepository.UpdateAsync(order.OrderFin);
             }
+
+            scope.Complete();
+            scope.Dispose();
             
             // Tạo track cho từng đơn: được đưa vào phiếu đối soát
             var trackModels = new List<OrderTrackModel>();
@@ -242,8 +246,8 @@ public partial class ReconciliationService : IReconciliationService
         catch (Exception ex)
         {
             // Any exception, including one thrown after some records were written, is reported as
-            // invalid data with the exception message; nothing in this method undoes earlier
-            // inserts or updates.
+            // invalid data with the exception message; the header, lines and finance stage changes
+            // are committed together, so a failure among them undoes all of them.
             result.Result = Lada.Framework.DTO.Result.InvalidData;
             result.Message = $"Lỗi khi tạo đối soát: {ex.Message}";
         }
