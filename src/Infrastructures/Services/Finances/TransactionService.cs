@@ -149,7 +149,14 @@ public class TransactionService : ITransactionService
             var wallet = await _walletRepository.Query()
                 .FirstOrDefaultAsync(w => w.Id == targetWalletId.Value);
 
-            var totalChange = allTransactions.Sum(t => t.TransactionDirection == TransactionDirection.In
+            var firstTime = allTransactions.First().CreatedTime.Value;
+            var firstDayStart = new DateTimeOffset(firstTime.DateTime.Date, firstTime.Offset);
+            var walletTransactions = await _transactionRepository.Query()
+                .Where(t => t.WalletId == targetWalletId.Value && t.CreatedTime >= firstDayStart)
+                .OrderBy(t => t.CreatedTime.Value)
+                .ToListAsync();
+
+            var totalChange = walletTransactions.Sum(t => t.TransactionDirection == TransactionDirection.In
                 ? t.Amount
                 : -t.Amount);
 
@@ -164,8 +171,13 @@ public class TransactionService : ITransactionService
 
             foreach (var dailyGroup in dailyGroups)
             {
-                var transactionsInDay = dailyGroup.OrderBy(t => t.CreatedTime.Value).ToList();
-                var startOfDayBalance = currentBalance;
+                var transactionsInDay = walletTransactions
+                    .Where(t => t.CreatedTime.Value.DateTime.Date == dailyGroup.Key)
+                    .ToList();
+                var startOfDayBalance = initialBalance + walletTransactions
+                    .Where(t => t.CreatedTime.Value.DateTime.Date < dailyGroup.Key)
+                    .Sum(t => t.TransactionDirection == TransactionDirection.In ? t.Amount : -t.Amount);
+                currentBalance = startOfDayBalance;
 
                 foreach (var transaction in transactionsInDay)
                 {
@@ -372,7 +384,7 @@ public class TransactionService : ITransactionService
                                        t.CreatedTime.Value <= end);
             }
 
-            var transactions = await query.ToListAsync();
+            var transactions = await query.Include(t => t.TransactionOrders).ToListAsync();
 
             // 1. Thống kê tổng quan
             result.TotalTransactions = transactions.Count;
@@ -485,6 +497,14 @@ public class TransactionService : ITransactionService
             // Tính tổng biến động trong các giao dịch hiện tại
             var totalTransactionChange = transactions.Sum(t =>
                 t.TransactionDirection == TransactionDirection.In ? t.Amount : -t.Amount);
+
+            if (startDate.HasValue && endDate.HasValue)
+            {
+                var end = DateTimeHelper.EndOfDay(endDate.Value);
+                totalTransactionChange += await _transactionRepository.Query()
+                    .Where(t => t.WalletId == walletId && t.CreatedTime.HasValue && t.CreatedTime.Value > end)
+                    .SumAsync(t => t.TransactionDirection == TransactionDirection.In ? t.Amount : -t.Amount);
+            }
 
             // Số dư ban đầu = Số dư hiện tại - Tổng biến động
             result.InitialBalance = result.CurrentBalance - totalTransactionChange;
