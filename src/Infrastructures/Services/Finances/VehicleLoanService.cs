@@ -338,8 +338,11 @@ public class VehicleLoanService(
     public async Task<BaseResult> PayInstallment(PayLoanInstallmentModel model)
     {
         var schedule = await _scheduleRepository.GetByIdAsync(model.Id);
-        if (schedule == null)
+        if (schedule == null || schedule.IsDeleted)
             return new BaseResult { Result = Result.Error, Message = "Không tìm thấy kỳ trả góp" };
+
+        if (schedule.Status == LoanPaymentStatus.Paid || schedule.Status == LoanPaymentStatus.Late)
+            return new BaseResult { Result = Result.Error, Message = "Kỳ trả góp đã được thanh toán" };
 
         // The loan is used only for the expense description. If it is missing, the text falls back
         // to the loan id.
