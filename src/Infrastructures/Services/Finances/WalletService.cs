@@ -261,16 +261,21 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finances
                     BalanceAfterTransaction = desiredBalance
                 };
 
-                // The wallet is updated before the transaction is inserted. If the insert throws,
-                // the catch block reports Exception, but the balance change already sent is not
-                // undone here.
+                // The wallet is updated before the transaction is inserted, both in one scope. If
+                // the insert throws, the catch block reports Exception and the balance change is
+                // rolled back with it.
                 wallet.Balance = desiredBalance;
                 wallet.UpdatedTime = DateTimeOffset.Now;
                 wallet.UpdatedBy = model.UpdatedBy;
                 wallet.UpdatedByUserName = model.UpdatedByUserName;
 
-                await _walletRepository.UpdateAsync(wallet);
-                await _transactionRepository.InsertAsync(transaction);
+                using (var scope = new System.Transactions.TransactionScope(
+                           System.Transactions.TransactionScopeAsyncFlowOption.Enabled))
+                {
+                    await _walletRepository.UpdateAsync(wallet);
+                    await _transactionRepository.InsertAsync(transaction);
+                    scope.Complete();
+                }
 
                 result.Result = Result.Success;
                 result.Message = $"Điều chỉnh số dư thành công. " +
