@@ -127,6 +127,25 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finances
 
             try
             {
+                // Both wallet rows are locked first, in ascending id order (a no-op update held
+                // until commit), so a concurrent request with the same id waits here; the
+                // TransferGroupId re-check below then sees the transactions the first one
+                // committed, and refuses.
+                foreach (var lockedWalletId in new[] { sourceWalletId, model.DestinationWalletId }.OrderBy(x => x))
+                {
+                    await _walletRepository.Query()
+                        .Where(w => w.Id == lockedWalletId)
+                        .ExecuteUpdateAsync(s => s.SetProperty(w => w.Balance, w => w.Balance));
+                }
+                var alreadyProcessed = await _transactionRepository.Query()
+                    .AnyAsync(t => t.TransferGroupId == transferGroupId);
+                if (alreadyProcessed)
+                {
+                    result.Result = Result.Fail;
+                    result.Message = "Giao dịch chuyển tiền này đã được thực hiện trước đó";
+                    return result;
+                }
+
                 // ✅ BƯỚC 4: Lấy cả 2 ví (ID sắp xếp tăng dần)
                 var walletIds = new[] { sourceWalletId, model.DestinationWalletId }.OrderBy(x => x).ToArray();
 
