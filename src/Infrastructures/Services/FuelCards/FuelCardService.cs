@@ -332,6 +332,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.FuelCards
 
                     // Ghi nhật ký "Tạo mới"
                     await LogHistoryAsync(entity, FuelCardActionType.Created, null, entity.ResponsibleUserId, null, entity.Status, currentUser, "Khởi tạo thẻ xăng dầu mới");
+                    if (entity.ResponsibleUserId != null)
+                    {
+                        await CreateHandoverAsync(entity.Id, null, entity.ResponsibleUserId.Value, currentUser);
+                    }
 
                     result.Message = "Tạo thẻ xăng dầu thành công";
                 }
@@ -683,7 +687,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.FuelCards
                     .FirstOrDefaultAsync(h => h.FuelCardId == fuelCardId 
                         && h.ToUserId == currentUser.UserId 
                         && !h.IsDeleted 
-                        && h.Status == FuelCardHandoverStatus.Confirmed);
+                        && (h.Status == FuelCardHandoverStatus.PendingConfirm || h.Status == FuelCardHandoverStatus.Confirmed));
 
                 if (handover != null)
                 {
