@@ -493,12 +493,15 @@ public class FuelCardTransactionService : IFuelCardTransactionService
                     // Overwrite existing if needed
                     if (isDuplicate && model.OverwriteExisting == true)
                     {
-                        // This lookup matches on the calendar day only, not the minute, so with
-                        // several same-amount transactions that day it may update a different row
-                        // than the one that triggered the duplicate check.
+                        // This lookup matches on the same date and minute as the duplicate check,
+                        // so it updates a row that triggered that check.
                         var existing = await _transactionRepository.Query()
                             .FirstOrDefaultAsync(x => x.FuelCardId == fuelCard.Id
-                                && x.TransactionDate.Date == transactionDate.Value.Date
+                                && x.TransactionDate.Year == transactionDate.Value.Year
+                                && x.TransactionDate.Month == transactionDate.Value.Month
+                                && x.TransactionDate.Day == transactionDate.Value.Day
+                                && x.TransactionDate.Hour == transactionDate.Value.Hour
+                                && x.TransactionDate.Minute == transactionDate.Value.Minute
                                 && x.RawAmount == rawAmount
                                 && !x.IsDeleted);
                         if (existing != null)
@@ -918,13 +921,13 @@ public class FuelCardTransactionService : IFuelCardTransactionService
             {
                 // Only dots present. Check if it's multiple dots or one dot
                 var parts = cleanAmount.Split('.');
-                bool isThousandsSeparator = parts.Length > 2;
+                bool isThousandsSeparator = parts.Length > 2 || (parts.Length == 2 && parts[1].Length == 3);
                 
                 if (isThousandsSeparator)
                 {
                     cleanAmount = cleanAmount.Replace(".", "");
                 }
-                // A single dot is kept as the decimal separator
+                // A single dot is kept as the decimal separator unless exactly three digits follow it
             }
 
             // NumberStyles.Any with the invariant culture still accepts leftover signs or symbols;
