@@ -64,14 +64,20 @@ namespace Soldevel.BackEnd.Infrastructures.Services.FuelCards
                 }
                 else if (model.FuelCardId.HasValue)
                 {
-                    // A card chosen by id is only checked for existence, not for Cancelled or
-                    // Expired status.
+                    // A card chosen by id must exist and must not be Cancelled or Expired, the
+                    // same as a card found by QR code.
                     var card = await _fuelCardRepository.Query()
                         .FirstOrDefaultAsync(x => x.Id == model.FuelCardId.Value && !x.IsDeleted);
                     if (card == null)
                     {
                         result.Result = Lada.Framework.DTO.Result.ValidateError;
                         result.Message = "Không tìm thấy thẻ xăng dầu";
+                        return result;
+                    }
+                    if (card.Status == FuelCardStatus.Cancelled || card.Status == FuelCardStatus.Expired)
+                    {
+                        result.Result = Lada.Framework.DTO.Result.ValidateError;
+                        result.Message = "Thẻ không khả dụng";
                         return result;
                     }
                 }
