@@ -30,6 +30,13 @@ public partial class FuelRefillService : IFuelRefillService
                 return result;
             }
 
+            // Không cho sửa phiếu đã chốt vào kỳ lương
+            if (fuelRefill.IsPayrollLocked)
+            {
+                result.Message = "Phiếu đã được chốt vào kỳ lương, không thể chỉnh sửa";
+                return result;
+            }
+
             // Validate truck exists
             var truck = await _truckRepository.GetByIdAsync(model.TruckId);
             if (truck == null)
@@ -90,8 +97,8 @@ public partial class FuelRefillService : IFuelRefillService
             fuelRefill.RefillTime = model.RefillTime.ToLocalTime();
             fuelRefill.Notes = model.Notes;
 
-            // Editing does not check status or the payroll lock, and it does not recalculate the
-            // chain, so later slips keep their earlier previous-ODO values.
+            // Editing does not check status, and it does not recalculate the chain, so later slips
+            // keep their earlier previous-ODO values.
             await _fuelRefillRepository.UpdateAsync(fuelRefill);
 
             // Update truck's LastRefillOdo if this is the latest refill
@@ -158,6 +165,22 @@ public partial class FuelRefillService : IFuelRefillService
                 await _fuelRefillMediaRepository.UpdateAsync(media);
             }
 
+            // Gỡ giao dịch đối soát (nếu có) để có thể được đối soát lại
+            if (fuelRefill.FuelCardTransactionId.HasValue)
+            {
+                var transaction = await _transactionRepository.Query()
+                    .FirstOrDefaultAsync(x => x.Id == fuelRefill.FuelCardTransactionId.Value && !x.IsDeleted);
+                if (transaction != null && transaction.FuelRefillId == fuelRefill.Id)
+                {
+                    transaction.FuelRefillId = null;
+                    transaction.IsReconciled = false;
+                    transaction.UpdatedTime = DateTimeOffset.Now;
+                    transaction.UpdatedBy = currentUser.UserId;
+                    transaction.UpdatedByUserName = currentUser.UserName;
+                    await _transactionRepository.UpdateAsync(transaction);
+                }
+            }
+
             // Soft delete fuel refill
             fuelRefill.IsDeleted = true;
             fuelRefill.UpdatedBy = currentUser.UserId;
@@ -217,8 +240,8 @@ public partial class FuelRefillService : IFuelRefillService
             var newTransaction = await _transactionRepository.Query()
                 .FirstOrDefaultAsync(x => x.Id == newTransactionId.Value && !x.IsDeleted);
             
-            // If the new transaction id refers to nothing, or to a deleted transaction, the slip
-            // keeps its old id even though the old transaction was released above.
+            // If the new transaction id refers to nothing, or to a deleted transaction, the slip's
+            // link is cleared, since the old transaction was released above.
             if (newTransaction != null)
             {
                 // Validate transaction belongs to the selected fuel card
@@ -244,6 +267,11 @@ public partial class FuelRefillService : IFuelRefillService
                 newTransaction.UpdatedBy = currentUser.UserId;
                 newTransaction.UpdatedByUserName = currentUser.UserName;
                 await _transactionRepository.UpdateAsync(newTransaction);
+            }
+            else
+            {
+                fuelRefill.FuelCardTransactionId = null;
+                await _fuelRefillRepository.UpdateAsync(fuelRefill);
             }
         }
         else
@@ -301,7 +329,7 @@ public partial class FuelRefillService : IFuelRefillService
 
             // This checks the slip's stored id, not just the argument, so a transaction linked
             // earlier is re-validated and re-stamped even when no new id is passed. If that
-            // transaction no longer exists, the id stays set and approval carries on.
+            // transaction no longer exists, a card-paid slip is not approved.
             if (fuelRefill.FuelCardTransactionId.HasValue)
             {
                 var transaction = await _transactionRepository.Query()
@@ -325,6 +353,11 @@ public partial class FuelRefillService : IFuelRefillService
 
                     // Đồng bộ FuelCardId theo giao dịch
                     fuelRefill.FuelCardId = transaction.FuelCardId;
+                }
+                else if (fuelRefill.PaymentMethod == FuelRefillPaymentMethod.FuelCard)
+                {
+                    result.Message = "Không tìm thấy giao dịch thẻ xăng dầu để đối soát";
+                    return result;
                 }
             }
 
