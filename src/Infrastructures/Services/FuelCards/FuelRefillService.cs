@@ -328,6 +328,7 @@ public partial class FuelRefillService:IFuelRefillService
             // Tính toán các giá trị
             var refillTime = model.RefillTime.ToLocalTime();
             var oldRefillTime = fuelRefill.RefillTime; // lưu trước khi override
+            var oldTruckId = fuelRefill.TruckId;
             var currentOdo = model.CurrentOdo;
             var actualLiters = model.Amount / model.UnitPrice;
             var fuelQuota = truck.FuelQuotaPer100Km;
@@ -359,6 +360,11 @@ public partial class FuelRefillService:IFuelRefillService
             // Tính lại mốc odo/định mức/chênh lệch cho các lần sau (cùng xe) — phủ cả lần vừa sửa và phần chèn vào giữa chuỗi.
             var rangeStart = oldRefillTime < refillTime ? oldRefillTime : refillTime; // phủ lần sửa (thời cũ/mới) + các lần giữa
             await RecalculateChainFromAsync(model.TruckId, rangeStart, currentUser);
+            if (oldTruckId != model.TruckId)
+            {
+                // Phiếu chuyển sang xe khác: tính lại chuỗi của xe cũ từ thời điểm cũ.
+                await RecalculateChainFromAsync(oldTruckId, oldRefillTime, currentUser);
+            }
 
             // Xử lý hình ảnh
             if (model.ExistingMediaIds != null && model.ExistingMediaIds.Count > 0)
