@@ -74,7 +74,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
                     // Excel columns: A=Ngày(1), D=Mã chấm công(4), E=Giờ vào(5), F=Giờ ra(6)
                     for (int row = 2; row <= rowCount; row++)
                     {
-                        var dateStr = worksheet.Cells[row, 1].GetValue<string>()?.Trim();
+                        var dateStr = worksheet.Cells[row, 1].Value is DateTime dateCellValue
+                            ? dateCellValue.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture)
+                            : worksheet.Cells[row, 1].GetValue<string>()?.Trim();
                         var attendanceCode = worksheet.Cells[row, 4].GetValue<string>()?.Trim();
                         var checkInTimeStr = worksheet.Cells[row, 5].GetValue<string>()?.Trim();
                         var checkOutTimeStr = worksheet.Cells[row, 6].GetValue<string>()?.Trim();
