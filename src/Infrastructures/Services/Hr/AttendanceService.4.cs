@@ -59,8 +59,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
 
                         // Widening to whole days makes the range inclusive, so a range from 01/03
                         // to 01/03 keeps every check-in on that day.
-                        DateTimeOffset startOfDay = Lada.Framework.Infrastructures.Helpers.DateTimeHelper.StartOfDay(startParam);
-                        DateTimeOffset endOfDay = Lada.Framework.Infrastructures.Helpers.DateTimeHelper.EndOfDay(endParam);
+                        DateTimeOffset startOfDay = Lada.Framework.Infrastructures.Helpers.DateTimeHelper.StartOfDay(startParam.ToLocalTime());
+                        DateTimeOffset endOfDay = Lada.Framework.Infrastructures.Helpers.DateTimeHelper.EndOfDay(endParam.ToLocalTime());
 
                         query = query.Where(x => x.CheckInTime >= startOfDay && x.CheckInTime <= endOfDay);
                     }
@@ -70,8 +70,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
                         DateTimeOffset startParam = search.CheckOutStart;
                         DateTimeOffset endParam = search.CheckOutEnd;
 
-                        DateTimeOffset startOfDay = Lada.Framework.Infrastructures.Helpers.DateTimeHelper.StartOfDay(startParam);
-                        DateTimeOffset endOfDay = Lada.Framework.Infrastructures.Helpers.DateTimeHelper.EndOfDay(endParam);
+                        DateTimeOffset startOfDay = Lada.Framework.Infrastructures.Helpers.DateTimeHelper.StartOfDay(startParam.ToLocalTime());
+                        DateTimeOffset endOfDay = Lada.Framework.Infrastructures.Helpers.DateTimeHelper.EndOfDay(endParam.ToLocalTime());
 
                         // Rows with no check-out never satisfy this comparison, so this filter
                         // drops open sessions.
