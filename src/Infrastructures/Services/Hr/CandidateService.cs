@@ -522,15 +522,15 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
                 }
 
                 // Upload CV mới nếu có file
+                string? oldCvFilePath = null;
                 if (model.CvFile != null)
                 {
-                    // Xóa CV cũ nếu có
+                    // Ghi nhớ CV cũ nếu có
                     if (!string.IsNullOrEmpty(candidate.CvFilePath))
                     {
-                        // The old CV is deleted before the new upload is tried. If the upload then
-                        // fails, the method returns without saving, and the record still points at
-                        // the deleted path.
-                        await _cvUploadService.DeleteCvAsync(candidate.CvFilePath);
+                        // The old CV is deleted only after the new upload and the database update
+                        // both succeed, so a failure leaves the record pointing at an existing file.
+                        oldCvFilePath = candidate.CvFilePath;
                     }
 
                     // Unlike Create, this passes the candidate id, because the record already
@@ -562,6 +562,11 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
                     result.Result = Result.SERVICE_ERROR;
                     result.Message = "Hệ thống không thể thực hiện yêu cầu lúc này, vui lòng thử lại sau!";
                     return result;
+                }
+
+                if (!string.IsNullOrEmpty(oldCvFilePath) && oldCvFilePath != candidate.CvFilePath)
+                {
+                    await _cvUploadService.DeleteCvAsync(oldCvFilePath);
                 }
 
                 result.Result = Result.SUCCESS;
