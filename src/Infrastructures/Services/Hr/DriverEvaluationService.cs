@@ -200,9 +200,11 @@ public class DriverEvaluationService : IDriverEvaluationService
         if (evaluation == null)
             return new BaseResult { Result = Result.BadRequest, Message = "Không tìm thấy bảng đánh giá" };
 
-        // Scores under 50 cannot be completed, and the evaluation stays editable. The check does
-        // not look at the current status, so a completed evaluation can run through again and
-        // produce another salary config.
+        // A completed evaluation already has a salary config, so it is not run through again.
+        if (evaluation.Status == EvaluationStatus.Completed)
+            return new BaseResult { Result = Result.BadRequest, Message = "Bảng đánh giá đã hoàn thành" };
+
+        // Scores under 50 cannot be completed, and the evaluation stays editable.
         if (evaluation.TotalScorePercent < 50)
         {
             return new BaseResult { Result = Result.BadRequest, Message = "Điểm dưới 50 - Không đạt yêu cầu" };
