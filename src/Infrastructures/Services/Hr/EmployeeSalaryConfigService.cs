@@ -31,13 +31,13 @@ public class EmployeeSalaryConfigService : IEmployeeSalaryConfigService
         // Uses the server's local date, so a setting whose EffectiveTo is today still counts as
         // current for the whole day.
         var today = DateTime.Today;
-        // If several open settings overlap, the one with the latest EffectiveFrom wins, including
-        // one that starts in the future.
+        // If several open settings overlap, the one with the latest EffectiveFrom wins; a setting
+        // that starts after today is not yet current.
         var entity = await _repo.Query()
             .Include(c => c.User)
             .Include(c => c.DriverEvaluation)
             .Include(c => c.CommissionTiers.Where(t => !t.IsDeleted))
-            .Where(c => c.UserId == userId && (c.EffectiveTo == null || c.EffectiveTo >= today))
+            .Where(c => c.UserId == userId && c.EffectiveFrom < today.AddDays(1) && (c.EffectiveTo == null || c.EffectiveTo >= today))
             .OrderByDescending(c => c.EffectiveFrom)
             .FirstOrDefaultAsync();
         if (entity == null) return null;
