@@ -309,6 +309,11 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
                 existing.GrossIncome = payroll.GrossIncome;
                 existing.InsuranceBase = payroll.InsuranceBase;
                 existing.SocialInsuranceDeduction = payroll.SocialInsuranceDeduction;
+                existing.DependentCount = payroll.DependentCount;
+                existing.PersonalDeduction = payroll.PersonalDeduction;
+                existing.DependentDeduction = payroll.DependentDeduction;
+                existing.PitTaxableIncome = payroll.PitTaxableIncome;
+                existing.PitAmount = payroll.PitAmount;
                 existing.SalaryAdvance = payroll.SalaryAdvance;
                 existing.ResponsibilityDeposit = payroll.ResponsibilityDeposit;
                 existing.NetIncome = payroll.NetIncome;
@@ -607,13 +612,15 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
                     string? bankHolderName = null;
                     string? bankName = null;
                     string? bankCode = null;
+                    bool bankAccountOwned = false;
                     if (model.UserBankAccountId.HasValue && model.UserBankAccountId.Value > 0)
                     {
                         var bankAccount = await _bankAccountRepo.Query()
                             .Include(ba => ba.Bank)
-                            .FirstOrDefaultAsync(ba => ba.Id == model.UserBankAccountId.Value);
+                            .FirstOrDefaultAsync(ba => ba.Id == model.UserBankAccountId.Value && ba.UserId == payroll.UserId);
                         if (bankAccount != null)
                         {
+                            bankAccountOwned = true;
                             bankAccountNumber = bankAccount.AccountNumber;
                             bankHolderName = bankAccount.AccountHolderName;
                             bankName = bankAccount.Bank?.BrandName;
@@ -629,7 +636,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
                         ExpenseCategoryId = expenseCategoryId,
                         Status = ExpenseStatus.Pending,
                         PaymentMethod = ExpensePaymentMethod.Transfer,
-                        UserBankAccountId = model.UserBankAccountId,
+                        UserBankAccountId = bankAccountOwned ? model.UserBankAccountId : null,
                         BankAccountNumber = bankAccountNumber,
                         BankAccountHolderName = bankHolderName,
                         BankName = bankName,
@@ -839,7 +846,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
 
             for (var d = leaveStart; d <= leaveEnd; d = d.AddDays(1))
             {
-                if (d.DayOfWeek != DayOfWeek.Saturday && d.DayOfWeek != DayOfWeek.Sunday)
+                if (d.DayOfWeek != DayOfWeek.Sunday)
                 {
                     totalWorkCredits += 1.0m; // 1 day = 1 credit
                 }
