@@ -440,6 +440,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Identity
                 }
 
                 var permissionRoles = _permissionRoleRepository.Query().Where(pr => pr.PermissionId == model.Id);
+                var removedRoleIds = await permissionRoles.Select(pr => pr.RoleId).Where(id => !model.RoleIds.Contains(id)).ToListAsync();
                 // Old links are removed only when some exist, then the full new set is inserted,
                 // so the stored links end up equal to model.RoleIds.
                 if (permissionRoles.Any())
@@ -465,9 +466,17 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Identity
                 // cache is keyed by user alone.
                 _cacheService.RemoveByPrefix("UserRoles:");
                 var cachedKeysAfter = _cacheService.GetAllKeys().Count;
-                // Members' Identity roles are not resynced here; this count only reports how many
-                // users hold the group.
-                var affectedUsers = _userManager.Users.Count(u => u.PermissionId == model.Id);
+                // Members lose the Identity roles taken out of the group (their other roles, such as
+                // Founder, stay); this count reports how many users hold the group.
+                var removedRoleNames = await _roleManager.Roles.Where(r => removedRoleIds.Contains(r.Id)).Select(r => r.Name).ToListAsync();
+                var affectedUsersList = await _userManager.Users.Where(u => u.PermissionId == model.Id).ToListAsync();
+                foreach (var affectedUser in affectedUsersList)
+                {
+                    var heldRemovedRoles = (await _userManager.GetRolesAsync(affectedUser)).Intersect(removedRoleNames).ToList();
+                    if (heldRemovedRoles.Any())
+                    { await _userManager.RemoveFromRolesAsync(affectedUser, heldRemovedRoles); }
+                }
+                var affectedUsers = affectedUsersList.Count;
 
                 // Log cảnh báo kèm số lượng cache bị xóa và số user bị ảnh hưởng
                 _logger.LogWarning(
