@@ -334,7 +334,7 @@ public class KpiAggregationService : IKpiAggregationService
 
         // Both JSON numbers and numeric strings are accepted, and they are parsed
         // culture-independently, so a comma is never read as a decimal separator.
-        return decimal.TryParse(token.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var value)
+        return decimal.TryParse(Convert.ToString(token, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out var value)
             ? value
             : null;
     }
