@@ -112,10 +112,10 @@ public partial class AgencyProfileService : IAgencyProfileService
             if (tags.Count != ids.Count)
                 issues.Add(new AgencyProfileService.Issue("VALIDATION_ERROR", "TagIds", "Mot hoac nhieu tag khong thuoc agency nay."));
         }
-        if (request!.FaqPairs!.Count > 8)
+        if (request.FaqPairs?.Count > 8)
             issues.Add(new AgencyProfileService.Issue("VALIDATION_ERROR", "Faq", "FAQ toi da 8 cap hoi dap."));
         // Length limits are checked on trimmed text, while CheckMaxLength counts the raw string.
-        if (request.FaqPairs.Any(f => string.IsNullOrWhiteSpace(f.Question) || f.Question.Trim().Length > 200 || string.IsNullOrWhiteSpace(f.Answer) || f.Answer.Trim().Length > 800))
+        if (request.FaqPairs != null && request.FaqPairs.Any(f => string.IsNullOrWhiteSpace(f.Question) || f.Question.Trim().Length > 200 || string.IsNullOrWhiteSpace(f.Answer) || f.Answer.Trim().Length > 800))
             issues.Add(new AgencyProfileService.Issue("VALIDATION_ERROR", "Faq", "FAQ can co cau hoi/tra loi trong va khong qua gioi han do dai."));
         return issues;
 
