@@ -300,7 +300,7 @@ public partial class AgencyProfileService(
                     // dropped, matching how the active-exception filter compares dates.
                     var added = profiles.Select(profile => new AgencyHourException
                     {
-                        TenantId = scope.TenantId, AgencyProfileId = profile.Id,
+                        TenantId = profile.TenantId, AgencyProfileId = profile.Id,
                         ProductCode = model.ProductCode, ExceptionDate = model.ExceptionDate.Date,
                         ExceptionType = model.ExceptionType, ReasonKk = AgencyHourValidator.Required(model.ReasonKk ?? string.Empty),
                         ReasonKaaZ = model.ReasonKaaZ, ReasonEn = model.ReasonEn, BanExceptionStatus = model.BanExceptionStatus,
