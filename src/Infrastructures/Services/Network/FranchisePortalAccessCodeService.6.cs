@@ -22,6 +22,12 @@ public partial class FranchisePortalAccessCodeService : IFranchisePortalAccessCo
         if (priceRows.Count == 0) return null;
 
         Dictionary<int, string> provinceNames = await ProvinceNamesAsync(priceRows.Select(x => x.ProvinceId));
+        // A row's Name is its province name, so ward names come from the catalogue.
+        var wardIds = priceRows.Select(x => x.WardId).Distinct().ToList();
+        var wards = await _locationRepository.Query().AsNoTracking()
+            .Where(l => wardIds.Contains(l.Id))
+            .Select(l => new { l.Id, l.Prefix, l.Name })
+            .ToDictionaryAsync(l => l.Id);
         // The tier is chosen from the ward row count, so duplicate wards for the same code each
         // count.
         FranchisePackageTierMatch match = FranchisePackageTierRules.TierFor(tiers, priceRows.Count);
@@ -29,7 +35,13 @@ public partial class FranchisePortalAccessCodeService : IFranchisePortalAccessCo
         return new FranchisePortalAccessPriceScopeItem
         {
             ProvinceName = JoinProvinces(priceRows.Select(x => x.ProvinceId), provinceNames),
-            Wards = priceRows.Select(x => new FranchisePortalAccessPriceWardItem()).ToList(),
+            Wards = priceRows.Select(x => new FranchisePortalAccessPriceWardItem
+            {
+                WardId = x.WardId,
+                WardName = wards.TryGetValue(x.WardId, out var w) ? FranchiseWardNames.DisplayName(w.Prefix, w.Name) : string.Empty,
+                ProvinceId = x.ProvinceId,
+                ProvinceName = x.Name,
+            }).ToList(),
             TierName = match.Tier?.Name,
             TierLabel = match.Tier?.Label,
             TierMessage = match.BelowMinimumText
