@@ -234,8 +234,8 @@ public partial class FranchisePortalAccessCodeService(
     }
 
     /// <summary>
-    /// BelowMin marks the summary "below" with a "not enough for a package" suffix. AboveMax adds
-    /// the matched tier's name. Any other fit shows only the ward count. For example, 12 wards
+    /// BelowMin marks the summary "below" with a "not enough for a package" suffix. Matched and
+    /// AboveMax add the matched tier's name. Any other fit shows only the ward count. For example, 12 wards
     /// AboveMax gives "12 phường, xã · " followed by the tier name.
     /// </summary>
     private static PriceSummary Summarize(FranchisePackageTierMatch match, string provinceName)
@@ -244,7 +244,7 @@ public partial class FranchisePortalAccessCodeService(
         return match.Fit switch
         {
             FranchisePackageTierFit.BelowMin => new PriceSummary("below", coverage + " · chưa đủ gói", provinceName),
-            FranchisePackageTierFit.AboveMax => new PriceSummary("wards", coverage + " · " + match.Tier.Name, provinceName),
+            FranchisePackageTierFit.Match or FranchisePackageTierFit.AboveMax => new PriceSummary("wards", coverage + " · " + match.Tier.Name, provinceName),
             _ => new PriceSummary("wards", coverage, provinceName),
         };
     }
