@@ -43,7 +43,7 @@ public partial class FranchiseReturnFeeDebtService
         _logger.LogInformation("Đánh dấu đã thu ngoài hệ thống khoản nợ cước #{EntryId} (bưu cục #{AgencyId}) bởi {User} ({Reason}).",
             entryId, entry.AgencyId, actor.UserName, reason);
 
-        var fresh = await _entryRepo.Query().FirstOrDefaultAsync(e => e.Id == entryId);
+        var fresh = await _entryRepo.Query().AsNoTracking().FirstOrDefaultAsync(e => e.Id == entryId);
         var items = await ToItemsAsync([fresh ?? entry]);
         return InternalPriceResult<FranchiseReturnFeeDebtItem>.Ok(
             items[0], "Đã đánh dấu khoản nợ cước là 'Đã thu'.");
