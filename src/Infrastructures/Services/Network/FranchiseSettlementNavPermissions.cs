@@ -23,7 +23,7 @@ public static class FranchiseSettlementNavPermissions
             isFounder,
             isFounder || roles.Contains(Manage),
             isFounder || roles.Contains(Confirm),
-            isFounder || roles.Contains(Confirm) || roles.Contains("FranchiseWallet.View"),
+            isFounder || roles.Contains(Manage) || roles.Contains(Confirm) || roles.Contains("FranchiseWallet.View"),
             isFounder || roles.Contains("FranchiseWallet.Manage"));
     }
 }
