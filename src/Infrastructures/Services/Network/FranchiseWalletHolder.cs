@@ -14,7 +14,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
         {
             if (StartDate is { } start && createdTime is { } created)
             {
-                return created.Date >= start;
+                return created.ToOffset(FranchiseSettlementRules.VietnamOffset).Date >= start;
             }
 
             return true;
