@@ -203,7 +203,7 @@ public partial class FranchiseWalletService : IFranchiseWalletService
         if (s == null) return null;
         // Any time part is dropped and the date is pinned to +7, e.g. "2024-03-05T22:00" becomes
         // 2024-03-05 00:00 +07:00, whatever zone the text named.
-        if (DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
+        if (DateTimeOffset.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
             return new DateTimeOffset(d.Date, TimeSpan.FromHours(7));
         return null;
     }
