@@ -55,7 +55,7 @@ public partial class FranchiseWalletService : IFranchiseWalletService
             entry.PostedAt = now;
             // The statement moved on while this line waited for approval — it lands in the next one.
             if (entry.SettlementId is int sid && _settlementRepo is not null &&
-                await _settlementRepo.Query().AnyAsync(s => s.Id == sid && s.Status != FranchiseSettlementStatus.Released))
+                await _settlementRepo.Query().AnyAsync(s => s.Id == sid && s.Status != FranchiseSettlementStatus.Draft))
             {
                 entry.SettlementId = null;
                 settlementLate = true;
