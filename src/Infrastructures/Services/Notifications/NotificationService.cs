@@ -496,9 +496,11 @@ public class NotificationService : INotificationService
             .OrderBy(c => c.SortOrder)
             .ToListAsync();
 
-        var existingPrefs = await _context.NotificationPreferences
+        var existingPrefs = (await _context.NotificationPreferences
             .Where(p => p.UserId == userId)
-            .ToDictionaryAsync(p => p.CategoryId);
+            .ToListAsync())
+            .GroupBy(p => p.CategoryId)
+            .ToDictionary(g => g.Key, g => g.First());
 
         return categories.Select(cat =>
         {
