@@ -66,7 +66,13 @@ public class OrderExportService : IOrderExportService
             result.ProcessInfo.DatabaseQueryTimeMs = queryStopwatch.ElapsedMilliseconds;
 
             // Xuất file theo template
+            result.Result = Result.Success;
             result = await ExportWithTemplateAsync(model.TemplateType, orders, filePath, result);
+            if (result.Result != Result.Success)
+            {
+                result.MarkProcessCompleted();
+                return result;
+            }
             
             // Cập nhật thông tin file
             result.FilePath = filePath;
@@ -129,7 +135,13 @@ public class OrderExportService : IOrderExportService
             result.ProcessInfo.DatabaseQueryTimeMs = queryStopwatch.ElapsedMilliseconds;
 
             // Xuất file theo template
+            result.Result = Result.Success;
             result = await ExportWithTemplateAsync(model.TemplateType, orders, filePath, result);
+            if (result.Result != Result.Success)
+            {
+                result.MarkProcessCompleted();
+                return result;
+            }
             
             // Cập nhật thông tin file
             result.FilePath = filePath;
@@ -418,6 +430,10 @@ public class OrderExportService : IOrderExportService
         List<TExportItem> exportItems, string filePath) where TExportItem : class
     {
         var fileInfo = new FileInfo(filePath);
+        if (fileInfo.Exists)
+        {
+            fileInfo.Delete();
+        }
         
         using var package = new ExcelPackage(fileInfo);
         
