@@ -260,7 +260,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
                 if (existingFin != null)
                 {
                     if (existingFin.SourceFeeCashierId > 0 || existingFin.DestFeeCashierId > 0 ||
-                        existingFin.CodCashierId > 0)
+                        existingFin.CodCashierId > 0 || existingFin.TransferFeeCashierId > 0)
                     {
                         result.Result = Result.FAIL;
                         result.Message = "Không thể tính toán lại cước phí vì đã có người thu tiền!";
