@@ -324,9 +324,9 @@ public partial class OrderService : IOrderService
             catch (Exception ex)
             {
                 // Any exception, from the update or from track creation, is reported as a conflict
-                // with the full exception text as the message.
+                // with a generic message.
                 result.Result = Result.Conflict;
-                result.Message = ex.ToString();
+                result.Message = "Hệ thống không thể thực hiện yêu cầu lúc này, vui lòng thử lại sau!";
             }
             
         }
