@@ -158,6 +158,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
                 Email = orderWithAddress.Email,
                 CustomerId = orderWithAddress.CustomerId,
                 CustomerCode = orderWithAddress.CustomerCode,
+                CreatedByStaffId = orderWithAddress.CreatedByStaffId,
                 CategoryFromId = orderWithAddress.CategoryFromId,
                 CategoryToId = orderWithAddress.CategoryToId,
                 RouterId = orderWithAddress.RouterId,
@@ -188,8 +189,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
 
             // Now get additional information for the specific format (using units)
             var fromToCategory = GetCategoryFromAndTo(orderDetailWithUnits.CategoryFromId, orderDetailWithUnits.CategoryToId);
-            // This lookup uses CreatedByStaffId from the new model, which the copy above does not
-            // set.
+            // This lookup uses CreatedByStaffId from the new model, which the copy above sets.
             var orderAgency = FindOrderAgency(orderDetailWithUnits.CreatedByStaffId);
 
             // Await all asynchronous operations
