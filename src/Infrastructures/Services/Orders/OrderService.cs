@@ -404,21 +404,23 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
         private async Task<OrderResult> Create(Order order, int retry = 0)
         {
             var result = new OrderResult();
+            var inserted = false;
             //generate code
             var orderCode = await GenerateCodeAsync();
             order.Code = orderCode;
             try
             {
-                // The insert runs inside try; any exception re-enters this method with retry + 1,
-                // so one call makes at most four attempts (retry 0..3) and each attempt generates
-                // a fresh code first. After the fourth failure the exception message is returned
-                // as the result message.
+                // The insert runs inside try; an exception before the insert succeeds re-enters
+                // this method with retry + 1, so one call makes at most four attempts (retry 0..3)
+                // and each attempt generates a fresh code first. After the fourth failure the
+                // exception message is returned as the result message.
                 var insertResult = await _orderRepository.InsertAsync(order);
                 if (insertResult > 0)
                 {
+                    inserted = true;
                     // Stamping, the track entry and the co-manager link happen only after a
-                    // positive insert result; a failure in any of them also lands in the catch and
-                    // triggers a retry that inserts the order again.
+                    // positive insert result; a failure in any of them lands in the catch and
+                    // returns the exception message without inserting the order again.
                     await _franchiseLedger.StampOrderAsync(order.Id, order.CreatedBy);
 
                     //write log order track
@@ -449,7 +451,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
             }
             catch (Exception ex)
             {
-                if (retry < 3)
+                if (!inserted && retry < 3)
                 {
                     // The same Order instance is passed back in, so any state the failed
                     // InsertAsync left on it carries into the next attempt.
