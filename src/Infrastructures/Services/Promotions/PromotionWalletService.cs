@@ -18,6 +18,7 @@ public class PromotionWalletService : IPromotionWalletService {
     private readonly IRepository<PromotionWallet> _walletRepo;
     private readonly IRepository<PromotionWalletLog> _logRepo;
     private readonly IMapper _mapper;
+    private static readonly SemaphoreSlim _debitLock = new(1, 1);
 
     public PromotionWalletService(
         IRepository<PromotionWallet> walletRepo,
@@ -134,6 +135,15 @@ public class PromotionWalletService : IPromotionWalletService {
     }
 
     public async Task<BaseResult> DebitWallet(int customerId, decimal amount, int? orderId, string? description) {
+        await _debitLock.WaitAsync();
+        try {
+            return await DebitWalletLocked(customerId, amount, orderId, description);
+        } finally {
+            _debitLock.Release();
+        }
+    }
+
+    private async Task<BaseResult> DebitWalletLocked(int customerId, decimal amount, int? orderId, string? description) {
         if (amount <= 0)
             return new BaseResult { Result = Result.Failed, Message = "Số tiền phải lớn hơn 0" };
 
@@ -142,8 +152,8 @@ public class PromotionWalletService : IPromotionWalletService {
         if (wallet is null || wallet.Status != PromotionWalletStatus.Active)
             return new BaseResult { Result = Result.Failed, Message = "Ví không tồn tại hoặc đã bị khóa" };
 
-        // The balance check and the subtraction are separate steps. The balance cannot go below
-        // zero only when debits for the same wallet do not run at the same time.
+        // The balance check and the subtraction are separate steps. Debits in this process run
+        // one at a time, so the balance they check is the balance they subtract from.
         if (wallet.Balance < amount)
             return new BaseResult { Result = Result.Failed, Message = "Số dư ví không đủ" };
 
