@@ -362,18 +362,16 @@ public partial class FinanceReportService : IFinanceReportService
         // Shorter ranges are always daily, even when "weekly" is requested.
         bool isWeekly = !viewMode.Equals("daily", StringComparison.OrdinalIgnoreCase) && totalDays > 45;
 
-        // 將時間轉換為期間標籤（weekly: W01, W02...；daily: 2026-01-01, 2026-01-02...）
+        // 將時間轉換為期間標籤（weekly: 2026-W01, 2026-W02...；daily: 2026-01-01, 2026-01-02...）
         string GetPeriodLabel(DateTimeOffset date)
         {
             var localDate = date.ToLocalTime().Date;
             if (isWeekly)
             {
-                var calendar = CultureInfo.CurrentCulture.Calendar;
-                // Week labels carry no year, so a range crossing a year end can map two periods to
-                // the same label, such as W01. Those columns repeat and their amounts merge in one
-                // dictionary entry.
-                int week = calendar.GetWeekOfYear(localDate, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
-                return $"W{week:D2}";
+                // Week labels carry the ISO week-based year, so periods in different years keep
+                // distinct labels.
+                int week = ISOWeek.GetWeekOfYear(localDate);
+                return $"{ISOWeek.GetYear(localDate)}-W{week:D2}";
             }
             return localDate.ToString("yyyy-MM-dd");
         }
@@ -388,6 +386,8 @@ public partial class FinanceReportService : IFinanceReportService
             periodColumns.Add(GetPeriodLabel(cursor));
             cursor = isWeekly ? cursor.AddDays(7) : cursor.AddDays(1);
         }
+        if (isWeekly && !periodColumns.Contains(GetPeriodLabel(endDate)))
+            periodColumns.Add(GetPeriodLabel(endDate));
 
         // 依期間欄位彙總單一來源的金額
         CashFlowLineItem BuildLine<T>(string label, string category, IEnumerable<T> data,
