@@ -12,8 +12,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
     {
         public async Task<CashFlowInflowDetailResult> GenerateCashFlowInflowDetailAsync(DateTimeOffset startDate, DateTimeOffset endDate)
         {
-            // The first query returns one row per invoice detail and receipt pair, so an invoice
-            // with several receipts repeats its detail amounts once per receipt.
+            // The first query returns one row per invoice detail, dated by the earliest receipt of
+            // its invoice within the range, so several receipts do not repeat the detail amounts.
             const string sql = @"
 SELECT
     D.PayDate,
@@ -25,14 +25,19 @@ SELECT
 FROM FinInvoices AS A
 INNER JOIN FinInvoiceDetails AS B ON A.Id = B.InvoiceId
 INNER JOIN FinCategories AS C ON B.FeeId = C.Id
-INNER JOIN FinReceipts AS D ON A.Id = D.FinInvoiceId
+INNER JOIN (
+    SELECT R.FinInvoiceId, MIN(R.PayDate) AS PayDate
+    FROM FinReceipts AS R
+    WHERE
+        R.CommonStatus = 'Normal'
+        AND R.PayDate >= @StartDate
+        AND R.PayDate < @EndDate
+    GROUP BY R.FinInvoiceId
+) AS D ON A.Id = D.FinInvoiceId
 WHERE
     A.CommonStatus = 'Normal'
     AND B.CommonStatus = 'Normal'
-    AND C.CommonStatus = 'Normal'
-    AND D.CommonStatus = 'Normal'
-    AND D.PayDate >= @StartDate
-    AND D.PayDate < @EndDate;
+    AND C.CommonStatus = 'Normal';
 
 SELECT
     C.Id AS FeeId,
