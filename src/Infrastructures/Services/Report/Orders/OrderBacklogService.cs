@@ -282,9 +282,13 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Orders {
                 }
             }
             // Xử lý khi gửi qua query string
+            else if (predicateObject.AgencyIds is string or Newtonsoft.Json.Linq.JValue) {
+                if (int.TryParse(predicateObject.AgencyIds.ToString(), out int singleId)) {
+                    agencyIdList.Add(singleId);
+                }
+            }
             else if (predicateObject.AgencyIds is System.Collections.IEnumerable enumerable) {
-                // A plain string is also IEnumerable and would be walked one character at a time,
-                // so "12" becomes "1,2".
+                // A plain string is handled above as one value, so "12" stays the single id 12.
                 foreach (var item in enumerable) {
                     if (int.TryParse(item?.ToString(), out var id)) {
                         agencyIdList.Add(id);
