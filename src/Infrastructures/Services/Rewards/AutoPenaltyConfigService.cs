@@ -35,11 +35,10 @@ public class AutoPenaltyConfigService : IAutoPenaltyConfigService
     public async Task<AutoPenaltyConfigModel> GetCurrentConfig()
     {
         // The current version is the one with no EffectiveTo. If several are open at once, the
-        // newest EffectiveFrom wins. IsDeleted is not checked here, so a soft-deleted open version
-        // can still be returned.
+        // newest EffectiveFrom wins. Soft-deleted versions are skipped.
         var config = await _configRepo.Query()
             .Include(c => c.Levels)
-            .Where(c => c.EffectiveTo == null)
+            .Where(c => c.EffectiveTo == null && !c.IsDeleted)
             .OrderByDescending(c => c.EffectiveFrom)
             .FirstOrDefaultAsync();
 
@@ -430,8 +429,8 @@ public class AutoPenaltyConfigService : IAutoPenaltyConfigService
                 return result;
             }
 
-            // This is a soft delete. The levels are left untouched, and EffectiveTo is not set, so
-            // a deleted open version can still be returned as current.
+            // This is a soft delete. The levels are left untouched, and EffectiveTo is not set;
+            // GetCurrentConfig skips deleted versions.
             config.IsDeleted = true;
             config.UpdatedBy = currentUser.UserId;
             config.UpdatedByUserName = currentUser.UserName;
