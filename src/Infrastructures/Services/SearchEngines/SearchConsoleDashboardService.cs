@@ -165,7 +165,7 @@ public partial class SearchConsoleDashboardService : ISearchConsoleDashboardServ
         // Reverse is honoured only for a recognised sort field. With no predicate or an unknown
         // one, the default ChangedNotRecrawled order is used and any Reverse flag from the client
         // is ignored.
-        bool reverse = ResolveSortField(param.Sort?.Predicate) != null && param.Sort?.Reverse == true;
+        bool reverse = ResolveSortField(param.Sort?.Predicate) == null || param.Sort?.Reverse == true;
 
         var result = await PhanTrangAsync(query, param, sortField, reverse);
         // The redirect flags are not stored. They are computed in memory on the page items only,
@@ -225,12 +225,19 @@ public partial class SearchConsoleDashboardService : ISearchConsoleDashboardServ
         string sortField,
         bool reverse)
     {
-        // Several names in SortableFields have no case here ("Id", "EntityName", "IndexingState",
-        // "Checked" and others). They fall through to the default branch, which always sorts
+        // Every name in SortableFields has a case here. The default branch always sorts
         // ChangedNotRecrawled descending whatever reverse says. A new sortable field must be added
         // both here and in SortableFields.
         return sortField switch
         {
+            "Id" => Theo(query, x => x.Id, reverse),
+            "EntityName" => Theo(query, x => x.EntityName, reverse),
+            "EntityId" => Theo(query, x => x.EntityId, reverse),
+            "IndexingState" => Theo(query, x => x.IndexingState, reverse),
+            "RobotsTxtState" => Theo(query, x => x.RobotsTxtState, reverse),
+            "PageFetchState" => Theo(query, x => x.PageFetchState, reverse),
+            "ChangedNotRecrawled" => Theo(query, x => x.ChangedNotRecrawled, reverse),
+            "Checked" => Theo(query, x => x.Checked, reverse),
             "Url" => Theo(query, x => x.Url, reverse),
             "Path" => Theo(query, x => x.Path, reverse),
             "Group" => Theo(query, x => x.Group, reverse),
