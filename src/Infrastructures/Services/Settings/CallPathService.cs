@@ -268,12 +268,17 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Settings
                 }
             }
 
+            param ??= new SmartTableParam();
+
             // Tạo sort mặc định
-            param.Sort = new Sort
+            if (param.Sort == null || string.IsNullOrEmpty(param.Sort.Predicate))
             {
-                Predicate = "Id",
-                Reverse = true
-            };
+                param.Sort = new Sort
+                {
+                    Predicate = "Id",
+                    Reverse = true
+                };
+            }
 
             // Sử dụng extension method ToSmartTableResultAsync
             return await query.ToSmartTableResultAsync(param, x => x.ToItem());
