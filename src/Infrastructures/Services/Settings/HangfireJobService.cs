@@ -275,12 +275,22 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Settings
                     break;
                 case "Enqueued":
                     // Enqueued jobs are kept per queue, so the total is summed over every queue
-                    // and the same from/count window is applied inside each queue before the
-                    // combined list is cut to count.
+                    // and the from/count window is applied to the queues read one after another,
+                    // skipping whole queues that lie before the offset.
                     var queues = api.Queues();
                     page.Total = queues.Sum(q => api.EnqueuedCount(q.Name));
-                    page.Items = queues
-                        .SelectMany(q => api.EnqueuedJobs(q.Name, from, count)
+                    var enqueuedItems = new List<HangfireJobItem>();
+                    var enqueuedSkip = from;
+                    foreach (var q in queues)
+                    {
+                        if (enqueuedItems.Count >= count) break;
+                        var queueLength = api.EnqueuedCount(q.Name);
+                        if (enqueuedSkip >= queueLength)
+                        {
+                            enqueuedSkip -= (int)queueLength;
+                            continue;
+                        }
+                        enqueuedItems.AddRange(api.EnqueuedJobs(q.Name, enqueuedSkip, count - enqueuedItems.Count)
                             .Select(kv => new HangfireJobItem
                             {
                                 Id = kv.Key,
@@ -289,9 +299,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Settings
                                 InState = kv.Value.InEnqueuedState,
                                 At = ToVietnamTime(kv.Value.EnqueuedAt),
                                 Queue = q.Name
-                            }))
-                        .Take(count)
-                        .ToList();
+                            }));
+                        enqueuedSkip = 0;
+                    }
+                    page.Items = enqueuedItems;
                     break;
                 case "Failed":
                     page.Total = api.FailedCount();
