@@ -161,8 +161,16 @@ namespace Soldevel.BackEnd.Controllers.Training
 
             // Caption defaults to an empty string and orderNumber to 0 when the form leaves them
             // out. How an order of 0 is placed among existing media is up to the storage service.
-            var result = await _mediaStorageService.UploadMedia(lessonId, file, caption, orderNumber);
-            return Ok(result);
+            try
+            {
+                var result = await _mediaStorageService.UploadMedia(lessonId, file, caption, orderNumber);
+                return Ok(result);
+            }
+            catch (ArgumentException ex)
+            {
+                // A file type the web root would serve as a page or script is refused.
+                return BadRequest(ex.Message);
+            }
         }
 
         /// <summary>Lấy danh sách media của bài học</summary>

@@ -6,6 +6,7 @@ using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.EntityFrameworkCore;
 
 namespace Soldevel.BackEnd.Infrastructures.Services.Training
@@ -15,6 +16,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Training
         private readonly IRepository<TrainingLessonMedia> _mediaRepository;
         private readonly IWebHostEnvironment _environment;
         private const string MEDIA_FOLDER = "training-media";
+        // Content types the web root would serve as a page, markup or script (html, svg, xml, js...).
+        private static readonly FileExtensionContentTypeProvider ContentTypes = new FileExtensionContentTypeProvider();
 
         public LocalMediaStorageService(
             IRepository<TrainingLessonMedia> mediaRepository,
@@ -31,6 +34,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Training
                 Directory.CreateDirectory(mediaDir);
 
             var fileExtension = Path.GetExtension(file.FileName);
+            if (ContentTypes.TryGetContentType(file.FileName, out var contentType)
+                && (contentType.Contains("html") || contentType.Contains("javascript") || contentType.Contains("ecmascript") || contentType.EndsWith("xml")
+                    || contentType is "message/rfc822" or "application/hta" or "text/x-component"))
+                throw new ArgumentException("Định dạng tệp không được hỗ trợ.");
             var uniqueFileName = $"{Guid.NewGuid()}{fileExtension}";
             var filePath = Path.Combine(mediaDir, uniqueFileName);
 
