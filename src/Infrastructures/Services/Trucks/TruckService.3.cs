@@ -198,6 +198,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
                     else
                     {
                         entity = param.ToEntity();
+                        if (!LaDuongDanAnToan(param.InvoiceUrl))
+                        {
+                            entity.InvoiceUrl = null;
+                        }
                         entity = entity.UpdateCommonInt(param.UpdatedBy, param.UpdatedByUserName);
 
                         await _truckMaintenanceRepository.InsertAsync(entity);
