@@ -110,9 +110,9 @@ public partial class TruckService(AppDbContext appDbContext,
 
         var stateSelectionQuery = new StateSelectionQueryInput<TruckStateNumberData>(stateQuery, TruckGridConfigs.StateSelectionConfigs);
 
-        // The per-state numbers are worked out against the paged query, so they follow the same
-        // filters as the rows shown.
-        var stateColumnData = await stateSelectionQuery.GetDataAsync(preData);
+        // The per-state numbers are worked out against the filtered query before paging, so they
+        // follow the same filters as the rows shown.
+        var stateColumnData = await stateSelectionQuery.GetDataAsync(query);
 
         var truckData = new TruckListResult(data)
         {
