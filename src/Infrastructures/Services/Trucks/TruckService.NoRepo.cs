@@ -163,9 +163,9 @@ public partial class TruckService : ITruckService
 
         if (scope == MaintenanceAgencyScope.OnlyOverYearMaintenance)
         {
-            // One year back, moved forward one day, so a record last touched exactly a year and a
+            // One year back, moved back one more day, so a record last touched exactly a year and a
             // day ago or earlier counts as overdue.
-            var outOfYearThreshold = DateTime.Now.AddYears(-1).AddDays(1);
+            var outOfYearThreshold = DateTime.Now.AddYears(-1).AddDays(-1);
             // Rows with Remark1 true are never overdue. Rows with no agency (AgencyId 0) are
             // judged by CreatedTime, others by UpdatedTime. Trucks with no maintenance record
             // carry default times, so they always pass this filter.
