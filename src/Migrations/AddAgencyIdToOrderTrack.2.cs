@@ -17,11 +17,10 @@ namespace Soldevel.BackEnd.Migrations
         {
             // The column is nullable, so existing tracking rows get NULL and the change needs no
             // default value or backfill before it applies.
-            migrationBuilder.AddColumn<DateTime>(
+            migrationBuilder.AddColumn<int>(
                 name: "AgencyId",
-                schema: "BoardOfDirecter",
-                table: "CarRentalTracking",
-                type: "datetime2",
+                table: "OrderTrack",
+                type: "int",
                 nullable: true);
         }
 
@@ -32,8 +31,7 @@ namespace Soldevel.BackEnd.Migrations
             // cannot be recovered by reapplying Up.
             migrationBuilder.DropColumn(
                 name: "AgencyId",
-                schema: "BoardOfDirecter",
-                table: "CarRentalTracking");
+                table: "OrderTrack");
         }
     }
 }
