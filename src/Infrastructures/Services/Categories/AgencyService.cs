@@ -34,10 +34,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
         public async Task<SmartTableResult<AgencyItem>> Search(SmartTableParam param, List<int>? agencyIds = null)
         {
             var query = _agencyRepository.Query();
-            if (agencyIds != null && agencyIds.Any())
+            if (agencyIds != null)
             {
-                // Restricts the search to the caller's allowed agencies; a null or empty list
-                // applies no restriction.
+                // Restricts the search to the caller's allowed agencies; a null list applies no
+                // restriction, and an empty list (a user with no branch) finds none.
                 query = query.Where(x => agencyIds.Contains(x.Id));
             }
             if (param.Search.PredicateObject != null)
