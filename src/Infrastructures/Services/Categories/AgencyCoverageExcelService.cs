@@ -85,8 +85,9 @@ public class AgencyCoverageExcelService : IAgencyCoverageExcelService
         var wardQuery = _locationRepository.Query()
             .Where(l => l.Level == 3 && l.AgencyId > 0 && l.LevelType == LocationLevelType.Ward);
 
-        // A null or empty list means no filter, so every branch's coverage is exported.
-        if (agencyIds != null && agencyIds.Count > 0)
+        // A null list means no filter, so every branch's coverage is exported; an empty list
+        // (a user with no branch) exports none.
+        if (agencyIds != null)
             wardQuery = wardQuery.Where(l => agencyIds.Contains(l.AgencyId));
 
         var wards = await wardQuery.ToListAsync();
