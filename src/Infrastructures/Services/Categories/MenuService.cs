@@ -143,9 +143,11 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
                 var resultGetAll = await query.ToListAsync();
                 menus = resultGetAll;
             }
-            // Only ParentId == 0 nodes start a branch. With a keyword, a match whose parent did
-            // not match is left out of the result.
-            var parentNodes = menus.Where(c => c.ParentId == 0).OrderBy(c => c.DisplayOrder).ToList();
+            // ParentId == 0 nodes start a branch, and with a keyword so does a match whose parent
+            // did not match.
+            var parentNodes = menus.Where(c => c.ParentId == 0
+                                               || (!string.IsNullOrEmpty(keyword) && !menus.Any(p => p.Id == c.ParentId)))
+                                   .OrderBy(c => c.DisplayOrder).ToList();
             foreach (var item in parentNodes)
             {
                 result.AddRange(GetChilds(item, menus, 0));
