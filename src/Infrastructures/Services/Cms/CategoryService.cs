@@ -351,10 +351,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Cms
                 listCategory = await query.ToListAsync();
             }
 
-            // Only categories with ParentId 0 become roots. With a keyword, a matching child whose
-            // parent did not match is dropped from the tree entirely, and a matching root shows
-            // only its matching descendants.
-            var rs = listCategory.Where(c => c.ParentId == 0)
+            // Categories with ParentId 0 become roots; with a keyword, so does a matching child
+            // whose parent did not match, and a matching root shows only its matching descendants.
+            var rs = listCategory.Where(c => c.ParentId == 0
+                                             || (!string.IsNullOrEmpty(keyword) && !listCategory.Any(p => p.Id == c.ParentId)))
                                 .OrderBy(c => c.DisplayOrder)
                                 .ToList();
 
