@@ -1,4 +1,9 @@
+using System.Net;
+using System.Net.Http.Json;
+using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Enums;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using OutsideServices;
 using Soldevel.BackEnd.Tests.Orders;
@@ -72,6 +77,29 @@ public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>, IClass
         var point = GoogleMaps.Point("1 Phố, Phường B2052");
         Assert.Contains(coords, c => ((double)c["Lat"]!, (double)c["Long"]!) == point);
         Assert.Contains((await world.Get($"/api/Order/Tracking?code={code}"))["Addresses"]!, a => (double?)a["Lat"] == point.Lat);
+    }
+
+    /// <summary>A dispatcher who may assign pickups only is refused a delivery through the generic assign action.</summary>
+    [Fact]
+    public async Task A_pickup_dispatcher_may_not_hand_out_a_delivery()
+    {
+        var world = await OrderWorld.CreateAsync(host, "2053");
+        var orderId = await world.CreateOrderAsync("pickup only");
+        using (var scope = host.Services.CreateScope())
+        {
+            var roles = scope.ServiceProvider.GetRequiredService<RoleManager<Role>>();
+            if (await roles.FindByNameAsync("Deploy.AssignPickup") == null)
+                await roles.CreateAsync(new Role { Name = "Deploy.AssignPickup" });
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<User>>();
+            var dispatcher = new User { UserName = "pick2053", Email = "pick2053@example.com", PhoneNumber = "0930002053", CreatedTime = DateTimeOffset.Now };
+            Assert.True((await users.CreateAsync(dispatcher, OrderWorld.Password)).Succeeded);
+            await users.AddToRoleAsync(dispatcher, "Deploy.AssignPickup");
+        }
+        var client = await HostedFounder.SignInAsync(host, "pick2053", OrderWorld.Password);
+        var body = new { OrderIds = new[] { orderId }, UserId = world.BossId };
+
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync($"/api/Deploy/Assign?deployType={(int)DeployType.PickUp}", body)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsJsonAsync($"/api/Deploy/Assign?deployType={(int)DeployType.Delivery}", body)).StatusCode);
     }
 
     [Fact]
