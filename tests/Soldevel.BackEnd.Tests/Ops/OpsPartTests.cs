@@ -102,6 +102,19 @@ public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>, IClass
         Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsJsonAsync($"/api/Deploy/Assign?deployType={(int)DeployType.Delivery}", body)).StatusCode);
     }
 
+    /// <summary>The courier finds an order in hand by its code.</summary>
+    [Fact]
+    public async Task An_order_in_hand_is_found_by_its_code()
+    {
+        var world = await OrderWorld.CreateAsync(host, "2054");
+        var orderId = await world.CreateOrderAsync("by code");
+        await world.Post("/api/Deploy/AssignPickup", new { OrderIds = new[] { orderId }, UserId = world.BossId });
+        var code = (string)(await world.Post("/api/Order/Search", OrderWorld.Page(new { world.CustomerId })))["Items"]!.Single(o => (int)o["Id"]! == orderId)["Code"]!;
+
+        var found = await world.Post("/api/Operation/Search", OrderWorld.Page(new { Keyword = code }));
+        Assert.Equal(orderId, (int)found["Items"]!.Single()["Id"]!);
+    }
+
     [Fact]
     public async Task Route_search_lists_a_route_with_its_dates()
     {
