@@ -143,6 +143,31 @@ public class ReportRoutineTests : IClassFixture<ProgramHost>
         Assert.Equal((1, late.Code), ((int)detail["TotalRecord"]!, (string)detail["Items"]![0]!["OrderCode"]!));
     }
 
+    /// <summary>A backlog reader who belongs to no agency sees no agency's orders and no fees.</summary>
+    [Fact]
+    public async Task A_backlog_reader_without_an_agency_sees_no_orders()
+    {
+        var (_, founderId) = await LoginAsync("rev8", "0900000108");
+        var agency = await AddAsync(new Agency { Code = "BC-DS8", Name = "Bưu cục Tồn Tám", AgencyType = AgencyType.PickUpAndDelivery });
+        var customer = await AddAsync(new Customer { FullName = "Khách Tồn Tám", ManagerId = founderId });
+        await AddAsync(NewOrder("DS8-SHIP", customer.Id, founderId, agency.Id, OrderStatus.Shipping, 40_000, DateTimeOffset.Now.AddDays(-9)));
+        using (var scope = _host.Services.CreateScope())
+        {
+            var roles = scope.ServiceProvider.GetRequiredService<RoleManager<Role>>();
+            if (await roles.FindByNameAsync("OrderBacklog.GetSummary") == null)
+                await roles.CreateAsync(new Role { Name = "OrderBacklog.GetSummary" });
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<User>>();
+            var reader = new User { UserName = "backlog-rev8", Email = "backlog-rev8@example.com", PhoneNumber = "0900000118" };
+            Assert.True((await users.CreateAsync(reader, Password)).Succeeded);
+            await users.AddToRoleAsync(reader, "OrderBacklog.GetSummary");
+        }
+        var client = await HostedFounder.SignInAsync(_host, "backlog-rev8", Password);
+
+        var summary = await PostAsync(client, "/api/OrderBacklog/GetSummaryByAgency", new { AgencyIds = new[] { agency.Id } });
+        Assert.Empty(summary["Agencies"]!);
+        Assert.False((bool)summary["ShowFee"]!);
+    }
+
     [Fact]
     public async Task Fuel_refill_report_by_truck_sums_the_approved_refills_and_the_export_holds_them()
     {
