@@ -367,6 +367,27 @@ public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal([50_000m, 50_000m, 50_000m], await BalancesAsync());
     }
 
+    /// <summary>An adjustment made on last month's draft statement stays on it once approved.</summary>
+    [Fact]
+    public async Task Franchise_wallet_adjustment_on_a_draft_statement_stays_on_it_when_approved()
+    {
+        var founder = await FounderAsync();
+        int delivery, orderId;
+        using (var scope = host.Services.CreateScope())
+            (_, delivery, orderId) = await FranchiseLedgerTests.SeedAsync(scope.ServiceProvider.GetRequiredService<LadaDbContext>(), delivered: true);
+        await PostAsync(founder, $"/api/FranchiseWallet/orders/{orderId}/reconcile", new { });
+        var month = DateTime.Today.AddMonths(-1);
+        using (var scope = host.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<LadaDbContext>().Set<FranchiseWalletEntry>().Where(e => e.AgencyId == delivery)
+                .ExecuteUpdateAsync(u => u.SetProperty(e => e.EventAt, new DateTimeOffset(month.Year, month.Month, 15, 10, 0, 0, TimeSpan.FromHours(7))));
+        await PostAsync(founder, "/api/FranchiseSettlement/generate", new { Period = month.Year * 100 + month.Month, AgencyId = delivery });
+        var id = (int)(await PostAsync(founder, "/api/FranchiseSettlement/search", new { Search = new { PredicateObject = new { agencyId = delivery } } }))["Items"]!.Single()["Id"]!;
+
+        var adjustment = await PostAsync(founder, "/api/FranchiseWallet/adjustments", new { AgencyId = delivery, EntryType = WalletEntryType.Adjustment, Amount = 40_000, Reason = "Thưởng tháng trước", SettlementId = id });
+        var approved = await PostAsync(await FounderAsync(), $"/api/FranchiseWallet/adjustments/{(long)adjustment["Data"]!["Id"]!}/approve", new { });
+        Assert.Equal(("Đã duyệt — dòng vào số dư.", id), ((string?)approved["Message"], (int?)approved["Data"]!["SettlementId"]));
+    }
+
     /// <summary>
     /// The wallet list and the entry search total a delivered order's lines as the summary does (the
     /// −200,000 COD hold posted, the 5,000 delivery fee provisional); a search for the provisional
