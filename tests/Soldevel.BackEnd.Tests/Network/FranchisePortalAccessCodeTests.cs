@@ -105,6 +105,30 @@ public class FranchisePortalAccessCodeTests(PostgresDatabase database)
     }
 
     [Fact]
+    public async Task A_code_reads_back_the_wards_of_its_price_scope()
+    {
+        int codeId, wardId;
+        using (var seed = database.CreateContext())
+        {
+            codeId = (await SeedCodeAsync(seed)).Id;
+            var province = new Location { Name = "Tỉnh Đọc Lại", Level = 1, LevelType = LocationLevelType.TwoLevel };
+            seed.Add(province);
+            await seed.SaveChangesAsync();
+            var ward = new Location { Name = "Xã An Bình", Prefix = "Xã", Level = 3, LevelType = LocationLevelType.TwoLevel, ParentId = province.Id };
+            seed.Add(ward);
+            await seed.SaveChangesAsync();
+            seed.Add(new FranchisePortalAccessPriceItem { AccessCodeId = codeId, ProvinceId = province.Id, WardId = ward.Id, Name = province.Name });
+            await seed.SaveChangesAsync();
+            wardId = ward.Id;
+        }
+
+        using var context = database.CreateContext();
+        var scope = (await Service(context).GetByIdAsync(codeId, Manager))!.PriceScope!;
+        var item = Assert.Single(scope.Wards);
+        Assert.Equal((wardId, "Xã An Bình", "Tỉnh Đọc Lại"), (item.WardId, item.WardName, scope.ProvinceName));
+    }
+
+    [Fact]
     public async Task Price_scope_takes_only_wards_of_provinces_priced_in_the_current_version()
     {
         int codeId, pricedWard, unpricedWard;
