@@ -59,6 +59,19 @@ public class TrainingEndpointTests(ProgramHost host) : IClassFixture<ProgramHost
         Assert.Equal(("Cân và đo kiện", 15), ((string?)lessons.Single()["Title"], (int)lessons.Single()["DurationMinutes"]!));
     }
 
+    /// <summary>A web page is refused as lesson media, since the web root would serve it as a page.</summary>
+    [Fact]
+    public async Task A_web_page_is_refused_as_lesson_media()
+    {
+        var client = await FounderAsync();
+        var courseId = await CourseAsync(client, "Tài liệu");
+        var sectionId = await SectionAsync(client, courseId, "Chương 1: Trang");
+        var lessonId = (int)(await ReadAsync(client.PostAsJsonAsync("/api/Lesson/CreateOrUpdate", new { CourseId = courseId, SectionId = sectionId, Title = "Trang bài", OrderNumber = 1 })))["Id"]!;
+        using var form = new MultipartFormDataContent { { new ByteArrayContent("<p>Bài học</p>"u8.ToArray()), "file", "bai-hoc.html" } };
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"/api/Lesson/{lessonId}/UploadMedia", form)).StatusCode);
+        Assert.Empty(await ReadAsync(client.GetAsync($"/api/Lesson/{lessonId}/GetMedia")));
+    }
+
     /// <summary>A lesson's deleted photo leaves its detail and its media count.</summary>
     [Fact]
     public async Task A_deleted_media_leaves_the_lesson()
