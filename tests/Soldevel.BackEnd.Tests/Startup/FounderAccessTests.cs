@@ -64,6 +64,27 @@ public class FounderAccessTests : IClassFixture<ProgramHost>
     }
 
     [Fact]
+    public async Task Staff_search_by_someone_without_a_branch_lists_no_staff()
+    {
+        await FounderBootstrap.CreateFounderAsync(_host.Services, "boss4", "boss4@example.com", "0900000017", Password);
+        using (var scope = _host.Services.CreateScope())
+        {
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<User>>();
+            var other = new User { UserName = "staff.branch", Email = "staff.branch@example.com", PhoneNumber = "0900000015", UserType = Lada.Framework.Data.Enums.UserType.Staff, CreatedTime = DateTimeOffset.Now };
+            Assert.True((await users.CreateAsync(other, Password)).Succeeded);
+            var hr = new User { UserName = "hr.nobranch", Email = "hr.nobranch@example.com", PhoneNumber = "0900000016", UserType = Lada.Framework.Data.Enums.UserType.Staff, CreatedTime = DateTimeOffset.Now };
+            Assert.True((await users.CreateAsync(hr, Password)).Succeeded);
+            var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
+            var group = (await permissions.GetAllPermissionsAsync()).First(p => p.Name == "HR Permission");
+            await permissions.AssignPermissionToUserAsync(hr.Id, group.Id);
+        }
+        var (client, _) = await LogInAsync("hr.nobranch");
+
+        var found = JObject.Parse(await (await client.PostAsJsonAsync("/api/User/SearchStaff", EmptySearch)).Content.ReadAsStringAsync());
+        Assert.Empty(found["Items"]!);
+    }
+
+    [Fact]
     public async Task A_screen_saves_without_the_audit_names_and_searches_ignore_case()
     {
         await FounderBootstrap.CreateFounderAsync(_host.Services, "boss2", "boss2@example.com", "0900000011", Password);
