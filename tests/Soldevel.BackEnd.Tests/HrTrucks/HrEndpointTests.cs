@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using Lada.Framework.Data.Domains;
 using Lada.Framework.Data.Domains.Finance;
@@ -101,6 +102,29 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal("11/2026", (string?)payroll["Period"]);
         Assert.Equal(200_000m, (decimal)payroll["TotalPenalties"]!);
         Assert.Equal("hr.payroll", (string?)payroll["UserName"]);
+    }
+
+    [Fact]
+    public async Task A_penalty_is_not_changed_by_someone_who_may_only_create_one()
+    {
+        var (client, userId) = await LogInAsync(host, "hr.penalty");
+        await ReadAsync(await client.PostAsJsonAsync("/api/PayrollAdjustment", new
+        { UserId = userId, AppliesToMonth = 10, AppliesToYear = 2026, Amount = 300_000, IsPenalty = true, Reason = "Đi muộn" }));
+        var adjustment = Row(await ReadAsync(await client.GetAsync("/api/PayrollAdjustment/ByPeriod?month=10&year=2026")), "UserId", userId);
+        using (var scope = host.Services.CreateScope())
+        {
+            var clerk = new User { UserName = "clerk.penalty", Email = "clerk.penalty@example.com", PhoneNumber = "0900000098", UserType = UserType.Employee, CreatedTime = DateTimeOffset.Now };
+            Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<User>>().CreateAsync(clerk, "Clerk-Test-9x")).Succeeded);
+            var create = await scope.ServiceProvider.GetRequiredService<RoleManager<Role>>().FindByNameAsync("PayrollAdjustment.Create");
+            var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
+            var group = await permissions.CreatePermissionAsync("Penalty clerk", "Chỉ tạo thưởng/phạt", [create!.Id]);
+            await permissions.AssignPermissionToUserAsync(clerk.Id, group.Id);
+        }
+        var clerkClient = await SignInAsync(host, "clerk.penalty", "Clerk-Test-9x");
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await clerkClient.PostAsJsonAsync("/api/PayrollAdjustment/CreateOrUpdate", new
+        { Id = (string?)adjustment["Id"], UserId = userId, AppliesToMonth = 10, AppliesToYear = 2026, Amount = 1_000, IsPenalty = true, Reason = "Đi muộn" })).StatusCode);
+        Assert.Equal(300_000m, (decimal)Row(await ReadAsync(await client.GetAsync("/api/PayrollAdjustment/ByPeriod?month=10&year=2026")), "UserId", userId)["Amount"]!);
     }
 
     [Fact]
@@ -216,5 +240,27 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
             Assert.Equal(1_500_000m, (await scope.ServiceProvider.GetRequiredService<LadaDbContext>().Set<Expense>().SingleAsync(e => e.DepositUserId == driverId)).Amount);
         var tracked = Row((await ReadAsync(await client.PostAsJsonAsync("/api/DepositTracking/Search", Search(new { }))))["Items"]!, "UserId", driverId);
         Assert.Equal(5_000_000m, (decimal)tracked["DepositLimit"]!);
+    }
+
+    [Fact]
+    public async Task A_driver_reads_his_own_deposits_but_not_another_employees()
+    {
+        var (client, founderId) = await LogInAsync(host, "hr.deposits");
+        int driverId;
+        using (var scope = host.Services.CreateScope())
+        {
+            var driver = new User { UserName = "driver.own", FullName = "Tài xế Riêng", Email = "driver.own@example.com", PhoneNumber = "0900000097", UserType = UserType.Employee, CreatedTime = DateTimeOffset.Now };
+            Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<User>>().CreateAsync(driver, "Driver-Test-9x")).Succeeded);
+            var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
+            var group = (await permissions.GetAllPermissionsAsync()).First(p => p.Name == "Driver Permission");
+            await permissions.AssignPermissionToUserAsync(driver.Id, group.Id);
+            driverId = driver.Id;
+        }
+        var driverClient = await SignInAsync(host, "driver.own", "Driver-Test-9x");
+
+        await ReadAsync(await driverClient.GetAsync($"/api/Deposit/History/{driverId}"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await driverClient.GetAsync($"/api/Deposit/History/{founderId}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await driverClient.GetAsync($"/api/Deposit/Balance/{founderId}")).StatusCode);
+        await ReadAsync(await client.GetAsync($"/api/Deposit/Balance/{driverId}"));
     }
 }
