@@ -170,7 +170,13 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Cms
             if (listPost.Count > 0)
             {
                 var count = listPost.Count;
-                return slug = slug + "-" + count;
+                var candidate = slug + "-" + count;
+                while (await _urlRecordRepository.QueryAll().AnyAsync(u => u.Slug == candidate && u.Id != currentId))
+                {
+                    count++;
+                    candidate = slug + "-" + count;
+                }
+                return slug = candidate;
             }
             return slug;
         }
