@@ -34,6 +34,18 @@ public class CmsEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     }
 
     [Fact]
+    public async Task Three_posts_of_one_title_get_three_addresses()
+    {
+        var (client, _) = await LogInAsync(host, "cms.same-title");
+        for (var i = 0; i < 3; i++)
+            await ReadAsync(await client.PostAsJsonAsync("/api/Post/CreateOrUpdate", new { Title = "Lịch chạy xe cuối tuần", ShortDescription = "Lịch mới", Description = "<p>Lịch mới</p>" }));
+
+        var posts = (await ReadAsync(await client.PostAsJsonAsync("/api/Post/Search", Search(new { Keyword = "Lịch chạy xe cuối tuần" }))))["Items"]!;
+        var slugs = posts.Where(p => (string?)p["Title"] == "Lịch chạy xe cuối tuần").Select(p => (string?)p["Slug"]).ToList();
+        Assert.Equal((3, 3), (slugs.Count, slugs.Distinct().Count()));
+    }
+
+    [Fact]
     public async Task A_script_config_is_created_then_updated()
     {
         var (client, _) = await LogInAsync(host, "cms.script");
