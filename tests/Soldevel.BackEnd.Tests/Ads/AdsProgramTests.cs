@@ -59,6 +59,18 @@ public class AdsProgramTests(ProgramHost host) : IClassFixture<ProgramHost>
     }
 
     [Fact]
+    public async Task An_eight_character_secret_is_shown_only_as_a_mask()
+    {
+        var client = await FounderClientAsync(host, "ads-founder-mask", "0900005103");
+        var saved = await PostAsync(client, "/api/ads/connection/create-or-update", new
+        {
+            Name = "Google 5551035103", Platform = AdsPlatform.Google, ClientId = "cid", ClientSecret = "ABCD1234", DeveloperToken = "WXYZ9876", LoginCustomerId = "5551035103"
+        });
+        var connection = await GetAsync(client, $"/api/ads/connection/{(int)saved["Id"]!}");
+        Assert.Equal(("***", "***"), ((string?)connection["MaskedClientSecret"], (string?)connection["MaskedDeveloperToken"]));
+    }
+
+    [Fact]
     public async Task A_draft_campaign_takes_a_keyword_a_schedule_and_a_bid_preview_without_the_platform()
     {
         var (client, _, accountId) = await AccountAsync("ads-founder2", "0900002912", "2223334445");
