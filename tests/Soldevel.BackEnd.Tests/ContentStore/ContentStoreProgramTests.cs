@@ -234,6 +234,18 @@ public class ContentStoreProgramTests(ProgramHost host) : IClassFixture<ProgramH
     }
 
     [Fact]
+    public async Task A_dry_run_import_reads_a_labelled_topic_code_and_an_image_section_that_names_briefs()
+    {
+        var client = await FounderClientAsync(host, "cs-founder-labels", "0900015103");
+        const string draft = "Mã đề: W9-02 · B1 · Pillar\n\n# (a) Brief\n\nÝ chính.\n\n# (b) Bài nháp\n\nNội dung.\n\n# (c) Bộ ảnh và brief ảnh\n\nẢnh 1.\n\n# (d) Tự chấm\n\nTổng: 80\n";
+        using var form = new MultipartFormDataContent { { new StringContent(draft), "files", "w9-02.md" } };
+        var response = await client.PostAsync("/api/ContentImport/Upload?dryRun=true", form);
+        var errors = JObject.Parse(await response.Content.ReadAsStringAsync())["Data"]!["Files"]![0]!["Errors"]!;
+        Assert.DoesNotContain(errors, e => (string?)e["Rule"] == "MD_TOPIC_CODE_MISSING");
+        Assert.DoesNotContain(errors, e => (string?)e["Rule"] == "MD_SECTION_MISSING");
+    }
+
+    [Fact]
     public async Task The_deploy_check_finds_every_content_store_role_seeded()
     {
         var client = await FounderClientAsync(host, "cs-founder4", "0900002904");
