@@ -179,8 +179,9 @@ public class CallPathVersionService : ICallPathVersionService
             }
         }
 
-        // Any sort the caller sends is replaced here, so results always come newest Id first.
-        param.Sort = new Sort() { Predicate = "Id", Reverse = true };
+        // With no sort from the caller, results come newest Id first.
+        if (param.Sort == null || string.IsNullOrEmpty(param.Sort.Predicate))
+            param.Sort = new Sort() { Predicate = "Id", Reverse = true };
         var result = await query.ToSmartTableResultAsync(param, x => x.ToItem());
         return result;
     }
