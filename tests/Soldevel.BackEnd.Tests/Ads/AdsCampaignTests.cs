@@ -129,6 +129,46 @@ public class AdsCampaignTests(PostgresDatabase database)
     }
 
     [Fact]
+    public async Task An_edit_leaving_out_a_pushed_group_is_refused_before_anything_is_written()
+    {
+        await using var context = database.CreateContext();
+        var account = await SeedAccountAsync(context);
+        var service = CampaignService(context);
+        var model = Draft(account.Id);
+        model.Id = (await service.CreateOrUpdateAsync(model, 7, "tester")).Id;
+        var group = await context.AdsGroups.SingleAsync(x => x.AdsCampaignId == model.Id);
+        group.ExternalId = "321";
+        group.SyncStatus = AdsSyncStatus.Synced;
+        await context.SaveChangesAsync();
+
+        model.Name = "Xe tải tháng 1";
+        model.Groups = [new AdsGroupModel { Name = "Nhóm mới", CpcBid = 2000 }];
+        var refused = await service.CreateOrUpdateAsync(model, 7, "tester");
+
+        Assert.Equal(Result.Failed, refused.Result);
+        Assert.Equal("Xe tải tháng 12", (await context.AdsCampaigns.AsNoTracking().SingleAsync(x => x.Id == model.Id)).Name);
+        Assert.Equal(new[] { "Thuê xe tải" }, await context.AdsGroups.AsNoTracking()
+            .Where(x => x.AdsCampaignId == model.Id && !x.IsDeleted).Select(x => x.Name).ToArrayAsync());
+    }
+
+    [Fact]
+    public async Task A_draft_group_left_out_of_an_edit_takes_its_targeting_with_it()
+    {
+        await using var context = database.CreateContext();
+        var account = await SeedAccountAsync(context);
+        var service = CampaignService(context);
+        var model = Draft(account.Id);
+        model.Id = (await service.CreateOrUpdateAsync(model, 7, "tester")).Id;
+        var groupId = (await context.AdsGroups.AsNoTracking().SingleAsync(x => x.AdsCampaignId == model.Id)).Id;
+
+        model.Groups = [];
+        var edited = await service.CreateOrUpdateAsync(model, 7, "tester");
+
+        Assert.Equal(Result.Success, edited.Result);
+        Assert.False(await context.AdsTargetings.AnyAsync(x => x.AdsGroupId == groupId && !x.IsDeleted));
+    }
+
+    [Fact]
     public async Task Bulk_status_skips_campaigns_not_pushed_or_already_running_without_calling_the_platform()
     {
         await using var context = database.CreateContext();
