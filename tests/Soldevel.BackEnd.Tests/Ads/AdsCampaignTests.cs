@@ -3,6 +3,7 @@ using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Mappings.DbContexts;
 using Lada.Framework.Data.Repositories;
 using Lada.Framework.DTO;
+using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -166,6 +167,55 @@ public class AdsCampaignTests(PostgresDatabase database)
 
         Assert.Equal(Result.Success, edited.Result);
         Assert.False(await context.AdsTargetings.AnyAsync(x => x.AdsGroupId == groupId && !x.IsDeleted));
+    }
+
+    /// <summary>The Google adapter with the keywords the platform holds in place of its keyword read.</summary>
+    public class KeywordsPlatform : DispatchProxy
+    {
+        public IAdsPlatformAdapter Google = AdapterFactory().GetAdapter(AdsPlatform.Google);
+        public List<AdsKeywordDto> Keywords = [];
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name == nameof(IAdsPlatformAdapter.FetchKeywordsAsync)
+            ? Task.FromResult(Keywords.ToList())
+            : method.Invoke(Google, args);
+    }
+
+    [Fact]
+    public async Task A_keyword_deleted_here_is_not_read_back_in_until_the_platform_has_dropped_it()
+    {
+        await using var context = database.CreateContext();
+        var account = await SeedAccountAsync(context);
+        var campaignId = (await CampaignService(context).CreateOrUpdateAsync(Draft(account.Id), 7, "tester")).Id;
+        var group = await context.AdsGroups.SingleAsync(x => x.AdsCampaignId == campaignId);
+        (await context.AdsCampaigns.SingleAsync(x => x.Id == campaignId)).ExternalId = "987";
+        group.ExternalId = "321";
+        var synced = DateTimeOffset.Now.AddHours(-1);
+        var keyword = new AdsKeyword
+        {
+            Id = Guid.NewGuid(), AdsCampaignId = campaignId, AdsGroupId = group.Id, AdsAccountId = account.Id, Platform = AdsPlatform.Google,
+            Level = AdsEntityLevel.AdGroup, Text = "thuê xe tải", MatchType = AdsKeywordMatchType.Phrase, ExternalId = "555",
+            Status = AdsEntityStatus.Active, SyncStatus = AdsSyncStatus.Synced, LastSyncedAt = synced, UpdatedTime = synced
+        };
+        context.Add(keyword);
+        await context.SaveChangesAsync();
+        var platform = DispatchProxy.Create<IAdsPlatformAdapter, KeywordsPlatform>();
+        var onPlatform = new AdsKeywordDto { ExternalId = "555", ExternalCampaignId = "987", ExternalGroupId = "321", Level = AdsEntityLevel.AdGroup, Text = "thuê xe tải", MatchType = AdsKeywordMatchType.Phrase, Status = AdsEntityStatus.Active };
+        ((KeywordsPlatform)(object)platform).Keywords = [onPlatform];
+        var service = new AdsKeywordService(new Repository<AdsKeyword>(context), new Repository<AdsCampaign>(context), new Repository<AdsGroup>(context),
+            new Repository<AdsMetricDaily>(context), new AdsPlatformAdapterFactory([platform]),
+            new AdsSyncLogService(new Repository<AdsSyncLog>(context), new Repository<AdsConnection>(context)), NullLogger<AdsKeywordService>.Instance);
+
+        // Deleted here, then read before the removal is pushed (the read-back after another group's push).
+        await service.DeleteAsync(keyword.Id, 7, "tester");
+        Assert.Equal(Result.Success, (await service.SyncFromPlatformAsync(campaignId, 7, "tester")).Result);
+        Assert.False(await context.AdsKeywords.AnyAsync(x => x.AdsCampaignId == campaignId && !x.IsDeleted));
+
+        // The push removed it; added again on the platform later, it is read in.
+        ((KeywordsPlatform)(object)platform).Keywords = [];
+        await service.SyncFromPlatformAsync(campaignId, 7, "tester");
+        ((KeywordsPlatform)(object)platform).Keywords = [onPlatform];
+        await service.SyncFromPlatformAsync(campaignId, 7, "tester");
+        Assert.True(await context.AdsKeywords.AnyAsync(x => x.AdsCampaignId == campaignId && !x.IsDeleted && x.ExternalId == "555"));
     }
 
     [Fact]
