@@ -44,9 +44,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
             catch (Exception ex)
             {
                 result.Result = Result.ERROR;
-                result.Message = ex.ToString();
-                // On failure the caller gets Guid.Empty as the id, together with the full
-                // exception text in Message.
+                result.Message = "Hệ thống không thể thực hiện yêu cầu lúc này, vui lòng thử lại sau!";
+                // On failure the caller gets Guid.Empty as the id, together with a generic
+                // message.
                 result.Id = Guid.Empty;
             }
             return result;
@@ -76,7 +76,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
                 // A failed batch is reported once for the whole list; no per-record result and no
                 // id is returned.
                 result.Result = Result.ERROR;
-                result.Message = ex.ToString();
+                result.Message = "Hệ thống không thể thực hiện yêu cầu lúc này, vui lòng thử lại sau!";
             }
             return result;
         }
