@@ -168,6 +168,24 @@ public class ReportRoutineTests : IClassFixture<ProgramHost>
         Assert.False((bool)summary["ShowFee"]!);
     }
 
+    /// <summary>One agency id sent as a string, not a list, still filters the backlog on that agency.</summary>
+    [Fact]
+    public async Task Order_backlog_filters_on_one_agency_id_sent_as_a_string()
+    {
+        var (client, founderId) = await LoginAsync("rev48", "0900000148");
+        var customer = await AddAsync(new Customer { FullName = "Khách Tồn Chuỗi", ManagerId = founderId });
+        var agencyIds = new List<int>();
+        foreach (var code in new[] { "BC-DS48A", "BC-DS48B" })
+        {
+            var agency = await AddAsync(new Agency { Code = code, Name = "Bưu cục " + code, AgencyType = AgencyType.PickUpAndDelivery });
+            await AddAsync(NewOrder(code + "-NEW", customer.Id, founderId, agency.Id, OrderStatus.New, 30_000, DateTimeOffset.Now.AddDays(-2)));
+            agencyIds.Add(agency.Id);
+        }
+
+        var group = (await PostAsync(client, "/api/OrderBacklog/GetSummaryByAgency", new { AgencyIds = agencyIds[1].ToString() }))["Agencies"]!.Single();
+        Assert.Equal((agencyIds[1], 1), ((int)group["AgencyId"]!, (int)group["GrandTotal"]!));
+    }
+
     [Fact]
     public async Task Fuel_refill_report_by_truck_sums_the_approved_refills_and_the_export_holds_them()
     {
