@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Http.Json;
 using Lada.Framework.Data.Enums;
+using Lada.Framework.DTO;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
@@ -65,6 +68,16 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
         Assert.True((int)byFilter["Result"]! == 1, byFilter.ToString());
         var file = await world.Client.GetAsync("/api/OrderExport/download/" + (string)byFilter["FileName"]!);
         Assert.True(file.IsSuccessStatusCode, byFilter.ToString());
+    }
+
+    /// <summary>An export by filter that matches no order says so instead of naming a file.</summary>
+    [Fact]
+    public async Task An_export_by_filter_that_matches_no_order_is_refused()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1853");
+        var response = await world.Client.PostAsJsonAsync("/api/OrderExport/export-with-filter", new { CustomerIds = new[] { world.CustomerId } });
+        var body = JObject.Parse(await response.Content.ReadAsStringAsync());
+        Assert.Equal((HttpStatusCode.BadRequest, (int)Result.Fail), (response.StatusCode, (int)body["Result"]!));
     }
 
     [Fact]
