@@ -199,6 +199,19 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
         Assert.Equal(GoogleMaps.Point("Pin1052"), ((double)link["Lat"]!, (double)link["Long"]!));
     }
 
+    /// <summary>A package re-weighed after the order's transfer fee was collected leaves the order's charge as collected.</summary>
+    [Fact]
+    public async Task A_package_reweighed_after_its_transfer_fee_was_collected_keeps_the_charge()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1852");
+        var orderId = await world.CreateOrderAsync("transfer-reweigh", payFeeType: (int)OrderFinEnum.PayFeeType.Transfer);
+        var slip = await world.PostForm("/api/CustomerReconciliationSlip/Create", new() { ["CustomerId"] = world.CustomerId.ToString(), ["OrderIds"] = orderId.ToString() });
+        await world.Post("/api/CustomerReconciliationSlip/Complete", new { Id = (int)slip["Id"]! });
+        var packageId = (int)(await world.Get($"/api/OrderPackage/GetByOrderId?id={orderId}"))["Packages"]!.Single()["Id"]!;
+        await world.Put("/api/OrderPackage/Update", new { OrderId = orderId, Packages = new[] { new { Id = packageId, Name = "Hộp", Weight = 5, Quantity = 1 } } });
+        Assert.Equal(2_000, (int)(await OrderAsync(world, orderId))["OrderFin"]!["ChargeWeight"]!);
+    }
+
     /// <summary>A fail reason made on the back office is offered by the driver app.</summary>
     [Fact]
     public async Task A_fail_reason_is_offered_to_the_driver_app()
