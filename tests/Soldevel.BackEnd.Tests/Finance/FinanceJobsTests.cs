@@ -490,5 +490,22 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         }
     }
 
+    /// <summary>A fuel card amount written with one dot between its thousands, as VND amounts are, is read in whole đồng.</summary>
+    [Fact]
+    public async Task A_fuel_card_amount_with_one_thousands_dot_is_imported_in_full()
+    {
+        var client = await LogInAsync("fin_dot");
+        await ReadAsync(await Post(client, "/api/FuelCard/CreateOrUpdate", new { CardNumber = "FC-DOT-1", CardholderName = "Lê Dấu Chấm" }));
+        var cardId = (int)(await ReadAsync(await Post(client, "/api/FuelCard/Search", Search(new { Keyword = "FC-DOT" }))))["Items"]![0]!["Id"]!;
+        using var package = new OfficeOpenXml.ExcelPackage();
+        var cells = package.Workbook.Worksheets.Add("Sao kê").Cells;
+        (cells[1, 1].Value, cells[1, 2].Value, cells[1, 3].Value) = ("Số thẻ", "Thời gian giao dịch", "Số tiền");
+        (cells[2, 1].Value, cells[2, 2].Value, cells[2, 3].Value) = ("FC-DOT-1", "15/12/2026 09:10", "-800.000");
+        var upload = new MultipartFormDataContent { { new StringContent(cardId.ToString()), "FuelCardId" }, { new ByteArrayContent(package.GetAsByteArray()), "File", "sao-ke.xlsx" } };
+        Assert.Equal(1, (int)(await ReadAsync(await client.PostAsync("/api/FuelCard/ImportStatement", upload)))["ProcessedRows"]!);
+
+        Assert.Equal(800_000m, await InDbAsync(db => db.Set<FuelCardTransaction>().Where(t => t.FuelCardId == cardId).Select(t => t.Amount).SingleAsync()));
+    }
+
     private const string OnePixelPng = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";
 }
