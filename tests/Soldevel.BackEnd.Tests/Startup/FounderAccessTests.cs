@@ -107,6 +107,27 @@ public class FounderAccessTests : IClassFixture<ProgramHost>
         Assert.True(Directory.Exists(_host.Services.GetRequiredService<IWebHostEnvironment>().WebRootPath));
     }
 
+    /// <summary>A role taken out of a group is taken from the group's users; a role a user holds of his own stays.</summary>
+    [Fact]
+    public async Task A_role_taken_out_of_a_group_leaves_its_users_and_their_own_roles_stay()
+    {
+        await FounderBootstrap.CreateFounderAsync(_host.Services, "boss4", "boss4@example.com", "0900000015", Password);
+        using var scope = _host.Services.CreateScope();
+        var users = scope.ServiceProvider.GetRequiredService<UserManager<User>>();
+        var roles = scope.ServiceProvider.GetRequiredService<RoleManager<Role>>();
+        var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
+        var staff = new User { UserName = "staff2", Email = "staff2@example.com", PhoneNumber = "0900000016", CreatedTime = DateTimeOffset.Now };
+        Assert.True((await users.CreateAsync(staff, Password)).Succeeded);
+        var (kept, removed) = ((await roles.FindByNameAsync("Agency.View"))!.Id, (await roles.FindByNameAsync("User.View"))!.Id);
+        var group = await permissions.CreatePermissionAsync("Nhóm Thu Hồi", "", [kept, removed]);
+        await permissions.AssignPermissionToUserAsync(staff.Id, group.Id);
+        await users.AddToRoleAsync(staff, "Founder");
+
+        await permissions.UpdatePermissionRoles(new Soldevel.BackEnd.Infrastructures.DTO.Models.Itentity.PermissionRoleModel { Id = group.Id, RoleIds = [kept] });
+        var held = await scope.ServiceProvider.GetRequiredService<IUserRoleResolver>().GetRolesAsync(staff.Id);
+        Assert.Equal(["Agency.View", "Founder"], held.Order());
+    }
+
     [Fact]
     public async Task A_locked_user_is_unlocked_and_the_API_notes_are_listed()
     {
