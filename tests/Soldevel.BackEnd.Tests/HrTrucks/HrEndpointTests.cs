@@ -128,6 +128,35 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     }
 
     [Fact]
+    public async Task A_payroll_confirmed_with_another_users_bank_account_is_not_paid_into_it()
+    {
+        var (client, userId) = await LogInAsync(host, "hr.bank");
+        var (_, otherId) = await LogInAsync(host, "hr.bank.other");
+        await ReadAsync(await client.PostAsJsonAsync("/api/EmployeeSalaryConfig", new
+        { UserId = userId, SalaryMode = 2, BaseSalary = 10_000_000, EffectiveFrom = "2026-01-01", StandardShiftHours = 8 }));
+        int accountId;
+        using (var scope = host.Services.CreateScope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
+            var category = new ExpenseCategory { Code = "LVP", Name = "Lương văn phòng" };
+            var account = new UserBankAccount { UserId = otherId, Bank = new Bank { BankCode = "VCB", BrandName = "Vietcombank", FullName = "Ngân hàng Ngoại thương" }, AccountNumber = "0011999888", AccountHolderName = "NGUOI KHAC" };
+            context.AddRange(category, account);
+            await context.SaveChangesAsync();
+            context.Add(new AppConfig { Key = "Expense.OfficeSalaryCategoryId", Value = category.Id.ToString() });
+            await context.SaveChangesAsync();
+            accountId = account.Id;
+        }
+        await ReadAsync(await client.PostAsJsonAsync("/api/Payroll/Create", new { UserIds = new[] { userId }, Month = 10, Year = 2026 }));
+        var payrollId = (string?)Row(await ReadAsync(await client.GetAsync("/api/Payroll/ByPeriod?month=10&year=2026")), "UserId", userId)["Id"];
+        await ReadAsync(await client.PostAsync($"/api/Payroll/SendForConfirmation/{payrollId}", null));
+        Assert.Equal(1, (int)(await ReadAsync(await client.PostAsJsonAsync("/api/Payroll/Confirm", new { PayrollId = payrollId, IsConfirmed = true, UserBankAccountId = accountId })))["Result"]!);
+
+        using (var scope = host.Services.CreateScope())
+            Assert.Null(await scope.ServiceProvider.GetRequiredService<LadaDbContext>().Set<EmployeePayrollRecord>()
+                .Where(p => p.UserId == userId && p.Month == 10).Select(p => p.Expense!.BankAccountNumber).SingleAsync());
+    }
+
+    [Fact]
     public async Task An_HR_permission_mapping_is_saved_and_listed_with_its_names()
     {
         var (client, _) = await LogInAsync(host, "hr.mapping");
