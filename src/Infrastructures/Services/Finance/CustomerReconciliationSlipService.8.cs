@@ -143,7 +143,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
                 }).ToList(),
                 CanApprove = canApprove && slip.Status == CustomerReconciliationSlipStatus.Pending,
                 CanReject = canReject && slip.Status != CustomerReconciliationSlipStatus.Completed && slip.Status != CustomerReconciliationSlipStatus.Rejected,
-                CanComplete = canComplete && ((slip.Type == CustomerReconciliationSlipType.Collection && slip.Status == CustomerReconciliationSlipStatus.Pending) ||
+                CanComplete = canComplete && ((slip.Type == CustomerReconciliationSlipType.Collection && (slip.Status == CustomerReconciliationSlipStatus.Pending || slip.Status == CustomerReconciliationSlipStatus.Approved)) ||
                                               (slip.Type == CustomerReconciliationSlipType.Payout && slip.Status == CustomerReconciliationSlipStatus.Approved)),
             };
 
@@ -184,7 +184,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
             }
 
             // CanApprove is true only while Pending, CanReject while neither Completed nor
-            // Rejected, and CanComplete from Pending for collections or from Approved for payouts.
+            // Rejected, and CanComplete from Pending or Approved for collections or from Approved for payouts.
             // Example: an approved payout viewed by an accountant gives CanApprove false,
             // CanReject true, CanComplete true.
             return result;
