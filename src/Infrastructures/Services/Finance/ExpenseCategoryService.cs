@@ -87,10 +87,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
                 // Populate ApprovedByUserName
                 await PopulateApprovedByUserNames(allItems);
 
-                // Only parentless items become roots. When a ParentId filter is set, the matching
-                // rows all have a parent, so with a non-zero ParentId the tree comes back empty.
-                // Items whose parent was filtered out by the keyword are dropped from the tree as
-                // well.
+                // Parentless items, and items whose parent was filtered out by the keyword or the
+                // ParentId filter, become roots.
                 var treeItems = BuildTreeStructure(allItems);
                 return new SmartTableResult<ExpenseCategoryItem>
                 {
@@ -415,7 +413,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
 
         private List<ExpenseCategoryItem> BuildTreeStructure(List<ExpenseCategoryItem> allItems)
         {
-            var rootItems = allItems.Where(x => !x.ParentId.HasValue).ToList();
+            var loadedIds = new HashSet<int>(allItems.Select(x => x.Id));
+            var rootItems = allItems.Where(x => !x.ParentId.HasValue || !loadedIds.Contains(x.ParentId.Value)).ToList();
             var childItems = allItems.Where(x => x.ParentId.HasValue).ToList();
 
             foreach (var root in rootItems)
