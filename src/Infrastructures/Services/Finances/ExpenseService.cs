@@ -654,6 +654,17 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finances
             return result;
           }
 
+          var claimed = await _expenseRepository.Query()
+                              .Where(e => e.Id == expense.Id && e.Status == ExpenseStatus.Approved)
+                              .ExecuteUpdateAsync(s => s.SetProperty(e => e.Status, ExpenseStatus.Paid));
+          if (claimed == 0)
+          {
+            await dbTransaction.RollbackAsync();
+            result.Result = Result.Failure;
+            result.Message = "Chi phí đã được chuyển tiền trước đó";
+            return result;
+          }
+
           var transactionRecord = new Transaction
           {
             Id = Guid.NewGuid(),
