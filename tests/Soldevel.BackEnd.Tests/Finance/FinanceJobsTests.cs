@@ -146,6 +146,26 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         Assert.Equal((int)CustomerReconciliationSlipStatus.Completed, (int)slip["Slip"]!["Status"]!);
     }
 
+    /// <summary>A collection slip approved with its proof image can then be completed, from its screen and by the call.</summary>
+    [Fact]
+    public async Task An_approved_collection_slip_is_completed()
+    {
+        var client = await LogInAsync("fin_col");
+        var slipId = await InDbAsync(async db =>
+        {
+            var slip = new CustomerReconciliationSlip { Code = "CR-CL-1", Customer = NewCustomer("Khách Thu Tiền CL"), Type = CustomerReconciliationSlipType.Collection, Status = CustomerReconciliationSlipStatus.Pending, ProofImageUrl = "proof/cl.webp", FinalAmount = 80_000, CreatedTime = DateTimeOffset.Now };
+            db.Add(slip);
+            await db.SaveChangesAsync();
+            return slip.Id;
+        });
+
+        await ReadAsync(await client.PutAsync($"/api/CustomerReconciliationSlip/Approve/{slipId}", null));
+        Assert.True((bool)(await ReadAsync(await client.GetAsync($"/api/CustomerReconciliationSlip/GetById/{slipId}")))["CanComplete"]!);
+        await ReadAsync(await Post(client, "/api/CustomerReconciliationSlip/Complete", new { Id = slipId }));
+        var slip = await ReadAsync(await client.GetAsync($"/api/CustomerReconciliationSlip/GetById/{slipId}"));
+        Assert.Equal((int)CustomerReconciliationSlipStatus.Completed, (int)slip["Slip"]!["Status"]!);
+    }
+
     /// <summary>The bill is made from the screen's uploaded image and approved by its TransferPaymentBillId.</summary>
     [Fact]
     public async Task Transferable_orders_feed_a_transfer_payment_bill_that_is_approved()
@@ -207,6 +227,53 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         Assert.Equal(150_000m, (decimal)rows.Single(t => (int)t["TransactionType"]! == (int)TransactionType.Income)["BalanceAfterTransaction"]!);
         var topUp = rows.Single(t => (int)t["TransactionType"]! == (int)TransactionType.WalletAdjustment);
         Assert.True((DateTimeOffset)topUp["TransactionDate"]! > DateTimeOffset.Now.AddHours(-1), "the top-up is dated when it is made");
+    }
+
+    /// <summary>A paid expense is not approved again, so it can't be paid a second time.</summary>
+    [Fact]
+    public async Task A_paid_expense_is_not_approved_and_paid_again()
+    {
+        var client = await LogInAsync("fin_pay2");
+        var founderId = await InDbAsync(db => db.Users.Where(u => u.UserName == "fin_pay2").Select(u => u.Id).SingleAsync());
+        var walletId = await InDbAsync(async db =>
+        {
+            var wallet = new Wallet { UserId = founderId, WalletType = WalletType.Debit, WalletStatus = WalletStatus.Active, Balance = 1_000_000, CreatedTime = DateTimeOffset.Now };
+            db.Add(wallet);
+            await db.SaveChangesAsync();
+            return wallet.Id;
+        });
+        await ReadAsync(await Post(client, "/api/ExpenseCategory/CreateOrUpdate", new { Code = "PY2", Name = "Chi trả PY2" }));
+        var categoryId = (int)(await ReadAsync(await client.GetAsync("/api/ExpenseCategory/GetAll"))).First(c => (string?)c["Name"] == "Chi trả PY2")["Id"]!;
+        await ReadAsync(await Post(client, "/api/Expense/CreateOrUpdate", new { Amount = 300_000m, ExpenseCategoryId = categoryId, Description = "Sửa xe PY2", PaymentMethod = 1 }));
+        var expenseId = (string)(await ReadAsync(await Post(client, "/api/Expense/Search", Search(new { }))))["Items"]!.Single(e => (string?)e["Description"] == "Sửa xe PY2")["Id"]!;
+        await ReadAsync(await client.PostAsync($"/api/Expense/Approve/{expenseId}", null));
+        await ReadAsync(await Post(client, $"/api/Expense/MarkAsPaid/{expenseId}", new { Note = "" }));
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"/api/Expense/Approve/{expenseId}", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, $"/api/Expense/MarkAsPaid/{expenseId}", new { Note = "" })).StatusCode);
+        Assert.Equal(700_000m, await InDbAsync(db => db.Set<Wallet>().Where(w => w.Id == walletId).Select(w => w.Balance).SingleAsync()));
+    }
+
+    /// <summary>An income received into the wallet keeps the amount the wallet was credited with.</summary>
+    [Fact]
+    public async Task A_received_income_keeps_the_amount_its_wallet_got()
+    {
+        var client = await LogInAsync("fin_inc");
+        var founderId = await InDbAsync(db => db.Users.Where(u => u.UserName == "fin_inc").Select(u => u.Id).SingleAsync());
+        await InDbAsync(db => { db.Add(new Wallet { UserId = founderId, WalletType = WalletType.PersonalWallet, WalletStatus = WalletStatus.Active, CreatedTime = DateTimeOffset.Now }); return Task.FromResult(0); });
+        await ReadAsync(await Post(client, "/api/IncomeCategory/CreateOrUpdate", new { Name = "Thu khác IN" }));
+        var categoryId = (int)(await ReadAsync(await client.GetAsync("/api/IncomeCategory/GetAll"))).First(c => (string?)c["Name"] == "Thu khác IN")["Id"]!;
+        await ReadAsync(await Post(client, "/api/Income/CreateOrUpdate", new { Amount = 90_000m, IncomeCategoryId = categoryId, Description = "Bán phế liệu IN" }));
+        var incomeId = (string)(await ReadAsync(await Post(client, "/api/Income/Search", Search(new { }))))["Items"]!.Single(i => (string?)i["Description"] == "Bán phế liệu IN")["Id"]!;
+        await ReadAsync(await client.PostAsync($"/api/Income/Approve/{incomeId}", null));
+        await ReadAsync(await Post(client, $"/api/Income/MarkAsReceived/{incomeId}", new { Note = "" }));
+
+        var edit = await Post(client, "/api/Income/CreateOrUpdate", new { Id = incomeId, Amount = 900_000m, IncomeCategoryId = categoryId, Description = "Bán phế liệu IN" });
+        Assert.Equal(HttpStatusCode.BadRequest, edit.StatusCode);
+        var id = Guid.Parse(incomeId);
+        var amounts = await InDbAsync(async db => (await db.Set<Income>().Where(i => i.Id == id).Select(i => i.Amount).SingleAsync(),
+            await db.Set<Wallet>().Where(w => w.UserId == founderId).Select(w => w.Balance).SingleAsync()));
+        Assert.Equal((90_000m, 90_000m), amounts);
     }
 
     [Fact]
