@@ -20,9 +20,9 @@ using UserGroupEntity = Fenlelix.Framework.Data.Domains.Users.UserGroup;
 namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews;
 
 // Second copies of InternalNewsAdminService.CheckAudiencesAsync, TargetFactsAsync and the file check,
-// moved here from InternalNewsAdminService.2.cs: they are written for another audience model
-// (channels, target types, user groups); the copies in .5 (CheckAudiencesAsync, CheckFileBlocksAsync)
-// and .8 (TargetFactsAsync) fit the model and are the ones in the build.
+// moved here from InternalNewsAdminService.SaveBlocksAndPublish.cs: they are written for another audience model
+// (channels, target types, user groups); the copies in .AudienceAndFileChecks (CheckAudiencesAsync, CheckFileBlocksAsync)
+// and .TargetFacts (TargetFactsAsync) fit the model and are the ones in the build.
 public partial class InternalNewsAdminService : IInternalNewsAdminService
 {
     /// <summary>

@@ -14,7 +14,7 @@ using System.Linq.Expressions;
 namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews
 {
     // Second copy of InternalNewsAdminService.ResolveRecipientsAsync (as AudienceTargetIdsAsync), moved
-    // here from InternalNewsAdminService.6.cs: it is written for another audience model (target types,
+    // here from InternalNewsAdminService.OptionsAndReadCounts.cs: it is written for another audience model (target types,
     // user-agency links, access types); ResolveRecipientsAsync in .Recipients.cs is the one in the build.
     public partial class InternalNewsAdminService : IInternalNewsAdminService
     {
