@@ -53,7 +53,7 @@ public partial class ChatAgentPresenceService : IChatAgentPresenceService
         // Phân trang đồng nhất Inbox/KPI: 25/trang, tối đa 200, HỢP LỆ hoá
         var kichThuoc = param?.Pagination?.PageSize  is > 0 ? param.Pagination.PageSize  : 25;
         var trang     = param?.Pagination?.PageIndex is > 0 ? param.Pagination.PageIndex : 1;
-        if (kichThuoc > 200) kichThuoc = 200;
+        if (kichThuoc > MaxReportStaff) kichThuoc = MaxReportStaff;
 
         // Sorted by name then id so the order, and thus each page, is stable when names repeat or
         // are missing. Paging runs after the search filter, so the page holds only matching

@@ -20,7 +20,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat
             var het = await _presenceLogRepository.Query()
                 .Where(l => l.ToTime == null && l.ExpiresAt != null && l.ExpiresAt <= now)
                 .OrderBy(l => l.StaffId)
-                .Take(200)
+                .Take(ExpirySweepLimit)
                 .ToListAsync();
 
             // Nothing expired: return an empty result without touching presence rows.
