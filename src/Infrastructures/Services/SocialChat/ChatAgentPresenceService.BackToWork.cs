@@ -22,12 +22,12 @@ public partial class ChatAgentPresenceService : IChatAgentPresenceService
         if (tungBiLay.Count == 0) return 0;
 
         // 1b. Lấy lịch sử giao của các conversation đó để tìm người đang giữ hộ.
-        var quatLais = await _assignmentRepository.Query()
+        var lichSu = await _assignmentRepository.Query()
             .Where(a => tungBiLay.Contains(a.ConversationId))
             .Select(a => new { a.ConversationId, a.StaffId, a.AssignedAt, a.ReleasedAt, a.AssignReason, a.ReleaseReason, a.KeepReadAccess })
             .ToListAsync();
         var dangGiuHoIds = new List<int>();
-        foreach (var grp in quatLais.GroupBy(a => a.ConversationId))
+        foreach (var grp in lichSu.GroupBy(a => a.ConversationId))
         {
             var dangMoList = grp.Where(a => a.ReleasedAt == null).ToList();
             if (dangMoList.Count != 1) continue;

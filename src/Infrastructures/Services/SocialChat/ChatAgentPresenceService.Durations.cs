@@ -20,35 +20,35 @@ public partial class ChatAgentPresenceService : IChatAgentPresenceService
 
         var gioLam = await _settings.GetWorkingHoursAsync();
 
-        var (tu, den, nhanVienId, duocChon) = DocBoLoc(param, now, gioLam.Offset);
+        var (tu, den, chiKenh, tuKhoa) = DocBoLoc(param, now, gioLam.Offset);
 
-        var xepHang = await LayNhanVienChatAsync(nhanVienId);
+        var nhanVienIds = await LayNhanVienChatAsync(chiKenh);
         var quanLy  = await NhanVienQuanLyDuocAsync(currentUserId);
         // A null supervision set leaves the list unfiltered; a set drops every agent the viewer
         // may not supervise.
         if (quanLy is not null)
-            xepHang = [.. xepHang.Where(quanLy.Contains)];
-        if (xepHang.Count == 0)
+            nhanVienIds = [.. nhanVienIds.Where(quanLy.Contains)];
+        if (nhanVienIds.Count == 0)
             return new SmartTableResult<ChatPresenceDurationItem>
             {
                 Items         = [],
                 TotalRecord   = 0,
                 NumberOfPages = 0
             };
-        var ten = await _staffDirectory.GetNamesAsync(xepHang.Select(id => (int?)id));
+        var ten = await _staffDirectory.GetNamesAsync(nhanVienIds.Select(id => (int?)id));
 
         // Bộ lọc "chứa" so 1 lần (ASCII-sep ghép tên+SĐT)
-        if (!string.IsNullOrWhiteSpace(duocChon))
+        if (!string.IsNullOrWhiteSpace(tuKhoa))
         {
-            var chuan = duocChon.Trim().ToLowerInvariant();
+            var chuan = tuKhoa.Trim().ToLowerInvariant();
             // Name and phone are joined with a \x1f separator so one search term cannot match
             // across the join, e.g. the end of a name plus the start of a phone.
-            xepHang = [.. xepHang.Where(id
-                => $"{(ten.GetValueOrDefault(id) ?? string.Empty).ToLowerInvariant()}\x1f{(_phoneOf(id) ?? string.Empty).ToLowerInvariant()}".Contains(chuan))];
+            nhanVienIds = [.. nhanVienIds.Where(id
+                => $"{(ten.GetValueOrDefault(id) ?? string.Empty).ToLowerInvariant()}\x1f{(PhoneOf(id) ?? string.Empty).ToLowerInvariant()}".Contains(chuan))];
         }
         // The total is taken after filtering but before paging, so the pager counts every match,
         // not just the current page.
-        var tongTim = xepHang.Count;   // 🟡 BT-NE-3: thước cho pager (filter xong, phân trang trước)
+        var tongTim = nhanVienIds.Count;   // 🟡 BT-NE-3: thước cho pager (filter xong, phân trang trước)
 
         // Phân trang đồng nhất Inbox/KPI: 25/trang, tối đa 200, HỢP LỆ hoá
         var kichThuoc = param?.Pagination?.PageSize  is > 0 ? param.Pagination.PageSize  : 25;
@@ -58,11 +58,11 @@ public partial class ChatAgentPresenceService : IChatAgentPresenceService
         // Sorted by name then id so the order, and thus each page, is stable when names repeat or
         // are missing. Paging runs after the search filter, so the page holds only matching
         // agents.
-        xepHang = [.. xepHang.OrderBy(id => ten.GetValueOrDefault(id) ?? string.Empty, StringComparer.OrdinalIgnoreCase).ThenBy(id => id).Skip((trang - 1) * kichThuoc).Take(kichThuoc)];
+        nhanVienIds = [.. nhanVienIds.OrderBy(id => ten.GetValueOrDefault(id) ?? string.Empty, StringComparer.OrdinalIgnoreCase).ThenBy(id => id).Skip((trang - 1) * kichThuoc).Take(kichThuoc)];
 
         // A page past the end returns no rows but keeps the real total, e.g. 147 matches at 25 per
         // page gives 6 pages.
-        if (xepHang.Count == 0)
+        if (nhanVienIds.Count == 0)
             return new SmartTableResult<ChatPresenceDurationItem>
             {
                 Items         = [],
@@ -74,40 +74,40 @@ public partial class ChatAgentPresenceService : IChatAgentPresenceService
         // This is an overlap test: a log counts if it starts before the window end and is still
         // open or ends after the window start. How much of each log falls in the window is cut by
         // ChatPresenceDurations.Build.
-        var logs   = await nguon.Where(l => xepHang.Contains(l.StaffId) && l.FromTime < den && (l.ToTime == null || l.ToTime > tu))
+        var logs   = await nguon.Where(l => nhanVienIds.Contains(l.StaffId) && l.FromTime < den && (l.ToTime == null || l.ToTime > tu))
                                 .Select(l => new { l.StaffId, l.Status, l.FromTime, l.ToTime, l.ExpiresAt })
                                 .ToListAsync();
 
-        var hieuLuc = await _availabilityResolver.GetEffectiveStatusesAsync(xepHang, now);
+        var hieuLuc = await _availabilityResolver.GetEffectiveStatusesAsync(nhanVienIds, now);
 
-        var gioLamRieng = await _availabilityResolver.GetWorkingHoursManyAsync(xepHang);
+        var gioLamRieng = await _availabilityResolver.GetWorkingHoursManyAsync(nhanVienIds);
 
         // Open conversations are those assigned to a listed agent and not yet Resolved.
         var trenStaff = await _conversationRepository.Query()
-            .Where(c => c.AssignedStaffId != null && xepHang.Contains(c.AssignedStaffId!.Value) && c.Status != ChatConversationStatus.Resolved)
+            .Where(c => c.AssignedStaffId != null && nhanVienIds.Contains(c.AssignedStaffId!.Value) && c.Status != ChatConversationStatus.Resolved)
             .GroupBy(c => c.AssignedStaffId!.Value)
             .Select(g => new { StaffId = g.Key, So = g.Count() })
             .ToDictionaryAsync(x => x.StaffId, x => x.So);
 
-        var trSpan = logs.GroupBy(l => l.StaffId)
+        var spanTheoNhanVien = logs.GroupBy(l => l.StaffId)
             .ToDictionary(g => g.Key, g => g.Select(l => new ChatPresenceSpan(l.Status, l.FromTime, l.ToTime, l.ExpiresAt)).ToList());
         var kq = new List<ChatPresenceDurationItem>();
-        foreach (var id in xepHang)
+        foreach (var id in nhanVienIds)
         {
-            var spans = trSpan.TryGetValue(id, out var s) ? s : new List<ChatPresenceSpan>();
+            var spans = spanTheoNhanVien.TryGetValue(id, out var s) ? s : new List<ChatPresenceSpan>();
             var phut  = ChatPresenceDurations.Build(spans, tu, den, now);
             // An agent with no resolved status is shown as Available.
             var hl    = hieuLuc.TryGetValue(id, out var v) ? v : ChatAgentStatus.Available;
-            var riengCoNhanh = gioLamRieng.TryGetValue(id, out var sc) && sc.HasOwnWorkingHours;
+            var coGioRieng = gioLamRieng.TryGetValue(id, out var sc) && sc.HasOwnWorkingHours;
             kq.Add(new ChatPresenceDurationItem
             {
                 StaffId              = id,
                 StaffName            = ten.TryGetValue(id, out var n) ? n : string.Empty,
                 EffectiveStatus      = hl,
                 EffectiveStatusStr   = EnumHelper.GetDescription(hl),
-                HasOwnWorkingHours   = riengCoNhanh,
+                HasOwnWorkingHours   = coGioRieng,
                 // Trống khi dùng ca toàn cục
-                WorkingHoursText     = riengCoNhanh ? MoTaGioLam(sc.Hours) : string.Empty,
+                WorkingHoursText     = coGioRieng ? MoTaGioLam(sc.Hours) : string.Empty,
                 AvailableMinutes     = Phut(phut, ChatAgentStatus.Available),
                 BusyMinutes          = Phut(phut, ChatAgentStatus.Busy),
                 AwayMinutes          = Phut(phut, ChatAgentStatus.Away),

@@ -46,7 +46,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat
                         continue;
                     }
 
-                    var tuNghiZalo = row.SelfStatus == ChatAgentStatus.Nghi;
+                    var tuNghi = row.SelfStatus == ChatAgentStatus.Nghi;
                     // The presence row is reset only if it is still not available and its own
                     // UntilTime has passed; a status changed after the log row was written is left
                     // alone.
@@ -66,7 +66,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat
 
                     // Delegated conversations are handed back only when this run actually ended a
                     // break.
-                    if (coNgung && tuNghiZalo)
+                    if (coNgung && tuNghi)
                     {
                         soHoiThoaiTra += await TraLaiUyQuyenAsync(staffId, 0, SystemActorName, now);
                     }

@@ -18,13 +18,13 @@ namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat
         // =========================================================================
         // Lịch sử trạng thái
         // =========================================================================
-        private static (DateTimeOffset now, DateTimeOffset offset, int chiKenh, string keyword)
+        private static (DateTimeOffset from, DateTimeOffset to, int chiKenh, string keyword)
             DocBoLoc(SmartTableParam param, DateTimeOffset now, TimeSpan offset)
         {
             // Dates are taken in the caller's offset so "today" matches the user's calendar day
             // rather than the server's.
-            var bugetNow = now.ToOffset(offset);
-            var fromDate = bugetNow.Date;
+            var localNow = now.ToOffset(offset);
+            var fromDate = localNow.Date;
             DateTime? toDate = null;
             var chiKenh = 0;
             var keyword = string.Empty;

@@ -6,7 +6,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.SocialChat
 {
     public partial class ChatAgentPresenceService : IChatAgentPresenceService
     {
-        public async Task<int> ReassignConversationsLeavingScopeAsync(
+        public async Task<int> PickChannelReceiverAsync(
             int fromStaffId,
             int toStaffId,
             int chatChannelId,

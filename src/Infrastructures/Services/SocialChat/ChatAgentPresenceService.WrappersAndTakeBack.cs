@@ -18,9 +18,9 @@ public partial class ChatAgentPresenceService : IChatAgentPresenceService
     private Task GhiNhatKyAsync(ChatAgentPresence presence, ChatPresenceSource source, int actorUserId, string note, DateTimeOffset now)
         => SetPresenceAsync(presence, now, actorUserId, source, note);
 
-    /// <summary>Người nhận trong một kênh (xem <see cref="ReassignConversationsLeavingScopeAsync"/>); 0 là không ai nhận được.</summary>
+    /// <summary>Người nhận trong một kênh (xem <see cref="PickChannelReceiverAsync"/>); 0 là không ai nhận được.</summary>
     private Task<int> ChonNguoiNhanAsync(int chatChannelId, int fromStaffId, int toStaffId, int loaiTru, DateTimeOffset now)
-        => ReassignConversationsLeavingScopeAsync(fromStaffId, toStaffId, chatChannelId, now, loaiTru);
+        => PickChannelReceiverAsync(fromStaffId, toStaffId, chatChannelId, now, loaiTru);
 
     private Task DoiNguoiPhuTrachAsync(ChatConversation hoiThoai, int nguoiCu, int nguoiMoi, int actorUserId, string actorUserName,
         string note, DateTimeOffset now, ChatAssignReason assignReason, ChatReleaseReason releaseReason)
@@ -95,7 +95,7 @@ public partial class ChatAgentPresenceService : IChatAgentPresenceService
     /// Số điện thoại của nhân viên chat, để tìm theo tên hoặc số. Nạp một lần cho mọi nhân viên
     /// đang trong kênh chat, trong vòng đời của service.
     /// </summary>
-    private string? _phoneOf(int staffId)
+    private string? PhoneOf(int staffId)
     {
         if (_soDienThoai == null)
         {
