@@ -14,7 +14,7 @@ public partial class SocialChatService : ISocialChatService
     /// <inheritdoc />
     public async Task<BaseResult> SendMessageAsync(SendChatMessageParam param, int userId, string userName)
     {
-        // requireWrite makes a conversation the user can only read count as not found.
+        // forWrite makes a conversation the user can only read count as not found.
         var conversation = await LoadConversationInScopeAsync(param.ConversationId, userId, forWrite: true);
         if (conversation == null)
             return new BaseResult
@@ -98,7 +98,7 @@ public partial class SocialChatService : ISocialChatService
         {
             conversation.LastStaffReplyAt = sentAt;
             // Chỉ nhận lần trả lời đầu tiên; các lần sau không ghi đè.
-            if (conversation.FirstResponseAt is not { } firstResponseAt) conversation.FirstResponseAt = sentAt;
+            if (conversation.FirstResponseAt is null) conversation.FirstResponseAt = sentAt;
         }
 
         // Any outbound message ends the customer's wait, whatever the later send result.
