@@ -38,9 +38,9 @@ public partial class InternalNewsAdminService : IInternalNewsAdminService
         foreach (var agency in agencyNames)
             map[(InternalNewsAudienceKind.Agency, agency.Id)] = agency.Name ?? $"Đơn vị {agency.Id}";
 
-        var authorNames = await AuthorNamesAsync(TargetIds(audiences, InternalNewsAudienceKind.User));
+        var userNames = await AuthorNamesAsync(TargetIds(audiences, InternalNewsAudienceKind.User));
 
-        foreach (var pair in authorNames)
+        foreach (var pair in userNames)
             map[(InternalNewsAudienceKind.User, pair.Key)] = pair.Value;
 
         // Unit types need no query: the target id is cast to AgencyType and labelled locally.
