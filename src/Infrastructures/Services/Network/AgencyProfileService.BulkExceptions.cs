@@ -20,9 +20,9 @@ public partial class AgencyProfileService : IAgencyProfileService
             {
                 return AgencyProfileService.FailBulk("VALIDATION_ERROR", "Chưa chọn bưu cục nào.", "AgencyIds");
             }
-            if (ids.Count > 200)
+            if (ids.Count > MaxBulkAgencies)
             {
-                return AgencyProfileService.FailBulk("VALIDATION_ERROR", $"Tối đa {200} bưu cục một lần.", "AgencyIds");
+                return AgencyProfileService.FailBulk("VALIDATION_ERROR", $"Tối đa {MaxBulkAgencies} bưu cục một lần.", "AgencyIds");
             }
             foreach (var id in ids)
             {

@@ -58,7 +58,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                     {
                         skip = "trùng tuyến";
                     }
-                    else if (wanted.Count >= 100)
+                    else if (wanted.Count >= MaxRoutes)
                     {
                         skip = "vượt 100 tuyến";
                     }

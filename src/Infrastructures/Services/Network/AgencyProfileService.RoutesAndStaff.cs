@@ -26,7 +26,7 @@ public partial class AgencyProfileService : IAgencyProfileService
                     return await ConflictAsync(profile, scope, expV);
 
         var routes = model.Routes ?? [];
-        if (routes.Count > 100)
+        if (routes.Count > MaxRoutes)
             return Fail("VALIDATION_ERROR", "Tối đa 100 tuyến cho một bưu cục.", nameof(model.Routes));
         if (routes.Any(r => !Enum.IsDefined(r.Role)))
             return Fail("VALIDATION_ERROR", "Vai của bưu cục trên tuyến phải là Nơi gửi hoặc Nơi nhận.", nameof(model.Routes));

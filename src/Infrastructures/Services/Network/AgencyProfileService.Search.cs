@@ -48,7 +48,7 @@ public partial class AgencyProfileService : IAgencyProfileService
         var pageSize = param?.Pagination?.PageSize ?? 0;
         // A missing or non-positive page size falls back to DefaultPageSize; larger requests are
         // capped at 200 rows.
-        var size = pageSize > 0 ? Math.Min(pageSize, 200) : DefaultPageSize;
+        var size = pageSize > 0 ? Math.Min(pageSize, MaxPageSize) : DefaultPageSize;
         // A negative start is clamped to zero, so From is start + 1 (1-based) and To never exceeds
         // total.
         var start = Math.Max(0, param?.Pagination?.Start ?? 0);

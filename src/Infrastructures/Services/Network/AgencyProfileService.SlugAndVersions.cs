@@ -26,10 +26,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             var issues = new List<Issue>();
             if (!Enum.IsDefined(role))
                 issues.Add(new Issue("VALIDATION_ERROR", nameof(AgencyMediaUpdateModel.Role), "Vai ảnh phải là Ảnh bìa, Thư viện ảnh, Đội ngũ hoặc Xe."));
-            if (altText == null || altText.Length > 200)
-                issues.Add(new Issue("VALIDATION_ERROR", nameof(AgencyMediaUpdateModel.AltText), $"Mô tả ảnh (alt) bắt buộc, tối đa {200} ký tự — tả ngắn ảnh chụp gì, ví dụ \"Mặt tiền bưu cục Hải Phòng\"."));
-            if (caption != null && caption.Length > 200)
-                issues.Add(new Issue("VALIDATION_ERROR", nameof(AgencyMediaUpdateModel.Caption), $"Chú thích ảnh tối đa {200} ký tự."));
+            if (altText == null || altText.Length > MediaTextMaxLength)
+                issues.Add(new Issue("VALIDATION_ERROR", nameof(AgencyMediaUpdateModel.AltText), $"Mô tả ảnh (alt) bắt buộc, tối đa {MediaTextMaxLength} ký tự — tả ngắn ảnh chụp gì, ví dụ \"Mặt tiền bưu cục Hải Phòng\"."));
+            if (caption != null && caption.Length > MediaTextMaxLength)
+                issues.Add(new Issue("VALIDATION_ERROR", nameof(AgencyMediaUpdateModel.Caption), $"Chú thích ảnh tối đa {MediaTextMaxLength} ký tự."));
             AddContentIssues(issues, AgencyContentRules.MediaTexts(mediaId, altText, caption));
             return issues;
         }
