@@ -28,7 +28,7 @@ public partial class FranchisePortalAccessCodeService : IFranchisePortalAccessCo
 
         // Non-positive sizes fall back to 20 and larger ones are capped at MaxPageSize; indexes
         // below 1 become 1.
-        var pageSizeSafe = pageSize > 0 ? Math.Min(pageSize, MaxPageSize) : 20;
+        var pageSizeSafe = pageSize > 0 ? Math.Min(pageSize, MaxPageSize) : DefaultPageSize;
         var pageIndexSafe = Math.Max(1, pageIndex);
 
         var messageSet = _dbContext.Set<FranchisePortalChatMessage>()

@@ -57,9 +57,9 @@ public partial class FranchisePortalAccessCodeService : IFranchisePortalAccessCo
         // still applies to the fallback.
         string customerName = TrimToNull(model.CustomerName) ?? lead.FullName?.Trim() ?? string.Empty;
         // Bắt buộc kể cả khi mặc định lấy từ đăng ký (FullName có thể trống).
-        if (customerName.Length < 2 || customerName.Length > MaxNameLength)
+        if (customerName.Length < MinNameLength || customerName.Length > MaxNameLength)
         {
-            return CreateFailed($"Tên khách cần từ 2 đến {MaxNameLength} ký tự.");
+            return CreateFailed($"Tên khách cần từ {MinNameLength} đến {MaxNameLength} ký tự.");
         }
         // A blank phone falls back to the lead's phone without being normalized. A null phone is
         // allowed and skips the format check.

@@ -35,7 +35,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             List<FranchisePortalAccessHistory> rows = await _historyRepository.Query().AsNoTracking()
                 .Where(h => h.AccessCodeId == id)
                 .OrderByDescending(h => h.CreatedTime).ThenByDescending(h => h.Id)
-                .Take(500).ToListAsync();
+                .Take(MaxHistoryRows).ToListAsync();
             return rows.Select(ToHistoryItem).ToList();
         }
 
@@ -51,7 +51,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             // A pageSize of zero or less falls back to 20, and a larger one is capped at
             // MaxPageSize; pageIndex below 1 is treated as page 1. For example, page 3 of size 20
             // skips 40 rows.
-            int size = pageSize > 0 ? Math.Min(pageSize, MaxPageSize) : 20;
+            int size = pageSize > 0 ? Math.Min(pageSize, MaxPageSize) : DefaultPageSize;
             int index = Math.Max(1, pageIndex);
             System.Linq.IQueryable<FranchisePortalEvent> events = _dbContext.FranchisePortalEvents.AsNoTracking();
             // Total count and page rows both come from the same timeline query, so TotalRecord

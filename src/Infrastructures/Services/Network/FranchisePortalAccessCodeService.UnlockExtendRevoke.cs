@@ -249,7 +249,7 @@ public partial class FranchisePortalAccessCodeService : IFranchisePortalAccessCo
         var revokeReason = TrimToNull(reason);
         // The length check runs on the trimmed reason, so leading and trailing spaces do not count
         // toward the 500-character limit.
-        if (revokeReason is not null && revokeReason.Length > 500)
+        if (revokeReason is not null && revokeReason.Length > MaxReasonLength)
         {
             return FranchisePortalResult.Invalid("Lý do thu hồi tối đa 500 ký tự.");
         }
