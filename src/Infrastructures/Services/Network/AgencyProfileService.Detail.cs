@@ -101,7 +101,7 @@ public partial class AgencyProfileService : IAgencyProfileService
 
         // Each enum value is sent with its described name alongside, so clients do not need their
         // own label tables.
-        var detail = new AgencyProfileDetailItem
+        return new AgencyProfileDetailItem
         {
             PendingChangeRequests = pendingChanges
                 .Select(r => new AgencyPendingChangeRequestItem
@@ -237,6 +237,5 @@ public partial class AgencyProfileService : IAgencyProfileService
             },
             Permissions = AgencyProfilePermissionFlags.ForProfile(scope, profile.PublishStatus),
         };
-        return detail;
     }
 }

@@ -59,9 +59,8 @@ public partial class AgencyProfileService : IAgencyProfileService
             }
         }
 
-        AgencyProfileResult<AgencyProfileDetailItem> result = await RunProposalCoreAsync(
+        return await RunProposalCoreAsync(
             agencyId, group, p, expectedVersion, currentVersion, actor, scope, run);
-        return result;
     }
 
     // ========================================================================
