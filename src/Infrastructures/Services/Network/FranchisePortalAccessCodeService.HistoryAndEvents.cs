@@ -291,7 +291,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
         {
             // Whitespace-only input becomes null so blank fields are stored as absent rather than
             // as empty strings.
-            return string.IsNullOrWhiteSpace(value) ? (string)null : value.Trim();
+            return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
         }
     }
 }

@@ -105,7 +105,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             if (FranchisePortalPriceScopeRules.Same(current, scope) && before.All(x => x.WardId.HasValue))
                 return FranchisePortalResult.Ok(accessCode.Id);
 
-            var alreadySame = false;
             // The delete and the reinserts run inside SaveWithHistoryAsync together with the
             // history entry. The delete must come first, or the old rows would remain next to the
             // new ones.
@@ -133,7 +132,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             });
 
             // A false result from the save is reported as ChangedMessage.
-            return saved || alreadySame
+            return saved
                 ? FranchisePortalResult.Ok(accessCode.Id)
                 : FranchisePortalResult.Invalid(ChangedMessage);
         }
