@@ -72,12 +72,12 @@ public partial class AgencyProfileService : IAgencyProfileService
             }
         };
 
-        AgencyProfileResult<AgencyProfileDetailItem> run0;
+        AgencyProfileResult<AgencyProfileDetailItem> proposalResult;
         try
         {
             // The client's expected version and the profile's current version are both passed, so
             // an approval based on a stale view is refused rather than overwriting newer data.
-            run0 = await RunProposalAsync(request.AgencyId, request.FieldGroup, payload,
+            proposalResult = await RunProposalAsync(request.AgencyId, request.FieldGroup, payload,
                 model.ExpectedVersion, destination.VersionNo, actor, scope, run);
         }
         catch (AgencyProfileWriteConflictException)
@@ -91,7 +91,7 @@ public partial class AgencyProfileService : IAgencyProfileService
         }
         // Any non-success from the profile write, such as a validation or version failure, is
         // passed through with the request left Pending.
-        if (run0.Result != Result.Success) return Relay<AgencyChangeRequestItem>(run0);
+        if (proposalResult.Result != Result.Success) return Relay<AgencyChangeRequestItem>(proposalResult);
 
         // Bản ghi đã ở phiên bản mong muốn (sửa trùng giá trị) → xử lý thẳng, không tạo phiên bản mới.
         string outcome = run.Changed
@@ -117,7 +117,7 @@ public partial class AgencyProfileService : IAgencyProfileService
         var approved = AgencyProfileResult<AgencyChangeRequestItem>.Ok(items.Single(), outcome);
         // Validation notices from the proposal run are returned with the approved item so the
         // reviewer sees them.
-        approved.Notices = run0.Notices;
+        approved.Notices = proposalResult.Notices;
         return approved;
     }
 

@@ -145,10 +145,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             // ── KIỂM: dựng giá trị mới trên HỒ SƠ COPY RIÊNG, KHÔNG ghi, KHÔNG cấp slug.
             if (run is { DryRun: true })
             {
-                var print = new Dictionary<string, object?>();
+                var probeChanges = new Dictionary<string, object?>();
                 var probe = CloneForProbe(profile);                // TÁCH KHỎI profile GỐC — kiểm không được đụng
-                foreach (AgencyFieldGroup g in groups) ApplyGroup(probe, input, g, print);
-                run.Changed = print.Count > 0;
+                foreach (AgencyFieldGroup g in groups) ApplyGroup(probe, input, g, probeChanges);
+                run.Changed = probeChanges.Count > 0;
                 run.NormalizedUpdate = input;
 
                 return ProbeResult(notices);                       // không dựng chi tiết

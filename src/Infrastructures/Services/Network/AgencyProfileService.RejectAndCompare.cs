@@ -150,17 +150,17 @@ public partial class AgencyProfileService
     {
         // Payload may be null; every arm below uses null-safe access and falls back to a count of
         // 0 or the id.
-        var x = ParsePayload(request.PayloadJson);
+        var payload = ParsePayload(request.PayloadJson);
         return request.FieldGroup switch
         {
             AgencyFieldGroup.Coordinate => "Đổi toạ độ",
             AgencyFieldGroup.Content => "Sửa giới thiệu và hỏi đáp",
             AgencyFieldGroup.ServiceAreaNote => "Sửa ghi chú vùng phục vụ",
-            AgencyFieldGroup.Routes => $"Đặt lại danh sách tuyến ({x?.Routes?.Count ?? 0} tuyến)",
-            AgencyFieldGroup.Staff when x?.Staff is { Action: AgencyStaffProposalAction.Delete } del =>
+            AgencyFieldGroup.Routes => $"Đặt lại danh sách tuyến ({payload?.Routes?.Count ?? 0} tuyến)",
+            AgencyFieldGroup.Staff when payload?.Staff is { Action: AgencyStaffProposalAction.Delete } del =>
                 "Gỡ nhân sự " + (staff.FirstOrDefault(s => s.Id == del.Id)?.FullName ?? $"#{del.Id}"),
-            AgencyFieldGroup.Staff when x?.Staff is { Id: > 0 } edit => "Sửa nhân sự " + edit.FullName,
-            AgencyFieldGroup.Staff when x?.Staff is { } add => "Thêm nhân sự " + add.FullName,
+            AgencyFieldGroup.Staff when payload?.Staff is { Id: > 0 } edit => "Sửa nhân sự " + edit.FullName,
+            AgencyFieldGroup.Staff when payload?.Staff is { } add => "Thêm nhân sự " + add.FullName,
             _ => Describe(request.FieldGroup),
         };
     }
@@ -169,7 +169,7 @@ public partial class AgencyProfileService
     /// Dựng các dòng trước/sau theo nhóm trường: giá trị hiện tại của hồ sơ so với payload đề xuất.
     /// </summary>
     private static List<AgencyChangeRequestChange> ChangesOf(AgencyFieldGroup group,
-        AgencyProfile p, ChangePayload? x, IReadOnlyList<AgencyRoute> currentRoutes,
+        AgencyProfile p, ChangePayload? payload, IReadOnlyList<AgencyRoute> currentRoutes,
         IReadOnlyList<AgencyStaffDisplay> staff, IReadOnlyDictionary<int, string> productNames)
     {
         // Coordinate, Content, ServiceAreaNote and Routes dereference the payload with !, so they
@@ -179,29 +179,29 @@ public partial class AgencyProfileService
             case AgencyFieldGroup.Coordinate:
                 return new()
                 {
-                    Row("Latitude", "Vĩ độ", Coordinate(p.Latitude), Coordinate(x!.Latitude)),
-                    Row("Longitude", "Kinh độ", Coordinate(p.Longitude), Coordinate(x.Longitude)),
-                    Row("GooglePlaceId", "Google Place ID", p.GooglePlaceId, x.GooglePlaceId),
+                    Row("Latitude", "Vĩ độ", Coordinate(p.Latitude), Coordinate(payload!.Latitude)),
+                    Row("Longitude", "Kinh độ", Coordinate(p.Longitude), Coordinate(payload.Longitude)),
+                    Row("GooglePlaceId", "Google Place ID", p.GooglePlaceId, payload.GooglePlaceId),
                 };
             case AgencyFieldGroup.Content:
                 return new()
                 {
                     Row("Intro", "Giới thiệu",
                         TextOrNull(AgencyContentRules.HtmlToText(p.Intro)),
-                        TextOrNull(AgencyContentRules.HtmlToText(x!.Intro))),
-                    Row("FaqJson", "Hỏi đáp", FaqText(p.FaqJson), FaqText(x.FaqJson)),
+                        TextOrNull(AgencyContentRules.HtmlToText(payload!.Intro))),
+                    Row("FaqJson", "Hỏi đáp", FaqText(p.FaqJson), FaqText(payload.FaqJson)),
                 };
             case AgencyFieldGroup.ServiceAreaNote:
-                return new() { Row("ServiceAreaNote", "Ghi chú vùng phục vụ", p.ServiceAreaNote, x!.ServiceAreaNote) };
+                return new() { Row("ServiceAreaNote", "Ghi chú vùng phục vụ", p.ServiceAreaNote, payload!.ServiceAreaNote) };
             case AgencyFieldGroup.Routes:
                 return new()
                 {
                     Row("Routes", "Tuyến",
                         RouteText(currentRoutes.Select(r => (r.ProductId, r.Role, r.ScheduleNote, r.SortOrder)), productNames),
-                        RouteText((x!.Routes ?? new()).Select(r => (r.ProductId, r.Role, r.ScheduleNote, r.SortOrder)), productNames)),
+                        RouteText((payload!.Routes ?? new()).Select(r => (r.ProductId, r.Role, r.ScheduleNote, r.SortOrder)), productNames)),
                 };
             case AgencyFieldGroup.Staff:
-                if (x!.Staff is { Action: AgencyStaffProposalAction.Delete } d)
+                if (payload!.Staff is { Action: AgencyStaffProposalAction.Delete } d)
                 {
                     // The staff row may already be gone, in which case the id is shown with a
                     // removed marker.
@@ -213,7 +213,7 @@ public partial class AgencyProfileService
                             "(gỡ khỏi trang)"),
                     };
                 }
-                if (x!.Staff is { } form)
+                if (payload!.Staff is { } form)
                 {
                     // Id 0 or less means a new person, so the Before column stays empty.
                     var existing = form.Id > 0 ? staff.FirstOrDefault(s => s.Id == form.Id) : null;

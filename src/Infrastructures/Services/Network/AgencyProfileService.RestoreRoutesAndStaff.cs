@@ -16,7 +16,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
         /// nhật, thiếu thì thêm; hiện có không khớp → xóa mềm. Mục không có trong phiên bản
         /// thì giữ nguyên hiện tại.
         /// </summary>
-        private async Task AddDependentWritesAsync(
+        private async Task RestoreRoutesAndStaffAsync(
             int agencyId,
             ParsedSnapshot parsed,
             List<string> notices,

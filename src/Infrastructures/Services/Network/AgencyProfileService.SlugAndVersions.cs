@@ -200,7 +200,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                 await RestoreProfileFieldsAsync(profile, parsed, versionNo, changes, notices);
                 await RestoreHoursAsync(profile.AgencyId, parsed, versionNo, actor, now, rowWrites, changes, notices);
                 await RestoreHourExceptionsAsync(profile.AgencyId, parsed, versionNo, actor, now, rowWrites, changes, notices);
-                await AddDependentWritesAsync(profile.AgencyId, parsed, notices, versionNo, actor, now, rowWrites, changes);
+                await RestoreRoutesAndStaffAsync(profile.AgencyId, parsed, notices, versionNo, actor, now, rowWrites, changes);
 
                 if (changes.Count == 0)
                 {
