@@ -229,17 +229,17 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
             };
         }
 
-        private static FranchisePortalAccessHistoryItem ToHistoryItem(FranchisePortalAccessHistory x)
+        private static FranchisePortalAccessHistoryItem ToHistoryItem(FranchisePortalAccessHistory history)
         {
             return new FranchisePortalAccessHistoryItem
             {
-                Id = x.Id,
-                Action = x.Action,
-                ActionName = EnumHelper.GetDescription(x.Action),
-                Detail = x.Detail,
-                ByUserId = x.CreatedBy,
-                ByUserName = x.CreatedByUserName,
-                At = x.CreatedTime,
+                Id = history.Id,
+                Action = history.Action,
+                ActionName = EnumHelper.GetDescription(history.Action),
+                Detail = history.Detail,
+                ByUserId = history.CreatedBy,
+                ByUserName = history.CreatedByUserName,
+                At = history.CreatedTime,
             };
         }
 
@@ -247,37 +247,37 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
 
         private static T Fill<T>(
             T item,
-            FranchisePortalAccessCode x,
+            FranchisePortalAccessCode accessCode,
             DateTimeOffset now,
             int unlockedCount,
             int activeSectionCount)
             where T : FranchisePortalAccessCodeItem
         {
-            string state = FranchisePortalAccessCodeStates.Of(x, now);
-            item.Id = x.Id;
-            item.CodePrefix = x.CodePrefix;
-            item.FranchiseLeadId = x.FranchiseLeadId;
-            item.FranchiseLeadCode = x.FranchiseLeadId is int lead
+            string state = FranchisePortalAccessCodeStates.Of(accessCode, now);
+            item.Id = accessCode.Id;
+            item.CodePrefix = accessCode.CodePrefix;
+            item.FranchiseLeadId = accessCode.FranchiseLeadId;
+            item.FranchiseLeadCode = accessCode.FranchiseLeadId is int lead
                 ? FranchiseLeadOptions.FormatRegistrationCode(lead)
                 : null;
-            item.CustomerName = x.CustomerName;
-            item.CustomerPhone = x.CustomerPhone;
+            item.CustomerName = accessCode.CustomerName;
+            item.CustomerPhone = accessCode.CustomerPhone;
             item.State = state;
             // The state must be a key of Labels, otherwise this indexer throws.
             item.StateName = FranchisePortalAccessCodeStates.Labels[state];
-            item.ExpiresAt = x.ExpiresAt;
-            item.RevokedAt = x.RevokedAt;
-            item.RevokedByUserName = x.RevokedByUserName;
-            item.RevokedReason = x.RevokedReason;
-            item.ProvinceCodes = FranchisePortalAccessRules.ProvinceCodeList(x.ProvinceCodes).ToList();
-            item.Note = x.Note;
-            item.LastAccessAt = x.LastAccessAt;
-            item.AccessCount = x.AccessCount;
-            item.QuestionCount = x.QuestionCount;
+            item.ExpiresAt = accessCode.ExpiresAt;
+            item.RevokedAt = accessCode.RevokedAt;
+            item.RevokedByUserName = accessCode.RevokedByUserName;
+            item.RevokedReason = accessCode.RevokedReason;
+            item.ProvinceCodes = FranchisePortalAccessRules.ProvinceCodeList(accessCode.ProvinceCodes).ToList();
+            item.Note = accessCode.Note;
+            item.LastAccessAt = accessCode.LastAccessAt;
+            item.AccessCount = accessCode.AccessCount;
+            item.QuestionCount = accessCode.QuestionCount;
             item.UnlockedCount = unlockedCount;
             item.ActiveSectionCount = activeSectionCount;
-            item.CreatedTime = x.CreatedTime;
-            item.CreatedByUserName = x.CreatedByUserName;
+            item.CreatedTime = accessCode.CreatedTime;
+            item.CreatedByUserName = accessCode.CreatedByUserName;
             return item;
         }
 
