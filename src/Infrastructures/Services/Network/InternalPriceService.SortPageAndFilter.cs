@@ -30,7 +30,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network;
 public partial class InternalPriceService : IInternalPriceService
 {
     // ===================================================================
-    // Helper: اعمال مرتب‌سازی SmartTable روی لیست «تخت» نسخه‌ها (قدم ۲)
+    // Helper: اعمال مرتب‌سازی SmartTable روی لیست «تخت» نسخه‌ها
     // ===================================================================
     static System.Collections.Generic.IEnumerable<Soldevel.BackEnd.Infrastructures.DTO.Items.Network.InternalPriceVersionItem> Sort(
 
