@@ -119,22 +119,21 @@ public partial class FranchiseWalletService : IFranchiseWalletService
                                      or WalletEntryType.Settlement
                                      or WalletEntryType.SettlementReversal
                                      or WalletEntryType.Transfer) return null;
-        decimal n = baseAmount.Value;
         // Formatted with vi-VN grouping and no decimals, e.g. 1234567.89 becomes "1.234.568 đ".
-        var past = n.ToString("#,##0", CultureInfo.GetCultureInfo("vi-VN")) + " đ";
+        var amountText = baseAmount.Value.ToString("#,##0", CultureInfo.GetCultureInfo("vi-VN")) + " đ";
         return type switch
         {
-            WalletEntryType.CodCollection => "COD " + past,
-            WalletEntryType.FeeCollection => "Phí thu hộ " + past,
-            WalletEntryType.CodCollectionReturn or WalletEntryType.FeeCollectionReturn => "Cước nợ đơn hoàn " + past,
-            WalletEntryType.ReverseCodCost => "Số thu khi lấy " + past,
+            WalletEntryType.CodCollection => "COD " + amountText,
+            WalletEntryType.FeeCollection => "Phí thu hộ " + amountText,
+            WalletEntryType.CodCollectionReturn or WalletEntryType.FeeCollectionReturn => "Cước nợ đơn hoàn " + amountText,
+            WalletEntryType.ReverseCodCost => "Số thu khi lấy " + amountText,
             WalletEntryType.ReverseFeeCost => (eventType == WalletEventType.ReturnedSuccess
                                                || payFeeTypeAtEvent == Lada.Framework.Data.Enums.OrderFinEnum.PayFeeType.ReceiverPaysCarriage)
-                ? "Số thu khi lấy " + past
+                ? "Số thu khi lấy " + amountText
                 : (payFeeTypeAtEvent == Lada.Framework.Data.Enums.OrderFinEnum.PayFeeType.ReceiverPaysCarriageAndCod
-                    ? "Số thu khi lấy + cước người nhận " + past
-                    : "Cước " + (baseIsOfficial ? "chính thức" : "tạm tính") + " " + past),
-            _ => "Cước " + (baseIsOfficial ? "chính thức" : "tạm tính") + " " + past
+                    ? "Số thu khi lấy + cước người nhận " + amountText
+                    : "Cước " + (baseIsOfficial ? "chính thức" : "tạm tính") + " " + amountText),
+            _ => "Cước " + (baseIsOfficial ? "chính thức" : "tạm tính") + " " + amountText
         };
     }
 
@@ -204,7 +203,7 @@ public partial class FranchiseWalletService : IFranchiseWalletService
         // Any time part is dropped and the date is pinned to +7, e.g. "2024-03-05T22:00" becomes
         // 2024-03-05 00:00 +07:00, whatever zone the text named.
         if (DateTimeOffset.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
-            return new DateTimeOffset(d.Date, TimeSpan.FromHours(7));
+            return new DateTimeOffset(d.Date, VietnamOffset);
         return null;
     }
 
