@@ -32,15 +32,15 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
                 .Select(a => new { a.Name, a.AgencyType })
                 .FirstOrDefaultAsync();
 
-            // Dealer status is true only when the agency exists and its type is the dealer centre.
-            bool isADealer = meta != null
-                && meta.AgencyType == AgencyType.ДилерскийЦентр;
+            // The franchise flag is true only when the agency exists and is a franchise office.
+            bool isFranchise = meta != null
+                && meta.AgencyType == AgencyType.Franchise;
 
             return new(
                 nav,
                 meta == null ? 0 : agencyId,
                 meta?.Name,
-                isADealer);
+                isFranchise);
         }
     }
 }
