@@ -139,7 +139,7 @@ public partial class FranchiseWalletService : IFranchiseWalletService
         int customerId, int? ownerAgencyId, bool canEdit)
     {
         var companies = await _agencyRepo.Query()
-            .Where(a => a.AgencyType == AgencyType.Kinhdoanh)
+            .Where(a => a.AgencyType == AgencyType.BanKinhDoanh)
             .OrderBy(a => a.Name)
             .ToListAsync();
         return new CustomerOwnerAgencyItem
@@ -156,7 +156,7 @@ public partial class FranchiseWalletService : IFranchiseWalletService
                 Code = a.Code ?? string.Empty,
                 Name = a.Name ?? string.Empty,
                 Status = (int)a.Status,
-                IsActive = a.Status == AgencyStatus.KichHoat,
+                IsActive = a.Status == AgencyStatus.Active,
             }).ToList(),
         };
     }

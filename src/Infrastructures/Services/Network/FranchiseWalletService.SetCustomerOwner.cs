@@ -32,12 +32,12 @@ public partial class FranchiseWalletService : IFranchiseWalletService
         var agencyId = model?.AgencyId > 0 ? model.AgencyId : null;
         if (agencyId.HasValue)
         {
-            var agencyType = await _agencyRepo.Query()
+            var agency = await _agencyRepo.Query()
                 .Where(a => a.Id == agencyId.Value)
                 .Select(a => new { a.AgencyType })
                 .FirstOrDefaultAsync();
-            if (agencyType == null ||
-                agencyType.AgencyType != AgencyType.ThuongNhuong)
+            if (agency == null ||
+                agency.AgencyType != AgencyType.Franchise)
                 return InternalPriceResult<CustomerOwnerAgencyItem>.Fail(
                     "Chỉ gán được bưu cục nhượng quyền.");
         }
