@@ -17,7 +17,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
         /// </summary>
         /// <param name="versions">Loaded versions to pick the resolved version from.</param>
         /// <param name="allCells">Loaded cells of all candidate versions.</param>
-        /// <param name="routeInfo">Route name/code lookup by route id.</param>
+        /// <param name="routeInfo">Distance bounds (from/to km) by route id.</param>
         /// <param name="info">Resolved version snapshot, or <see langword="null"/> when no version applies.</param>
         /// <param name="appliesFrom">Date for which the snapshot applies.</param>
         /// <returns>The shaped agency view, or <see langword="null"/> when no version applies.</returns>

@@ -40,14 +40,14 @@ public partial class InternalPriceService : IInternalPriceService
             if (model.DefaultCoefficient == null) errors.Add("Chưa nhập hệ số chung.");
             else
             {
-                var p = InternalPriceGenerator.ValidateCoefficient(model.DefaultCoefficient.Value);
-                if (p != null) errors.Add(p);
+                var coefficientProblem = InternalPriceGenerator.ValidateCoefficient(model.DefaultCoefficient.Value);
+                if (coefficientProblem != null) errors.Add(coefficientProblem);
             }
         }
         else if (model.DefaultCoefficient != null)
         {
-            var p = InternalPriceGenerator.ValidateCoefficient(model.DefaultCoefficient.Value);
-            if (p != null) errors.Add(p);
+            var coefficientProblem = InternalPriceGenerator.ValidateCoefficient(model.DefaultCoefficient.Value);
+            if (coefficientProblem != null) errors.Add(coefficientProblem);
         }
         if (Text(model.Name).Length > 256) errors.Add("Tên tối đa 256 ký tự.");
         if (Text(model.Note).Length > 1000) errors.Add("Ghi chú tối đa 1.000 ký tự.");
@@ -212,18 +212,18 @@ public partial class InternalPriceService : IInternalPriceService
             // recomputed from the cell's BasePrice with the rounding step from this request.
             if (line.Coefficient != null)
             {
-                var p = InternalPriceGenerator.ValidateCoefficient(line.Coefficient.Value);
-                if (p != null)
-                { errors.Add($"{InternalPriceFrame.Describe(InternalPriceTierKey.Of(cell), cell.RouteName)}: {p}"); continue; }
+                var coefficientProblem = InternalPriceGenerator.ValidateCoefficient(line.Coefficient.Value);
+                if (coefficientProblem != null)
+                { errors.Add($"{InternalPriceFrame.Describe(InternalPriceTierKey.Of(cell), cell.RouteName)}: {coefficientProblem}"); continue; }
                 // Example: for a cell of a given PriceType, the base price times the coefficient
                 // is rounded to RoundingStep. Exactly how this is done depends on
                 // InternalPriceGenerator.Apply.
                 value = InternalPriceGenerator.Apply(cell.BasePrice, line.Coefficient.Value, cell.PriceType, model.RoundingStep);
             }
             else value = line.Value;
-            var vp = InternalPriceGenerator.ValidateValue(value);
-            if (vp != null)
-            { errors.Add($"{InternalPriceFrame.Describe(InternalPriceTierKey.Of(cell), cell.RouteName)}: {vp}"); continue; }
+            var valueProblem = InternalPriceGenerator.ValidateValue(value);
+            if (valueProblem != null)
+            { errors.Add($"{InternalPriceFrame.Describe(InternalPriceTierKey.Of(cell), cell.RouteName)}: {valueProblem}"); continue; }
             // Unchanged lines are skipped, so only real edits get stamped, written and counted in
             // the reply.
             if (cell.Value == value && cell.Coefficient == line.Coefficient && cell.IsOverridden == line.IsOverridden) continue;

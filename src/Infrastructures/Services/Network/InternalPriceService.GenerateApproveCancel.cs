@@ -265,15 +265,15 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Network
 
             // A bad date range blocks approval. A start date already in the past only produces a
             // warning.
-            var (dated, stale) = InternalPriceRules.CheckApprovalDates(version.EffectiveFrom, version.EffectiveTo, Today);
-            if (dated is not null)
+            var (dateError, dateWarning) = InternalPriceRules.CheckApprovalDates(version.EffectiveFrom, version.EffectiveTo, Today);
+            if (dateError is not null)
             {
-                errors.Add(dated);
+                errors.Add(dateError);
             }
 
-            if (stale is not null)
+            if (dateWarning is not null)
             {
-                warnings.Add(stale);
+                warnings.Add(dateWarning);
             }
 
             errors.AddRange(scopeProblems);

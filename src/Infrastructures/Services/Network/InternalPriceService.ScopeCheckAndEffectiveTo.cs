@@ -83,7 +83,7 @@ public partial class InternalPriceService : IInternalPriceService
         var target = infos[version.Id] with { EffectiveTo = newEnd };
         var overlaps = InternalPriceResolver.FindOverlaps(target, infos.Values);
         if (overlaps.Count > 0)
-        { var e = overlaps.Select(o => o.Message).ToList(); return InternalPriceResult<InternalPriceVersionItem>.Fail(e[0], e); }
+        { var lines = overlaps.Select(o => o.Message).ToList(); return InternalPriceResult<InternalPriceVersionItem>.Fail(lines[0], lines); }
 
         var now = _clock();
         version.EffectiveTo = newEnd;
