@@ -115,7 +115,7 @@ public partial class FranchiseWalletService : IFranchiseWalletService
             await _walletRepo.UpdateAsync(wallet);
             if (_configChangeRepo != null)
             {
-                var entry = new FranchiseWalletConfigChange
+                var configChange = new FranchiseWalletConfigChange
                 {
                     WalletId = wallet.Id, AgencyId = agencyId, ChangedAt = now,
                     ChangedBy = actor.UserId,
@@ -123,8 +123,8 @@ public partial class FranchiseWalletService : IFranchiseWalletService
                         ? actor.UserName[..155] : actor.UserName,
                     Changes = summary.Length > 2000 ? summary[..2000] : summary
                 };
-                Stamp(entry, actor, now, true);
-                await _configChangeRepo.InsertAsync(entry);
+                Stamp(configChange, actor, now, true);
+                await _configChangeRepo.InsertAsync(configChange);
             }
             await tx.CommitAsync();
         }
