@@ -14,9 +14,10 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles;
 public partial class FinanceMappingProfile
 {
     /// <summary>
-    /// The pairs only the older whole copy of this profile (FinanceMappingProfile.2.cs, out of the
-    /// build) mapped, with those of its member rules that name members of this program's entities
-    /// and DTOs. Every pair is registered first, so the ToItem/ToModel/ToEntity extensions find it.
+    /// The pairs only the older whole copy of this profile (FinanceMappingProfile.OtherWholeProfile.cs,
+    /// out of the build) mapped, with those of its member rules that name members of this program's
+    /// entities and DTOs. Every pair is registered first, so the ToItem/ToModel/ToEntity extensions
+    /// find it.
     /// </summary>
     private void MapFinanceRecords()
     {
