@@ -33,8 +33,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
             // ── Dòng 3: Thu từ nạp tiền vào ví tài xế ────────────────────
             var walletLoadTxs = await _transactionRepository.Query()
                 .Where(t => !t.IsDeleted
-                    && (int)t.TransactionDirection == (int)TransactionDirection.Credit
-                    && (int)t.TransactionType == (int)TransactionType.WalletLoad
+                    && t.TransactionDirection == TransactionDirection.Credit
+                    && t.TransactionType == TransactionType.WalletLoad
                     && t.TransactionDate >= startOfDay
                     && t.TransactionDate <= endOfDay)
                 .Select(t => new { t.Amount, t.TransactionDate })
@@ -43,8 +43,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
             // Dòng 4: Phí đẩy COD cho Shop (Đối soát trả shop)
             var codSettlements = await _transactionRepository.Query()
                 .Where(t => !t.IsDeleted
-                    && (int)t.TransactionDirection == (int)TransactionDirection.Debit
-                    && (int)t.TransactionType == (int)TransactionType.CodSettlement
+                    && t.TransactionDirection == TransactionDirection.Debit
+                    && t.TransactionType == TransactionType.CodSettlement
                     && t.TransactionDate >= startOfDay
                     && t.TransactionDate <= endOfDay)
                 .Select(t => new { t.Amount, t.TransactionDate })
@@ -55,12 +55,12 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
                 .Where(e => !e.IsDeleted &&
                            ((e.PaymentMethod != ExpensePaymentMethod.Loan &&
                              e.PaymentMethod != ExpensePaymentMethod.FuelCard &&
-                             (int)e.Status == 3 && e.PaymentsDate.HasValue &&
+                             e.Status == ExpenseStatus.Paid && e.PaymentsDate.HasValue &&
                              e.PaymentsDate.Value >= startOfDay && e.PaymentsDate.Value <= endOfDay)
                            // Or Loan/FuelCard with CreatedTime in range
                            || ((e.PaymentMethod == ExpensePaymentMethod.Loan ||
                                 e.PaymentMethod == ExpensePaymentMethod.FuelCard) &&
-                               ((int)e.Status == 1 || (int)e.Status == 3) &&
+                               (e.Status == ExpenseStatus.Pending || e.Status == ExpenseStatus.Paid) &&
                                e.CreatedTime >= startOfDay && e.CreatedTime <= endOfDay)))
                 .Select(e => new
                 {
@@ -77,7 +77,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
                 .Where(l => !l.IsDeleted && l.ActualPaidDate.HasValue &&
                             l.ActualPaidDate.Value >= startOfDay &&
                             l.ActualPaidDate.Value <= endOfDay &&
-                            ((int)l.Status == 1 || (int)l.Status == 3))
+                            (l.Status == LoanPaymentStatus.Paid || l.Status == LoanPaymentStatus.Late))
                 .Select(l => new
                 {
                     l.ActualPaidAmount,

@@ -25,8 +25,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
                 .Include(o => o.OrderFin)
                 .Include(o => o.OrderTimeTrack)
                 .Where(o => o.OrderFin != null
-                    && (int)o.OrderFin.CodStage != (int)OrderFinEnum.OrderCodStage.NotCollectedYet && o.OrderFin.CollectAmount > 0
-                    && (o.OrderOps == null || (int)o.OrderOps.Status != (int)OrderStatus.CanceledOrReturned))
+                    && o.OrderFin.CodStage != OrderFinEnum.OrderCodStage.NotCollectedYet && o.OrderFin.CollectAmount > 0
+                    && (o.OrderOps == null || o.OrderOps.Status != OrderStatus.CanceledOrReturned))
                 .Select(o => new
                 {
                     o.Id,

@@ -29,8 +29,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
                 .Include(o => o.OrderFin)
                 .Include(o => o.OrderTimeTrack)
                 .Where(o => o.OrderFin != null && o.OrderTimeTrack != null &&
-                            (int)o.OrderFin.PayFeeType != 5 &&
-                            (o.OrderOps == null || (int)o.OrderOps.Status != 8))
+                            o.OrderFin.PayFeeType != OrderFinEnum.PayFeeType.CodDeductFee &&
+                            (o.OrderOps == null || o.OrderOps.Status != OrderStatus.Cancel))
                 .Select(o => new
                 {
                     Id = o.Id,
