@@ -151,7 +151,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
                 totalSumPerDate[date] = rows.Sum(r => r.DailyTotals.TryGetValue(date, out var val) ? val : 0m);
             }
 
-            var result = new CostControlReportResult
+            return new CostControlReportResult
             {
                 DateColumns = dateColumns,
                 Rows = rows,
@@ -159,7 +159,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
                 GrandTotal = grandTotal,
                 GrandAveragePerDay = totalDays > 0 ? Math.Round(grandTotal / totalDays, 0) : 0m,
             };
-            return result;
         }
     }
 }

@@ -165,7 +165,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
                 .ToList();
 
             // 4. Combine everything into the result
-            var result = new ShortTermLiabilityResult
+            return new ShortTermLiabilityResult
             {
                 // Summary totals
                 TotalFuelCardDebt = fuelCardsTotal,
@@ -186,8 +186,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
                 CodDebtTotalPages = codDebtTotalPages,
                 CodDebtTotalCount = codDebtTotal,
             };
-
-            return result;
         }
     }
 }
