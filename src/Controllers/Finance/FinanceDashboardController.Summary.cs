@@ -170,7 +170,7 @@ public partial class FinanceDashboardController : ControllerBase
             {
                 PredicateObject = JObject.FromObject(new
                 {
-                    Status = 4,
+                    Status = (int)Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlipStatus.Rejected,
                     FromDate = reconciliationFrom,
                     ToDate = now
                 })
