@@ -26,11 +26,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
             // A positive Id means an edit of an existing row, and zero or below means a new row.
             if (location.Id > 0)
             {
-                var lResult = await Update(location);
-                return lResult;
+                return await Update(location);
             }
-            var result = await Create(location);
-            return result;
+            return await Create(location);
         }
         private async Task<LocationResult> Create(Location location)
         {
@@ -167,8 +165,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
             {
                 return result;
             }
-            var items = await _locationRepository.Query().Where(c => ids.Contains(c.Id)).Select(c => c.ToItem()).ToListAsync();
-            return items;
+            return await _locationRepository.Query().Where(c => ids.Contains(c.Id)).Select(c => c.ToItem()).ToListAsync();
         }
         public async Task<BaseResult> Delete(int id, CurrentUser currentUser)
         {
@@ -223,16 +220,12 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
         public async Task<List<SugLocationItem>> GetSugLocations(string keyword, SuggestionType sugType,
             int parentId, LocationLevelType? levelType = null)
         {
-            var result = new List<SugLocationItem>();
-            var items = await GetSugLocation(keyword, sugType, parentId, levelType);
-            result = items;
-            return result;
+            return await GetSugLocation(keyword, sugType, parentId, levelType);
         }
 
         public async Task<List<SugLocationItem>> GetSugLocationById(SuggestionType sugType, int id)
         {
-            var items = await GetSugById(id);
-            return items;
+            return await GetSugById(id);
         }
 
         private async Task<List<SugLocationItem>> GetSugLocation(string keyword,
@@ -288,8 +281,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
             // With no keyword up to 50 rows come back, and a keyword narrows it to 15. For
             // example, a ward list for one district returns its first 50 wards by name.
             var take = string.IsNullOrEmpty(keyword) ? 50 : 15;
-            var items = await query.Take(take).Select(x => x.ToSugItem()).ToListAsync();
-            return items;
+            return await query.Take(take).Select(x => x.ToSugItem()).ToListAsync();
         }
 
 
@@ -303,17 +295,15 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
             var query = _locationRepository.Query()
                 .Where(l => l.Id == id);
             // Filtering on one id yields at most one row, so the limit of 25 never cuts the list.
-            var items = await query.Take(25).Select(x => x.ToSugItem()).ToListAsync();
-            return items;
+            return await query.Take(25).Select(x => x.ToSugItem()).ToListAsync();
         }
 
         public async Task<PlaceAutocompleteResult> PlaceAutocomplete(string keyword)
         {
             // The empty third argument is passed unchanged to the map service along with the
             // configured key.
-            var result = await _googleMapService
+            return await _googleMapService
                 .PlaceAutocomplete(keyword, _apiKey, "");
-            return result;
         }
 
         public async Task<PlaceDetailResult> PlaceDetail(string placeId)

@@ -225,7 +225,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
                                 Level = reader.GetInt32(3),
                                 LocationType = reader.GetInt32(4),
                                 ParentId = reader.GetInt32(5),
-                                MappedWardId = reader.IsDBNull(6) ? (int?)null : reader.GetInt32(6),
+                                MappedWardId = reader.IsDBNull(6) ? null : reader.GetInt32(6),
                                 DisplayOrder = reader.GetInt32(7)
                             });
                         }

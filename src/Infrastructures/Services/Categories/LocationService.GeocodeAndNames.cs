@@ -233,8 +233,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
                 return new LatLongResult { Result = Result.Error, Message = "Địa chỉ trống" };
             }
 
-            var geocodeResult = await GetLatLngFromAddress(fullAddress);
-            return geocodeResult;
+            return await GetLatLngFromAddress(fullAddress);
         }
 
         private async Task<LatLongResult> GetLatLngFromAddress(string address)
