@@ -184,8 +184,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
             // Any row whose ParentId points here blocks deletion, so provinces and districts must
             // be emptied bottom-up. A level-3 row with children gets Invalid with an empty
             // message, since only levels 1 and 2 have a text.
-            var exist = await _locationRepository.Query().CountAsync(l => l.ParentId == locationForUpdate.Id);
-            if (exist > 0)
+            var childCount = await _locationRepository.Query().CountAsync(l => l.ParentId == locationForUpdate.Id);
+            if (childCount > 0)
             {
                 var msg = "";
                 if (locationForUpdate.Level == 1)

@@ -64,10 +64,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
                         string cityCode = "";
                         // Splits "Name (digits)" into a name and a code. Without a trailing
                         // "(digits)" the whole text becomes the name and the code stays empty.
-                        var cityRegex = Regex.Match(cityRaw, @"^(.+?)\s*\((\d+)\)$");
-                        if (cityRegex.Success) {
-                            cityName = cityRegex.Groups[1].Value.Trim();
-                            cityCode = cityRegex.Groups[2].Value.Trim();
+                        var cityMatch = Regex.Match(cityRaw, @"^(.+?)\s*\((\d+)\)$");
+                        if (cityMatch.Success) {
+                            cityName = cityMatch.Groups[1].Value.Trim();
+                            cityCode = cityMatch.Groups[2].Value.Trim();
                         }
 
                         int cityId;

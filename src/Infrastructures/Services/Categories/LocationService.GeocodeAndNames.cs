@@ -21,15 +21,15 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
         {
             // A coordinate of exactly 0,0 is the marker for "not yet geocoded", and at most 500
             // wards or townships are handled per call to keep each run bounded.
-            var listWardLatLongNew = _locationRepository.Query().Where(l => l.Level == 3 && l.Lat == 0 && l.Long == 0 && (l.Type == LocationType.Ward || l.Type == LocationType.TownShip)).Take(500).ToList();
-            if (listWardLatLongNew.Any())
+            var wardsWithoutLatLong = _locationRepository.Query().Where(l => l.Level == 3 && l.Lat == 0 && l.Long == 0 && (l.Type == LocationType.Ward || l.Type == LocationType.TownShip)).Take(500).ToList();
+            if (wardsWithoutLatLong.Any())
             {
-                var districtIds = listWardLatLongNew.Select(w => w.ParentId).ToList();
+                var districtIds = wardsWithoutLatLong.Select(w => w.ParentId).ToList();
                 var districts = _locationRepository.Query().Where(d => districtIds.Contains(d.Id)).ToList();
                 var cityIds = districts.Select(d => d.ParentId).ToList();
                 var cities = _locationRepository.Query().Where(c => cityIds.Contains(c.Id)).ToList();
 
-                foreach (var ward in listWardLatLongNew)
+                foreach (var ward in wardsWithoutLatLong)
                 {
                     var district = districts.FirstOrDefault(d => d.Id == ward.ParentId);
                     if (district != null && district.Id > 0)
@@ -66,10 +66,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
         public async Task UpdateCombinedName()
         {
             // A row is reprocessed when either name is empty, and at most 500 are taken per call.
-            var listCombinedName = _locationRepository.Query().Where(l => (string.IsNullOrEmpty(l.CombinedName) || string.IsNullOrEmpty(l.UnsignCombinedName)) && (l.Type == LocationType.Ward || l.Type == LocationType.TownShip)).Take(500).ToList();
-            if (listCombinedName.Any())
+            var locationsWithoutCombinedName = _locationRepository.Query().Where(l => (string.IsNullOrEmpty(l.CombinedName) || string.IsNullOrEmpty(l.UnsignCombinedName)) && (l.Type == LocationType.Ward || l.Type == LocationType.TownShip)).Take(500).ToList();
+            if (locationsWithoutCombinedName.Any())
             {
-                foreach (var locationForUpdate in listCombinedName)
+                foreach (var locationForUpdate in locationsWithoutCombinedName)
                 {
                     locationForUpdate.CombinedName = await GetCombinedName(locationForUpdate);
                     // The accent-free copy is always rebuilt from the new combined name, and both
@@ -268,14 +268,14 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
 
         private async Task UpdateWardLatLong(Location ward)
         {
-            var wardExists = _locationRepository.Query().FirstOrDefault(w => ward.Id == w.Id);
-            if (wardExists != null && wardExists.Id > 0)
+            var storedWard = _locationRepository.Query().FirstOrDefault(w => ward.Id == w.Id);
+            if (storedWard != null && storedWard.Id > 0)
             {
-                wardExists.Lat = ward.Lat;
-                wardExists.Long = ward.Long;
-                wardExists.UpdateCommonInt();
-                // The entity passed to UpdateAsync is the caller's ward object, not wardExists;
-                // the copied fields on wardExists are only persisted if both refer to the same
+                storedWard.Lat = ward.Lat;
+                storedWard.Long = ward.Long;
+                storedWard.UpdateCommonInt();
+                // The entity passed to UpdateAsync is the caller's ward object, not storedWard;
+                // the copied fields on storedWard are only persisted if both refer to the same
                 // tracked instance.
                 await _locationRepository.UpdateAsync(ward);
             }
@@ -311,13 +311,13 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
 
         private async Task UpdateEndPointsDistance(Lada.Framework.Data.Domains.Categories.EndPoints endPoints)
         {
-            var endPointExists = _endPointsRepository.Query().FirstOrDefault(w => endPoints.Id == w.Id);
-            if (endPointExists != null && endPointExists.Id > 0)
+            var storedEndPoint = _endPointsRepository.Query().FirstOrDefault(w => endPoints.Id == w.Id);
+            if (storedEndPoint != null && storedEndPoint.Id > 0)
             {
-                endPointExists.Distance = endPoints.Distance;
-                endPointExists.DistanceText = endPoints.DistanceText;
-                endPointExists.UpdateCommonInt();
-                // The argument passed in, not endPointExists, is what goes to UpdateAsync, so the
+                storedEndPoint.Distance = endPoints.Distance;
+                storedEndPoint.DistanceText = endPoints.DistanceText;
+                storedEndPoint.UpdateCommonInt();
+                // The argument passed in, not storedEndPoint, is what goes to UpdateAsync, so the
                 // field copies above only matter if both are the same tracked entity.
                 await _endPointsRepository.UpdateAsync(endPoints);
             }

@@ -163,11 +163,11 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Categories
                     if (cityIds.Any())
                     {
                         // One query for all parents on the page instead of one per row.
-                        var citys = _locationRepository.Query().Where(c => cityIds.Contains(c.Id)).ToList();
+                        var cities = _locationRepository.Query().Where(c => cityIds.Contains(c.Id)).ToList();
 
                         foreach (var item in result.Items)
                         {
-                            var city = citys.FirstOrDefault(c => c.Id == item.ParentId);
+                            var city = cities.FirstOrDefault(c => c.Id == item.ParentId);
                             // Rows whose parent is missing keep whatever City value ToItem gave
                             // them.
                             if (city != null && city.Id > 0)
