@@ -14,7 +14,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore;
 
 // Second copy of ContentArticleService.CreateDraft, moved here from ContentArticleService.cs: it is
 // written for another data model (ContentTopic.Code, string author ids, ContentUrlRecord ...); the
-// copy in ContentArticleService.7.cs fits the model and is the one in the build.
+// copy in ContentArticleService.CreateDraft.cs fits the model and is the one in the build.
 public partial class ContentArticleService : IContentArticleService
 {
     #region CreateDraft
