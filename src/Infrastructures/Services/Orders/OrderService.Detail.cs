@@ -41,7 +41,7 @@ public partial class OrderService : IOrderService
             };
         }
 
-        var data = await _orderRepository.Query()
+        var order = await _orderRepository.Query()
             .Include(o => o.Customer)
             .Include(o => o.OrderOps)
             .Include(o => o.OrderFin)
@@ -53,7 +53,7 @@ public partial class OrderService : IOrderService
             .AsSplitQuery()
             .Where(c => c.Code == code)
             .FirstOrDefaultAsync(o => o.Code == code);
-        if (data == null)
+        if (order == null)
         {
             return new OrderDetailWithUnitsModel
             {
@@ -71,65 +71,65 @@ public partial class OrderService : IOrderService
             };
         }
 
-        var data1 = data.ToDetailModel();
+        var detail = order.ToDetailModel();
         var id = currentUser.UserId;
         // Editable is copied from here into the result, so it has to be set before that result is
         // built.
-        data1.Editable =
-            isAdmin || await _orderPermissionService.CanEditOrderAsync(data, id);
+        detail.Editable =
+            isAdmin || await _orderPermissionService.CanEditOrderAsync(order, id);
 
-        var data2 = new OrderDetailWithUnitsModel
+        var result = new OrderDetailWithUnitsModel
         {
-            Id = data1.Id,
-            General = data1.General,
-            Finance = data1.Finance,
-            Addresses = data1.Addresses,
-            Packages = data.Packages?.Select(p => p.ToResponseItem()).ToList()
+            Id = detail.Id,
+            General = detail.General,
+            Finance = detail.Finance,
+            Addresses = detail.Addresses,
+            Packages = order.Packages?.Select(p => p.ToResponseItem()).ToList()
                        ?? new List<OrderPackageResponseItem>(),
-            Tracks = data1.Tracks,
+            Tracks = detail.Tracks,
             MediaItems = new List<MediaItem>(),
-            CreatedTime = data1.CreatedTime,
-            UpdatedTime = data1.UpdatedTime,
-            Editable = data1.Editable,
+            CreatedTime = detail.CreatedTime,
+            UpdatedTime = detail.UpdatedTime,
+            Editable = detail.Editable,
         };
         // Tracks are listed newest first by CreatedTime; a null or empty list is left as it is.
-        if (data2.Tracks != null && data2.Tracks.Any())
+        if (result.Tracks != null && result.Tracks.Any())
         {
-            data2.Tracks = data2.Tracks.OrderByDescending(t => t.CreatedTime).ToList();
+            result.Tracks = result.Tracks.OrderByDescending(t => t.CreatedTime).ToList();
         }
 
-        if (data2.Addresses != null)
+        if (result.Addresses != null)
         {
             // Only positive ward ids are looked up, and each only once, even when several
             // addresses share a ward.
-            var wardIds = data2.Addresses
+            var wardIds = result.Addresses
                 .Where(a => a.WardId > 0)
                 .Select(a => a.WardId)
                 .Distinct()
                 .ToList();
 
             var fullAddresses = await _locationService.GetFullAddress(wardIds, 3);
-            var addressCoordMap = await BuildAddressCoordLookupAsync(data2.Addresses);
+            var addressCoordMap = await BuildAddressCoordLookupAsync(result.Addresses);
 
             var indexRoute = 1;
-            foreach (var address in data2.Addresses)
+            foreach (var address in result.Addresses)
             {
                 if (address.WardId > 0)
                 {
-                    var fa = fullAddresses.FirstOrDefault(f => f.Id == address.WardId);
-                    if (fa != null && fa.Id > 0)
+                    var wardAddress = fullAddresses.FirstOrDefault(f => f.Id == address.WardId);
+                    if (wardAddress != null && wardAddress.Id > 0)
                     {
-                        address.FullAddress = address.Address1 + ", " + fa.FullAddress;
+                        address.FullAddress = address.Address1 + ", " + wardAddress.FullAddress;
                         if (indexRoute == 1)
                         {
                             // The route name is the city of each resolved address, in address
                             // order, joined by " - " (for example "A - B - C"). Addresses whose
                             // ward does not resolve are skipped and do not count as a leg.
-                            data2.General.RouteName += fa.CityName;
+                            result.General.RouteName += wardAddress.CityName;
                         }
                         else
                         {
-                            data2.General.RouteName += " - " + fa.CityName;
+                            result.General.RouteName += " - " + wardAddress.CityName;
                         }
                         indexRoute++;
                     }
@@ -142,11 +142,11 @@ public partial class OrderService : IOrderService
             fullAddresses = null;
         }
 
-        if (data.OrderOps != null)
+        if (order.OrderOps != null)
         {
             // The current, expected pickup and expected delivery agencies may be the same one, so
             // zero ids are dropped and duplicates are merged before one lookup.
-            var agencyIds = new[] { data.OrderOps.AgencyId, data.OrderOps.ExpectAgencyPickupId, data.OrderOps.ExpectAgencyDeliveryId }
+            var agencyIds = new[] { order.OrderOps.AgencyId, order.OrderOps.ExpectAgencyPickupId, order.OrderOps.ExpectAgencyDeliveryId }
                 .Where(id => id > 0)
                 .Distinct()
                 .ToList();
@@ -162,12 +162,12 @@ public partial class OrderService : IOrderService
                         new { Ids = agencyIds });
                     var agencyNameMap = agencies.ToDictionary(a => a.Id, a => a.Name);
 
-                    if (data.OrderOps.AgencyId > 0 && agencyNameMap.TryGetValue(data.OrderOps.AgencyId, out var agencyName))
-                        data2.General.AgencyName = agencyName;
-                    if (data.OrderOps.ExpectAgencyPickupId > 0 && agencyNameMap.TryGetValue(data.OrderOps.ExpectAgencyPickupId, out var pickupName))
-                        data2.General.ExpectAgencyPickupName = pickupName;
-                    if (data.OrderOps.ExpectAgencyDeliveryId > 0 && agencyNameMap.TryGetValue(data.OrderOps.ExpectAgencyDeliveryId, out var deliveryName))
-                        data2.General.ExpectAgencyDeliveryName = deliveryName;
+                    if (order.OrderOps.AgencyId > 0 && agencyNameMap.TryGetValue(order.OrderOps.AgencyId, out var agencyName))
+                        result.General.AgencyName = agencyName;
+                    if (order.OrderOps.ExpectAgencyPickupId > 0 && agencyNameMap.TryGetValue(order.OrderOps.ExpectAgencyPickupId, out var pickupName))
+                        result.General.ExpectAgencyPickupName = pickupName;
+                    if (order.OrderOps.ExpectAgencyDeliveryId > 0 && agencyNameMap.TryGetValue(order.OrderOps.ExpectAgencyDeliveryId, out var deliveryName))
+                        result.General.ExpectAgencyDeliveryName = deliveryName;
                 }
                 catch (Exception)
                 {
@@ -176,16 +176,16 @@ public partial class OrderService : IOrderService
         }
 
         // Pickup and delivery times stay unset when the order has no time-track record.
-        if (data.OrderTimeTrack != null)
+        if (order.OrderTimeTrack != null)
         {
-            data2.General.PickupTime = data.OrderTimeTrack.PickupTime;
-            data2.General.DeliveryTime = data.OrderTimeTrack.DeliveryDate;
+            result.General.PickupTime = order.OrderTimeTrack.PickupTime;
+            result.General.DeliveryTime = order.OrderTimeTrack.DeliveryDate;
         }
 
-        data2.MediaItems = await GetMediaByOrderIdOptimizedAsync(data.Id);
-        data2.GoodsCategoryId = data.GoodsCategoryId;
-        data2.GoodsAttributes = await _orderGoodsAttributeService.GetByOrderIdAsync(data.Id);
+        result.MediaItems = await GetMediaByOrderIdOptimizedAsync(order.Id);
+        result.GoodsCategoryId = order.GoodsCategoryId;
+        result.GoodsAttributes = await _orderGoodsAttributeService.GetByOrderIdAsync(order.Id);
 
-        return data2;
+        return result;
     }
 }
