@@ -72,11 +72,10 @@ public partial class OrderService : IOrderService
         }
 
         var detail = order.ToDetailModel();
-        var id = currentUser.UserId;
         // Editable is copied from here into the result, so it has to be set before that result is
         // built.
         detail.Editable =
-            isAdmin || await _orderPermissionService.CanEditOrderAsync(order, id);
+            isAdmin || await _orderPermissionService.CanEditOrderAsync(order, currentUser.UserId);
 
         var result = new OrderDetailWithUnitsModel
         {
