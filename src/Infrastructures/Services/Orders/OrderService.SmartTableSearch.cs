@@ -81,16 +81,16 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
                 {
                     // The client's offset is converted to server local time before being cut to
                     // the start of that day, so the bound follows the server's time zone.
-                    var sortText = new { startOfDay = ((DateTimeOffset)po.CreatedStart).ToLocalTime().DateTime.StartOfDay() };
-                    query = query.Where(x => x.CreatedTime >= sortText.startOfDay);
+                    var bound = new { startOfDay = ((DateTimeOffset)po.CreatedStart).ToLocalTime().DateTime.StartOfDay() };
+                    query = query.Where(x => x.CreatedTime >= bound.startOfDay);
                 }
 
                 if (po.CreatedEnd != null)
                 {
-                    var sortText = new { endOfDay = ((DateTimeOffset)po.CreatedEnd).ToLocalTime().DateTime.EndOfDay() };
+                    var bound = new { endOfDay = ((DateTimeOffset)po.CreatedEnd).ToLocalTime().DateTime.EndOfDay() };
                     // Creation uses a strict upper bound on the end-of-day value, while the
                     // pickup, delivery and fee filters below include it.
-                    query = query.Where(x => x.CreatedTime < sortText.endOfDay);
+                    query = query.Where(x => x.CreatedTime < bound.endOfDay);
                 }
 
                 if (po.PayFeeTypes != null)
@@ -105,51 +105,51 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
 
                 if (po.PickupTimeStart != null)
                 {
-                    var sortText = new { startOfDay = ((DateTimeOffset)po.PickupTimeStart).ToLocalTime().DateTime.StartOfDay() };
+                    var bound = new { startOfDay = ((DateTimeOffset)po.PickupTimeStart).ToLocalTime().DateTime.StartOfDay() };
                     // Orders without a time track are excluded whenever a pickup bound is given.
-                    query = query.Where(x => x.OrderTimeTrack != null && x.OrderTimeTrack.PickupTime >= sortText.startOfDay);
+                    query = query.Where(x => x.OrderTimeTrack != null && x.OrderTimeTrack.PickupTime >= bound.startOfDay);
                 }
 
                 if (po.PickupTimeEnd != null)
                 {
-                    var sortText = new { endOfDay = ((DateTimeOffset)po.PickupTimeEnd).ToLocalTime().DateTime.EndOfDay() };
-                    query = query.Where(x => x.OrderTimeTrack != null && x.OrderTimeTrack.PickupTime <= sortText.endOfDay);
+                    var bound = new { endOfDay = ((DateTimeOffset)po.PickupTimeEnd).ToLocalTime().DateTime.EndOfDay() };
+                    query = query.Where(x => x.OrderTimeTrack != null && x.OrderTimeTrack.PickupTime <= bound.endOfDay);
                 }
 
                 if (po.DeliveryTimeStart != null)
                 {
-                    var sortText = new { startOfDay = ((DateTimeOffset)po.DeliveryTimeStart).ToLocalTime().DateTime.StartOfDay() };
-                    query = query.Where(x => x.OrderTimeTrack != null && x.OrderTimeTrack.DeliveryDate >= sortText.startOfDay);
+                    var bound = new { startOfDay = ((DateTimeOffset)po.DeliveryTimeStart).ToLocalTime().DateTime.StartOfDay() };
+                    query = query.Where(x => x.OrderTimeTrack != null && x.OrderTimeTrack.DeliveryDate >= bound.startOfDay);
                 }
 
                 if (po.DeliveryTimeEnd != null)
                 {
-                    var sortText = new { endOfDay = ((DateTimeOffset)po.DeliveryTimeEnd).ToLocalTime().DateTime.EndOfDay() };
-                    query = query.Where(x => x.OrderTimeTrack != null && x.OrderTimeTrack.DeliveryDate <= sortText.endOfDay);
+                    var bound = new { endOfDay = ((DateTimeOffset)po.DeliveryTimeEnd).ToLocalTime().DateTime.EndOfDay() };
+                    query = query.Where(x => x.OrderTimeTrack != null && x.OrderTimeTrack.DeliveryDate <= bound.endOfDay);
                 }
 
                 if (po.HeadFeeTimeStart != null)
                 {
-                    var sortText = new { startOfDay = ((DateTimeOffset)po.HeadFeeTimeStart).ToLocalTime().DateTime.StartOfDay() };
+                    var bound = new { startOfDay = ((DateTimeOffset)po.HeadFeeTimeStart).ToLocalTime().DateTime.StartOfDay() };
                     // An order matches if any one of its four head fee times falls on or after the
                     // start day; the others may be earlier or null.
                     query = query.Where(x => x.OrderTimeTrack != null && (
-                            x.OrderTimeTrack.HeadSourceFeeTime >= sortText.startOfDay || 
-                            x.OrderTimeTrack.HeadDestFeeTime >= sortText.startOfDay || 
-                            x.OrderTimeTrack.HeadTransferFeeTime >= sortText.startOfDay ||
-                            x.OrderTimeTrack.HeadDeductCodFeeTime >= sortText.startOfDay));
+                            x.OrderTimeTrack.HeadSourceFeeTime >= bound.startOfDay || 
+                            x.OrderTimeTrack.HeadDestFeeTime >= bound.startOfDay || 
+                            x.OrderTimeTrack.HeadTransferFeeTime >= bound.startOfDay ||
+                            x.OrderTimeTrack.HeadDeductCodFeeTime >= bound.startOfDay));
                 }
 
                 if (po.HeadFeeTimeEnd != null)
                 {
-                    var sortText = new { endOfDay = ((DateTimeOffset)po.HeadFeeTimeEnd).ToLocalTime().DateTime.EndOfDay() };
+                    var bound = new { endOfDay = ((DateTimeOffset)po.HeadFeeTimeEnd).ToLocalTime().DateTime.EndOfDay() };
                     // An order matches if any one of its four head fee times falls on or before
                     // the end day.
                     query = query.Where(x => x.OrderTimeTrack != null && (
-                            x.OrderTimeTrack.HeadSourceFeeTime <= sortText.endOfDay || 
-                            x.OrderTimeTrack.HeadDestFeeTime <= sortText.endOfDay || 
-                            x.OrderTimeTrack.HeadTransferFeeTime <= sortText.endOfDay ||
-                            x.OrderTimeTrack.HeadDeductCodFeeTime <= sortText.endOfDay));
+                            x.OrderTimeTrack.HeadSourceFeeTime <= bound.endOfDay || 
+                            x.OrderTimeTrack.HeadDestFeeTime <= bound.endOfDay || 
+                            x.OrderTimeTrack.HeadTransferFeeTime <= bound.endOfDay ||
+                            x.OrderTimeTrack.HeadDeductCodFeeTime <= bound.endOfDay));
                 }
 
                 if (po.SaleId != null)
