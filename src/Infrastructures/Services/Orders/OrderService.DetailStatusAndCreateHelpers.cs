@@ -153,9 +153,7 @@ public partial class OrderService : IOrderService
     
     public async Task<OrderTrackResult> PickupAsync(UpdateStatusModel model)
     {
-        var result = await UpdateStatus(model);
-
-        return result;
+        return await UpdateStatus(model);
     }
     #endregion
 
@@ -237,9 +235,7 @@ public partial class OrderService : IOrderService
                 ,
             };
         }
-        var result = await UpdateStatus(model);
-        
-        return result;
+        return await UpdateStatus(model);
     }
 
     #endregion
