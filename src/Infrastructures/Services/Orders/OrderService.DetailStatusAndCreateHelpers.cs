@@ -419,21 +419,21 @@ public partial class OrderService : IOrderService
 
         // 1338 is used both as the starting value and whenever the stored procedure call throws,
         // so codes built on failure share that suffix.
-        int val = 1338;
+        int todaySequence = 1338;
         try
         {
             // QueryFirstOrDefaultAsync<int> returns 0 when the procedure yields no row, which
             // gives a suffix of 0 rather than the fallback.
-            val = await _dbConnection.QueryFirstOrDefaultAsync<int>( "Order_CountCreate", commandType: CommandType.StoredProcedure);
+            todaySequence = await _dbConnection.QueryFirstOrDefaultAsync<int>( "Order_CountCreate", commandType: CommandType.StoredProcedure);
         }
         catch (Exception e)
         {
-            val = 1338;
+            todaySequence = 1338;
         }
         // Concatenation order is year offset, day, random value, month, then the stored-procedure
         // count, e.g. 4 + "07" + 55 + "03" + 1342 gives "40755031342"; the length varies with the
         // year offset and the count's digits.
-        var orderCode = currentYear + currentDateFirstPart + randomValue +  currentDateSecondPart + "" + val;
+        var orderCode = currentYear + currentDateFirstPart + randomValue +  currentDateSecondPart + "" + todaySequence;
         return orderCode;
     }
     #endregion
