@@ -176,7 +176,7 @@ public partial class OrderService : IOrderService
         var wardIds = allAddresses.Where(a => a.WardId > 0).Select(a => a.WardId).Distinct().ToList();
 
         // Batch get full addresses
-        var fullAddresss = await _locationService.GetFullAddress(wardIds, 3);
+        var fullAddresses = await _locationService.GetFullAddress(wardIds, 3);
         var allCoordLocationIds = OrderCoordHelper.CollectCoordLocationIds(allAddresses);
         // The location service is not called when no address carries coordinate location ids; an
         // empty lookup is used instead.
@@ -290,14 +290,14 @@ public partial class OrderService : IOrderService
                 // Fill full address
                 if (address.WardId > 0)
                 {
-                    var address2 = fullAddresss.FirstOrDefault(f => f.Id == address.WardId);
-                    if (address2 != null && address2.Id > 0)
+                    var wardAddress = fullAddresses.FirstOrDefault(f => f.Id == address.WardId);
+                    if (wardAddress != null && wardAddress.Id > 0)
                     {
                         // The street line comes first, followed by the ward's full address; for
                         // example, "12 Main St" and "Ward 1, District 2, City" give "12 Main St,
                         // Ward 1, District 2, City".
-                        address.FullAddress = address.Address1 + ", " + address2.FullAddress;
-                        address.CityName = address2.CityName;
+                        address.FullAddress = address.Address1 + ", " + wardAddress.FullAddress;
+                        address.CityName = wardAddress.CityName;
                     }
                 }
 
