@@ -68,15 +68,15 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Orders
             // exists; otherwise whatever the filter already carried is left as is.
             if (f.CustomerId > 0)
             {
-                var user = await _customerService.GetById(f.CustomerId);
-                if (user != null && user.Id > 0)
+                var customer = await _customerService.GetById(f.CustomerId);
+                if (customer != null && customer.Id > 0)
                 {
                     f.CustomerOptions = new List<CustomerOption> { new CustomerOption
                     {
-                        Id = user.Id,
-                        FullName = user.FullName ?? string.Empty,
-                        PhoneNumber = user.PhoneNumber ?? string.Empty,
-                        UserName = user.UserName ?? string.Empty
+                        Id = customer.Id,
+                        FullName = customer.FullName ?? string.Empty,
+                        PhoneNumber = customer.PhoneNumber ?? string.Empty,
+                        UserName = customer.UserName ?? string.Empty
                     }};
                 }
             }
