@@ -126,19 +126,19 @@ public partial class FuelRefillService : IFuelRefillService
             string maxPriceStr = await _appConfigService.GetConfigValueAsync("FuelRefill.MaxQuotaUnitPrice");
 
             // A TryParse that fails leaves the value at 0, so the default below is used.
-            decimal.TryParse(minPriceStr, out var minFee);
-            decimal.TryParse(maxPriceStr, out var maxFee);
+            decimal.TryParse(minPriceStr, out var minQuotaPrice);
+            decimal.TryParse(maxPriceStr, out var maxQuotaPrice);
 
             // A value that is zero, negative or unparsable falls back to 16000 for min and 18000
             // for max. Math.Clamp throws if min is greater than max.
-            if (minFee <= 0) minFee = 16000m;
-            if (maxFee <= 0) maxFee = 18000m;
+            if (minQuotaPrice <= 0) minQuotaPrice = 16000m;
+            if (maxQuotaPrice <= 0) maxQuotaPrice = 18000m;
 
             // 2. Compute the clamped quota unit price and income for each record
             foreach (var item in result.Items)
             {
                 // Clamp the unit price into [min, max]
-                item.ClampedQuotaUnitPrice = Math.Clamp(item.UnitPrice, minFee, maxFee);
+                item.ClampedQuotaUnitPrice = Math.Clamp(item.UnitPrice, minQuotaPrice, maxQuotaPrice);
 
                 // Income uses the clamped price
                 item.FuelIncomeAmount = item.DifferenceLiters * item.ClampedQuotaUnitPrice;
