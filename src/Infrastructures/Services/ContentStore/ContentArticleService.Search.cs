@@ -17,58 +17,58 @@ public partial class ContentArticleService : IContentArticleService
     {
         // Split query loads Topic and Images in separate SQL statements, so article rows are not
         // repeated once per image.
-        var predicate = _articleRepo.Query().AsNoTracking()
+        var query = _articleRepo.Query().AsNoTracking()
             .Include(a => a.Topic)
             .Include(a => a.Images)
             .AsSplitQuery();
 
         if (param?.Search?.PredicateObject != null)
         {
-            dynamic obj = param.Search.PredicateObject;
-            if (obj.Keyword != null)
+            dynamic filter = param.Search.PredicateObject;
+            if (filter.Keyword != null)
             {
                 // A keyword that is empty or only whitespace after trimming adds no filter.
-                var keyword = ((string?)obj.Keyword ?? string.Empty).Trim().ToLower();
+                var keyword = ((string?)filter.Keyword ?? string.Empty).Trim().ToLower();
                 if (keyword.Length > 0)
                 {
-                    predicate = predicate.Where(a =>
+                    query = query.Where(a =>
                         a.Title.ToLower().Contains(keyword) ||
                         a.Slug.Contains(keyword) ||
                         a.TopicCode.ToLower().Contains(keyword));
                 }
             }
-            if (obj.Status != null)
+            if (filter.Status != null)
             {
-                var status = (ContentArticleStatus)obj.Status!;
-                predicate = predicate.Where(a => a.Status == status);
+                var status = (ContentArticleStatus)filter.Status!;
+                query = query.Where(a => a.Status == status);
             }
-            if (obj.CategoryL2 != null)
+            if (filter.CategoryL2 != null)
             {
                 // The input is uppercased before an exact equality match against CategoryL2.
-                string categoryL2 = ((string?)obj.CategoryL2 ?? string.Empty).Trim().ToUpper();
+                string categoryL2 = ((string?)filter.CategoryL2 ?? string.Empty).Trim().ToUpper();
                 if (categoryL2.Length > 0)
                 {
-                    predicate = predicate.Where(a => a.CategoryL2 == categoryL2);
+                    query = query.Where(a => a.CategoryL2 == categoryL2);
                 }
             }
-            if (obj.PageType != null)
+            if (filter.PageType != null)
             {
-                var pageType = (ContentPageType)obj.PageType!;
-                predicate = predicate.Where(a => a.PageType == pageType);
+                var pageType = (ContentPageType)filter.PageType!;
+                query = query.Where(a => a.PageType == pageType);
             }
-            if (obj.WeekNo != null)
+            if (filter.WeekNo != null)
             {
-                int weekNo = (int)obj.WeekNo!;
+                int weekNo = (int)filter.WeekNo!;
                 // Once a week is given, articles with no Topic are excluded.
-                predicate = predicate.Where(a => a.Topic != null && a.Topic.WeekNo == weekNo);
+                query = query.Where(a => a.Topic != null && a.Topic.WeekNo == weekNo);
             }
-            if (obj.DraftedBy != null)
+            if (filter.DraftedBy != null)
             {
                 // DraftedBy is only trimmed, not case-folded, so the match is exact.
-                string draftedBy = ((string?)obj.DraftedBy ?? string.Empty).Trim();
+                string draftedBy = ((string?)filter.DraftedBy ?? string.Empty).Trim();
                 if (draftedBy.Length > 0)
                 {
-                    predicate = predicate.Where(a => a.DraftedBy == draftedBy);
+                    query = query.Where(a => a.DraftedBy == draftedBy);
                 }
             }
         }
@@ -81,7 +81,7 @@ public partial class ContentArticleService : IContentArticleService
             // into the caller's param object, so the default is visible to them afterwards.
             param.Sort = new Sort { Predicate = "UpdatedTime", Reverse = true };
         }
-        var result = await predicate.ToSmartTableResultAsync(param, a => a.ToItem());
+        var result = await query.ToSmartTableResultAsync(param, a => a.ToItem());
         return result;
     }
 
