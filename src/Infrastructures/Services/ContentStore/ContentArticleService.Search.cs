@@ -81,8 +81,7 @@ public partial class ContentArticleService : IContentArticleService
             // into the caller's param object, so the default is visible to them afterwards.
             param.Sort = new Sort { Predicate = "UpdatedTime", Reverse = true };
         }
-        var result = await query.ToSmartTableResultAsync(param, a => a.ToItem());
-        return result;
+        return await query.ToSmartTableResultAsync(param, a => a.ToItem());
     }
 
     #endregion
