@@ -35,9 +35,9 @@ public partial class ContentArticleService : IContentArticleService
             result.TakenBy = $"{nameof(LadaContentStore.ContentArticle)} #{taken.Id}";
         else
         {
-            var url = await _urlRecordRepo.QueryAll()
+            var inUrlRecords = await _urlRecordRepo.QueryAll()
                 .AnyAsync(u => u.Slug == slug);
-            if (url)
+            if (inUrlRecords)
                 result.TakenBy = nameof(UrlRecord);
         }
 
