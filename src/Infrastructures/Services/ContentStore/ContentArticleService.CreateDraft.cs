@@ -28,14 +28,14 @@ public partial class ContentArticleService : IContentArticleService
 
         // The size cap runs before form validation, so an oversized body is rejected without any
         // validators or database queries running.
-        if (model.BodyMarkdown != null && model.BodyMarkdown.Length > 204800)
+        if (model.BodyMarkdown != null && model.BodyMarkdown.Length > ContentStoreErrorCodes.BodyMarkdownMaxChars)
         {
             return Fail("PAYLOAD_TOO_LARGE",
-                $"Thân bài {model.BodyMarkdown.Length:N0} ký tự, vượt giới hạn {204800:N0}",
+                $"Thân bài {model.BodyMarkdown.Length:N0} ký tự, vượt giới hạn {ContentStoreErrorCodes.BodyMarkdownMaxChars:N0}",
                 new Dictionary<string, object>
                 {
                     ["BodyMarkdownLength"] = model.BodyMarkdown.Length,
-                    ["BodyMarkdownMaxChars"] = 204800,
+                    ["BodyMarkdownMaxChars"] = ContentStoreErrorCodes.BodyMarkdownMaxChars,
                 });
         }
 

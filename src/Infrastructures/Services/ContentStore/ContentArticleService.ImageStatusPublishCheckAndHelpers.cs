@@ -77,9 +77,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
 				}
 				// The limit is checked on the trimmed value, which is also what gets stored, so
 				// surrounding spaces do not count towards the 500 characters.
-				if (url.Trim().Length > 500)
+				if (url.Trim().Length > ImageAssetUrlMaxLength)
 				{
-					validation.AddError("VALIDATION_ERROR", "MAX_LENGTH", field, $"{field} dài quá {500} ký tự");
+					validation.AddError("VALIDATION_ERROR", "MAX_LENGTH", field, $"{field} dài quá {ImageAssetUrlMaxLength} ký tự");
 				}
 				else if (!IsSafeAssetUrl(url))
 				{

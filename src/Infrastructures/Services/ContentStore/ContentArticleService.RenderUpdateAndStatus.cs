@@ -70,13 +70,13 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
             // The 204800-character limit is checked on the raw patch body before the article is
             // loaded, so oversized payloads fail without a database read. It counts UTF-16 chars,
             // not bytes.
-            if (patch.BodyMarkdown != null && patch.BodyMarkdown.Length > 204800) {
+            if (patch.BodyMarkdown != null && patch.BodyMarkdown.Length > ContentStoreErrorCodes.BodyMarkdownMaxChars) {
                 return ContentStoreResult<ContentArticleUpdateResultModel>.Fail(
                     "PAYLOAD_TOO_LARGE",
-                    $"Thân bài {patch.BodyMarkdown.Length:N0} ký tự, vượt giới hạn {204800:N0}",
+                    $"Thân bài {patch.BodyMarkdown.Length:N0} ký tự, vượt giới hạn {ContentStoreErrorCodes.BodyMarkdownMaxChars:N0}",
                     extra: new Dictionary<string, object?> {
                         ["BodyMarkdownLength"] = patch.BodyMarkdown.Length,
-                        ["BodyMarkdownMaxChars"] = 204800
+                        ["BodyMarkdownMaxChars"] = ContentStoreErrorCodes.BodyMarkdownMaxChars
                     });
             }
             var article = await FindForEdit(model.ArticleId, model.TopicCode);
@@ -169,7 +169,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
             else if (article.Status == ContentArticleStatus.Returned)
             {
                 newStatus = ContentArticleStatus.Pending;
-                newReason = $"Sửa lại đạt: qua cổng chặn, tổng {score.Total} ≥ {70}";
+                newReason = $"Sửa lại đạt: qua cổng chặn, tổng {score.Total} ≥ {SelfScoreSections.RewriteThreshold}";
             }
 
             article.Title = title.Trim();
@@ -258,13 +258,13 @@ namespace Soldevel.BackEnd.Infrastructures.Services.ContentStore
             if (string.IsNullOrWhiteSpace(title))
                 bag.AddError("VALIDATION_ERROR", "REQUIRED", "Title", "Title không được rỗng");
             else
-                CheckMaxLength(bag, "Title", title.Trim(), 200);
+                CheckMaxLength(bag, "Title", title.Trim(), TitleMaxLength);
             var alt = altTitles ?? new List<string>();
             if (alt.Count != 2 || alt.Any(string.IsNullOrWhiteSpace))
                 bag.AddError("VALIDATION_ERROR", "COUNT", "AltTitles",
                     $"AltTitles phải có đúng 2 tiêu đề thay thế không rỗng, hiện có {alt.Count}");
             for (var i = 0; i < alt.Count; i++)
-                CheckMaxLength(bag, $"AltTitles[{i}]", alt[i], 500);
+                CheckMaxLength(bag, $"AltTitles[{i}]", alt[i], AltTitleMaxLength);
             if (string.IsNullOrWhiteSpace(meta))
                 bag.AddError("VALIDATION_ERROR", "REQUIRED", "MetaDescription", "MetaDescription không được rỗng");
             else
