@@ -21,7 +21,8 @@ public class TruckComponentInitModel : BaseModel<int>
     public int? InstalledOdo { get; set; }
 
     /// <summary>
-    /// 1 = Manual (default).
+    /// A ComponentSource value: 1 = FactoryNew (the default here), 2 = Logbook, 3 = Factory,
+    /// 4 = Manual. Zero or less is stored as FactoryNew.
     /// </summary>
     public int Source { get; set; } = 1;
 }
