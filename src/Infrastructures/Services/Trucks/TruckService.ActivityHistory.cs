@@ -1,6 +1,7 @@
 using Soldevel.BackEnd.Infrastructures.DTO.Results.Trucks;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Trucks;
 using Lada.Framework.DTO;
+using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Domains.Trucks;
 using Lada.Framework.Data.Domains.Categories;
 using Microsoft.EntityFrameworkCore;
@@ -33,7 +34,7 @@ public partial class TruckService
 
             // Lấy lịch sử từ TruckActivity
             var activities = await _truckActivityRepository.Query()
-                .Where(ta => ta.TruckId == truckId && ((int)ta.ActionType == 1 || (int)ta.ActionType == 2))
+                .Where(ta => ta.TruckId == truckId && (ta.ActionType == ActionType.Received || ta.ActionType == ActionType.Returned))
                 .OrderByDescending(ta => ta.CreatedTime)
                 .Select(ta => new TruckActivityItem
                 {
