@@ -63,12 +63,12 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
             try
             {
                 // Lấy danh sách các component liên kết TRƯỚC khi xóa — FK cascade sẽ xóa chúng
-                var existTruckMaintAttr = await _truckMaintLinkRepository.Query()
+                var maintLinks = await _truckMaintLinkRepository.Query()
                     .Where(x => x.TruckMaintenanceId == entity.Id)
                     .ToListAsync();
                 // Links without a component id are skipped, so a record whose links carry no
                 // component deletes without any recalculation.
-                var touchedComponentIds = existTruckMaintAttr
+                var touchedComponentIds = maintLinks
                     .Where(x => x.TruckComponentId.HasValue)
                     .Select(x => x.TruckComponentId!.Value)
                     .Distinct()
@@ -78,12 +78,12 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
                 await _truckMaintenanceRepository.DeleteAsync(entity);
 
                 // Xóa các liên kết TruckMaintLink (có thể bị DB cascade xóa, nhưng xóa rõ ràng để an toàn)
-                if (existTruckMaintAttr.Any())
+                if (maintLinks.Any())
                 {
                     // This runs after the parent row is gone. If the database already removed
                     // these links by cascade, the repository may affect no rows here; the shown
                     // code does not check the count.
-                    await _truckMaintLinkRepository.DeleteAsync(existTruckMaintAttr);
+                    await _truckMaintLinkRepository.DeleteAsync(maintLinks);
                 }
 
                 #region Đồng bộ linh kiện bảo dưỡng sau khi xóa
@@ -134,15 +134,15 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
                     return result;
                 }
 
-                var existTruckMaintAttr = await _truckMaintLinkRepository.Query()
+                var maintLinks = await _truckMaintLinkRepository.Query()
                     .Where(x => x.TruckMaintenanceId == param.TruckMaintenanceId)
                     .ToListAsync();
 
                 // A maintenance record with no links reports NotFound rather than an empty Success
                 // list.
-                if (existTruckMaintAttr != null && existTruckMaintAttr.Any())
+                if (maintLinks != null && maintLinks.Any())
                 {
-                    result.Items = existTruckMaintAttr.ToItem();
+                    result.Items = maintLinks.ToItem();
                     result.Result = Result.Success;
                 }
                 else
