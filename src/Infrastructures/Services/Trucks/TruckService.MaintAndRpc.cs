@@ -186,7 +186,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
             // Take runs before OrderBy, so the query picks up to 25 trucks in whatever order the
             // database returns them and only then sorts those by plate. They are not the first 25
             // plates alphabetically.
-            var res = await query
+            return await query
             .Take(25)
             .OrderBy(t => t.LicensePlate)
             .Select(t => new TruckOptionItem
@@ -196,8 +196,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
                 Brand = t.Brand,
                 Model = t.Model
             }).ToListAsync();
-
-            return res;
         }
 
         /// <summary>

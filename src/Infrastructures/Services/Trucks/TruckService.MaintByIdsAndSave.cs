@@ -158,8 +158,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Trucks
                         }
                         else
                         {
-                            bool hasExistedMedia = await _truckMaintenanceMediaRepository.Query().AnyAsync(x => x.TruckMaintenanceId == entity.Id && x.MediaType == TruckMaintenanceMediaType.Invoice);
-                            entity.HasInvoice = hasExistedMedia;
+                            entity.HasInvoice = await _truckMaintenanceMediaRepository.Query().AnyAsync(x => x.TruckMaintenanceId == entity.Id && x.MediaType == TruckMaintenanceMediaType.Invoice);
                         }
 
                         if (LaDuongDanAnToan(param.InvoiceUrl))

@@ -94,10 +94,8 @@ public partial class TruckService : ITruckService
     public async Task<SmartTableResult<TruckMaintAttributeItem>>
         GetMaintAttributeSmartTableAsync(SmartTableParam param)
     {
-        var result = await _truckMaintAttributeRepository.Query()
+        return await _truckMaintAttributeRepository.Query()
             .Where(x => x.IsEnabled)
             .ToSmartTableResultAsync(param, x => x.ToItem());
-
-        return result;
     }
 }

@@ -208,7 +208,7 @@ public partial class TruckService : ITruckService
     /// </summary>
     public async Task<List<TruckMediaItem>> GetTruckMediaAsync(int truckId)
     {
-        var mediaItems = await _truckMediaRepository.Query()
+        return await _truckMediaRepository.Query()
             .Include(x => x.Media)
             .Where(x => x.TruckId == truckId && !x.IsDeleted)
             .OrderBy(x => x.DisplayOrder)
@@ -221,8 +221,6 @@ public partial class TruckService : ITruckService
                 DisplayOrder = x.DisplayOrder
             })
             .ToListAsync();
-
-        return mediaItems;
     }
 
     public async Task<SmartTableResult<TruckSpecificationItem>> TruckSpecSearch(SmartTableParam param)
