@@ -132,12 +132,12 @@ public partial class AttendanceService : IAttendanceService
     {
         // Summary figures come entirely from the stored procedure; this method only passes month
         // and year.
-        var p = new DynamicParameters();
-        p.Add("Month", month);
-        p.Add("Year",  year);
+        var parameters = new DynamicParameters();
+        parameters.Add("Month", month);
+        parameters.Add("Year",  year);
 
         var data = await _dbConnection.QueryAsync<AttendanceSummaryItem>(
-            "sp_GetAttendanceSummaryByMonth", p,
+            "sp_GetAttendanceSummaryByMonth", parameters,
             commandType: CommandType.StoredProcedure);
 
         return data.ToList();

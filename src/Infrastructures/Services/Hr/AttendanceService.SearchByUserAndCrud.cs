@@ -62,7 +62,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
                         {
                             if (attMedia.Media != null)
                             {
-                                var m = new AttendanceMediaItem
+                                var mediaItem = new AttendanceMediaItem
                                 {
                                     Id = attMedia.Media.Id,
                                     AltText = attMedia.Media.AltText ?? string.Empty,
@@ -75,11 +75,11 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Hr
                                 // but left out of both lists.
                                 if (attMedia.Type == AttendanceMediaType.CheckIn)
                                 {
-                                    item.CheckInMedias.Add(m);
+                                    item.CheckInMedias.Add(mediaItem);
                                 }
                                 else if (attMedia.Type == AttendanceMediaType.CheckOut)
                                 {
-                                    item.CheckOutMedias.Add(m);
+                                    item.CheckOutMedias.Add(mediaItem);
                                 }
                             }
                         }
