@@ -3,6 +3,7 @@ using AutoMapper;
 using Soldevel.BackEnd.Infrastructures.DTO.Items.Finances;
 using Soldevel.BackEnd.Infrastructures.Services.Finance;
 using Lada.Framework.Data.Domains.Finance;
+using Lada.Framework.Data.Enums;
 using Lada.Framework.DTO.SmartTable;
 using Lada.Framework.Infrastructures.Helpers;
 using Microsoft.EntityFrameworkCore;
@@ -26,7 +27,7 @@ public partial class ReconciliationService : IReconciliationService
 		var query = _orderRepository.Query()
 			.Include(o => o.OrderFin)
 			.Include(o => o.Customer)
-			.Where(o => (int)o.OrderFin.CodStage == 9);
+			.Where(o => o.OrderFin.CodStage == OrderFinEnum.OrderCodStage.OrderWaitForPayment);
 
 		var visibility = await _visibilityResolver.ResolveAsync(userId);
 		if (!visibility.Unrestricted)
@@ -193,7 +194,7 @@ public partial class ReconciliationService : IReconciliationService
 			// One query per customer; with N customers in the result this makes N extra round
 			// trips.
 			var completedReconciliations = await _reconciliationRepository.Query()
-				.Where(r => r.CustomerId == summary.CustomerId && (int)r.Status == 3)
+				.Where(r => r.CustomerId == summary.CustomerId && r.Status == ReconciliationStatus.Transferred)
 				.ToListAsync();
 
 			summary.CompletedReconciliationCount = completedReconciliations.Count;
@@ -216,13 +217,11 @@ public partial class ReconciliationService : IReconciliationService
 			.Take(param.Pagination.PageSize)
 			.ToList();
 
-		var result = new SmartTableResult<CustomerReconciliationSummaryItem>
+		return new SmartTableResult<CustomerReconciliationSummaryItem>
 		{
 			Items = pagedItems,
 			TotalRecord = totalRecords,
 			NumberOfPages = (int)Math.Ceiling((double)totalRecords / param.Pagination.PageSize)
 		};
-
-		return result;
 	}
 }

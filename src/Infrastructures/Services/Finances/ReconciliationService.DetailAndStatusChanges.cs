@@ -384,8 +384,7 @@ public partial class ReconciliationService : IReconciliationService
             SendNotification = false
         };
         
-        var result = await Cancel(model);
-        return result;
+        return await Cancel(model);
     }
 
     private async Task<string> GenerateReconciliationCode()

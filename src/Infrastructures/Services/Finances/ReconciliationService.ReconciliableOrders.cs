@@ -260,8 +260,6 @@ public partial class ReconciliationService : IReconciliationService
         }
 
         // Paging runs after filtering and ordering, so page boundaries follow the chosen sort.
-        var smartTableResult = await query.ToSmartTableResultAsync(param, o => o.MapTo<Order, ReconciliableOrderItem>());
-
-        return smartTableResult;
+        return await query.ToSmartTableResultAsync(param, o => o.MapTo<Order, ReconciliableOrderItem>());
     }
 }

@@ -139,11 +139,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finances
             // after this call sees CreatedTime descending.
             param.Sort = new Lada.Framework.DTO.SmartTable.Sort { Predicate = "CreatedTime", Reverse = true };
 
-            var result = await query.ToSmartTableResultAsync(param, r =>
-            {
-                var item = r.ToItem();
-                return item;
-            });
+            var result = await query.ToSmartTableResultAsync(param, r => r.ToItem());
 
             if (result.Items != null)
             {
