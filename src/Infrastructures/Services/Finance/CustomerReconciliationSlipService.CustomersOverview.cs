@@ -43,8 +43,7 @@ public partial class CustomerReconciliationSlipService : ICustomerReconciliation
             {
                 // The keyword is trimmed, so a whitespace-only keyword is passed as an empty
                 // string rather than null.
-                string? keyword = search.Keyword?.ToString()?.Trim();
-                searchKeyword = keyword;
+                searchKeyword = search.Keyword?.ToString()?.Trim();
             }
 
             if (search.FromDate != null)

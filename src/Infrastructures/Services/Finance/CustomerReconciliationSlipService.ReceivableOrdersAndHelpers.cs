@@ -147,11 +147,11 @@ public partial class CustomerReconciliationSlipService : ICustomerReconciliation
     private async Task<string> ResolveProofImageUrlsAsync(string? proofImageUrl)
     {
         if (string.IsNullOrEmpty(proofImageUrl)) return "";
-        var uuids = proofImageUrl.Split(';', StringSplitOptions.RemoveEmptyEntries);
+        var systemPaths = proofImageUrl.Split(';', StringSplitOptions.RemoveEmptyEntries);
         var urls = new List<string>();
-        foreach (var u in uuids)
+        foreach (var systemPath in systemPaths)
         {
-            var url = await _unifiedMediaService.GetUrlBySystemPathAsync(u.Trim());
+            var url = await _unifiedMediaService.GetUrlBySystemPathAsync(systemPath.Trim());
             if (!string.IsNullOrEmpty(url)) urls.Add(url!);
         }
         return string.Join(";", urls);

@@ -42,8 +42,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
 
             // Hàm _dbConnection.QueryAsync trả về kết quả chứa các item là "ReconciliableOrderSpResult"
             // Vậy mà để bám theo giao diện của CustomerReconciliationSlip nên cần đổi nó thành CustomerReconciliationSlipDetailItem
-            var list = results.ToList();
-            var items = list.Select(x => new CustomerReconciliationSlipDetailItem
+            var items = results.Select(x => new CustomerReconciliationSlipDetailItem
             {
                 OrderId = x.OrderId,
                 OrderCode = x.OrderCode,

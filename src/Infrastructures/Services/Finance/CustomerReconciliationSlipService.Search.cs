@@ -100,7 +100,7 @@ public partial class CustomerReconciliationSlipService : ICustomerReconciliation
             param.Sort = new Sort { Predicate = "CreatedTime", Reverse = true };
         }
 
-        SmartTableResult<CustomerReconciliationSlipItem> result = await queryable.ToSmartTableResultAsync(param, x => new CustomerReconciliationSlipItem
+        return await queryable.ToSmartTableResultAsync(param, x => new CustomerReconciliationSlipItem
         {
             Id = x.Id,
             Code = x.Code,
@@ -126,8 +126,6 @@ public partial class CustomerReconciliationSlipService : ICustomerReconciliation
             HasTaxInvoice = x.TaxInvoiceId != null,
             TaxInvoiceStatus = x.TaxInvoice?.Status
         });
-
-        return result;
     }
 
 }
