@@ -224,8 +224,8 @@ public partial class DeployService : IDeployService
             "SELECT [Id], [Code], [Name] FROM [Agency] WHERE [IsDeleted] = 0 AND [Status] = @Active AND [AgencyType] = @Branch ORDER BY [Name]",
             new
             {
-                Active = 3,
-                Branch = 3
+                Active = (int)AgencyStatus.Active,
+                Branch = (int)AgencyType.Branch
             });
 
         return rows.ToList();
@@ -248,7 +248,7 @@ public partial class DeployService : IDeployService
             // still be active at submit time.
             returnAgencyType = await _dbConnection.ExecuteScalarAsync<AgencyType?>(
                 "SELECT [AgencyType] FROM [Agency] WHERE [Id] = @Id AND [IsDeleted] = 0 AND [Status] = @Active",
-                new { Id = returnAgencyId.Value, Active = 3 });
+                new { Id = returnAgencyId.Value, Active = (int)AgencyStatus.Active });
 
             // The scalar is null when the agency does not exist, is deleted, or is not active.
             if (!returnAgencyType.HasValue)

@@ -93,12 +93,12 @@ public partial class DeployService : IDeployService
                             // With deploy type 3 the supplied AddressType is ignored. Each order
                             // is matched on its Ship address, or on its ReturnPickup address when
                             // OrderDirection is 2.
-                            if (deployType == 3)
+                            if (deployType == (int)DeployType.AdvanceDelivery)
                             {
                                 // The location id is compared against city, district and ward ids
                                 // alike, so one id can match at any of the three levels.
                                 query = query.Where(x => x.Addresses != null &&
-                                    x.Addresses.Any(a => ((int)x.OrderOps.OrderDirection != 2
+                                    x.Addresses.Any(a => (x.OrderOps.OrderDirection != OrderDirection.Return
                                                 ? a.AddressType == AddressType.Ship
                                                 : a.AddressType == AddressType.ReturnPickup)
                                         && (a.CityId == locationId ||
@@ -118,11 +118,11 @@ public partial class DeployService : IDeployService
                         {
                             // A LocationId of zero or less drops the location match but still
                             // requires an address of the chosen type.
-                            if (deployType == 3)
+                            if (deployType == (int)DeployType.AdvanceDelivery)
                             {
                                 query = query.Where(x => x.Addresses != null &&
                                     x.Addresses.Any(a =>
-                                                (int)x.OrderOps.OrderDirection != 2
+                                                x.OrderOps.OrderDirection != OrderDirection.Return
                                                     ? a.AddressType == AddressType.Ship
                                                     : a.AddressType == AddressType.ReturnPickup));
                             }
@@ -189,7 +189,7 @@ public partial class DeployService : IDeployService
                         var excludeAgencyIds = excludeDeliveryAgencyArr.ToObject<List<int>>();
                         // For return orders (OrderDirection 2) the return agency is checked; for
                         // all others, the delivery agency.
-                        query = query.Where(x => (int)x.OrderOps.OrderDirection == 2
+                        query = query.Where(x => x.OrderOps.OrderDirection == OrderDirection.Return
                                                     ? !excludeAgencyIds.Contains(x.OrderOps.ExpectAgencyReturnId)
                                                     : !excludeAgencyIds.Contains(x.OrderOps.ExpectAgencyDeliveryId));
                     }
