@@ -62,7 +62,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
 
             // This is the same lookup as above, repeated here because that one only ran when
             // deliveryAgencyId > 0.
-            var updatedById = await _userService.GetAgencyIdByIdAsync(model.UpdatedBy);
+            var operatorAgencyId = await _userService.GetAgencyIdByIdAsync(model.UpdatedBy);
 
             // Wallet-enabled target: one transaction per order, drawn through the ledger.
             for (var index = 0; index < items.Count; index++)
@@ -98,7 +98,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
                     else
                     {
                         check = await _franchiseLedger.OutboundToAgencyAsync(
-                            new FranchiseOutboundRequest(item.Order.Id, deliveryAgencyId, model.UpdatedBy, model.UpdatedByUserName, updatedById),
+                            new FranchiseOutboundRequest(item.Order.Id, deliveryAgencyId, model.UpdatedBy, model.UpdatedByUserName, operatorAgencyId),
                             ledger,
                             async () =>
                             {
@@ -157,11 +157,11 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
 
             // This counts the orders that succeeded. For example, with 5 orders of which 3 are Ok,
             // the message reads "3/5".
-            var shortageCount = result.Orders.Count(o => o.Ok);
-            if (shortageCount < items.Count)
+            var assignedCount = result.Orders.Count(o => o.Ok);
+            if (assignedCount < items.Count)
             {
                 result.Result = Lada.Framework.DTO.Result.Error;
-                result.Message = $"Đã gán {shortageCount}/{items.Count} đơn. Chưa gán: " +
+                result.Message = $"Đã gán {assignedCount}/{items.Count} đơn. Chưa gán: " +
                                  string.Join("; ", result.Orders.Where(o => !o.Ok).Select(o => $"{o.OrderCode} — {o.Reason}"));
             }
         }

@@ -198,7 +198,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
                     // Addresses with a ward are resolved at level 3; addresses without a ward fall
                     // back to their district at level 2.
                     var wardIds = addresses.Where(a => a.WardId > 0).Select(a => a.WardId).Distinct().ToList();
-                    var fullAddresss = await _locationService.GetFullAddress(wardIds, 3);
+                    var fullAddresses = await _locationService.GetFullAddress(wardIds, 3);
 
                     // Also collect district IDs for addresses that don't have ward
                     var districtIds = addresses.Where(a => a.WardId == 0 && a.DistrictId > 0).Select(a => a.DistrictId).Distinct().ToList();
@@ -260,7 +260,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
                         {
                             if (address.WardId > 0)
                             {
-                                var fullAddress = fullAddresss.FirstOrDefault(f => f.Id == address.WardId);
+                                var fullAddress = fullAddresses.FirstOrDefault(f => f.Id == address.WardId);
                                 if (fullAddress != null && fullAddress.Id > 0)
                                 {
                                     // Format: Address1 + ", " + Ward + ", " + District + ", " + City

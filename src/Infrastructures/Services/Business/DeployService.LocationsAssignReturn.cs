@@ -40,7 +40,7 @@ public partial class DeployService : IDeployService
     {
         var config = DeployConfigFactory.Get(deployType);
         var locations = new List<DeployLocationItem>();
-        var methodName = "Deploy_GetLocation";
+        var spName = "Deploy_GetLocation";
 
         try
         {
@@ -52,7 +52,7 @@ public partial class DeployService : IDeployService
             // A failure from the procedure leaves locations empty, so callers cannot tell an error
             // from no result.
             var result = await _dbConnection.QueryAsync<DeployLocationItem>(
-                methodName,
+                spName,
                 new
                 {
                     ValidStatuses = validStatusesStr,
@@ -127,11 +127,11 @@ public partial class DeployService : IDeployService
         var assignAgencyId = agencyId;
 
         // AgencyId của nhân viên được gán, truyền cho bước lưu (chỉ AssignRunning / AssignRunner)
-        int pickuppingAgencyId = 0;
+        int assigneeAgencyId = 0;
         // For other deploy types this stays 0 when passed to the save step.
         if (deployType == DeployType.AssignRunning || deployType == DeployType.AssignRunner)
         {
-            pickuppingAgencyId = await _userService.GetAgencyIdByIdAsync(model.UserId);
+            assigneeAgencyId = await _userService.GetAgencyIdByIdAsync(model.UserId);
         }
 
         var assignItems = new List<AssignItem>();
@@ -208,7 +208,7 @@ public partial class DeployService : IDeployService
         // 4. Lưu hàng loạt (cập nhật đơn + ghi track)
         var isDeliveryRunner = deployType == DeployType.AssignRunner;
         // isDeliveryRunner is true only for AssignRunner.
-        await SaveAssignBatchAsync(result, assignItems, model, pickuppingAgencyId, isDeliveryRunner);
+        await SaveAssignBatchAsync(result, assignItems, model, assigneeAgencyId, isDeliveryRunner);
 
         return result;
     }
