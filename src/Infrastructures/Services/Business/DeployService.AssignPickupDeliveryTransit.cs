@@ -44,8 +44,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
 
             var currentTime = DateTimeHelper.CurrentTime();
 
-            var errors = new List<string>();
-
             if (orders == null || orders.Count == 0)
             {
                 result.Result = Result.Error;
@@ -134,10 +132,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
 
             try
             {
-                var x = await _orderRepository.UpdateAsync(orders);
+                var updated = await _orderRepository.UpdateAsync(orders);
                 // Tracking entries are created only after the order update reports at least one
                 // affected row.
-                if (x > 0)
+                if (updated > 0)
                 {
                     await _orderTrackService.CreateAsync(tracks);
                 }
@@ -167,8 +165,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
             var tracks = new List<OrderTrackModel>();
 
             var currentTime = DateTimeHelper.CurrentTime();
-
-            var errors = new List<string>();
 
             if (orders == null || orders.Count == 0)
             {
@@ -239,8 +235,8 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
 
             try
             {
-                var x = await _orderRepository.UpdateAsync(orders);
-                if (x > 0)
+                var updated = await _orderRepository.UpdateAsync(orders);
+                if (updated > 0)
                 {
                     await _orderTrackService.CreateAsync(tracks);
                 }
@@ -265,8 +261,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
 
             var user = await _userService.GetByIdAsync(model.UserId);
 
-            var errors = new List<string>();
-            var tracks = new List<OrderTrackModel>();
             var currentTime = DateTimeHelper.CurrentTime();
 
             if (orders == null || orders.Count == 0)
@@ -427,11 +421,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
 
             var user = await _userService.GetByIdAsync(model.UserId);
 
-            var tracks = new List<OrderTrackModel>();
-
             var currentTime = DateTimeHelper.CurrentTime();
-
-            var errors = new List<string>();
 
             if (orders == null || orders.Count == 0)
             {
