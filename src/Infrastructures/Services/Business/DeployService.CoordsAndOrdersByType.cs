@@ -70,7 +70,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Business
                     var fullAddr = string.IsNullOrWhiteSpace(address.Address1) ? admin : $"{address.Address1}, {admin}";
                     var geo = await _locationService.GeocodeAddress(fullAddr);
                     // A result counts as a fix only on SUCCESS with a non-zero pair; (0,0) is
-                    // treated as "no coordinates", matching the filter on line 72, so writing it
+                    // treated as "no coordinates", matching the filter above, so writing it
                     // would leave the address selected again on the next call.
                     if (geo.Result != Result.SUCCESS || (geo.Latitude == 0 && geo.Longitude == 0)) continue;
                     address.Lat = geo.Latitude;
