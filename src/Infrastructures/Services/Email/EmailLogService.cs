@@ -28,38 +28,7 @@ public class EmailLogService : IEmailLogService
         // Unlike GetSummaryAsync, this expects param.Search to be non-null.
         if (param.Search.PredicateObject != null)
         {
-            var predicate = param.Search.PredicateObject;
-
-            if (predicate.Keyword != null)
-            {
-                // Keyword and recipient filters are case-insensitive substring matches on trimmed
-                // input.
-                string keyword = ((string)predicate.Keyword).Trim().ToLower();
-                query = query.Where(x =>
-                    x.ToEmail.ToLower().Contains(keyword) ||
-                    x.Subject.ToLower().Contains(keyword));
-            }
-
-            if (predicate.ToEmail != null)
-            {
-                string toEmail = ((string)predicate.ToEmail).Trim().ToLower();
-                query = query.Where(x => x.ToEmail.ToLower().Contains(toEmail));
-            }
-
-            if (predicate.Status != null)
-            {
-                int status = (int)predicate.Status;
-                query = query.Where(x => (int)x.Status == status);
-            }
-
-            // The date filter applies only when both ends are given; a single bound is ignored.
-            // Both days are included whole, from the start of the first to the end of the last.
-            if (predicate.SentStart != null && predicate.SentEnd != null)
-            {
-                DateTimeOffset startParam = DateTimeHelper.StartOfDay(predicate.SentStart);
-                DateTimeOffset endParam = DateTimeHelper.EndOfDay(predicate.SentEnd);
-                query = query.Where(x => x.SentAt >= startParam && x.SentAt <= endParam);
-            }
+            query = ApplyFilters(query, param.Search.PredicateObject);
         }
 
         // This replaces any sort the caller sent, so results are always newest first by SentAt.
@@ -97,34 +66,7 @@ public class EmailLogService : IEmailLogService
 
         if (param.Search?.PredicateObject != null)
         {
-            var predicate = param.Search.PredicateObject;
-
-            if (predicate.Keyword != null)
-            {
-                string keyword = ((string)predicate.Keyword).Trim().ToLower();
-                query = query.Where(x =>
-                    x.ToEmail.ToLower().Contains(keyword) ||
-                    x.Subject.ToLower().Contains(keyword));
-            }
-
-            if (predicate.ToEmail != null)
-            {
-                string toEmail = ((string)predicate.ToEmail).Trim().ToLower();
-                query = query.Where(x => x.ToEmail.ToLower().Contains(toEmail));
-            }
-
-            if (predicate.Status != null)
-            {
-                int status = (int)predicate.Status;
-                query = query.Where(x => (int)x.Status == status);
-            }
-
-            if (predicate.SentStart != null && predicate.SentEnd != null)
-            {
-                DateTimeOffset startParam = DateTimeHelper.StartOfDay(predicate.SentStart);
-                DateTimeOffset endParam = DateTimeHelper.EndOfDay(predicate.SentEnd);
-                query = query.Where(x => x.SentAt >= startParam && x.SentAt <= endParam);
-            }
+            query = ApplyFilters(query, param.Search.PredicateObject);
         }
 
         int total = await query.CountAsync();
@@ -139,6 +81,45 @@ public class EmailLogService : IEmailLogService
             SuccessCount = success,
             FailedCount = failed
         };
+    }
+
+    /// <summary>
+    /// The keyword, recipient, status and sent-date filters that Search and GetSummaryAsync both
+    /// apply, so the summary counts the same rows the list shows.
+    /// </summary>
+    private static IQueryable<EmailLog> ApplyFilters(IQueryable<EmailLog> query, dynamic predicate)
+    {
+        if (predicate.Keyword != null)
+        {
+            // Keyword and recipient filters are case-insensitive substring matches on trimmed
+            // input.
+            string keyword = ((string)predicate.Keyword).Trim().ToLower();
+            query = query.Where(x =>
+                x.ToEmail.ToLower().Contains(keyword) ||
+                x.Subject.ToLower().Contains(keyword));
+        }
+
+        if (predicate.ToEmail != null)
+        {
+            string toEmail = ((string)predicate.ToEmail).Trim().ToLower();
+            query = query.Where(x => x.ToEmail.ToLower().Contains(toEmail));
+        }
+
+        if (predicate.Status != null)
+        {
+            int status = (int)predicate.Status;
+            query = query.Where(x => (int)x.Status == status);
+        }
+
+        // The date filter applies only when both ends are given; a single bound is ignored.
+        // Both days are included whole, from the start of the first to the end of the last.
+        if (predicate.SentStart != null && predicate.SentEnd != null)
+        {
+            DateTimeOffset startParam = DateTimeHelper.StartOfDay(predicate.SentStart);
+            DateTimeOffset endParam = DateTimeHelper.EndOfDay(predicate.SentEnd);
+            query = query.Where(x => x.SentAt >= startParam && x.SentAt <= endParam);
+        }
+        return query;
     }
 
     /// <summary>
