@@ -141,14 +141,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Cms
             var listUrl = await _urlRecordRepository.QueryAll().Where(u => u.Slug == slug).ToListAsync();
             if (listUrl.Count > 0)
             {
-                var count = listUrl.Count;
-                var candidate = slug + "-" + count;
-                while (await _urlRecordRepository.QueryAll().AnyAsync(u => u.Slug == candidate))
-                {
-                    count++;
-                    candidate = slug + "-" + count;
-                }
-                return slug = candidate;
+                return await FirstFreeSuffixedSlug(slug, listUrl.Count, null);
             }
             return slug;
         }
@@ -169,14 +162,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Cms
 
             if (listPost.Count > 0)
             {
-                var count = listPost.Count;
-                var candidate = slug + "-" + count;
-                while (await _urlRecordRepository.QueryAll().AnyAsync(u => u.Slug == candidate && u.Id != currentId))
-                {
-                    count++;
-                    candidate = slug + "-" + count;
-                }
-                return slug = candidate;
+                return await FirstFreeSuffixedSlug(slug, listPost.Count, currentId);
             }
             return slug;
         }
@@ -225,18 +211,26 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Cms
 
             if (listPost.Count > 0)
             {
-                var count = listPost.Count;
-                var candidate = slug + "-" + count;
-                while (await _urlRecordRepository.QueryAll().AnyAsync(u => u.Slug == candidate && u.Id != currentId))
-                {
-                    count++;
-                    candidate = slug + "-" + count;
-                }
-                return slug = candidate;
+                return await FirstFreeSuffixedSlug(slug, listPost.Count, currentId);
             }
             return slug;
         }
       
+        /// <summary>
+        /// The first of slug-count, slug-(count+1) ... that no record other than currentId holds,
+        /// so a suffix already taken is not handed out again.
+        /// </summary>
+        private async Task<string> FirstFreeSuffixedSlug(string slug, int count, int? currentId)
+        {
+            var candidate = slug + "-" + count;
+            while (await _urlRecordRepository.QueryAll().AnyAsync(u => u.Slug == candidate && u.Id != currentId))
+            {
+                count++;
+                candidate = slug + "-" + count;
+            }
+            return candidate;
+        }
+
         public async Task<UrlRecord> GetUrlRecordBySlug(string slug)
         {
             // When nothing is found, a new UrlRecord is returned instead of null. Callers tell a
