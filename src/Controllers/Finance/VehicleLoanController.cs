@@ -42,6 +42,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         }
 
         [HttpPost("CreateOrUpdate")]
+        [Authorize(Roles = "VehicleLoan.CreateOrUpdate")]
         public async Task<IActionResult> CreateOrUpdate([FromBody] VehicleLoanModel model)
         {
             var currentUser = UserHelper.GetCurrentUser(User);
@@ -53,6 +54,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         }
 
         [HttpDelete("{id}")]
+        [Authorize(Roles = "VehicleLoan.Delete")]
         public async Task<IActionResult> Delete(int id)
         {
             var result = await _service.Delete(id);
@@ -67,6 +69,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         }
 
         [HttpPost("PayInstallment")]
+        [Authorize(Roles = "VehicleLoan.PayInstallment")]
         public async Task<IActionResult> PayInstallment([FromBody] PayLoanInstallmentModel model)
         {
             var currentUser = UserHelper.GetCurrentUser(User);
@@ -78,6 +81,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         }
 
         [HttpPost("{id}/InterestPeriods")]
+        [Authorize(Roles = "VehicleLoan.UpdateInterestPeriods")]
         public async Task<IActionResult> UpdateInterestPeriods(int id, [FromBody] List<LoanInterestPeriodModel> periods)
         {
             var result = await _service.UpdateInterestPeriods(id, periods);
@@ -99,6 +103,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         }
 
         [HttpPost("{id}/Settlement")]
+        [Authorize(Roles = "VehicleLoan.CreateOrUpdateSettlement")]
         public async Task<IActionResult> CreateOrUpdateSettlement(int id, [FromBody] LoanSettlementModel model)
         {
             var currentUser = UserHelper.GetCurrentUser(User);
@@ -111,6 +116,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         }
 
         [HttpPost("Settlement/ApproveFee")]
+        [Authorize(Roles = "VehicleLoan.ApproveSettlementFee")]
         public async Task<IActionResult> ApproveSettlementFee([FromBody] PaySettlementFeeModel model)
         {
             var currentUser = UserHelper.GetCurrentUser(User);
@@ -122,6 +128,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         }
 
         [HttpPost("Settlement/UnapproveFee")]
+        [Authorize(Roles = "VehicleLoan.UnapproveSettlementFee")]
         public async Task<IActionResult> UnapproveSettlementFee([FromBody] PaySettlementFeeModel model)
         {
             var currentUser = UserHelper.GetCurrentUser(User);
@@ -133,6 +140,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         }
 
         [HttpDelete("Settlement/Fee/{feeId}")]
+        [Authorize(Roles = "VehicleLoan.DeleteSettlementFee")]
         public async Task<IActionResult> DeleteSettlementFee(int feeId)
         {
             var result = await _service.DeleteSettlementFee(feeId);
@@ -140,6 +148,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         }
 
         [HttpPost("{id}/Settlement/Complete")]
+        [Authorize(Roles = "VehicleLoan.CompleteSettlement")]
         public async Task<IActionResult> CompleteSettlement(int id)
         {
             var result = await _service.CompleteSettlement(id);
@@ -147,6 +156,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         }
 
         [HttpPost("{id}/Settlement/Cancel")]
+        [Authorize(Roles = "VehicleLoan.CancelSettlement")]
         public async Task<IActionResult> CancelSettlement(int id)
         {
             var result = await _service.CancelSettlement(id);
@@ -154,6 +164,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         }
 
         [HttpPost("{id}/Documents")]
+        [Authorize(Roles = "VehicleLoan.UploadDocument")]
         public async Task<IActionResult> UploadDocument(int id, IFormFile file, [FromForm] VehicleLoanDocumentType documentType = VehicleLoanDocumentType.Other, [FromForm] string notes = "")
         {
             if (file == null || file.Length == 0)
@@ -173,6 +184,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         }
 
         [HttpDelete("Documents/{documentId}")]
+        [Authorize(Roles = "VehicleLoan.DeleteDocument")]
         public async Task<IActionResult> DeleteDocument(int documentId)
         {
             var result = await _service.DeleteDocument(documentId);

@@ -5,13 +5,16 @@ using Lada.Framework.Data.Domains.Crm;
 using Lada.Framework.Data.Domains.Finance;
 using Lada.Framework.Data.Domains.Finance.Quotations;
 using Lada.Framework.Data.Domains.Finance.Wallets;
+using Lada.Framework.Data.Domains.Identity;
 using Lada.Framework.Data.Domains.Orders;
 using Lada.Framework.Data.Domains.Trucks;
 using Lada.Framework.Data.Enums;
 using Lada.Framework.Data.Mappings.DbContexts;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Soldevel.BackEnd.Infrastructures.Services.Identity;
 using Soldevel.BackEnd.Tests.Startup;
 using static Lada.Framework.Data.Enums.OrderFinEnum;
 
@@ -390,6 +393,35 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         Assert.Equal(1, (int)loan["TruckCount"]!);
         Assert.True(((DateTimeOffset)loan["CreatedTime"]!).Year > 2000, "a loan is listed with the time it was made");
         Assert.Equal(1, await InDbAsync(db => db.Set<VehicleLoanTruck>().CountAsync(t => t.VehicleLoanId == (int)loan["Id"]!)));
+    }
+
+    [Fact]
+    public async Task A_driver_neither_pays_settles_nor_deletes_a_vehicle_loan()
+    {
+        var client = await LogInAsync("fin_loan_rights");
+        await ReadAsync(await Post(client, "/api/VehicleLoan/CreateOrUpdate", new
+        {
+            LoanAmount = 120_000_000m, BankName = "VCB", ContractNumber = "HDV-RIGHTS-1", InterestRate = 9m,
+            TermMonths = 12, StartDate = DateTimeOffset.Now, MonthlyPaymentDay = 5
+        }));
+        var loanId = (int)Assert.Single((await ReadAsync(await Post(client, "/api/VehicleLoan/Search", Search(new { Keyword = "HDV-RIGHTS-1" }))))["Items"]!)["Id"]!;
+        var installmentId = (int)(await ReadAsync(await client.GetAsync($"/api/VehicleLoan/{loanId}/Schedule")))[0]!["Id"]!;
+        using (var scope = _host.Services.CreateScope())
+        {
+            var driver = new User { UserName = "driver.loan", Email = "driver.loan@example.com", PhoneNumber = "0900000095", UserType = UserType.Employee, CreatedTime = DateTimeOffset.Now };
+            Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<User>>().CreateAsync(driver, "Driver-Test-9x")).Succeeded);
+            var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
+            await permissions.AssignPermissionToUserAsync(driver.Id, (await permissions.GetAllPermissionsAsync()).First(p => p.Name == "Driver Permission").Id);
+        }
+        var driverClient = await HostedFounder.SignInAsync(_host, "driver.loan", "Driver-Test-9x");
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await Post(driverClient, "/api/VehicleLoan/PayInstallment", new
+        { Id = installmentId, ActualPrincipalAmount = 10_000_000m, ActualInterestAmount = 900_000m, ActualPaidAmount = 10_900_000m, ActualPaidDate = DateTimeOffset.Now })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Post(driverClient, $"/api/VehicleLoan/{loanId}/Settlement", new { SettlementDate = DateTimeOffset.Now })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await driverClient.DeleteAsync($"/api/VehicleLoan/{loanId}")).StatusCode);
+        Assert.Null(await InDbAsync(db => db.Set<LoanRepaymentSchedule>().Where(r => r.Id == installmentId).Select(r => r.ActualPaidDate).SingleAsync()));
+        Assert.False(await InDbAsync(db => db.Set<LoanSettlement>().AnyAsync(x => x.VehicleLoanId == loanId)));
+        Assert.True(await InDbAsync(db => db.Set<VehicleLoan>().AnyAsync(l => l.Id == loanId && !l.IsDeleted)));
     }
 
     [Fact]
