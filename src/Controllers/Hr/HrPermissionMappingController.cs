@@ -28,6 +28,7 @@ namespace Soldevel.BackEnd.Controllers.Hr
         }
 
         [HttpPost("")]
+        [Authorize(Roles = "HrPermissionMapping.SaveMapping")]
         public async Task<IActionResult> SaveMapping([FromBody] UpdateHrPermissionMappingModel model)
         {
             var currentUser = UserHelper.GetCurrentUser(User);

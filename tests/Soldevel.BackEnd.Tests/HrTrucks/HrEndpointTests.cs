@@ -170,6 +170,26 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     }
 
     [Fact]
+    public async Task A_driver_does_not_change_the_HR_permission_mapping()
+    {
+        var (client, _) = await LogInAsync(host, "hr.mapping.kept");
+        Permission driverGroup;
+        using (var scope = host.Services.CreateScope())
+        {
+            var driver = new User { UserName = "driver.mapping", Email = "driver.mapping@example.com", PhoneNumber = "0900000094", UserType = UserType.Employee, CreatedTime = DateTimeOffset.Now };
+            Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<User>>().CreateAsync(driver, "Driver-Test-9x")).Succeeded);
+            var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
+            driverGroup = (await permissions.GetAllPermissionsAsync()).First(p => p.Name == "Driver Permission");
+            await permissions.AssignPermissionToUserAsync(driver.Id, driverGroup.Id);
+        }
+        var driverClient = await SignInAsync(host, "driver.mapping", "Driver-Test-9x");
+        await ReadAsync(await client.PostAsJsonAsync("/api/hr/permission-mapping", new { Mappings = new[] { new { PermissionId = driverGroup.Id, EmployeeCategory = 1 } } }));
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await driverClient.PostAsJsonAsync("/api/hr/permission-mapping", new { Mappings = new[] { new { PermissionId = driverGroup.Id, EmployeeCategory = 2 } } })).StatusCode);
+        Assert.Equal(1, (int)Row(await ReadAsync(await client.GetAsync("/api/hr/permission-mapping")), "PermissionId", driverGroup.Id)["EmployeeCategory"]!);
+    }
+
+    [Fact]
     public async Task Attendance_is_listed_exported_and_imported_in_the_business_time_zone()
     {
         var (client, userId) = await LogInAsync(host, "hr.attendance");
