@@ -40,6 +40,7 @@ public class PromotionWalletController : ControllerBase
     }
 
     [HttpPost("ManualCredit")]
+    [Authorize(Roles = "Founder")]
     public async Task<IActionResult> ManualCredit([FromBody] ManualCreditModel model)
     {
         var user = UserHelper.GetCurrentUser(User);

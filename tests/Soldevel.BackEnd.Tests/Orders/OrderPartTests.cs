@@ -254,6 +254,17 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
         Assert.Equal(DateTime.Today, ((DateTime?)log["CreatedTime"])?.Date);
     }
 
+    /// <summary>A user who is not the Founder cannot credit a customer's promotion wallet by hand.</summary>
+    [Fact]
+    public async Task A_manual_wallet_credit_is_refused_to_a_user_who_is_not_the_founder()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1017");
+        var driver = await HostedFounder.SignInAsync(host, world.DriverName, OrderWorld.Password);
+        var credit = await driver.PostAsJsonAsync("/api/PromotionWallet/ManualCredit", new { world.CustomerId, Amount = 70_000m, Reason = "Tự nạp" });
+        Assert.Equal(HttpStatusCode.Forbidden, credit.StatusCode);
+        Assert.Equal(JTokenType.Null, (await world.Get($"/api/PromotionWallet/ByCustomer/{world.CustomerId}")).Type);
+    }
+
     /// <summary>
     /// A driver made by RegisterStaff with no email signs in to the driver app; a check-in with its odometer is
     /// listed among one's own attendances.
