@@ -203,6 +203,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         /// <param name="fileName">Tên file cần download</param>
         /// <returns>File Excel</returns>
         [HttpGet("download/{fileName}")]
+        [Authorize(Roles = "Order.ExportExcel,Order.Export")]
         public async Task<IActionResult> DownloadFile(string fileName)
         {
             try
@@ -236,6 +237,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         /// </summary>
         /// <returns>Danh sách file</returns>
         [HttpGet("files")]
+        [Authorize(Roles = "Order.ExportExcel,Order.Export")]
         public async Task<ActionResult<List<object>>> GetExportedFiles()
         {
             try

@@ -314,6 +314,7 @@ namespace Soldevel.BackEnd.Controllers.Orders
         /// <param name="fileName">Tên file cần download</param>
         /// <returns>File Excel</returns>
         [HttpGet("download/{fileName}")]
+        [Authorize(Roles = "Order.ExportExcel,Order.Export")]
         public async Task<IActionResult> DownloadFile(string fileName)
         {
             try
@@ -356,6 +357,7 @@ namespace Soldevel.BackEnd.Controllers.Orders
         /// </summary>
         /// <returns>Danh sách file</returns>
         [HttpGet("files")]
+        [Authorize(Roles = "Order.ExportExcel,Order.Export")]
         public async Task<ActionResult<List<object>>> GetExportedFiles()
         {
             try

@@ -70,6 +70,18 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
         Assert.True(file.IsSuccessStatusCode, byFilter.ToString());
     }
 
+    /// <summary>A signed-in user without an order export right neither lists nor downloads the exported files.</summary>
+    [Fact]
+    public async Task Exported_files_are_listed_and_downloaded_only_with_an_export_right()
+    {
+        var world = await OrderWorld.CreateAsync(host, "1016");
+        await world.CreateOrderAsync("export-right");
+        var byFilter = await world.Post("/api/OrderExport/export-with-filter", new { CustomerIds = new[] { world.CustomerId } });
+        var driver = await HostedFounder.SignInAsync(host, world.DriverName, OrderWorld.Password);
+        foreach (var url in new[] { "/api/OrderExport/files", "/api/OrderExport/download/", "/api/ExportOrder/files", "/api/ExportOrder/download/" })
+            Assert.Equal(HttpStatusCode.Forbidden, (await driver.GetAsync(url.EndsWith('/') ? url + (string)byFilter["FileName"]! : url)).StatusCode);
+    }
+
     /// <summary>An export by filter that matches no order says so instead of naming a file.</summary>
     [Fact]
     public async Task An_export_by_filter_that_matches_no_order_is_refused()
