@@ -45,7 +45,13 @@ public class TransactionController : ControllerBase
     [Authorize(Roles = "Transaction.GetDetail")]
     public async Task<IActionResult> GetDetail(Guid id)
     {
-        var result = await _transactionService.GetTransactionDetail(id);
+        var currentUser = UserHelper.GetCurrentUser(User);
+        if (currentUser is null)
+        {
+            return Unauthorized();
+        }
+
+        var result = await _transactionService.GetTransactionDetail(id, currentUser.UserId);
         return Ok(result);
     }
 

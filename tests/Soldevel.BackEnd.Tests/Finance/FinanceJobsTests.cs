@@ -319,6 +319,38 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         Assert.Equal(45_000m, rows["Chi xăng CF"]);
     }
 
+    /// <summary>A user without the finance roles reads his own wallet's transactions, not another user's.</summary>
+    [Fact]
+    public async Task A_wallet_holder_reads_his_own_wallet_but_not_another_users()
+    {
+        var (_, founderId) = await HostedFounder.LogInAsync(_host, "fin_holder");
+        string[] roleNames = ["Transaction.GetDetail", "Transaction.GetStatistics", "Transaction.GetBalanceHistory"];
+        int holderId;
+        using (var scope = _host.Services.CreateScope())
+        {
+            var roles = scope.ServiceProvider.GetRequiredService<RoleManager<Role>>();
+            foreach (var name in roleNames)
+                if (await roles.FindByNameAsync(name) == null)
+                    await roles.CreateAsync(new Role { Name = name });
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<User>>();
+            var holder = new User { UserName = "wallet.holder", Email = "wallet.holder@example.com", PhoneNumber = "0900000131", CreatedTime = DateTimeOffset.Now };
+            Assert.True((await users.CreateAsync(holder, "Wallet-Test-9x")).Succeeded);
+            await users.AddToRolesAsync(holder, roleNames);
+            holderId = holder.Id;
+        }
+        Transaction Fee(int userId) => new()
+        {
+            Id = Guid.NewGuid(), Wallet = new Wallet { UserId = userId, WalletType = WalletType.Personal, Balance = 80_000, CreatedTime = DateTimeOffset.Now },
+            Amount = 80_000, TransactionDirection = TransactionDirection.In, TransactionType = TransactionType.CODFee, TransactionDate = DateTimeOffset.Now, CreatedTime = DateTimeOffset.Now
+        };
+        var (own, other) = (Fee(holderId), Fee(founderId));
+        await InDbAsync(db => { db.AddRange(own, other); return Task.FromResult(0); });
+        var client = await HostedFounder.SignInAsync(_host, "wallet.holder", "Wallet-Test-9x");
+
+        Assert.Equal(1, (int)(await ReadAsync(await client.GetAsync($"/api/Transaction/{own.Id}")))["Result"]!);
+        Assert.Equal(3, (int)(await ReadAsync(await client.GetAsync($"/api/Transaction/{other.Id}")))["Result"]!);
+    }
+
     /// <summary>Bank, wallet and price list reads map their rows; the fuel card keyword search filters.</summary>
     [Fact]
     public async Task Bank_wallet_price_and_fuel_card_screens_answer_from_their_rows()

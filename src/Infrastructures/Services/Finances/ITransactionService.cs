@@ -18,7 +18,7 @@ public interface ITransactionService
     /// <summary>
     /// Lấy chi tiết giao dịch theo ID, chỉ lấy giao dịch thuộc ví của user hiện tại
     /// </summary>
-    Task<TransactionDetailResult> GetTransactionDetail(Guid transactionId);
+    Task<TransactionDetailResult> GetTransactionDetail(Guid transactionId, int userId);
 
     /// <summary>
     /// Thống kê giao dịch theo ví và khoảng thời gian

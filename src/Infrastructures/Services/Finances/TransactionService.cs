@@ -240,7 +240,7 @@ public class TransactionService : ITransactionService
     /// <summary>
     /// Chi tiết một giao dịch
     /// </summary>
-    public async Task<TransactionDetailResult> GetTransactionDetail(Guid transactionId)
+    public async Task<TransactionDetailResult> GetTransactionDetail(Guid transactionId, int userId)
     {
         var result = new TransactionDetailResult();
 
@@ -261,7 +261,7 @@ public class TransactionService : ITransactionService
                 return result;
             }
 
-            if (transaction.TransactionType != TransactionType.CODFee)
+            if (transaction.TransactionType != TransactionType.CODFee || !await CanViewWallet(transaction.WalletId, userId))
             {
                 result.Result = Result.Fail;
                 result.Message = "Không có quyền xem chi tiết giao dịch này";
@@ -586,6 +586,18 @@ public class TransactionService : ITransactionService
 
         return result;
     }
+
+    /// <summary>
+    /// Founder and Accountant see every wallet, as in SearchWalletTransactions; anyone else only their own.
+    /// </summary>
+    private async Task<bool> CanViewWallet(int walletId, int userId)
+    {
+        var roles = await _userService.GetRolesAsync(userId);
+        if (roles.Any(r => r.Equals("Founder", StringComparison.OrdinalIgnoreCase) || r.Equals("Accountant", StringComparison.OrdinalIgnoreCase)))
+            return true;
+        return await _walletRepository.Query().AnyAsync(w => w.Id == walletId && w.UserId == userId);
+    }
+
     private string GetTransactionIcon(TransactionType transactionType)
     {
         return transactionType switch
