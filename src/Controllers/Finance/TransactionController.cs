@@ -71,7 +71,7 @@ public class TransactionController : ControllerBase
             return Unauthorized();
         }
 
-        var result = await _transactionService.GetTransactionStatistics(walletId, startDate, endDate);
+        var result = await _transactionService.GetTransactionStatistics(walletId, currentUser.UserId, startDate, endDate);
         return Ok(result);
     }
 

@@ -349,6 +349,8 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
 
         Assert.Equal(1, (int)(await ReadAsync(await client.GetAsync($"/api/Transaction/{own.Id}")))["Result"]!);
         Assert.Equal(3, (int)(await ReadAsync(await client.GetAsync($"/api/Transaction/{other.Id}")))["Result"]!);
+        Assert.Equal(80_000m, (decimal)(await ReadAsync(await client.GetAsync($"/api/Transaction/Statistics/{own.WalletId}")))["TotalIncome"]!);
+        Assert.Equal(3, (int)(await ReadAsync(await client.GetAsync($"/api/Transaction/Statistics/{other.WalletId}")))["Result"]!);
     }
 
     /// <summary>Bank, wallet and price list reads map their rows; the fuel card keyword search filters.</summary>

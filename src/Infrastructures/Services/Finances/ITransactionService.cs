@@ -23,7 +23,7 @@ public interface ITransactionService
     /// <summary>
     /// Thống kê giao dịch theo ví và khoảng thời gian
     /// </summary>
-    Task<TransactionStatisticsResult> GetTransactionStatistics(int walletId, DateTimeOffset? startDate = null, DateTimeOffset? endDate = null);
+    Task<TransactionStatisticsResult> GetTransactionStatistics(int walletId, int userId, DateTimeOffset? startDate = null, DateTimeOffset? endDate = null);
 
     /// <summary>
     /// Dùng để vẽ lịch sử số dư ví theo thời gian (withdraw trừ tiền, deposit hoặc transfer in sẽ cộng tiền)

@@ -365,12 +365,19 @@ public class TransactionService : ITransactionService
     /// Tham số walletId bắt buộc
     /// </summary>
     public async Task<TransactionStatisticsResult> GetTransactionStatistics(
-        int walletId, DateTimeOffset? startDate = null, DateTimeOffset? endDate = null)
+        int walletId, int userId, DateTimeOffset? startDate = null, DateTimeOffset? endDate = null)
     {
         var result = new TransactionStatisticsResult();
 
         try
         {
+            if (!await CanViewWallet(walletId, userId))
+            {
+                result.Result = Result.Fail;
+                result.Message = "Không có quyền xem ví này";
+                return result;
+            }
+
             var query = _transactionRepository.Query()
                 .Where(t => t.WalletId == walletId);
 
