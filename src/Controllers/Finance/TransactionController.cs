@@ -91,7 +91,7 @@ public class TransactionController : ControllerBase
             return Unauthorized();
         }
 
-        var result = await _transactionService.GetWalletBalanceHistory(walletId, startDate, endDate);
+        var result = await _transactionService.GetWalletBalanceHistory(walletId, currentUser.UserId, startDate, endDate);
         return Ok(result);
     }
 }

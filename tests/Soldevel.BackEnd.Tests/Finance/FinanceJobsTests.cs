@@ -351,6 +351,8 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         Assert.Equal(3, (int)(await ReadAsync(await client.GetAsync($"/api/Transaction/{other.Id}")))["Result"]!);
         Assert.Equal(80_000m, (decimal)(await ReadAsync(await client.GetAsync($"/api/Transaction/Statistics/{own.WalletId}")))["TotalIncome"]!);
         Assert.Equal(3, (int)(await ReadAsync(await client.GetAsync($"/api/Transaction/Statistics/{other.WalletId}")))["Result"]!);
+        Assert.Equal(80_000m, (decimal)(await ReadAsync(await client.GetAsync($"/api/Transaction/BalanceHistory/{own.WalletId}")))["CurrentBalance"]!);
+        Assert.Equal(3, (int)(await ReadAsync(await client.GetAsync($"/api/Transaction/BalanceHistory/{other.WalletId}")))["Result"]!);
     }
 
     /// <summary>Bank, wallet and price list reads map their rows; the fuel card keyword search filters.</summary>

@@ -28,7 +28,7 @@ public interface ITransactionService
     /// <summary>
     /// Dùng để vẽ lịch sử số dư ví theo thời gian (withdraw trừ tiền, deposit hoặc transfer in sẽ cộng tiền)
     /// </summary>
-    Task<WalletBalanceHistoryResult> GetWalletBalanceHistory(int walletId, DateTimeOffset? startDate = null, DateTimeOffset? endDate = null);
+    Task<WalletBalanceHistoryResult> GetWalletBalanceHistory(int walletId, int userId, DateTimeOffset? startDate = null, DateTimeOffset? endDate = null);
 
     #endregion
 }

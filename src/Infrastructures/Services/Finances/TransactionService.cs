@@ -458,7 +458,7 @@ public class TransactionService : ITransactionService
     /// Tham số startDate và endDate không bắt buộc
     /// Tham số walletId bắt buộc
     /// </summary>
-    public async Task<WalletBalanceHistoryResult> GetWalletBalanceHistory(int walletId, DateTimeOffset? startDate = null, DateTimeOffset? endDate = null)
+    public async Task<WalletBalanceHistoryResult> GetWalletBalanceHistory(int walletId, int userId, DateTimeOffset? startDate = null, DateTimeOffset? endDate = null)
     {
         var result = new WalletBalanceHistoryResult();
 
@@ -473,6 +473,13 @@ public class TransactionService : ITransactionService
             {
                 result.Result = Result.Fail;
                 result.Message = "Không tìm thấy ví";
+                return result;
+            }
+
+            if (!await CanViewWallet(walletId, userId))
+            {
+                result.Result = Result.Fail;
+                result.Message = "Không có quyền xem ví này";
                 return result;
             }
 
