@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using Soldevel.BackEnd.Infrastructures.Services.Identity;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -22,6 +23,13 @@ namespace Soldevel.BackEnd.Controllers.Identity
             if (userId <= 0)
             {
                 return BadRequest("UserId không hợp lệ");
+            }
+
+            // As for the deposit history: the user's own track, or the deposit screens' roles.
+            if (!User.IsInRole("Founder") && !User.IsInRole("Deposit.Search") && !User.IsInRole("Deposit.Create")
+                && User.FindFirst(ClaimTypes.NameIdentifier)?.Value != userId.ToString())
+            {
+                return Forbid();
             }
 
             var result = await _userTrackService.GetByUserIdAsync(userId, take);

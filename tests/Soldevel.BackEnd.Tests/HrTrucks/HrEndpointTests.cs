@@ -310,6 +310,9 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         await ReadAsync(await driverClient.GetAsync($"/api/Deposit/History/{driverId}"));
         Assert.Equal(HttpStatusCode.Forbidden, (await driverClient.GetAsync($"/api/Deposit/History/{founderId}")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await driverClient.GetAsync($"/api/Deposit/Balance/{founderId}")).StatusCode);
+        await ReadAsync(await driverClient.GetAsync($"/api/UserTrack/{driverId}"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await driverClient.GetAsync($"/api/UserTrack/{founderId}")).StatusCode);
         await ReadAsync(await client.GetAsync($"/api/Deposit/Balance/{driverId}"));
+        await ReadAsync(await client.GetAsync($"/api/UserTrack/{driverId}"));
     }
 }
