@@ -127,6 +127,36 @@ public class InternalNewsPublishTests(PostgresDatabase database)
     }
 
     [Fact]
+    public async Task A_staff_only_post_takes_a_company_staff_receiver_and_refuses_a_franchise_one()
+    {
+        await using var context = database.CreateContext();
+        var (_, publisher, reader, _) = await SeedAsync(context);
+        var postOffice = new Agency { Name = "Bưu cục NQ " + reader.UserName, AgencyType = AgencyType.PostOffice };
+        context.Add(postOffice);
+        await context.SaveChangesAsync();
+        var agencyStaff = new User
+        {
+            UserName = "nq." + reader.UserName, NormalizedUserName = ("nq." + reader.UserName).ToUpperInvariant(),
+            FullName = "Võ Hoa", UserType = UserType.AgencyUser, AgencyId = postOffice.Id
+        };
+        context.Add(agencyStaff);
+        await context.SaveChangesAsync();
+        var services = Build(context);
+        var actor = new InternalNewsActor(publisher.Id, publisher.UserName!);
+        InternalNewsPostModel To(User receiver) => new()
+        {
+            Title = "Họp giao ban", Kind = InternalNewsKind.Notice, AudienceScope = InternalNewsAudienceScope.StaffOnly,
+            Audiences = [new InternalNewsAudienceModel { Kind = InternalNewsAudienceKind.User, TargetId = receiver.Id }],
+        };
+
+        var taken = await services.Admin.CreateOrUpdateAsync(To(reader), actor);
+        Assert.True(taken.Result == Lada.Framework.DTO.Result.Success, taken.Message);
+        var refused = await services.Admin.CreateOrUpdateAsync(To(agencyStaff), actor);
+        Assert.Equal(Lada.Framework.DTO.Result.Invalid, refused.Result);
+        Assert.Contains("Võ Hoa", refused.Message);
+    }
+
+    [Fact]
     public async Task Publishing_a_draft_changed_since_the_screen_opened_is_refused()
     {
         await using var context = database.CreateContext();

@@ -49,10 +49,12 @@ namespace Soldevel.BackEnd.Infrastructures.Services.InternalNews
                                         .Where(u => userIds.Contains(u.Id))
                                         .Select(u => new { u.Id, u.UserType, u.AgencyId, u.FullName, u.UserName })
                                         .ToListAsync();
-                // Only accounts of UserType.User get a display name; other user types and ids not
+                // Only internal accounts (staff and agency staff) whose viewer is not a Lada one,
+                // so who never read a staff-only post, get a display name; other users and ids not
                 // found in the database are left out of the map, so callers must handle a missing
                 // key.
-                foreach (var u in users.Where(u => u.UserType == UserType.User))
+                foreach (var u in users.Where(u => u.UserType is UserType.InternalUser or UserType.AgencyUser
+                             && !InternalNewsVisibilityResolver.CreateViewer(u.Id, false, u.UserType, null, u.AgencyId, tree).IsLada))
                 {
                     // A blank or whitespace-only full name falls back to the login name, and a
                     // null login name falls back to a numbered placeholder, e.g. id 42 gives
