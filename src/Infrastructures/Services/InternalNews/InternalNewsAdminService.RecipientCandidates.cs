@@ -39,7 +39,8 @@ public partial class InternalNewsAdminService
                 u.FullName,
                 u.UserName,
                 u.AgencyId,
-                u.UserType
+                u.UserType,
+                u.PermissionId
             })
             .ToListAsync();
         // Name matching runs in memory over the users already loaded.
@@ -65,7 +66,7 @@ public partial class InternalNewsAdminService
         var visibleAgencyIds = tree.GetVisibleAgencyIds(actor.AgencyId, IncludeDescendants(actor)).ToHashSet();
 
         return users
-            .Where(u => allowedPermissionIds.Contains(u.UserType.ToInt()))
+            .Where(u => allowedPermissionIds.Contains(u.PermissionId.ToInt()))
             .Where(u => matchedUserIds.Contains(u.Id))
             .Where(u => visibleAgencyIds.Contains(u.AgencyId ?? 0))
             .OrderBy(u => u.FullName)
