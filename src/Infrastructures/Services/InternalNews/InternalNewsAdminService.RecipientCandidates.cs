@@ -82,7 +82,7 @@ public partial class InternalNewsAdminService
                 u.UserType switch
                 {
                     UserType.MasterUser => UserType.MasterUser.GetDescription(),
-                    UserType.Operator => permissionNames.GetValueOrDefault(u.UserType.ToInt(), UserType.Operator.GetDescription()),
+                    UserType.Operator => permissionNames.GetValueOrDefault(u.PermissionId.ToInt(), UserType.Operator.GetDescription()),
                     _ => null
                 }))
             .ToList();
