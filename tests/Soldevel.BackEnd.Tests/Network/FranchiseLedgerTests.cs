@@ -152,4 +152,26 @@ public class FranchiseLedgerTests(PostgresDatabase database)
         Assert.Equal(lines.Single(e => e.Amount < 0).Id, reversal.ReversalOfEntryId);
         Assert.Null((await check.Set<OrderOps>().SingleAsync(o => o.Id == orderId)).AgencyDeliveryAssignedId);
     }
+
+    /// <summary>
+    /// An office confirming it received the order is no delivery failure; the driver's failed
+    /// delivery track is one, after the order has moved on.
+    /// </summary>
+    [Fact]
+    public async Task Only_a_failed_delivery_track_marks_the_order_as_having_failed()
+    {
+        using var context = database.CreateContext();
+        var (_, delivery, orderId) = await SeedAsync(context, delivered: false);
+        var store = new FranchiseLedgerStore(new DbContextOptionsBuilder<LadaDbContext>().UseNpgsql(database.ConnectionString).Options);
+        OrderTrack Track(TrackActionType type, string name) =>
+            new() { Id = Guid.NewGuid(), OrderId = orderId, Name = name, TrackActionType = type, AgencyId = delivery };
+
+        context.Add(Track(TrackActionType.ConfirmAgencyReceivedSuccessful, "Bưu cục xác nhận đã nhận hàng"));
+        await context.SaveChangesAsync();
+        Assert.False((await store.LoadOrderAsync(orderId))!.HadDeliveryFail);
+
+        context.Add(Track((TrackActionType)OrderActionType.DeliveredFail, "Giao hàng thất bại: khách hẹn lại"));
+        await context.SaveChangesAsync();
+        Assert.True((await store.LoadOrderAsync(orderId))!.HadDeliveryFail);
+    }
 }

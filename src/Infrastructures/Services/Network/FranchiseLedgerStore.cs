@@ -95,9 +95,9 @@ public class FranchiseLedgerStore : IFranchiseLedgerStore
         var hadFail = ops.Status == OrderStatus.DeliveryFailed
             || await db.Set<Lada.Framework.Data.Domains.Orders.OrderTrack>().AsNoTracking()
             .AnyAsync(t => t.OrderId == orderId && !t.IsDeleted
-                && (t.TrackActionType == TrackActionType.ConfirmAgencyReceivedSuccessful
-                    || (t.TrackActionType == TrackActionType.FromCRMVuaLong
-                        && t.Name.StartsWith(DeliveryFailTrackPrefix))));
+                && (t.TrackActionType == (TrackActionType)OrderActionType.DeliveredFail
+                    || t.TrackActionType == TrackActionType.FromCRMVuaLong)
+                && t.Name.StartsWith(DeliveryFailTrackPrefix));
 
         // SourceWardId and DestWardId become 0 when the address is missing, and
         // ResolveRouteIdAsync returns null for 0. ChargeWeightGram is the sum of package
