@@ -425,6 +425,30 @@ public class NetworkEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal((1, 70_000m), ((int)found["TotalRecord"]!, (decimal)found["PostedTotalInFilter"]!));
     }
 
+    /// <summary>A return-fee debt marked as collected outside the system names the manager who closed it.</summary>
+    [Fact]
+    public async Task Return_fee_debt_settled_outside_is_closed_by_the_acting_user()
+    {
+        var userName = "f" + Tag();
+        var founder = (await HostedFounder.LogInAsync(host, userName)).Client;
+        var agencyId = await AgencyAsync(AgencyType.Franchise);
+        var wallet = await PostAsync(founder, "/api/FranchiseWallet/wallets/enable", new { AgencyId = agencyId });
+        var entry = new FranchiseWalletEntry
+        {
+            WalletId = (int)wallet["Data"]!["WalletId"]!, AgencyId = agencyId, OrderId = 900_000 + agencyId, OrderCode = "DH" + Tag(),
+            EntryType = WalletEntryType.ReturnFeeDebt, Amount = 15_000m, EventAt = DateTimeOffset.Now, UpdatedByUserName = "he.thong",
+        };
+        using (var scope = host.Services.CreateScope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
+            context.Add(entry);
+            await context.SaveChangesAsync();
+        }
+
+        var settled = await PostAsync(founder, $"/api/FranchiseWallet/return-fee-debts/{entry.Id}/settle-outside", new { Reason = "Đã chuyển khoản ngoài hệ thống, có chứng từ" });
+        Assert.Equal(("Đã thu", userName), ((string?)settled["Data"]!["StatusName"], (string?)settled["Data"]!["ClosedByUserName"]));
+    }
+
     [Fact]
     public async Task Internal_price_suggests_the_configured_code_pattern()
     {

@@ -35,7 +35,9 @@ public partial class FranchiseReturnFeeDebtService
                 .SetProperty(e => e.DebtClosedAt, now)
                 .SetProperty(e => e.DebtResolution,
                     FranchiseReturnFeeDebtResolution.SettledOutside.ToString())
-                .SetProperty(e => e.Reason, reason));
+                .SetProperty(e => e.Reason, reason)
+                .SetProperty(e => e.UpdatedBy, actor.UserId)
+                .SetProperty(e => e.UpdatedByUserName, actor.UserName));
         if (updated == 0)
             return InternalPriceResult<FranchiseReturnFeeDebtItem>.Conflict(
                 "Khoản nợ này đã được thu hoặc đang do một phiên đối soát giữ. Tải lại để xem trạng thái mới.");
