@@ -224,6 +224,27 @@ public class OpsPartTests(ProgramHost host) : IClassFixture<ProgramHost>, IClass
         Assert.Equal(("boss2007", 2), ((string?)read["CreatedByUserName"], (int)read["Status"]!));
     }
 
+    /// <summary>
+    /// The dashboard shows the odometer of the truck in hand: not the shift on the truck driven
+    /// before, but the reading of its take-over, then that of a shift begun on it.
+    /// </summary>
+    [Fact]
+    public async Task The_dashboard_reads_the_odometer_of_the_truck_in_hand()
+    {
+        var world = await OrderWorld.CreateAsync(host, "2055");
+        var (first, second) = (await TruckAsync(world, "29C-20551"), await TruckAsync(world, "29C-20552"));
+        await world.PostForm("/api/DriverTruck/CheckInTruck", new() { ["TruckId"] = first.ToString(), ["CurrentOdo"] = "10000" });
+        await world.PostForm("/api/DriverProfile/Attendance", new() { ["Odo"] = "10010" });
+        await world.PostForm("/api/DriverProfile/Attendance", new() { ["Odo"] = "10200" });
+        await world.PostForm("/api/DriverTruck/CheckOutTruck", new() { ["TruckId"] = first.ToString(), ["CurrentOdo"] = "10210" });
+        var taken = await world.PostForm("/api/DriverTruck/CheckInTruck", new() { ["TruckId"] = second.ToString(), ["CurrentOdo"] = "50000" });
+        Assert.True((int)taken["Result"]! == 1, taken.ToString());
+        Assert.Equal(50_000, (int)(await world.Get("/api/DriverDashboard/GetDashboard"))["CurrentTruckLatestOdo"]!);
+
+        await world.PostForm("/api/DriverProfile/Attendance", new() { ["Odo"] = "50020" });
+        Assert.Equal(50_020, (int)(await world.Get("/api/DriverDashboard/GetDashboard"))["CurrentTruckLatestOdo"]!);
+    }
+
     private static async Task<int> TruckAsync(OrderWorld world, string plate)
     {
         var created = await world.PostForm("/api/Truck/CreateOrUpdate", new()

@@ -128,17 +128,20 @@ public class DriverAppService : IDriverAppService
             var odoFromAttendance = todayAttendance?.CheckOutOdo ?? todayAttendance?.CheckInOdo;
 
             // 再檢查車輛動態表
-            var odoFromActivity = await _truckActivityRepository
+            var latestActivity = await _truckActivityRepository
                 .Query()
                 .Where(ta => ta.TruckId == truckId && ta.CurrentOdo != null)
                 .OrderByDescending(ta => ta.CreatedTime)
-                .Select(ta => ta.CurrentOdo)
+                .Select(ta => new { ta.CurrentOdo, ta.CreatedTime })
                 .FirstOrDefaultAsync();
 
-            // Attendance readings take priority; the truck activity value is used only when the
-            // user's latest attendance has no odometer, so a reading from another truck the user
-            // drove can still be returned.
-            return odoFromAttendance ?? odoFromActivity;
+            // The attendance reading counts only when it is newer than this truck's latest activity
+            // reading: taking the truck over records one, so an older attendance may belong to
+            // another truck the user drove, or predate newer readings of this truck.
+            var attendanceTime = todayAttendance?.CheckOutTime ?? todayAttendance?.CheckInTime;
+            return latestActivity == null || attendanceTime > latestActivity.CreatedTime
+                ? odoFromAttendance
+                : latestActivity.CurrentOdo;
         }
         catch (System.Exception)
         {
