@@ -289,6 +289,30 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
             Assert.Equal(1_500_000m, (await scope.ServiceProvider.GetRequiredService<LadaDbContext>().Set<Expense>().SingleAsync(e => e.DepositUserId == driverId)).Amount);
         var tracked = Row((await ReadAsync(await client.PostAsJsonAsync("/api/DepositTracking/Search", Search(new { }))))["Items"]!, "UserId", driverId);
         Assert.Equal(5_000_000m, (decimal)tracked["DepositLimit"]!);
+
+        // A driver who has paid nothing but has a deposit awaiting approval is partly paid, in his
+        // row and in the status filters alike.
+        int pendingId, depositCategoryId;
+        using (var scope = host.Services.CreateScope())
+        {
+            var pending = new User { UserName = "driver.pending", FullName = "Tài xế Chờ", Email = "driver.pending@example.com", PhoneNumber = "0900000096", UserType = UserType.Employee, CreatedTime = DateTimeOffset.Now };
+            Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<User>>().CreateAsync(pending, "Driver-Test-9x")).Succeeded);
+            var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
+            await permissions.AssignPermissionToUserAsync(pending.Id, (await permissions.GetAllPermissionsAsync()).First(p => p.Name == "Driver Permission").Id);
+            pendingId = pending.Id;
+            var context = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
+            var depositCategory = new IncomeCategory { Name = "Nộp cọc", ApprovedBy = userId };
+            context.Add(depositCategory);
+            await context.SaveChangesAsync();
+            depositCategoryId = depositCategory.Id;
+        }
+        await ReadAsync(await client.PostAsJsonAsync("/api/AppConfig/CreateOrUpdate", new { Key = "Income.DriverDepositCategoryId", Value = depositCategoryId.ToString(), Description = "Cọc" }));
+        await ReadAsync(await client.PostAsync("/api/Income/SubmitDeposit", new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["UserId"] = pendingId.ToString(), ["Amount"] = "1000000", ["TransferDate"] = "2026-12-01", ["Note"] = "Nộp cọc" })));
+        var unpaid = (await ReadAsync(await client.PostAsJsonAsync("/api/DepositTracking/Search", Search(new Dictionary<string, object> { ["Status"] = "ChuaNop" }))))["Items"]!;
+        Assert.DoesNotContain(unpaid, i => (int)i["UserId"]! == pendingId);
+        var partial = (await ReadAsync(await client.PostAsJsonAsync("/api/DepositTracking/Search", Search(new Dictionary<string, object> { ["Status"] = "Thieu" }))))["Items"]!;
+        Assert.Equal(("Thiếu", 1_000_000m), ((string?)Row(partial, "UserId", pendingId)["Status"], (decimal)Row(partial, "UserId", pendingId)["DepositPending"]!));
     }
 
     [Fact]

@@ -85,21 +85,29 @@ public class DepositTrackingService : IDepositTrackingService
 
             // SummaryType filter: users that match specific status buckets
             string filterType = ((string)searchObj.Status)?.Trim();
-            // The list filter and the summary must agree: a driver with pending deposit income but
-            // nothing paid is shown as "Thiếu" after paging, yet the "ChuaNop" filter still
-            // returns them and "Thieu" excludes them, because pending income is not part of this
-            // query.
+            // The list filter, the row status and the summary agree: a driver with pending deposit
+            // income but nothing paid is shown as "Thiếu", so "Thieu" returns them and "ChuaNop"
+            // does not.
+            int depositCatId = await GetDriverDepositCategoryIdAsync();
+            var pendingDepositUserIds = _incomeRepo.Query()
+                .Where(e => e.Status == IncomeStatus.Pending &&
+                            e.IncomeCategoryId == depositCatId &&
+                            e.DepositUserId != null)
+                .Select(e => e.DepositUserId!.Value);
             if (filterType == "Du")
                 query = query.Where(x => x.UserPreference != null &&
                                         x.UserPreference.ResponsibilityDepositLimit > 0 &&
                                         x.UserPreference.ResponsibilityDepositPaid >= x.UserPreference.ResponsibilityDepositLimit);
             else if (filterType == "ChuaNop")
-                query = query.Where(x => x.UserPreference == null ||
-                                        x.UserPreference.ResponsibilityDepositPaid <= 0);
+                query = query.Where(x => (x.UserPreference == null ||
+                                         x.UserPreference.ResponsibilityDepositPaid <= 0) &&
+                                        !pendingDepositUserIds.Contains(x.Id));
             else if (filterType == "Thieu")
-                query = query.Where(x => x.UserPreference != null &&
-                                        x.UserPreference.ResponsibilityDepositPaid > 0 &&
-                                        (x.UserPreference.ResponsibilityDepositLimit <= 0 ||
+                query = query.Where(x => ((x.UserPreference != null &&
+                                          x.UserPreference.ResponsibilityDepositPaid > 0) ||
+                                         pendingDepositUserIds.Contains(x.Id)) &&
+                                        (x.UserPreference == null ||
+                                         x.UserPreference.ResponsibilityDepositLimit <= 0 ||
                                          x.UserPreference.ResponsibilityDepositPaid < x.UserPreference.ResponsibilityDepositLimit));
         }
 
