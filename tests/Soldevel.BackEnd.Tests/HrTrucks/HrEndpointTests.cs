@@ -313,6 +313,18 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.DoesNotContain(unpaid, i => (int)i["UserId"]! == pendingId);
         var partial = (await ReadAsync(await client.PostAsJsonAsync("/api/DepositTracking/Search", Search(new Dictionary<string, object> { ["Status"] = "Thieu" }))))["Items"]!;
         Assert.Equal(("Thiếu", 1_000_000m), ((string?)Row(partial, "UserId", pendingId)["Status"], (decimal)Row(partial, "UserId", pendingId)["DepositPending"]!));
+
+        // An HR clerk of no agency has no agency in scope, so no driver in his list or summary.
+        using (var scope = host.Services.CreateScope())
+        {
+            var clerk = new User { UserName = "hr.noagency", FullName = "Nhân sự", Email = "hr.noagency@example.com", PhoneNumber = "0900000095", UserType = UserType.Employee, CreatedTime = DateTimeOffset.Now };
+            Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<User>>().CreateAsync(clerk, "Clerk-Test-9x")).Succeeded);
+            var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
+            await permissions.AssignPermissionToUserAsync(clerk.Id, (await permissions.GetAllPermissionsAsync()).First(p => p.Name == "HR Permission").Id);
+        }
+        var clerkClient = await SignInAsync(host, "hr.noagency", "Clerk-Test-9x");
+        Assert.Empty((await ReadAsync(await clerkClient.PostAsJsonAsync("/api/DepositTracking/Search", Search(new { }))))["Items"]!);
+        Assert.Equal(0, (int)(await ReadAsync(await clerkClient.GetAsync("/api/DepositTracking/Summary")))["TotalCount"]!);
     }
 
     [Fact]

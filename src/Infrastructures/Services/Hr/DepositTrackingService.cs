@@ -34,8 +34,8 @@ public class DepositTrackingService : IDepositTrackingService
     }
 
     /// <summary>
-    /// Drivers are employees whose permission includes a role named DriverRoleName. An empty or
-    /// null agencyIds list applies no agency restriction at all.
+    /// Drivers are employees whose permission includes a role named DriverRoleName. A null
+    /// agencyIds list applies no agency restriction at all; an empty one leaves no driver in scope.
     /// </summary>
     private IQueryable<User> BuildDriverQuery(List<int> agencyIds)
     {
@@ -46,7 +46,7 @@ public class DepositTrackingService : IDepositTrackingService
                         u.Permission != null &&
                         u.Permission.PermissionRoles.Any(pr => pr.Role.Name == DriverRoleName));
 
-        if (agencyIds != null && agencyIds.Any())
+        if (agencyIds != null)
             query = query.Where(u => u.AgencyId.HasValue && agencyIds.Contains(u.AgencyId.Value));
 
         return query;
