@@ -12,8 +12,8 @@ using Microsoft.AspNetCore.RateLimiting;
 namespace Soldevel.BackEnd.Controllers.DriverApp
 {
     /// <summary>
-    /// Every action requires an authenticated caller except Login, which overrides the class-level
-    /// Authorize with AllowAnonymous.
+    /// Every action requires an authenticated caller except Login and RefreshToken, which override
+    /// the class-level Authorize with AllowAnonymous.
     /// </summary>
     [Route("api/[controller]")]
     [ApiController]
@@ -75,10 +75,11 @@ namespace Soldevel.BackEnd.Controllers.DriverApp
         }
 
         /// <summary>
-        /// This action still carries the class-level Authorize, so a refresh call must present an
-        /// accepted access token alongside the refresh token.
+        /// AllowAnonymous: the refresh token and its DeviceId identify the caller, so a driver can
+        /// renew after the access token has expired.
         /// </summary>
         [HttpPost("RefreshToken")]
+        [AllowAnonymous]
         public async Task<IActionResult> RefreshToken([FromBody] RefreshTokenModel model)
         {
             try

@@ -17,8 +17,8 @@ using Microsoft.Extensions.Configuration;
 namespace Soldevel.BackEnd.Controllers.Identity
 {
     /// <summary>
-    /// The class-level Authorize applies to every action here, so only Login, marked
-    /// AllowAnonymous, can be called without a token.
+    /// The class-level Authorize applies to every action here, so only Login and RefreshToken,
+    /// marked AllowAnonymous, can be called without a token.
     /// </summary>
     [Route("api/[controller]")]
     [ApiController]
@@ -63,9 +63,10 @@ namespace Soldevel.BackEnd.Controllers.Identity
         }
 
         /// <summary>
-        /// There is no AllowAnonymous here, so refreshing needs a request that the class-level
-        /// Authorize accepts.
+        /// AllowAnonymous: the refresh token and its DeviceId identify the caller, so a client can
+        /// renew after its access token has expired.
         /// </summary>
+        [AllowAnonymous]
         [HttpPost("RefreshToken")]
         public async Task<IActionResult> RefreshToken([FromBody] RefreshTokenModel model)
         {

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Lada.Framework.Data.Domains.Identity;
+using Lada.Framework.Data.Mappings.DbContexts;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Identity;
@@ -9,6 +10,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Lada.Framework.DTO.SmartTable;
 using Newtonsoft.Json.Linq;
@@ -95,6 +97,23 @@ public class ProgramStartTests : IClassFixture<ProgramHost>
         await FounderBootstrap.CreateFounderAsync(_host.Services, "founder2", "founder2@example.com", "0900000002", Password);
         var login = JObject.Parse(await (await LoginAsync(_host.CreateClient(), "founder2", "Wrong-Password-1")).Content.ReadAsStringAsync());
         Assert.True(string.IsNullOrEmpty((string?)login["Token"]));
+    }
+
+    /// <summary>The refresh token outlives the access token and is taken without one, so a client renews after its access token has expired.</summary>
+    [Fact]
+    public async Task A_client_renews_with_the_refresh_token_alone()
+    {
+        await FounderBootstrap.CreateFounderAsync(_host.Services, "founder4", "founder4@example.com", "0900000004", Password);
+        var login = JObject.Parse(await (await LoginAsync(_host.CreateClient(), "founder4", Password)).Content.ReadAsStringAsync());
+        using (var scope = _host.Services.CreateScope())
+        {
+            var stored = await scope.ServiceProvider.GetRequiredService<LadaDbContext>().Set<RefreshToken>().SingleAsync(t => t.Token == (string)login["RefreshToken"]!);
+            Assert.True(stored.ExpiryDate > ((DateTimeOffset)login["ExpiredTime"]!).AddHours(1), $"{stored.ExpiryDate} {login["ExpiredTime"]}");
+        }
+
+        var renewed = await HostedFounder.ReadAsync(await _host.CreateClient().PostAsJsonAsync("/api/Account/RefreshToken", new { RefreshToken = (string?)login["RefreshToken"], DeviceId = "test" }));
+        Assert.False(string.IsNullOrEmpty((string?)renewed["Token"]), renewed.ToString());
+        Assert.NotEqual((string?)login["RefreshToken"], (string?)renewed["RefreshToken"]);
     }
 
     /// <summary>The start adds the notification categories, so an announcement sent under one reaches its user.</summary>

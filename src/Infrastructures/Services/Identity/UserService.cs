@@ -316,6 +316,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Identity
             await _userManager.ResetAccessFailedCountAsync(user);
             result = await GenerateLoginResult(user);
             var refreshToken = GenerateRefreshToken();
+            // The refresh token lives RefreshTokenDays, longer than the access token, so a client
+            // can still renew after the access token has expired.
+            var refreshExpiry = DateTimeHelper.CurrentTime().AddDays(_configuration.GetSection("JwtSettings").Get<JwtSettings>().RefreshTokenDays);
             // There is one refresh-token row per user and device. Signing in again on the same
             // DeviceId replaces that device's token, which invalidates the earlier one, while
             // other devices keep theirs.
@@ -328,7 +331,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Identity
                     Token = refreshToken,
                     DeviceId = model.DeviceId,
                     DeviceInfo = model.DeviceInfo,
-                    ExpiryDate = result.ExpiredTime,
+                    ExpiryDate = refreshExpiry,
                     UserId = user.Id,
                     CreatedBy = user.Id,
                     UpdatedBy = user.Id,
@@ -342,7 +345,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Identity
             else
             {
                 tokenClient.Token = refreshToken;
-                tokenClient.ExpiryDate = result.ExpiredTime;
+                tokenClient.ExpiryDate = refreshExpiry;
                 tokenClient.UpdatedTime = DateTimeHelper.CurrentTime();
                 await _refreshTokenRepository.UpdateAsync(tokenClient);
             }
@@ -383,7 +386,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Identity
             // Rotation overwrites the stored token, so each refresh token works only once.
             // Presenting an old token after a refresh no longer finds a row.
             storedToken.Token = newRefreshToken;
-            storedToken.ExpiryDate = result.ExpiredTime;
+            storedToken.ExpiryDate = DateTimeHelper.CurrentTime().AddDays(_configuration.GetSection("JwtSettings").Get<JwtSettings>().RefreshTokenDays);
             storedToken.UpdatedTime = DateTimeHelper.CurrentTime();
             await _refreshTokenRepository.UpdateAsync(storedToken);
             result.RefreshToken = newRefreshToken;
