@@ -128,6 +128,37 @@ public class FounderAccessTests : IClassFixture<ProgramHost>
         Assert.Equal(["Agency.View", "Founder"], held.Order());
     }
 
+    /// <summary>Users of the old Co-Founder and Coordinator roles are moved onto the groups the role mapping names.</summary>
+    [Fact]
+    public async Task Old_Co_Founder_and_Coordinator_users_get_their_groups()
+    {
+        await FounderBootstrap.CreateFounderAsync(_host.Services, "boss5", "boss5@example.com", "0900000017", Password);
+        var oldRoles = new[] { "Co-Founder", "Coordinator" };
+        using (var scope = _host.Services.CreateScope())
+        {
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<User>>();
+            var roles = scope.ServiceProvider.GetRequiredService<RoleManager<Role>>();
+            for (var i = 0; i < oldRoles.Length; i++)
+            {
+                await roles.CreateAsync(new Role { Name = oldRoles[i] });
+                var user = new User { UserName = $"old{i}", Email = $"old{i}@example.com", PhoneNumber = $"090000002{i}", CreatedTime = DateTimeOffset.Now };
+                Assert.True((await users.CreateAsync(user, Password)).Succeeded);
+                await users.AddToRoleAsync(user, oldRoles[i]);
+            }
+            await scope.ServiceProvider.GetRequiredService<IRoleMigrationService>().MigrateUsersToPermissionGroupsAsync();
+        }
+
+        using (var scope = _host.Services.CreateScope())
+        {
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<User>>();
+            var groups = (await scope.ServiceProvider.GetRequiredService<IPermissionService>().GetAllPermissionsAsync()).ToDictionary(p => p.Id, p => p.Name);
+            var held = new List<string?>();
+            for (var i = 0; i < oldRoles.Length; i++)
+                held.Add((await users.FindByNameAsync($"old{i}"))!.PermissionId is int id ? groups[id] : null);
+            Assert.Equal(["Co-Founder Permission", "Coordinator Permission"], held);
+        }
+    }
+
     [Fact]
     public async Task A_locked_user_is_unlocked_and_the_API_notes_are_listed()
     {

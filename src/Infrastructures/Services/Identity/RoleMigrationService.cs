@@ -268,13 +268,21 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Identity
                 "GoodsCategoryConfig.Search", "GoodsCategoryConfig.GetById", "GoodsCategoryConfig.CreateOrUpdate", "GoodsCategoryConfig.Delete"
             };
             // Admin is not given Order.Delete, Payroll, Attendance, Ads, Widget or Deploy rights.
-            // Only Founder holds those through its full list.
+            // Only Founder holds all of those, through its full list.
             var adminRoleIds = await GetRoleIdsByNamesAsync(adminRoles);
             var adminPermission = await _permissionService.CreatePermissionAsync(
                 "Admin Permission",
                 "Quyền quản trị - quản lý hệ thống và người dùng",
                 adminRoleIds);
             createdPermissions.Add(adminPermission.Name);
+
+            // Co-Founder Permission Group - the Admin rights, as the role checks treat Co-Founder
+            // like Admin
+            var coFounderPermission = await _permissionService.CreatePermissionAsync(
+                "Co-Founder Permission",
+                "Quyền đồng sáng lập - quản lý hệ thống và người dùng",
+                adminRoleIds);
+            createdPermissions.Add(coFounderPermission.Name);
 
             // HR Permission Group
             var hrRoles = new List<string>
@@ -368,6 +376,18 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Identity
                 marketingRoleIds);
             createdPermissions.Add(marketingPermission.Name);
 
+            // Coordinator Permission Group
+            var coordinatorRoles = new List<string>
+            {
+                "Deploy.View", "Deploy.Manage", "Order.View", "Order.Search"
+            };
+            var coordinatorRoleIds = await GetRoleIdsByNamesAsync(coordinatorRoles);
+            var coordinatorPermission = await _permissionService.CreatePermissionAsync(
+                "Coordinator Permission",
+                "Quyền điều phối - triển khai và theo dõi đơn hàng",
+                coordinatorRoleIds);
+            createdPermissions.Add(coordinatorPermission.Name);
+
             return createdPermissions;
         }
 
@@ -409,9 +429,6 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Identity
                 var permissions = await _permissionService.GetAllPermissionsAsync();
                 var permission = permissions.FirstOrDefault(p => p.Name == permissionName);
 
-                // The mapping includes "Co-Founder" and "Coordinator", but
-                // CreateDefaultPermissionGroupsAsync never creates those two groups. Users in
-                // those old roles are skipped unless such groups already exist.
                 if (permission != null)
                 {
                     foreach (var user in usersInOldRole)
@@ -474,7 +491,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Identity
                 result.CreatedPermissions = await CreateDefaultPermissionGroupsAsync();
                 result.MigratedUsers = await MigrateUsersToPermissionGroupsAsync();
                 result.Success = true;
-                // Sample message: "Created 0 roles, 7 permissions, migrated 0 users" on a rerun
+                // Sample message: "Created 0 roles, 9 permissions, migrated 0 users" on a rerun
                 // where every role already existed.
                 result.Message = $"Migration completed successfully. Created {result.CreatedRoles.Count} roles, {result.CreatedPermissions.Count} permissions, migrated {result.MigratedUsers} users.";
             }
