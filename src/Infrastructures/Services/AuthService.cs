@@ -5,10 +5,12 @@ namespace Soldevel.BackEnd.Infrastructures.Services
     public class AuthService
     {
         private readonly HttpClient _httpClient;
+        private readonly IConfiguration _configuration;
 
-        public AuthService(HttpClient httpClient)
+        public AuthService(HttpClient httpClient, IConfiguration configuration)
         {
             _httpClient = httpClient;
+            _configuration = configuration;
         }
 
         public async Task<TokenResponse> LoginAsync(string username, string password)
@@ -24,7 +26,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services
             {
                 Address = disco.TokenEndpoint,
                 ClientId = "AppClients",
-                ClientSecret = "YOUR_CLIENT_SECRET",
+                ClientSecret = _configuration["IdentityServer:ClientSecret"],
                 Scope = "BackEnd",
                 UserName = username,
                 Password = password
