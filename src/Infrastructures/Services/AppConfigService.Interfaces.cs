@@ -40,7 +40,7 @@ namespace Soldevel.BackEnd.Infrastructures.Services
     public interface IAppConfigService : Lada.Framework.Infrastructures.Services.IAppConfigService
     {
         /// <summary>
-        /// Lấy giá trị cấu hình bằng khóa, có lỗi nếu không tìm thấy.
+        /// Lấy giá trị cấu hình bằng khóa, null nếu không tìm thấy.
         /// </summary>
         Task<string> GetConfigValueAsync(string key);
 
