@@ -69,6 +69,32 @@ public class ReportRoutineTests : IClassFixture<ProgramHost>
         Assert.Equal(100_000m, Convert.ToDecimal(sheet.Cells[row, 12].Value));
     }
 
+    /// <summary>A reader who is no Founder and manages a region agency sees that agency's own orders.</summary>
+    [Fact]
+    public async Task A_region_agencys_manager_sees_its_orders_in_the_revenue_by_agency()
+    {
+        var (_, founderId) = await LoginAsync("rev9", "0900000109");
+        var reader = new User { UserName = "region-rev9", Email = "region-rev9@example.com", PhoneNumber = "0900000119" };
+        using (var scope = _host.Services.CreateScope())
+        {
+            var roles = scope.ServiceProvider.GetRequiredService<RoleManager<Role>>();
+            if (await roles.FindByNameAsync("RevenueReport.OrderRevenueByAgency") == null)
+                await roles.CreateAsync(new Role { Name = "RevenueReport.OrderRevenueByAgency" });
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<User>>();
+            Assert.True((await users.CreateAsync(reader, Password)).Succeeded);
+            await users.AddToRoleAsync(reader, "RevenueReport.OrderRevenueByAgency");
+        }
+        var region = await AddAsync(new Agency { Code = "KV-DS9", Name = "Khu vực Doanh số", AgencyType = AgencyType.RegionalAgency, ManagerId = reader.Id });
+        var customer = await AddAsync(new Customer { FullName = "Khách Khu Vực", ManagerId = founderId });
+        var now = DateTimeOffset.Now;
+        await AddAsync(NewOrder("DS9-NEW", customer.Id, founderId, region.Id, OrderStatus.New, 30_000, now));
+        var client = await HostedFounder.SignInAsync(_host, "region-rev9", Password);
+
+        var row = Assert.Single((await PostAsync(client, "/api/RevenueReport/OrderRevenueByAgency",
+            new { FromDate = now.AddDays(-1).ToString("yyyy-MM-dd"), ToDate = now.AddDays(1).ToString("yyyy-MM-dd") }))["Items"]!);
+        Assert.Equal((region.Id, 1), ((int)row["AgencyId"]!, (int)row["TotalCount"]!));
+    }
+
     [Fact]
     public async Task Sale_revenue_reports_count_the_sales_orders_by_state_and_payment()
     {

@@ -120,9 +120,9 @@ public static class OrderRevenueDimensionScope
         }
 
         var regions = facts.RegionAgencyIds ?? Array.Empty<int>();
-        // Region agencies are removed for both restricted and unrestricted viewers. Example:
-        // managed [4,7], regions [7] gives [4].
-        return OrderRevenueIdScope.Of(raw.Where(id => !regions.Contains(id)));
+        // Region agencies are removed for unrestricted viewers only; a restricted viewer keeps every
+        // managed agency. Example: regions [7] turn all [4,7] into [4], managed [4,7] stay [4,7].
+        return OrderRevenueIdScope.Of(facts.Unrestricted ? raw.Where(id => !regions.Contains(id)) : raw);
     }
 
     /// <summary>Bộ lọc AgencyId chỉ được trỏ vào codomain sẵn có; có thì thu nhỏ, không có thì trả rỗng.</summary>
