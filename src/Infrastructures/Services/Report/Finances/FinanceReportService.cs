@@ -82,9 +82,9 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Report.Finances
             }
             catch
             {
-                // Any exception, including a failed connection or a missing procedure, returns the
-                // same empty result as a query with no rows, so callers never see an error.
-                return new CustomerArResult();
+                // Any exception, including a failed connection or a missing procedure, goes on to the
+                // caller, so a failure is never shown as a report with no receivables.
+                throw;
             }
         }
     }
