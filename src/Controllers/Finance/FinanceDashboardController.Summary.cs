@@ -157,8 +157,8 @@ public partial class FinanceDashboardController : ControllerBase
         }
 
         var reconciliationFrom = now.AddMonths(-3);
-        // Slips are limited to status 4 within the last three months, again capped at one page of
-        // 500, newest completion first.
+        // Slips are limited to completed ones within the last three months, again capped at one
+        // page of 500, newest completion first.
         var reconciliationPayload = new SmartTableParam()
         {
             Pagination = new Lada.Framework.DTO.SmartTable.Pagination()
@@ -170,7 +170,7 @@ public partial class FinanceDashboardController : ControllerBase
             {
                 PredicateObject = JObject.FromObject(new
                 {
-                    Status = (int)Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlipStatus.Rejected,
+                    Status = (int)Lada.Framework.Data.Domains.Finance.CustomerReconciliationSlipStatus.Completed,
                     FromDate = reconciliationFrom,
                     ToDate = now
                 })

@@ -100,7 +100,8 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
 
     /// <summary>
     /// The overview and a customer's reconcilable orders feed a slip; the slip starts pending, so a
-    /// payout slip can be approved, and completed once the wallet its refusal left is funded.
+    /// payout slip can be approved, and completed once the wallet its refusal left is funded; the
+    /// dashboard then counts a completed slip.
     /// </summary>
     [Fact]
     public async Task Reconcilable_orders_feed_a_slip_that_is_approved()
@@ -147,6 +148,7 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
         await ReadAsync(await Post(client, "/api/CustomerReconciliationSlip/Complete", new { Id = slipId }));
         slip = await ReadAsync(await client.GetAsync($"/api/CustomerReconciliationSlip/GetById/{slipId}"));
         Assert.Equal((int)CustomerReconciliationSlipStatus.Completed, (int)slip["Slip"]!["Status"]!);
+        Assert.True((int)(await ReadAsync(await client.GetAsync("/api/FinanceDashboard/summary")))["completedSlipCount"]! > 0);
     }
 
     /// <summary>A collection slip approved with its proof image can then be completed, from its screen and by the call.</summary>
