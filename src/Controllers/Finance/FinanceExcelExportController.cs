@@ -309,7 +309,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         /// Download file Excel đã xuất
         /// </summary>
         [HttpGet("Download/{fileName}")]
-        [Authorize]
+        [Authorize(Roles = "Reconciliation.ExportExcel,TransferPaymentBill.ExportExcel,TransferPaymentBill.ExportCustomerTransferableOrdersExcel,CustomerReconciliationSlip.ExportExcel,Order.ExportExcel,Order.Export")]
         public async Task<IActionResult> DownloadFile(string fileName)
         {
             try
@@ -386,7 +386,7 @@ namespace Soldevel.BackEnd.Controllers.Finance
         /// Lấy danh sách file đã xuất gần đây
         /// </summary>
         [HttpGet("Files")]
-        [Authorize]
+        [Authorize(Roles = "Reconciliation.ExportExcel,TransferPaymentBill.ExportExcel,TransferPaymentBill.ExportCustomerTransferableOrdersExcel,CustomerReconciliationSlip.ExportExcel,Order.ExportExcel,Order.Export")]
         public ActionResult<List<object>> GetExportedFiles()
         {
             try

@@ -78,7 +78,7 @@ public class OrderPartTests(ProgramHost host) : IClassFixture<ProgramHost>, ICla
         await world.CreateOrderAsync("export-right");
         var byFilter = await world.Post("/api/OrderExport/export-with-filter", new { CustomerIds = new[] { world.CustomerId } });
         var driver = await HostedFounder.SignInAsync(host, world.DriverName, OrderWorld.Password);
-        foreach (var url in new[] { "/api/OrderExport/files", "/api/OrderExport/download/", "/api/ExportOrder/files", "/api/ExportOrder/download/" })
+        foreach (var url in new[] { "/api/OrderExport/files", "/api/OrderExport/download/", "/api/ExportOrder/files", "/api/ExportOrder/download/", "/api/FinanceExcelExport/Files", "/api/FinanceExcelExport/Download/" })
             Assert.Equal(HttpStatusCode.Forbidden, (await driver.GetAsync(url.EndsWith('/') ? url + (string)byFilter["FileName"]! : url)).StatusCode);
     }
 
