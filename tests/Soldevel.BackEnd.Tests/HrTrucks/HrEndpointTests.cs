@@ -26,6 +26,18 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     private static JToken Row(JToken items, string key, object value)
         => items.Single(i => i[key]!.ToString() == value.ToString());
 
+    /// <summary>An employee who signs in with the given password, put in the seeded group of that name.</summary>
+    private async Task<(int UserId, int GroupId)> EmployeeInGroupAsync(string userName, string phone, string password, string groupName, string? fullName = null)
+    {
+        using var scope = host.Services.CreateScope();
+        var user = new User { UserName = userName, FullName = fullName, Email = userName + "@example.com", PhoneNumber = phone, UserType = UserType.Employee, CreatedTime = DateTimeOffset.Now };
+        Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<User>>().CreateAsync(user, password)).Succeeded);
+        var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
+        var group = (await permissions.GetAllPermissionsAsync()).First(p => p.Name == groupName);
+        await permissions.AssignPermissionToUserAsync(user.Id, group.Id);
+        return (user.Id, group.Id);
+    }
+
     [Fact]
     public async Task A_completed_evaluation_sets_a_driver_salary_from_the_scale_its_score_falls_in()
     {
@@ -173,20 +185,12 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     public async Task A_driver_does_not_change_the_HR_permission_mapping()
     {
         var (client, _) = await LogInAsync(host, "hr.mapping.kept");
-        Permission driverGroup;
-        using (var scope = host.Services.CreateScope())
-        {
-            var driver = new User { UserName = "driver.mapping", Email = "driver.mapping@example.com", PhoneNumber = "0900000094", UserType = UserType.Employee, CreatedTime = DateTimeOffset.Now };
-            Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<User>>().CreateAsync(driver, "Driver-Test-9x")).Succeeded);
-            var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
-            driverGroup = (await permissions.GetAllPermissionsAsync()).First(p => p.Name == "Driver Permission");
-            await permissions.AssignPermissionToUserAsync(driver.Id, driverGroup.Id);
-        }
+        var (_, driverGroupId) = await EmployeeInGroupAsync("driver.mapping", "0900000094", "Driver-Test-9x", "Driver Permission");
         var driverClient = await SignInAsync(host, "driver.mapping", "Driver-Test-9x");
-        await ReadAsync(await client.PostAsJsonAsync("/api/hr/permission-mapping", new { Mappings = new[] { new { PermissionId = driverGroup.Id, EmployeeCategory = 1 } } }));
+        await ReadAsync(await client.PostAsJsonAsync("/api/hr/permission-mapping", new { Mappings = new[] { new { PermissionId = driverGroupId, EmployeeCategory = 1 } } }));
 
-        Assert.Equal(HttpStatusCode.Forbidden, (await driverClient.PostAsJsonAsync("/api/hr/permission-mapping", new { Mappings = new[] { new { PermissionId = driverGroup.Id, EmployeeCategory = 2 } } })).StatusCode);
-        Assert.Equal(1, (int)Row(await ReadAsync(await client.GetAsync("/api/hr/permission-mapping")), "PermissionId", driverGroup.Id)["EmployeeCategory"]!);
+        Assert.Equal(HttpStatusCode.Forbidden, (await driverClient.PostAsJsonAsync("/api/hr/permission-mapping", new { Mappings = new[] { new { PermissionId = driverGroupId, EmployeeCategory = 2 } } })).StatusCode);
+        Assert.Equal(1, (int)Row(await ReadAsync(await client.GetAsync("/api/hr/permission-mapping")), "PermissionId", driverGroupId)["EmployeeCategory"]!);
     }
 
     [Fact]
@@ -259,22 +263,15 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal(2m, (decimal)balance["PendingDays"]!);
         Assert.Equal(10m, (decimal)balance["RemainingDays"]!);
 
-        int driverId;
+        var (driverId, driverGroupId) = await EmployeeInGroupAsync("driver.deposit", "0900000099", "Driver-Test-9x", "Driver Permission", "Tài xế Cọc");
         using (var scope = host.Services.CreateScope())
         {
-            var driver = new User { UserName = "driver.deposit", FullName = "Tài xế Cọc", Email = "driver.deposit@example.com", PhoneNumber = "0900000099", UserType = UserType.Employee, CreatedTime = DateTimeOffset.Now };
-            Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<User>>().CreateAsync(driver, "Driver-Test-9x")).Succeeded);
-            var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
-            var group = (await permissions.GetAllPermissionsAsync()).First(p => p.Name == "Driver Permission");
-            await permissions.AssignPermissionToUserAsync(driver.Id, group.Id);
-            driverId = driver.Id;
-
             // The deposit screens take drivers as the users whose group holds a role named "Driver".
             var context = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
             var driverRole = new Role { Name = "Driver", NormalizedName = "DRIVER" };
             context.Add(driverRole);
             await context.SaveChangesAsync();
-            context.Add(new PermissionRole { PermissionId = group.Id, RoleId = driverRole.Id });
+            context.Add(new PermissionRole { PermissionId = driverGroupId, RoleId = driverRole.Id });
             var category = new ExpenseCategory { Code = "TU", Name = "Tạm ứng lương" };
             context.Add(category);
             await context.SaveChangesAsync();
@@ -292,14 +289,10 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
 
         // A driver who has paid nothing but has a deposit awaiting approval is partly paid, in his
         // row and in the status filters alike.
-        int pendingId, depositCategoryId;
+        var (pendingId, _) = await EmployeeInGroupAsync("driver.pending", "0900000096", "Driver-Test-9x", "Driver Permission", "Tài xế Chờ");
+        int depositCategoryId;
         using (var scope = host.Services.CreateScope())
         {
-            var pending = new User { UserName = "driver.pending", FullName = "Tài xế Chờ", Email = "driver.pending@example.com", PhoneNumber = "0900000096", UserType = UserType.Employee, CreatedTime = DateTimeOffset.Now };
-            Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<User>>().CreateAsync(pending, "Driver-Test-9x")).Succeeded);
-            var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
-            await permissions.AssignPermissionToUserAsync(pending.Id, (await permissions.GetAllPermissionsAsync()).First(p => p.Name == "Driver Permission").Id);
-            pendingId = pending.Id;
             var context = scope.ServiceProvider.GetRequiredService<LadaDbContext>();
             var depositCategory = new IncomeCategory { Name = "Nộp cọc", ApprovedBy = userId };
             context.Add(depositCategory);
@@ -315,13 +308,7 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
         Assert.Equal(("Thiếu", 1_000_000m), ((string?)Row(partial, "UserId", pendingId)["Status"], (decimal)Row(partial, "UserId", pendingId)["DepositPending"]!));
 
         // An HR clerk of no agency has no agency in scope, so no driver in his list or summary.
-        using (var scope = host.Services.CreateScope())
-        {
-            var clerk = new User { UserName = "hr.noagency", FullName = "Nhân sự", Email = "hr.noagency@example.com", PhoneNumber = "0900000095", UserType = UserType.Employee, CreatedTime = DateTimeOffset.Now };
-            Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<User>>().CreateAsync(clerk, "Clerk-Test-9x")).Succeeded);
-            var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
-            await permissions.AssignPermissionToUserAsync(clerk.Id, (await permissions.GetAllPermissionsAsync()).First(p => p.Name == "HR Permission").Id);
-        }
+        await EmployeeInGroupAsync("hr.noagency", "0900000095", "Clerk-Test-9x", "HR Permission", "Nhân sự");
         var clerkClient = await SignInAsync(host, "hr.noagency", "Clerk-Test-9x");
         Assert.Empty((await ReadAsync(await clerkClient.PostAsJsonAsync("/api/DepositTracking/Search", Search(new { }))))["Items"]!);
         Assert.Equal(0, (int)(await ReadAsync(await clerkClient.GetAsync("/api/DepositTracking/Summary")))["TotalCount"]!);
@@ -331,16 +318,7 @@ public class HrEndpointTests(ProgramHost host) : IClassFixture<ProgramHost>
     public async Task A_driver_reads_his_own_deposits_but_not_another_employees()
     {
         var (client, founderId) = await LogInAsync(host, "hr.deposits");
-        int driverId;
-        using (var scope = host.Services.CreateScope())
-        {
-            var driver = new User { UserName = "driver.own", FullName = "Tài xế Riêng", Email = "driver.own@example.com", PhoneNumber = "0900000097", UserType = UserType.Employee, CreatedTime = DateTimeOffset.Now };
-            Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<User>>().CreateAsync(driver, "Driver-Test-9x")).Succeeded);
-            var permissions = scope.ServiceProvider.GetRequiredService<IPermissionService>();
-            var group = (await permissions.GetAllPermissionsAsync()).First(p => p.Name == "Driver Permission");
-            await permissions.AssignPermissionToUserAsync(driver.Id, group.Id);
-            driverId = driver.Id;
-        }
+        var (driverId, _) = await EmployeeInGroupAsync("driver.own", "0900000097", "Driver-Test-9x", "Driver Permission", "Tài xế Riêng");
         var driverClient = await SignInAsync(host, "driver.own", "Driver-Test-9x");
 
         await ReadAsync(await driverClient.GetAsync($"/api/Deposit/History/{driverId}"));
