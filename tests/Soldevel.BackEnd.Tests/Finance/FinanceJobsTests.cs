@@ -470,6 +470,10 @@ public class FinanceJobsTests : IClassFixture<ProgramHost>
 
         var result = await ReadAsync(await Post(client, "/api/ExportOrder/export-by-ids", new[] { order.Id }));
         Assert.Equal((1, 0), ((int)result["TotalOrders"]!, (int)result["NotFoundOrders"]!));
+
+        // The same file name a second time writes the file anew.
+        foreach (var _ in new[] { 1, 2 })
+            Assert.Equal(1, (int)(await ReadAsync(await Post(client, "/api/ExportOrder/export", new { FileName = "xuat-lai-EX", OrderIds = new[] { order.Id } })))["TotalOrders"]!);
     }
 
     /// <summary>The ledger screens keep what they are given and list it; the reconciliation export writes its file.</summary>

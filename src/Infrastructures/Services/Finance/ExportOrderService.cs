@@ -227,6 +227,10 @@ namespace Soldevel.BackEnd.Infrastructures.Services.Finance
         private async Task CreateExcelFile(List<TransferPaymentBillExportOrderItem> exportItems, string filePath)
         {
             var fileInfo = new FileInfo(filePath);
+            if (fileInfo.Exists)
+            {
+                fileInfo.Delete();
+            }
 
             using (var package = new ExcelPackage(fileInfo))
             {
