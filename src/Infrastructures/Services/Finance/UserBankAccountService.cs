@@ -30,8 +30,7 @@ public class UserBankAccountService : IUserBankAccountService
     }
 
     /// <summary>
-    /// Deleted-marked accounts are not excluded here, so marked rows still appear in results unless
-    /// filtered elsewhere.
+    /// Deleted-marked accounts are left out by the repository's Query().
     /// </summary>
     public async Task<SmartTableResult<UserBankAccountItem>> Search(SmartTableParam param)
     {
