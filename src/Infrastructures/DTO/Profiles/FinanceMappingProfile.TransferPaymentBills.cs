@@ -15,7 +15,7 @@ namespace Soldevel.BackEnd.Infrastructures.DTO.Profiles
         /// </summary>
         private void MapTransferPaymentBills()
         {
-            // Fee and PickupFee fall back to decimal.Zero when OrderFin is null, so an order
+            // ChargeWeight and ShippingFee fall back to decimal.Zero when OrderFin is null, so an order
             // without finance data reconciles as zero, not as an error. ReceiverCityId and
             // SenderDistrictId stay at their defaults here.
             CreateOrExtendMap<Order, ReconciliableOrderItem>()
