@@ -5,8 +5,6 @@ using System;
 namespace Soldevel.BackEnd.Migrations
 {
     /// <inheritdoc />
-    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(Lada.Framework.Data.Mappings.DbContexts.LadaDbContext))]
-    [Microsoft.EntityFrameworkCore.Migrations.Migration("20260720171045_HardenSyncCheckpoint")]
     public partial class HardenSyncCheckpoint : Microsoft.EntityFrameworkCore.Migrations.Migration
     {
         /// <inheritdoc />

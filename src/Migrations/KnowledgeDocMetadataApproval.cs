@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Soldevel.BackEnd.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(LadaDbContext))]
-    [Migration("20260715082143_KnowledgeDocMetadataApproval")]
     public partial class KnowledgeDocMetadataApproval : Migration
     {
         /// <inheritdoc />
