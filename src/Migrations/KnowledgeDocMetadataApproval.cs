@@ -1,8 +1,6 @@
 #nullable disable
 
 using System;
-using Lada.Framework.Data.Mappings.DbContexts;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Soldevel.BackEnd.Migrations
